@@ -1,0 +1,7 @@
+namespace ValheimNPCs
+{
+    internal static class GuildCapeMirror
+    {
+        internal class Info { }
+    }
+}
