@@ -1,4 +1,4 @@
-// Stand-in for BepInEx: declarations only, filled in by the files beside this one.
+// Stand-in for the BepInEx loader: written from the plug-in's calls, not from BepInEx.
 namespace BepInEx
 {
     public class BaseUnityPlugin : UnityEngine.MonoBehaviour {}

@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine): declarations only, filled in by the files beside this one.
+// Stand-in for Unity (UnityEngine core): written from the plug-in's calls, not from Unity.
 namespace UnityEngine
 {
     public struct Vector2 {} public struct Vector3 {} public struct Vector4 {} public struct Quaternion {}
@@ -15,7 +15,7 @@ namespace UnityEngine
     public class MeshFilter : Component {} public class Light : Behaviour {} public class Camera : Behaviour {}
     public class Collider : Component {} public class BoxCollider : Collider {} public class CapsuleCollider : Collider {} public class Rigidbody : Component {}
     public class Animator : Behaviour {} public class RuntimeAnimatorController : Object {} public class ScriptableObject : Object {}
-    public class CanvasGroup : Behaviour {} public class Canvas : Behaviour {} public class Gradient {}
+    public class Gradient {}
     public class DefaultExecutionOrderAttribute : System.Attribute { public DefaultExecutionOrderAttribute(int order) {} }
     public static class Mathf {} public static class Time {} public static class Input {} public static class ColorUtility {} public static class Random {}
     public static class Physics {} public static class RenderSettings {} public static class Debug {} public static class Screen {} public static class Resources {}
@@ -25,24 +25,3 @@ namespace UnityEngine.Rendering { public enum ShadowCastingMode { Off } public e
 namespace UnityEngine.SceneManagement { public static class SceneManager {} }
 namespace UnityEngine.Events { public delegate void UnityAction(); public class UnityEvent {} }
 namespace UnityEngine.TextCore.LowLevel { public enum GlyphRenderMode { SDFAA } }
-namespace UnityEngine.EventSystems
-{
-    public class PointerEventData {} public interface IPointerEnterHandler {} public interface IPointerExitHandler {} public interface IDragHandler {}
-    public class EventSystem : MonoBehaviour {} public class UIBehaviour : MonoBehaviour {}
-}
-namespace UnityEngine.UI
-{
-    public class Graphic : EventSystems.UIBehaviour {} public class MaskableGraphic : Graphic {} public class Image : MaskableGraphic {} public class RawImage : MaskableGraphic {}
-    public class Selectable : EventSystems.UIBehaviour {} public class Button : Selectable {} public class Toggle : Selectable {} public class Slider : Selectable {} public class Scrollbar : Selectable {}
-    public class ScrollRect : EventSystems.UIBehaviour {} public class LayoutElement : EventSystems.UIBehaviour {}
-    public class HorizontalOrVerticalLayoutGroup : EventSystems.UIBehaviour {} public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup {} public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup {} public class GridLayoutGroup : EventSystems.UIBehaviour {}
-    public class ContentSizeFitter : EventSystems.UIBehaviour {} public class Outline : EventSystems.UIBehaviour {} public class RectMask2D : EventSystems.UIBehaviour {} public class Mask : EventSystems.UIBehaviour {}
-    public class CanvasScaler : EventSystems.UIBehaviour {} public class GraphicRaycaster : EventSystems.UIBehaviour {}
-    public static class LayoutRebuilder {}
-}
-namespace TMPro
-{
-    public class TMP_Text : UnityEngine.UI.MaskableGraphic {} public class TextMeshProUGUI : TMP_Text {} public class TextMeshPro : TMP_Text {}
-    public class TMP_InputField : UnityEngine.UI.Selectable {} public class TMP_Dropdown : UnityEngine.UI.Selectable {} public class TMP_FontAsset : UnityEngine.Object {}
-    public enum TextAlignmentOptions { Center, Left } public enum FontStyles { Normal, LowerCase, UpperCase, SmallCaps }
-}
