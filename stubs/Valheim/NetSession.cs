@@ -1,0 +1,272 @@
+// Stand-in for the game Valheim (the network session ZNet, networked objects ZNetView/ZNetScene/ZSyncTransform): written from the plug-in's calls, not from the game.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+/// <summary>The admin list (`adminlist.txt` in the save folder: one id per line, # comments).</summary>
+public class SyncedList
+{
+    readonly string m_path; readonly List<string> m_list = new();
+    public SyncedList(string path) { m_path = path; Load(); }
+    public void Load()
+    {
+        m_list.Clear();
+        if (m_path != null && File.Exists(m_path))
+            foreach (var l in File.ReadAllLines(m_path)) { var t = l.Trim(); if (t.Length > 0 && !t.StartsWith("#")) m_list.Add(t); }
+    }
+    public bool Contains(string id) => m_list.Contains(id);
+    public void Add(string id) { if (Contains(id)) return; m_list.Add(id); if (m_path != null) { Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(m_path))); File.WriteAllLines(m_path, m_list); } }
+    public List<string> GetList() => new List<string>(m_list);
+}
+
+/// <summary>A player's platform identity (the id admins are listed by).</summary>
+public class PlatformUserInfo { public string m_id = "", m_displayName = ""; }
+
+/// <summary>
+/// The session: a server (listen or dedicated) or a client, its peers, the world, the network time.
+/// Start one with ZNet.StartServer (host) before the scene objects; each frame it reads every peer's
+/// socket, routes what came in and, on the server, replicates the changed ZDOs.
+/// </summary>
+public class ZNet : MonoBehaviour
+{
+    public static ZNet instance;
+    public class PlayerInfo { public string m_name = "", m_host = ""; public ZDOID m_characterID; public PlatformUserInfo m_userInfo = new(); public Vector3 m_position; public bool m_publicPosition = true; }
+
+    // Session settings, set before the ZNet component is added (ZNet.StartServer).
+    static bool s_server = true, s_dedicated; static string s_world = "Dedicated", s_saveFolder = ".", s_playerName = "";
+    static long s_uid;
+    /// <summary>Seconds of network time a new world starts at (morning of day 1 with EnvMan's day length).</summary>
+    public static double s_startTime = 1200 * 1.25;
+
+    readonly List<ZNetPeer> m_peers = new();
+    SyncedList m_adminList;
+    ZDOID m_characterID; double m_netTime;
+
+    /// <summary>Stand-in: the player id a name gives (stable across processes).</summary>
+    public static long UidOf(string name) => ((long)(uint)(name ?? "").GetStableHashCode() << 8) + 1;
+    /// <summary>Stand-in setup: the session this process is. A listen server has a local player named playerName.</summary>
+    public static void Configure(string worldName, string saveFolder, bool server, bool dedicated, string playerName)
+    {
+        s_world = worldName; s_saveFolder = saveFolder ?? "."; s_server = server; s_dedicated = dedicated; s_playerName = playerName ?? "";
+        s_uid = UidOf(dedicated ? "server:" + worldName : playerName);
+    }
+    public static string GetSaveFolder() => s_saveFolder;
+    public static string GetWorldFile() => Path.Combine(s_saveFolder, "worlds_local", s_world + ".zdos");
+
+    void Awake()
+    {
+        instance = this;
+        if (s_uid == 0L) s_uid = UidOf(s_playerName.Length > 0 ? s_playerName : "local");
+        new ZDOMan(s_uid); new ZRoutedRpc(s_server);
+        m_adminList = new SyncedList(Path.Combine(s_saveFolder, "adminlist.txt"));
+        m_netTime = s_startTime;
+        if (s_server) ZDOMan.instance.Load(GetWorldFile());
+    }
+    void Update()
+    {
+        if (s_server) m_netTime += Time.deltaTime;
+        foreach (var peer in m_peers.ToList())
+        {
+            if (peer.m_socket == null) continue;
+            for (ZPackage m; (m = peer.m_socket.Recv()) != null;) HandleMessage(peer, m);
+            if (!peer.m_socket.IsConnected()) Disconnect(peer);
+        }
+        if (s_server && ZDOMan.instance != null)
+        {
+            var gone = ZDOMan.instance.m_destroyed.ToList(); ZDOMan.instance.m_destroyed.Clear();
+            foreach (var peer in m_peers) if (peer.m_socket != null) ZDOMan.instance.SendTo(peer, false, gone);
+        }
+    }
+    void HandleMessage(ZNetPeer peer, ZPackage m)
+    {
+        switch (m.ReadString())
+        {
+            case "rpc":
+                var data = new ZRoutedRpc.RoutedRPCData(); data.Deserialize(m);
+                if (s_server) data.m_senderPeerID = peer.m_uid;        // a peer speaks only for itself
+                ZRoutedRpc.instance?.Route(data, peer); break;
+            case "zdo":
+                var z = ZDOMan.instance?.Receive(m);
+                if (z != null && s_server) peer.m_zdoSent[z.m_uid] = z.DataRevision;
+                break;
+            case "zdodel": ZDOMan.instance?.ReceiveDestroyed(m.ReadZDOID()); break;
+            case "character": peer.m_characterID = m.ReadZDOID(); break;
+            case "time": m_netTime = m.ReadDouble(); break;
+        }
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void OnDestroy()
+    {
+        if (s_server && ZDOMan.instance != null) ZDOMan.instance.Save(GetWorldFile());
+        foreach (var p in m_peers) p.m_socket?.Close();
+        m_peers.Clear();
+        if (instance == this) { instance = null; ZRoutedRpc.instance = null; ZDOMan.instance = null; }
+    }
+
+    /// <summary>Stand-in: an in-process peer joins this server. Its remote end (peer.m_remote) is what a test or a second player reads and writes.</summary>
+    public ZNetPeer AddPeer(string playerName)
+    {
+        LocalSocket.Pair(playerName, s_playerName, out var serverEnd, out var remoteEnd);
+        var peer = new ZNetPeer(serverEnd, false) { m_uid = UidOf(playerName), m_playerName = playerName, m_remote = remoteEnd };
+        m_peers.Add(peer);
+        if (ZDOMan.instance != null) ZDOMan.instance.SendTo(peer, true, Array.Empty<ZDOID>());
+        return peer;
+    }
+    /// <summary>Stand-in: a peer over any transport (the TCP start uses this).</summary>
+    public void AddPeer(ZNetPeer peer) { m_peers.Add(peer); if (s_server && ZDOMan.instance != null) ZDOMan.instance.SendTo(peer, true, Array.Empty<ZDOID>()); }
+    public void Disconnect(ZNetPeer peer) { peer.m_socket?.Close(); m_peers.Remove(peer); }
+
+    public static long GetUID() => ZDOMan.GetSessionID();
+    public bool IsServer() => s_server;
+    public bool IsDedicated() => s_dedicated;
+    public string GetWorldName() => s_world;
+    public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
+    public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
+    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.FirstOrDefault(p => p.m_playerName == name);
+    public int GetNrOfPlayers() => m_peers.Count + (s_dedicated ? 0 : 1);
+    ZNetPeer GetServerPeer() => s_server ? null : m_peers.FirstOrDefault(p => p.m_server);
+    bool ListContainsId(SyncedList list, string id) => list.Contains(id);
+    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
+    public string GetPlayerName() => s_playerName;
+    public ZDOID GetCharacterID() => m_characterID;
+    /// <summary>The local player's character object (set when the player spawns); a client tells its server.</summary>
+    public void SetCharacterID(ZDOID id)
+    {
+        m_characterID = id;
+        if (!s_server) foreach (var p in m_peers) if (p.m_server) { var m = new ZPackage(); m.Write("character"); m.Write(id); p.m_socket.Send(m); }
+    }
+    public List<PlayerInfo> GetPlayerList()
+    {
+        var list = new List<PlayerInfo>();
+        if (!s_dedicated) list.Add(Info(s_playerName, s_playerName, m_characterID));
+        foreach (var p in m_peers) if (!p.m_server) list.Add(Info(p.m_playerName, p.m_socket?.GetHostName() ?? "", p.m_characterID));
+        return list;
+    }
+    static PlayerInfo Info(string name, string host, ZDOID character)
+    {
+        var z = ZDOMan.instance?.GetZDO(character);
+        return new PlayerInfo { m_name = name, m_host = host, m_characterID = character, m_userInfo = new PlatformUserInfo { m_id = host, m_displayName = name }, m_position = z != null ? z.GetPosition() : Vector3.zero };
+    }
+    public double GetTimeSeconds() => m_netTime;
+    public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
+    public void SetNetTime(double t) => m_netTime = t;
+}
+
+/// <summary>Ties a GameObject to its ZDO: Awake makes (or adopts) the ZDO, the owner writes it.</summary>
+public class ZNetView : MonoBehaviour
+{
+    public static bool m_forceDisableInit;
+    internal static ZDO s_initZDO;
+    public bool m_persistent, m_distant, m_syncInitialScale;
+    ZDO m_zdo;
+
+    void Awake()
+    {
+        if (m_forceDisableInit || ZDOMan.instance == null) return;
+        if (s_initZDO != null) { m_zdo = s_initZDO; s_initZDO = null; }
+        else
+        {
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
+            m_zdo.Persistent = m_persistent; m_zdo.Distant = m_distant; m_zdo.SetRotation(transform.rotation);
+        }
+        m_zdo.m_hadInstance = true;
+        ZNetScene.instance?.AddInstance(m_zdo, this);
+    }
+    void OnDestroy()
+    {
+        if (m_zdo == null) return;
+        ZNetScene.instance?.RemoveInstance(m_zdo);
+        // An object that is not saved with the world does not outlive its GameObject.
+        if (!m_zdo.Persistent && m_zdo.IsOwner()) ZDOMan.instance?.DestroyZDO(m_zdo);
+        m_zdo = null;
+    }
+    public string GetPrefabName() => Utils.GetPrefabName(gameObject);
+    public ZDO GetZDO() => m_zdo;
+    public void ResetZDO() => m_zdo = null;
+    public bool IsValid() => m_zdo != null && m_zdo.IsValid();
+    public bool IsOwner() => IsValid() && m_zdo.IsOwner();
+    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
+    public void ClaimOwnership() { if (IsValid() && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
+    public void Destroy() => ZNetScene.instance?.Destroy(gameObject);
+}
+
+/// <summary>The owner writes its transform into the ZDO; everybody else follows the ZDO.</summary>
+public class ZSyncTransform : MonoBehaviour
+{
+    public bool m_syncPosition = true, m_syncRotation = true, m_syncScale;
+    ZNetView m_nview;
+    void Awake() => m_nview = GetComponent<ZNetView>();
+    void LateUpdate()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        var z = m_nview.GetZDO();
+        if (z.IsOwner()) { if (m_syncPosition) z.SetPosition(transform.position); if (m_syncRotation) z.SetRotation(transform.rotation); if (m_syncScale) z.Set("scale", transform.localScale); }
+        else { if (m_syncPosition) transform.position = z.GetPosition(); if (m_syncRotation) transform.rotation = z.GetRotation(); if (m_syncScale) transform.localScale = z.GetVec3("scale", transform.localScale); }
+    }
+}
+
+/// <summary>The prefabs by name and hash, and the live object of every ZDO (made here when a ZDO has none yet).</summary>
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+    public List<GameObject> m_prefabs = new(), m_nonNetViewPrefabs = new();
+    Dictionary<int, GameObject> m_namedPrefabs = new();
+    readonly Dictionary<ZDO, ZNetView> m_instances = new();
+
+    /// <summary>Stand-in setup: the scene object with these prefabs; Awake (which the plug-in follows) runs once they are in.</summary>
+    public static ZNetScene Create(IEnumerable<GameObject> prefabs)
+    {
+        var go = new GameObject("_NetScene"); go.SetActive(false);
+        var zns = go.AddComponent<ZNetScene>();
+        zns.m_prefabs.AddRange(prefabs.Where(p => p != null));
+        go.SetActive(true);
+        return zns;
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Awake()
+    {
+        instance = this;
+        foreach (var p in m_prefabs.Concat(m_nonNetViewPrefabs)) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;
+    }
+    void OnDestroy() { if (instance == this) instance = null; }
+    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
+    public int GetPrefabHash(GameObject prefab) => Utils.GetPrefabName(prefab).GetStableHashCode();
+    public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v != null ? v.gameObject : null;
+    public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id));
+    public ZNetView FindView(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) ? v : null;
+    internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
+    internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
+    /// <summary>Removes a networked object for everybody: its ZDO goes with it (when owned, or on the server).</summary>
+    public void Destroy(GameObject go)
+    {
+        if (go == null) return;
+        var nv = go.GetComponent<ZNetView>();
+        if (nv != null && nv.GetZDO() != null)
+        {
+            var zdo = nv.GetZDO(); nv.ResetZDO(); m_instances.Remove(zdo);
+            if (zdo.IsOwner() || (ZNet.instance != null && ZNet.instance.IsServer())) ZDOMan.instance?.DestroyZDO(zdo);
+        }
+        UnityEngine.Object.Destroy(go);
+    }
+    /// <summary>Makes the object of every ZDO that never had one here (loaded or sent by another process) and removes objects whose ZDO is gone.</summary>
+    void Update()
+    {
+        if (ZDOMan.instance == null) return;
+        foreach (var zdo in ZDOMan.instance.GetAllZDOs())
+        {
+            if (zdo.m_hadInstance || m_instances.ContainsKey(zdo)) continue;
+            zdo.m_hadInstance = true;
+            var prefab = GetPrefab(zdo.GetPrefab());
+            if (prefab == null || prefab.GetComponent<ZNetView>() == null) continue;
+            ZNetView.s_initZDO = zdo;
+            try { UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
+            finally { ZNetView.s_initZDO = null; }
+        }
+        foreach (var kv in m_instances.ToList())
+            if (!kv.Key.IsValid()) { m_instances.Remove(kv.Key); if (kv.Value != null) { kv.Value.ResetZDO(); UnityEngine.Object.Destroy(kv.Value.gameObject); } }
+    }
+}
