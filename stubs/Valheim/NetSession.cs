@@ -53,6 +53,29 @@ public class ZNet : MonoBehaviour
         s_world = worldName; s_saveFolder = saveFolder ?? "."; s_server = server; s_dedicated = dedicated; s_playerName = playerName ?? "";
         s_uid = UidOf(dedicated ? "server:" + worldName : playerName);
     }
+    static GameObject s_main, s_scene;
+    /// <summary>
+    /// Stand-in setup: starts a world in this process as a server (listen server with a local player named
+    /// playerName, or dedicated) with the scene's prefabs: ZNet, ZNetScene, ZoneSystem, EnvMan, DungeonDB,
+    /// RandEventSystem, Pathfinding, and last Game (whose Start, which the plug-in follows, runs on the next frame).
+    /// </summary>
+    public static GameObject StartServer(string worldName, string saveFolder, bool dedicated, string playerName, IEnumerable<GameObject> prefabs)
+    {
+        Configure(worldName, saveFolder, true, dedicated, playerName);
+        s_main = new GameObject("_GameMain");
+        s_main.AddComponent<ZNet>();
+        s_scene = ZNetScene.Create(prefabs ?? Array.Empty<GameObject>()).gameObject;
+        s_main.AddComponent<ZoneSystem>(); s_main.AddComponent<EnvMan>(); s_main.AddComponent<DungeonDB>();
+        s_main.AddComponent<RandEventSystem>(); s_main.AddComponent<Pathfinding>(); s_main.AddComponent<Game>();
+        return s_main;
+    }
+    /// <summary>Stand-in: leaves the world the game's way (the session objects are destroyed; ZNet.OnDestroy saves).</summary>
+    public static void StopServer()
+    {
+        if (s_main != null) UnityEngine.Object.Destroy(s_main);
+        if (s_scene != null) UnityEngine.Object.Destroy(s_scene);
+        s_main = s_scene = null;
+    }
     public static string GetSaveFolder() => s_saveFolder;
     public static string GetWorldFile() => Path.Combine(s_saveFolder, "worlds_local", s_world + ".zdos");
 
