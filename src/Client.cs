@@ -1331,7 +1331,7 @@ namespace ValheimNPCs
             var wild = pkg.ReadBool();
             var at = new Vector3(pkg.ReadSingle(), pkg.ReadSingle(), pkg.ReadSingle());
             var count = Mathf.Clamp(pkg.ReadInt(), 1, 50);
-            var minHp = pkg.ReadInt();
+            var mmoLevel = pkg.ReadInt();  // nível MMO da caçada (-1: sem)
             var minXp = pkg.ReadLong();
             var maxXp = pkg.ReadLong();
             var hpPct = pkg.ReadInt();     // bônus de vida da caçada
@@ -1382,10 +1382,10 @@ namespace ValheimNPCs
                     zdo.Set(KHuntScale, scale);
                     go.transform.localScale *= scale;
                 }
-                if (level >= 0)
+                if (mmoLevel >= 0)
                 {
-                    zdo.Set("LevelingSystem.CustomCreatureLevel", Mathf.Clamp(level, 1, 1998));
-                    zdo.Set("EpicMMOSystem_LevelOverride", level);
+                    zdo.Set("LevelingSystem.CustomCreatureLevel", Mathf.Clamp(mmoLevel, 1, 1998));
+                    zdo.Set("EpicMMOSystem_LevelOverride", mmoLevel);
                 }
                 if (maxXp > 0)
                 {

@@ -98,7 +98,7 @@ namespace ValheimNPCs
             }
             Msg(sender, "msg_g_created", name);
             SendState(pl);
-            SyncGuild(g, all: true);
+            SyncGuild(g, tags: true);
         }
 
         // Точное совпадение; из нескольких предпочитается игрок в сети
@@ -175,7 +175,7 @@ namespace ValheimNPCs
                 MsgGuild(g, "msg_g_joined", pl.name, g.name);
                 SendState(pl);
             }
-            SyncGuild(g, all: true);
+            SyncGuild(g, tags: true);
             SendGuildView(pl.id);
         }
 
@@ -262,7 +262,7 @@ namespace ValheimNPCs
             GLog(g, pl.name, "glog_app_accepted", applicant.name);
             MsgGuild(g, "msg_g_joined", applicant.name, g.name);
             SendState(applicant);
-            SyncGuild(g, all: true);
+            SyncGuild(g, tags: true);
         }
 
         private static void GuildCancelInvite(GuildData g, GuildMember me, long id)
@@ -301,7 +301,7 @@ namespace ValheimNPCs
             GLog(g, pl.name, "glog_leave");
             MsgGuild(g, "msg_g_left", pl.name);
             Msg(sender, "msg_g_you_left", g.name);
-            SyncGuild(g, all: true);
+            SyncGuild(g, tags: true);
         }
 
         private static void GuildLeaveGuest(PlayerData pl)
@@ -325,7 +325,7 @@ namespace ValheimNPCs
             GLog(g, pl.name, "glog_kick", target.name);
             MsgPlayer(id, "msg_g_kicked", g.name);
             MsgGuild(g, "msg_g_kicked_other", target.name, pl.name);
-            SyncGuild(g, all: true);
+            SyncGuild(g, tags: true);
         }
 
         private static void GuildRemoveGuest(long sender, PlayerData pl, GuildData g, GuildMember me, long id)
@@ -405,7 +405,7 @@ namespace ValheimNPCs
             GLog(g, pl.name, "glog_info");
             Msg(sender, "msg_g_saved");
             // Сменилась эмблема — обновляют всем
-            SyncGuild(g, all: emblemChanged);
+            SyncGuild(g, tags: emblemChanged);
         }
 
         private static void GuildDisband(PlayerData pl, GuildData g, GuildMember me)

@@ -529,7 +529,7 @@ namespace ValheimNPCs
         private static long PlayerOverall(PlayerData p)
         {
             Dictionary<string, double> w = Weights(Plugin.RankOverallPlayers.Value);
-            return (long)Math.Round(p.quests.Sum(q => q.answered) * W(w, "missoes") + p.stats.kills * W(w, "abates") + p.stats.bosses * W(w, "chefoes") +
+            return (long)Math.Round(p.quests.Sum(q => q.timesDone) * W(w, "missoes") + p.stats.kills * W(w, "abates") + p.stats.bosses * W(w, "chefoes") +
                 p.stats.events * W(w, "eventos") + p.stats.hunts * W(w, "cacadas") + p.stats.orders * W(w, "pedidos") + p.stats.warKills * W(w, "abatesGuerra") +
                 (p.stats.explored / 100.0) * W(w, "exploracao") + p.stats.sold * W(w, "vendas"));
         }
@@ -538,7 +538,7 @@ namespace ValheimNPCs
         {
             Dictionary<string, double> w = Weights(Plugin.RankOverallGuilds.Value);
             return (long)Math.Round(g.level * W(w, "nivel") + g.eventsDone * W(w, "eventos") + g.warsWon * W(w, "guerrasVencidas") + g.warKills * W(w, "abatesGuerra") +
-                g.quests.Sum(q => q.answered) * W(w, "missoes") + g.members.Count * W(w, "membros"));
+                g.quests.Sum(q => q.timesDone) * W(w, "missoes") + g.members.Count * W(w, "membros"));
         }
 
         private static long PlayerValue(PlayerData p, string cat)
@@ -546,7 +546,7 @@ namespace ValheimNPCs
             switch (cat)
             {
                 case "p_overall": return PlayerOverall(p);
-                case "p_quests": return p.quests.Sum(q => q.answered);
+                case "p_quests": return p.quests.Sum(q => q.timesDone);
                 case "p_kills": return p.stats.kills;
                 case "p_warkills": return p.stats.warKills;
                 case "p_bosses": return p.stats.bosses;
@@ -569,7 +569,7 @@ namespace ValheimNPCs
                 case "g_events": return g.eventsDone;
                 case "g_wars": return g.warsWon;
                 case "g_warkills": return g.warKills;
-                case "g_quests": return g.quests.Sum(q => q.answered);
+                case "g_quests": return g.quests.Sum(q => q.timesDone);
                 case "g_members": return g.members.Count;
                 case "g_rich": return Bank.Get(g.bank, CurrencyPrefab);
                 default: return 0;

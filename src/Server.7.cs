@@ -488,7 +488,7 @@ internal static partial class Server
             size = VaultSize(pl);
             return pl.vault;
         }
-        g = GuildBankFor(sender, pl, allowAlly: !take);
+        g = GuildBankFor(sender, pl, deposit: !take);
         if (g == null)
         {
             return null;

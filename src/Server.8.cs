@@ -247,7 +247,7 @@ namespace ValheimNPCs {
             float away = Mathf.Max(0f, Plugin.WarVillageDistance.Value);
             if (away > 0f && System.Linq.Enumerable.Any(_keepAway, k => new Vector2(k.x - p.x, k.z - p.z).magnitude < radius + away)) return false;
             // Territories need a 5 m margin beyond the zone radius.
-            if (TerritoryRules.Overlaps(Territories, p.x, p.z, radius + 5f)) return false;
+            if (TerritoryRules.Overlaps(Territories, p.x, p.z, radius + 5f, null)) return false;
             if (System.Linq.Enumerable.Any(Wars, w => {
                 // Open wars still in prep also block their area.
                 return !w.done && w.zoneRadius > 0f && new Vector2(w.zoneX - p.x, w.zoneZ - p.z).magnitude < w.zoneRadius + radius;

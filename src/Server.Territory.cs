@@ -81,7 +81,7 @@ namespace ValheimNPCs
             if (t.baseRadius <= 0) t.baseRadius = t.radius;
             float radius = TerritoryRules.RadiusAt(t.baseRadius, Levels, next.Level);
             if (t.placed && (TerritoryRules.Overlaps(Territories, t.x, t.z, radius, t.id)
-                || TerritoryPoi.Blocker(t.x, t.z, radius).Kind != PoiKind.None && TerritoryPoi.Blocker(t.x, t.z, t.radius).Kind == PoiKind.None))
+                || TerritoryPoi.Blocker(t.x, t.z, radius).Kind != TerritoryPoi.Kind.None && TerritoryPoi.Blocker(t.x, t.z, t.radius).Kind == TerritoryPoi.Kind.None))
             {
                 RefundBag(sender, fromBag);
                 Msg(sender, "msg_terr_no_room_up"); return;

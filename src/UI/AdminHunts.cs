@@ -86,7 +86,7 @@ namespace ValheimNPCs.UI {
 
             var act = V.Row(start, 8, 44);
             V.Flex(act);
-            V.Mark(V.Button(act, Translations.Get("btn_hunt_start"), Start, 260, 42), primary: true);
+            V.Mark(V.Button(act, Translations.Get("btn_hunt_start"), Start, 260, 42), on: true);
 
             // Hunts, newest first, with the running ones on top.
             var list = V.Box(panel, 12, 4);

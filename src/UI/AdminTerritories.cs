@@ -81,7 +81,7 @@ namespace ValheimNPCs.UI
                                                         // reader.
                                                         w.Write(at.x); w.Write(at.z); w.Write(at.y); });
             }, 260f, 40f);
-            V.Mark(createB);
+            V.Mark(createB, true);
 
             V.PosFields(box, _px, _pz, (x, z) => { _px = x; _pz = z; }, rebuild);
 

@@ -118,7 +118,7 @@ namespace ValheimNPCs.UI
 
             RectTransform split = V.Row(body, spacing: 12);
             _split = split;
-            V.Size(split, flexHeight: 1);
+            V.Size(split, flexH: 1);
             HorizontalLayoutGroup sg = split.GetComponent<HorizontalLayoutGroup>();
             sg.childAlignment = TextAnchor.UpperLeft;
             // Forces both columns to take the full height of the split row.
@@ -126,19 +126,19 @@ namespace ValheimNPCs.UI
 
             // Lista de jogadores (esquerda)
             RectTransform col = V.Column(split, spacing: 6);
-            V.Size(col, width: 380);
+            V.Size(col, w: 380);
             RectTransform searchRow = V.Row(col, spacing: 8, height: 40);
-            V.Label(searchRow, Translations.Get("search"), 17, alignment: TextAlignmentOptions.Left);
+            V.Label(searchRow, Translations.Get("search"), 17, align: TextAlignmentOptions.Left);
             V.Input(searchRow, "", v => { _search = v; RebuildList(); }, -1, 36, false, 30, false);
             _list = V.Scroll(col);
 
             // Detalhes (direita)
             _detail = V.Box(split, 16, 8);
-            V.Size(_detail, flexWidth: 1);
+            V.Size(_detail, flexW: 1);
 
             // Página de templates (catálogo completo + apagar)
             _tplPanel = V.Column(body, spacing: 8);
-            V.Size(_tplPanel, flexHeight: 1);
+            V.Size(_tplPanel, flexH: 1);
             V.Label(_tplPanel, Translations.Get("admin_tpl_help"), 17, V.Muted, TextAlignmentOptions.Left, true);
             _tplList = V.Scroll(_tplPanel);
 
@@ -231,7 +231,7 @@ namespace ValheimNPCs.UI
             var start = V.Box(_evPanel, 12, 6);
             V.Label(start, Translations.Get("admin_ev_start_title"), 20, V.Gold, TextAlignmentOptions.Left);
             RectTransform r1 = V.Row(start, spacing: 8, height: 40);
-            V.Label(r1, Translations.Get("admin_ev_quest"), 18, alignment: TextAlignmentOptions.Left);
+            V.Label(r1, Translations.Get("admin_ev_quest"), 18, align: TextAlignmentOptions.Left);
             V.Button(r1, string.IsNullOrEmpty(_evQuest) ? Translations.Get("admin_ev_pick") : QuestTitle(_evQuest),
                 delegate {
                     // Only quests flagged as events are offered, sorted case-insensitively. A null
@@ -241,7 +241,7 @@ namespace ValheimNPCs.UI
                             .OrderBy(o => o.Label, StringComparer.OrdinalIgnoreCase).ToList(),
                         key => { _evQuest = key ?? ""; RebuildEvents(); });
                 }, 340, 38);
-            V.Label(r1, Translations.Get("admin_ev_hours"), 18, alignment: TextAlignmentOptions.Left);
+            V.Label(r1, Translations.Get("admin_ev_hours"), 18, align: TextAlignmentOptions.Left);
             TMP_InputField hoursBox = V.Input(r1, _evHours, v => _evHours = v, 90, 36, false, 5, false);
             hoursBox.contentType = TMP_InputField.ContentType.DecimalNumber;
             V.Flex(r1);
@@ -252,14 +252,14 @@ namespace ValheimNPCs.UI
                 if (!CheckForm(out float h)) return;
                 Client.Send("ev_start", w => { w.Write(_evQuest); w.Write(h); });
             }, 220, 42);
-            V.Mark(run);
+            V.Mark(run, true);
             // Starting now is blocked while an event runs, but scheduling below stays available.
             run.interactable = active == null; // já há um evento rodando
             V.Space(r2, 30);
             V.Label(r2, Translations.Get("admin_ev_or"), 18, V.Muted, TextAlignmentOptions.Left);
             // Cycles -1 (every day), 0, 1, … 6, then back to -1, eight states in all.
             V.Button(r2, DayName(_evDay), delegate { _evDay = _evDay >= 6 ? -1 : _evDay + 1; RebuildEvents(); }, 170, 42);
-            V.Label(r2, Translations.Get("admin_ev_at"), 18, alignment: TextAlignmentOptions.Left);
+            V.Label(r2, Translations.Get("admin_ev_at"), 18, align: TextAlignmentOptions.Left);
             // Only trimmed here. CheckForm checks the quest and hours, and the time text is sent
             // as typed.
             V.Input(r2, _evTime, v => _evTime = v.Trim(), 90, 36, false, 5, false);
@@ -278,7 +278,7 @@ namespace ValheimNPCs.UI
                 RectTransform row = V.BoxRow(_evPanel, 48, 8);
                 // "0.#" drops a zero fraction: 2 hours shows "2", and 1.5 shows "1.5".
                 V.Label(row, $"<color=#FFD54A>{DayName(s.day)} {s.time}</color>   {QuestTitle(s.quest)}   <color=#999>{Translations.F("admin_ev_duration", s.hours.ToString("0.#", CultureInfo.InvariantCulture))}</color>",
-                    18, alignment: TextAlignmentOptions.Left);
+                    18, align: TextAlignmentOptions.Left);
                 V.Flex(row);
                 V.Button(row, Translations.Get("btn_remove"), delegate { Client.Send("ev_sched_del", w => w.Write(id)); }, 130, 38);
             }
@@ -332,7 +332,7 @@ namespace ValheimNPCs.UI
             {
                 NpcTemplate tpl = t;
                 RectTransform row = V.BoxRow(_tplList, 52, 8);
-                V.Size(V.Label(row, t.name, 20, V.Gold, TextAlignmentOptions.Left), width: 360);
+                V.Size(V.Label(row, t.name, 20, V.Gold, TextAlignmentOptions.Left), w: 360);
                 V.Label(row, Translations.Get(NpcHammer.RoleKey(t.function)), 17, V.Muted, TextAlignmentOptions.Left);
                 // Counts comma-separated quest ids and skips empty entries: "a,,b," counts 2, and
                 // null or "" counts 0.
@@ -422,7 +422,7 @@ namespace ValheimNPCs.UI
 
             RectTransform prevRow = V.Row(_detail, 8, 36);
             V.Label(prevRow, Translations.Get("admin_preview"), 17, V.Muted, TextAlignmentOptions.Left);
-            _preview = V.Label(prevRow, "", 22, alignment: TextAlignmentOptions.Left);
+            _preview = V.Label(prevRow, "", 22, align: TextAlignmentOptions.Left);
             UpdatePreview(p);
 
             RectTransform save = V.Row(_detail, 8, 44);
@@ -439,7 +439,7 @@ namespace ValheimNPCs.UI
             }, 180, 42);
 
             // --- VIP: nivel primeiro, depois o tempo ---
-            V.Space(_detail, height: 10);
+            V.Space(_detail, h: 10);
             V.Label(_detail, Translations.Get("admin_vip"), 19, V.Gold, TextAlignmentOptions.Left);
             Color state = p.vipUntil > Client.Now ? V.Green : V.Muted;
             V.Label(_detail, VipText(p), 18, state, TextAlignmentOptions.Left);
@@ -453,7 +453,7 @@ namespace ValheimNPCs.UI
                 _vipLevel = Mathf.Clamp(p.vipLevel, 1, Math.Max(1, Client.VipLevels.Count));
             }
             RectTransform levelRow = V.Row(_detail, 8, 40);
-            V.Label(levelRow, Translations.Get("admin_vip_level"), 17, alignment: TextAlignmentOptions.Left);
+            V.Label(levelRow, Translations.Get("admin_vip_level"), 17, align: TextAlignmentOptions.Left);
             // Level buttons are 1-based and map to VipLevels[i - 1].
             for (int i = 1; i <= Client.VipLevels.Count; i++)
             {

@@ -117,7 +117,7 @@ namespace ValheimNPCs.UI
             {
                 BuildLife();
                 var lifeActions = V.Row(_body, 8, 44);
-                V.Mark(V.Button(lifeActions, Translations.Get("btn_save"), delegate { NpcEditor.SaveInfo(false); }, 180, 44));
+                V.Mark(V.Button(lifeActions, Translations.Get("btn_save"), delegate { NpcEditor.SaveInfo(false); }, 180, 44), true);
                 V.Button(lifeActions, Translations.Get("btn_save_template"), SaveTemplate, 230, 44);
                 V.Flex(lifeActions);
                 // Forces layout now, so the new rows have their sizes in this frame.
@@ -128,7 +128,7 @@ namespace ValheimNPCs.UI
             // Name, with its size beside it; the colour follows on its own row.
             var nameRow = V.Row(_body, 8, 40);
             V.Size(V.Label(nameRow, Translations.Get("lbl_name"), 18, V.Gold), LabelW);
-            V.Size(V.Input(nameRow, NpcEditor.Name, delegate(string v) { NpcEditor.Name = v; }, content: 40), -1, -1, 1);
+            V.Size(V.Input(nameRow, NpcEditor.Name, delegate(string v) { NpcEditor.Name = v; }, limit: 40), -1, -1, 1);
             BuildNameStyle(nameRow);
 
             V.Label(_body, Translations.Get("lbl_function"), 19, V.Gold);
@@ -198,7 +198,7 @@ namespace ValheimNPCs.UI
             // Top alignment keeps the label beside the first line of the tall dialogue field.
             talkRow.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.UpperLeft;
             V.Size(V.Label(talkRow, Translations.Get("lbl_dialog"), 18, V.Gold), LabelW);
-            V.Size(V.Input(talkRow, NpcEditor.Dialog, delegate(string v) { NpcEditor.Dialog = v; }, height: 86, multiline: true, content: 2000), -1, -1, 1);
+            V.Size(V.Input(talkRow, NpcEditor.Dialog, delegate(string v) { NpcEditor.Dialog = v; }, height: 86, multiline: true, limit: 2000), -1, -1, 1);
 
             if (NpcEditor.Roles == 1) BuildQuests();
             else if (NpcEditor.Roles == 1024) BuildTravel();
@@ -786,7 +786,7 @@ namespace ValheimNPCs.UI
             {
                 _confirmDelete = true;
                 V.SetLabel(_deleteButton, Translations.Get("btn_delete_confirm"));
-                V.Mark(_deleteButton);
+                V.Mark(_deleteButton, true);
                 return;
             }
 

@@ -471,7 +471,7 @@ namespace ValheimNPCs.UI
             {
                 V.Label(peace, Translations.Get("war_peace_label"), 16f, null, TextAlignmentOptions.Left);
                 // _peaceAmount and _mercName are single fields shared by every war card.
-                V.Input(peace, _peaceAmount, v => _peaceAmount = v, 120f, 34f, characterLimit: 9).contentType = TMP_InputField.ContentType.IntegerNumber;
+                V.Input(peace, _peaceAmount, v => _peaceAmount = v, 120f, 34f, limit: 9).contentType = TMP_InputField.ContentType.IntegerNumber;
                 V.Label(peace, coin, 15f, V.Muted, TextAlignmentOptions.Left);
                 V.Flex(peace);
                 ConfirmButton(peace, "peace_" + warId, Translations.Get("btn_war_peace"), () =>
@@ -488,7 +488,7 @@ namespace ValheimNPCs.UI
             if (Client.WarMaxMercs <= 0) return;
             var mercBox = V.Row(card, 8f, 38f);
             V.Label(mercBox, Translations.F("war_merc_label", new object[] { Client.WarMercPercent }), 16f, null, TextAlignmentOptions.Left);
-            V.Input(mercBox, _mercName, v => _mercName = v, 200f, 34f, characterLimit: 40);
+            V.Input(mercBox, _mercName, v => _mercName = v, 200f, 34f, limit: 40);
             V.Flex(mercBox);
             V.Button(mercBox, Translations.Get("btn_war_merc"), () =>
             {
@@ -535,9 +535,9 @@ namespace ValheimNPCs.UI
 
             var row = V.Row(box, 8f, 40f);
             V.Label(row, Translations.Get("war_hours_from"), 17f, null, TextAlignmentOptions.Left);
-            V.Input(row, _hourFrom, v => _hourFrom = v, 70f, 34f, characterLimit: 2).contentType = TMP_InputField.ContentType.IntegerNumber;
+            V.Input(row, _hourFrom, v => _hourFrom = v, 70f, 34f, limit: 2).contentType = TMP_InputField.ContentType.IntegerNumber;
             V.Label(row, Translations.Get("war_hours_to"), 17f, null, TextAlignmentOptions.Left);
-            V.Input(row, _hourTo, v => _hourTo = v, 70f, 34f, characterLimit: 2).contentType = TMP_InputField.ContentType.IntegerNumber;
+            V.Input(row, _hourTo, v => _hourTo = v, 70f, 34f, limit: 2).contentType = TMP_InputField.ContentType.IntegerNumber;
             V.Label(row, "h", 17f, V.Muted, TextAlignmentOptions.Left);
             V.Flex(row);
             V.Button(row, Translations.Get("btn_save"), () =>
@@ -657,10 +657,10 @@ namespace ValheimNPCs.UI
 
                 var row = V.Row(create, 8f, 40f);
                 V.Size(V.Label(row, Translations.Get("g_name"), 18f, null, TextAlignmentOptions.Left), 140f);
-                V.Input(row, _newName, v => _newName = v, 360f, 36f, characterLimit: 24);
+                V.Input(row, _newName, v => _newName = v, 360f, 36f, limit: 24);
                 V.Space(row, 20f);
                 V.Size(V.Label(row, Translations.Get("g_tag"), 18f, null, TextAlignmentOptions.Left), 90f);
-                V.Input(row, _newTag, v => _newTag = v, 120f, 36f, characterLimit: 5);
+                V.Input(row, _newTag, v => _newTag = v, 120f, 36f, limit: 5);
 
                 TMP_Text newPreview = null;
                 var colorRow = V.Row(create, 6f, 40f);
@@ -872,7 +872,7 @@ namespace ValheimNPCs.UI
             if (!canInvite && !canGuest) return;
             var row = V.Row(_body, 8f, 42f);
             V.Label(row, Translations.Get("g_invite_player"), 18f, null, TextAlignmentOptions.Left);
-            V.Input(row, _invite, v => _invite = v, 300f, 36f, characterLimit: 40);
+            V.Input(row, _invite, v => _invite = v, 300f, 36f, limit: 40);
             if (canInvite) V.Button(row, Translations.Get("btn_g_invite"), () => Invite(false), 160f, 38f);
             if (canGuest) V.Button(row, Translations.F("btn_g_invite_guest", new object[] { Client.GuestHours }), () => Invite(true), 260f, 38f);
         }
@@ -930,7 +930,7 @@ namespace ValheimNPCs.UI
                 V.Label(content, line, 18f, V.TextColor, TextAlignmentOptions.Left, wrap: true);
 
             var row = V.Row(_body, 8f, 42f);
-            V.Input(row, _chat, v => _chat = v, -1, 38f, characterLimit: 300).onSubmit.AddListener(_ => SendChat());
+            V.Input(row, _chat, v => _chat = v, -1, 38f, limit: 300).onSubmit.AddListener(_ => SendChat());
             V.Button(row, Translations.Get("btn_send"), SendChat, 140f, 38f);
             V.Label(_body, Translations.Get("g_chat_hint"), 15f, V.Muted, TextAlignmentOptions.Left);
         }
@@ -1129,7 +1129,7 @@ namespace ValheimNPCs.UI
 
             var tagRow = V.Row(box, 8f, 40f);
             V.Size(V.Label(tagRow, Translations.Get("g_tag"), 18f, null, TextAlignmentOptions.Left), 140f);
-            V.Input(tagRow, _tag, v => _tag = v, 140f, 36f, characterLimit: 5).readOnly = !can;
+            V.Input(tagRow, _tag, v => _tag = v, 140f, 36f, limit: 5).readOnly = !can;
 
             TMP_Text preview = null;
             if (can)
@@ -1306,7 +1306,7 @@ namespace ValheimNPCs.UI
                 // Selecting a pattern or symbol sets _dirty, so the grid is rebuilt with the new
                 // selection marked.
                 V.ItemCell(patGrid, Thumb(Crest.Write(sample)), Translations.Get("crest_p_" + pattern),
-                    _crest.Pattern == pattern, () => { _crest.Pattern = pattern; _dirty = true; });
+                    _crest.Pattern == pattern, () => { _crest.Pattern = pattern; _dirty = true; }, null);
             }
             V.Label(patBox, Translations.Get("crest_pattern_color"), 16f, null, TextAlignmentOptions.Left);
             var patHex = "#" + ColorUtility.ToHtmlStringRGB(_crest.PatColor);
@@ -1319,7 +1319,7 @@ namespace ValheimNPCs.UI
             var symBox = V.Box(content, 12, 6f);
             V.Label(symBox, Translations.Get("crest_symbol"), 19f, V.Gold, TextAlignmentOptions.Left);
             var symGrid = Grid(symBox, new Vector2(84f, 104f));
-            V.ItemCell(symGrid, null, Translations.Get("crest_symbol_none"), string.IsNullOrEmpty(_crest.Symbol), () => { _crest.Symbol = ""; _dirty = true; });
+            V.ItemCell(symGrid, null, Translations.Get("crest_symbol_none"), string.IsNullOrEmpty(_crest.Symbol), () => { _crest.Symbol = ""; _dirty = true; }, null);
             foreach (var s in Crest.Symbols)
             {
                 var symbol = s;
@@ -1327,7 +1327,7 @@ namespace ValheimNPCs.UI
                 // field is.
                 var sample = new Crest.Data { Bg = new Color(0.16f, 0.12f, 0.09f), Pattern = "plain", PatColor = Color.black, Symbol = symbol, SymColor = _crest.SymColor, Size = 95 };
                 V.ItemCell(symGrid, Thumb(Crest.Write(sample)), Translations.Get("crest_s_" + symbol),
-                    _crest.Symbol == symbol, () => { _crest.Symbol = symbol; _dirty = true; });
+                    _crest.Symbol == symbol, () => { _crest.Symbol = symbol; _dirty = true; }, null);
             }
 
             var sizeRow = V.Row(symBox, 10f, 26f);

@@ -161,17 +161,17 @@ internal class JournalWindow : MonoBehaviour
             Plugin.ShowTracker.Value);
 
         var content = V.Row(_body, 10f, -1f);
-        V.Size(content, flexWidth: -1f, flexHeight: 1f);
+        V.Size(content, flexW: -1f, flexH: 1f);
         var hl = content.GetComponent<HorizontalLayoutGroup>();
         hl.childAlignment = TextAnchor.UpperLeft;
         hl.childForceExpandHeight = true;
 
         var left = V.Column(content, 4f);
-        V.Size(left, preferredWidth: 400f, flexWidth: 0f);
+        V.Size(left, w: 400f, flexW: 0f);
         var list = V.Scroll(left);
 
         var right = V.Column(content, 6f);
-        V.Size(right, flexWidth: 1f);
+        V.Size(right, flexW: 1f);
 
         var quests = ListFor(_page);
         if (quests.Count == 0)
@@ -225,7 +225,7 @@ internal class JournalWindow : MonoBehaviour
         if (!string.IsNullOrEmpty(def.description))
             V.Label(box, $"<i>{QuestText.Loc(def.description.Replace("\\n", "\n"))}</i>", 18f, V.TextColor);
 
-        V.Space(box, height: 6f);
+        V.Space(box, h: 6f);
         V.Label(box, Translations.Get(def.ordered ? "quest_steps" : "quest_objectives"), 17f, V.Muted,
             TextAlignmentOptions.Left, false);
         int current = active ? Client.Current(def) : -1;
@@ -241,7 +241,7 @@ internal class JournalWindow : MonoBehaviour
             if (icon != null) V.Icon(r, icon, 28f);
             var text = QuestText.Objective(o);
             if (i == current) text = $"<color=#FFD54A>{Translations.Get("quest_now_short")}</color> {text}";
-            V.Size(V.Label(r, text, 17f, done ? V.Green : V.TextColor, TextAlignmentOptions.Left, false), flexWidth: 1f);
+            V.Size(V.Label(r, text, 17f, done ? V.Green : V.TextColor, TextAlignmentOptions.Left, false), flexW: 1f);
             // Talk and explore steps show no count.
             if (!o.IsTalk && !o.IsExplore)
                 V.Label(r, counted ? $"{Mathf.Min(p, o.amount)}/{o.amount}" : $"x{o.amount}", 17f,
@@ -251,7 +251,7 @@ internal class JournalWindow : MonoBehaviour
         string reward = QuestText.Rewards(def, Client.Currency);
         if (!string.IsNullOrEmpty(reward))
         {
-            V.Space(box, height: 6f);
+            V.Space(box, h: 6f);
             V.Label(box, Translations.Get("rewards"), 17f, V.Muted, TextAlignmentOptions.Left, false);
             V.Label(box, reward, 17f, V.TextColor);
         }

@@ -1814,7 +1814,7 @@ internal class NpcWindow : MonoBehaviour
             // utility. _tmPicked stays false while nothing qualifies, so each rebuild tries again.
             _tmItem = LeftSlots.Concat(RightSlots).Select(i => slots[i]).FirstOrDefault(i => i != null);
             _tmPicked = _tmItem != null;
-            if (_tmItem != null) Looks.Preview(_tmItem);
+            if (_tmItem != null) Looks.Preview(_tmItem, null, null);
         }
 
         RectTransform cols = V.Row(_body, 10, -1);
@@ -2019,7 +2019,7 @@ internal class NpcWindow : MonoBehaviour
             // picked. With no pick, the cell matching the worn state shows selected.
             bool original = _tmLook == "" || (_tmLook == null && own == null);
             Button orig = V.ItemCell(grid, item.GetIcon(), Translations.Get("tm_original"), original,
-                () => { _tmLook = ""; Looks.Preview(item); _dirty = true; });
+                () => { _tmLook = ""; Looks.Preview(item, item.m_dropPrefab.name, null); _dirty = true; });
             cells.Add((orig.gameObject, Translations.Get("tm_original").ToLowerInvariant()));
 
             // Only a piece that can be hidden.
@@ -2028,7 +2028,7 @@ internal class NpcWindow : MonoBehaviour
                 // "@none" is the value for a hidden piece.
                 Button hid = V.ItemCell(grid, item.GetIcon(), Translations.Get("tm_hidden"),
                     _tmLook == "@none" || (_tmLook == null && own == "@none"),
-                    () => { _tmLook = "@none"; Looks.Preview(item, "@none"); _dirty = true; });
+                    () => { _tmLook = "@none"; Looks.Preview(item, "@none", null); _dirty = true; });
                 Image g = hid.transform.Find("Icon")?.GetComponent<Image>();
                 if (g != null) g.color = new Color(1, 1, 1, 0.22f);
                 cells.Add((hid.gameObject, Translations.Get("tm_hidden").ToLowerInvariant()));
@@ -2043,7 +2043,7 @@ internal class NpcWindow : MonoBehaviour
             // A guild cape shows the cloth it is made from.
             string name = _tmGuildCapes && Looks.IsGuildCape(l) ? CapeName(l) : LookName(l);
             Button cell = V.ItemCell(grid, LookIcon(l), name, sel,
-                () => { _tmLook = l; Looks.Preview(item, l); _dirty = true; });
+                () => { _tmLook = l; Looks.Preview(item, l, null); _dirty = true; }, null);
             // The filter matches LookName even where a guild cape is labelled by CapeName.
             cells.Add((cell.gameObject, LookName(l).ToLowerInvariant()));
         }
@@ -2167,7 +2167,7 @@ internal class NpcWindow : MonoBehaviour
             V.Button(acts, Translations.Get("btn_tm_color_clear"), () =>
             {
                 _tmColor = "#FFFFFF";
-                Looks.Preview(item);
+                Looks.Preview(item, null, null);
                 Looks.ClearTint(item);
             }, 150, 42);
 
@@ -2441,7 +2441,7 @@ internal class NpcWindow : MonoBehaviour
 
             if (slot == null)
             {
-                V.Slot(scroll, null, 0, 0, i >= vault.size);
+                V.Slot(scroll, null, 0, 0, i >= vault.size, null, null);
                 continue;
             }
 
@@ -2500,7 +2500,7 @@ internal class NpcWindow : MonoBehaviour
             for (int x = 0; x < inv.GetWidth(); x++)
             {
                 ItemDrop.ItemData it = inv.GetItemAt(x, y);
-                if (it == null) { V.Slot(bag, null, 0, 0); continue; }
+                if (it == null) { V.Slot(bag, null, 0, 0, false, null, null); continue; }
 
                 string prefab = it.m_dropPrefab != null ? it.m_dropPrefab.name : "";
                 // Bank items are matched case-insensitively.

@@ -132,7 +132,7 @@ internal class PartyWindow : MonoBehaviour
         }
 
         if (Client.PartyInvites.Count == 0) return;
-        V.Space(col, height: 6f);
+        V.Space(col, h: 6f);
         V.Label(col, Translations.Get("party_invites"), 22f, V.Gold);
         // This loop iterates a snapshot of the invitations, not the live collection.
         foreach (Client.PartyInvite inv in Client.PartyInvites.ToList())

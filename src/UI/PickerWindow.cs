@@ -150,7 +150,7 @@ namespace ValheimNPCs.UI
             V.Button(search, Translations.Get("none"), () => Pick(""));
 
             _hover = V.Label(_body, " ", 17, V.Gold);
-            V.Size(_hover, height: 24);
+            V.Size(_hover, h: 24);
 
             _grid = V.Scroll(_body, true, new Vector2(104, 124));
 

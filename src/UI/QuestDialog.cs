@@ -324,7 +324,7 @@ namespace ValheimNPCs.UI
         private static void ShowQuest(QuestDef def)
         {
             var st = Client.State(def.id);
-            bool active = st != null && st.status == QuestStatus.Active;
+            bool active = st != null && st.status == QuestRules.Active;
             bool complete = active && Client.IsComplete(def);
 
             Client.KindTag(def, out string kind, out string color);

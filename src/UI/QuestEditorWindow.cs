@@ -199,14 +199,14 @@ namespace ValheimNPCs.UI
             V.Clear(_bottom);
 
             Section("qe_name");
-            V.Input(_form, q.title, v => q.title = v, height: 38f, charLimit: 60);
+            V.Input(_form, q.title, v => q.title = v, height: 38f, limit: 60);
 
             Section("qe_offer_text");
             Hint("qe_offer_hint");
-            V.Input(_form, q.description, v => q.description = v, height: 110f, multiline: true, charLimit: 1500);
+            V.Input(_form, q.description, v => q.description = v, height: 110f, multiline: true, limit: 1500);
 
             Section("qe_done_text");
-            V.Input(_form, q.completeText, v => q.completeText = v, height: 70f, multiline: true, charLimit: 800);
+            V.Input(_form, q.completeText, v => q.completeText = v, height: 70f, multiline: true, limit: 800);
 
             // The kind row is hidden for guild and event quests, but the stored kind is left as it
             // is.
@@ -247,12 +247,12 @@ namespace ValheimNPCs.UI
             V.Label(cur, Translations.F("qe_currency", ItemUtil.ItemName(Client.Currency)), 18f, null, TextAlignmentOptions.Left);
             // Clamped to zero or more. With charLimit 9 the largest entry is 999,999,999, which
             // still fits in an int.
-            V.Input(cur, q.rewardCurrency.ToString(), v => q.rewardCurrency = Math.Max(0, ParseInt(v, 0)), width: 140f, height: 36f, charLimit: 9).contentType = TMP_InputField.ContentType.IntegerNumber;
+            V.Input(cur, q.rewardCurrency.ToString(), v => q.rewardCurrency = Math.Max(0, ParseInt(v, 0)), width: 140f, height: 36f, limit: 9).contentType = TMP_InputField.ContentType.IntegerNumber;
             if (LevelXp.Any)
             {
                 RectTransform xp = V.Row(_form, 8f, 40f);
                 V.Label(xp, Translations.Get("qe_xp"), 18f, null, TextAlignmentOptions.Left);
-                V.Input(xp, q.rewardXp.ToString(), v => q.rewardXp = Math.Max(0, ParseInt(v, 0)), width: 140f, height: 36f, charLimit: 9).contentType = TMP_InputField.ContentType.IntegerNumber;
+                V.Input(xp, q.rewardXp.ToString(), v => q.rewardXp = Math.Max(0, ParseInt(v, 0)), width: 140f, height: 36f, limit: 9).contentType = TMP_InputField.ContentType.IntegerNumber;
             }
             RectTransform sk = V.Row(_form, 8f, 40f);
             V.Label(sk, Translations.Get("qe_skillup"), 18f, null, TextAlignmentOptions.Left);
@@ -265,7 +265,7 @@ namespace ValheimNPCs.UI
             }));
             V.Label(sk, Translations.Get("qe_levels"), 17f, null, TextAlignmentOptions.Left);
             // Range 0 to 100. charLimit 3 already stops values above 999.
-            V.Input(sk, q.rewardSkillLevels.ToString(), v => q.rewardSkillLevels = Mathf.Clamp(ParseInt(v, 0), 0, 100), width: 70f, height: 36f, charLimit: 3).contentType = TMP_InputField.ContentType.IntegerNumber;
+            V.Input(sk, q.rewardSkillLevels.ToString(), v => q.rewardSkillLevels = Mathf.Clamp(ParseInt(v, 0), 0, 100), width: 70f, height: 36f, limit: 3).contentType = TMP_InputField.ContentType.IntegerNumber;
             if (!string.IsNullOrEmpty(q.rewardSkill)) V.Button(sk, "✕", () => { q.rewardSkill = ""; q.rewardSkillLevels = 0; RebuildForm(); }, width: 40f, height: 38f);
 
             Section("qe_requirements");
@@ -321,7 +321,7 @@ namespace ValheimNPCs.UI
                     // A comma is accepted as the decimal mark ("1,5" becomes 1.5). Text that does
                     // not parse keeps the old value, and negative values become 0.
                     if (float.TryParse(v.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out f)) q.cooldownHours = Mathf.Max(0f, f);
-                }, width: 90f, height: 36f, charLimit: 6).contentType = TMP_InputField.ContentType.DecimalNumber;
+                }, width: 90f, height: 36f, limit: 6).contentType = TMP_InputField.ContentType.DecimalNumber;
                 V.Label(rep, Translations.Get("qe_hours"), 18f, null, TextAlignmentOptions.Left);
                 foreach (float h in new float[] { 1f, 12f, 24f, 168f })
                 {
@@ -345,7 +345,7 @@ namespace ValheimNPCs.UI
 
             Section("qe_turnin");
             RectTransform tin = V.Row(_form, 8f, 40f);
-            V.Input(tin, q.turnInNpc, v => q.turnInNpc = v.Trim(), width: 300f, height: 36f, charLimit: 40);
+            V.Input(tin, q.turnInNpc, v => q.turnInNpc = v.Trim(), width: 300f, height: 36f, limit: 40);
             V.Button(tin, Translations.Get("qe_choose"), () => PickerWindow.Open(Translations.Get("qe_turnin"), PickerWindow.Npcs(), key => { q.turnInNpc = key ?? ""; RebuildForm(); }));
             Hint("qe_turnin_hint");
 
@@ -371,9 +371,9 @@ namespace ValheimNPCs.UI
             {
                 RectTransform row = V.BoxRow(_form, 48f, 8);
                 QuestChoice choice = c;
-                V.Input(row, c.text, v => choice.text = v, height: 36f, charLimit: 80);
+                V.Input(row, c.text, v => choice.text = v, height: 36f, limit: 80);
                 V.Label(row, "→", 20f, V.Gold, TextAlignmentOptions.Left);
-                V.Input(row, c.action, v => choice.action = v.Trim(), width: 230f, height: 36f, charLimit: 300);
+                V.Input(row, c.action, v => choice.action = v.Trim(), width: 230f, height: 36f, limit: 300);
                 V.Button(row, Translations.Get("qe_choose"), () => PickerWindow.Open(Translations.Get("qe_pick_quest"), PickerWindow.QuestList(""), key => { choice.action = key ?? ""; RebuildForm(); }), width: 110f);
                 V.Button(row, "X", () => { q.choices.Remove(choice); RebuildForm(); }, width: 44f, height: 38f);
             }
@@ -389,8 +389,8 @@ namespace ValheimNPCs.UI
             {
                 RectTransform row = V.BoxRow(_form, 48f);
                 QuestCondition cond = c;
-                V.Input(row, c.key, v => cond.key = QuestFiles.Key(v), width: 200f, height: 36f, charLimit: 30);
-                V.Input(row, c.value, v => cond.value = v.Trim(), height: 36f, charLimit: 80);
+                V.Input(row, c.key, v => cond.key = QuestFiles.Key(v), width: 200f, height: 36f, limit: 30);
+                V.Input(row, c.value, v => cond.value = v.Trim(), height: 36f, limit: 80);
                 V.Button(row, "X", () => { q.conditions.Remove(cond); RebuildForm(); }, width: 44f, height: 38f);
             }
             // A new condition starts with key "dado" and an empty value.
@@ -425,7 +425,7 @@ namespace ValheimNPCs.UI
             }
             else if (o.IsExplore)
             {
-                V.Input(row, o.target, v => o.target = v.Trim(), width: 160f, height: 36f, charLimit: 40);
+                V.Input(row, o.target, v => o.target = v.Trim(), width: 160f, height: 36f, limit: 40);
                 V.Button(row, Translations.Get("qe_here"), () =>
                 {
                     Player player = Player.m_localPlayer;
@@ -438,7 +438,7 @@ namespace ValheimNPCs.UI
                 V.Coords(row, o.x, o.z, (x, z) => { o.x = x; o.z = z; }, 76f);
                 V.Label(row, Translations.Get("qe_radius"), 17f, null, TextAlignmentOptions.Left);
                 // Bad input falls back to 20, and any value below 3 becomes 3.
-                V.Input(row, o.radius.ToString("0", CultureInfo.InvariantCulture), v => o.radius = Mathf.Max(3f, ParseInt(v, 20)), width: 70f, height: 36f, charLimit: 4).contentType = TMP_InputField.ContentType.IntegerNumber;
+                V.Input(row, o.radius.ToString("0", CultureInfo.InvariantCulture), v => o.radius = Mathf.Max(3f, ParseInt(v, 20)), width: 70f, height: 36f, limit: 4).contentType = TMP_InputField.ContentType.IntegerNumber;
             }
             else if (o.IsSkill)
             {
@@ -453,7 +453,7 @@ namespace ValheimNPCs.UI
                 // everything else uses item icons.
                 bool creature = o.IsKill || o.type == "tame";
                 bool piece = o.type == "build" || o.type == "plant";
-                if (!creature) V.Icon(row, piece ? QuestText.PieceIcon(key) : ItemUtil.Icon(key));
+                if (!creature) V.Icon(row, piece ? QuestText.PieceIcon(key) : ItemUtil.Icon(key), 40f);
                 string shown = string.IsNullOrEmpty(key) ? Translations.Get("qe_choose") + "..." :
                     QuestText.TargetName(o, key) + (o.target.Contains(",") ? " +" : "");
                 V.Button(row, shown, () => PickerWindow.Open(Translations.Get(creature ? "qe_pick_creature" : piece ? "qe_pick_piece" : "qe_pick_item"),
@@ -465,7 +465,7 @@ namespace ValheimNPCs.UI
             {
                 V.Label(row, Translations.Get(o.IsSkill ? "qe_level" : "qe_amount"), 17f, null, TextAlignmentOptions.Left);
                 // At least 1. For skill objectives this is the required level, not a count.
-                V.Input(row, o.amount.ToString(), v => o.amount = Math.Max(1, ParseInt(v, 1)), width: 70f, height: 36f, charLimit: 5).contentType = TMP_InputField.ContentType.IntegerNumber;
+                V.Input(row, o.amount.ToString(), v => o.amount = Math.Max(1, ParseInt(v, 1)), width: 70f, height: 36f, limit: 5).contentType = TMP_InputField.ContentType.IntegerNumber;
             }
             V.Flex(row);
             V.Button(row, "X", () => { q.objectives.Remove(o); RebuildForm(); }, width: 44f, height: 38f);
@@ -483,7 +483,7 @@ namespace ValheimNPCs.UI
 
         private static void NpcField(Transform row, string value, Action<string> set, float width = 260f, float button = 110f)
         {
-            V.Input(row, value, v => set(v.Trim()), width: width, height: 36f, charLimit: 40);
+            V.Input(row, value, v => set(v.Trim()), width: width, height: 36f, limit: 40);
             V.Button(row, Translations.Get("qe_choose"), () => PickerWindow.Open(Translations.Get("qe_pick_npc"), PickerWindow.Npcs(), key => { set(key ?? ""); RebuildForm(); }), width: button);
         }
 
@@ -504,15 +504,15 @@ namespace ValheimNPCs.UI
         private static void RewardRow(QuestReward r)
         {
             RectTransform row = V.BoxRow(_form, 52f);
-            V.Icon(row, ItemUtil.Icon(r.prefab));
+            V.Icon(row, ItemUtil.Icon(r.prefab), 40f);
             QuestDef q = _edit;
             V.Button(row, ItemUtil.ItemName(r.prefab), () => PickerWindow.Open(Translations.Get("qe_pick_item"), PickerWindow.Items(),
                 key => { if (!string.IsNullOrEmpty(key)) r.prefab = key; RebuildForm(); }), width: 300f);
             V.Label(row, Translations.Get("qe_amount"), 17f, null, TextAlignmentOptions.Left);
-            V.Input(row, r.amount.ToString(), v => r.amount = Math.Max(1, ParseInt(v, 1)), width: 80f, height: 36f, charLimit: 5).contentType = TMP_InputField.ContentType.IntegerNumber;
+            V.Input(row, r.amount.ToString(), v => r.amount = Math.Max(1, ParseInt(v, 1)), width: 80f, height: 36f, limit: 5).contentType = TMP_InputField.ContentType.IntegerNumber;
             V.Label(row, Translations.Get("qe_level"), 17f, null, TextAlignmentOptions.Left);
             // Quality is kept between 1 and 10.
-            V.Input(row, r.quality.ToString(), v => r.quality = Mathf.Clamp(ParseInt(v, 1), 1, 10), width: 60f, height: 36f, charLimit: 2).contentType = TMP_InputField.ContentType.IntegerNumber;
+            V.Input(row, r.quality.ToString(), v => r.quality = Mathf.Clamp(ParseInt(v, 1), 1, 10), width: 60f, height: 36f, limit: 2).contentType = TMP_InputField.ContentType.IntegerNumber;
             V.Flex(row);
             V.Button(row, "X", () => { q.rewardItems.Remove(r); RebuildForm(); }, width: 44f, height: 38f);
         }

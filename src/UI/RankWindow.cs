@@ -104,13 +104,13 @@ namespace ValheimNPCs.UI
 
             // Board
             RectTransform board = V.Column(split, 6f);
-            V.Size(board, flex: 1);
+            V.Size(board, flexW: 1);
             V.Label(board, Translations.Get("rank_" + _cat), 24, V.Gold, TextAlignmentOptions.Left);
 
             RectTransform head = V.Row(board, 10, 26);
             head.GetComponent<HorizontalLayoutGroup>().padding = new RectOffset(12, 30, 0, 0);
             V.Size(V.Label(head, "#", 15, V.Muted, TextAlignmentOptions.Center), 56f);
-            V.Size(V.Label(head, Translations.Get(_guilds ? "rank_col_guild" : "rank_col_player"), 15, V.Muted), flex: 1);
+            V.Size(V.Label(head, Translations.Get(_guilds ? "rank_col_guild" : "rank_col_player"), 15, V.Muted), flexW: 1);
             V.Size(V.Label(head, Translations.Get("rank_col_value"), 15, V.Muted, TextAlignmentOptions.Right), 170f);
 
             RectTransform list = V.Scroll(board, false, default, 300);
@@ -142,7 +142,7 @@ namespace ValheimNPCs.UI
                     V.Size(V.Label(row, $"<color={medal}><b>{i + 1}º</b></color>", top3 ? 26 : 19,
                         V.TextColor, TextAlignmentOptions.Center), 56f);
                     RectTransform nameColumn = V.Column(row, 0f);
-                    V.Size(nameColumn, flex: 1);
+                    V.Size(nameColumn, flexW: 1);
                     // Guilds show the part of Extra before "·" ahead of the name.
                     string name = _guilds
                         ? e.Extra.Split('·')[0].Trim() + " " + e.Name
@@ -289,14 +289,14 @@ namespace ValheimNPCs.UI
             layout.childForceExpandHeight = false;
 
             RectTransform head = V.Row(_panel, 12, 56);
-            _icon = V.Icon(head, size: 52);
+            _icon = V.Icon(head, null, 52);
             _name = V.Label(head, "", 22, V.Gold, TextAlignmentOptions.Left);
-            V.Size(_name, flex: 1);
+            V.Size(_name, flexW: 1);
 
             RectTransform bar = V.Row(_panel, 12, 30);
             // The range given here is replaced by Show before the slider is ever seen.
             _slider = V.Slider(bar, 0, _ => UpdateCount(), 280);
-            V.Size(_slider, flex: 1);
+            V.Size(_slider, flexW: 1);
             _count = V.Label(bar, "", 20, V.TextColor, TextAlignmentOptions.Right);
             V.Size(_count, 90f);
 

@@ -88,7 +88,7 @@ internal class TerritoryOverlay : MonoBehaviour
                 _nextPoi = Time.time + 0.5f;
                 // Result cached for 0.5 s. Admins skip the zone check entirely.
                 _poiBlocked = !Client.IsAdmin &&
-                              TerritoryPoi.Blocker(pos.x, pos.z, pending.radius).Kind != TerritoryPoi.Rejection.None;
+                              TerritoryPoi.Blocker(pos.x, pos.z, pending.radius).Kind != TerritoryPoi.Kind.None;
             }
 
             // Admins always get the green preview.

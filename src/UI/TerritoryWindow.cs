@@ -218,7 +218,7 @@ internal class TerritoryWindow : MonoBehaviour
 
   private static void BuildDetail(Transform parent, TerritoryData t)
   {
-    var head = V.Box(parent, pad: 12, gap: 4f);
+    var head = V.Box(parent, pad: 12, spacing: 4f);
     var nr = V.Row(head, 8f, 40f);
     V.Label(nr, Translations.Get("terr_name"), 18f, null, TextAlignmentOptions.Left);
     V.Input(nr, _name, v => _name = v, 360f, 36f, false, 32);
@@ -284,7 +284,7 @@ internal class TerritoryWindow : MonoBehaviour
       V.Label(head, Translations.Get("terr_free"), 16f, V.Green, TextAlignmentOptions.Left);
 
     // Permissões de convidados e público.
-    var g = V.Box(parent, pad: 12, gap: 4f);
+    var g = V.Box(parent, pad: 12, spacing: 4f);
     V.Label(g, Translations.Get("terr_perms_title"), 20f, V.Gold, TextAlignmentOptions.Left);
     // Guild and public changes stay local until Save. Per-player changes below are sent at once.
     PermRow(g, Translations.Get("terr_guild"), _guildPerms, p => { _guildPerms = p; _dirty = true; });
@@ -299,7 +299,7 @@ internal class TerritoryWindow : MonoBehaviour
       }), 180f, 40f), true);
 
     // Permissões individuais.
-    var p = V.Box(parent, pad: 12, gap: 4f);
+    var p = V.Box(parent, pad: 12, spacing: 4f);
     V.Label(p, Translations.Get("terr_players"), 20f, V.Gold, TextAlignmentOptions.Left);
     // Permission changes address a player by name, while removal uses the player id.
     foreach (var perm in t.players)
@@ -441,6 +441,6 @@ internal class TerritoryWindow : MonoBehaviour
       V.Tab(flags!, (on ? "✔ " : "✖ ") + Translations.Get(TerritoryRules.PermKey(bit)), on,
             () => change(on ? perms & ~bit : perms | bit), 158f);
     }
-    V.Space(col, height: 6f);
+    V.Space(col, h: 6f);
   }
 }
