@@ -23,7 +23,7 @@ public static class Utils
     public static string GetPrefabName(string name) { int i = name.IndexOf('('); return (i >= 0 ? name.Substring(0, i) : name).Trim(); }
     public static string GetPrefabName(GameObject go) => GetPrefabName(go.name);
     public static float DistanceXZ(Vector3 a, Vector3 b) { float dx = a.x - b.x, dz = a.z - b.z; return Mathf.Sqrt(dx * dx + dz * dz); }
-    public static Camera GetMainCamera() => Camera.main;
+    public static Camera GetMainCamera() => UnityEngine.Object.FindObjectOfType<Camera>();
 }
 
 public static class Version
