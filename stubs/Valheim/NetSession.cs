@@ -188,6 +188,7 @@ public class ZNetView : MonoBehaviour
 
     void Awake()
     {
+        m_zdo = null;   // a clone of a live object starts without its original's ZDO
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         if (s_initZDO != null) { m_zdo = s_initZDO; s_initZDO = null; }
         else
@@ -254,7 +255,13 @@ public class ZNetScene : MonoBehaviour
         instance = this;
         foreach (var p in m_prefabs.Concat(m_nonNetViewPrefabs)) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;
     }
-    void OnDestroy() { if (instance == this) instance = null; }
+    /// <summary>Leaving the world removes every networked object of the scene.</summary>
+    void OnDestroy()
+    {
+        foreach (var v in m_instances.Values.ToList()) if (v != null) UnityEngine.Object.Destroy(v.gameObject);
+        m_instances.Clear();
+        if (instance == this) instance = null;
+    }
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
     public int GetPrefabHash(GameObject prefab) => Utils.GetPrefabName(prefab).GetStableHashCode();
