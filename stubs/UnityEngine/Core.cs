@@ -23,5 +23,4 @@ namespace UnityEngine
 }
 namespace UnityEngine.Rendering { public enum ShadowCastingMode { Off } public enum GraphicsDeviceType { Null } }
 namespace UnityEngine.SceneManagement { public static class SceneManager {} }
-namespace UnityEngine.Events { public delegate void UnityAction(); public class UnityEvent {} }
 namespace UnityEngine.TextCore.LowLevel { public enum GlyphRenderMode { SDFAA } }
