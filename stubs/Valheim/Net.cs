@@ -251,17 +251,22 @@ public class ZDOMan
         var incoming = new ZDO(id, Vector3.zero); incoming.Deserialize(p);
         if (!m_objectsByID.TryGetValue(id, out var zdo)) { m_objectsByID[id] = incoming; return incoming; }
         if (zdo.IsOwner() && incoming.GetOwner() == zdo.GetOwner()) return zdo;   // our own changes stay ours
+        uint old = zdo.DataRevision;
         var pkg = new ZPackage(); incoming.Serialize(pkg); pkg.SetPos(0); pkg.ReadZDOID(); zdo.Deserialize(pkg);
+        zdo.DataRevision = Math.Max(old + 1, zdo.DataRevision);   // newer than anything sent before, so it goes on to the others
         return zdo;
     }
-    internal void ReceiveDestroyed(ZDOID id) { if (m_objectsByID.TryGetValue(id, out var z)) { m_objectsByID.Remove(id); z.m_valid = false; } }
+    internal void ReceiveDestroyed(ZDOID id) { if (m_objectsByID.TryGetValue(id, out var z)) { m_objectsByID.Remove(id); z.m_valid = false; m_destroyed.Add(id); } }
 
     /// <summary>Sends every ZDO whose revision grew since the last send to that peer, and the destroyed ones.</summary>
+    /// <param name="everything">false: leaves out what the peer owns (its own changes); a client sends only what it owns.</param>
     internal void SendTo(ZNetPeer peer, bool everything, IEnumerable<ZDOID> destroyed)
     {
+        bool server = ZNet.instance == null || ZNet.instance.IsServer();
         foreach (var id in destroyed) { var m = new ZPackage(); m.Write("zdodel"); m.Write(id); peer.m_socket.Send(m); peer.m_zdoSent.Remove(id); }
         foreach (var z in m_objectsByID.Values)
         {
+            if (!server && !z.IsOwner()) continue;
             if (!everything && z.GetOwner() == peer.m_uid) continue;   // the peer made these changes itself
             if (peer.m_zdoSent.TryGetValue(z.m_uid, out var rev) && rev == z.DataRevision) continue;
             peer.m_zdoSent[z.m_uid] = z.DataRevision;

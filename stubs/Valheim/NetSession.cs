@@ -43,7 +43,7 @@ public class ZNet : MonoBehaviour
 
     readonly List<ZNetPeer> m_peers = new();
     SyncedList m_adminList;
-    ZDOID m_characterID; double m_netTime;
+    ZDOID m_characterID; double m_netTime; float m_timeSent = float.MinValue;
 
     /// <summary>Stand-in: the player id a name gives (stable across processes).</summary>
     public static long UidOf(string name) => ((long)(uint)(name ?? "").GetStableHashCode() << 8) + 1;
@@ -97,10 +97,16 @@ public class ZNet : MonoBehaviour
             for (ZPackage m; (m = peer.m_socket.Recv()) != null;) HandleMessage(peer, m);
             if (!peer.m_socket.IsConnected()) Disconnect(peer);
         }
-        if (s_server && ZDOMan.instance != null)
+        if (ZDOMan.instance != null)
         {
+            // The server replicates to every peer, a client sends what it owns to its server.
             var gone = ZDOMan.instance.m_destroyed.ToList(); ZDOMan.instance.m_destroyed.Clear();
-            foreach (var peer in m_peers) if (peer.m_socket != null) ZDOMan.instance.SendTo(peer, false, gone);
+            foreach (var peer in m_peers) if (peer.m_socket != null && (s_server || peer.m_server)) ZDOMan.instance.SendTo(peer, false, gone);
+        }
+        if (s_server && Time.time - m_timeSent >= 1f)
+        {
+            m_timeSent = Time.time;
+            foreach (var peer in m_peers) { var m = new ZPackage(); m.Write("time"); m.Write(m_netTime); peer.m_socket?.Send(m); }
         }
     }
     void HandleMessage(ZNetPeer peer, ZPackage m)
