@@ -284,6 +284,7 @@ namespace TMPro
             if (es != null) es.SetSelectedGameObject(gameObject);
         }
         public void DeactivateInputField() => isFocused = false;
+        void OnDisable() => isFocused = false;
     }
     public class TMP_Dropdown : UnityEngine.UI.Selectable { }
 
