@@ -23,7 +23,6 @@ public class ZPackage
     public void Write(long v) => m_writer.Write(v); public void Write(ulong v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v); public void Write(double v) => m_writer.Write(v);
     public void Write(bool v) => m_writer.Write(v); public void Write(byte v) => m_writer.Write(v);
-    public void Write(short v) => m_writer.Write(v); public void Write(char v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v ?? "");
     public void Write(byte[] v) { v ??= Array.Empty<byte>(); m_writer.Write(v.Length); m_writer.Write(v); }
     public void Write(ZPackage v) => Write(v.GetArray());
@@ -35,7 +34,6 @@ public class ZPackage
     public long ReadLong() => m_reader.ReadInt64(); public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle(); public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean(); public byte ReadByte() => m_reader.ReadByte();
-    public short ReadShort() => m_reader.ReadInt16(); public char ReadChar() => m_reader.ReadChar();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
@@ -112,7 +110,7 @@ public static class ZDOVars
         s_beardItem = H("BeardItem"), s_hairItem = H("HairItem"), s_helmetItem = H("HelmetItem"), s_chestItem = H("ChestItem"),
         s_legItem = H("LegItem"), s_shoulderItem = H("ShoulderItem"), s_shoulderItemVariant = H("ShoulderItemVariant"),
         s_utilityItem = H("UtilityItem"), s_trinketItem = H("TrinketItem"), s_rightItem = H("RightItem"),
-        s_leftItem = H("LeftItem"), s_leftItemVariant = H("LeftItemVariant"), s_health = H("health"), s_level = H("level");
+        s_leftItem = H("LeftItem"), s_leftItemVariant = H("LeftItemVariant");
 }
 
 /// <summary>One networked object's data: owner, prefab, position, rotation and typed values by key hash.</summary>
@@ -328,6 +326,16 @@ public class ZNetPeer
     internal readonly Dictionary<ZDOID, uint> m_zdoSent = new();
     public ZNetPeer(ISocket socket, bool server) { m_socket = socket; m_server = server; }
     public bool IsReady() => m_uid != 0L && m_socket != null && m_socket.IsConnected();
+    /// <summary>Stand-in (in-process peer): the remote player sends a routed RPC; the server routes it on its next frame.</summary>
+    public void RemoteInvoke(long target, string method, params object[] args) => m_remote.Send(ZRoutedRpc.Message(m_uid, target, method, args));
+    /// <summary>Stand-in (in-process peer): the routed RPCs that reached the remote player since the last call (ZDO and time messages are skipped).</summary>
+    public List<ZRoutedRpc.RoutedRPCData> RemoteReceived()
+    {
+        var list = new List<ZRoutedRpc.RoutedRPCData>();
+        for (ZPackage m; (m = m_remote.Recv()) != null;)
+            if (m.ReadString() == "rpc") { var d = new ZRoutedRpc.RoutedRPCData(); d.Deserialize(m); list.Add(d); }
+        return list;
+    }
 }
 
 /// <summary>

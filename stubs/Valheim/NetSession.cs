@@ -154,11 +154,8 @@ public class ZNet : MonoBehaviour
     public string GetWorldName() => s_world;
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
-    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.FirstOrDefault(p => p.m_playerName == name);
-    public int GetNrOfPlayers() => m_peers.Count + (s_dedicated ? 0 : 1);
     ZNetPeer GetServerPeer() => s_server ? null : m_peers.FirstOrDefault(p => p.m_server);
     bool ListContainsId(SyncedList list, string id) => list.Contains(id);
-    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
     public string GetPlayerName() => s_playerName;
     public ZDOID GetCharacterID() => m_characterID;
     /// <summary>The local player's character object (set when the player spawns); a client tells its server.</summary>
@@ -270,10 +267,8 @@ public class ZNetScene : MonoBehaviour
     }
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
-    public int GetPrefabHash(GameObject prefab) => Utils.GetPrefabName(prefab).GetStableHashCode();
     public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v != null ? v.gameObject : null;
     public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id));
-    public ZNetView FindView(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) ? v : null;
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
     /// <summary>Removes a networked object for everybody: its ZDO goes with it (when owned, or on the server).</summary>

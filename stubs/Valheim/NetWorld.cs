@@ -109,7 +109,6 @@ public class ZoneSystem : MonoBehaviour
     }
     void OnDestroy() { if (instance == this) instance = null; }
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
     public bool GetGroundHeight(Vector3 p, out float height) { height = WorldGenerator.GetFlatHeight(p.x, p.z); return true; }
     public float GetGroundHeight(Vector3 p) => WorldGenerator.GetFlatHeight(p.x, p.z);
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
@@ -179,7 +178,6 @@ public class EnvMan : MonoBehaviour
     double Now => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
     public float GetDayFraction() => (float)(Now % m_dayLengthSec / m_dayLengthSec);
     public int GetDay() => (int)(Now / m_dayLengthSec);
-    public int GetDay(double time) => (int)(time / m_dayLengthSec);
     public bool IsDay() { float f = GetDayFraction(); return f >= 0.25f && f < 0.75f; }
     public bool IsNight() => !IsDay();
     public float GetWindIntensity() => m_windIntensity;
