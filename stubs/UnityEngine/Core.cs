@@ -1,4 +1,3 @@
 // Stand-in for Unity (UnityEngine core): written from the plug-in's calls, not from Unity.
 // The object model is in Objects.cs/Transform.cs/Engine.cs, maths in Math.cs, data holders in Assets.cs/Components.cs.
 namespace UnityEngine.SceneManagement { public static class SceneManager {} }
-namespace UnityEngine.Events { public delegate void UnityAction(); public class UnityEvent {} }
