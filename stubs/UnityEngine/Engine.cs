@@ -220,6 +220,7 @@ namespace UnityEngine
             }
             RunCoroutines(false);
             foreach (var b in list) if (b._live && b._started && !b._destroyed) Send(b, "LateUpdate");
+            Canvas.RaiseWillRenderCanvases();
             RunCoroutines(true);
             var now = destroyQueue.Where(d => d.due <= Time.time).ToList();
             destroyQueue.RemoveAll(d => d.due <= Time.time);
@@ -324,7 +325,7 @@ namespace UnityEngine
             if (v is Object o) return map.TryGetValue(o, out var m) ? m : o;
             var t = v.GetType();
             if (v is string || t.IsPrimitive || t.IsEnum || t.IsValueType) return v;
-            if (v is Delegate || t.Namespace == "UnityEngine.Events") return Keep;
+            if (v is Delegate || v is Events.UnityEventBase) return Keep;
             if (map.TryGetValue(v, out var done)) return done;
             if (v is Array a)
             {
