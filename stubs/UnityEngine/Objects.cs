@@ -24,7 +24,7 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => $"{name} ({GetType().FullName})";
-        public override bool Equals(object o) => o is Object u ? this == u : o == null && _destroyed;
+        public override bool Equals(object o) => ReferenceEquals(this, o) || (o is null && _destroyed);
         public override int GetHashCode() => _id;
 
         static bool Dead(Object o) => o is null || o._destroyed;
