@@ -1,7 +1,7 @@
 // Stand-in for the game Valheim (network: packages, ZDOs, peers, routed RPCs): written from the plug-in's calls, not from the game.
 // Transport: every peer has an ISocket that carries whole ZPackages (one message each, first a string kind:
-// "rpc" = a routed RPC, "zdo" = a ZDO's data, "zdodel" = a destroyed ZDO). In-process peers use LocalSocket;
-// a TCP socket can implement ISocket the same way.
+// "rpc" = a routed RPC, "zdo" = a ZDO's data, "zdodel" = a destroyed ZDO; ZNet adds "hello"/"welcome"/"refused",
+// "character", "time", "players"). In-process peers use LocalSocket; other processes ZSocketTcp (NetTcp.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -207,6 +207,8 @@ public class ZDOMan
     internal readonly List<ZDOID> m_destroyed = new();
 
     public ZDOMan(long sessionID) { instance = this; s_sessionID = sessionID; }
+    /// <summary>Stand-in: the next running number (a client gets it from its server, past what it made there before).</summary>
+    internal void SetNextUid(uint next) { if (next > m_nextUid) m_nextUid = next; }
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         var id = new ZDOID(s_sessionID, m_nextUid++);

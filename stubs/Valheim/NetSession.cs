@@ -54,20 +54,60 @@ public class ZNet : MonoBehaviour
         s_uid = UidOf(dedicated ? "server:" + worldName : playerName);
     }
     static GameObject s_main, s_scene;
+    /// <summary>The port a server listens on unless told otherwise.</summary>
+    public const int DefaultPort = 2456;
+    static double? s_joinTime; static uint s_nextUid;
+    System.Net.Sockets.Socket m_listener; readonly List<ZSocketTcp> m_pending = new();
+    readonly List<PlayerInfo> m_serverPlayers = new(); bool m_havePlayers;
     /// <summary>
     /// Stand-in setup: starts a world in this process as a server (listen server with a local player named
     /// playerName, or dedicated) with the scene's prefabs: ZNet, ZNetScene, ZoneSystem, EnvMan, DungeonDB,
     /// RandEventSystem, Pathfinding, and last Game (whose Start, which the plug-in follows, runs on the next frame).
+    /// Clients of other processes join over TCP on 127.0.0.1:port (port 0: nobody can join, in-process peers only).
     /// </summary>
-    public static GameObject StartServer(string worldName, string saveFolder, bool dedicated, string playerName, IEnumerable<GameObject> prefabs)
+    public static GameObject StartServer(string worldName, string saveFolder, bool dedicated, string playerName, IEnumerable<GameObject> prefabs, int port = DefaultPort)
     {
+        var listener = port > 0 ? ZSocketTcp.Listen(port) : null;   // throws when the port is taken
         Configure(worldName, saveFolder, true, dedicated, playerName);
+        s_joinTime = null; s_nextUid = 0;
+        Build(prefabs); instance.m_listener = listener;
+        return s_main;
+    }
+    /// <summary>
+    /// Stand-in setup: joins the server of another process on the loopback address (host must be 127.0.0.1 or
+    /// another loopback address; anything else throws ArgumentException) as the player playerName, and makes the
+    /// same scene objects as StartServer. Blocks until the server answers the handshake (the server's frame loop
+    /// must be running); throws IOException when it refuses (name already playing) or does not answer in time.
+    /// The world's name and time come from the server; saveFolder is this process's own folder.
+    /// </summary>
+    public static GameObject Connect(string host, int port, string playerName, string saveFolder, IEnumerable<GameObject> prefabs, float timeoutSeconds = 10f)
+    {
+        var sock = ZSocketTcp.Connect(host, port);
+        long uid = UidOf(playerName);
+        var hello = new ZPackage(); hello.Write("hello"); hello.Write(playerName ?? ""); hello.Write(uid); hello.Write(ZDOID.None); sock.Send(hello);
+        var until = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+        ZPackage m;
+        while ((m = sock.Recv()) == null)
+        {
+            if (!sock.IsConnected() || DateTime.UtcNow > until) { sock.Close(); throw new IOException("The server at " + host + ":" + port + " did not answer"); }
+            System.Threading.Thread.Sleep(5);
+        }
+        var kind = m.ReadString();
+        if (kind != "welcome") { var why = kind == "refused" ? m.ReadString() : kind; sock.Close(); throw new IOException("The server refused to let " + playerName + " in: " + why); }
+        long serverUid = m.ReadLong(); string world = m.ReadString(), serverName = m.ReadString(); double time = m.ReadDouble(); uint nextUid = m.ReadUInt();
+        Configure(world, saveFolder, false, false, playerName);
+        s_joinTime = time; s_nextUid = nextUid;
+        Build(prefabs);
+        instance.m_peers.Add(new ZNetPeer(sock, true) { m_uid = serverUid, m_playerName = serverName });
+        return s_main;
+    }
+    static void Build(IEnumerable<GameObject> prefabs)
+    {
         s_main = new GameObject("_GameMain");
         s_main.AddComponent<ZNet>();
         s_scene = ZNetScene.Create(prefabs ?? Array.Empty<GameObject>()).gameObject;
         s_main.AddComponent<ZoneSystem>(); s_main.AddComponent<EnvMan>(); s_main.AddComponent<DungeonDB>();
         s_main.AddComponent<RandEventSystem>(); s_main.AddComponent<Pathfinding>(); s_main.AddComponent<Game>();
-        return s_main;
     }
     /// <summary>Stand-in: leaves the world the game's way (the session objects are destroyed; ZNet.OnDestroy saves).</summary>
     public static void StopServer()
@@ -85,12 +125,23 @@ public class ZNet : MonoBehaviour
         if (s_uid == 0L) s_uid = UidOf(s_playerName.Length > 0 ? s_playerName : "local");
         new ZDOMan(s_uid); new ZRoutedRpc(s_server);
         m_adminList = new SyncedList(Path.Combine(s_saveFolder, "adminlist.txt"));
-        m_netTime = s_startTime;
+        m_netTime = s_joinTime ?? s_startTime;
+        ZDOMan.instance.SetNextUid(s_nextUid);
         if (s_server) ZDOMan.instance.Load(GetWorldFile());
     }
     void Update()
     {
-        if (s_server) m_netTime += Time.deltaTime;
+        m_netTime += Time.deltaTime;   // a client's time is set to the server's every second
+        if (m_listener != null)
+        {
+            for (ZSocketTcp s; (s = ZSocketTcp.Accept(m_listener)) != null;) m_pending.Add(s);
+            foreach (var s in m_pending.ToList())
+            {
+                var m = s.Recv();
+                if (m != null) { m_pending.Remove(s); if (m.ReadString() == "hello") Join(s, m); else s.Close(); }
+                else if (!s.IsConnected()) m_pending.Remove(s);
+            }
+        }
         foreach (var peer in m_peers.ToList())
         {
             if (peer.m_socket == null) continue;
@@ -107,7 +158,31 @@ public class ZNet : MonoBehaviour
         {
             m_timeSent = Time.time;
             foreach (var peer in m_peers) { var m = new ZPackage(); m.Write("time"); m.Write(m_netTime); peer.m_socket?.Send(m); }
+            SendPlayerList();
         }
+    }
+    /// <summary>The server's part of the handshake: the player's name, id and character; refused when that id already plays here.</summary>
+    void Join(ZSocketTcp s, ZPackage hello)
+    {
+        string name = hello.ReadString(); long uid = hello.ReadLong(); var character = hello.ReadZDOID();
+        string why = name.Length == 0 ? "no name" : uid == GetUID() || GetPeer(uid) != null ? "a player with the id of " + name + " is already here" : null;
+        if (why != null) { var no = new ZPackage(); no.Write("refused"); no.Write(why); s.Send(no); s.Close(); return; }
+        s.SetHostName(name);   // admins are listed by it
+        uint next = 1;
+        if (ZDOMan.instance != null) foreach (var z in ZDOMan.instance.GetAllZDOs()) if (z.m_uid.UserID == uid && z.m_uid.ID >= next) next = z.m_uid.ID + 1;
+        var w = new ZPackage(); w.Write("welcome"); w.Write(GetUID()); w.Write(s_world); w.Write(s_dedicated ? "" : s_playerName); w.Write(m_netTime); w.Write(next); s.Send(w);
+        AddPeer(new ZNetPeer(s, false) { m_uid = uid, m_playerName = name, m_characterID = character });
+        Debug.Log($"{name} joined the world {s_world} ({s.GetHostName()}, id {uid})");
+        SendPlayerList();
+    }
+    /// <summary>The server tells every client who plays (name, host name, character).</summary>
+    void SendPlayerList()
+    {
+        if (!s_server || m_peers.Count == 0) return;
+        var list = GetPlayerList();
+        var m = new ZPackage(); m.Write("players"); m.Write(list.Count);
+        foreach (var i in list) { m.Write(i.m_name); m.Write(i.m_host); m.Write(i.m_characterID); }
+        foreach (var peer in m_peers) peer.m_socket?.Send(m);
     }
     void HandleMessage(ZNetPeer peer, ZPackage m)
     {
@@ -124,6 +199,10 @@ public class ZNet : MonoBehaviour
             case "zdodel": ZDOMan.instance?.ReceiveDestroyed(m.ReadZDOID()); break;
             case "character": peer.m_characterID = m.ReadZDOID(); break;
             case "time": m_netTime = m.ReadDouble(); break;
+            case "players":
+                m_serverPlayers.Clear(); m_havePlayers = true;
+                for (int n = m.ReadInt(); n > 0; n--) m_serverPlayers.Add(new PlayerInfo { m_name = m.ReadString(), m_host = m.ReadString(), m_characterID = m.ReadZDOID() });
+                break;
         }
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -132,6 +211,8 @@ public class ZNet : MonoBehaviour
         if (s_server && ZDOMan.instance != null) ZDOMan.instance.Save(GetWorldFile());
         foreach (var p in m_peers) p.m_socket?.Close();
         m_peers.Clear();
+        foreach (var s in m_pending) s.Close();
+        m_pending.Clear(); m_listener?.Close(); m_listener = null;
         if (instance == this) { instance = null; ZRoutedRpc.instance = null; ZDOMan.instance = null; }
     }
 
@@ -146,7 +227,21 @@ public class ZNet : MonoBehaviour
     }
     /// <summary>Stand-in: a peer over any transport (the TCP start uses this).</summary>
     public void AddPeer(ZNetPeer peer) { m_peers.Add(peer); if (s_server && ZDOMan.instance != null) ZDOMan.instance.SendTo(peer, true, Array.Empty<ZDOID>()); }
-    public void Disconnect(ZNetPeer peer) { peer.m_socket?.Close(); m_peers.Remove(peer); }
+    /// <summary>Drops a peer. On the server the leaving player's objects that are not saved (its character) go too,
+    /// and the server takes over the saved ones it owned.</summary>
+    public void Disconnect(ZNetPeer peer)
+    {
+        peer.m_socket?.Close();
+        if (!m_peers.Remove(peer)) return;
+        if (peer.m_server) { Debug.Log("Disconnected from the server"); m_havePlayers = false; return; }
+        if (s_server && ZDOMan.instance != null && peer.m_uid != 0L)
+        {
+            foreach (var z in ZDOMan.instance.GetAllZDOs())
+                if (z.GetOwner() == peer.m_uid) { if (z.Persistent) z.SetOwner(GetUID()); else ZDOMan.instance.DestroyZDO(z); }
+            Debug.Log($"{peer.m_playerName} left the world");
+            SendPlayerList();
+        }
+    }
 
     public static long GetUID() => ZDOMan.GetSessionID();
     public bool IsServer() => s_server;
@@ -167,6 +262,7 @@ public class ZNet : MonoBehaviour
     public List<PlayerInfo> GetPlayerList()
     {
         var list = new List<PlayerInfo>();
+        if (!s_server && m_havePlayers) { foreach (var i in m_serverPlayers) list.Add(Info(i.m_name, i.m_host, i.m_characterID)); return list; }
         if (!s_dedicated) list.Add(Info(s_playerName, s_playerName, m_characterID));
         foreach (var p in m_peers) if (!p.m_server) list.Add(Info(p.m_playerName, p.m_socket?.GetHostName() ?? "", p.m_characterID));
         return list;
