@@ -1,0 +1,36 @@
+// The start: does the host's part (what BepInEx and the game do) and nothing more. It loads the
+// plug-in through the stand-in Chainloader, starts a world and reads typed lines (README).
+using System;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+var o = new GameHost.Options();
+for (int i = 0; i < args.Length; i++)
+{
+    string Next() => i + 1 < args.Length ? args[++i] : throw new ArgumentException("missing value after " + args[i]);
+    switch (args[i])
+    {
+        case "--server": o.Dedicated = true; break;
+        case "--connect": o.Connect = Next(); break;
+        case "--port": o.Port = int.Parse(Next()); break;
+        case "--name": o.Name = Next(); break;
+        case "--world": o.World = Next(); break;
+        case "--data": o.Data = Next(); break;
+        case "--mods": o.Mods = true; break;
+        default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
+    }
+}
+Application.isBatchMode = o.Dedicated;
+Paths.SetRoot(o.Data);
+if (o.Mods) GameHost.LoadMods();
+Chainloader.LoadPlugin(typeof(ValheimNPCs.Plugin));
+GameHost.Start(o);
+Console.Write(GameHost.Changes());
+for (string line; (line = Console.ReadLine()) != null;)
+{
+    Console.Write(GameHost.Do(line));
+    if (!GameHost.Running) break;
+}
+if (GameHost.Running) GameHost.Do("quit");
+return 0;
