@@ -26,21 +26,26 @@ public class Character : MonoBehaviour
     {
         s_characters.Add(this);
         m_baseAI = GetComponent<BaseAI>();
+        var z = Zdo;
+        if (z != null) { m_level = z.GetInt(ZDOVars.s_level, m_level); m_tamed = z.GetBool("tamed", m_tamed); if (z.GetFloat(ZDOVars.s_health, -1f) >= 0f) m_hp = z.GetFloat(ZDOVars.s_health, 0f); }
         SetupMaxHealth();
-        if (m_hp < 0f) m_hp = m_maxHealth;
+        if (m_hp < 0f) SetHealth(m_maxHealth);
     }
     public virtual void OnDestroy() => s_characters.Remove(this);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void SetupMaxHealth() => SetMaxHealth(m_health * m_level);
-    public void SetMaxHealth(float health) { m_maxHealth = health; if (m_hp > health) m_hp = health; }
+    public void SetMaxHealth(float health) { m_maxHealth = health; if (m_hp > health) SetHealth(health); }
     public float GetMaxHealth() => m_maxHealth;
-    public float GetHealth() => m_hp;
-    public void SetHealth(float health) => m_hp = Mathf.Clamp(health, 0f, m_maxHealth);
+    protected ZNetView m_nview;
+    protected ZDO Zdo { get { if (m_nview == null) m_nview = GetComponent<ZNetView>(); return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null; } }
+    /// Health lives in the ZDO when the character is networked (so every peer sees it), else here.
+    public float GetHealth() { var z = Zdo; return z != null ? z.GetFloat(ZDOVars.s_health, m_hp) : m_hp; }
+    public void SetHealth(float health) { m_hp = Mathf.Clamp(health, 0f, m_maxHealth); var z = Zdo; if (z != null && z.IsOwner()) z.Set(ZDOVars.s_health, m_hp); }
     public int GetLevel() => m_level;
-    public void SetLevel(int level) { if (level < 1) return; bool full = m_hp >= m_maxHealth; m_level = level; SetupMaxHealth(); if (full) m_hp = m_maxHealth; }
-    public bool IsTamed() => m_tamed;
-    public void SetTamed(bool tamed) => m_tamed = tamed;
+    public void SetLevel(int level) { if (level < 1) return; bool full = GetHealth() >= m_maxHealth; m_level = level; var z = Zdo; if (z != null && z.IsOwner()) z.Set(ZDOVars.s_level, level); SetupMaxHealth(); if (full) SetHealth(m_maxHealth); }
+    public bool IsTamed() { var z = Zdo; return z != null ? z.GetBool("tamed", m_tamed) : m_tamed; }
+    public void SetTamed(bool tamed) { m_tamed = tamed; var z = Zdo; if (z != null && z.IsOwner()) z.Set("tamed", tamed); }
     public bool IsDead() => m_dead;
     public virtual bool IsPlayer() => false;
     public BaseAI GetBaseAI() => m_baseAI;
@@ -61,8 +66,8 @@ public class Character : MonoBehaviour
     {
         if (hit == null || m_dead) return;
         m_lastHit = hit;
-        SetHealth(m_hp - hit.GetTotalDamage());
-        if (m_hp <= 0f) { m_dead = true; OnDeath(); }
+        SetHealth(GetHealth() - hit.GetTotalDamage());
+        if (GetHealth() <= 0f) { m_dead = true; OnDeath(); }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -70,7 +75,7 @@ public class Character : MonoBehaviour
     {
         var drop = GetComponent<CharacterDrop>();
         if (drop != null) drop.DropAll(transform.position);
-        Destroy(gameObject);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else Destroy(gameObject);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -135,12 +140,13 @@ public class Humanoid : Character
     protected void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
     {
         if (visEq == null) return;
-        visEq.SetRightItem(Prefab(m_rightItem)); visEq.SetLeftItem(Prefab(m_leftItem), 0);
-        visEq.SetChestItem(Prefab(m_chestItem)); visEq.SetLegItem(Prefab(m_legItem));
-        visEq.SetHelmetItem(Prefab(m_helmetItem)); visEq.SetShoulderItem(Prefab(m_shoulderItem), 0);
-        visEq.SetUtilityItem(Prefab(m_utilityItem));
+        visEq.SetRightItem(Hash(m_rightItem)); visEq.SetLeftItem(Hash(m_leftItem), m_leftItem != null ? m_leftItem.m_variant : 0);
+        visEq.SetRightBackItem(Hash(m_hiddenRightItem)); visEq.SetLeftBackItem(Hash(m_hiddenLeftItem), 0);
+        visEq.SetChestItem(Hash(m_chestItem)); visEq.SetLegItem(Hash(m_legItem));
+        visEq.SetHelmetItem(Hash(m_helmetItem)); visEq.SetShoulderItem(Hash(m_shoulderItem), m_shoulderItem != null ? m_shoulderItem.m_variant : 0);
+        visEq.SetUtilityItem(Hash(m_utilityItem));
     }
-    static string Prefab(ItemDrop.ItemData item) => item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name : "";
+    static int Hash(ItemDrop.ItemData item) => item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
 
     /// Picks an item lying in the world into the inventory.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -226,6 +232,12 @@ public class Player : Humanoid
     public Skills GetSkills() => m_skills;
     public bool HaveUniqueKey(string name) => m_uniqueKeys.Contains(name);
     public void AddUniqueKey(string name) => m_uniqueKeys.Add(name);
+
+    protected bool m_attached;
+    protected Transform m_attachPoint;
+    public bool IsAttached() => m_attached;
+    public void AttachStart(Transform attachPoint) { m_attached = true; m_attachPoint = attachPoint; if (attachPoint != null) transform.position = attachPoint.position; }
+    public void AttachStop() { m_attached = false; m_attachPoint = null; }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
@@ -314,9 +326,9 @@ public class Player : Humanoid
     {
         Vector3 at = transform.position + transform.forward * 2f;
         Piece best = null; float bestD = 25f;
-        foreach (var p in Resources.FindObjectsOfTypeAll<Piece>())
+        foreach (var p in FindObjectsOfType<Piece>())
         {
-            if (p == null || p.gameObject == m_placementGhost || !p.gameObject.activeInHierarchy) continue;
+            if (p == null || p.gameObject == m_placementGhost) continue;
             float d = (p.transform.position - at).sqrMagnitude;
             if (d < bestD) { bestD = d; best = p; }
         }
@@ -373,7 +385,7 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, Trophy, TwoHandedWeapon, Torch, Shoulder, Utility, Tool, TwoHandedWeaponLeft, AmmoNonEquipable, Fish }
+        public enum ItemType { None, Material, Customization, Trinket, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, Trophy, TwoHandedWeapon, Torch, Shoulder, Utility, Tool, TwoHandedWeaponLeft, AmmoNonEquipable, Fish }
         public SharedData m_shared = new SharedData();
         public int m_stack = 1, m_quality = 1, m_variant, m_worldLevel;
         public float m_durability = 100f;
@@ -530,13 +542,46 @@ public class Inventory
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
         => m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
     public bool IsTeleportable(bool teleportAll = false) => teleportAll || m_inventory.All(i => i.m_shared.m_teleportable);
+    /// Writes the items as the game saves an inventory: prefab name, stack, durability, slot, equipped, quality,
+    /// variant, crafter, custom data, world level, picked up.
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(106); pkg.Write(m_inventory.Count);
+        foreach (var it in m_inventory)
+        {
+            pkg.Write(it.m_dropPrefab != null ? it.m_dropPrefab.name : ""); pkg.Write(it.m_stack); pkg.Write(it.m_durability);
+            pkg.Write(it.m_gridPos); pkg.Write(it.m_equipped); pkg.Write(it.m_quality); pkg.Write(it.m_variant);
+            pkg.Write(it.m_crafterID); pkg.Write(it.m_crafterName ?? "");
+            var cd = it.m_customData ?? new Dictionary<string, string>();
+            pkg.Write(cd.Count); foreach (var kv in cd) { pkg.Write(kv.Key); pkg.Write(kv.Value ?? ""); }
+            pkg.Write(it.m_worldLevel); pkg.Write(it.m_pickedUp);
+        }
+    }
+    /// Reads what Save wrote; items whose prefab ObjectDB does not know are skipped.
+    public void Load(ZPackage pkg)
+    {
+        int version = pkg.ReadInt(), n = pkg.ReadInt();
+        m_inventory.Clear();
+        for (int i = 0; i < n; i++)
+        {
+            string name = pkg.ReadString(); int stack = pkg.ReadInt(); float durability = pkg.ReadSingle();
+            Vector2i pos = pkg.ReadVector2i(); bool equipped = pkg.ReadBool(); int quality = pkg.ReadInt(), variant = pkg.ReadInt();
+            long crafterID = pkg.ReadLong(); string crafterName = pkg.ReadString();
+            var cd = new Dictionary<string, string>(); int c = pkg.ReadInt();
+            for (int k = 0; k < c; k++) { string key = pkg.ReadString(); cd[key] = pkg.ReadString(); }
+            int worldLevel = pkg.ReadInt(); bool pickedUp = pkg.ReadBool();
+            var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+            var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop == null) continue;
+            var item = drop.m_itemData.Clone();
+            item.m_dropPrefab = prefab; item.m_stack = stack; item.m_durability = durability; item.m_gridPos = pos; item.m_equipped = equipped;
+            item.m_quality = quality; item.m_variant = variant; item.m_crafterID = crafterID; item.m_crafterName = crafterName;
+            item.m_customData = cd; item.m_worldLevel = worldLevel; item.m_pickedUp = pickedUp;
+            m_inventory.Add(item);
+        }
+        Changed();
+    }
     public void MoveAll(Inventory from) { foreach (var it in from.GetAllItems().ToList()) if (AddItem(it.Clone())) from.RemoveItem(it); }
-}
-
-public struct Vector2i
-{
-    public int x, y;
-    public Vector2i(int x, int y) { this.x = x; this.y = y; }
 }
 
 public class ObjectDB : MonoBehaviour
@@ -570,42 +615,75 @@ public class Recipe : ScriptableObject
 
 public class VisEquipment : MonoBehaviour
 {
+    /// A view to use instead of the object's own (the plug-in gives NPC visuals an offline one).
+    public ZNetView m_nViewOverride;
+    protected ZNetView m_nview;
     protected Vector3 m_skinColor = Vector3.one, m_hairColor = Vector3.one;
     protected int m_modelIndex;
     public Transform m_rightHand;
     public SkinnedMeshRenderer m_bodyModel;
-    protected string m_rightItem = "", m_leftItem = "", m_chestItem = "", m_legItem = "", m_helmetItem = "", m_shoulderItem = "", m_utilityItem = "", m_hairItem = "", m_beardItem = "", m_rightBackItem = "", m_leftBackItem = "";
-    protected int m_leftItemVariant, m_shoulderItemVariant;
-    protected int m_currentRightItemHash, m_currentLeftItemHash, m_currentChestItemHash, m_currentLegItemHash, m_currentHelmetItemHash, m_currentShoulderItemHash, m_currentUtilityItemHash, m_currentRightBackItemHash, m_currentLeftBackItemHash;
-    protected GameObject m_rightItemInstance, m_leftItemInstance, m_helmetItemInstance, m_rightBackItemInstance, m_leftBackItemInstance;
+    // What is wanted (item hashes), then what is shown (m_current*).
+    protected int m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_hairItem, m_beardItem, m_rightBackItem, m_leftBackItem;
+    protected int m_leftItemVariant, m_shoulderItemVariant, m_leftBackItemVariant;
+    protected int m_currentRightItemHash, m_currentLeftItemHash, m_currentChestItemHash, m_currentLegItemHash, m_currentHelmetItemHash, m_currentShoulderItemHash, m_currentUtilityItemHash, m_currentRightBackItemHash, m_currentLeftBackItemHash, m_currentHairItemHash, m_currentBeardItemHash;
+    protected GameObject m_rightItemInstance, m_leftItemInstance, m_helmetItemInstance, m_rightBackItemInstance, m_leftBackItemInstance, m_hairItemInstance, m_beardItemInstance;
     protected List<GameObject> m_chestItemInstances, m_legItemInstances, m_shoulderItemInstances, m_utilityItemInstances;
 
-    public void SetModel(int index) { m_modelIndex = index; }
-    public void SetSkinColor(Vector3 color) { m_skinColor = color; }
-    public void SetHairColor(Vector3 color) { m_hairColor = color; }
-    public void SetRightItem(string name) { m_rightItem = name ?? ""; UpdateEquipmentVisuals(); }
-    public void SetLeftItem(string name, int variant) { m_leftItem = name ?? ""; m_leftItemVariant = variant; UpdateEquipmentVisuals(); }
-    public void SetRightBackItem(string name) { m_rightBackItem = name ?? ""; UpdateEquipmentVisuals(); }
-    public void SetLeftBackItem(string name, int variant) { m_leftBackItem = name ?? ""; UpdateEquipmentVisuals(); }
-    public void SetChestItem(string name) { m_chestItem = name ?? ""; UpdateEquipmentVisuals(); }
-    public void SetLegItem(string name) { m_legItem = name ?? ""; UpdateEquipmentVisuals(); }
-    public void SetHelmetItem(string name) { m_helmetItem = name ?? ""; UpdateEquipmentVisuals(); }
-    public void SetShoulderItem(string name, int variant) { m_shoulderItem = name ?? ""; m_shoulderItemVariant = variant; UpdateEquipmentVisuals(); }
-    public void SetUtilityItem(string name) { m_utilityItem = name ?? ""; UpdateEquipmentVisuals(); }
-    public void SetHairItem(string name) { m_hairItem = name ?? ""; }
-    public void SetBeardItem(string name) { m_beardItem = name ?? ""; }
-    static int Hash(string name) => string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
+    public void Awake() => m_nview = m_nViewOverride != null ? m_nViewOverride : GetComponent<ZNetView>();
+    ZDO Zdo { get { var v = m_nViewOverride != null ? m_nViewOverride : (m_nview != null ? m_nview : m_nview = GetComponent<ZNetView>()); return v != null && v.IsValid() ? v.GetZDO() : null; } }
+    void Put(int key, int value) { var z = Zdo; if (z != null && z.IsOwner()) z.Set(key, value); }
+    void Put(int key, Vector3 value) { var z = Zdo; if (z != null && z.IsOwner()) z.Set(key, value); }
 
-    /// Turns the wanted item names into shown items (the Set*Equipped steps).
+    public void SetModel(int index) { m_modelIndex = index; Put(ZDOVars.s_modelIndex, index); }
+    public void SetSkinColor(Vector3 color) { m_skinColor = color; Put(ZDOVars.s_skinColor, color); }
+    public void SetHairColor(Vector3 color) { m_hairColor = color; Put(ZDOVars.s_hairColor, color); }
+    public void SetRightItem(int hash, int quality = 1) { m_rightItem = hash; Put(ZDOVars.s_rightItem, hash); }
+    public void SetLeftItem(int hash, int variant, int quality = 1) { m_leftItem = hash; m_leftItemVariant = variant; Put(ZDOVars.s_leftItem, hash); Put(ZDOVars.s_leftItemVariant, variant); }
+    public void SetRightBackItem(int hash, int quality = 1) { m_rightBackItem = hash; }
+    public void SetLeftBackItem(int hash, int variant, int quality = 1) { m_leftBackItem = hash; m_leftBackItemVariant = variant; }
+    public void SetChestItem(int hash) { m_chestItem = hash; Put(ZDOVars.s_chestItem, hash); }
+    public void SetLegItem(int hash) { m_legItem = hash; Put(ZDOVars.s_legItem, hash); }
+    public void SetHelmetItem(int hash) { m_helmetItem = hash; Put(ZDOVars.s_helmetItem, hash); }
+    public void SetShoulderItem(int hash, int variant, int quality = 1) { m_shoulderItem = hash; m_shoulderItemVariant = variant; Put(ZDOVars.s_shoulderItem, hash); Put(ZDOVars.s_shoulderItemVariant, variant); }
+    public void SetUtilityItem(int hash) { m_utilityItem = hash; Put(ZDOVars.s_utilityItem, hash); }
+    public void SetHairItem(int hash) { m_hairItem = hash; Put(ZDOVars.s_hairItem, hash); }
+    public void SetBeardItem(int hash) { m_beardItem = hash; Put(ZDOVars.s_beardItem, hash); }
+
+    public void LateUpdate() => UpdateEquipmentVisuals();
+
+    /// Shows what is wanted: from the ZDO when the object is networked (so every peer shows the same), else from the setters.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void UpdateEquipmentVisuals()
     {
-        SetRightHandEquipped(Hash(m_rightItem)); SetLeftHandEquipped(Hash(m_leftItem), m_leftItemVariant);
-        SetChestEquipped(Hash(m_chestItem)); SetLegEquipped(Hash(m_legItem)); SetHelmetEquipped(Hash(m_helmetItem));
-        SetShoulderEquipped(Hash(m_shoulderItem), m_shoulderItemVariant); SetUtilityEquipped(Hash(m_utilityItem));
-        SetBackEquipped(Hash(m_leftBackItem), Hash(m_rightBackItem));
+        var z = Zdo;
+        if (z != null)
+        {
+            m_modelIndex = z.GetInt(ZDOVars.s_modelIndex, m_modelIndex);
+            m_skinColor = z.GetVec3(ZDOVars.s_skinColor, m_skinColor); m_hairColor = z.GetVec3(ZDOVars.s_hairColor, m_hairColor);
+            m_rightItem = z.GetInt(ZDOVars.s_rightItem, m_rightItem); m_leftItem = z.GetInt(ZDOVars.s_leftItem, m_leftItem);
+            m_leftItemVariant = z.GetInt(ZDOVars.s_leftItemVariant, m_leftItemVariant);
+            m_chestItem = z.GetInt(ZDOVars.s_chestItem, m_chestItem); m_legItem = z.GetInt(ZDOVars.s_legItem, m_legItem);
+            m_helmetItem = z.GetInt(ZDOVars.s_helmetItem, m_helmetItem); m_utilityItem = z.GetInt(ZDOVars.s_utilityItem, m_utilityItem);
+            m_shoulderItem = z.GetInt(ZDOVars.s_shoulderItem, m_shoulderItem); m_shoulderItemVariant = z.GetInt(ZDOVars.s_shoulderItemVariant, m_shoulderItemVariant);
+            m_hairItem = z.GetInt(ZDOVars.s_hairItem, m_hairItem); m_beardItem = z.GetInt(ZDOVars.s_beardItem, m_beardItem);
+        }
+        SetRightHandEquipped(m_rightItem); SetLeftHandEquipped(m_leftItem, m_leftItemVariant);
+        SetChestEquipped(m_chestItem); SetLegEquipped(m_legItem); SetHelmetEquipped(m_helmetItem);
+        SetShoulderEquipped(m_shoulderItem, m_shoulderItemVariant); SetUtilityEquipped(m_utilityItem);
+        SetBackEquipped(m_leftBackItem, m_rightBackItem);
+        if (m_currentHairItemHash != m_hairItem) { m_currentHairItemHash = m_hairItem; Swap(ref m_hairItemInstance, m_hairItem); }
+        if (m_currentBeardItemHash != m_beardItem) { m_currentBeardItemHash = m_beardItem; Swap(ref m_beardItemInstance, m_beardItem); }
     }
-    GameObject Attach(int hash) { if (hash == 0 || ObjectDB.instance == null) return null; var p = ObjectDB.instance.GetItemPrefab(hash); if (p == null) return null; var go = Instantiate(p, transform); go.name = p.name; return go; }
+    /// A shown item is a copy of the item's prefab under this object (inactive: only its data counts).
+    GameObject Attach(int hash)
+    {
+        var p = hash != 0 && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null;
+        if (p == null) return null;
+        bool was = p.activeSelf; p.SetActive(false);
+        GameObject go; try { go = Instantiate(p, transform); } finally { p.SetActive(was); }
+        go.name = p.name;
+        return go;
+    }
     void Swap(ref GameObject inst, int hash) { if (inst != null) Destroy(inst); inst = Attach(hash); }
     void Swap(ref List<GameObject> inst, int hash) { if (inst != null) foreach (var g in inst) Destroy(g); var go = Attach(hash); inst = go != null ? new List<GameObject> { go } : null; }
 
@@ -713,6 +791,20 @@ public class EffectList
 {
     [Serializable] public class EffectData { public GameObject m_prefab; public bool m_enabled = true; public bool m_attach; }
     public EffectData[] m_effectPrefabs = new EffectData[0];
+    /// Makes a copy of every enabled effect prefab at the spot.
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID parentOverride = default)
+    {
+        var made = new List<GameObject>();
+        foreach (var e in m_effectPrefabs)
+        {
+            if (e == null || !e.m_enabled || e.m_prefab == null) continue;
+            var go = UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot);
+            if (e.m_attach && baseParent != null) go.transform.SetParent(baseParent, true);
+            if (scale != 1f) go.transform.localScale *= scale;
+            made.Add(go);
+        }
+        return made.ToArray();
+    }
 }
 
 public class Tameable : MonoBehaviour
