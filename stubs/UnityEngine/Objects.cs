@@ -92,10 +92,10 @@ namespace UnityEngine
         {
             if (type == typeof(Transform)) return transform;
             if (type == typeof(RectTransform)) return Engine.MakeRect(this);
-            var c = Engine.Create(type, this);
-            Engine.Attach(this, c);
             foreach (var req in type.GetCustomAttributes<RequireComponent>(true))
                 foreach (var rt in req.Types) if (rt != null && GetComponent(rt) == null) AddComponent(rt);
+            var c = Engine.Create(type, this);
+            Engine.Attach(this, c);
             Engine.Sync(c, true);
             return c;
         }
