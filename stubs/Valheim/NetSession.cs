@@ -43,7 +43,7 @@ public class ZNet : MonoBehaviour
 
     readonly List<ZNetPeer> m_peers = new();
     SyncedList m_adminList;
-    ZDOID m_characterID; double m_netTime;
+    ZDOID m_characterID; double m_netTime; float m_timeSent = float.MinValue;
 
     /// <summary>Stand-in: the player id a name gives (stable across processes).</summary>
     public static long UidOf(string name) => ((long)(uint)(name ?? "").GetStableHashCode() << 8) + 1;
@@ -97,10 +97,16 @@ public class ZNet : MonoBehaviour
             for (ZPackage m; (m = peer.m_socket.Recv()) != null;) HandleMessage(peer, m);
             if (!peer.m_socket.IsConnected()) Disconnect(peer);
         }
-        if (s_server && ZDOMan.instance != null)
+        if (ZDOMan.instance != null)
         {
+            // The server replicates to every peer, a client sends what it owns to its server.
             var gone = ZDOMan.instance.m_destroyed.ToList(); ZDOMan.instance.m_destroyed.Clear();
-            foreach (var peer in m_peers) if (peer.m_socket != null) ZDOMan.instance.SendTo(peer, false, gone);
+            foreach (var peer in m_peers) if (peer.m_socket != null && (s_server || peer.m_server)) ZDOMan.instance.SendTo(peer, false, gone);
+        }
+        if (s_server && Time.time - m_timeSent >= 1f)
+        {
+            m_timeSent = Time.time;
+            foreach (var peer in m_peers) { var m = new ZPackage(); m.Write("time"); m.Write(m_netTime); peer.m_socket?.Send(m); }
         }
     }
     void HandleMessage(ZNetPeer peer, ZPackage m)
@@ -148,11 +154,8 @@ public class ZNet : MonoBehaviour
     public string GetWorldName() => s_world;
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
-    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.FirstOrDefault(p => p.m_playerName == name);
-    public int GetNrOfPlayers() => m_peers.Count + (s_dedicated ? 0 : 1);
     ZNetPeer GetServerPeer() => s_server ? null : m_peers.FirstOrDefault(p => p.m_server);
     bool ListContainsId(SyncedList list, string id) => list.Contains(id);
-    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
     public string GetPlayerName() => s_playerName;
     public ZDOID GetCharacterID() => m_characterID;
     /// <summary>The local player's character object (set when the player spawns); a client tells its server.</summary>
@@ -264,10 +267,8 @@ public class ZNetScene : MonoBehaviour
     }
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
-    public int GetPrefabHash(GameObject prefab) => Utils.GetPrefabName(prefab).GetStableHashCode();
     public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v != null ? v.gameObject : null;
     public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id));
-    public ZNetView FindView(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) ? v : null;
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
     /// <summary>Removes a networked object for everybody: its ZDO goes with it (when owned, or on the server).</summary>
