@@ -27,7 +27,7 @@ public class Character : MonoBehaviour
         s_characters.Add(this);
         m_baseAI = GetComponent<BaseAI>();
         var z = Zdo;
-        if (z != null) { m_level = z.GetInt(ZDOVars.s_level, m_level); m_tamed = z.GetBool("tamed", m_tamed); if (z.GetFloat(ZDOVars.s_health, -1f) >= 0f) m_hp = z.GetFloat(ZDOVars.s_health, 0f); }
+        if (z != null) { m_level = z.GetInt("level", m_level); m_tamed = z.GetBool("tamed", m_tamed); if (z.GetFloat("health", -1f) >= 0f) m_hp = z.GetFloat("health", 0f); }
         SetupMaxHealth();
         if (m_hp < 0f) SetHealth(m_maxHealth);
     }
@@ -40,10 +40,10 @@ public class Character : MonoBehaviour
     protected ZNetView m_nview;
     protected ZDO Zdo { get { if (m_nview == null) m_nview = GetComponent<ZNetView>(); return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null; } }
     /// Health lives in the ZDO when the character is networked (so every peer sees it), else here.
-    public float GetHealth() { var z = Zdo; return z != null ? z.GetFloat(ZDOVars.s_health, m_hp) : m_hp; }
-    public void SetHealth(float health) { m_hp = Mathf.Clamp(health, 0f, m_maxHealth); var z = Zdo; if (z != null && z.IsOwner()) z.Set(ZDOVars.s_health, m_hp); }
+    public float GetHealth() { var z = Zdo; return z != null ? z.GetFloat("health", m_hp) : m_hp; }
+    public void SetHealth(float health) { m_hp = Mathf.Clamp(health, 0f, m_maxHealth); var z = Zdo; if (z != null && z.IsOwner()) z.Set("health", m_hp); }
     public int GetLevel() => m_level;
-    public void SetLevel(int level) { if (level < 1) return; bool full = GetHealth() >= m_maxHealth; m_level = level; var z = Zdo; if (z != null && z.IsOwner()) z.Set(ZDOVars.s_level, level); SetupMaxHealth(); if (full) SetHealth(m_maxHealth); }
+    public void SetLevel(int level) { if (level < 1) return; bool full = GetHealth() >= m_maxHealth; m_level = level; var z = Zdo; if (z != null && z.IsOwner()) z.Set("level", level); SetupMaxHealth(); if (full) SetHealth(m_maxHealth); }
     public bool IsTamed() { var z = Zdo; return z != null ? z.GetBool("tamed", m_tamed) : m_tamed; }
     public void SetTamed(bool tamed) { m_tamed = tamed; var z = Zdo; if (z != null && z.IsOwner()) z.Set("tamed", tamed); }
     public bool IsDead() => m_dead;
