@@ -37,11 +37,6 @@ namespace UnityEngine
         public bool isReadable => true;
         public Color GetPixel(int x, int y) => _w == 0 || _h == 0 ? default : (Color)_px[Mathf.Clamp(y, 0, _h - 1) * _w + Mathf.Clamp(x, 0, _w - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < _w && y < _h) _px[y * _w + x] = c; }
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float x = u * _w - 0.5f, y = v * _h - 0.5f; int x0 = Mathf.FloorToInt(x), y0 = Mathf.FloorToInt(y); float fx = x - x0, fy = y - y0;
-            return Color.Lerp(Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx), Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
-        }
         public Color[] GetPixels() => _px.Select(c => (Color)c).ToArray();
         public Color[] GetPixels(int x, int y, int bw, int bh)
         {
@@ -98,7 +93,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
@@ -120,7 +114,6 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source) { shader = source.shader; name = source.name; foreach (var kv in source.props) props[kv.Key] = kv.Value; mainTextureOffset = source.mainTextureOffset; mainTextureScale = source.mainTextureScale; }
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
         public bool HasProperty(string name) => props.ContainsKey(name);
         public Color GetColor(string name) => props.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetColor(string name, Color c) => props[name] = c;
@@ -129,7 +122,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => props.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetTexture(string name, Texture t) => props[name] = t;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureOffset { get; set; }
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
         internal override Object CloneAsset() => new Material(this) { name = name + "(Clone)" };
@@ -149,7 +141,6 @@ namespace UnityEngine
         public Color[] colors { get => (Color[])_c.Clone(); set => _c = (Color[])(value ?? Array.Empty<Color>()).Clone(); }
         public int[] triangles { get => _sub.SelectMany(t => t).ToArray(); set { _sub = new() { (int[])value.Clone() }; RecalculateBounds(); } }
         public int subMeshCount { get => _sub.Count; set { while (_sub.Count < value) _sub.Add(Array.Empty<int>()); if (value >= 1 && _sub.Count > value) _sub.RemoveRange(value, _sub.Count - value); } }
-        public int[] GetTriangles(int submesh) => (int[])_sub[submesh].Clone();
         public void SetVertices(List<Vector3> v) => _v = v.ToArray();
         public void SetNormals(List<Vector3> n) => _n = n.ToArray();
         public void SetColors(List<Color> c) => _c = c.ToArray();
@@ -187,14 +178,12 @@ namespace UnityEngine
         /// <summary>Unity's bundle format cannot be read by the stand-in: no bundle loads.</summary>
         public static AssetBundle LoadFromFile(string path) => null;
         public T[] LoadAllAssets<T>() where T : Object => Array.Empty<T>();
-        public void Unload(bool unloadAllLoadedObjects) { }
     }
 
     public class Gradient
     {
         public GradientColorKey[] colorKeys = { new(Color.white, 0), new(Color.white, 1) };
         public GradientAlphaKey[] alphaKeys = { new(1, 0), new(1, 1) };
-        public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { colorKeys = c; alphaKeys = a; }
         public Color Evaluate(float t)
         {
             static float Lerp<K>(K[] keys, float t, Func<K, float> time, Func<K, float> val)

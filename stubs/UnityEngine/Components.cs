@@ -158,8 +158,6 @@ namespace UnityEngine
     }
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public Vector3 velocity { get; set; }
     }
 
@@ -258,7 +256,6 @@ namespace UnityEngine
     {
         /// <summary>Stand-in: the host sets it (true on a dedicated server) before the plug-in loads.</summary>
         public static bool isBatchMode { get; set; }
-        public static bool isPlaying => true;
     }
     public static class SystemInfo
     {
@@ -270,11 +267,9 @@ namespace UnityEngine
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
     }
-    public enum CursorLockMode { None, Locked, Confined }
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
     public static class RenderSettings
     {

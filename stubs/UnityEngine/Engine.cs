@@ -13,12 +13,10 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 60;
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         // Simulated: advances with the frames the host runs, so waits are deterministic.
         public static float realtimeSinceStartup => unscaledTime;
-        public static double timeAsDouble => time;
     }
 
     public static class Input
@@ -30,15 +28,11 @@ namespace UnityEngine
         public static void Hold(KeyCode k) { if (held.Add(k)) down.Add(k); once.Remove(k); }
         public static void Release(KeyCode k) { if (held.Remove(k)) up.Add(k); once.Remove(k); }
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
         public static bool GetKeyUp(KeyCode k) => up.Contains(k);
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
         internal static void EndFrame()
         {
             down.Clear(); up.Clear();
@@ -274,7 +268,7 @@ namespace UnityEngine
         }
         static GameObject CopyTree(GameObject src, Dictionary<object, object> map, List<(Component, Component)> made)
         {
-            var go = new GameObject(src.name) { layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
+            var go = new GameObject(src.name) { layer = src.layer, tag = src.tag };
             go._activeSelf = src.activeSelf;
             map[src] = go;
             var t = go.transform; var st = src.transform;

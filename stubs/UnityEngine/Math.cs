@@ -60,9 +60,7 @@ namespace UnityEngine
         public static Vector3 Max(Vector3 a, Vector3 b) => new(M.Max(a.x, b.x), M.Max(a.y, b.y), M.Max(a.z, b.z));
         public static Vector3 Min(Vector3 a, Vector3 b) => new(M.Min(a.x, b.x), M.Min(a.y, b.y), M.Min(a.z, b.z));
         public static Vector3 MoveTowards(Vector3 a, Vector3 b, float d) { var v = b - a; var m = v.magnitude; return m <= d || m == 0 ? b : a + v / m * d; }
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { var s = Dot(n, n); return s < 1e-10f ? v : v - n * (Dot(v, n) / s); }
         public static float Angle(Vector3 a, Vector3 b) { var d = M.Sqrt(a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0 : M.Acos(Mathf.Clamp(Dot(a, b) / d, -1, 1)) * Mathf.Rad2Deg; }
-        public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) { var u = Angle(a, b); return Dot(axis, Cross(a, b)) < 0 ? -u : u; }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
@@ -169,7 +167,6 @@ namespace UnityEngine
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => Slerp(a, b, t);
         public static float Angle(Quaternion a, Quaternion b) { var d = M.Min(M.Abs(Dot(a.normalized, b.normalized)), 1f); return d > 0.999999f ? 0 : M.Acos(d) * 2 * Mathf.Rad2Deg; }
-        public static Quaternion RotateTowards(Quaternion a, Quaternion b, float maxDeg) { var ang = Angle(a, b); return ang == 0 ? b : SlerpUnclamped(a, b, M.Min(1, maxDeg / ang)); }
         public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
         public override bool Equals(object o) => o is Quaternion q && Equals(q);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
@@ -202,7 +199,6 @@ namespace UnityEngine
         }
         public Matrix4x4 transpose { get { var m = new Matrix4x4(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = this[c, r]; return m; } }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyPoint(Vector3 p) { var v = MultiplyPoint3x4(p); var w = m30 * p.x + m31 * p.y + m32 * p.z + m33; return w == 0 || w == 1 ? v : v / w; }
         public Vector3 MultiplyVector(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z, m10 * p.x + m11 * p.y + m12 * p.z, m20 * p.x + m21 * p.y + m22 * p.z);
         public Matrix4x4 inverse
         {
@@ -242,12 +238,6 @@ namespace UnityEngine
             if (max == c.r) h = (c.g - c.b) / d; else if (max == c.g) h = 2 + (c.b - c.r) / d; else h = 4 + (c.r - c.g) / d;
             h /= 6; if (h < 0) h += 1;
         }
-        public static Color HSVToRGB(float h, float s, float v)
-        {
-            if (s <= 0) return new(v, v, v, 1);
-            h = (h - M.Floor(h)) * 6; int i = (int)h; var f = h - i; float p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
-            return i switch { 0 => new(v, t, p), 1 => new(q, v, p), 2 => new(p, v, t), 3 => new(p, q, v), 4 => new(t, p, v), _ => new(v, p, q) };
-        }
         public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         public static Color operator *(Color x, float d) => new(x.r * d, x.g * d, x.b * d, x.a * d);
         public static Color operator *(float d, Color x) => x * d;
@@ -258,7 +248,6 @@ namespace UnityEngine
         public static bool operator !=(Color x, Color y) => !x.Equals(y);
         public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
         public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -284,9 +273,8 @@ namespace UnityEngine
         public const float PI = 3.14159274f, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Epsilon = 1.401298E-45f, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
         public static float Abs(float f) => M.Abs(f); public static int Abs(int v) => Math.Abs(v);
         public static float Sin(float f) => M.Sin(f); public static float Cos(float f) => M.Cos(f); public static float Tan(float f) => M.Tan(f);
-        public static float Asin(float f) => M.Asin(f); public static float Acos(float f) => M.Acos(f); public static float Atan(float f) => M.Atan(f); public static float Atan2(float y, float x) => M.Atan2(y, x);
-        public static float Sqrt(float f) => M.Sqrt(f); public static float Pow(float f, float p) => M.Pow(f, p); public static float Exp(float p) => M.Exp(p);
-        public static float Log(float f) => M.Log(f); public static float Log(float f, float b) => M.Log(f) / M.Log(b); public static float Log10(float f) => M.Log10(f);
+        public static float Atan2(float y, float x) => M.Atan2(y, x);
+        public static float Sqrt(float f) => M.Sqrt(f); public static float Pow(float f, float p) => M.Pow(f, p);
         public static float Sign(float f) => f >= 0 ? 1 : -1;
         public static float Floor(float f) => M.Floor(f); public static float Ceil(float f) => M.Ceiling(f); public static float Round(float f) => M.Round(f);
         public static int FloorToInt(float f) => (int)M.Floor(f); public static int CeilToInt(float f) => (int)M.Ceiling(f); public static int RoundToInt(float f) => (int)M.Round(f);
@@ -305,12 +293,9 @@ namespace UnityEngine
         public static float Repeat(float t, float len) => Clamp(t - M.Floor(t / len) * len, 0, len);
         public static float PingPong(float t, float len) { t = Repeat(t, len * 2); return len - M.Abs(t - len); }
         public static float DeltaAngle(float a, float b) { var d = Repeat(b - a, 360); if (d > 180) d -= 360; return d; }
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
         public static float MoveTowards(float c, float t, float d) => M.Abs(t - c) <= d ? t : c + Sign(t - c) * d;
-        public static float MoveTowardsAngle(float c, float t, float d) { var da = DeltaAngle(c, t); return -d < da && da < d ? t : MoveTowards(c, c + da, d); }
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2 * t * t * t + 3 * t * t; return to * t + from * (1 - t); }
         public static bool Approximately(float a, float b) => M.Abs(b - a) < M.Max(1e-6f * M.Max(M.Abs(a), M.Abs(b)), Epsilon * 8);
-        public static int NextPowerOfTwo(int v) { int p = 1; while (p < v) p <<= 1; return p; }
         public static float PerlinNoise(float x, float y)
         {   // classic 2-D gradient noise, result in [0,1]
             int xi = (int)M.Floor(x), yi = (int)M.Floor(y); float xf = x - xi, yf = y - yi;
@@ -370,7 +355,6 @@ namespace UnityEngine
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-        public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
         public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 
@@ -379,14 +363,12 @@ namespace UnityEngine
         public Vector3 origin; Vector3 dir;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; dir = direction.normalized; }
         public Vector3 direction { get => dir; set => dir = value.normalized; }
-        public Vector3 GetPoint(float d) => origin + dir * d;
     }
 
     public static class ColorUtility
     {
         static string H(float f) => ((byte)M.Round(Mathf.Clamp01(f) * 255)).ToString("X2");
         public static string ToHtmlStringRGB(Color c) => H(c.r) + H(c.g) + H(c.b);
-        public static string ToHtmlStringRGBA(Color c) => H(c.r) + H(c.g) + H(c.b) + H(c.a);
         public static bool TryParseHtmlString(string s, out Color color)
         {
             color = new Color(0, 0, 0, 1);
@@ -415,12 +397,10 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random rng = new();
-        public static void InitState(int seed) => rng = new System.Random(seed);
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
         public static Vector2 insideUnitCircle { get { var a = value * 2 * Mathf.PI; var r = M.Sqrt(value); return new(M.Cos(a) * r, M.Sin(a) * r); } }
-        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1); return v; } }
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

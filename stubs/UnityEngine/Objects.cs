@@ -9,7 +9,6 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
 
     public class Object
@@ -21,7 +20,6 @@ namespace UnityEngine
         string _name = "";
         public Object() { Live.Add(this); }
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => $"{name} ({GetType().FullName})";
         public override bool Equals(object o) => ReferenceEquals(this, o) || (o is null && _destroyed);
@@ -76,7 +74,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !_destroyed && (transform?.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -177,7 +174,6 @@ namespace UnityEngine
     {
         internal bool _enabled = true, _awoken, _live, _started;
         public bool enabled { get => _enabled; set { if (_enabled == value) return; _enabled = value; Engine.Sync(this, false); } }
-        public bool isActiveAndEnabled => _live;
     }
 
     public class Coroutine : YieldInstruction
@@ -195,14 +191,9 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine c) { if (c != null) c.Done = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in Engine.Coroutines) if (c.Owner == this && c.Stack.Contains(routine)) c.Done = true; }
-        public void StopAllCoroutines() { foreach (var c in Engine.Coroutines) if (c.Owner == this) c.Done = true; }
         public void Invoke(string methodName, float time) => Engine.Invokes.Add(new Engine.Inv { Owner = this, Method = methodName, Due = Time.time + time, Rate = -1 });
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.Invokes.Add(new Engine.Inv { Owner = this, Method = methodName, Due = Time.time + time, Rate = repeatRate });
         public void CancelInvoke() => Engine.Invokes.RemoveAll(i => i.Owner == this);
-        public void CancelInvoke(string methodName) => Engine.Invokes.RemoveAll(i => i.Owner == this && i.Method == methodName);
-        public bool IsInvoking(string methodName) => Engine.Invokes.Exists(i => i.Owner == this && i.Method == methodName);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public static class Debug

@@ -49,18 +49,15 @@ namespace UnityEngine
             }
             return t;
         }
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
         List<Transform> Siblings => _parent?._children;
         public int GetSiblingIndex() => Siblings?.IndexOf(this) ?? 0;
         public void SetSiblingIndex(int i) { var s = Siblings; if (s == null) return; s.Remove(this); s.Insert(Mathf.Clamp(i, 0, s.Count), this); }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var c in _children.ToArray()) c.SetParent(null); }
 
         public virtual Vector3 localPosition { get => _lp; set => _lp = value; }
         public Quaternion localRotation { get => _lr; set => _lr = value; }
         public Vector3 localScale { get => _ls; set => _ls = value; }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
         public Vector3 position
         {
             get => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
@@ -86,10 +83,7 @@ namespace UnityEngine
             return new Vector3(Div(q.x, _ls.x), Div(q.y, _ls.y), Div(q.z, _ls.z));
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
         public Matrix4x4 localToWorldMatrix => _parent == null ? Matrix4x4.TRS(localPosition, _lr, _ls) : _parent.localToWorldMatrix * Matrix4x4.TRS(localPosition, _lr, _ls);
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 worldUp) { var d = target - position; if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d, worldUp); }
@@ -110,13 +104,10 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
         Vector2 _amin = new(0.5f, 0.5f), _amax = new(0.5f, 0.5f), _pos, _size = new(100, 100), _pivot = new(0.5f, 0.5f);
         public Vector2 anchorMin { get => _amin; set => _amin = value; }
         public Vector2 anchorMax { get => _amax; set => _amax = value; }
         public Vector2 anchoredPosition { get => _pos; set => _pos = value; }
-        public Vector3 anchoredPosition3D { get => new(_pos.x, _pos.y, _lp.z); set { _pos = value; _lp.z = value.z; } }
         public Vector2 sizeDelta { get => _size; set => _size = value; }
         public Vector2 pivot { get => _pivot; set => _pivot = value; }
         public Vector2 offsetMin
@@ -145,25 +136,12 @@ namespace UnityEngine
             get { var p = AnchorRef + _pos; return new Vector3(p.x, p.y, _lp.z); }
             set { _pos = (Vector2)value - AnchorRef; _lp.z = value.z; }
         }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis; var s = _size; s[i] = size - ParentRect.size[i] * (_amax[i] - _amin[i]); _size = s;
-        }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int i = edge == Edge.Left || edge == Edge.Right ? 0 : 1; bool end = edge == Edge.Right || edge == Edge.Top;
-            var a = end ? 1f : 0f;
-            var amin = _amin; amin[i] = a; _amin = amin; var amax = _amax; amax[i] = a; _amax = amax;
-            var s = _size; s[i] = size; _size = s;
-            var p = _pos; p[i] = end ? -inset - size * (1 - _pivot[i]) : inset + size * _pivot[i]; _pos = p;
-        }
         public void GetLocalCorners(Vector3[] c)
         {
             var r = rect;
             c[0] = new Vector3(r.xMin, r.yMin); c[1] = new Vector3(r.xMin, r.yMax); c[2] = new Vector3(r.xMax, r.yMax); c[3] = new Vector3(r.xMax, r.yMin);
         }
         public void GetWorldCorners(Vector3[] c) { GetLocalCorners(c); for (int i = 0; i < 4; i++) c[i] = TransformPoint(c[i]); }
-        public void ForceUpdateRectTransforms() { }
         internal void CopyRect(RectTransform o) { _amin = o._amin; _amax = o._amax; _pos = o._pos; _size = o._size; _pivot = o._pivot; }
     }
 }
