@@ -79,7 +79,7 @@ public class Character : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual string GetHoverName() => m_name;
+    public virtual string GetHoverName() => Localization.instance.Localize(m_name);
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool localize = true) {}
 }
@@ -155,7 +155,7 @@ public class Humanoid : Character
         var drop = go != null ? go.GetComponent<ItemDrop>() : null;
         if (drop == null || m_dead) return false;
         var item = drop.m_itemData.Clone();
-        if (item.m_dropPrefab == null) item.m_dropPrefab = drop.m_dropPrefabOf;
+        item.m_dropPrefab = drop.m_dropPrefabOf;
         if (!m_inventory.AddItem(item)) return false;
         Destroy(go);
         return true;
@@ -366,7 +366,8 @@ public class Player : Humanoid
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
-    internal GameObject m_dropPrefabOf => m_itemData.m_dropPrefab != null ? m_itemData.m_dropPrefab : gameObject;
+    /// The prefab this drop is a copy of (by name, through ObjectDB).
+    internal GameObject m_dropPrefabOf => (ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null) ?? m_itemData.m_dropPrefab;
 
     /// Puts an item on the ground as a copy of its prefab.
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
@@ -381,7 +382,7 @@ public class ItemDrop : MonoBehaviour
     }
 
     public bool Interact(Humanoid character, bool repeat, bool alt) => !repeat && character != null && character.Pickup(gameObject);
-    public string GetHoverName() => m_itemData.m_shared.m_name;
+    public string GetHoverName() => Localization.instance.Localize(m_itemData.m_shared.m_name);
 
     public class ItemData
     {
@@ -843,7 +844,7 @@ public class FishingFloat : MonoBehaviour
     {
         if (fish == null || !(owner is Humanoid h)) return;
         var drop = fish.GetComponent<ItemDrop>();
-        if (drop != null) { var item = drop.m_itemData.Clone(); if (item.m_dropPrefab == null) item.m_dropPrefab = drop.m_dropPrefabOf; h.GetInventory().AddItem(item); }
+        if (drop != null) { var item = drop.m_itemData.Clone(); item.m_dropPrefab = drop.m_dropPrefabOf; h.GetInventory().AddItem(item); }
         Destroy(fish.gameObject);
     }
     /// The host's `fish ITEM`.

@@ -1,0 +1,171 @@
+// Stand-in for the game Valheim (the item, creature and player prefabs the jobs and the plug-in's defaults name,
+// made in code; and the setup of ObjectDB and the local player): written from the plug-in's calls, not from the game.
+using System.Collections.Generic;
+using UnityEngine;
+
+/// Stand-in only: the prefabs live under an inactive holder, so they never run; copies of them do.
+public static class CharacterPrefabs
+{
+    static GameObject s_holder;
+    static readonly List<GameObject> s_items = new List<GameObject>(), s_creatures = new List<GameObject>();
+    static GameObject s_player;
+
+    static GameObject Holder()
+    {
+        if (s_holder != null) return s_holder;
+        s_holder = new GameObject("_CharacterPrefabs");
+        s_holder.SetActive(false);
+        Object.DontDestroyOnLoad(s_holder);
+        return s_holder;
+    }
+    static GameObject New(string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(Holder().transform, false);
+        return go;
+    }
+    static Sprite Icon(string name)
+    {
+        var tex = new Texture2D(4, 4) { name = "icon_" + name };
+        var s = Sprite.Create(tex, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
+        s.name = "icon_" + name;
+        return s;
+    }
+
+    public static GameObject GetItem(string name) => Items().Find(g => g.name == name);
+
+    /// The item prefabs (ItemDrop + ZNetView); their names get a text in Localization.
+    public static List<GameObject> Items()
+    {
+        if (s_items.Count > 0) return s_items;
+        ItemDrop.ItemData.SharedData Item(string name, string text, ItemDrop.ItemData.ItemType type, int stack = 1, int value = 0)
+        {
+            var go = New(name);
+            go.AddComponent<ZNetView>();
+            var drop = go.AddComponent<ItemDrop>();
+            var key = "item_" + name.ToLowerInvariant();
+            Localization.instance.AddWord(key, text);
+            var sh = drop.m_itemData.m_shared;
+            sh.m_name = "$" + key; sh.m_description = text; sh.m_itemType = type; sh.m_maxStackSize = stack; sh.m_value = value;
+            sh.m_icons = new[] { Icon(name) };
+            s_items.Add(go);
+            return sh;
+        }
+        const ItemDrop.ItemData.ItemType M = ItemDrop.ItemData.ItemType.Material;
+        Item("Coins", "Coins", M, 999, 1).m_teleportable = true;
+        Item("Wood", "Wood", M, 50);
+        Item("Stone", "Stone", M, 50);
+        Item("Iron", "Iron", M, 30).m_teleportable = false;
+        Item("Amber", "Amber", M, 20, 5);
+        Item("Ruby", "Ruby", M, 20, 20);
+        var hammer = Item("Hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool);
+        hammer.m_useDurability = true; hammer.m_skillType = Skills.SkillType.Clubs;
+        hammer.m_buildPieces = GetItem("Hammer").AddComponent<PieceTable>();
+        var axe = Item("AxeFlint", "Flint axe", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        axe.m_useDurability = true; axe.m_skillType = Skills.SkillType.Axes; axe.m_damages.m_slash = 20f; axe.m_damages.m_chop = 25f; axe.m_toolTier = 1; axe.m_attackForce = 20f;
+        axe.m_attack.m_attackAnimation = "swing_axe"; axe.m_attack.m_attackChainLevels = 3; axe.m_attack.m_attackRange = 1.8f;
+        var unarmed = Item("PlayerUnarmed", "Unarmed", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        unarmed.m_skillType = Skills.SkillType.Unarmed; unarmed.m_damages.m_blunt = 5f; unarmed.m_attack.m_attackAnimation = "punch"; unarmed.m_attack.m_attackChainLevels = 2;
+        var arrow = Item("ArrowWood", "Wood arrow", ItemDrop.ItemData.ItemType.Ammo, 100);
+        arrow.m_damages.m_pierce = 22f;
+        Item("CapeLinen", "Linen cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
+        Item("CapeLox", "Lox cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
+        Item("HelmetMage", "Mage hood", ItemDrop.ItemData.ItemType.Helmet).m_useDurability = true;
+        Item("ArmorRagsChest", "Rag tunic", ItemDrop.ItemData.ItemType.Chest).m_useDurability = true;
+        Item("ArmorRagsLegs", "Rag pants", ItemDrop.ItemData.ItemType.Legs).m_useDurability = true;
+        Item("Hair1", "Hair 1", ItemDrop.ItemData.ItemType.Customization);
+        Item("Beard1", "Beard 1", ItemDrop.ItemData.ItemType.Customization);
+        var meat = Item("CookedMeat", "Cooked meat", ItemDrop.ItemData.ItemType.Consumable, 20);
+        meat.m_food = 30f; meat.m_foodStamina = 10f;
+        Item("Fish1", "Perch", ItemDrop.ItemData.ItemType.Fish);
+        GetItem("Fish1").AddComponent<Fish>().m_name = "$item_fish1";
+        foreach (var t in new[] { "Troll", "Wolf", "Boar", "Greyling", "DraugrElite", "Goblin", "Lox" })
+            Item("Trophy" + t, t + " trophy", ItemDrop.ItemData.ItemType.Trophy, 20, 10);
+        return s_items;
+    }
+
+    /// The creature prefabs: Character (Humanoid for the ones that carry gear), MonsterAI, a trophy drop;
+    /// Wolf, Boar and Lox can be tamed.
+    public static List<GameObject> Creatures()
+    {
+        if (s_creatures.Count > 0) return s_creatures;
+        Items();
+        void Creature(string name, string text, float health, Character.Faction faction, bool humanoid, bool tameable, string trophy)
+        {
+            var go = New(name);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<ZSyncTransform>();
+            var c = humanoid ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
+            var key = "enemy_" + name.ToLowerInvariant();
+            Localization.instance.AddWord(key, text);
+            c.m_name = "$" + key; c.m_health = health; c.m_faction = faction;
+            go.AddComponent<MonsterAI>();
+            if (tameable) go.AddComponent<Tameable>();
+            var drop = go.AddComponent<CharacterDrop>();
+            var t = GetItem("Trophy" + trophy);
+            if (t != null) drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = t, m_chance = 1f });
+            if (humanoid) { var h = (Humanoid)c; h.m_defaultItems = new[] { GetItem("AxeFlint") }; go.AddComponent<VisEquipment>(); }
+            s_creatures.Add(go);
+        }
+        Creature("Troll", "Troll", 600f, Character.Faction.ForestMonsters, false, false, "Troll");
+        Creature("Wolf", "Wolf", 80f, Character.Faction.ForestMonsters, false, true, "Wolf");
+        Creature("Boar", "Boar", 10f, Character.Faction.AnimalsVeg, false, true, "Boar");
+        Creature("Greyling", "Greyling", 20f, Character.Faction.ForestMonsters, false, false, "Greyling");
+        Creature("Draugr_Elite", "Draugr elite", 210f, Character.Faction.ForestMonsters, true, false, "DraugrElite");
+        Creature("Goblin", "Fuling", 70f, Character.Faction.ForestMonsters, true, false, "Goblin");
+        Creature("Lox", "Lox", 1000f, Character.Faction.AnimalsVeg, false, true, "Lox");
+        return s_creatures;
+    }
+
+    /// The Player prefab: ZNetView (its ZDO follows the transform), Player, VisEquipment, Skills.
+    public static GameObject PlayerPrefab()
+    {
+        if (s_player != null) return s_player;
+        s_player = New("Player");
+        s_player.AddComponent<ZNetView>();
+        s_player.AddComponent<ZSyncTransform>();
+        s_player.AddComponent<Player>();
+        s_player.AddComponent<VisEquipment>();
+        s_player.AddComponent<Skills>();
+        return s_player;
+    }
+
+    /// Every prefab of this file (for ZNetScene).
+    public static List<GameObject> All()
+    {
+        var all = new List<GameObject>(Items());
+        all.AddRange(Creatures());
+        all.Add(PlayerPrefab());
+        return all;
+    }
+
+    /// Makes ObjectDB with the items (and the extra ones given); its Awake (which the plug-in patches) runs with them in.
+    public static ObjectDB StartObjectDB(IEnumerable<GameObject> extraItems = null)
+    {
+        var go = new GameObject("ObjectDB");
+        go.SetActive(false);
+        var db = go.AddComponent<ObjectDB>();
+        db.m_items.AddRange(Items());
+        if (extraItems != null) db.m_items.AddRange(extraItems);
+        go.SetActive(true);
+        return db;
+    }
+
+    /// Spawns the local player at a spot: its id and name go on the character's ZDO and to ZNet.
+    public static Player SpawnLocalPlayer(string name, long playerID, Vector3 position)
+    {
+        var go = Object.Instantiate(PlayerPrefab(), position, Quaternion.identity);
+        go.name = "Player";
+        var p = go.GetComponent<Player>();
+        p.SetPlayerID(playerID, name);
+        Player.m_localPlayer = p;
+        var view = go.GetComponent<ZNetView>();
+        if (view != null && view.IsValid())
+        {
+            view.GetZDO().Set(ZDOVars.s_playerID, playerID);
+            view.GetZDO().Set(ZDOVars.s_playerName, name ?? "");
+            ZNet.instance?.SetCharacterID(view.GetZDO().m_uid);
+        }
+        return p;
+    }
+}
