@@ -96,7 +96,6 @@ public class ZInput
     public static Vector3 pointerPosition => UnityEngine.Input.mousePosition;
 }
 
-public class Localize : MonoBehaviour {}
 public class UITooltip : MonoBehaviour { public string m_text = ""; public string m_topic = ""; }
 public class UIGamePad : MonoBehaviour { public KeyCode m_keyCode; public GameObject m_hint; }
 public class ButtonSfx : MonoBehaviour { public GameObject m_sfxPrefab; }

@@ -5,7 +5,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public struct Vector2i { public int x, y; public Vector2i(int x, int y) { this.x = x; this.y = y; } }
 
 public class InventoryElement : MonoBehaviour { public Vector2i Position; public Image m_icon; public TMP_Text m_amount; }
 

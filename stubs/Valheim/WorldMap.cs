@@ -26,6 +26,7 @@ public class Minimap : MonoBehaviour
     RawImage m_mapImageSmall, m_mapImageLarge;
     RectTransform m_pinRootSmall, m_pinRootLarge, m_smallMarker, m_largeMarker;
     BitArray m_explored;
+    Rect m_smallView = new Rect(0f, 0f, 1f, 1f), m_largeView = new Rect(0f, 0f, 1f, 1f);   // the part of the map (0..1) each image shows
     readonly List<PinData> m_pins = new List<PinData>();
     readonly List<PinData> m_playerPins = new List<PinData>();
     readonly Dictionary<PinData, float> m_pingTimes = new Dictionary<PinData, float>();
@@ -66,8 +67,7 @@ public class Minimap : MonoBehaviour
             Vector3 pos = p.transform.position;
             Explore(pos, m_exploreRadius);
             WorldToMapPoint(pos, out float mx, out float my);
-            m_mapImageLarge.uvRect = new Rect(0f, 0f, 1f, 1f);
-            m_mapImageSmall.uvRect = new Rect(mx - m_smallZoom / 2f, my - m_smallZoom / 2f, m_smallZoom, m_smallZoom);
+            m_smallView = new Rect(mx - m_smallZoom / 2f, my - m_smallZoom / 2f, m_smallZoom, m_smallZoom);
             m_smallMarker.anchoredPosition = MapPointToLocalGuiPos(mx, my, m_mapImageSmall);
             m_largeMarker.anchoredPosition = MapPointToLocalGuiPos(mx, my, m_mapImageLarge);
             UpdatePlayerPins(p);
@@ -148,7 +148,7 @@ public class Minimap : MonoBehaviour
     /// <summary>The map point in the image's own pixels, counted from its lower-left corner.</summary>
     public Vector2 MapPointToLocalGuiPos(float mx, float my, RawImage img)
     {
-        Rect uv = img.uvRect;
+        Rect uv = img == m_mapImageSmall ? m_smallView : m_largeView;
         Vector2 size = img.rectTransform.sizeDelta;
         return new Vector2((mx - uv.xMin) / uv.width * size.x, (my - uv.yMin) / uv.height * size.y);
     }
@@ -156,7 +156,7 @@ public class Minimap : MonoBehaviour
     public Vector3 ScreenToWorldPoint(Vector3 mousePos)
     {
         Vector2 size = m_mapImageLarge.rectTransform.sizeDelta;
-        Rect uv = m_mapImageLarge.uvRect;
+        Rect uv = m_largeView;
         float lx = mousePos.x - (Screen.width - size.x) / 2f, ly = mousePos.y - (Screen.height - size.y) / 2f;
         return MapPointToWorld(uv.xMin + lx / size.x * uv.width, uv.yMin + ly / size.y * uv.height);
     }
