@@ -23,7 +23,6 @@ public class ZPackage
     public void Write(long v) => m_writer.Write(v); public void Write(ulong v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v); public void Write(double v) => m_writer.Write(v);
     public void Write(bool v) => m_writer.Write(v); public void Write(byte v) => m_writer.Write(v);
-    public void Write(short v) => m_writer.Write(v); public void Write(char v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v ?? "");
     public void Write(byte[] v) { v ??= Array.Empty<byte>(); m_writer.Write(v.Length); m_writer.Write(v); }
     public void Write(ZPackage v) => Write(v.GetArray());
@@ -35,7 +34,6 @@ public class ZPackage
     public long ReadLong() => m_reader.ReadInt64(); public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle(); public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean(); public byte ReadByte() => m_reader.ReadByte();
-    public short ReadShort() => m_reader.ReadInt16(); public char ReadChar() => m_reader.ReadChar();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
@@ -112,7 +110,7 @@ public static class ZDOVars
         s_beardItem = H("BeardItem"), s_hairItem = H("HairItem"), s_helmetItem = H("HelmetItem"), s_chestItem = H("ChestItem"),
         s_legItem = H("LegItem"), s_shoulderItem = H("ShoulderItem"), s_shoulderItemVariant = H("ShoulderItemVariant"),
         s_utilityItem = H("UtilityItem"), s_trinketItem = H("TrinketItem"), s_rightItem = H("RightItem"),
-        s_leftItem = H("LeftItem"), s_leftItemVariant = H("LeftItemVariant"), s_health = H("health"), s_level = H("level");
+        s_leftItem = H("LeftItem"), s_leftItemVariant = H("LeftItemVariant");
 }
 
 /// <summary>One networked object's data: owner, prefab, position, rotation and typed values by key hash.</summary>
@@ -251,17 +249,22 @@ public class ZDOMan
         var incoming = new ZDO(id, Vector3.zero); incoming.Deserialize(p);
         if (!m_objectsByID.TryGetValue(id, out var zdo)) { m_objectsByID[id] = incoming; return incoming; }
         if (zdo.IsOwner() && incoming.GetOwner() == zdo.GetOwner()) return zdo;   // our own changes stay ours
+        uint old = zdo.DataRevision;
         var pkg = new ZPackage(); incoming.Serialize(pkg); pkg.SetPos(0); pkg.ReadZDOID(); zdo.Deserialize(pkg);
+        zdo.DataRevision = Math.Max(old + 1, zdo.DataRevision);   // newer than anything sent before, so it goes on to the others
         return zdo;
     }
-    internal void ReceiveDestroyed(ZDOID id) { if (m_objectsByID.TryGetValue(id, out var z)) { m_objectsByID.Remove(id); z.m_valid = false; } }
+    internal void ReceiveDestroyed(ZDOID id) { if (m_objectsByID.TryGetValue(id, out var z)) { m_objectsByID.Remove(id); z.m_valid = false; m_destroyed.Add(id); } }
 
     /// <summary>Sends every ZDO whose revision grew since the last send to that peer, and the destroyed ones.</summary>
+    /// <param name="everything">false: leaves out what the peer owns (its own changes); a client sends only what it owns.</param>
     internal void SendTo(ZNetPeer peer, bool everything, IEnumerable<ZDOID> destroyed)
     {
+        bool server = ZNet.instance == null || ZNet.instance.IsServer();
         foreach (var id in destroyed) { var m = new ZPackage(); m.Write("zdodel"); m.Write(id); peer.m_socket.Send(m); peer.m_zdoSent.Remove(id); }
         foreach (var z in m_objectsByID.Values)
         {
+            if (!server && !z.IsOwner()) continue;
             if (!everything && z.GetOwner() == peer.m_uid) continue;   // the peer made these changes itself
             if (peer.m_zdoSent.TryGetValue(z.m_uid, out var rev) && rev == z.DataRevision) continue;
             peer.m_zdoSent[z.m_uid] = z.DataRevision;
@@ -323,6 +326,16 @@ public class ZNetPeer
     internal readonly Dictionary<ZDOID, uint> m_zdoSent = new();
     public ZNetPeer(ISocket socket, bool server) { m_socket = socket; m_server = server; }
     public bool IsReady() => m_uid != 0L && m_socket != null && m_socket.IsConnected();
+    /// <summary>Stand-in (in-process peer): the remote player sends a routed RPC; the server routes it on its next frame.</summary>
+    public void RemoteInvoke(long target, string method, params object[] args) => m_remote.Send(ZRoutedRpc.Message(m_uid, target, method, args));
+    /// <summary>Stand-in (in-process peer): the routed RPCs that reached the remote player since the last call (ZDO and time messages are skipped).</summary>
+    public List<ZRoutedRpc.RoutedRPCData> RemoteReceived()
+    {
+        var list = new List<ZRoutedRpc.RoutedRPCData>();
+        for (ZPackage m; (m = m_remote.Recv()) != null;)
+            if (m.ReadString() == "rpc") { var d = new ZRoutedRpc.RoutedRPCData(); d.Deserialize(m); list.Add(d); }
+        return list;
+    }
 }
 
 /// <summary>
