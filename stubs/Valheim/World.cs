@@ -486,3 +486,54 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
+
+// ------------------------------------------------------------------ prefabs
+/// <summary>Stand-in only: the piece prefabs the jobs and the plug-in's defaults name, made in code under an inactive holder
+/// (hand them to ZNet.StartServer and to the hammer's PieceTable). `item` finds an item prefab by name for the build costs.</summary>
+public static class WorldPrefabs
+{
+    static GameObject s_holder;
+    static readonly List<GameObject> s_pieces = new List<GameObject>();
+    public static List<GameObject> Pieces(System.Func<string, GameObject> item)
+    {
+        if (s_holder != null) return s_pieces;
+        s_holder = new GameObject("_WorldPrefabs");
+        s_holder.SetActive(false);
+        Object.DontDestroyOnLoad(s_holder);
+        Piece Make(string name, string title, params (string item, int amount)[] cost)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(s_holder.transform, false);
+            go.AddComponent<ZNetView>();
+            var p = go.AddComponent<Piece>();
+            p.m_name = title;
+            p.m_icon = GameUi.Sprite("icon_" + name, Color.white);
+            var reqs = new List<Piece.Requirement>();
+            foreach (var c in cost) { var drop = item?.Invoke(c.item)?.GetComponent<ItemDrop>(); if (drop != null) reqs.Add(new Piece.Requirement { m_resItem = drop, m_amount = c.amount }); }
+            p.m_resources = reqs.ToArray();
+            go.AddComponent<WearNTear>();
+            s_pieces.Add(go);
+            return p;
+        }
+        var ward = Make("guard_stone", "$piece_guardstone", ("Wood", 5), ("Stone", 5));
+        var area = ward.gameObject.AddComponent<PrivateArea>();
+        var marker = new GameObject("AreaMarker");
+        marker.transform.SetParent(ward.transform, false);
+        area.m_areaMarker = marker.AddComponent<CircleProjector>();
+        area.m_areaMarker.m_radius = area.m_radius;
+        var segment = new GameObject("AreaMarkerSegment");
+        segment.transform.SetParent(s_holder.transform, false);
+        area.m_areaMarker.m_prefab = segment;
+        Make("piece_banner01", "$piece_banner01", ("Wood", 2)).m_comfortGroup = Piece.ComfortGroup.Banner;
+        Make("wood_pole", "$piece_woodpole", ("Wood", 1));
+        Make("iron_grate", "$piece_irongrate", ("Wood", 2));
+        Make("piece_workbench", "$piece_workbench", ("Wood", 10)).gameObject.AddComponent<CraftingStation>();
+        var fire = Make("fire_pit", "$piece_firepit", ("Stone", 5), ("Wood", 2));
+        fire.m_comfortGroup = Piece.ComfortGroup.Fire;
+        fire.gameObject.AddComponent<Fireplace>().m_fuelItem = item?.Invoke("Wood")?.GetComponent<ItemDrop>();
+        Make("piece_chest_wood", "$piece_chestwood", ("Wood", 10)).gameObject.AddComponent<Container>();
+        Make("piece_chair", "$piece_chair", ("Wood", 2)).gameObject.AddComponent<Chair>();
+        Make("bed", "$piece_bed", ("Wood", 8)).gameObject.AddComponent<Bed>();
+        return s_pieces;
+    }
+}

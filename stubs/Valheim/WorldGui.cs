@@ -16,7 +16,7 @@ public static class GameGui
         Root = new GameObject("GUI", typeof(RectTransform));
         Root.AddComponent<Canvas>();
         Object.DontDestroyOnLoad(Root);
-        if (GameCamera.instance == null) { var cam = new GameObject("Main Camera"); cam.AddComponent<Camera>(); cam.AddComponent<GameCamera>(); }
+        if (GameCamera.instance == null) { var cam = new GameObject("Main Camera"); cam.AddComponent<Camera>(); cam.AddComponent<GameCamera>(); cam.AddComponent<ShieldDomeImageEffect>(); }
         Add<Hud>("Hud"); Add<MessageHud>("MessageHud"); Add<EnemyHud>("EnemyHud"); Add<Minimap>("Minimap"); Add<Chat>("Chat"); Add<Console>("Console");
         Add<InventoryGui>("Inventory_screen"); Add<StoreGui>("Store_Screen"); Add<TextInput>("TextInput"); Add<Menu>("Menu");
     }
