@@ -245,7 +245,7 @@ namespace ValheimNPCs.UI
                     && (!t.placed || ii != Mathf.RoundToInt(t.x) || jj != Mathf.RoundToInt(t.z)))
                 { x = ii; z = jj; y = V.GroundY(ii, jj); }
                 SendSet(t, _eName, _eOwner, r, x, y, z);
-            }, 160f));
+            }, 160f), true);
         }
 
         /// <summary>

@@ -430,7 +430,7 @@ namespace ValheimNPCs.UI
             V.Mark(V.Button(save, Translations.Get("btn_save_tag"), delegate {
                 // The tag is trimmed before sending, matching what the preview shows.
                 Client.Send("admin_set_tag", w => { w.Write(id); w.Write(_tag.Trim()); w.Write(_color); });
-            }, 200, 42));
+            }, 200, 42), true);
             V.Button(save, Translations.Get("btn_clear_tag"), delegate {
                 _tag = "";
                 // Clearing sends an empty tag and an empty colour. The local colour buffer is

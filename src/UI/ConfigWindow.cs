@@ -215,7 +215,7 @@ namespace ValheimNPCs.UI
 
             var footer = V.Row(_body, 8, 44);
             // The title is refreshed because the name may have changed.
-            V.Mark(V.Button(footer, Translations.Get("btn_save"), delegate { NpcEditor.SaveInfo(false); _title.text = Translations.F("config_title", NpcEditor.Name); }, 180, 44));
+            V.Mark(V.Button(footer, Translations.Get("btn_save"), delegate { NpcEditor.SaveInfo(false); _title.text = Translations.F("config_title", NpcEditor.Name); }, 180, 44), true);
             V.Button(footer, Translations.Get("btn_save_template"), SaveTemplate, 230, 44);
             V.Flex(footer);
             V.Size(V.Label(footer, "ID: " + NpcEditor.Target.Uid, 14, V.Muted), 110);

@@ -2019,7 +2019,7 @@ internal class NpcWindow : MonoBehaviour
             // picked. With no pick, the cell matching the worn state shows selected.
             bool original = _tmLook == "" || (_tmLook == null && own == null);
             Button orig = V.ItemCell(grid, item.GetIcon(), Translations.Get("tm_original"), original,
-                () => { _tmLook = ""; Looks.Preview(item, item.m_dropPrefab.name, null); _dirty = true; });
+                () => { _tmLook = ""; Looks.Preview(item, item.m_dropPrefab.name, null); _dirty = true; }, null);
             cells.Add((orig.gameObject, Translations.Get("tm_original").ToLowerInvariant()));
 
             // Only a piece that can be hidden.
@@ -2028,7 +2028,7 @@ internal class NpcWindow : MonoBehaviour
                 // "@none" is the value for a hidden piece.
                 Button hid = V.ItemCell(grid, item.GetIcon(), Translations.Get("tm_hidden"),
                     _tmLook == "@none" || (_tmLook == null && own == "@none"),
-                    () => { _tmLook = "@none"; Looks.Preview(item, "@none", null); _dirty = true; });
+                    () => { _tmLook = "@none"; Looks.Preview(item, "@none", null); _dirty = true; }, null);
                 Image g = hid.transform.Find("Icon")?.GetComponent<Image>();
                 if (g != null) g.color = new Color(1, 1, 1, 0.22f);
                 cells.Add((hid.gameObject, Translations.Get("tm_hidden").ToLowerInvariant()));
