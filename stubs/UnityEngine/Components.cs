@@ -156,6 +156,7 @@ namespace UnityEngine
         public int direction { get; set; } = 1;
         internal override Bounds LocalBounds { get { var s = Vector3.one * radius * 2; s[direction] = Mathf.Max(height, radius * 2); return new Bounds(center, s); } }
     }
+    public class Joint : Component { }
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }

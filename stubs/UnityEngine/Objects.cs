@@ -52,7 +52,7 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => LiveOf<T>(false).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => Sorted(LiveOf<T>(false), sort);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object => Sorted(LiveOf<T>(inactive == FindObjectsInactive.Include), sort);
-        public static T FindAnyObjectByType<T>() where T : Object => LiveOf<T>(false).FirstOrDefault();
+        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive = FindObjectsInactive.Exclude) where T : Object => LiveOf<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => LiveOf<T>(false).OrderBy(o => o._id).FirstOrDefault();
         static T[] Sorted<T>(IEnumerable<T> e, FindObjectsSortMode s) where T : Object => s == FindObjectsSortMode.InstanceID ? e.OrderBy(o => o._id).ToArray() : e.ToArray();
     }
@@ -90,7 +90,7 @@ namespace UnityEngine
             if (type == typeof(Transform)) return transform;
             if (type == typeof(RectTransform)) return Engine.MakeRect(this);
             foreach (var req in type.GetCustomAttributes<RequireComponent>(true))
-                foreach (var rt in req.Types) if (rt != null && GetComponent(rt) == null) AddComponent(rt);
+                foreach (var rt in new[] { req.m_Type0, req.m_Type1, req.m_Type2 }) if (rt != null && GetComponent(rt) == null) AddComponent(rt);
             var c = Engine.Create(type, this);
             Engine.Attach(this, c);
             Engine.Sync(c, true);
@@ -139,9 +139,9 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class RequireComponent : Attribute
     {
-        public Type[] Types;
-        public RequireComponent(Type t) { Types = new[] { t }; }
-        public RequireComponent(Type t, Type t2) { Types = new[] { t, t2 }; }
+        public Type m_Type0, m_Type1, m_Type2;
+        public RequireComponent(Type t) { m_Type0 = t; }
+        public RequireComponent(Type t, Type t2) { m_Type0 = t; m_Type1 = t2; }
     }
     [AttributeUsage(AttributeTargets.Class)] public class DisallowMultipleComponent : Attribute { }
 

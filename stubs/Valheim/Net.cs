@@ -144,6 +144,7 @@ public class ZDO
 
     static void Put<T>(Dictionary<int, T> d, int key, T v, ZDO z) { if (d.TryGetValue(key, out var old) && EqualityComparer<T>.Default.Equals(old, v)) return; d[key] = v; z.Changed(); }
     public void Set(string name, int v) => Set(K(name), v); public void Set(int hash, int v) => Put(m_ints, hash, v, this);
+    public void Set(int hash, int v, bool okForNotOwner) => Set(hash, v);
     public void Set(string name, float v) => Set(K(name), v); public void Set(int hash, float v) => Put(m_floats, hash, v, this);
     public void Set(string name, long v) => Set(K(name), v); public void Set(int hash, long v) => Put(m_longs, hash, v, this);
     public void Set(string name, string v) => Set(K(name), v); public void Set(int hash, string v) => Put(m_strings, hash, v ?? "", this);
