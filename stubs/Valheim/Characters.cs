@@ -5,7 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public class Character : MonoBehaviour, Hoverable
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Boss, Dverger, PlayerSpawned, TrainingDummy }
     static readonly List<Character> s_characters = new List<Character>();
@@ -80,6 +80,7 @@ public class Character : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
+    public virtual string GetHoverText() => GetHoverName();
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool localize = true) {}
 }
@@ -363,7 +364,7 @@ public class Player : Humanoid
     }
 }
 
-public class ItemDrop : MonoBehaviour
+public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
     /// The prefab this drop is a copy of (by name, through ObjectDB).
@@ -381,7 +382,9 @@ public class ItemDrop : MonoBehaviour
         return drop;
     }
 
-    public bool Interact(Humanoid character, bool repeat, bool alt) => !repeat && character != null && character.Pickup(gameObject);
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid character, bool repeat, bool alt) => !repeat && character != null && character.Pickup(gameObject);
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool UseItem(Humanoid user, ItemData item) => false;
+    public string GetHoverText() => GetHoverName() + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "") + "\n[E] $inventory_pickup";
     public string GetHoverName() => Localization.instance.Localize(m_itemData.m_shared.m_name);
 
     public class ItemData
@@ -808,7 +811,7 @@ public class EffectList
     }
 }
 
-public class Tameable : MonoBehaviour
+public class Tameable : MonoBehaviour, Hoverable, Interactable
 {
     public float m_tamingTime = 1800f;
     Character m_character;
@@ -823,7 +826,10 @@ public class Tameable : MonoBehaviour
     }
     /// The host's `tame NAME` (the game tames by feeding over time).
     public void TameNow() => Tame();
-    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && IsTamed();
+    /// Petting a tamed creature.
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid user, bool hold, bool alt) => !hold && IsTamed();
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public string GetHoverText() => GetHoverName() + (IsTamed() ? " ($hud_tame)" : "");
     public string GetHoverName() => m_character != null ? m_character.GetHoverName() : "";
 }
 
@@ -901,7 +907,7 @@ public class SpawnArea : MonoBehaviour
     public List<SpawnData> m_prefabs = new List<SpawnData>();
 }
 
-public class TombStone : MonoBehaviour
+public class TombStone : MonoBehaviour, Hoverable, Interactable
 {
     public string m_text = "";
     public long m_ownerID;
@@ -912,6 +918,8 @@ public class TombStone : MonoBehaviour
         foreach (var it in from.GetAllItems()) m_inventory.AddItem(it.Clone());
     }
     public string GetHoverName() => m_text;
+    public string GetHoverText() => m_text + "\n[E] $piece_tombstone_open";
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     /// Taking the items back into the player's inventory.
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
