@@ -156,10 +156,9 @@ namespace UnityEngine
         public int direction { get; set; } = 1;
         internal override Bounds LocalBounds { get { var s = Vector3.one * radius * 2; s[direction] = Mathf.Max(height, radius * 2); return new Bounds(center, s); } }
     }
+    public class Joint : Component { }
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public Vector3 velocity { get; set; }
     }
 
@@ -258,7 +257,6 @@ namespace UnityEngine
     {
         /// <summary>Stand-in: the host sets it (true on a dedicated server) before the plug-in loads.</summary>
         public static bool isBatchMode { get; set; }
-        public static bool isPlaying => true;
     }
     public static class SystemInfo
     {
@@ -270,11 +268,9 @@ namespace UnityEngine
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
     }
-    public enum CursorLockMode { None, Locked, Confined }
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
     public static class RenderSettings
     {
