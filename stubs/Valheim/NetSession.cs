@@ -112,6 +112,7 @@ public class ZNet : MonoBehaviour
     /// <summary>Stand-in: leaves the world the game's way (the session objects are destroyed; ZNet.OnDestroy saves).</summary>
     public static void StopServer()
     {
+        instance?.StopListening();   // the port is free at once, not at the end of the frame
         if (s_main != null) UnityEngine.Object.Destroy(s_main);
         if (s_scene != null) UnityEngine.Object.Destroy(s_scene);
         s_main = s_scene = null;
@@ -211,11 +212,11 @@ public class ZNet : MonoBehaviour
         if (s_server && ZDOMan.instance != null) ZDOMan.instance.Save(GetWorldFile());
         foreach (var p in m_peers) p.m_socket?.Close();
         m_peers.Clear();
-        foreach (var s in m_pending) s.Close();
-        m_pending.Clear(); m_listener?.Close(); m_listener = null;
+        StopListening();
         if (instance == this) { instance = null; ZRoutedRpc.instance = null; ZDOMan.instance = null; }
     }
 
+    void StopListening() { foreach (var s in m_pending) s.Close(); m_pending.Clear(); m_listener?.Close(); m_listener = null; }
     /// <summary>Stand-in: an in-process peer joins this server. Its remote end (peer.m_remote) is what a test or a second player reads and writes.</summary>
     public ZNetPeer AddPeer(string playerName)
     {

@@ -38,7 +38,7 @@ public class ZSocketTcp : ISocket
     public static Socket Listen(int port)
     {
         var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        try { s.Bind(new IPEndPoint(IPAddress.Loopback, port)); s.Listen(16); s.Blocking = false; } catch { s.Close(); throw; }
+        try { s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); s.Bind(new IPEndPoint(IPAddress.Loopback, port)); s.Listen(16); s.Blocking = false; } catch { s.Close(); throw; }
         return s;
     }
     /// <summary>The next waiting connection, or null.</summary>
