@@ -274,8 +274,13 @@ public class Player : Humanoid
     {
         if (m_placementGhost != null) { Destroy(m_placementGhost); m_placementGhost = null; }
         if (m_selectedPiece == null) return;
-        m_placementGhost = Instantiate(m_selectedPiece.gameObject, transform.position + transform.forward * 2f, transform.rotation);
+        // The ghost only shows the piece: no ZDO of its own, and nothing but the piece and its looks runs.
+        ZNetView.m_forceDisableInit = true;
+        try { m_placementGhost = Instantiate(m_selectedPiece.gameObject, transform.position + transform.forward * 2f, transform.rotation); }
+        finally { ZNetView.m_forceDisableInit = false; }
         m_placementGhost.name = m_selectedPiece.gameObject.name;
+        foreach (var mb in m_placementGhost.GetComponentsInChildren<MonoBehaviour>(true))
+            if (!(mb is Piece) && !(mb is VisEquipment)) DestroyImmediate(mb);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

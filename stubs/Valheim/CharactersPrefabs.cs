@@ -81,6 +81,8 @@ public static class CharacterPrefabs
         GetItem("Fish1").AddComponent<Fish>().m_name = "$item_fish1";
         foreach (var t in new[] { "Troll", "Wolf", "Boar", "Greyling", "DraugrElite", "Goblin", "Lox" })
             Item("Trophy" + t, t + " trophy", ItemDrop.ItemData.ItemType.Trophy, 20, 10);
+        // The hammer builds the world's pieces (their costs are these items).
+        hammer.m_buildPieces.m_pieces.AddRange(WorldPrefabs.Pieces(GetItem));
         return s_items;
     }
 
@@ -130,10 +132,11 @@ public static class CharacterPrefabs
         return s_player;
     }
 
-    /// Every prefab of this file (for ZNetScene).
+    /// Every prefab of this file and the world's pieces (for ZNetScene).
     public static List<GameObject> All()
     {
         var all = new List<GameObject>(Items());
+        all.AddRange(WorldPrefabs.Pieces(GetItem));
         all.AddRange(Creatures());
         all.Add(PlayerPrefab());
         return all;
