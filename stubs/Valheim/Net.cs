@@ -1,7 +1,7 @@
 // Stand-in for the game Valheim (network: packages, ZDOs, peers, routed RPCs): written from the plug-in's calls, not from the game.
 // Transport: every peer has an ISocket that carries whole ZPackages (one message each, first a string kind:
-// "rpc" = a routed RPC, "zdo" = a ZDO's data, "zdodel" = a destroyed ZDO). In-process peers use LocalSocket;
-// a TCP socket can implement ISocket the same way.
+// "rpc" = a routed RPC, "zdo" = a ZDO's data, "zdodel" = a destroyed ZDO; ZNet adds "hello"/"welcome"/"refused",
+// "character", "time", "players"). In-process peers use LocalSocket; other processes ZSocketTcp (NetTcp.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -144,6 +144,7 @@ public class ZDO
 
     static void Put<T>(Dictionary<int, T> d, int key, T v, ZDO z) { if (d.TryGetValue(key, out var old) && EqualityComparer<T>.Default.Equals(old, v)) return; d[key] = v; z.Changed(); }
     public void Set(string name, int v) => Set(K(name), v); public void Set(int hash, int v) => Put(m_ints, hash, v, this);
+    public void Set(int hash, int v, bool okForNotOwner) => Set(hash, v);
     public void Set(string name, float v) => Set(K(name), v); public void Set(int hash, float v) => Put(m_floats, hash, v, this);
     public void Set(string name, long v) => Set(K(name), v); public void Set(int hash, long v) => Put(m_longs, hash, v, this);
     public void Set(string name, string v) => Set(K(name), v); public void Set(int hash, string v) => Put(m_strings, hash, v ?? "", this);
@@ -207,6 +208,8 @@ public class ZDOMan
     internal readonly List<ZDOID> m_destroyed = new();
 
     public ZDOMan(long sessionID) { instance = this; s_sessionID = sessionID; }
+    /// <summary>Stand-in: the next running number (a client gets it from its server, past what it made there before).</summary>
+    internal void SetNextUid(uint next) { if (next > m_nextUid) m_nextUid = next; }
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         var id = new ZDOID(s_sessionID, m_nextUid++);
