@@ -1,0 +1,235 @@
+// Stand-in for the game Valheim (the host's part: starting a world the way the game does, and the
+// player's verbs that the start reads as typed lines). Written from the plug-in's calls, not from the game.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+using UnityEngine.UI;
+
+public static class GameHost
+{
+    public class Options
+    {
+        public bool Dedicated, Mods; public string Connect, Name = "Host", World = "Dedicated", Data = ".";
+        public int Port = 2456;
+    }
+    public static bool Running { get; private set; }
+    public static Options Current;
+    static string s_screen = "";
+    static readonly Dictionary<string, float> s_seconds = new Dictionary<string, float>();
+
+    /// The game's prefabs: items, creatures, the player and the pieces (the hammer's PieceTable holds the pieces).
+    static List<GameObject> Prefabs()
+    {
+        var all = CharacterPrefabs.All();
+        all.AddRange(WorldPrefabs.Pieces(CharacterPrefabs.GetItem));
+        return all;
+    }
+
+    /// Starts a world as the game does: ObjectDB and ZNetScene wake (the plug-in follows both), the session
+    /// starts (listen server with a local player, dedicated server, or a client of another process), the
+    /// windows are built where there is a screen, Game.Start runs, and the local player spawns.
+    public static void Start(Options o)
+    {
+        Current = o;
+        Directory.CreateDirectory(o.Data);
+        var save = Path.Combine(o.Data, "save");
+        Directory.CreateDirectory(save);
+        if (!Application.isBatchMode) GameGui.Start();
+        CharacterPrefabs.StartObjectDB(WorldPrefabs.Pieces(CharacterPrefabs.GetItem).Where(p => p.GetComponent<ItemDrop>() != null));
+        if (o.Connect != null)
+        {
+            var hp = o.Connect.Split(':');
+            ZNet.Connect(hp[0], hp.Length > 1 ? int.Parse(hp[1], CultureInfo.InvariantCulture) : o.Port, o.Name, save, Prefabs());
+        }
+        else ZNet.StartServer(o.World, save, o.Dedicated, o.Name, Prefabs(), o.Port);
+        Engine.Frame();
+        if (!o.Dedicated)
+        {
+            float h = 32f;
+            ZoneSystem.instance?.GetGroundHeight(Vector3.zero, out h);
+            CharacterPrefabs.SpawnLocalPlayer(o.Name, ZNet.UidOf(o.Name), new Vector3(0f, h, 0f));
+        }
+        Running = true;
+        Run(1f);
+    }
+
+    /// Leaves the world the game's way: the session objects are destroyed (ZNet.OnDestroy saves).
+    public static void Stop()
+    {
+        if (!Running) return;
+        Running = false;
+        Game.instance?.SavePlayerProfile(false, true);
+        if (Player.m_localPlayer != null) UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+        GameGui.Stop();
+        ZNet.StopServer();
+        Engine.Frame();
+    }
+
+    public static void Run(float seconds) => Engine.Run(seconds);
+
+    /// What changed on the screen since the last call: the lines of the screen that are new.
+    public static string Changes()
+    {
+        var now = ScreenText.Render();
+        var before = new HashSet<string>(s_screen.Split('\n'));
+        s_screen = now;
+        var sb = new StringBuilder();
+        foreach (var l in now.Split('\n')) if (l.Trim().Length > 0 && !before.Contains(l)) sb.Append(l).Append('\n');
+        return sb.ToString();
+    }
+
+    /// One typed line (README: the start's commands); returns what changed on the screen, or the answer.
+    public static string Do(string line)
+    {
+        line = (line ?? "").Trim();
+        if (line.Length == 0) { Run(0.2f); return Changes(); }
+        string verb = line.Split(' ')[0].ToLowerInvariant(), rest = line.Substring(verb.Length).Trim();
+        string answer = null;
+        var me = Player.m_localPlayer;
+        switch (verb)
+        {
+            case "quit": Stop(); return "world left\n";
+            case "show": Run(0.1f); Changes(); return ScreenText.Render();
+            case "wait": Run(Parse(rest, 1f)); break;
+            case "key": Key(rest); break;
+            case "click": answer = ScreenText.Click(rest) ? null : "no button: " + rest; Run(0.2f); break;
+            case "type":
+                {
+                    var sp = rest.Split(new[] { ' ' }, 2);
+                    answer = ScreenText.Type((int)Parse(sp[0], 0), sp.Length > 1 ? sp[1] : "") ? null : "no field " + sp[0];
+                    Run(0.2f); break;
+                }
+            case "inv":
+                if (me == null) return "no player\n";
+                return string.Join("", me.GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab?.name ?? i.m_shared.m_name} x{i.m_stack}" + (i.m_quality > 1 ? $" q{i.m_quality}" : "") + (i.m_equipped ? " (equipped)" : "") + "\n"));
+            case "spawn": answer = Spawn(rest); Run(0.2f); break;
+            case "goto":
+                {
+                    if (me == null) return "no player\n";
+                    var sp = rest.Split(' ');
+                    var p = new Vector3(Parse(sp[0], 0f), 0f, Parse(sp.Length > 1 ? sp[1] : "0", 0f));
+                    float h = p.y; ZoneSystem.instance?.GetGroundHeight(p, out h); p.y = h;
+                    me.transform.position = p;
+                    Run(0.5f); break;
+                }
+            case "use":
+                {
+                    bool alt = rest.EndsWith(" alt"), shift = rest.EndsWith(" shift");
+                    var name = alt || shift ? rest.Substring(0, rest.LastIndexOf(' ')) : rest;
+                    answer = Use(name, alt, shift); break;
+                }
+            case "hit": answer = Hit(rest); break;
+            case "equip":
+                {
+                    var item = me?.GetInventory().GetAllItems().FirstOrDefault(i => Is(i, rest));
+                    answer = item == null ? "no item: " + rest : me.EquipItem(item) ? null : "not equipped";
+                    Run(0.2f); break;
+                }
+            default:
+                if (Chat.instance == null) return "no chat here\n";
+                Chat.instance.TypeLine(line);
+                Run(0.2f); break;
+        }
+        return (answer != null ? answer + "\n" : "") + Changes();
+    }
+
+    static float Parse(string s, float d) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : d;
+    static bool Is(ItemDrop.ItemData i, string name) =>
+        string.Equals(i.m_dropPrefab != null ? i.m_dropPrefab.name : "", name, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(Localization.instance.Localize(i.m_shared.m_name), name, StringComparison.OrdinalIgnoreCase);
+
+    /// `key F8`, `key LeftAlt+E`: the modifiers are held while the last key is pressed for one frame.
+    static void Key(string keys)
+    {
+        var names = keys.Split('+').Select(k => k.Trim()).ToList();
+        var codes = names.Select(n => Enum.TryParse(n, true, out KeyCode k) ? k : KeyCode.None).ToList();
+        for (int i = 0; i < codes.Count - 1; i++) Input.Hold(codes[i]);
+        Input.Press(codes[codes.Count - 1]);
+        Engine.Frame();
+        for (int i = 0; i < codes.Count - 1; i++) Input.Release(codes[i]);
+        Run(0.2f);
+    }
+
+    /// The game's `spawn` dev command: an item goes into the inventory, a creature appears beside the player.
+    static string Spawn(string args)
+    {
+        var sp = args.Split(' ');
+        var prefab = ZNetScene.instance?.GetPrefab(sp[0]);
+        if (prefab == null) return "no prefab: " + sp[0];
+        int n = sp.Length > 1 ? (int)Parse(sp[1], 1) : 1, level = sp.Length > 2 ? (int)Parse(sp[2], 1) : 1;
+        var me = Player.m_localPlayer;
+        if (prefab.GetComponent<ItemDrop>() != null)
+        {
+            if (me == null) return "no player";
+            var d = prefab.GetComponent<ItemDrop>().m_itemData;
+            return me.GetInventory().AddItem(prefab.name, n, Math.Max(1, level), 0, 0L, "") != null ? null : "inventory full";
+        }
+        var at = me != null ? me.transform.position + me.transform.forward * 3f : Vector3.zero;
+        for (int i = 0; i < n; i++)
+        {
+            var go = UnityEngine.Object.Instantiate(prefab, at + Vector3.right * i, Quaternion.identity);
+            go.GetComponent<Character>()?.SetLevel(level);
+        }
+        return null;
+    }
+
+    /// The nearest live object whose hover name holds the name.
+    static GameObject Find(string name, out Hoverable hover)
+    {
+        hover = null;
+        var me = Player.m_localPlayer;
+        var from = me != null ? me.transform.position : Vector3.zero;
+        GameObject best = null; float bestD = float.MaxValue;
+        foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+        {
+            if (!(mb is Hoverable h) || mb == me || !mb.gameObject.activeInHierarchy) continue;
+            string hn;
+            try { hn = ScreenText.StripTags(Localization.instance.Localize(h.GetHoverName() ?? "")); } catch { continue; }
+            if (hn.IndexOf(name, StringComparison.OrdinalIgnoreCase) < 0 && mb.gameObject.name.IndexOf(name, StringComparison.OrdinalIgnoreCase) < 0) continue;
+            float d = Vector3.Distance(from, mb.transform.position);
+            if (d < bestD) { bestD = d; best = mb.gameObject; hover = h; }
+        }
+        return best;
+    }
+
+    /// Looks at the object and presses E (the game's interact): Alt held for `alt`, AltPlace for `shift`.
+    static string Use(string name, bool alt, bool shift)
+    {
+        var me = Player.m_localPlayer;
+        if (me == null) return "no player";
+        var go = Find(name, out _);
+        if (go == null) return "nothing called " + name;
+        if (Hud.instance != null) Hud.instance.m_hoverObject = go;
+        if (alt) Input.Hold(KeyCode.LeftAlt);
+        if (shift) Input.Hold(KeyCode.LeftShift);
+        Input.Press(KeyCode.E);
+        bool used = false;
+        for (var t = go.transform; t != null && !used; t = t.parent)
+            foreach (var c in t.GetComponents<MonoBehaviour>())
+                if (c is Interactable i) { used = i.Interact(me, false, shift); break; }
+        Engine.Frame();
+        Input.Release(KeyCode.LeftAlt); Input.Release(KeyCode.LeftShift);
+        Run(0.3f);
+        return used ? null : "nothing happens";
+    }
+
+    /// `hit NAME DAMAGE`: the local player hits the nearest character of that name.
+    static string Hit(string args)
+    {
+        int cut = args.LastIndexOf(' ');
+        if (cut < 0) return "hit NAME DAMAGE";
+        var go = Find(args.Substring(0, cut), out _);
+        var c = go != null ? go.GetComponentInParent<Character>() : null;
+        if (c == null) return "no character: " + args.Substring(0, cut);
+        var hit = new HitData { m_point = c.transform.position };
+        hit.m_damage.m_slash = Parse(args.Substring(cut + 1), 0f);
+        hit.SetAttacker(Player.m_localPlayer);
+        c.Damage(hit);
+        Run(0.3f);
+        return null;
+    }
+}
