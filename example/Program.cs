@@ -1,6 +1,7 @@
 // The start: does the host's part (what BepInEx and the game do) and nothing more. It loads the
 // plug-in through the stand-in Chainloader, starts a world and reads typed lines (README).
 using System;
+
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -17,19 +18,17 @@ for (int i = 0; i < args.Length; i++)
         case "--name": o.Name = Next(); break;
         case "--world": o.World = Next(); break;
         case "--data": o.Data = Next(); break;
-        case "--mods": o.Mods = true; break;
-        default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
+        default: System.Console.Error.WriteLine("unknown option " + args[i]); return 2;
     }
 }
 Application.isBatchMode = o.Dedicated;
 Paths.SetRoot(o.Data);
-if (o.Mods) GameHost.LoadMods();
 Chainloader.LoadPlugin(typeof(ValheimNPCs.Plugin));
 GameHost.Start(o);
-Console.Write(GameHost.Changes());
-for (string line; (line = Console.ReadLine()) != null;)
+System.Console.Write(GameHost.Changes());
+for (string line; (line = System.Console.ReadLine()) != null;)
 {
-    Console.Write(GameHost.Do(line));
+    System.Console.Write(GameHost.Do(line));
     if (!GameHost.Running) break;
 }
 if (GameHost.Running) GameHost.Do("quit");
