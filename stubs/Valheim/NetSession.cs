@@ -27,8 +27,8 @@ public class PlatformUserInfo { public string m_id = "", m_displayName = ""; }
 
 /// <summary>
 /// The session: a server (listen or dedicated) or a client, its peers, the world, the network time.
-/// Start one with ZNet.StartServer (host) before the scene objects; each frame it reads every peer's
-/// socket, routes what came in and, on the server, replicates the changed ZDOs.
+/// Start one with ZNet.StartServer (host) or ZNet.Connect (a client of another process); each frame it takes
+/// in new connections (server), reads every peer's socket, routes what came in and replicates the changed ZDOs.
 /// </summary>
 public class ZNet : MonoBehaviour
 {
