@@ -30,7 +30,7 @@ namespace UnityEngine.Events
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public class Canvas : Behaviour
+    [RequireComponent(typeof(RectTransform))] public class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
         /// Raised once a frame after LateUpdate (by the frame loop) and before the screen is printed.
