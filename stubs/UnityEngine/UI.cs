@@ -278,7 +278,7 @@ namespace TMPro
         public bool isFocused { get; private set; }
         public void ActivateInputField()
         {
-            if (!IsInteractable()) return;
+            if (!IsInteractable() || !enabled || !gameObject.activeInHierarchy) return;
             isFocused = true; _caret = _text.Length;
             var es = UnityEngine.EventSystems.EventSystem.current;
             if (es != null) es.SetSelectedGameObject(gameObject);

@@ -15,6 +15,7 @@ public static class GameGui
         if (Root != null) return;
         Root = new GameObject("GUI", typeof(RectTransform));
         Root.AddComponent<Canvas>();
+        Root.AddComponent<UnityEngine.EventSystems.EventSystem>();
         Object.DontDestroyOnLoad(Root);
         if (GameCamera.instance == null) { var cam = new GameObject("Main Camera"); cam.AddComponent<Camera>(); cam.AddComponent<GameCamera>(); cam.AddComponent<ShieldDomeImageEffect>(); }
         Add<Hud>("Hud"); Add<MessageHud>("MessageHud"); Add<EnemyHud>("EnemyHud"); Add<Minimap>("Minimap"); Add<Chat>("Chat"); Add<Console>("Console");
@@ -220,6 +221,7 @@ public class Chat : Terminal
     {
         instance = this;
         BuildWindow("Chat_box");
+        m_chatWindow.SetActive(false);
         m_npcTextOut = GameUi.Text(transform, "NpcTexts", "");
         base.Awake();
     }

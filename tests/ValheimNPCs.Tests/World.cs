@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValheimNPCs.Tests;
+
+/// <summary>The start's path in-process: the plug-in loaded by the Chainloader, a listen server with a
+/// local host player, typed lines through GameHost; leaving goes through the game's shutdown path.</summary>
+public sealed class World : IDisposable
+{
+    // Plugin.Folder is read once per process, so every test shares one data folder and gets its own world.
+    internal static readonly string Data = Path.Combine(Path.GetTempPath(), "vnpc-tests-" + Environment.ProcessId);
+    internal readonly string Name;
+    internal string Dir => Path.Combine(Plugin.Folder, "mundos", Name);
+
+    public World(string name = null, bool dedicated = false)
+    {
+        Name = name ?? "w" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        Paths.SetRoot(Data);
+        Engine.Reset();
+        Chainloader.Reset();
+        Application.isBatchMode = dedicated;
+        Chainloader.LoadPlugin(typeof(Plugin));
+        GameHost.Start(new GameHost.Options { World = Name, Data = Data, Port = 0, Dedicated = dedicated });
+    }
+
+    internal string Do(string line) => GameHost.Do(line);
+
+    public void Dispose()
+    {
+        GameHost.Stop();
+        Engine.Reset();
+    }
+}
