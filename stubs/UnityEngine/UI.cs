@@ -30,7 +30,7 @@ namespace UnityEngine.Events
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public class Canvas : Behaviour
+    [RequireComponent(typeof(RectTransform))] public class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
         /// Raised once a frame after LateUpdate (by the frame loop) and before the screen is printed.
@@ -278,7 +278,7 @@ namespace TMPro
         public bool isFocused { get; private set; }
         public void ActivateInputField()
         {
-            if (!IsInteractable()) return;
+            if (!IsInteractable() || !enabled || !gameObject.activeInHierarchy) return;
             isFocused = true; _caret = _text.Length;
             var es = UnityEngine.EventSystems.EventSystem.current;
             if (es != null) es.SetSelectedGameObject(gameObject);
