@@ -26,10 +26,13 @@ Paths.SetRoot(o.Data);
 Chainloader.LoadPlugin(typeof(ValheimNPCs.Plugin));
 GameHost.Start(o);
 System.Console.Write(GameHost.Changes());
-for (string line; (line = System.Console.ReadLine()) != null;)
+// Lines are read on their own thread, so frames keep running (and a server keeps answering) while idle.
+var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+new System.Threading.Thread(() => { for (string l; (l = System.Console.ReadLine()) != null;) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+while (GameHost.Running && !lines.IsCompleted)
 {
-    System.Console.Write(GameHost.Do(line));
-    if (!GameHost.Running) break;
+    if (lines.TryTake(out var line, 16)) System.Console.Write(GameHost.Do(line));
+    else Engine.Frame();
 }
 if (GameHost.Running) GameHost.Do("quit");
 return 0;

@@ -13,7 +13,7 @@ public static class GameHost
 {
     public class Options
     {
-        public bool Dedicated; public string Connect, Name = "Host", World = "Dedicated", Data = ".";
+        public bool Dedicated; public string Connect, Name = "Host", World = "World", Data = ".";
         public int Port = 2456;
     }
     public static bool Running { get; private set; }
