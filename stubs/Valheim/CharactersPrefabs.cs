@@ -37,7 +37,8 @@ public static class CharacterPrefabs
     /// The item prefabs (ItemDrop + ZNetView); their names get a text in Localization.
     public static List<GameObject> Items()
     {
-        if (s_items.Count > 0) return s_items;
+        if (s_items.Count > 0 && s_items[0] != null) return s_items;
+        s_items.Clear();   // a new world after Engine.Reset makes them again
         ItemDrop.ItemData.SharedData Item(string name, string text, ItemDrop.ItemData.ItemType type, int stack = 1, int value = 0)
         {
             var go = New(name);
@@ -90,7 +91,8 @@ public static class CharacterPrefabs
     /// Wolf, Boar and Lox can be tamed.
     public static List<GameObject> Creatures()
     {
-        if (s_creatures.Count > 0) return s_creatures;
+        if (s_creatures.Count > 0 && s_creatures[0] != null) return s_creatures;
+        s_creatures.Clear();
         Items();
         void Creature(string name, string text, float health, Character.Faction faction, bool humanoid, bool tameable, string trophy)
         {

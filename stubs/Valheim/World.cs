@@ -497,6 +497,7 @@ public static class WorldPrefabs
     public static List<GameObject> Pieces(System.Func<string, GameObject> item)
     {
         if (s_holder != null) return s_pieces;
+        s_pieces.Clear();   // a new world after Engine.Reset makes them again
         s_holder = new GameObject("_WorldPrefabs");
         s_holder.SetActive(false);
         Object.DontDestroyOnLoad(s_holder);
