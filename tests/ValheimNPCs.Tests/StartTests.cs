@@ -58,6 +58,31 @@ public class StartTests
         Assert.Equal("Livre", Plugin.PvpMode.Value);
     }
 
+    /// <summary>On a dedicated server the admins are the names in the save folder's adminlist.txt.</summary>
+    [Fact]
+    public void A4_DedicatedServerAdminsComeFromTheAdminList()
+    {
+        Directory.CreateDirectory(Path.Combine(World.Data, "save"));
+        File.WriteAllText(Path.Combine(World.Data, "save", "adminlist.txt"), "Bob\n");
+        try
+        {
+            using var w = new World(dedicated: true);
+            Assert.Null(Player.m_localPlayer);
+            bool AdminAnswer(string name)
+            {
+                var peer = ZNet.instance.AddPeer(name);
+                Send(peer, "hello", Plugin.ModVersion);
+                w.Do("wait 0.5");
+                var hello = peer.RemoteReceived().Where(d => d.MethodName == Net.RpcS2C).Select(d => d.m_parameters.ReadPackage())
+                    .First(p => p.ReadString() == "hello");
+                return hello.ReadBool();
+            }
+            Assert.True(AdminAnswer("Bob"));
+            Assert.False(AdminAnswer("Carl"));
+        }
+        finally { File.Delete(Path.Combine(World.Data, "save", "adminlist.txt")); }
+    }
+
     [Fact]
     public void A4_HandshakeAnswersTheStateAndRefusesAnotherVersion()
     {
