@@ -17,9 +17,7 @@ public static class GameHost
         public int Port = 2456;
     }
     public static bool Running { get; private set; }
-    public static Options Current;
     static string s_screen = "";
-    static readonly Dictionary<string, float> s_seconds = new Dictionary<string, float>();
 
     /// The game's prefabs: items, creatures, the player and the pieces (the hammer's PieceTable holds the pieces).
     static List<GameObject> Prefabs()
@@ -34,7 +32,6 @@ public static class GameHost
     /// windows are built where there is a screen, Game.Start runs, and the local player spawns.
     public static void Start(Options o)
     {
-        Current = o;
         Directory.CreateDirectory(o.Data);
         var save = Path.Combine(o.Data, "save");
         Directory.CreateDirectory(save);
@@ -165,7 +162,6 @@ public static class GameHost
         if (prefab.GetComponent<ItemDrop>() != null)
         {
             if (me == null) return "no player";
-            var d = prefab.GetComponent<ItemDrop>().m_itemData;
             return me.GetInventory().AddItem(prefab.name, n, Math.Max(1, level), 0, 0L, "") != null ? null : "inventory full";
         }
         var at = me != null ? me.transform.position + me.transform.forward * 3f : Vector3.zero;
