@@ -120,6 +120,7 @@ public static class GameHost
                     answer = Use(name, alt, shift); break;
                 }
             case "hit": answer = Hit(rest); break;
+            case "place": answer = Place(rest); break;
             case "equip":
                 {
                     var item = me?.GetInventory().GetAllItems().FirstOrDefault(i => Is(i, rest));
@@ -211,6 +212,21 @@ public static class GameHost
         Input.Release(KeyCode.LeftAlt); Input.Release(KeyCode.LeftShift);
         Run(0.3f);
         return used ? null : "nothing happens";
+    }
+
+    /// `place PIECE`: the piece (prefab or shown name) of the equipped tool's PieceTable, placed in front of the player.
+    static string Place(string name)
+    {
+        var me = Player.m_localPlayer;
+        var table = me?.GetRightItem()?.m_shared.m_buildPieces;
+        if (table == null) return "no building tool equipped";
+        var piece = table.m_pieces.Where(p => p != null).Select(p => p.GetComponent<Piece>()).FirstOrDefault(p => p != null
+            && (p.gameObject.name.Equals(name, StringComparison.OrdinalIgnoreCase) || Localization.instance.Localize(p.m_name).Equals(name, StringComparison.OrdinalIgnoreCase)));
+        if (piece == null) return "no piece: " + name;
+        int before = UnityEngine.Object.FindObjectsOfType<Piece>().Length;
+        me.RequestPlace(piece);
+        Run(0.3f);
+        return UnityEngine.Object.FindObjectsOfType<Piece>().Length > before ? null : "not placed";
     }
 
     /// `hit NAME DAMAGE`: the local player hits the nearest character of that name.

@@ -17,7 +17,7 @@ public static class GameGui
         Root.AddComponent<Canvas>();
         Root.AddComponent<UnityEngine.EventSystems.EventSystem>();
         Object.DontDestroyOnLoad(Root);
-        if (GameCamera.instance == null) { var cam = new GameObject("Main Camera"); cam.AddComponent<Camera>(); cam.AddComponent<GameCamera>(); cam.AddComponent<ShieldDomeImageEffect>(); }
+        if (GameCamera.instance == null) { var cam = new GameObject("Main Camera") { tag = "MainCamera" }; cam.AddComponent<Camera>(); cam.AddComponent<GameCamera>(); cam.AddComponent<ShieldDomeImageEffect>(); }
         Add<Hud>("Hud"); Add<MessageHud>("MessageHud"); Add<EnemyHud>("EnemyHud"); Add<Minimap>("Minimap"); Add<Chat>("Chat"); Add<Console>("Console");
         Add<InventoryGui>("Inventory_screen"); Add<StoreGui>("Store_Screen"); Add<TextInput>("TextInput"); Add<Menu>("Menu");
     }
@@ -107,6 +107,8 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance;
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
+    /// Behind and above the local player, looking where the player looks.
+    void LateUpdate() { var p = Player.m_localPlayer; if (p != null) { transform.rotation = p.transform.rotation; transform.position = p.transform.position + Vector3.up * 2f - p.transform.forward * 3f; } }
 }
 public interface Hoverable { string GetHoverText(); string GetHoverName(); }
 public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); bool UseItem(Humanoid user, ItemDrop.ItemData item); }
