@@ -281,6 +281,7 @@ public class Player : Humanoid
         m_placementGhost.name = m_selectedPiece.gameObject.name;
         foreach (var mb in m_placementGhost.GetComponentsInChildren<MonoBehaviour>(true))
             if (!(mb is Piece) && !(mb is VisEquipment)) DestroyImmediate(mb);
+        foreach (var c in m_placementGhost.GetComponentsInChildren<Collider>(true)) c.enabled = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -320,6 +321,7 @@ public class Player : Humanoid
         if (piece == null || !HaveRequirements(piece, RequirementMode.CanBuild)) return false;
         var go = Instantiate(piece.gameObject, pos, rot);
         go.name = piece.gameObject.name;
+        go.GetComponent<Piece>()?.SetCreator(m_playerID);
         if (!m_debugMode)
             foreach (var req in piece.m_resources ?? new Piece.Requirement[0])
                 if (req?.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);

@@ -69,6 +69,12 @@ public static class CharacterPrefabs
         unarmed.m_skillType = Skills.SkillType.Unarmed; unarmed.m_damages.m_blunt = 5f; unarmed.m_attack.m_attackAnimation = "punch"; unarmed.m_attack.m_attackChainLevels = 2;
         var arrow = Item("ArrowWood", "Wood arrow", ItemDrop.ItemData.ItemType.Ammo, 100);
         arrow.m_damages.m_pierce = 22f;
+        New("attach").transform.SetParent(GetItem("ArrowWood").transform, false);   // the arrow's looks
+        var bow = Item("Bow", "Crude bow", ItemDrop.ItemData.ItemType.Bow);
+        bow.m_skillType = Skills.SkillType.Bows; bow.m_damages.m_pierce = 10f; bow.m_attack.m_attackType = Attack.AttackType.Projectile; bow.m_attack.m_attackAnimation = "bow_fire";
+        var staff = Item("StaffFireball", "Staff of embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon);
+        staff.m_skillType = Skills.SkillType.ElementalMagic; staff.m_damages.m_fire = 40f; staff.m_attack.m_attackType = Attack.AttackType.Projectile; staff.m_attack.m_attackAnimation = "staff_fireball";
+        staff.m_attack.m_attackProjectile = New("staff_fireball_projectile"); staff.m_attack.m_attackProjectile.AddComponent<Projectile>();
         Item("CapeLinen", "Linen cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
         Item("CapeLox", "Lox cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
         Item("HelmetMage", "Mage hood", ItemDrop.ItemData.ItemType.Helmet).m_useDurability = true;

@@ -36,6 +36,7 @@ public static class GameHost
         var save = Path.Combine(o.Data, "save");
         Directory.CreateDirectory(save);
         if (!Application.isBatchMode) GameGui.Start();
+        CharacterPrefabs.Items();   // first: the items' Hammer then holds every piece (the pieces' costs look the items up)
         CharacterPrefabs.StartObjectDB(WorldPrefabs.Pieces(CharacterPrefabs.GetItem).Where(p => p.GetComponent<ItemDrop>() != null));
         if (o.Connect != null)
         {

@@ -506,6 +506,8 @@ public static class WorldPrefabs
             var go = new GameObject(name);
             go.transform.SetParent(s_holder.transform, false);
             go.AddComponent<ZNetView>();
+            go.layer = LayerMask.NameToLayer("piece");   // a solid body: found by physics queries (seats, fires, beds near an NPC)
+            var box = go.AddComponent<BoxCollider>(); box.center = new Vector3(0f, 0.4f, 0f); box.size = new Vector3(0.8f, 0.8f, 0.8f);
             var p = go.AddComponent<Piece>();
             p.m_name = title;
             p.m_icon = GameUi.Sprite("icon_" + name, Color.white);
