@@ -7,6 +7,7 @@ using BepInEx.Bootstrap;
 using UnityEngine;
 
 var o = new GameHost.Options();
+bool mods = false;
 for (int i = 0; i < args.Length; i++)
 {
     string Next() => i + 1 < args.Length ? args[++i] : throw new ArgumentException("missing value after " + args[i]);
@@ -18,11 +19,14 @@ for (int i = 0; i < args.Length; i++)
         case "--name": o.Name = Next(); break;
         case "--world": o.World = Next(); break;
         case "--data": o.Data = Next(); break;
+        case "--mods": mods = true; break;
         default: System.Console.Error.WriteLine("unknown option " + args[i]); return 2;
     }
 }
 Application.isBatchMode = o.Dedicated;
 Paths.SetRoot(o.Data);
+// The other mods' stand-ins (stubs/Mods) load first, only when asked, so both branches can run.
+if (mods) Chainloader.LoadPlugins(System.Reflection.Assembly.Load("ValheimMods"));
 Chainloader.LoadPlugin(typeof(ValheimNPCs.Plugin));
 GameHost.Start(o);
 System.Console.Write(GameHost.Changes());

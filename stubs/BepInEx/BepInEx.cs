@@ -96,6 +96,11 @@ namespace BepInEx.Bootstrap
             return p;
         }
         public static T LoadPlugin<T>() where T : BaseUnityPlugin => (T)LoadPlugin(typeof(T));
+        /// <summary>Host: load every plug-in of an assembly (as the loader does with each dll of its folder).</summary>
+        public static void LoadPlugins(Assembly asm)
+        {
+            foreach (Type t in asm.GetTypes()) if (typeof(BaseUnityPlugin).IsAssignableFrom(t) && BepInPlugin.Of(t) != null) LoadPlugin(t);
+        }
 
         /// <summary>Host/tests: forget every loaded plug-in (after the engine destroyed the objects).</summary>
         public static void Reset() => PluginInfos.Clear();

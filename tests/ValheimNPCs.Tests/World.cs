@@ -18,13 +18,14 @@ public sealed class World : IDisposable
     internal readonly string Name;
     internal string Dir => Path.Combine(Plugin.Folder, "mundos", Name);
 
-    public World(string name = null, bool dedicated = false)
+    public World(string name = null, bool dedicated = false, bool mods = false)
     {
         Name = name ?? "w" + Guid.NewGuid().ToString("N").Substring(0, 8);
         Paths.SetRoot(Data);
         Engine.Reset();
         Chainloader.Reset();
         Application.isBatchMode = dedicated;
+        if (mods) Chainloader.LoadPlugins(System.Reflection.Assembly.Load("ValheimMods"));
         Chainloader.LoadPlugin(typeof(Plugin));
         GameHost.Start(new GameHost.Options { World = Name, Data = Data, Port = 0, Dedicated = dedicated });
     }
