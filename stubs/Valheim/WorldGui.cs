@@ -161,6 +161,7 @@ public class Terminal : MonoBehaviour
         m_terminalInitialized = true;
         new ConsoleCommand("help", "Shows the commands", a => { foreach (var c in commands.Values) a.Context?.AddString(c.Command + " - " + c.Description); });
         new ConsoleCommand("devcommands", "Toggles cheats", a => { m_cheat = !m_cheat; a.Context?.AddString("Dev commands: " + m_cheat); });
+        new ConsoleCommand("debugmode", "Toggles debug mode", a => { Player.m_debugMode = !Player.m_debugMode; a.Context?.AddString("Debugmode " + Player.m_debugMode); }, true);
     }
 
     /// <summary>Builds the window: output text and an input line; submitting the input runs InputText.</summary>

@@ -1,0 +1,83 @@
+using System.IO;
+using Xunit;
+
+namespace ValheimNPCs.Tests;
+
+/// <summary>Jobs H1, H2 (the admin panel, F8) and I1 (the HUD) through the start's path.</summary>
+public class AdminHudTests
+{
+    /// <summary>A package of the plug-in from a second player's peer.</summary>
+    static void Send(ZNetPeer peer, string op, System.Action<ZPackage> args)
+    {
+        var p = new ZPackage();
+        p.Write(op); p.Write(ZNet.UidOf(peer.m_playerName)); p.Write(peer.m_playerName);
+        args(p);
+        peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
+    }
+
+    [Fact]
+    public void H1_PanelTagsAPlayerAndGivesVip()
+    {
+        using var w = new World();
+        Assert.Contains("Admin panel", w.Do("key F8"));
+        w.Do("click Host");
+        w.Do("type 2 Chief");
+        Assert.Contains("Tag saved for Host", w.Do("click Save tag"));
+        Assert.Contains("30 days of VIP", w.Do("click +30 days"));
+        Assert.Contains("★ [Chief] Host", w.Do("show"));
+        Assert.True(Client.MyVipUntil > Client.Now);
+    }
+
+    [Fact]
+    public void H2_ServerHuntsAndTerritoriesPages()
+    {
+        using var w = new World();
+        w.Do("key F8");
+        w.Do("click Server");
+        w.Do("click PvP");
+        Assert.Equal("PvP", Plugin.PvpMode.Value);
+        w.Do("click Free");
+        w.Do("click Hunts");
+        Assert.Contains("HUNT! A wanted Troll appeared", w.Do("click Release hunt"));
+        Assert.Contains("Troll normal", w.Do("show"));
+        w.Do("click Territories");
+        Assert.Contains("Territory placed: Admin zone", w.Do("click Create admin zone"));
+        Assert.Contains("All territories (1)", w.Do("show"));
+    }
+
+    /// <summary>The clock under the minimap, the mail icon when a letter comes, the party frames with a
+    /// member's health, and the explored share sent to the server (saved with the player).</summary>
+    [Fact]
+    public void I1_ClockMailIconPartyFramesAndExplore()
+    {
+        using var w = new World();
+        Assert.Contains("Day 1 · 06:", w.Do("show"));
+        var bob = ZNet.instance.AddPeer("Bob");
+        Send(bob, "hello", p => p.Write(Plugin.ModVersion));
+        w.Do("wait 0.5");
+        Send(bob, "mail_send", p => { p.Write(Client.MyId); p.Write("hi"); p.Write(""); p.Write(""); p.Write(""); p.Write(0); p.Write(0); p.Write(0L); p.Write(0L); });
+        Assert.Contains("# ValheimNPCs_MailIcon\n  1\n  Mail", w.Do("wait 0.5"));
+        Client.Send("p_invite", p => p.Write(ZNet.UidOf("Bob")));
+        w.Do("wait 0.5");
+        Send(bob, "p_answer", p => { p.Write(Client.MyId); p.Write(true); });
+        Send(bob, "p_st", p => { p.Write(25f); p.Write(40f); p.Write(50f); p.Write(100f); p.Write(0f); p.Write(0f); p.Write(0f); p.Write(0f); });
+        w.Do("wait 1");
+        Assert.Contains("# ValheimNPCs_PartyHud\n  Bob\n  25 / 40", w.Do("show"));
+        w.Do("goto 500 500");
+        w.Do("wait 21");
+        w.Dispose();
+        Assert.Matches("\"explored\": [1-9]", File.ReadAllText(Path.Combine(w.Dir, "jogadores.json")));
+    }
+
+    /// <summary>An admin in debug mode sees his own nameplate (the game's enemy HUD), set on one line under the head.</summary>
+    [Fact]
+    public void I1_OwnNameplateInDebugMode()
+    {
+        using var w = new World();
+        w.Do("/devcommands");
+        Assert.Contains("# EnemyHud\n  Host", w.Do("/debugmode"));
+        Assert.Equal(TMPro.TextAlignmentOptions.Bottom, EnemyHud.instance.m_hudRoot.GetComponentInChildren<TMPro.TMP_Text>().alignment);
+        w.Do("/debugmode");
+        Assert.DoesNotContain("EnemyHud", w.Do("show"));
+    }
+}
