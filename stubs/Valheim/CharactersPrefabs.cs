@@ -79,6 +79,10 @@ public static class CharacterPrefabs
         var meat = Item("CookedMeat", "Cooked meat", ItemDrop.ItemData.ItemType.Consumable, 20);
         meat.m_food = 30f; meat.m_foodStamina = 10f;
         Item("Fish1", "Perch", ItemDrop.ItemData.ItemType.Fish);
+        Item("RawMeat", "Boar meat", M, 20); Item("CarrotSeeds", "Carrot seeds", M, 100);
+        Item("Raspberry", "Raspberries", ItemDrop.ItemData.ItemType.Consumable, 50).m_food = 7f; Item("Carrot", "Carrot", ItemDrop.ItemData.ItemType.Consumable, 50).m_food = 10f;
+        var knife = Item("KnifeFlint", "Flint knife", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        knife.m_useDurability = true; knife.m_skillType = Skills.SkillType.Knives; knife.m_damages.m_slash = 10f;
         GetItem("Fish1").AddComponent<Fish>().m_name = "$item_fish1";
         foreach (var t in new[] { "Troll", "Wolf", "Boar", "Greyling", "DraugrElite", "Goblin", "Lox" })
             Item("Trophy" + t, t + " trophy", ItemDrop.ItemData.ItemType.Trophy, 20, 10);
@@ -140,6 +144,7 @@ public static class CharacterPrefabs
         var all = new List<GameObject>(Items());
         all.AddRange(WorldPrefabs.Pieces(GetItem));
         all.AddRange(Creatures());
+        all.AddRange(FarmPrefabs.Pickables(GetItem));
         all.Add(PlayerPrefab());
         return all;
     }
@@ -152,6 +157,7 @@ public static class CharacterPrefabs
         var db = go.AddComponent<ObjectDB>();
         db.m_items.AddRange(Items());
         if (extraItems != null) db.m_items.AddRange(extraItems);
+        FarmPrefabs.Recipes(db, GetItem);
         go.SetActive(true);
         return db;
     }

@@ -9,7 +9,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
 
-public static class GameHost
+public static partial class GameHost
 {
     public class Options
     {
@@ -120,6 +120,11 @@ public static class GameHost
                     answer = Use(name, alt, shift); break;
                 }
             case "hit": answer = Hit(rest); break;
+            case "craft": answer = Craft(rest); break;
+            case "pick": answer = Pick(rest); break;
+            case "cook": answer = Cook(rest); break;
+            case "fish": answer = Fish(rest); break;
+            case "tame": answer = Tame(rest); break;
             case "equip":
                 {
                     var item = me?.GetInventory().GetAllItems().FirstOrDefault(i => Is(i, rest));

@@ -535,6 +535,7 @@ public static class WorldPrefabs
         Make("piece_chest_wood", "$piece_chestwood", ("Wood", 10)).gameObject.AddComponent<Container>();
         Make("piece_chair", "$piece_chair", ("Wood", 2)).gameObject.AddComponent<Chair>();
         Make("bed", "$piece_bed", ("Wood", 8)).gameObject.AddComponent<Bed>();
+        FarmPrefabs.Pieces(Make, item);
         return s_pieces;
     }
 }
