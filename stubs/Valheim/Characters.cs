@@ -304,7 +304,7 @@ public class Player : Humanoid
         UpdatePlacementGhost(false);
         if (!takeInput || !m_placeRequested) return;
         m_placeRequested = false;
-        if (m_placementStatus != PlacementStatus.Valid || !HaveStamina()) return;
+        if (!HaveStamina()) return;
         if (PlacePiece(m_selectedPiece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true))
         {
             UseStamina(5f);
@@ -318,7 +318,8 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
     {
-        if (piece == null || !HaveRequirements(piece, RequirementMode.CanBuild)) return false;
+        // the try: refused where the ghost is not valid (no resources, a private zone)
+        if (piece == null || m_placementStatus != PlacementStatus.Valid || !HaveRequirements(piece, RequirementMode.CanBuild)) return false;
         var go = Instantiate(piece.gameObject, pos, rot);
         go.name = piece.gameObject.name;
         go.GetComponent<Piece>()?.SetCreator(m_playerID);
@@ -328,6 +329,8 @@ public class Player : Humanoid
         return true;
     }
 
+    /// The host's `remove`: the hammer's remove (middle click) on what is in front.
+    public bool RequestRemove() => RemovePiece();
     /// Removes the nearest piece in front of the player (within 5 m).
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool RemovePiece()

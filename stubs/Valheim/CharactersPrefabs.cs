@@ -151,6 +151,7 @@ public static class CharacterPrefabs
         all.AddRange(WorldPrefabs.Pieces(GetItem));
         all.AddRange(Creatures());
         all.AddRange(FarmPrefabs.Pickables(GetItem));
+        all.AddRange(GuardPrefabs.Nature());
         all.Add(PlayerPrefab());
         return all;
     }

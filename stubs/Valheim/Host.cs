@@ -121,6 +121,13 @@ public static partial class GameHost
                     answer = Use(name, alt, shift); break;
                 }
             case "hit": answer = Hit(rest); break;
+            case "remove": answer = me == null ? "no player" : me.RequestRemove() ? null : "nothing removed"; Run(0.3f); break;
+            case "drop":
+                {
+                    var item = me?.GetInventory().GetAllItems().FirstOrDefault(i => Is(i, rest));
+                    answer = item == null ? "no item: " + rest : me.DropItem(me.GetInventory(), item, item.m_stack) ? null : "not dropped";
+                    Run(0.3f); break;
+                }
             case "place": answer = Place(rest); break;
             case "craft": answer = Craft(rest); break;
             case "pick": answer = Pick(rest); break;
@@ -235,18 +242,23 @@ public static partial class GameHost
         return UnityEngine.Object.FindObjectsOfType<Piece>().Length > before ? null : "not placed";
     }
 
-    /// `hit NAME DAMAGE`: the local player hits the nearest character of that name.
+    /// `hit NAME DAMAGE`: the local player hits the nearest character (or rock, piece) of that name.
     static string Hit(string args)
     {
         int cut = args.LastIndexOf(' ');
         if (cut < 0) return "hit NAME DAMAGE";
         var go = Find(args.Substring(0, cut), out _);
         var c = go != null ? go.GetComponentInParent<Character>() : null;
-        if (c == null) return "no character: " + args.Substring(0, cut);
-        var hit = new HitData { m_point = c.transform.position };
+        if (go == null) return "no character: " + args.Substring(0, cut);
+        var hit = new HitData { m_point = go.transform.position };
         hit.m_damage.m_slash = Parse(args.Substring(cut + 1), 0f);
         hit.SetAttacker(Player.m_localPlayer);
-        c.Damage(hit);
+        // a character, else what breaks: an ore rock, a tree or rock, a built piece
+        if (c != null) c.Damage(hit);
+        else if (go.GetComponent<MineRock>() is MineRock rock) rock.Damage(hit);
+        else if (go.GetComponent<Destructible>() is Destructible d) d.Damage(hit);
+        else if (go.GetComponent<WearNTear>() is WearNTear wnt) wnt.Damage(hit);
+        else return "nothing to hit: " + args.Substring(0, cut);
         Run(0.3f);
         return null;
     }

@@ -538,6 +538,7 @@ public static class WorldPrefabs
         Make("piece_chair", "$piece_chair", ("Wood", 2)).gameObject.AddComponent<Chair>();
         Make("bed", "$piece_bed", ("Wood", 8)).gameObject.AddComponent<Bed>();
         FarmPrefabs.Pieces(Make, item);
+        GuardPrefabs.Pieces(Make);
         return s_pieces;
     }
 }

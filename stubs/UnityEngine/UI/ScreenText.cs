@@ -48,12 +48,14 @@ namespace UnityEngine.UI
         }
 
         /// Clicks the first visible interactable Button/Toggle whose label is `text` (ignoring case), else the first
-        /// whose label contains it: a Button's onClick runs, a Toggle flips isOn.
+        /// whose label contains it: a Button's onClick runs, a Toggle flips isOn. `TEXT #N` takes the Nth such one.
         public static bool Click(string text)
         {
-            var w = Scan(); string want = (text ?? "").Trim();
-            var hit = w.Clickables.FirstOrDefault(s => s.IsInteractable() && string.Equals(Label(s), want, StringComparison.OrdinalIgnoreCase))
-                   ?? w.Clickables.FirstOrDefault(s => s.IsInteractable() && Label(s).IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0);
+            var w = Scan(); string want = (text ?? "").Trim(); int nth = 0;
+            int cut = want.LastIndexOf(" #", StringComparison.Ordinal);
+            if (cut > 0 && int.TryParse(want.Substring(cut + 2), out nth)) want = want.Substring(0, cut).Trim(); else nth = 1;
+            var hit = w.Clickables.Where(s => s.IsInteractable() && string.Equals(Label(s), want, StringComparison.OrdinalIgnoreCase)).Skip(nth - 1).FirstOrDefault()
+                   ?? w.Clickables.Where(s => s.IsInteractable() && Label(s).IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0).Skip(nth - 1).FirstOrDefault();
             if (hit == null) return false;
             var es = EventSystem.current;
             if (es != null) es.SetSelectedGameObject(hit.gameObject);
