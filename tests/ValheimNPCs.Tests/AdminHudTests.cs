@@ -45,6 +45,31 @@ public class AdminHudTests
         Assert.Contains("All territories (1)", w.Do("show"));
     }
 
+    /// <summary>Guild events: an event quest picked and started; guilds: another player's guild disbanded (two clicks).</summary>
+    [Fact]
+    public void H2_EventsAndGuildsPages()
+    {
+        using var w = new World();
+        File.WriteAllText(Path.Combine(w.Dir, "missoes", "_eventos.txt"), "[ev_lenha]\nNome = Lenha da guilda\nTipo = Evento\nColetar = Wood 10\n");
+        w.Do("wait 3.5");
+        w.Do("key F8");
+        w.Do("click Guild events");
+        w.Do("click Pick an event");
+        w.Do("click Lenha");
+        Assert.Contains("GUILD EVENT: Lenha da guilda", w.Do("click Start now"));
+        Assert.Contains("Event: Lenha da guilda", w.Do("show"));
+        var bob = ZNet.instance.AddPeer("Bob");
+        Send(bob, "hello", p => p.Write(Plugin.ModVersion));
+        Plugin.GuildCost.Value = 0;
+        Send(bob, "g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
+        w.Do("wait 0.5");
+        Plugin.GuildCost.Value = 500;
+        w.Do("click Guilds and wars");
+        Assert.Contains("[VK] Vikings", w.Do("show"));
+        w.Do("click Disband");
+        Assert.Contains("Guilds (0)", w.Do("click Confirm"));
+    }
+
     /// <summary>The clock under the minimap, the mail icon when a letter comes, the party frames with a
     /// member's health, and the explored share sent to the server (saved with the player).</summary>
     [Fact]
