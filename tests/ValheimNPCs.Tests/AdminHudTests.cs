@@ -45,6 +45,33 @@ public class AdminHudTests
         Assert.Contains("All territories (1)", w.Do("show"));
     }
 
+    /// <summary>NPCs: a placed NPC listed and configured from the list; templates: one saved there is deleted (two
+    /// clicks); quests: a quest opened in the editor.</summary>
+    [Fact]
+    public void H2_NpcsTemplatesAndQuestsPages()
+    {
+        using var w = new World();
+        PlaceNpc(w);
+        w.Do("key F8");
+        Assert.Contains("Villager  Talk only · X 0 Z 2", w.Do("click NPCs"));
+        Assert.Contains("Configure NPC: Villager", w.Do("click Configure"));
+        w.Do("click Save as template");
+        w.Do("key Escape");
+        Assert.Contains("Admin panel — NPC templates (1)", w.Do("click NPC templates"));
+        w.Do("click Delete");
+        Assert.Contains("Template deleted: Villager", w.Do("click Delete"));
+        w.Do("click Quests");
+        Assert.Contains("Quest Editor", w.Do("click Edit"));
+    }
+
+    static void PlaceNpc(World w)
+    {
+        w.Do("spawn HammerNPC");
+        w.Do("equip HammerNPC");
+        w.Do("place NPC");
+        w.Do("wait 1");
+    }
+
     /// <summary>Guild events: an event quest picked and started; guilds: another player's guild disbanded (two clicks).</summary>
     [Fact]
     public void H2_EventsAndGuildsPages()
@@ -92,6 +119,17 @@ public class AdminHudTests
         w.Do("wait 21");
         w.Dispose();
         Assert.Matches("\"explored\": [1-9]", File.ReadAllText(Path.Combine(w.Dir, "jogadores.json")));
+    }
+
+    /// <summary>A near NPC's name over its head, with "!" while it has a quest to give.</summary>
+    [Fact]
+    public void I1_NpcNameTagAndQuestMark()
+    {
+        using var w = new World();
+        File.WriteAllText(Path.Combine(w.Dir, "missoes", "Villager.txt"), "[lobos]\nNome = Lobos\nMatar = Wolf 5\n");
+        w.Do("wait 3.5");
+        PlaceNpc(w);
+        Assert.Contains("# NpcTag\n  Villager\n  !", w.Do("show"));
     }
 
     /// <summary>An admin in debug mode sees his own nameplate (the game's enemy HUD), set on one line under the head.</summary>
