@@ -72,7 +72,8 @@ public class AdminHudTests
         w.Do("wait 1");
     }
 
-    /// <summary>Guild events: an event quest picked and started; guilds: another player's guild disbanded (two clicks).</summary>
+    /// <summary>Guild events: an event quest picked and started; guilds and wars: a war between two players' guilds cancelled,
+    /// a guild disbanded (two clicks each).</summary>
     [Fact]
     public void H2_EventsAndGuildsPages()
     {
@@ -87,14 +88,19 @@ public class AdminHudTests
         Assert.Contains("Event: Lenha da guilda", w.Do("show"));
         var bob = ZNet.instance.AddPeer("Bob");
         Send(bob, "hello", p => p.Write(Plugin.ModVersion));
-        Plugin.GuildCost.Value = 0;
+        Plugin.GuildCost.Value = Plugin.WarCost.Value = 0;
+        Client.Send("g_create", p => { p.Write("Jarls"); p.Write("JR"); p.Write("#00FF00"); p.Write(0L); });
         Send(bob, "g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
         w.Do("wait 0.5");
-        Plugin.GuildCost.Value = 500;
-        w.Do("click Guilds and wars");
+        Send(bob, "g_war_declare", p => { p.Write(Client.MyGuild.id); p.Write(0L); });
+        w.Do("wait 0.5");
+        Plugin.GuildCost.Value = 500; Plugin.WarCost.Value = 1000;
+        Assert.Contains("Vikings 0 x 0 Jarls", w.Do("click Guilds and wars"));
         Assert.Contains("[VK] Vikings", w.Do("show"));
+        w.Do("click Cancel war");
+        Assert.Contains("Wars running (0)", w.Do("click Confirm"));
         w.Do("click Disband");
-        Assert.Contains("Guilds (0)", w.Do("click Confirm"));
+        Assert.Contains("Guilds (1)", w.Do("click Confirm"));
     }
 
     /// <summary>The clock under the minimap, the mail icon when a letter comes, the party frames with a
