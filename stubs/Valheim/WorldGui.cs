@@ -161,6 +161,9 @@ public class Terminal : MonoBehaviour
         m_terminalInitialized = true;
         new ConsoleCommand("help", "Shows the commands", a => { foreach (var c in commands.Values) a.Context?.AddString(c.Command + " - " + c.Description); });
         new ConsoleCommand("devcommands", "Toggles cheats", a => { m_cheat = !m_cheat; a.Context?.AddString("Dev commands: " + m_cheat); });
+        new ConsoleCommand("raiseskill", "[skill] [amount] Raises a skill", a => { if (a.Length > 2) Player.m_localPlayer?.GetSkills()?.CheatRaiseSkill(a[1], float.Parse(a[2], System.Globalization.CultureInfo.InvariantCulture)); });
+        new ConsoleCommand("setkey", "[name] Sets a global key", a => { if (a.Length > 1) ZoneSystem.instance?.SetGlobalKey(a[1]); });
+        new ConsoleCommand("skiptime", "[seconds] Skips time", a => ZNet.instance?.SetNetTime(ZNet.instance.GetTimeSeconds() + (a.Length > 1 ? double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) : 240.0)));
     }
 
     /// <summary>Builds the window: output text and an input line; submitting the input runs InputText.</summary>
