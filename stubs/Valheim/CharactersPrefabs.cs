@@ -63,7 +63,7 @@ public static class CharacterPrefabs
         hammer.m_useDurability = true; hammer.m_skillType = Skills.SkillType.Clubs;
         hammer.m_buildPieces = GetItem("Hammer").AddComponent<PieceTable>();
         var axe = Item("AxeFlint", "Flint axe", ItemDrop.ItemData.ItemType.OneHandedWeapon);
-        axe.m_useDurability = true; axe.m_skillType = Skills.SkillType.Axes; axe.m_damages.m_slash = 20f; axe.m_damages.m_chop = 25f; axe.m_toolTier = 1; axe.m_attackForce = 20f;
+        axe.m_useDurability = true; axe.m_maxQuality = 4; axe.m_skillType = Skills.SkillType.Axes; axe.m_damages.m_slash = 20f; axe.m_damages.m_chop = 25f; axe.m_toolTier = 1; axe.m_attackForce = 20f;
         axe.m_attack.m_attackAnimation = "swing_axe"; axe.m_attack.m_attackChainLevels = 3; axe.m_attack.m_attackRange = 1.8f;
         var unarmed = Item("PlayerUnarmed", "Unarmed", ItemDrop.ItemData.ItemType.OneHandedWeapon);
         unarmed.m_skillType = Skills.SkillType.Unarmed; unarmed.m_damages.m_blunt = 5f; unarmed.m_attack.m_attackAnimation = "punch"; unarmed.m_attack.m_attackChainLevels = 2;
@@ -82,7 +82,7 @@ public static class CharacterPrefabs
         Item("RawMeat", "Boar meat", M, 20); Item("CarrotSeeds", "Carrot seeds", M, 100);
         Item("Raspberry", "Raspberries", ItemDrop.ItemData.ItemType.Consumable, 50).m_food = 7f; Item("Carrot", "Carrot", ItemDrop.ItemData.ItemType.Consumable, 50).m_food = 10f;
         var knife = Item("KnifeFlint", "Flint knife", ItemDrop.ItemData.ItemType.OneHandedWeapon);
-        knife.m_useDurability = true; knife.m_skillType = Skills.SkillType.Knives; knife.m_damages.m_slash = 10f;
+        knife.m_useDurability = true; knife.m_maxQuality = 4; knife.m_skillType = Skills.SkillType.Knives; knife.m_damages.m_slash = 10f;
         GetItem("Fish1").AddComponent<Fish>().m_name = "$item_fish1";
         foreach (var t in new[] { "Troll", "Wolf", "Boar", "Greyling", "DraugrElite", "Goblin", "Lox" })
             Item("Trophy" + t, t + " trophy", ItemDrop.ItemData.ItemType.Trophy, 20, 10);

@@ -1,0 +1,105 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace ValheimNPCs.Tests;
+
+/// <summary>Jobs C1-C7 (JOBS.md): quest files, the dialog at a quest NPC, objectives, journal, editor, guild
+/// quests and events, the public API; then the rules they rest on (QuestFiles, QuestRules).</summary>
+public class QuestTests
+{
+    /// <summary>An NPC placed beside the player, named and made a quest giver in its config window (AltPlace+E).</summary>
+    internal static void Npc(World w, string name)
+    {
+        foreach (var l in new[] { "spawn ValheimNPC", "use NPC shift", "type 1 " + name, "click Quests", "click Save", "key Escape" }) w.Do(l);
+    }
+
+    /// <summary>Writes missoes/NPC.txt and waits for the server to reload it.</summary>
+    internal static void Quests(World w, string npc, string text)
+    {
+        File.WriteAllText(Path.Combine(w.Dir, "missoes", npc + ".txt"), text);
+        w.Do("wait 4");
+    }
+
+    static void Accept(World w, string npc, string quest)
+    {
+        w.Do("use " + npc); w.Do("click " + quest); w.Do("click I accept"); w.Do("wait 0.3");
+        Assert.True(Client.IsActive(Client.Quest(quest)));
+    }
+
+    [Fact]
+    public void C1_ExamplesWrittenEditsAndAdminReloadReadTheFiles()
+    {
+        using var w = new World();
+        Assert.Contains("[cacar_javalis]", File.ReadAllText(Path.Combine(w.Dir, "missoes", "_sem_npc.txt")));
+        Assert.NotNull(Client.Quest("cacar_javalis"));
+        Quests(w, "Ferreiro", "[nova]\nNome = Nova\nMatar = Wolf 2\n");
+        Assert.Equal("Ferreiro", Client.Quest("nova")?.npc);
+        Assert.Equal("Nova", Client.Quest("nova").title);
+        File.WriteAllText(Path.Combine(w.Dir, "missoes", "Ferreiro.txt"), "[nova]\nNome = Renomeada\n");
+        foreach (var l in new[] { "key F8", "click Quests", "click + New quest" }) w.Do(l);
+        Assert.Contains("Quests reloaded", w.Do("click Reload quest files"));
+        Assert.Equal("Renomeada", Client.Quest("nova").title);
+    }
+
+    [Fact]
+    public void C3_CraftCookHarvestFishTameAdvanceTheirObjectives()
+    {
+        using var w = new World();
+        Npc(w, "Ferreiro");
+        Quests(w, "Ferreiro", "[oficios]\nFabricar = KnifeFlint 1\nCozinhar = CookedMeat 1\nColher = Raspberry 1\nPescar = Fish1 1\nDomar = Boar 1\n");
+        Accept(w, "Ferreiro", "oficios");
+        foreach (var l in new[] { "spawn Wood 2", "spawn Stone 1", "craft KnifeFlint", "spawn RawMeat", "spawn piece_cookingstation", "cook RawMeat",
+                     "spawn RaspberryBush", "pick Raspberry", "fish Fish1", "spawn Boar", "tame Boar", "wait 0.5" })
+            w.Do(l);
+        Assert.Equal(new[] { 1, 1, 1, 1, 1 }, Client.State("oficios").progress);
+    }
+
+    [Fact]
+    public void C2_AcceptAbandonTurnInRewardsToBagOrMailAndChoices()
+    {
+        using var w = new World();
+        Npc(w, "Ferreiro");
+        Quests(w, "Ferreiro", "[entrega]\nColetar = Wood 2\nMoeda = 30\nRecompensa = AxeFlint 1 2\nTreino = Cooking 3\nRepetir = sim\n\n" +
+            "[conversa]\nEscolha = Conta mais -> @Lobos no norte\nEscolha = Eu vou -> escondida\n\n[escondida]\nOculta = sim\nMatar = Wolf 1\n");
+        Accept(w, "Ferreiro", "entrega");
+        foreach (var l in new[] { "use Ferreiro", "click entrega", "click Abandon", "wait 0.3" }) w.Do(l);
+        Assert.Null(Client.State("entrega"));
+        Accept(w, "Ferreiro", "entrega");
+        foreach (var l in new[] { "spawn Wood 2", "use Ferreiro", "click entrega", "click Turn in", "wait 0.5" }) w.Do(l);
+        Assert.Equal(1, Client.State("entrega").timesDone);
+        Assert.Equal(30, Client.Balance(Client.Currency));
+        Assert.Equal(3f, Player.m_localPlayer.GetSkills().GetSkillLevel(Skills.SkillType.Cooking));
+        Assert.Contains(Player.m_localPlayer.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "AxeFlint" && i.m_quality == 2);
+        // With the bag full the item goes by mail.
+        Accept(w, "Ferreiro", "entrega");
+        while (!w.Do("spawn Stone 50").Contains("full")) { }
+        foreach (var l in new[] { "use Ferreiro", "click entrega", "click Turn in", "wait 0.5" }) w.Do(l);
+        Assert.Equal(2, Client.State("entrega").timesDone);
+        Assert.Contains(Client.Mail, m => m.prefab == "AxeFlint" && m.quality == 2);
+        // Choices: a reply, then one that accepts a hidden quest.
+        foreach (var l in new[] { "key Escape", "use Ferreiro", "click conversa" }) w.Do(l);
+        Assert.Contains("Lobos no norte", w.Do("click Conta mais"));
+        w.Do("click Eu vou"); w.Do("wait 0.3");
+        Assert.True(Client.IsActive(Client.Quest("escondida")));
+    }
+
+    [Fact]
+    public void C3_KillDeliverExploreTalkSkillOneAtATime()
+    {
+        using var w = new World();
+        Npc(w, "Ferreiro");
+        Quests(w, "Ferreiro", "[passos]\nOrdem = sim\nMatar = Boar 1\nLevar = Wood 3 Ferreiro\nExplorar = 100 100 10\nFalar = Ferreiro\nHabilidade = Swords 5\n");
+        Accept(w, "Ferreiro", "passos");
+        var progress = () => string.Join(",", Client.State("passos").progress);
+        w.Do("spawn Wood 3");
+        Assert.DoesNotContain("Deliver items", w.Do("use Ferreiro") + w.Do("click passos"));   // the kill comes first
+        foreach (var l in new[] { "key Escape", "spawn Boar", "hit Boar 100", "use Ferreiro", "click passos", "click Deliver items", "key Escape" }) w.Do(l);
+        Assert.Equal("1,3,0,0,0", progress());   // talking waits for the explore step
+        foreach (var l in new[] { "goto 100 100", "wait 1.5", "goto 0 0", "use Ferreiro", "key Escape" }) w.Do(l);
+        Assert.Equal("1,3,1,1,0", progress());
+        Assert.False(Client.IsComplete(Client.Quest("passos")));
+        w.Do("/raiseskill Swords 5");
+        Assert.True(Client.IsComplete(Client.Quest("passos")));
+    }
+}
