@@ -5,7 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour, Hoverable
+public partial class Character : MonoBehaviour, Hoverable
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Boss, Dverger, PlayerSpawned, TrainingDummy }
     static readonly List<Character> s_characters = new List<Character>();
@@ -53,11 +53,13 @@ public class Character : MonoBehaviour, Hoverable
     public Vector3 GetEyePoint() => transform.position + Vector3.up * (transform.localScale.y * 1.7f);
     public float GetRadius() => 0.5f * transform.localScale.x;
 
-    /// A hit lands on the character (the game routes it to the owner; in-process it is applied here).
+    /// A hit lands on the character: applied here when this process owns it, else sent to its owner (Pvp.cs).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (hit == null || m_dead) return;
+        var z = Zdo;
+        if (z != null && z.HasOwner() && !z.IsOwner() && ZRoutedRpc.instance != null) { ZRoutedRpc.instance.InvokeRoutedRPC(z.GetOwner(), "RPC_Damage", z.m_uid, hit.Pack()); return; }
         RPC_Damage(0L, hit);
     }
 
@@ -65,6 +67,8 @@ public class Character : MonoBehaviour, Hoverable
     protected void RPC_Damage(long sender, HitData hit)
     {
         if (hit == null || m_dead) return;
+        // Between two players a hit lands only when both have PvP on.
+        if (this is Player me && hit.GetAttacker() is Player a && a != me && !(me.IsPVPEnabled() && a.IsPVPEnabled())) return;
         m_lastHit = hit;
         SetHealth(GetHealth() - hit.GetTotalDamage());
         if (GetHealth() <= 0f) { m_dead = true; OnDeath(); }
@@ -176,7 +180,7 @@ public class Humanoid : Character
     }
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
     public enum PlacementStatus { Valid, Invalid, PrivateZone }
@@ -208,11 +212,12 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
 
     public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name ?? ""; }
-    public long GetPlayerID() => m_playerID;
-    public string GetPlayerName() => m_playerName;
+    /// Another process's player is known by its ZDO.
+    public long GetPlayerID() { var z = Zdo; return m_playerID == 0L && z != null ? z.GetLong(ZDOVars.s_playerID) : m_playerID; }
+    public string GetPlayerName() { var z = Zdo; return m_playerName.Length == 0 && z != null ? z.GetString(ZDOVars.s_playerName) : m_playerName; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override string GetHoverName() => m_playerName;
+    public override string GetHoverName() => GetPlayerName();
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool localize = true)
     {
@@ -226,9 +231,10 @@ public class Player : Humanoid
     public void UseStamina(float amount) => m_stamina = Mathf.Max(0f, m_stamina - amount);
     public void AddStamina(float amount) => m_stamina = Mathf.Min(m_maxStamina, m_stamina + amount);
 
-    public bool IsPVPEnabled() => m_pvp;
+    /// The PvP flag is in the ZDO too, so other processes see it.
+    public bool IsPVPEnabled() { var z = Zdo; return z != null && !z.IsOwner() ? z.GetBool("pvp") : m_pvp; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetPVP(bool enabled) => m_pvp = enabled;
+    public void SetPVP(bool enabled) { m_pvp = enabled; var z = Zdo; if (z != null && z.IsOwner()) z.Set("pvp", enabled); }
 
     public Skills GetSkills() => m_skills;
     public bool HaveUniqueKey(string name) => m_uniqueKeys.Contains(name);
@@ -349,6 +355,7 @@ public class Player : Humanoid
     {
         CreateTombStone();
         m_skills?.OnDeath();
+        if (this == m_localPlayer) Game.instance?.RequestRespawn(10f);
     }
 
     /// The carried items go into a tombstone where the player fell.
@@ -720,7 +727,7 @@ public class VisEquipment : MonoBehaviour
     }
 }
 
-public class HitData
+public partial class HitData
 {
     public struct DamageTypes
     {
@@ -794,6 +801,7 @@ public class Skills : MonoBehaviour
     /// Death costs a share of every skill.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDeath() { foreach (var k in m_levels.Keys.ToList()) m_levels[k] -= m_levels[k] * m_DeathLowerFactor; }
+    internal void CopyFrom(Skills o) { foreach (var kv in o.m_levels) m_levels[kv.Key] = kv.Value; }
 }
 
 public class EffectList

@@ -120,6 +120,13 @@ public static class GameHost
                     answer = Use(name, alt, shift); break;
                 }
             case "hit": answer = Hit(rest); break;
+            case "me":
+                if (me == null) return "no player\n";
+                return FormattableString.Invariant($"{me.GetPlayerName()}: health {me.GetHealth():0}/{me.GetMaxHealth():0}{(me.IsDead() ? " (dead)" : "")}, PvP {(me.IsPVPEnabled() ? "on" : "off")}, at {me.transform.position.x:0} {me.transform.position.z:0}\n");
+            case "pvp":   // the PvP toggle of the inventory screen
+                if (me == null) return "no player\n";
+                me.SetPVP(rest.ToLowerInvariant() != "off");
+                answer = "PvP " + (me.IsPVPEnabled() ? "on" : "off"); Run(0.2f); break;
             case "equip":
                 {
                     var item = me?.GetInventory().GetAllItems().FirstOrDefault(i => Is(i, rest));

@@ -125,6 +125,7 @@ public class ZNet : MonoBehaviour
         instance = this;
         if (s_uid == 0L) s_uid = UidOf(s_playerName.Length > 0 ? s_playerName : "local");
         new ZDOMan(s_uid); new ZRoutedRpc(s_server);
+        ZRoutedRpc.instance.Register<ZDOID, ZPackage>("RPC_Damage", Character.RPC_RoutedDamage);
         m_adminList = new SyncedList(Path.Combine(s_saveFolder, "adminlist.txt"));
         m_netTime = s_joinTime ?? s_startTime;
         ZDOMan.instance.SetNextUid(s_nextUid);

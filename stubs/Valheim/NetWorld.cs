@@ -200,7 +200,7 @@ public class Pathfinding : MonoBehaviour
 }
 
 /// <summary>The running game: started by the host, followed by the plug-in (Start).</summary>
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public static int m_worldLevel;
