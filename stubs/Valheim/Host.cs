@@ -9,7 +9,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
 
-public static class GameHost
+public static partial class GameHost
 {
     public class Options
     {
@@ -127,6 +127,11 @@ public static class GameHost
                 if (me == null) return "no player\n";
                 me.SetPVP(rest.ToLowerInvariant() != "off");
                 answer = "PvP " + (me.IsPVPEnabled() ? "on" : "off"); Run(0.2f); break;
+            case "craft": answer = Craft(rest); break;
+            case "pick": answer = Pick(rest); break;
+            case "cook": answer = Cook(rest); break;
+            case "fish": answer = Fish(rest); break;
+            case "tame": answer = Tame(rest); break;
             case "equip":
                 {
                     var item = me?.GetInventory().GetAllItems().FirstOrDefault(i => Is(i, rest));
