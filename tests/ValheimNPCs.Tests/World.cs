@@ -25,7 +25,10 @@ public sealed class World : IDisposable
         Engine.Reset();
         Chainloader.Reset();
         Application.isBatchMode = dedicated;
-        if (mods) Chainloader.LoadPlugins(System.Reflection.Assembly.Load("ValheimMods"));
+        // The mods' assembly is in the process either way (the plug-in's patches look its types up once, in
+        // whichever test runs first); their plug-ins load only with mods.
+        var modsAssembly = System.Reflection.Assembly.Load("ValheimMods");
+        if (mods) Chainloader.LoadPlugins(modsAssembly);
         Chainloader.LoadPlugin(typeof(Plugin));
         GameHost.Start(new GameHost.Options { World = Name, Data = Data, Port = 0, Dedicated = dedicated });
     }
