@@ -138,15 +138,22 @@ public class AdminHudTests
         Assert.Contains("# NpcTag\n  Villager\n  !", w.Do("show"));
     }
 
-    /// <summary>An admin in debug mode sees his own nameplate (the game's enemy HUD), set on one line under the head.</summary>
+    /// <summary>Another player's nameplate (the game's enemy HUD) carries his tag, set on lines at the bottom; an admin
+    /// in debug mode sees his own too.</summary>
     [Fact]
-    public void I1_OwnNameplateInDebugMode()
+    public void I1_Nameplates()
     {
         using var w = new World();
-        w.Do("/devcommands");
-        Assert.Contains("# EnemyHud\n  Host", w.Do("/debugmode"));
+        var bob = ZNet.instance.AddPeer("Bob");
+        Send(bob, "hello", p => p.Write(Plugin.ModVersion));
+        w.Do("wait 0.3");
+        var z = ZDOMan.instance.CreateNewZDO(Player.m_localPlayer.transform.position + UnityEngine.Vector3.right * 2f, "Player".GetStableHashCode());
+        z.SetOwner(bob.m_uid); z.Set(ZDOVars.s_playerID, bob.m_uid); z.Set(ZDOVars.s_playerName, "Bob");
+        Client.Send("admin_set_tag", p => { p.Write(ZNet.UidOf("Bob")); p.Write("Knight"); p.Write("#FFFFFF"); });
+        Assert.Contains("# EnemyHud\n  [Knight]\n  Bob", w.Do("wait 0.5"));
         Assert.Equal(TMPro.TextAlignmentOptions.Bottom, EnemyHud.instance.m_hudRoot.GetComponentInChildren<TMPro.TMP_Text>().alignment);
-        w.Do("/debugmode");
-        Assert.DoesNotContain("EnemyHud", w.Do("show"));
+        w.Do("/devcommands");
+        Assert.Contains("  Host\n", w.Do("/debugmode"));
+        Assert.DoesNotContain("  Host\n", w.Do("/debugmode") + w.Do("show"));
     }
 }
