@@ -1,0 +1,114 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace ValheimNPCs.Tests;
+
+/// <summary>Economy jobs D1-D11 (JOBS.md) at the NPC of each function, and the rules they rest on.</summary>
+public class EconomyTests
+{
+    readonly ITestOutputHelper _out;
+    public EconomyTests(ITestOutputHelper o) => _out = o;
+
+    /// An NPC set up as the admin does it: spawned, AltPlace+E, its function and name, saved.
+    internal static void Npc(World w, string role, string name, int x = 0)
+    {
+        w.Do($"goto {x} 0"); w.Do("spawn ValheimNPC"); w.Do("wait 1"); w.Do("use NPC shift");
+        w.Do("click " + role); w.Do("type 1 " + name); w.Do("click Save"); w.Do("wait 0.5"); w.Do("click X");
+    }
+    static int Bag(string prefab) => Player.m_localPlayer.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == prefab).Sum(i => i.m_stack);
+    static void Guild(World w)
+    {
+        Plugin.GuildCost.Value = 0;
+        Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
+        w.Do("wait 0.5");
+        Plugin.GuildCost.Value = 500;
+    }
+
+    [Fact]
+    public void D1_BankDepositAndWithdrawPersonalAndGuild()
+    {
+        using var w = new World();
+        Guild(w);
+        Npc(w, "Banker", "Banco");
+        w.Do("spawn Coins 50");
+        w.Do("use Banco");
+        w.Do("type 1 20"); w.Do("click Deposit");
+        w.Do("type 1 5"); w.Do("click Withdraw");
+        Assert.Equal(15, Client.Balance("Coins"));
+        Assert.Equal(35, Bag("Coins"));
+        w.Do("click Guild: Vikings");
+        w.Do("type 1 30"); w.Do("click Deposit");
+        Assert.Equal(30, Client.Balance("Coins", true));
+        Assert.Equal(5, Bag("Coins"));
+    }
+
+    [Fact]
+    public void D2_VaultPutTakeSortAndSlotsByVip()
+    {
+        using var w = new World();
+        Npc(w, "Banker", "Banco");
+        w.Do("spawn Wood 10"); w.Do("spawn Stone 7");
+        w.Do("use Banco");
+        w.Do("click 10"); w.Do("click 7");
+        Assert.Equal(new[] { "Wood", "Stone" }, Client.Vault.slots.OrderBy(s => s.slot).Select(s => s.prefab));
+        Assert.Equal(0, Bag("Wood"));
+        w.Do("click 10");
+        Assert.Equal(10, Bag("Wood"));
+        w.Do("click Sort");
+        Assert.Equal(0, Client.Vault.slots.Single().slot);
+        Assert.Equal(Plugin.VaultSlots.Value, Client.Vault.size);
+    }
+
+    /// A second player's request, written as the plug-in's client writes it.
+    internal static void Send(ZNetPeer peer, string op, System.Action<ZPackage> args)
+    {
+        var p = new ZPackage();
+        p.Write(op); p.Write(ZNet.UidOf(peer.m_playerName)); p.Write(peer.m_playerName);
+        args(p);
+        peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
+    }
+    internal static ZNetPeer Peer(World w, string name)
+    {
+        var peer = ZNet.instance.AddPeer(name);
+        StartTests.Send(peer, "hello", Plugin.ModVersion);
+        w.Do("wait 0.3");
+        return peer;
+    }
+    static WorldData Data => (WorldData)typeof(Server).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+    static void Sell(World w, string item, int price)
+    {
+        w.Do("click Sell"); w.Do("click " + item); w.Do("type 1 " + price); w.Do("click List for sale");
+    }
+
+    [Fact]
+    public void D3_AuctionSellBrowseBuyCancelExpire()
+    {
+        using var w = new World();
+        var bob = Peer(w, "Bob");
+        Npc(w, "Auctioneer", "Leilao");
+        for (int i = 0; i < 3; i++) w.Do("spawn AxeFlint");
+        w.Do("spawn Wood 5");
+        w.Do("use Leilao");
+        Sell(w, "Flint axe", 200);
+        w.Do("click Buy");
+        Assert.Contains("Axes 1", w.Do("click Weapons"));
+        w.Do("type 1 wood");
+        Assert.DoesNotContain("Seller: Host", w.Do("show"));
+        var id = Client.Listings.Single().id;
+        Send(bob, "auc_buy", p => { p.Write(id); p.Write(200L); });
+        w.Do("wait 0.5");
+        Assert.Equal(190, Client.Balance("Coins"));
+        Assert.Contains(bob.RemoteReceived(), d => d.MethodName == Net.RpcS2C && d.m_parameters.ReadPackage().ReadString() == "give_item");
+        Sell(w, "Flint axe", 50);
+        w.Do("click My listings"); w.Do("click Cancel");
+        Assert.Empty(Client.Listings);
+        Assert.Equal(2, Bag("AxeFlint"));
+        Sell(w, "Flint axe", 60);
+        Data.listings.Single().expiresAt = 1;
+        w.Do("wait 31");
+        Assert.Empty(Data.listings);
+        Assert.Equal("expired", Client.Mail.Single().reason);
+    }
+}
