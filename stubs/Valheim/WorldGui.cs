@@ -17,7 +17,7 @@ public static class GameGui
         Root.AddComponent<Canvas>();
         Root.AddComponent<UnityEngine.EventSystems.EventSystem>();
         Object.DontDestroyOnLoad(Root);
-        if (GameCamera.instance == null) { var cam = new GameObject("Main Camera"); cam.AddComponent<Camera>(); cam.AddComponent<GameCamera>(); cam.AddComponent<ShieldDomeImageEffect>(); }
+        if (GameCamera.instance == null) { var cam = new GameObject("Main Camera") { tag = "MainCamera" }; cam.AddComponent<Camera>(); cam.AddComponent<GameCamera>(); cam.AddComponent<ShieldDomeImageEffect>(); }
         Add<Hud>("Hud"); Add<MessageHud>("MessageHud"); Add<EnemyHud>("EnemyHud"); Add<Minimap>("Minimap"); Add<Chat>("Chat"); Add<Console>("Console");
         Add<InventoryGui>("Inventory_screen"); Add<StoreGui>("Store_Screen"); Add<TextInput>("TextInput"); Add<Menu>("Menu");
     }
@@ -107,6 +107,8 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance;
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
+    /// Behind and above the local player, looking where the player looks.
+    void LateUpdate() { var p = Player.m_localPlayer; if (p != null) { transform.rotation = p.transform.rotation; transform.position = p.transform.position + Vector3.up * 2f - p.transform.forward * 3f; } }
 }
 public interface Hoverable { string GetHoverText(); string GetHoverName(); }
 public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); bool UseItem(Humanoid user, ItemDrop.ItemData item); }
@@ -161,6 +163,10 @@ public class Terminal : MonoBehaviour
         m_terminalInitialized = true;
         new ConsoleCommand("help", "Shows the commands", a => { foreach (var c in commands.Values) a.Context?.AddString(c.Command + " - " + c.Description); });
         new ConsoleCommand("devcommands", "Toggles cheats", a => { m_cheat = !m_cheat; a.Context?.AddString("Dev commands: " + m_cheat); });
+        new ConsoleCommand("raiseskill", "[skill] [amount] Raises a skill", a => { if (a.Length > 2) Player.m_localPlayer?.GetSkills()?.CheatRaiseSkill(a[1], float.Parse(a[2], System.Globalization.CultureInfo.InvariantCulture)); });
+        new ConsoleCommand("setkey", "[name] Sets a global key", a => { if (a.Length > 1) ZoneSystem.instance?.SetGlobalKey(a[1]); });
+        new ConsoleCommand("skiptime", "[seconds] Skips time", a => ZNet.instance?.SetNetTime(ZNet.instance.GetTimeSeconds() + (a.Length > 1 ? double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) : 240.0)));
+        new ConsoleCommand("debugmode", "Toggles debug mode", a => { Player.m_debugMode = !Player.m_debugMode; a.Context?.AddString("Debugmode " + Player.m_debugMode); }, true);
     }
 
     /// <summary>Builds the window: output text and an input line; submitting the input runs InputText.</summary>
