@@ -15,11 +15,22 @@ public class AdminHudTests
         peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
     }
 
+    /// <summary>A world whose quest folder holds this file when it starts.</summary>
+    static World WithQuests(string file, string text)
+    {
+        var name = "w" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+        var dir = Path.Combine(World.Data, "BepInEx", "config", "ValheimNPCs", "mundos", name, "missoes");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, file), text);
+        return new World(name);
+    }
+
     [Fact]
     public void H1_PanelTagsAPlayerAndGivesVip()
     {
         using var w = new World();
         Assert.Contains("Admin panel", w.Do("key F8"));
+        w.Do("click Players");
         w.Do("click Host");
         w.Do("type 2 Chief");
         Assert.Contains("Tag saved for Host", w.Do("click Save tag"));
@@ -77,9 +88,7 @@ public class AdminHudTests
     [Fact]
     public void H2_EventsAndGuildsPages()
     {
-        using var w = new World();
-        File.WriteAllText(Path.Combine(w.Dir, "missoes", "_eventos.txt"), "[ev_lenha]\nNome = Lenha da guilda\nTipo = Evento\nColetar = Wood 10\n");
-        w.Do("wait 3.5");
+        using var w = WithQuests("_eventos.txt", "[ev_lenha]\nNome = Lenha da guilda\nTipo = Evento\nColetar = Wood 10\n");
         w.Do("key F8");
         w.Do("click Guild events");
         w.Do("click Pick an event");
@@ -131,9 +140,7 @@ public class AdminHudTests
     [Fact]
     public void I1_NpcNameTagAndQuestMark()
     {
-        using var w = new World();
-        File.WriteAllText(Path.Combine(w.Dir, "missoes", "Villager.txt"), "[lobos]\nNome = Lobos\nMatar = Wolf 5\n");
-        w.Do("wait 3.5");
+        using var w = WithQuests("Villager.txt", "[lobos]\nNome = Lobos\nMatar = Wolf 5\n");
         PlaceNpc(w);
         Assert.Contains("# NpcTag\n  Villager\n  !", w.Do("show"));
     }
