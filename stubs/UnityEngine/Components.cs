@@ -45,6 +45,8 @@ namespace UnityEngine
         public bool updateWhenOffscreen { get; set; }
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : default;
     }
+    /// <summary>Cloth simulation: a marker on a cape's or banner's skinned cloth (nothing moves).</summary>
+    public class Cloth : Component { }
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }

@@ -192,8 +192,8 @@ public class Terminal : MonoBehaviour
         if (this is Chat chat && !text.StartsWith("/")) { chat.SendText(text); return; }
         if (!TryRunCommand(text.TrimStart('/'))) AddString("Unknown command: " + text);
     }
-    /// <summary>Stand-in only: the host types a whole line and sends it.</summary>
-    public void TypeLine(string text) { if (m_input != null) { m_input.text = text; InputText(); } }
+    /// <summary>Stand-in only: the host types a whole line and sends it (Return: the input then lets go of the keys).</summary>
+    public void TypeLine(string text) { if (m_input != null) { m_input.text = text; InputText(); m_input.DeactivateInputField(); } }
 
     public bool TryRunCommand(string line)
     {

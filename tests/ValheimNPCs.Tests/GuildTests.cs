@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
+using UnityEngine;
 using Xunit;
 
 namespace ValheimNPCs.Tests;
@@ -52,5 +55,28 @@ public class GuildTests
         w.Do("wait 0.5");
         Assert.Equal(2, Client.MyGuild.Member(ZNet.UidOf("Bob")).rank);
         Plugin.GuildCost.Value = 500;
+    }
+
+    /// <summary>E2: the leader's crest is painted on a member's guild cape, on the mirrored cloth.</summary>
+    [Fact]
+    public void E2_CrestPaintedOnTheGuildCape()
+    {
+        using var w = new World();
+        Plugin.GuildCost.Value = 0; Plugin.GuildCapeCost.Value = 0;
+        Client.Send("g_create", p => { p.Write("Capes"); p.Write("CP"); p.Write("#FF0000"); p.Write(0L); });
+        w.Do("wait 0.5");
+        Client.Send("g_crest", p => p.Write("1030A0;plain;D4AF37;;D4AF37"));
+        Client.Send("g_cape_buy", p => p.Write(0L));
+        w.Do("spawn Coins 100"); w.Do("spawn CapeLinen"); w.Do("equip CapeLinen");
+        Looks.Buy(Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_equipped), Looks.GuildCape);
+        w.Do("wait 1");
+        var shown = Traverse.Create(Player.m_localPlayer.GetComponent<VisEquipment>()).Field("m_shoulderItemInstances").GetValue<List<GameObject>>();
+        var mark = shown.Single().GetComponent<CrestMark>();
+        // The crest is baked on a worker thread while frames run: give it real time.
+        for (int i = 0; i < 100 && mark.Texture == null; i++) { System.Threading.Thread.Sleep(100); w.Do("wait 0.1"); }
+        Assert.Equal(GuildCapeMirror.Prefix + "CapeLinen_cloth", mark.Cloth.sharedMesh.name);
+        var tex = (Texture2D)mark.Cloth.sharedMaterial.GetTexture("_MainTex");
+        Assert.Equal(new Color32(0x10, 0x30, 0xA0, 255), tex.GetPixels32()[512 * tex.width + 512]);
+        Plugin.GuildCost.Value = 500; Plugin.GuildCapeCost.Value = 500;
     }
 }
