@@ -63,12 +63,18 @@ public static class CharacterPrefabs
         hammer.m_useDurability = true; hammer.m_skillType = Skills.SkillType.Clubs;
         hammer.m_buildPieces = GetItem("Hammer").AddComponent<PieceTable>();
         var axe = Item("AxeFlint", "Flint axe", ItemDrop.ItemData.ItemType.OneHandedWeapon);
-        axe.m_useDurability = true; axe.m_skillType = Skills.SkillType.Axes; axe.m_damages.m_slash = 20f; axe.m_damages.m_chop = 25f; axe.m_toolTier = 1; axe.m_attackForce = 20f;
+        axe.m_useDurability = true; axe.m_maxQuality = 4; axe.m_skillType = Skills.SkillType.Axes; axe.m_damages.m_slash = 20f; axe.m_damages.m_chop = 25f; axe.m_toolTier = 1; axe.m_attackForce = 20f;
         axe.m_attack.m_attackAnimation = "swing_axe"; axe.m_attack.m_attackChainLevels = 3; axe.m_attack.m_attackRange = 1.8f;
         var unarmed = Item("PlayerUnarmed", "Unarmed", ItemDrop.ItemData.ItemType.OneHandedWeapon);
         unarmed.m_skillType = Skills.SkillType.Unarmed; unarmed.m_damages.m_blunt = 5f; unarmed.m_attack.m_attackAnimation = "punch"; unarmed.m_attack.m_attackChainLevels = 2;
         var arrow = Item("ArrowWood", "Wood arrow", ItemDrop.ItemData.ItemType.Ammo, 100);
         arrow.m_damages.m_pierce = 22f;
+        New("attach").transform.SetParent(GetItem("ArrowWood").transform, false);   // the arrow's looks
+        var bow = Item("Bow", "Crude bow", ItemDrop.ItemData.ItemType.Bow);
+        bow.m_skillType = Skills.SkillType.Bows; bow.m_damages.m_pierce = 10f; bow.m_attack.m_attackType = Attack.AttackType.Projectile; bow.m_attack.m_attackAnimation = "bow_fire";
+        var staff = Item("StaffFireball", "Staff of embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon);
+        staff.m_skillType = Skills.SkillType.ElementalMagic; staff.m_damages.m_fire = 40f; staff.m_attack.m_attackType = Attack.AttackType.Projectile; staff.m_attack.m_attackAnimation = "staff_fireball";
+        staff.m_attack.m_attackProjectile = New("staff_fireball_projectile"); staff.m_attack.m_attackProjectile.AddComponent<Projectile>();
         Item("CapeLinen", "Linen cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
         Item("CapeLox", "Lox cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
         Cloth(GetItem("CapeLinen"), new Color(0.8f, 0.75f, 0.6f)); Cloth(GetItem("CapeLox"), new Color(0.45f, 0.3f, 0.2f));
@@ -80,6 +86,10 @@ public static class CharacterPrefabs
         var meat = Item("CookedMeat", "Cooked meat", ItemDrop.ItemData.ItemType.Consumable, 20);
         meat.m_food = 30f; meat.m_foodStamina = 10f;
         Item("Fish1", "Perch", ItemDrop.ItemData.ItemType.Fish);
+        Item("RawMeat", "Boar meat", M, 20); Item("CarrotSeeds", "Carrot seeds", M, 100);
+        Item("Raspberry", "Raspberries", ItemDrop.ItemData.ItemType.Consumable, 50).m_food = 7f; Item("Carrot", "Carrot", ItemDrop.ItemData.ItemType.Consumable, 50).m_food = 10f;
+        var knife = Item("KnifeFlint", "Flint knife", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        knife.m_useDurability = true; knife.m_maxQuality = 4; knife.m_skillType = Skills.SkillType.Knives; knife.m_damages.m_slash = 10f;
         GetItem("Fish1").AddComponent<Fish>().m_name = "$item_fish1";
         foreach (var t in new[] { "Troll", "Wolf", "Boar", "Greyling", "DraugrElite", "Goblin", "Lox" })
             Item("Trophy" + t, t + " trophy", ItemDrop.ItemData.ItemType.Trophy, 20, 10);
@@ -156,6 +166,7 @@ public static class CharacterPrefabs
         var all = new List<GameObject>(Items());
         all.AddRange(WorldPrefabs.Pieces(GetItem));
         all.AddRange(Creatures());
+        all.AddRange(FarmPrefabs.Pickables(GetItem));
         all.Add(PlayerPrefab());
         return all;
     }
@@ -168,6 +179,7 @@ public static class CharacterPrefabs
         var db = go.AddComponent<ObjectDB>();
         db.m_items.AddRange(Items());
         if (extraItems != null) db.m_items.AddRange(extraItems);
+        FarmPrefabs.Recipes(db, GetItem);
         go.SetActive(true);
         return db;
     }

@@ -9,7 +9,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
 
-public static class GameHost
+public static partial class GameHost
 {
     public class Options
     {
@@ -36,6 +36,7 @@ public static class GameHost
         var save = Path.Combine(o.Data, "save");
         Directory.CreateDirectory(save);
         if (!Application.isBatchMode) GameGui.Start();
+        CharacterPrefabs.Items();   // first: the items' Hammer then holds every piece (the pieces' costs look the items up)
         CharacterPrefabs.StartObjectDB(WorldPrefabs.Pieces(CharacterPrefabs.GetItem).Where(p => p.GetComponent<ItemDrop>() != null));
         if (o.Connect != null)
         {
@@ -120,6 +121,19 @@ public static class GameHost
                     answer = Use(name, alt, shift); break;
                 }
             case "hit": answer = Hit(rest); break;
+            case "me":
+                if (me == null) return "no player\n";
+                return FormattableString.Invariant($"{me.GetPlayerName()}: health {me.GetHealth():0}/{me.GetMaxHealth():0}{(me.IsDead() ? " (dead)" : "")}, PvP {(me.IsPVPEnabled() ? "on" : "off")}, at {me.transform.position.x:0} {me.transform.position.z:0}\n");
+            case "pvp":   // the PvP toggle of the inventory screen
+                if (me == null) return "no player\n";
+                me.SetPVP(rest.ToLowerInvariant() != "off");
+                answer = "PvP " + (me.IsPVPEnabled() ? "on" : "off"); Run(0.2f); break;
+            case "place": answer = Place(rest); break;
+            case "craft": answer = Craft(rest); break;
+            case "pick": answer = Pick(rest); break;
+            case "cook": answer = Cook(rest); break;
+            case "fish": answer = Fish(rest); break;
+            case "tame": answer = Tame(rest); break;
             case "equip":
                 {
                     var item = me?.GetInventory().GetAllItems().FirstOrDefault(i => Is(i, rest));
@@ -211,6 +225,21 @@ public static class GameHost
         Input.Release(KeyCode.LeftAlt); Input.Release(KeyCode.LeftShift);
         Run(0.3f);
         return used ? null : "nothing happens";
+    }
+
+    /// `place PIECE`: the piece (prefab or shown name) of the equipped tool's PieceTable, placed in front of the player.
+    static string Place(string name)
+    {
+        var me = Player.m_localPlayer;
+        var table = me?.GetRightItem()?.m_shared.m_buildPieces;
+        if (table == null) return "no building tool equipped";
+        var piece = table.m_pieces.Where(p => p != null).Select(p => p.GetComponent<Piece>()).FirstOrDefault(p => p != null
+            && (p.gameObject.name.Equals(name, StringComparison.OrdinalIgnoreCase) || Localization.instance.Localize(p.m_name).Equals(name, StringComparison.OrdinalIgnoreCase)));
+        if (piece == null) return "no piece: " + name;
+        int before = UnityEngine.Object.FindObjectsOfType<Piece>().Length;
+        me.RequestPlace(piece);
+        Run(0.3f);
+        return UnityEngine.Object.FindObjectsOfType<Piece>().Length > before ? null : "not placed";
     }
 
     /// `hit NAME DAMAGE`: the local player hits the nearest character of that name.
