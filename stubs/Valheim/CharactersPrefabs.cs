@@ -1,6 +1,7 @@
 // Stand-in for the game Valheim (the item, creature and player prefabs the jobs and the plug-in's defaults name,
 // made in code; and the setup of ObjectDB and the local player): written from the plug-in's calls, not from the game.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 /// Stand-in only: the prefabs live under an inactive holder, so they never run; copies of them do.
@@ -49,6 +50,8 @@ public static class CharacterPrefabs
             var sh = drop.m_itemData.m_shared;
             sh.m_name = "$" + key; sh.m_description = text; sh.m_itemType = type; sh.m_maxStackSize = stack; sh.m_value = value;
             sh.m_icons = new[] { Icon(name) };
+            if (type == ItemDrop.ItemData.ItemType.Material || type == ItemDrop.ItemData.ItemType.Trophy)   // their looks on the ground
+            { var m = Child(go, "model"); m.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, Vector3.one * 0.4f) }; m.AddComponent<MeshRenderer>(); }
             s_items.Add(go);
             return sh;
         }
@@ -119,6 +122,7 @@ public static class CharacterPrefabs
             var t = GetItem("Trophy" + trophy);
             if (t != null) drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = t, m_chance = 1f });
             if (humanoid) { var h = (Humanoid)c; h.m_defaultItems = new[] { GetItem("AxeFlint") }; go.AddComponent<VisEquipment>(); }
+            Child(go, "Visual").AddComponent<Animator>();   // its looks (an NPC can take this body)
             s_creatures.Add(go);
         }
         Creature("Troll", "Troll", 600f, Character.Faction.ForestMonsters, false, false, "Troll");
@@ -128,8 +132,29 @@ public static class CharacterPrefabs
         Creature("Draugr_Elite", "Draugr elite", 210f, Character.Faction.ForestMonsters, true, false, "DraugrElite");
         Creature("Goblin", "Fuling", 70f, Character.Faction.ForestMonsters, true, false, "Goblin");
         Creature("Lox", "Lox", 1000f, Character.Faction.AnimalsVeg, false, true, "Lox");
+        foreach (var n in new[] { "Deer", "Neck", "Greydwarf", "Skeleton", "Draugr", "Blob", "Leech", "Surtling", "Wraith", "Wolf_cub", "Eikthyr" })
+            Creature(n, n.Replace('_', ' '), 50f, n == "Deer" ? Character.Faction.AnimalsVeg : n == "Eikthyr" ? Character.Faction.Boss : Character.Faction.ForestMonsters, false, false, "");
+        s_creatures.Find(g => g.name == "Wolf").AddComponent<Procreation>().m_offspring = s_creatures.Find(g => g.name == "Wolf_cub");
         return s_creatures;
     }
+    static GameObject Child(GameObject parent, string name) { var c = New(name); c.transform.SetParent(parent.transform, false); return c; }
+
+    /// What the world spawns (the game's data): the zones' spawn list, a raid, a crypt room with a spawner.
+    /// Every creature but the boss (summoned at its altar) and the cub (born of a tame wolf).
+    public static void SetupSpawns()
+    {
+        var spawned = Creatures().Where(g => g.name != "Eikthyr" && g.name != "Wolf_cub" && g.name != "Draugr_Elite").ToList();
+        var zone = New("_ZoneCtrl");
+        var list = zone.AddComponent<SpawnSystemList>();
+        list.m_spawners.AddRange(spawned.Select(g => new SpawnSystem.SpawnData { m_name = g.name, m_prefab = g }));
+        zone.AddComponent<SpawnSystem>().m_spawnLists.Add(list);
+        if (ZoneSystem.instance != null) ZoneSystem.instance.m_zoneCtrlPrefab = zone;
+        RandEventSystem.instance?.m_events.Add(new RandomEvent { m_name = "army_boars", m_spawn = { new SpawnSystem.SpawnData { m_prefab = GetCreature("Boar") } } });
+        var crypt = New("Crypt_room");
+        Child(crypt, "spawner").AddComponent<CreatureSpawner>().m_creaturePrefab = GetCreature("Draugr_Elite");
+        DungeonDB.instance?.m_rooms.Add(new DungeonDB.RoomData { m_prefab = new SoftReference<GameObject>(crypt) });
+    }
+    static GameObject GetCreature(string name) => Creatures().Find(g => g.name == name);
 
     /// The Player prefab: ZNetView (its ZDO follows the transform), Player, VisEquipment, Skills.
     public static GameObject PlayerPrefab()
@@ -141,6 +166,7 @@ public static class CharacterPrefabs
         s_player.AddComponent<Player>();
         s_player.AddComponent<VisEquipment>();
         s_player.AddComponent<Skills>();
+        Child(s_player, "Visual").AddComponent<Animator>();
         return s_player;
     }
 

@@ -44,6 +44,7 @@ public static partial class GameHost
             ZNet.Connect(hp[0], hp.Length > 1 ? int.Parse(hp[1], CultureInfo.InvariantCulture) : o.Port, o.Name, save, Prefabs());
         }
         else ZNet.StartServer(o.World, save, o.Dedicated, o.Name, Prefabs(), o.Port);
+        CharacterPrefabs.SetupSpawns();
         Engine.Frame();
         if (!o.Dedicated)
         {
