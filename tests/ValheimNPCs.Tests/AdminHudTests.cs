@@ -20,6 +20,7 @@ public class AdminHudTests
     {
         using var w = new World();
         Assert.Contains("Admin panel", w.Do("key F8"));
+        w.Do("click Players");   // the panel opens on the page it was left at (another test may have left it elsewhere)
         w.Do("click Host");
         w.Do("type 2 Chief");
         Assert.Contains("Tag saved for Host", w.Do("click Save tag"));
