@@ -162,5 +162,6 @@ public class AdminHudTests
         w.Do("/devcommands");
         Assert.Contains("  Host\n", w.Do("/debugmode"));
         Assert.DoesNotContain("  Host\n", w.Do("/debugmode") + w.Do("show"));
+        w.Do("/devcommands");   // cheats off again for the tests after this one
     }
 }
