@@ -77,7 +77,8 @@ public static class CharacterPrefabs
         staff.m_attack.m_attackProjectile = New("staff_fireball_projectile"); staff.m_attack.m_attackProjectile.AddComponent<Projectile>();
         Item("CapeLinen", "Linen cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
         Item("CapeLox", "Lox cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
-        Cloth(GetItem("CapeLinen"), new Color(0.8f, 0.75f, 0.6f)); Cloth(GetItem("CapeLox"), new Color(0.45f, 0.3f, 0.2f));
+        Models.Cloth(GetItem("CapeLinen").transform, new Color(0.8f, 0.75f, 0.6f), new Vector3(0f, 0.3f, -0.25f), 0.8f, 1.2f);
+        Models.Cloth(GetItem("CapeLox").transform, new Color(0.45f, 0.3f, 0.2f), new Vector3(0f, 0.3f, -0.25f), 0.8f, 1.2f);
         Item("HelmetMage", "Mage hood", ItemDrop.ItemData.ItemType.Helmet).m_useDurability = true;
         Item("ArmorRagsChest", "Rag tunic", ItemDrop.ItemData.ItemType.Chest).m_useDurability = true;
         Item("ArmorRagsLegs", "Rag pants", ItemDrop.ItemData.ItemType.Legs).m_useDurability = true;
@@ -96,21 +97,6 @@ public static class CharacterPrefabs
         // The hammer builds the world's pieces (their costs are these items).
         hammer.m_buildPieces.m_pieces.AddRange(WorldPrefabs.Pieces(GetItem));
         return s_items;
-    }
-
-    /// A cape's cloth: a skinned grid hanging behind the back (x side, y up; u runs with -x, v with y), with a
-    /// Cloth and a material whose _MainTex keeps the cape's pixels.
-    static void Cloth(GameObject cape, Color color)
-    {
-        var go = new GameObject("cloth"); go.transform.SetParent(cape.transform, false);
-        var v = new List<Vector3>(); var uv = new List<Vector2>(); var t = new List<int>();
-        for (int y = 0; y <= 4; y++) for (int x = 0; x <= 4; x++) { v.Add(new Vector3(0.4f - x * 0.2f, 0.3f + y * 0.3f, -0.25f)); uv.Add(new Vector2(x / 4f, y / 4f)); }
-        for (int y = 0; y < 4; y++) for (int x = 0; x < 4; x++) { int i = y * 5 + x; t.AddRange(new[] { i, i + 5, i + 1, i + 1, i + 5, i + 6 }); }
-        var mesh = new Mesh { name = cape.name + "_cloth" }; mesh.SetVertices(v); mesh.SetUVs(0, uv); mesh.SetTriangles(t, 0);
-        var tex = new Texture2D(16, 16) { name = cape.name + "_d" }; var px = new Color[256]; for (int i = 0; i < px.Length; i++) px[i] = color; tex.SetPixels(px); tex.Apply();
-        var mat = new Material(Shader.Find("Custom/Creature")) { name = cape.name + "_mat" }; mat.SetTexture("_MainTex", tex); mat.color = Color.white;
-        var sk = go.AddComponent<SkinnedMeshRenderer>(); sk.sharedMesh = mesh; sk.sharedMaterial = mat;
-        go.AddComponent<Cloth>();
     }
 
     /// The creature prefabs: Character (Humanoid for the ones that carry gear), MonsterAI, a trophy drop;

@@ -37,13 +37,14 @@ public static partial class GameHost
         Directory.CreateDirectory(save);
         if (!Application.isBatchMode) GameGui.Start();
         CharacterPrefabs.Items();   // first: the items' Hammer then holds every piece (the pieces' costs look the items up)
-        CharacterPrefabs.StartObjectDB(WorldPrefabs.Pieces(CharacterPrefabs.GetItem).Where(p => p.GetComponent<ItemDrop>() != null));
         if (o.Connect != null)
         {
             var hp = o.Connect.Split(':');
             ZNet.Connect(hp[0], hp.Length > 1 ? int.Parse(hp[1], CultureInfo.InvariantCulture) : o.Port, o.Name, save, Prefabs());
         }
         else ZNet.StartServer(o.World, save, o.Dedicated, o.Name, Prefabs(), o.Port);
+        // The world's scene: ZNetScene wakes first, then ObjectDB (the plug-in's pieces wait for the scene's prefabs).
+        CharacterPrefabs.StartObjectDB(WorldPrefabs.Pieces(CharacterPrefabs.GetItem).Where(p => p.GetComponent<ItemDrop>() != null));
         Engine.Frame();
         if (!o.Dedicated)
         {
@@ -236,6 +237,7 @@ public static partial class GameHost
         var piece = table.m_pieces.Where(p => p != null).Select(p => p.GetComponent<Piece>()).FirstOrDefault(p => p != null
             && (p.gameObject.name.Equals(name, StringComparison.OrdinalIgnoreCase) || Localization.instance.Localize(p.m_name).Equals(name, StringComparison.OrdinalIgnoreCase)));
         if (piece == null) return "no piece: " + name;
+        if (piece != me.GetSelectedPiece()) me.SetSelectedPiece(piece);   // its ghost is not a placed piece
         int before = UnityEngine.Object.FindObjectsOfType<Piece>().Length;
         me.RequestPlace(piece);
         Run(0.3f);

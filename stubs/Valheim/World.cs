@@ -527,9 +527,11 @@ public static class WorldPrefabs
         var segment = new GameObject("AreaMarkerSegment");
         segment.transform.SetParent(s_holder.transform, false);
         area.m_areaMarker.m_prefab = segment;
-        Make("piece_banner01", "$piece_banner01", ("Wood", 2)).m_comfortGroup = Piece.ComfortGroup.Banner;
-        Make("wood_pole", "$piece_woodpole", ("Wood", 1));
-        Make("iron_grate", "$piece_irongrate", ("Wood", 2));
+        var banner = Make("piece_banner01", "$piece_banner01", ("Wood", 2)); banner.m_comfortGroup = Piece.ComfortGroup.Banner;
+        Models.Solid(banner.transform, "wood_mat", new Color(0.5f, 0.35f, 0.2f), new Vector3(0f, 1f, 0f), new Vector3(0.1f, 2f, 0.1f));
+        Models.Cloth(banner.transform, new Color(0.6f, 0.1f, 0.1f), new Vector3(0f, 0.6f, 0.05f), 0.8f, 1.3f);
+        Models.Solid(Make("wood_pole", "$piece_woodpole", ("Wood", 1)).transform, "wood_mat", new Color(0.5f, 0.35f, 0.2f), new Vector3(0f, 1f, 0f), new Vector3(0.2f, 2f, 0.2f));
+        Models.Solid(Make("iron_grate", "$piece_irongrate", ("Wood", 2)).transform, "iron_mat", new Color(0.3f, 0.3f, 0.32f), new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 0.1f));
         Make("piece_workbench", "$piece_workbench", ("Wood", 10)).gameObject.AddComponent<CraftingStation>();
         var fire = Make("fire_pit", "$piece_firepit", ("Stone", 5), ("Wood", 2));
         fire.m_comfortGroup = Piece.ComfortGroup.Fire;

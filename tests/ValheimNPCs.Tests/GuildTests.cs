@@ -79,4 +79,28 @@ public class GuildTests
         Assert.Equal(new Color32(0x10, 0x30, 0xA0, 255), tex.GetPixels32()[512 * tex.width + 512]);
         Plugin.GuildCost.Value = 500; Plugin.GuildCapeCost.Value = 500;
     }
+
+    /// <summary>E2: the leader unlocks the banner; the guild banner piece on the hammer is placed and shows the crest.</summary>
+    [Fact]
+    public void E2_GuildBannerPlacedWithTheCrest()
+    {
+        using var w = new World();
+        Plugin.GuildCost.Value = 0; Plugin.GuildBannerCost.Value = 0;
+        Client.Send("g_create", p => { p.Write("Flags"); p.Write("FL"); p.Write("#FF0000"); p.Write(0L); });
+        w.Do("wait 0.5");
+        Client.Send("g_crest", p => p.Write("20A040;plain;D4AF37;;D4AF37"));
+        w.Do("spawn Hammer"); w.Do("equip Hammer");
+        Assert.Equal("not placed", w.Do("place ValheimNPCs_GuildBanner").Trim());
+        Client.Send("g_banner_buy");
+        w.Do("wait 0.5");
+        Assert.DoesNotContain("not placed", w.Do("place ValheimNPCs_GuildBanner"));
+        w.Do("wait 1.5");
+        var banner = Object.FindObjectsOfType<GuildBanner>().Single();
+        Assert.Equal(Client.MyGuild.id, banner.GetComponent<ZNetView>().GetZDO().GetString(GuildBanner.ZdoGuild, ""));
+        var cloth = banner.GetComponentsInChildren<CrestCloth>().First().GetComponent<Renderer>();
+        for (int i = 0; i < 100 && banner.GetComponent<CrestMark>()?.Crest == null; i++) { System.Threading.Thread.Sleep(100); w.Do("wait 0.1"); }
+        var tex = (Texture2D)cloth.sharedMaterial.GetTexture("_MainTex");
+        Assert.Equal(new Color32(0x20, 0xA0, 0x40, 255), (Color32)tex.GetPixel(tex.width / 2, tex.height / 2));
+        Plugin.GuildCost.Value = 500; Plugin.GuildBannerCost.Value = 5000;
+    }
 }
