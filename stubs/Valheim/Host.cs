@@ -45,6 +45,7 @@ public static partial class GameHost
         else ZNet.StartServer(o.World, save, o.Dedicated, o.Name, Prefabs(), o.Port);
         // The world's scene: ZNetScene wakes first, then ObjectDB (the plug-in's pieces wait for the scene's prefabs).
         CharacterPrefabs.StartObjectDB(WorldPrefabs.Pieces(CharacterPrefabs.GetItem).Where(p => p.GetComponent<ItemDrop>() != null));
+        CharacterPrefabs.SetupSpawns();
         Engine.Frame();
         if (!o.Dedicated)
         {
