@@ -111,4 +111,52 @@ public class EconomyTests
         Assert.Empty(Data.listings);
         Assert.Equal("expired", Client.Mail.Single().reason);
     }
+
+    [Fact]
+    public void D4_MailTextCoinsAndItemBothWaysWithTheIconAndClaim()
+    {
+        using var w = new World();
+        var bob = Peer(w, "Bob");
+        Npc(w, "Postman", "Correio");
+        w.Do("spawn Wood 5"); w.Do("spawn Coins 100");
+        w.Do("use Correio");
+        w.Do("click Send"); w.Do("click Choose who gets it"); w.Do("click Bob");
+        w.Do("type 1 hi bob"); w.Do("type 2 30"); w.Do("click Wood"); w.Do("click Send #2");
+        var got = Data.players.Single(p => p.name == "Bob").mail.Single();
+        Assert.Equal(("hi bob", 30L, "Wood", 5), (got.text, got.currency, got.prefab, got.stack));
+        Assert.Equal(70, Bag("Coins"));
+        w.Do("click X");
+        Send(bob, "mail_send", p => { p.Write(ZNet.UidOf("Host")); p.Write("back"); p.Write(""); p.Write(""); p.Write(""); p.Write(0); p.Write(1); p.Write(12L); p.Write(12L); });
+        Assert.Contains("ValheimNPCs_MailIcon", w.Do("wait 0.5"));
+        w.Do("use Correio");
+        Assert.Contains("From: Bob", w.Do("click Inbox"));
+        w.Do("click Claim");
+        Assert.Equal(12, Client.Balance("Coins"));
+        Assert.Empty(Client.Mail);
+    }
+
+    [Fact]
+    public void D5_ShopFromItsFileBuySellPriceMovesRestockAndSale()
+    {
+        using var w = new World();
+        Npc(w, "Merchant", "Loja");
+        w.Do("spawn Coins 999"); w.Do("spawn TrophyBoar 2");
+        Assert.Contains("DEAL -25%", w.Do("use Loja"));
+        var file = Path.Combine(w.Dir, "loja", "Loja.txt");
+        Assert.Contains("[Wood]", File.ReadAllText(file));
+        ShopViewItem Wood() => Client.Shop.items.Single(i => i.prefab == "Wood");
+        long before = Wood().buy;
+        w.Do("type 1 50"); w.Do($"click Buy ({before})"); w.Do($"click Buy ({Wood().buy})");
+        Assert.Equal((100, 100), (Bag("Wood"), Wood().stock));
+        Assert.True(Wood().buy > before);
+        w.Do($"click Sell ({Client.Shop.items.Single(i => i.prefab == "TrophyBoar").sell})");
+        Assert.Equal(0, Bag("TrophyBoar"));
+        Assert.True(Client.Balance("Coins") > 0);
+        Data.shops.Single(s => s.prefab == "Wood").lastRestock -= 3600;
+        w.Do("wait 31");
+        Assert.Equal(120, Data.shops.Single(s => s.prefab == "Wood").stock);
+        File.WriteAllText(file, File.ReadAllText(file).Replace("Compra = 4\n", "Compra = 400\n"));
+        w.Do("wait 4"); w.Do("click X"); w.Do("use Loja");
+        Assert.True(Wood().buy >= 300);
+    }
 }

@@ -51,9 +51,10 @@ namespace UnityEngine.UI
         /// whose label contains it: a Button's onClick runs, a Toggle flips isOn.
         public static bool Click(string text)
         {
-            var w = Scan(); string want = (text ?? "").Trim();
-            var hit = w.Clickables.FirstOrDefault(s => s.IsInteractable() && string.Equals(Label(s), want, StringComparison.OrdinalIgnoreCase))
-                   ?? w.Clickables.FirstOrDefault(s => s.IsInteractable() && Label(s).IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0);
+            var w = Scan(); string want = (text ?? "").Trim(); int nth = 1, cut = want.LastIndexOf(" #", StringComparison.Ordinal);
+            if (cut > 0 && int.TryParse(want.Substring(cut + 2), out nth)) want = want.Substring(0, cut); else nth = 1;   // `click Send #2`: the second of that label
+            var hit = w.Clickables.Where(s => s.IsInteractable() && string.Equals(Label(s), want, StringComparison.OrdinalIgnoreCase)).Skip(nth - 1).FirstOrDefault()
+                   ?? w.Clickables.Where(s => s.IsInteractable() && Label(s).IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0).Skip(nth - 1).FirstOrDefault();
             if (hit == null) return false;
             var es = EventSystem.current;
             if (es != null) es.SetSelectedGameObject(hit.gameObject);
