@@ -193,6 +193,7 @@ public static class CharacterPrefabs
         all.AddRange(WorldPrefabs.Pieces(GetItem));
         all.AddRange(Creatures());
         all.AddRange(FarmPrefabs.Pickables(GetItem));
+        all.Add(TraderPrefabs.Haldor(GetItem));
         all.Add(PlayerPrefab());
         return all;
     }

@@ -159,4 +159,49 @@ public class EconomyTests
         w.Do("wait 4"); w.Do("click X"); w.Do("use Loja");
         Assert.True(Wood().buy >= 300);
     }
+
+    [Fact]
+    public void D6_OrderPostFillCancelExpire()
+    {
+        using var w = new World();
+        var bob = Peer(w, "Bob");
+        Npc(w, "Order board", "Quadro");
+        w.Do("spawn Coins 100");
+        w.Do("use Quadro");
+        void Post(int reward)
+        {
+            w.Do("click Make an order");
+            if (!w.Do("click Choose...").StartsWith("no button")) w.Do("click Wood");   // the item stays picked for the next order
+            w.Do("type 1 20"); w.Do("type 2 " + reward); w.Do("click Post order");
+        }
+        Post(30);
+        Assert.Equal((70, "Wood", 20), (Bag("Coins"), Client.Orders.Single().prefab, Client.Orders.Single().amount));
+        Send(bob, "ord_fill", p => { p.Write(Client.Orders.Single().id); p.Write("Wood"); p.Write(20); });
+        w.Do("wait 0.5");
+        Assert.Equal(30, Data.players.Single(p => p.name == "Bob").bank.Single().amount);
+        Assert.Equal(("Wood", 20), (Client.Mail.Single().prefab, Client.Mail.Single().stack));
+        w.Do("wait 11");   // the chat (and its input field 1) hides again
+        Post(25);
+        w.Do("click Cancel");
+        Assert.Equal(25, Client.Balance("Coins"));
+        Post(10);
+        Data.orders.Single().expiresAt = 1;
+        w.Do("wait 31");
+        Assert.Empty(Data.orders);
+        Assert.Equal(25, Client.Balance("Coins"));
+        Assert.Equal(2, Client.Mail.Count);
+    }
+
+    [Fact]
+    public void D7_VanillaTraderTakesBankMoneyForWhatTheBagLacks()
+    {
+        using var w = new World();
+        Npc(w, "Banker", "Banco");
+        w.Do("spawn Coins 300"); w.Do("use Banco"); w.Do("type 1 250"); w.Do("click Deposit"); w.Do("click X");
+        w.Do("spawn Haldor"); w.Do("use Haldor");
+        w.Do("click capelinen");
+        Assert.Contains("70 Coins paid from the bank", w.Do("click Buy"));
+        w.Do("wait 0.5");
+        Assert.Equal((1, 0, 180L, 0L), (Bag("CapeLinen"), Bag("Coins"), Client.Balance("Coins"), TraderBank.Pending));
+    }
 }
