@@ -163,6 +163,9 @@ public class Terminal : MonoBehaviour
         m_terminalInitialized = true;
         new ConsoleCommand("help", "Shows the commands", a => { foreach (var c in commands.Values) a.Context?.AddString(c.Command + " - " + c.Description); });
         new ConsoleCommand("devcommands", "Toggles cheats", a => { m_cheat = !m_cheat; a.Context?.AddString("Dev commands: " + m_cheat); });
+        new ConsoleCommand("raiseskill", "[skill] [amount] Raises a skill", a => { if (a.Length > 2) Player.m_localPlayer?.GetSkills()?.CheatRaiseSkill(a[1], float.Parse(a[2], System.Globalization.CultureInfo.InvariantCulture)); });
+        new ConsoleCommand("setkey", "[name] Sets a global key", a => { if (a.Length > 1) ZoneSystem.instance?.SetGlobalKey(a[1]); });
+        new ConsoleCommand("skiptime", "[seconds] Skips time", a => ZNet.instance?.SetNetTime(ZNet.instance.GetTimeSeconds() + (a.Length > 1 ? double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) : 240.0)));
         new ConsoleCommand("debugmode", "Toggles debug mode", a => { Player.m_debugMode = !Player.m_debugMode; a.Context?.AddString("Debugmode " + Player.m_debugMode); }, true);
     }
 
@@ -195,8 +198,8 @@ public class Terminal : MonoBehaviour
         if (this is Chat chat && !text.StartsWith("/")) { chat.SendText(text); return; }
         if (!TryRunCommand(text.TrimStart('/'))) AddString("Unknown command: " + text);
     }
-    /// <summary>Stand-in only: the host types a whole line and sends it.</summary>
-    public void TypeLine(string text) { if (m_input != null) { m_input.text = text; InputText(); } }
+    /// <summary>Stand-in only: the host types a whole line and sends it (Return: the input then lets go of the keys).</summary>
+    public void TypeLine(string text) { if (m_input != null) { m_input.text = text; InputText(); m_input.DeactivateInputField(); } }
 
     public bool TryRunCommand(string line)
     {

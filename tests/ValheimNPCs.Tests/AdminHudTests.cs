@@ -15,12 +15,22 @@ public class AdminHudTests
         peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
     }
 
+    /// <summary>A world whose quest folder holds this file when it starts.</summary>
+    static World WithQuests(string file, string text)
+    {
+        var name = "w" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+        var dir = Path.Combine(World.Data, "BepInEx", "config", "ValheimNPCs", "mundos", name, "missoes");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, file), text);
+        return new World(name);
+    }
+
     [Fact]
     public void H1_PanelTagsAPlayerAndGivesVip()
     {
         using var w = new World();
         Assert.Contains("Admin panel", w.Do("key F8"));
-        w.Do("click Players");   // the panel opens on the page it was left on
+        w.Do("click Players");
         w.Do("click Host");
         w.Do("type 2 Chief");
         Assert.Contains("Tag saved for Host", w.Do("click Save tag"));
@@ -44,6 +54,62 @@ public class AdminHudTests
         w.Do("click Territories");
         Assert.Contains("Territory placed: Admin zone", w.Do("click Create admin zone"));
         Assert.Contains("All territories (1)", w.Do("show"));
+    }
+
+    /// <summary>NPCs: a placed NPC listed and configured from the list; templates: one saved there is deleted (two
+    /// clicks); quests: a quest opened in the editor.</summary>
+    [Fact]
+    public void H2_NpcsTemplatesAndQuestsPages()
+    {
+        using var w = new World();
+        PlaceNpc(w);
+        w.Do("key F8");
+        Assert.Contains("Villager  Talk only · X 0 Z 2", w.Do("click NPCs"));
+        Assert.Contains("Configure NPC: Villager", w.Do("click Configure"));
+        w.Do("click Save as template");
+        w.Do("key Escape");
+        Assert.Contains("Admin panel — NPC templates (1)", w.Do("click NPC templates"));
+        w.Do("click Delete");
+        Assert.Contains("Template deleted: Villager", w.Do("click Delete"));
+        w.Do("click Quests");
+        Assert.Contains("Quest Editor", w.Do("click Edit"));
+    }
+
+    static void PlaceNpc(World w)
+    {
+        w.Do("spawn HammerNPC");
+        w.Do("equip HammerNPC");
+        w.Do("place NPC");
+        w.Do("wait 1");
+    }
+
+    /// <summary>Guild events: an event quest picked and started; guilds and wars: a war between two players' guilds cancelled,
+    /// a guild disbanded (two clicks each).</summary>
+    [Fact]
+    public void H2_EventsAndGuildsPages()
+    {
+        using var w = WithQuests("_eventos.txt", "[ev_lenha]\nNome = Lenha da guilda\nTipo = Evento\nColetar = Wood 10\n");
+        w.Do("key F8");
+        w.Do("click Guild events");
+        w.Do("click Pick an event");
+        w.Do("click Lenha");
+        Assert.Contains("GUILD EVENT: Lenha da guilda", w.Do("click Start now"));
+        Assert.Contains("Event: Lenha da guilda", w.Do("show"));
+        var bob = ZNet.instance.AddPeer("Bob");
+        Send(bob, "hello", p => p.Write(Plugin.ModVersion));
+        Plugin.GuildCost.Value = Plugin.WarCost.Value = 0;
+        Client.Send("g_create", p => { p.Write("Jarls"); p.Write("JR"); p.Write("#00FF00"); p.Write(0L); });
+        Send(bob, "g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
+        w.Do("wait 0.5");
+        Send(bob, "g_war_declare", p => { p.Write(Client.MyGuild.id); p.Write(0L); });
+        w.Do("wait 0.5");
+        Plugin.GuildCost.Value = 500; Plugin.WarCost.Value = 1000;
+        Assert.Contains("Vikings 0 x 0 Jarls", w.Do("click Guilds and wars"));
+        Assert.Contains("[VK] Vikings", w.Do("show"));
+        w.Do("click Cancel war");
+        Assert.Contains("Wars running (0)", w.Do("click Confirm"));
+        w.Do("click Disband");
+        Assert.Contains("Guilds (1)", w.Do("click Confirm"));
     }
 
     /// <summary>The clock under the minimap, the mail icon when a letter comes, the party frames with a
@@ -70,15 +136,32 @@ public class AdminHudTests
         Assert.Matches("\"explored\": [1-9]", File.ReadAllText(Path.Combine(w.Dir, "jogadores.json")));
     }
 
-    /// <summary>An admin in debug mode sees his own nameplate (the game's enemy HUD), set on one line under the head.</summary>
+    /// <summary>A near NPC's name over its head, with "!" while it has a quest to give.</summary>
     [Fact]
-    public void I1_OwnNameplateInDebugMode()
+    public void I1_NpcNameTagAndQuestMark()
+    {
+        using var w = WithQuests("Villager.txt", "[lobos]\nNome = Lobos\nMatar = Wolf 5\n");
+        PlaceNpc(w);
+        Assert.Contains("# NpcTag\n  Villager\n  !", w.Do("show"));
+    }
+
+    /// <summary>Another player's nameplate (the game's enemy HUD) carries his tag, set on lines at the bottom; an admin
+    /// in debug mode sees his own too.</summary>
+    [Fact]
+    public void I1_Nameplates()
     {
         using var w = new World();
-        w.Do("/devcommands");
-        Assert.Contains("# EnemyHud\n  Host", w.Do("/debugmode"));
+        var bob = ZNet.instance.AddPeer("Bob");
+        Send(bob, "hello", p => p.Write(Plugin.ModVersion));
+        w.Do("wait 0.3");
+        var z = ZDOMan.instance.CreateNewZDO(Player.m_localPlayer.transform.position + UnityEngine.Vector3.right * 2f, "Player".GetStableHashCode());
+        z.SetOwner(bob.m_uid); z.Set(ZDOVars.s_playerID, bob.m_uid); z.Set(ZDOVars.s_playerName, "Bob");
+        Client.Send("admin_set_tag", p => { p.Write(ZNet.UidOf("Bob")); p.Write("Knight"); p.Write("#FFFFFF"); });
+        Assert.Contains("# EnemyHud\n  [Knight]\n  Bob", w.Do("wait 0.5"));
         Assert.Equal(TMPro.TextAlignmentOptions.Bottom, EnemyHud.instance.m_hudRoot.GetComponentInChildren<TMPro.TMP_Text>().alignment);
-        w.Do("/debugmode");
-        Assert.DoesNotContain("EnemyHud", w.Do("show"));
+        w.Do("/devcommands");
+        Assert.Contains("  Host\n", w.Do("/debugmode"));
+        Assert.DoesNotContain("  Host\n", w.Do("/debugmode") + w.Do("show"));
+        w.Do("/devcommands");   // cheats off again for the tests after this one
     }
 }

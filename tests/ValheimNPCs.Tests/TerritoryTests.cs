@@ -92,7 +92,10 @@ public class TerritoryTests
         using var w = new World();
         var bob = ZNet.instance.AddPeer("Bob");
         StartTests.Send(bob, "hello", Plugin.ModVersion);
-        foreach (var l in new[] { "goto 300 300", "spawn wood_pole", "spawn Player", "key F8", "click Territories", "click Create admin zone", "hit wood_pole 30", "hit Player 5" })
+        foreach (var l in new[] { "goto 300 300", "spawn wood_pole", "spawn Player", "pvp on" })
+            D(w, l);
+        Object.FindObjectsOfType<Player>().Single(p => p != Player.m_localPlayer).SetPVP(true);   // the other player's own PvP toggle
+        foreach (var l in new[] { "key F8", "click Territories", "click Create admin zone", "hit wood_pole 30", "hit Player 5" })
             D(w, l);
         var zone = Client.Territories.Single();
         Assert.True(zone.adminZone && zone.noPvp && zone.free);
