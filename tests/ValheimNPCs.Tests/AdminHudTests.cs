@@ -66,11 +66,12 @@ public class AdminHudTests
         w.Do("key F8");
         Assert.Contains("Villager  Talk only · X 0 Z 2", w.Do("click NPCs"));
         Assert.Contains("Configure NPC: Villager", w.Do("click Configure"));
+        w.Do("type 2 Aaron");   // templates are kept for every world, listed by name: this one comes first
         w.Do("click Save as template");
         w.Do("key Escape");
-        Assert.Contains("Admin panel — NPC templates (1)", w.Do("click NPC templates"));
+        Assert.Contains("Aaron  Talk only", w.Do("click NPC templates"));
         w.Do("click Delete");
-        Assert.Contains("Template deleted: Villager", w.Do("click Delete"));
+        Assert.Contains("Template deleted: Aaron", w.Do("click Delete"));
         w.Do("click Quests");
         Assert.Contains("Quest Editor", w.Do("click Edit"));
     }
