@@ -1262,12 +1262,12 @@ namespace ValheimNPCs
                 else if (w.live && Player.GetAllPlayers().Any(p => p != me && enemies.Contains(p.GetPlayerID())
                     && (p.transform.position - pos).sqrMagnitude < 6400f)) inZone = true;
             }
-            if (zone != WarZoneHere)
+            if (zone?.id != WarZoneHere?.id)
             {
                 if (zone != null) ShowInChat("<color=#FF8A7A>" + Translations.F("msg_war_zone_in", zone.SideName(3 - MySide(zone))) + "</color>");
                 else if (WarZoneHere != null) ShowInChat("<color=#FF8A7A>" + Translations.Get("msg_war_zone_out") + "</color>");
-                WarZoneHere = zone;
             }
+            WarZoneHere = zone;
             inZone &= WarForcePvp;
             var mode = (PvpMode ?? "").ToLowerInvariant();
             if (inZone)

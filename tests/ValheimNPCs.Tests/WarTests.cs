@@ -177,4 +177,87 @@ public class WarTests
         Assert.Equal((long)xp, Player.m_localPlayer.GetComponent<LevelingSystemRevival.PlayerLevelProgression>().m_experience);
         Assert.InRange(EpicMMOSystem.LevelSystem.Instance.Exp - epic, 100, 200);
     }
+
+    /// <summary>A private static member of the server (its lists and timers).</summary>
+    static object ServerMember(string name, object set = null)
+    {
+        var t = typeof(Plugin).Assembly.GetType("ValheimNPCs.Server");
+        const System.Reflection.BindingFlags f = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        var field = t.GetField(name, f);
+        if (set != null) field.SetValue(null, set);
+        return field != null ? field.GetValue(null) : t.GetProperty(name, f).GetValue(null);
+    }
+
+    [Fact]
+    public void WarScoring_BannerAndLeaderKillThenTimeUpPaysWinnerBonusAndSplitAndGivesTruce()
+    {
+        using var w = new World();
+        (int cost, int prep, int stake, int banner) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value, Plugin.WarBannerSeconds.Value);
+        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 100; Plugin.WarBannerSeconds.Value = 3;
+        try
+        {
+            var bob = Join(w, "Bob");
+            Guild(w, null, "Anns"); Guild(w, bob, "Bobs");
+            Client.Send("g_list", p => { });
+            w.Do("wait 0.3");
+            Client.Send("g_war_declare", p => { p.Write(Client.GuildList.First(g => g.name == "Bobs").id); p.Write(100L); });
+            w.Do("wait 1.5");
+            var war = Assert.Single(Client.MyWars);
+            Op(bob, "g_war_stake", p => { p.Write(war.id); p.Write(100L); });
+            w.Do(FormattableString.Invariant($"goto {war.dBannerX} {war.dBannerZ}"));
+            w.Do("wait 4");
+            Hit(Player.m_localPlayer, Body(w, bob, Player.m_localPlayer.transform.position), 100f);
+            w.Do("wait 1");
+            war = Client.Wars.First(x => x.id == war.id);
+            Assert.Equal((200L, Plugin.WarPtsBanner.Value, Plugin.WarPtsLeader.Value), (war.pot, war.attackerScore, war.defenderScore));
+            ((System.Collections.Generic.List<GuildWar>)ServerMember("Wars")).First(x => x.id == war.id).endsAt = 0;
+            w.Do("wait 31");
+            war = Client.Wars.First(x => x.id == war.id);
+            Assert.True(war.done);
+            Assert.Equal(war.attackerId, war.winnerId);
+            // 20% of 200 to the winner, the other 160 split 5 x 3.
+            Assert.Equal((140L, 60L), (war.attackerGain, war.defenderGain));
+            Client.Send("g_war_declare", p => { p.Write(war.defenderId); p.Write(0L); });
+            w.Do("wait 0.5");
+            Assert.Empty(Client.MyWars);
+        }
+        finally { Plugin.GuildCost.Value = cost; Plugin.WarPrepMinutes.Value = prep; Plugin.WarCost.Value = stake; Plugin.WarBannerSeconds.Value = banner; }
+    }
+
+    [Fact]
+    public void HuntRules_ValuesClampedRewardSplitByCountEscapeAndAutomaticStart()
+    {
+        using var w = new World();
+        long bank = ValheimNPCsAPI.Balance();
+        Client.Send("hunt_start", p =>
+        {
+            p.Write("Wolf"); p.Write(7); p.Write(-5); p.Write(0L); p.Write(0L); p.Write(3); p.Write(0L);
+            p.Write(500); p.Write(0); p.Write(0); p.Write(5f); p.Write(100L); p.Write(0f); p.Write(0f); p.Write(0f);
+        });
+        w.Do("wait 0.5");
+        var hunt = Client.Hunts.Single(h => !h.done);
+        Assert.Equal((3, 3, 100, 2f, -1), (hunt.level, hunt.count, hunt.hp, hunt.scale, hunt.mmoLevel));
+        var wolves = UnityEngine.Object.FindObjectsOfType<Character>().Where(c => c.GetHoverName().Contains("Wolf")).ToList();
+        Assert.Equal(3, wolves.Count);
+        Assert.All(wolves, c => Assert.Equal(80f * 3 * 2, c.GetMaxHealth()));
+        foreach (var c in wolves) { Hit(c, Player.m_localPlayer, 1000f); w.Do("wait 0.3"); }
+        Assert.Equal(bank + 100, ValheimNPCsAPI.Balance());
+        Assert.True(Client.Hunts.Single(h => h.id == hunt.id).done);
+
+        int auto = Plugin.HuntAutoHours.Value;
+        Plugin.HuntAutoHours.Value = 1;
+        try
+        {
+            w.Do("wait 31");
+            ServerMember("_nextAutoHunt", 1L);
+            w.Do("wait 31");
+            hunt = Client.Hunts.Single(h => !h.done);
+            Assert.Contains(hunt.prefab, Plugin.HuntList.Value);
+            ((System.Collections.Generic.List<Hunt>)ServerMember("Hunts")).First(h => h.id == hunt.id).endsAt = 0;
+            w.Do("wait 31");
+            Assert.True(Client.Hunts.Single(h => h.id == hunt.id).done);
+            Assert.Equal("", Client.Hunts.Single(h => h.id == hunt.id).killerName);
+        }
+        finally { Plugin.HuntAutoHours.Value = auto; ServerMember("_nextAutoHunt", 0L); }
+    }
 }
