@@ -204,4 +204,97 @@ public class EconomyTests
         w.Do("wait 0.5");
         Assert.Equal((1, 0, 180L, 0L), (Bag("CapeLinen"), Bag("Coins"), Client.Balance("Coins"), TraderBank.Pending));
     }
+
+    [Fact]
+    public void D8_TravelToAnotherCarterPaysAndTeleports()
+    {
+        using var w = new World();
+        Npc(w, "Carter", "Carro2", 200);
+        Npc(w, "Carter", "Carro", 0);
+        w.Do("use Carro shift"); w.Do("click Another carter"); w.Do("click Carro2"); w.Do("click Save"); w.Do("click X");
+        w.Do("spawn Coins 300");
+        Assert.Contains("Carro2", w.Do("use Carro"));
+        Assert.Contains("On the way to Carro2", w.Do("click Travel"));
+        w.Do("wait 2");
+        Assert.Equal(200, Bag("Coins"));
+        Assert.InRange(Player.m_localPlayer.transform.position.x, 190f, 210f);
+    }
+
+    [Fact]
+    public void TravelRules_ParseIsNeverNullAndRoundTrips()
+    {
+        Assert.Empty(TravelRules.Parse(null));
+        Assert.Empty(TravelRules.Parse("{not json"));
+        Assert.Equal("", TravelRules.Write(new System.Collections.Generic.List<TravelDest>()));
+        var back = TravelRules.Parse(TravelRules.Write([new TravelDest { name = "Dock", x = 5, price = 40 }, new TravelDest { npc = "abc" }]));
+        Assert.Equal(("Dock", 5f, 40L, false, true), (back[0].name, back[0].x, back[0].price, back[0].IsNpc, back[1].IsNpc));
+    }
+
+    [Fact]
+    public void D9_VipBuyKitColourFontAndTag()
+    {
+        using var w = new World();
+        Npc(w, "VIP", "Vipnpc");
+        for (int i = 0; i < 7; i++) w.Do("spawn Coins 999");
+        w.Do("use Vipnpc");
+        Assert.Contains("You are VIP Ouro!", w.Do("click Buy #3"));
+        Assert.Equal((true, 3, 993), (Client.IsVip, Client.MyVipLevel, Bag("Coins")));
+        w.Do("click Take kit");
+        Assert.True(VipKit.Active(Player.m_localPlayer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "Hammer")));
+        w.Do("type 1 #FF0000"); w.Do("click Save");
+        Client.Send("vip_font", p => p.Write("Runes"));
+        w.Do("wait 0.3");
+        var me = Data.players.Single(p => p.name == "Host");
+        Assert.Equal(("#FF0000", "Runes"), (me.vipColor, me.vipFont));
+        Assert.Contains("[VIP] Host: Hello all", w.Do("Hello all"));
+    }
+
+    [Fact]
+    public void VipRules_LevelsPacksConversionKitAndPerks()
+    {
+        var levels = VipRules.ParseLevels("Bronze:8, ,Prata:x,Ouro:-3");
+        Assert.Equal(("Bronze", 8, 0, 0), (levels[0].Name, levels[0].Slots, levels[1].Slots, levels[2].Slots));
+        Assert.Equal("VIP", VipRules.ParseLevels("").Single().Name);
+        var packs = VipRules.ParsePacks("7:70, 2:30:240, 9:10:100, 1:0:5, bad", 3);
+        Assert.Equal(new[] { (1, 7, 70L), (2, 30, 240L), (3, 10, 100L) }, packs.Select(p => (p.Level, p.Days, p.Price)));
+        Assert.Equal(1000, VipRules.ConvertLeft(packs, 1, 2, 1000));   // 10 a day to 8 a day: kept (never grows)
+        Assert.Equal(800, VipRules.ConvertLeft(packs, 2, 3, 1000));   // 8 a day to 10 a day: shrinks
+        levels[0].Kit = "Hammer, Hoe"; levels[1].Kit = "hammer,Axe";
+        Assert.Equal(new[] { "Axe" }, VipRules.KitMissing(levels, 2, 1));
+        Assert.Equal((850L, 7), (VipRules.Off(999, 15), VipRules.Tax(15, new VipLevel { AucTax = 50 })));
+        Assert.Equal((0, 8, 0), (VipRules.Slots(levels, false, 1), VipRules.Slots(levels, true, 1), VipRules.Slots(levels, true, 9)));
+    }
+
+    [Fact]
+    public void Bank_AddGetIgnoreCaseNeverNegativeAndDropEmpty()
+    {
+        var bank = new System.Collections.Generic.List<BankEntry>();
+        Bank.Add(bank, "Coins", 50);
+        Bank.Add(bank, "coins", -20);
+        Assert.Equal(30, Bank.Get(bank, "COINS"));
+        Bank.Add(bank, "Coins", -99);
+        Assert.Empty(bank);
+        Assert.Equal(0, Bank.Get(bank, "Coins"));
+    }
+
+    [Fact]
+    public void Auction_FeeDurationLimitAndRefusals()
+    {
+        using var w = new World();
+        var bob = Peer(w, "Bob");
+        var (days, fee, max) = (Plugin.ListingDays.Value, Plugin.ListingFee.Value, Plugin.MaxListings.Value);
+        Plugin.ListingDays.Value = "3, 7,x,7,400"; Plugin.ListingFee.Value = 10; Plugin.MaxListings.Value = 2;
+        try
+        {
+            void Sell(long price, int d, long fromBag) => Send(bob, "auc_sell", p => { p.Write("item"); p.Write("Wood"); p.Write("Wood"); p.Write(1); p.Write(1); p.Write(price); p.Write(d); p.Write(fromBag); });
+            Sell(0, 3, 0); Sell(5, 3, 0);
+            Sell(5, 5, 10); Sell(5, 7, 10); Sell(5, 3, 10);
+            w.Do("wait 0.5");
+            var msgs = StartTests.Received(bob).Where(m => m.op == "msg").Select(m => m.key).ToList();
+            Assert.Equal(new[] { "msg_auc_bad_price", "msg_auc_fee", "msg_auc_listed", "msg_auc_listed", "msg_auc_max" }, msgs);
+            var now = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            Assert.Equal(new[] { 3L, 7L }, Data.listings.Select(l => (l.expiresAt - now + 60) / 86400));
+        }
+        finally { Plugin.ListingDays.Value = days; Plugin.ListingFee.Value = fee; Plugin.MaxListings.Value = max; }
+    }
 }
