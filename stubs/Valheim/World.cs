@@ -272,7 +272,7 @@ public class Plant : MonoBehaviour, Hoverable
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Fire";
-    public float m_startFuel = 3f, m_maxFuel = 10f, m_secPerFuel = 3f;
+    public float m_startFuel = 3f, m_maxFuel = 10f, m_secPerFuel = 60f;
     public bool m_infiniteFuel;
     public ItemDrop m_fuelItem;
     ZNetView m_nview;
