@@ -239,10 +239,10 @@ public static partial class GameHost
             && (p.gameObject.name.Equals(name, StringComparison.OrdinalIgnoreCase) || Localization.instance.Localize(p.m_name).Equals(name, StringComparison.OrdinalIgnoreCase)));
         if (piece == null) return "no piece: " + name;
         if (piece != me.GetSelectedPiece()) me.SetSelectedPiece(piece);   // its ghost is not a placed piece
-        int before = UnityEngine.Object.FindObjectsOfType<Piece>().Length;
+        var before = new HashSet<Piece>(UnityEngine.Object.FindObjectsOfType<Piece>());   // the old ghost may go only at the frame's end
         me.RequestPlace(piece);
         Run(0.3f);
-        return UnityEngine.Object.FindObjectsOfType<Piece>().Length > before ? null : "not placed";
+        return UnityEngine.Object.FindObjectsOfType<Piece>().Any(p => !before.Contains(p)) ? null : "not placed";
     }
 
     /// `hit NAME DAMAGE`: the local player hits the nearest character of that name.
