@@ -776,6 +776,9 @@ public class Attack
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected float GetAttackStamina() => m_attackStamina;
 
+    /// What a hit on the ground makes (a pickaxe's terrain op); the host's `dig` hits the ground at a point.
+    public GameObject m_spawnOnHitTerrain;
+    public void HitTerrain(Vector3 at) => SpawnOnHitTerrain(at, m_spawnOnHitTerrain, m_character, 0f, m_weapon, null, false);
     /// A terrain hit: makes what the weapon spawns on the ground (a hoe's or pickaxe's terrain op).
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character, float attackHitNoise, ItemDrop.ItemData weapon, ItemDrop.ItemData ammo, bool randomRotation)

@@ -94,6 +94,8 @@ public static class CharacterPrefabs
         Item("Raspberry", "Raspberries", ItemDrop.ItemData.ItemType.Consumable, 50).m_food = 7f; Item("Carrot", "Carrot", ItemDrop.ItemData.ItemType.Consumable, 50).m_food = 10f;
         var knife = Item("KnifeFlint", "Flint knife", ItemDrop.ItemData.ItemType.OneHandedWeapon);
         knife.m_useDurability = true; knife.m_maxQuality = 4; knife.m_skillType = Skills.SkillType.Knives; knife.m_damages.m_slash = 10f;
+        var pick = Item("PickaxeAntler", "Antler pickaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon);
+        pick.m_skillType = Skills.SkillType.Pickaxes; pick.m_damages.m_pickaxe = 20f; pick.m_attack.m_spawnOnHitTerrain = GuardPrefabs.Dig();
         GetItem("Fish1").AddComponent<Fish>().m_name = "$item_fish1";
         foreach (var t in new[] { "Troll", "Wolf", "Boar", "Greyling", "DraugrElite", "Goblin", "Lox" })
             Item("Trophy" + t, t + " trophy", ItemDrop.ItemData.ItemType.Trophy, 20, 10);

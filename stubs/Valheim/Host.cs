@@ -123,6 +123,16 @@ public static partial class GameHost
                     answer = Use(name, alt, shift); break;
                 }
             case "hit": answer = Hit(rest); break;
+            case "dig":   // the equipped pickaxe hits the ground 2 m in front
+                {
+                    var tool = me?.GetRightItem();
+                    if (tool?.m_shared.m_attack.m_spawnOnHitTerrain == null) return "no digging tool equipped\n";
+                    int before = UnityEngine.Object.FindObjectsOfType<TerrainOp>().Length;
+                    tool.m_shared.m_attack.Setup(me, tool);
+                    tool.m_shared.m_attack.HitTerrain(me.transform.position + me.transform.forward * 2f);
+                    Run(0.3f);
+                    answer = UnityEngine.Object.FindObjectsOfType<TerrainOp>().Length > before ? null : "nothing dug"; break;
+                }
             case "remove": answer = me == null ? "no player" : me.RequestRemove() ? null : "nothing removed"; Run(0.3f); break;
             case "drop":
                 {

@@ -68,6 +68,17 @@ public static class GuardPrefabs
         return s_nature;
     }
 
+    /// What a pickaxe makes where it hits the ground: a terrain op that lowers it in a 2 m circle.
+    public static GameObject Dig()
+    {
+        Nature();
+        var go = new GameObject("digg");
+        go.transform.SetParent(s_holder.transform, false);
+        var op = go.AddComponent<TerrainOp>();
+        op.m_settings.m_level = true; op.m_settings.m_levelRadius = 2f;
+        return go;
+    }
+
     /// The pieces of WorldPrefabs.Pieces that a territory guards besides chests and fires: a door and a portal.
     public static void Pieces(System.Func<string, string, (string, int)[], Piece> make)
     {

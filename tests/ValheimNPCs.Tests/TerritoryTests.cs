@@ -163,14 +163,15 @@ public class TerritoryTests
     public void F3_AnOutsiderCanNotTouchAnythingUntilGrantedAndPiecesStayWhole()
     {
         using var w = new World();
-        var bob = BobsTerritory(w, "spawn Hammer", "equip Hammer", "spawn Wood 20", "spawn Stone 1", "drop Stone", "spawn piece_chest_wood", "spawn wood_door",
+        var bob = BobsTerritory(w, "spawn Hammer", "equip Hammer", "spawn PickaxeAntler", "spawn Wood 20", "spawn Stone 1", "drop Stone", "spawn piece_chest_wood", "spawn wood_door",
             "spawn portal_wood", "spawn Wolf", "tame Wolf");
         w.Do("spawn rock4_copper");   // an ore inside a placed claim (one would have kept it from being placed)
         foreach (var (line, perm) in new[] { ("place wood_pole", "Build"), ("remove", "Dismantle"), ("use Chest", "Chests"), ("use Door", "Doors"),
             ("use Portal", "Portals"), ("use Stone", "Pick up items"), ("hit Copper 5", "Chop/mine"), ("hit Door 5", "Break buildings"),
-            ("hit Wolf 5", "Tamed animals"), ("drop Wood", "Drop items") })
+            ("hit Wolf 5", "Tamed animals"), ("drop Wood", "Drop items"), ("equip PickaxeAntler", null), ("dig", "Terrain") })
         {
-            Assert.Contains($"Bob's territory: you can't {perm} here", D(w, line));
+            var said = D(w, line);
+            if (perm != null) Assert.Contains($"Bob's territory: you can't {perm} here", said);
             w.Do("wait 1");
         }
         Op(bob, "terr_player", Client.Territories.Single(t => t.ownerName == "Bob").id, "Host", TerritoryRules.PChest | TerritoryRules.PDamage);
