@@ -174,11 +174,16 @@ public class TerritoryTests
             if (perm != null) Assert.Contains($"Bob's territory: you can't {perm} here", said);
             w.Do("wait 1");
         }
-        Op(bob, "terr_player", Client.Territories.Single(t => t.ownerName == "Bob").id, "Host", TerritoryRules.PChest | TerritoryRules.PDamage);
+        Op(bob, "terr_player", Client.Territories.Single(t => t.ownerName == "Bob").id, "Host", TerritoryRules.PChest | TerritoryRules.PDamage | TerritoryRules.PPlant);
+        Plugin.TerritorySeeds.Value = "sapling_turnip";
         w.Do("wait 0.5");
         Assert.DoesNotContain("nothing happens", D(w, "use Chest"));
         D(w, "hit Door 50");
         Assert.Equal(100f, Object.FindObjectsOfType<Door>().Single().GetComponent<WearNTear>().GetHealth());
+        w.Do("equip Hammer");
+        w.Do("spawn CarrotSeeds 1");
+        Assert.Contains("Bob's territory: this seed isn't allowed here.", D(w, "place sapling_carrot"));
+        Plugin.TerritorySeeds.Value = "";
         Plugin.AdminIgnoresTerritory.Value = true;
     }
 
