@@ -39,6 +39,31 @@ public class AdminHudTests
         Assert.True(Client.MyVipUntil > Client.Now);
     }
 
+    /// <summary>The server takes the panel's ops only from admins: another player's are dropped.</summary>
+    [Fact]
+    public void H_AdminOpsFromAnotherPlayerAreRefused()
+    {
+        using var w = new World();
+        var bob = ZNet.instance.AddPeer("Bob");
+        Send(bob, "hello", p => p.Write(Plugin.ModVersion));
+        Plugin.GuildCost.Value = 0;
+        Client.Send("g_create", p => { p.Write("Jarls"); p.Write("JR"); p.Write("#00FF00"); p.Write(0L); });
+        w.Do("wait 0.5");
+        Plugin.GuildCost.Value = 500;
+        long bobId = ZNet.UidOf("Bob");
+        Send(bob, "admin_set_tag", p => { p.Write(bobId); p.Write("Boss"); p.Write("#FFFFFF"); });
+        Send(bob, "admin_vip", p => { p.Write(bobId); p.Write(30); p.Write(3); });
+        Send(bob, "admin_pvp_mode", p => p.Write("PvE"));
+        Send(bob, "admin_guild_disband", p => p.Write(Client.MyGuild.id));
+        w.Do("wait 0.5");
+        Client.Send("admin_players", null);
+        w.Do("wait 0.5");
+        var b = Assert.Single(Client.AdminPlayers, x => x.name == "Bob");
+        Assert.True(string.IsNullOrEmpty(b.tag) && b.vipUntil == 0);
+        Assert.Equal("Livre", Plugin.PvpMode.Value);
+        Assert.Equal("Jarls", Client.MyGuild?.name);
+    }
+
     [Fact]
     public void H2_ServerHuntsAndTerritoriesPages()
     {
