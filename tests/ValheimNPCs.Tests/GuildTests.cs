@@ -103,4 +103,72 @@ public class GuildTests
         Assert.Equal(new Color32(0x20, 0xA0, 0x40, 255), (Color32)tex.GetPixel(tex.width / 2, tex.height / 2));
         Plugin.GuildCost.Value = 500; Plugin.GuildBannerCost.Value = 5000;
     }
+
+    [Fact]
+    public void Crest_ParseWriteAndValid()
+    {
+        // Written back the same; old symbol ids come out in their new form; the size is always written.
+        Assert.Equal("1030A0;cross;D4AF37;wolf_head;FFFFFF;80", Crest.Write(Crest.Parse("1030A0;cross;D4AF37;wolf_head;FFFFFF;80")));
+        Assert.Equal("7A1E14;plain;D4AF37;wolf_head;D4AF37;72", Crest.Write(Crest.Parse("7A1E14;plain;D4AF37;wolf;D4AF37")));
+        // Parse falls back: nothing gives the default, a bad colour or pattern the built-in ones, the size is clamped.
+        Assert.Equal(Crest.Write(Crest.Parse(Crest.Default)), Crest.Write(Crest.Parse(null)));
+        var d = Crest.Parse("zz;nope;D4AF37;;D4AF37;500");
+        Assert.Equal("plain", d.Pattern);
+        Assert.Equal(new Color(0.48f, 0.12f, 0.08f), d.Bg);
+        Assert.Equal(Crest.MaxSize, d.Size);
+        Assert.True(Crest.Valid(Crest.Default));
+        Assert.True(Crest.Valid("7A1E14;plain;D4AF37;wolf;D4AF37;40"));
+        foreach (var bad in new[] { null, "7A1E14;plain;D4AF37;;", "7A1E1;plain;D4AF37;;D4AF37", "7A1E14;nope;D4AF37;;D4AF37",
+            "7A1E14;plain;D4AF37;nothing;D4AF37", "7A1E14;plain;D4AF37;;D4AF37;96", "7A1E14;plain;D4AF37;;D4AF37;;" })
+            Assert.False(Crest.Valid(bad), bad);
+    }
+
+    static void As(ZNetPeer peer, string op, System.Action<ZPackage> args)
+    {
+        var p = new ZPackage();
+        p.Write(op); p.Write(ZNet.UidOf(peer.m_playerName)); p.Write(peer.m_playerName);
+        args(p);
+        peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
+    }
+
+    static string LastMsg(World w, ZNetPeer peer) { w.Do("wait 0.3"); return StartTests.Received(peer).LastOrDefault(m => m.op == "msg").key; }
+
+    /// <summary>The server's guild rules: names, tags, one guild each, rank rights, the leader staying, size and recruiting.</summary>
+    [Fact]
+    public void GuildServer_RefusesNamesRightsLeaderLeavingFullAndClosed()
+    {
+        using var w = new World();
+        Plugin.GuildCost.Value = 0; Plugin.GuildMembersBase.Value = 2;
+        ZNetPeer Peer(string name) { var p = ZNet.instance.AddPeer(name); StartTests.Send(p, "hello", Plugin.ModVersion); return p; }
+        void Create(ZNetPeer p, string name, string tag) => As(p, "g_create", k => { k.Write(name); k.Write(tag); k.Write("#FF0000"); k.Write(0L); });
+        ZNetPeer bob = Peer("Bob"), carl = Peer("Carl"), dave = Peer("Dave");
+        w.Do("wait 0.5");
+        Create(bob, "ab", "");
+        Assert.Equal("msg_g_bad_name", LastMsg(w, bob));
+        Create(bob, "Vikings", "VK");
+        Assert.Equal("msg_g_created", LastMsg(w, bob));
+        Create(carl, "VIKINGS", "");
+        Assert.Equal("msg_g_name_taken", LastMsg(w, carl));
+        Create(carl, "Others", "vk");
+        Assert.Equal("msg_g_name_taken", LastMsg(w, carl));
+        Create(bob, "Second", "");
+        Assert.Equal("msg_g_already", LastMsg(w, bob));
+        Client.Send("g_list");
+        w.Do("wait 0.3");
+        var id = Client.GuildList.Single(g => g.name == "Vikings").id;
+        As(bob, "g_invite", k => { k.Write("Carl"); k.Write(false); });
+        As(carl, "g_answer", k => { k.Write(id); k.Write(true); });
+        // A recruit may not invite; the leader may not leave while others stay; the guild is full at 2.
+        As(carl, "g_invite", k => { k.Write("Dave"); k.Write(false); });
+        Assert.Equal("msg_g_no_perm", LastMsg(w, carl));
+        As(bob, "g_leave", k => { });
+        Assert.Equal("msg_g_leader_leave", LastMsg(w, bob));
+        As(dave, "g_apply", k => { k.Write(id); k.Write("hi"); });
+        Assert.Equal("msg_g_full", LastMsg(w, dave));
+        Plugin.GuildMembersBase.Value = 10;
+        As(bob, "g_info", k => { k.Write(""); k.Write("VK"); k.Write("#FF0000"); k.Write(false); });
+        As(dave, "g_apply", k => { k.Write(id); k.Write("hi"); });
+        Assert.Equal("msg_g_not_recruiting", LastMsg(w, dave));
+        Plugin.GuildCost.Value = 500;
+    }
 }
