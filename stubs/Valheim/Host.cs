@@ -238,11 +238,12 @@ public static partial class GameHost
         var piece = table.m_pieces.Where(p => p != null).Select(p => p.GetComponent<Piece>()).FirstOrDefault(p => p != null
             && (p.gameObject.name.Equals(name, StringComparison.OrdinalIgnoreCase) || Localization.instance.Localize(p.m_name).Equals(name, StringComparison.OrdinalIgnoreCase)));
         if (piece == null) return "no piece: " + name;
-        if (piece != me.GetSelectedPiece()) me.SetSelectedPiece(piece);   // its ghost is not a placed piece
-        int before = UnityEngine.Object.FindObjectsOfType<Piece>().Length;
+        // Placed: a new networked object (the placement ghost has no ZDO).
+        int Placed() => UnityEngine.Object.FindObjectsOfType<ZNetView>().Count(v => v.GetZDO() != null);
+        int before = Placed();
         me.RequestPlace(piece);
         Run(0.3f);
-        return UnityEngine.Object.FindObjectsOfType<Piece>().Length > before ? null : "not placed";
+        return Placed() > before ? null : "not placed";
     }
 
     /// `hit NAME DAMAGE`: the local player hits the nearest character of that name.
