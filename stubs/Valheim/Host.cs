@@ -238,12 +238,11 @@ public static partial class GameHost
         var piece = table.m_pieces.Where(p => p != null).Select(p => p.GetComponent<Piece>()).FirstOrDefault(p => p != null
             && (p.gameObject.name.Equals(name, StringComparison.OrdinalIgnoreCase) || Localization.instance.Localize(p.m_name).Equals(name, StringComparison.OrdinalIgnoreCase)));
         if (piece == null) return "no piece: " + name;
-        // Placed: a new networked object (the placement ghost has no ZDO).
-        int Placed() => UnityEngine.Object.FindObjectsOfType<ZNetView>().Count(v => v.GetZDO() != null);
-        int before = Placed();
+        if (piece != me.GetSelectedPiece()) me.SetSelectedPiece(piece);   // its ghost is not a placed piece
+        var before = new HashSet<Piece>(UnityEngine.Object.FindObjectsOfType<Piece>());   // the old ghost may go only at the frame's end
         me.RequestPlace(piece);
         Run(0.3f);
-        return Placed() > before ? null : "not placed";
+        return UnityEngine.Object.FindObjectsOfType<Piece>().Any(p => !before.Contains(p)) ? null : "not placed";
     }
 
     /// `hit NAME DAMAGE`: the local player hits the nearest character of that name.
