@@ -76,6 +76,9 @@ public class PartyChatMapTests
         Assert.Contains("[CH] Host: for the guild", w.Do("for the guild"));
         Assert.Contains("[Global] [CH] Host: hello all", w.Do("/gl hello all"));
         Assert.Contains(StartTests.Received(bob), m => m.op == "chat_global");
+        // Global, then round to Say again (the channel stays chosen for the next chats).
+        w.Do("key Return"); w.Do("key Tab");
+        Assert.Contains("[Normal]", w.Do("key Tab"));
         Plugin.GuildCost.Value = 500;
     }
 
