@@ -102,4 +102,61 @@ public class QuestTests
         w.Do("/raiseskill Swords 5");
         Assert.True(Client.IsComplete(Client.Quest("passos")));
     }
+
+    [Fact]
+    public void C7_ModConditionAndTheApisEventsAndQueries()
+    {
+        using var w = new World(mods: true);
+        Npc(w, "Ferreiro");
+        Quests(w, "Ferreiro", "[inverno]\nCondicao = estacao Inverno\nColetar = Wood 1\nMoeda = 7\n");
+        w.Do("use Ferreiro");
+        Assert.Contains("You don't meet this quest's requirements.", w.Do("click inverno"));
+        w.Do("/skiptime 36000");   // day 30: winter for the seasons mod
+        Accept(w, "Ferreiro", "inverno");
+        string done = null;
+        System.Action<string> seen = id => done = id;
+        ValheimNPCsAPI.QuestCompleted += seen;
+        foreach (var l in new[] { "spawn Wood 1", "use Ferreiro", "click inverno", "click Turn in", "wait 0.5" }) w.Do(l);
+        ValheimNPCsAPI.QuestCompleted -= seen;
+        Assert.Equal("inverno", done);
+        Assert.True(ValheimNPCsAPI.HasCompleted("inverno"));
+        Assert.Equal(7, ValheimNPCsAPI.Balance());
+        Assert.Equal("", ValheimNPCsAPI.GuildName());
+    }
+
+    [Fact]
+    public void C4_JournalTrackerToastAndMapMarkers()
+    {
+        using var w = new World();
+        Plugin.QuestToasts.Value = true;
+        Npc(w, "Ferreiro");
+        Quests(w, "Ferreiro", "[mapa]\nNome = Mapa\nExplorar = 100 100 10 Pedra\nColetar = Wood 1\n");
+        Assert.Contains("# NpcTag\n  Ferreiro\n  !", w.Do("show"));   // a quest to take
+        Accept(w, "Ferreiro", "mapa");
+        Assert.Contains("Quests  (J)\n  Mapa\n     Go to Pedra", w.Do("show"));
+        Assert.Contains("Go to Pedra", w.Do("key J"));
+        w.Do("key Escape");
+        Assert.Contains("✔ Bring Wood", w.Do("spawn Wood 1") + w.Do("wait 1.5"));   // the toast
+        w.Do("key M");
+        var map = w.Do("show");
+        Assert.Contains("Pedra (Mapa)", map);
+        Assert.Contains("  Ferreiro", map.Substring(map.IndexOf("# Minimap")));
+        Plugin.QuestToasts.Value = false;
+    }
+
+    [Fact]
+    public void C5_EditorCreatesEditsAndDeletesAQuest()
+    {
+        using var w = new World();
+        var file = Path.Combine(w.Dir, "missoes", "_sem_npc.txt");
+        foreach (var l in new[] { "key F8", "click Quests", "click + New quest", "type 1 Lobos", "click Choose...", "click Wolf", "type 4 2", "click Save", "wait 0.3" }) w.Do(l);
+        var q = Client.Quests.Single(x => x.title == "Lobos");
+        Assert.Equal(("kill", "Wolf", 2), (q.objectives[0].type, q.objectives[0].target, q.objectives[0].amount));
+        Assert.Contains("Nome = Lobos\nMatar = Wolf 2", File.ReadAllText(file));
+        foreach (var l in new[] { "type 1 Lobos do norte", "click Save", "wait 0.3" }) w.Do(l);
+        Assert.Equal("Lobos do norte", Client.Quest(q.id).title);
+        foreach (var l in new[] { "click Delete quest", "click Click again", "wait 0.3" }) w.Do(l);
+        Assert.Null(Client.Quest(q.id));
+        Assert.DoesNotContain("Nome = Lobos do norte", File.ReadAllText(file));
+    }
 }
