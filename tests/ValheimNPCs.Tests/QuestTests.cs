@@ -18,7 +18,8 @@ public class QuestTests
     internal static void Quests(World w, string npc, string text)
     {
         File.WriteAllText(Path.Combine(w.Dir, "missoes", npc + ".txt"), text);
-        w.Do("wait 4");
+        // The server looks at the files every 3 s on a background task.
+        for (int i = 0; i < 40 && !Client.Quests.Any(q => q.npc == npc); i++) { w.Do("wait 0.5"); System.Threading.Thread.Sleep(20); }
     }
 
     static void Accept(World w, string npc, string quest)
@@ -40,6 +41,7 @@ public class QuestTests
         foreach (var l in new[] { "key F8", "click Quests", "click + New quest" }) w.Do(l);
         Assert.Contains("Quests reloaded", w.Do("click Reload quest files"));
         Assert.Equal("Renomeada", Client.Quest("nova").title);
+        foreach (var l in new[] { "key Escape", "key F8", "click Players" }) w.Do(l);   // F8 opens on the last page: leave it on the first
     }
 
     [Fact]
@@ -131,7 +133,7 @@ public class QuestTests
         Plugin.QuestToasts.Value = true;
         Npc(w, "Ferreiro");
         Quests(w, "Ferreiro", "[mapa]\nNome = Mapa\nExplorar = 100 100 10 Pedra\nColetar = Wood 1\n");
-        Assert.Contains("# NpcTag\n  Ferreiro\n  !", w.Do("show"));   // a quest to take
+        Assert.Contains("# NpcTag\n  Ferreiro\n  !", w.Do("wait 1.5") + w.Do("show"));   // a quest to take
         Accept(w, "Ferreiro", "mapa");
         Assert.Contains("Quests  (J)\n  Mapa\n     Go to Pedra", w.Do("show"));
         Assert.Contains("Go to Pedra", w.Do("key J"));
@@ -158,5 +160,6 @@ public class QuestTests
         foreach (var l in new[] { "click Delete quest", "click Click again", "wait 0.3" }) w.Do(l);
         Assert.Null(Client.Quest(q.id));
         Assert.DoesNotContain("Nome = Lobos do norte", File.ReadAllText(file));
+        foreach (var l in new[] { "key Escape", "key F8", "click Players" }) w.Do(l);
     }
 }
