@@ -15,11 +15,22 @@ public class AdminHudTests
         peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
     }
 
+    /// <summary>A world whose quest folder holds this file when it starts.</summary>
+    static World WithQuests(string file, string text)
+    {
+        var name = "w" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+        var dir = Path.Combine(World.Data, "BepInEx", "config", "ValheimNPCs", "mundos", name, "missoes");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, file), text);
+        return new World(name);
+    }
+
     [Fact]
     public void H1_PanelTagsAPlayerAndGivesVip()
     {
         using var w = new World();
         Assert.Contains("Admin panel", w.Do("key F8"));
+        w.Do("click Players");
         w.Do("click Host");
         w.Do("type 2 Chief");
         Assert.Contains("Tag saved for Host", w.Do("click Save tag"));
@@ -77,9 +88,7 @@ public class AdminHudTests
     [Fact]
     public void H2_EventsAndGuildsPages()
     {
-        using var w = new World();
-        File.WriteAllText(Path.Combine(w.Dir, "missoes", "_eventos.txt"), "[ev_lenha]\nNome = Lenha da guilda\nTipo = Evento\nColetar = Wood 10\n");
-        w.Do("wait 3.5");
+        using var w = WithQuests("_eventos.txt", "[ev_lenha]\nNome = Lenha da guilda\nTipo = Evento\nColetar = Wood 10\n");
         w.Do("key F8");
         w.Do("click Guild events");
         w.Do("click Pick an event");
@@ -131,22 +140,28 @@ public class AdminHudTests
     [Fact]
     public void I1_NpcNameTagAndQuestMark()
     {
-        using var w = new World();
-        File.WriteAllText(Path.Combine(w.Dir, "missoes", "Villager.txt"), "[lobos]\nNome = Lobos\nMatar = Wolf 5\n");
-        w.Do("wait 3.5");
+        using var w = WithQuests("Villager.txt", "[lobos]\nNome = Lobos\nMatar = Wolf 5\n");
         PlaceNpc(w);
         Assert.Contains("# NpcTag\n  Villager\n  !", w.Do("show"));
     }
 
-    /// <summary>An admin in debug mode sees his own nameplate (the game's enemy HUD), set on one line under the head.</summary>
+    /// <summary>Another player's nameplate (the game's enemy HUD) carries his tag, set on lines at the bottom; an admin
+    /// in debug mode sees his own too.</summary>
     [Fact]
-    public void I1_OwnNameplateInDebugMode()
+    public void I1_Nameplates()
     {
         using var w = new World();
-        w.Do("/devcommands");
-        Assert.Contains("# EnemyHud\n  Host", w.Do("/debugmode"));
+        var bob = ZNet.instance.AddPeer("Bob");
+        Send(bob, "hello", p => p.Write(Plugin.ModVersion));
+        w.Do("wait 0.3");
+        var z = ZDOMan.instance.CreateNewZDO(Player.m_localPlayer.transform.position + UnityEngine.Vector3.right * 2f, "Player".GetStableHashCode());
+        z.SetOwner(bob.m_uid); z.Set(ZDOVars.s_playerID, bob.m_uid); z.Set(ZDOVars.s_playerName, "Bob");
+        Client.Send("admin_set_tag", p => { p.Write(ZNet.UidOf("Bob")); p.Write("Knight"); p.Write("#FFFFFF"); });
+        Assert.Contains("# EnemyHud\n  [Knight]\n  Bob", w.Do("wait 0.5"));
         Assert.Equal(TMPro.TextAlignmentOptions.Bottom, EnemyHud.instance.m_hudRoot.GetComponentInChildren<TMPro.TMP_Text>().alignment);
-        w.Do("/debugmode");
-        Assert.DoesNotContain("EnemyHud", w.Do("show"));
+        w.Do("/devcommands");
+        Assert.Contains("  Host\n", w.Do("/debugmode"));
+        Assert.DoesNotContain("  Host\n", w.Do("/debugmode") + w.Do("show"));
+        w.Do("/devcommands");   // cheats off again for the tests after this one
     }
 }
