@@ -70,12 +70,16 @@ public class WarTests
             w.Do("spawn Wood 5");
             w.Do("wait 1.5");
             Assert.True(Player.m_localPlayer.IsPVPEnabled());
+            // WarField: a ring for each banner and control point, a crest banner model for each side.
+            Assert.Equal(5, UnityEngine.Object.FindObjectsOfType<CircleProjector>().Length);
+            Assert.Equal(2, Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g.name == "ValheimNPCs_WarBanner"));
             var ann = Player.m_localPlayer;
             Hit(ann, bobBody, 100f);
             w.Do("wait 1");
             war = Client.Wars.First(x => x.id == war.id);
             Assert.Equal(1, war.defenderKills);
             Assert.True(war.defenderScore > 0);
+            Assert.Contains(StartTests.Received(bob), m => m.op == "war_trophy");
             w.Do("wait 11");
             Assert.NotSame(ann, Player.m_localPlayer);
             Assert.InRange(Vector3.Distance(Player.m_localPlayer.transform.position, new Vector3(war.aBannerX, Player.m_localPlayer.transform.position.y, war.aBannerZ)), 0f, 1f);
@@ -259,5 +263,33 @@ public class WarTests
             Assert.Equal("", Client.Hunts.Single(h => h.id == hunt.id).killerName);
         }
         finally { Plugin.HuntAutoHours.Value = auto; ServerMember("_nextAutoHunt", 0L); }
+    }
+
+    [Fact]
+    public void WarPrep_NoPvpNoScoreUntilItGoesLive()
+    {
+        using var w = new World();
+        (int cost, int prep, int stake) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value);
+        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 15; Plugin.WarCost.Value = 0;
+        try
+        {
+            var bob = Join(w, "Bob");
+            Guild(w, null, "Anns"); Guild(w, bob, "Bobs");
+            Client.Send("g_list", p => { });
+            w.Do("wait 0.3");
+            Client.Send("g_war_declare", p => { p.Write(Client.GuildList.First(g => g.name == "Bobs").id); p.Write(0L); });
+            w.Do("wait 1.5");
+            var war = Assert.Single(Client.MyWars);
+            Assert.False(war.live);
+            w.Do(FormattableString.Invariant($"goto {war.zoneX} {war.zoneZ}"));
+            w.Do("wait 1.5");
+            Assert.False(Player.m_localPlayer.IsPVPEnabled());
+            var ann = Player.m_localPlayer;
+            Hit(ann, Body(w, bob, ann.transform.position), 100f);
+            w.Do("wait 0.5");
+            Assert.False(ann.IsDead());
+            Assert.Equal((0, 0), (Client.Wars.First(x => x.id == war.id).defenderScore, Client.Wars.First(x => x.id == war.id).attackerScore));
+        }
+        finally { Plugin.GuildCost.Value = cost; Plugin.WarPrepMinutes.Value = prep; Plugin.WarCost.Value = stake; }
     }
 }
