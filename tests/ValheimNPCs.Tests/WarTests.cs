@@ -292,4 +292,28 @@ public class WarTests
         }
         finally { Plugin.GuildCost.Value = cost; Plugin.WarPrepMinutes.Value = prep; Plugin.WarCost.Value = stake; }
     }
+
+    [Fact]
+    public void LevelXp_QuestAndPartyXpReachTheLevelMods()
+    {
+        using var w = new World(mods: true);
+        QuestTests.Npc(w, "Ferreiro");
+        QuestTests.Quests(w, "Ferreiro", "[treino]\nColetar = Wood 1\nXP = 12345\n");
+        foreach (var l in new[] { "use Ferreiro", "click treino", "click I accept", "wait 0.3", "spawn Wood 1", "use Ferreiro", "click treino", "click Turn in", "wait 0.5" })
+            w.Do(l);
+        var leveling = Player.m_localPlayer.GetComponent<LevelingSystemRevival.PlayerLevelProgression>();
+        Assert.Equal(12345f, Valheiman.Api.Grant.Earned[Valheiman.Api.XpKind.Combat]);
+        Assert.Equal((12345L, 12345L), (EpicMMOSystem.LevelSystem.Instance.Exp, leveling.m_experience));
+        // A party member's kill near the player: half the Troll's 600 health at 50%.
+        var bob = Join(w, "Bob");
+        Client.Send("p_invite", p => p.Write(ZNet.UidOf("Bob")));
+        w.Do("wait 0.5");
+        Op(bob, "p_answer", p => { p.Write(Client.MyId); p.Write(true); });
+        Op(bob, "p_st", p => { foreach (var f in new[] { 25f, 25f, 100f, 100f, 0f, 0f, 0f, 0f }) p.Write(f); });
+        w.Do("wait 1");
+        Op(bob, "kill", p => { p.Write("Troll"); p.Write(600f); });
+        Assert.Contains("150", w.Do("wait 0.5"));
+        Assert.Equal(150f, Valheiman.Api.Grant.Earned[Valheiman.Api.XpKind.Kills]);
+        Assert.Equal((12345L + 150, 12345L + 150), (EpicMMOSystem.LevelSystem.Instance.Exp, leveling.m_experience));
+    }
 }
