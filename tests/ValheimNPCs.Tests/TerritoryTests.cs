@@ -62,28 +62,35 @@ public class TerritoryTests
     }
 
     [Fact]
-    public void F1_PlacementRefusedNearPoiOverAnotherAndTwice()
+    public void F1_PlacementRefusedNearPoiOverAnotherInAWarZoneAndTwice()
     {
         using var w = new World();
         Plugin.TerritorySizes.Value = "Pequeno:20:100:50";
+        (int cost, int prep, int stake) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value);
+        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
         Client.Send("terr_admin_create", p => { p.Write(""); p.Write(""); p.Write(30f); p.Write(200f); p.Write(200f); p.Write(32f); });
         var bob = ZNet.instance.AddPeer("Bob");
         StartTests.Send(bob, "hello", Plugin.ModVersion);
+        // the host's guild at war with Bob's: the war has a zone
+        Client.Send("g_create", p => { p.Write("Anns"); p.Write("AN"); p.Write("#FF0000"); p.Write(0L); });
+        Op(bob, "g_create", "Bobs", "BO", "#0000FF", 0L);
+        D(w, "wait 0.5");
+        Client.Send("g_list", p => { });
+        D(w, "wait 0.5");
+        Client.Send("g_war_declare", p => { p.Write(Client.GuildList.Single(g => g.name == "Bobs").id); p.Write(0L); });
+        D(w, "wait 2");
+        var war = Client.MyWars.Single();
+        (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value) = (cost, prep, stake);
         Op(bob, "terr_buy", "Pequeno", 100L);
         D(w, "wait 0.5");
         var id = Client.Territories.Single(t => t.ownerName == "Bob").id;
-        Op(bob, "terr_place", id, 0f, 32f, 0f);
-        D(w, "wait 0.5");
-        Op(bob, "terr_place", id, 210f, 32f, 210f);
-        D(w, "wait 0.5");
-        Op(bob, "terr_place", id, 500f, 32f, 500f);
-        D(w, "wait 0.5");
-        Op(bob, "terr_place", id, 900f, 32f, 900f);
+        foreach (var (x, z) in new[] { (0f, 0f), (210f, 210f), (war.zoneX, war.zoneZ), (900f, 900f), (500f, 900f) })
+            Op(bob, "terr_place", id, x, 32f, z);
         Op(bob, "terr_abandon", Client.Territories.Single(t => t.adminZone).id);
         D(w, "wait 0.5");
-        var got = StartTests.Received(bob).Where(m => m.op == "msg").Select(m => m.key).ToList();
-        Assert.Equal(new[] { "msg_terr_bought", "msg_terr_poi_location", "msg_terr_overlap", "msg_terr_placed", "msg_terr_already_placed", "msg_terr_not_owner" }, got);
-        Assert.Equal(500f, Client.Territories.Single(t => t.ownerName == "Bob").x);
+        var got = StartTests.Received(bob).Where(m => m.op == "msg" && m.key.StartsWith("msg_terr")).Select(m => m.key);
+        Assert.Equal(new[] { "msg_terr_bought", "msg_terr_poi_location", "msg_terr_overlap", "msg_terr_war_zone", "msg_terr_placed", "msg_terr_already_placed", "msg_terr_not_owner" }, got);
+        Assert.Equal(900f, Client.Territories.Single(t => t.ownerName == "Bob").x);
     }
 
     [Fact]
