@@ -539,6 +539,10 @@ public static class WorldPrefabs
         Make("piece_chest_wood", "$piece_chestwood", ("Wood", 10)).gameObject.AddComponent<Container>();
         Make("piece_chair", "$piece_chair", ("Wood", 2)).gameObject.AddComponent<Chair>();
         Make("bed", "$piece_bed", ("Wood", 8)).gameObject.AddComponent<Bed>();
+        var dummy = Make("piece_TrainingDummy", "$piece_trainingdummy", ("Wood", 4)).gameObject;   // guards train here
+        var target = new GameObject("dummy"); target.transform.SetParent(dummy.transform, false);
+        var body = target.AddComponent<Character>(); body.m_faction = Character.Faction.TrainingDummy; body.m_health = 100000f; body.m_name = "$piece_trainingdummy";
+        Make("piece_ArcheryTarget", "$piece_archerytarget", ("Wood", 4));
         FarmPrefabs.Pieces(Make, item);
         return s_pieces;
     }

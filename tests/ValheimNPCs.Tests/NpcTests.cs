@@ -186,6 +186,12 @@ public class NpcTests
             Assert.StartsWith(anim, npc.Zdo.GetString("vnpc_atk"));
             w.Do("goto 0 0");
         }
+        // With no foe, the melee guard trains at a training dummy near its post.
+        w.Do("use Villager alt"); w.Do("click Remove gear"); w.Do("click Right hand"); w.Do("click Flint axe"); w.Do("key Escape");
+        foreach (var l in new[] { "spawn Hammer", "spawn Wood 4", "equip Hammer", "goto 5 0", "place piece_TrainingDummy", "goto 0 -8" }) w.Do(l);
+        var dummy = Character.GetAllCharacters().Last();
+        w.Do("wait 260");
+        Assert.True(dummy.GetHealth() < dummy.GetMaxHealth());
     }
 
     [Fact]
