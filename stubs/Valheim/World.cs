@@ -544,6 +544,7 @@ public static class WorldPrefabs
         var body = target.AddComponent<Character>(); body.m_faction = Character.Faction.TrainingDummy; body.m_health = 100000f; body.m_name = "$piece_trainingdummy";
         Make("piece_ArcheryTarget", "$piece_archerytarget", ("Wood", 4));
         FarmPrefabs.Pieces(Make, item);
+        GuardPrefabs.Pieces(Make);
         return s_pieces;
     }
 }
