@@ -171,4 +171,42 @@ public class GuildTests
         Assert.Equal("msg_g_not_recruiting", LastMsg(w, dave));
         Plugin.GuildCost.Value = 500;
     }
+
+    /// <summary>E1 in the guild window (O): an application answered, motd and tag, a rank's permission, a kick,
+    /// an invite cancelled, and the leader disbanding.</summary>
+    [Fact]
+    public void E1_WindowApplicationInfoPermsKickCancelDisband()
+    {
+        using var w = new World();
+        Plugin.GuildCost.Value = 0;
+        var bob = ZNet.instance.AddPeer("Bob");
+        StartTests.Send(bob, "hello", Plugin.ModVersion);
+        Client.Send("g_create", p => { p.Write("Window"); p.Write("WN"); p.Write("#FF0000"); p.Write(0L); });
+        w.Do("wait 0.5");
+        As(bob, "g_apply", p => { p.Write(Client.MyGuild.id); p.Write("let me in"); });
+        w.Do("wait 0.5");
+        Assert.Contains("\"let me in\"", w.Do("key O"));
+        w.Do("click Accept");
+        Assert.NotNull(Client.MyGuild.Member(ZNet.UidOf("Bob")));
+        Client.Send("g_info", p => { p.Write("Welcome"); p.Write("WIN"); p.Write("#00FF00"); p.Write(true); });
+        w.Do("wait 0.5");
+        Assert.Equal(("Welcome", "WIN"), (Client.MyGuild.motd, Client.MyGuild.tag));
+        w.Do("click Ranks");
+        Assert.Equal(0, Client.MyGuild.rankPerms[2] & GuildRights.Withdraw);
+        w.Do("click ✖ Withdraw from bank");
+        Assert.NotEqual(0, Client.MyGuild.rankPerms[2] & GuildRights.Withdraw);
+        w.Do("click Members");
+        w.Do("click Kick");
+        w.Do("click Confirm");
+        Assert.Null(Client.MyGuild.Member(ZNet.UidOf("Bob")));
+        Assert.Contains(("msg", "msg_g_kicked"), StartTests.Received(bob));
+        Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
+        w.Do("wait 0.5");
+        w.Do("click Cancel");
+        Assert.Empty(Client.MyGuild.invites);
+        w.Do("click Settings");
+        w.Do("click Disband guild");
+        Assert.Contains("You're not in a guild.", w.Do("click Confirm"));
+        Plugin.GuildCost.Value = 500;
+    }
 }
