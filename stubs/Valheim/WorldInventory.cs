@@ -92,7 +92,7 @@ public class InventoryGui : MonoBehaviour
         float x = 0f;
         foreach (var n in new[] { "Trophies", "Skills", "Texts" })
         {
-            var b = GameUi.Button(bar, n, n, null);
+            var b = GameUi.Button(bar, n, "", null);   // icon buttons: no text, a tooltip
             ((RectTransform)b.transform).anchoredPosition = new Vector2(x += 40f, 0f);
             var tip = b.gameObject.AddComponent<UITooltip>(); tip.m_text = n; tip.m_topic = n;
             GameUi.Panel(b.transform, "icon", GameUi.Sprite("icon_" + n.ToLowerInvariant(), Color.white), 24f, 24f);

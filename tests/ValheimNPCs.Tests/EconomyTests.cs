@@ -297,4 +297,46 @@ public class EconomyTests
         }
         finally { Plugin.ListingDays.Value = days; Plugin.ListingFee.Value = fee; Plugin.MaxListings.Value = max; }
     }
+
+    [Fact]
+    public void D10_TransmogApplyHideRevertWithMarkAndTooltip()
+    {
+        using var w = new World();
+        Npc(w, "Transmog", "Roupa");
+        w.Do("spawn Coins 500"); w.Do("spawn CapeLinen"); w.Do("spawn CapeLox"); w.Do("equip CapeLinen");
+        var cape = Player.m_localPlayer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "CapeLinen");
+        w.Do("wait 1");   // the wardrobe learns the looks that went through the bag (tm_seen)
+        w.Do("use Roupa");
+        Assert.Contains("Preview (not paid yet)", w.Do("click Lox cape"));
+        Assert.Contains("Look changed!", w.Do("click Apply look"));
+        Assert.Equal(("CapeLox", 400), (Looks.LookOf(cape), Bag("Coins")));
+        Assert.Equal(Looks.HashOf("CapeLox"), Player.m_localPlayer.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_shoulderItem));
+        Assert.Contains("Lox cape", ItemDrop.ItemData.GetTooltip(cape, 1, false, 0f));
+        w.Do("click X"); w.Do("key Tab");
+        Assert.True(InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>().Count(e => e.transform.Find("VNPC_Transmog")?.gameObject.activeSelf == true) == 1);
+        w.Do("key Tab"); w.Do("use Roupa");
+        w.Do("click Hidden"); w.Do("click Hide this piece");
+        Assert.Equal("@none", Looks.LookOf(cape));
+        w.Do("click Original"); w.Do("click Back to the original");
+        Assert.Null(Looks.LookOf(cape));
+        Assert.Equal(400, Bag("Coins"));
+    }
+
+    [Fact]
+    public void D11_RankingsFromTheNpcAndTheInventoryButton()
+    {
+        using var w = new World();
+        var bob = Peer(w, "Bob");
+        Send(bob, "deposit", p => { p.Write("Coins"); p.Write(80L); p.Write(false); });
+        Npc(w, "Banker", "Banco");
+        w.Do("spawn Coins 50"); w.Do("use Banco"); w.Do("click Deposit all"); w.Do("click X");
+        Npc(w, "Ranking", "Placar", 20);
+        Assert.Contains("Ranking", w.Do("use Placar"));
+        w.Do("click X");
+        w.Do("key Tab");
+        Assert.Contains("# ValheimNPCs_Rank", w.Do("click Rank"));
+        var screen = w.Do("click Richest");
+        Assert.True(screen.IndexOf("Bob") < screen.IndexOf("Host"), screen);
+        Assert.Contains("You: 2º (50 Coins)", screen);
+    }
 }
