@@ -272,7 +272,7 @@ public class Plant : MonoBehaviour, Hoverable
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Fire";
-    public float m_startFuel = 3f, m_maxFuel = 10f, m_secPerFuel = 3f;
+    public float m_startFuel = 3f, m_maxFuel = 10f, m_secPerFuel = 60f;
     public bool m_infiniteFuel;
     public ItemDrop m_fuelItem;
     ZNetView m_nview;
@@ -540,6 +540,7 @@ public static class WorldPrefabs
         Make("piece_chair", "$piece_chair", ("Wood", 2)).gameObject.AddComponent<Chair>();
         Make("bed", "$piece_bed", ("Wood", 8)).gameObject.AddComponent<Bed>();
         FarmPrefabs.Pieces(Make, item);
+        GuardPrefabs.Pieces(Make);
         return s_pieces;
     }
 }
