@@ -305,7 +305,10 @@ public class EconomyTests
         Npc(w, "Transmog", "Roupa");
         w.Do("spawn Coins 500"); w.Do("spawn CapeLinen"); w.Do("spawn CapeLox"); w.Do("equip CapeLinen");
         var cape = Player.m_localPlayer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "CapeLinen");
-        w.Do("wait 1");   // the wardrobe learns the looks that went through the bag (tm_seen)
+        // The wardrobe learns the looks in the bag every 3 s of game time (tm_seen); game time starts again with
+        // each test's world, the scan's next time (a static) does not.
+        typeof(Looks).GetField("_nextScan", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
+        w.Do("wait 1");
         w.Do("use Roupa");
         Assert.Contains("Preview (not paid yet)", w.Do("click Lox cape"));
         Assert.Contains("Look changed!", w.Do("click Apply look"));
