@@ -49,7 +49,7 @@ public class WarTests
     }
 
     [Fact]
-    public void G1_WarKillScoredAtTheBannerWithoutLossThenSurrenderGivesThePot()
+    public void G1_WarKillScoredRespawnAtTheBannerWithoutLossThenSurrenderGivesThePot()
     {
         using var w = new World();
         (int cost, int prep, int stake) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value);
@@ -74,6 +74,7 @@ public class WarTests
             Assert.Equal(5, UnityEngine.Object.FindObjectsOfType<CircleProjector>().Length);
             Assert.Equal(2, Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g.name == "ValheimNPCs_WarBanner"));
             var ann = Player.m_localPlayer;
+            ann.GetSkills().CheatRaiseSkill("Swords", 50f, false);
             Hit(ann, bobBody, 100f);
             w.Do("wait 1");
             war = Client.Wars.First(x => x.id == war.id);
@@ -85,6 +86,7 @@ public class WarTests
             Assert.InRange(Vector3.Distance(Player.m_localPlayer.transform.position, new Vector3(war.aBannerX, Player.m_localPlayer.transform.position.y, war.aBannerZ)), 0f, 1f);
             Assert.Contains(Player.m_localPlayer.GetInventory().GetAllItems(), i => i.m_dropPrefab?.name == "Wood");
             Assert.Empty(UnityEngine.Object.FindObjectsOfType<TombStone>());
+            Assert.Equal(50f, Player.m_localPlayer.GetSkills().GetSkillLevel(Skills.SkillType.Swords));
             Client.Send("g_war_surrender", p => p.Write(war.id));
             w.Do("wait 0.5");
             war = Client.Wars.First(x => x.id == war.id);
@@ -130,7 +132,7 @@ public class WarTests
     }
 
     [Fact]
-    public void G3_PvpModesLockTheToggleAndAPvpDeathOutsideWarLeavesATombstone()
+    public void G3_PvpModesLockTheToggleAndAPvpDeathOutsideWarCostsTombstoneAndSkill()
     {
         using var w = new World();
         string Mode(string mode, string toggle)
@@ -150,11 +152,13 @@ public class WarTests
         var bob = Join(w, "Bob");
         var ann = Player.m_localPlayer;
         w.Do("spawn Wood 5");
+        ann.GetSkills().CheatRaiseSkill("Swords", 50f, false);
         Hit(ann, Body(w, bob, ann.transform.position + Vector3.right), 100f);
         w.Do("wait 11");
         Assert.NotSame(ann, Player.m_localPlayer);
         Assert.Empty(Player.m_localPlayer.GetInventory().GetAllItems());
         Assert.Equal(5, Assert.Single(UnityEngine.Object.FindObjectsOfType<TombStone>()).m_inventory.CountItems("$item_wood"));
+        Assert.True(Player.m_localPlayer.GetSkills().GetSkillLevel(Skills.SkillType.Swords) < 50f);
     }
 
     [Fact]
