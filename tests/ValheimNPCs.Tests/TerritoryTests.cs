@@ -22,9 +22,8 @@ public class TerritoryTests
         var bob = ZNet.instance.AddPeer("Bob");
         StartTests.Send(bob, "hello", Plugin.ModVersion);
         w.Do("spawn Coins 999");
-        w.Do("spawn ValheimNPC");
-        Object.FindObjectOfType<NpcComponent>().GetComponent<ZNetView>().GetZDO().Set(NpcComponent.KRoles, NpcComponent.RoleTerritory);
-        w.Do("use Villager");
+        foreach (var l in new[] { "spawn ValheimNPC", "use Villager shift", "click Territories", "click Save", "key Escape", "use Villager" })
+            D(w, l);
         w.Do("click Buy");   // the tab; the guide shows first while one has no territory
         Assert.Contains("Territory bought (Pequeno)", D(w, "click Buy #2"));
         w.Do("key Escape");
@@ -187,6 +186,13 @@ public class TerritoryTests
         Assert.DoesNotContain("nothing happens", D(w, "use Chest"));
         D(w, "hit Door 50");
         Assert.Equal(100f, Object.FindObjectsOfType<Door>().Single().GetComponent<WearNTear>().GetHealth());
+        // a wild creature's hit on a tamed one inside is dropped too
+        w.Do("spawn Troll");
+        var wolf = Object.FindObjectsOfType<Character>().Single(c => c.IsTamed());
+        var bite = new HitData { m_point = wolf.transform.position };
+        bite.m_damage.m_slash = 5f; bite.SetAttacker(Object.FindObjectsOfType<Character>().Single(c => c.name.StartsWith("Troll")));
+        wolf.Damage(bite);
+        Assert.Equal(wolf.GetMaxHealth(), wolf.GetHealth());
         w.Do("equip Hammer");
         w.Do("spawn CarrotSeeds 1");
         Assert.Contains("Bob's territory: this seed isn't allowed here.", D(w, "place sapling_carrot"));
