@@ -45,16 +45,18 @@ public class QuestTests
     }
 
     [Fact]
-    public void C3_CraftCookHarvestFishTameAdvanceTheirObjectives()
+    public void C3_CraftBuildPlantCookHarvestFishTameAdvanceTheirObjectives()
     {
         using var w = new World();
         Npc(w, "Ferreiro");
-        Quests(w, "Ferreiro", "[oficios]\nFabricar = KnifeFlint 1\nCozinhar = CookedMeat 1\nColher = Raspberry 1\nPescar = Fish1 1\nDomar = Boar 1\n");
+        Quests(w, "Ferreiro", "[oficios]\nFabricar = KnifeFlint 1\nConstruir = wood_pole 1\nPlantar = sapling_carrot 1\nCozinhar = CookedMeat 1\n" +
+            "Colher = Raspberry 1\nPescar = Fish1 1\nDomar = Boar 1\n");
         Accept(w, "Ferreiro", "oficios");
-        foreach (var l in new[] { "spawn Wood 2", "spawn Stone 1", "craft KnifeFlint", "spawn RawMeat", "spawn piece_cookingstation", "cook RawMeat",
-                     "spawn RaspberryBush", "pick Raspberry", "fish Fish1", "spawn Boar", "tame Boar", "wait 0.5" })
+        foreach (var l in new[] { "spawn Wood 3", "spawn Stone 1", "craft KnifeFlint", "spawn Hammer", "equip Hammer", "spawn CarrotSeeds", "place wood_pole",
+                     "place sapling_carrot", "spawn RawMeat", "spawn piece_cookingstation", "cook RawMeat", "spawn RaspberryBush", "pick Raspberry",
+                     "fish Fish1", "spawn Boar", "tame Boar", "wait 0.5" })
             w.Do(l);
-        Assert.Equal(new[] { 1, 1, 1, 1, 1 }, Client.State("oficios").progress);
+        Assert.Equal(new[] { 1, 1, 1, 1, 1, 1, 1 }, Client.State("oficios").progress);
     }
 
     [Fact]
@@ -161,5 +163,62 @@ public class QuestTests
         Assert.Null(Client.Quest(q.id));
         Assert.DoesNotContain("Nome = Lobos do norte", File.ReadAllText(file));
         foreach (var l in new[] { "key Escape", "key F8", "click Players" }) w.Do(l);
+    }
+
+    [Fact]
+    public void C6_GuildQuestAndGuildEvent()
+    {
+        using var w = new World();
+        Plugin.GuildCost.Value = 0;
+        Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
+        Npc(w, "Ferreiro");
+        Plugin.GuildCost.Value = 500;
+        Quests(w, "Ferreiro", "[gq]\nNome = Javalis\nTipo = Guilda\nMatar = Boar 1\nColetar = Wood 2\nMoeda = 50\n\n" +
+            "[ev]\nNome = Festa\nTipo = Evento\nMatar = Boar 1\nColetar = Wood 2\nMoeda = 40\n");
+        foreach (var l in new[] { "use Ferreiro", "click Javalis", "click accept", "spawn Boar", "hit Boar 100", "spawn Wood 2", "key O", "click Quests",
+                     "click Deliver 2", "key Escape", "use Ferreiro", "click Javalis", "click Turn in", "wait 0.5", "key Escape" }) w.Do(l);
+        Assert.Equal(50, Client.Balance(Client.Currency, true));
+        foreach (var l in new[] { "key F8", "click Guild events", "click Pick", "click Festa", "click Start now", "wait 0.5", "key Escape",
+                     "spawn Boar", "hit Boar 100", "spawn Wood 2", "key O", "click Quests", "click Deliver 2", "wait 1", "key Escape" }) w.Do(l);
+        Assert.Equal(90, Client.Balance(Client.Currency, true));
+        foreach (var l in new[] { "key F8", "click Guild events", "click Schedule", "click End event now" }) w.Do(l);
+        Assert.Contains("1 guild(s) completed it: Vikings", w.Do("click Confirm") + w.Do("wait 0.5"));
+        Assert.Single(Client.Event.schedules);
+        w.Do("click Remove"); w.Do("wait 0.5");
+        Assert.Empty(Client.Event.schedules);
+        w.Do("click Players");
+    }
+
+    /// <summary>A guild member's kill counts for the others within DistanciaProgressoDividido (50 m), not beyond.</summary>
+    [Fact]
+    public void KillsAreSharedWithGuildMembersNearby()
+    {
+        using var w = new World();
+        Plugin.GuildCost.Value = 0;
+        Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
+        w.Do("wait 0.5");
+        Plugin.GuildCost.Value = 500;
+        var bob = ZNet.instance.AddPeer("Bob");
+        StartTests.Send(bob, "hello", Plugin.ModVersion);
+        w.Do("wait 0.5");
+        Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
+        w.Do("wait 0.5");
+        void Bob(string op, System.Action<ZPackage> args)
+        {
+            var p = new ZPackage();
+            p.Write(op); p.Write(ZNet.UidOf("Bob")); p.Write("Bob"); args(p);
+            bob.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
+            w.Do("wait 0.5");
+        }
+        Bob("g_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
+        Client.Send("accept", p => p.Write("cacar_javalis"));
+        w.Do("wait 3.5");   // the host's position reaches the server
+        var at = Player.m_localPlayer.transform.position;
+        foreach (var (dx, progress) in new[] { (30f, 1), (80f, 1) })
+        {
+            Bob("g_pos", p => { p.Write(at.x + dx); p.Write(at.y); p.Write(at.z); p.Write(0f); });
+            Bob("kill", p => { p.Write("Boar"); p.Write(10f); });
+            Assert.Equal(progress, Client.State("cacar_javalis").progress[0]);
+        }
     }
 }
