@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -220,5 +221,84 @@ public class QuestTests
             Bob("kill", p => { p.Write("Boar"); p.Write(10f); });
             Assert.Equal(progress, Client.State("cacar_javalis").progress[0]);
         }
+    }
+
+    [Fact]
+    public void QuestFiles_EveryKeyParsesAndWhatIsWrittenReadsBackTheSame()
+    {
+        var warnings = new List<string>();
+        var text = "# comentário\n[q1]\nNome = Lobos\nTipo = Diária\nTexto = Um\nTexto = Dois\nConcluir = Valeu\nMatar = Wolf,Wolf_cub 5\nObjetivo = Mate lobos\n" +
+            "Coletar = WolfPelt 3\nLevar = WolfPelt 2 Velho Taverneiro\nFalar = Taverneiro\nExplorar = 120 -340,5 30 Ruínas antigas\nHabilidade = Swords 20\n" +
+            "Fabricar = KnifeFlint\nConstruir = wood_pole 2\nCozinhar = CookedMeat x\nPlantar = sapling_carrot 1\nColher = Raspberry 4\nPescar = Fish1 1\nDomar = Wolf 1\n" +
+            "Ordem = sim\nTirar = não\nRecompensa = SwordIron 1 3\nRecompensa = Coins\nMoeda = 100\nXP = 500\nTreino = Swords 2\nRepetir = 2d\nRequer = outra\n" +
+            "Chefe = Ancião\nEntregar = Taverneiro\nNPC = Ferreiro\nSorteio = sim\nOculta = sim\nEscolha = Claro! -> outra\nEscolha = Hmm\nCondicao = dado  clan   red\n" +
+            "Raca = Elfo\nbobagem = 1\nsem igual\n";
+        var q = QuestFiles.Parse(text, "Pixie", "Pixie.txt", warnings.Add).Single();
+        Assert.Equal(2, warnings.Count);   // the unknown key and the line without '='
+        Assert.Equal(("q1", "Lobos", "diaria", true, 48f, "Um\nDois", "Valeu"), (q.id, q.title, q.kind, q.repeatable, q.cooldownHours, q.description, q.completeText));
+        Assert.Equal("kill Wolf,Wolf_cub 5 Mate lobos|collect WolfPelt 3 |deliver WolfPelt 2 |talk Taverneiro 1 |explore Ruínas antigas 1 |skill Swords 20 |" +
+            "craft KnifeFlint 1 |build wood_pole 2 |cook CookedMeat 1 |plant sapling_carrot 1 |harvest Raspberry 4 |fish Fish1 1 |tame Wolf 1 ",
+            string.Join("|", q.objectives.Select(o => $"{o.type} {o.target} {o.amount} {o.label}")));
+        Assert.Equal(("Velho Taverneiro", 120f, -340.5f, 30f), (q.objectives[2].npc, q.objectives[4].x, q.objectives[4].z, q.objectives[4].radius));
+        Assert.Equal((true, 2, 100, 500, "Swords", 2), (q.ordered, q.takeItems, q.rewardCurrency, q.rewardXp, q.rewardSkill, q.rewardSkillLevels));
+        Assert.Equal("SwordIron 1 3,Coins 1 1", string.Join(",", q.rewardItems.Select(r => $"{r.prefab} {r.amount} {r.quality}")));
+        Assert.Equal(("outra", "defeated_gdking", "Taverneiro", "Ferreiro", true, true), (q.requiredQuest, q.requiredGlobalKey, q.turnInNpc, q.npc, q.pool, q.hidden));
+        Assert.Equal("Claro!>outra,Hmm>fim", string.Join(",", q.choices.Select(c => c.text + ">" + c.action)));
+        Assert.Equal("dado=clan red,raca=Elfo", string.Join(",", q.conditions.Select(c => c.key + "=" + c.value)));
+        var again = QuestFiles.Parse(QuestFiles.Write(new[] { q }, "Pixie"), "Pixie", "Pixie.txt", warnings.Add).Single();
+        Assert.Equal(Json.Serialize(q, false), Json.Serialize(again, false));
+        Assert.Equal(2, warnings.Count);
+    }
+
+    [Fact]
+    public void QuestRules_CanAcceptRefusesInOrderWithCooldown()
+    {
+        using var w = new World();   // the world's global keys
+        long now = 1_000_000;
+        var def = new QuestDef { id = "a", requiredQuest = "b", requiredGlobalKey = "defeated_eikthyr", cooldownHours = 1.5f };
+        var b = new QuestState { id = "b", status = QuestRules.Active };
+        var states = new List<QuestState> { b };
+        string Why(int max = 5) => QuestRules.CanAccept(def, states, now, max);
+        Assert.Equal("msg_quest_unknown", QuestRules.CanAccept(null, states, now, 5));
+        Assert.Equal("msg_quest_locked", Why());   // b taken but never turned in
+        b.timesDone = 1;
+        Assert.Equal("msg_quest_locked", Why());   // the boss's global key
+        ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+        Assert.Null(Why());
+        Assert.Equal("msg_quest_max", Why(1));
+        var a = new QuestState { id = "A", status = QuestRules.Active };
+        states.Add(a);
+        Assert.Equal("msg_quest_active", Why(0));
+        a.status = QuestRules.Done; a.timesDone = 1; a.completedAt = now - 3600;
+        Assert.Equal("msg_quest_done", Why());
+        def.repeatable = true;
+        Assert.Equal("msg_quest_cooldown", Why());
+        a.completedAt = now - 5400;
+        Assert.Null(Why());
+    }
+
+    [Fact]
+    public void QuestRules_OrderedObjectivesAndThePoolOfTheDay()
+    {
+        var def = new QuestDef { ordered = true, objectives = { new QuestObjective { type = "kill", amount = 2 }, new QuestObjective { type = "collect" }, new QuestObjective { type = "talk" } } };
+        var st = new QuestState { progress = { 1, 0, 0 } };
+        Assert.False(QuestRules.Unlocked(def, st, 1));
+        st.progress[0] = 2;
+        Assert.True(QuestRules.Unlocked(def, st, 1));
+        Assert.False(QuestRules.Unlocked(def, st, 2, k => k == 0));   // the collect step is judged by the caller
+        Assert.True(QuestRules.Unlocked(def, st, 2, k => true));
+        def.ordered = false;
+        Assert.True(QuestRules.Unlocked(def, new QuestState(), 2, k => false));
+
+        var pool = Enumerable.Range(0, 6).Select(i => new QuestDef { id = "p" + i, npc = "Pixie", pool = true }).ToList();
+        pool.Add(new QuestDef { id = "hidden", npc = "Pixie", pool = true, hidden = true });
+        long day = 86400L * 20000;
+        var today = pool.Where(d => QuestRules.InPoolToday(d, pool, day + 10, 2)).Select(d => d.id).ToList();
+        Assert.Equal(2, today.Count);
+        Assert.DoesNotContain("hidden", today);
+        var reversed = Enumerable.Reverse(pool).ToList();   // the same subset whatever the order, all day long
+        Assert.Equal(today, pool.Where(d => QuestRules.InPoolToday(d, reversed, day + 86399, 2)).Select(d => d.id).ToList());
+        Assert.Equal(7, pool.Count(d => QuestRules.InPoolToday(d, pool, day, 7)));
+        Assert.True(QuestRules.InPoolToday(new QuestDef { npc = "Pixie" }, pool, day, 2));   // not a pool quest
     }
 }
