@@ -179,7 +179,10 @@ public class QuestTests
         foreach (var l in new[] { "use Ferreiro", "click Javalis", "click accept", "spawn Boar", "hit Boar 100", "spawn Wood 2", "key O", "click Quests",
                      "click Deliver 2", "key Escape", "use Ferreiro", "click Javalis", "click Turn in", "wait 0.5", "key Escape" }) w.Do(l);
         Assert.Equal(50, Client.Balance(Client.Currency, true));
-        foreach (var l in new[] { "key F8", "click Guild events", "click Pick", "click Festa", "click Start now", "wait 0.5", "key Escape",
+        w.Do("key F8"); w.Do("click Guild events");
+        // The event quest button shows the last pick (kept while the game runs) or "Pick an event quest".
+        w.Do("click " + System.Text.RegularExpressions.Regex.Match(w.Do("show"), @"Event quest:  \[([^\]]+)\]").Groups[1].Value);
+        foreach (var l in new[] { "click Festa", "click Start now", "wait 0.5", "key Escape",
                      "spawn Boar", "hit Boar 100", "spawn Wood 2", "key O", "click Quests", "click Deliver 2", "wait 1", "key Escape" }) w.Do(l);
         Assert.Equal(90, Client.Balance(Client.Currency, true));
         foreach (var l in new[] { "key F8", "click Guild events", "click Schedule", "click End event now" }) w.Do(l);
@@ -187,7 +190,7 @@ public class QuestTests
         Assert.Single(Client.Event.schedules);
         w.Do("click Remove"); w.Do("wait 0.5");
         Assert.Empty(Client.Event.schedules);
-        w.Do("click Players");
+        foreach (var l in new[] { "click Festa", "click Nothing", "click Players" }) w.Do(l);   // leave the panel as found
     }
 
     /// <summary>A guild member's kill counts for the others within DistanciaProgressoDividido (50 m), not beyond.</summary>
