@@ -80,7 +80,8 @@ public class GuildTests
         Plugin.GuildCost.Value = 500; Plugin.GuildCapeCost.Value = 500;
     }
 
-    /// <summary>E2: the leader unlocks the banner; the guild banner piece on the hammer is placed and shows the crest.</summary>
+    /// <summary>E2: the leader makes the crest in the editor and unlocks the banner; the guild banner piece on the hammer
+    /// is placed and shows the crest.</summary>
     [Fact]
     public void E2_GuildBannerPlacedWithTheCrest()
     {
@@ -88,7 +89,12 @@ public class GuildTests
         Plugin.GuildCost.Value = 0; Plugin.GuildBannerCost.Value = 0;
         Client.Send("g_create", p => { p.Write("Flags"); p.Write("FL"); p.Write("#FF0000"); p.Write(0L); });
         w.Do("wait 0.5");
-        Client.Send("g_crest", p => p.Write("20A040;plain;D4AF37;;D4AF37"));
+        // The crest editor: the background colour typed in its field, saved.
+        w.Do("key O");
+        var field = System.Text.RegularExpressions.Regex.Match(w.Do("click Crest"), @"\{(\d+): #7A1E14\}").Groups[1].Value;
+        w.Do("type " + field + " #20A040");
+        Assert.Contains("Crest saved!", w.Do("click Save crest"));
+        w.Do("key O");
         w.Do("spawn Hammer"); w.Do("equip Hammer");
         Assert.Equal("not placed", w.Do("place ValheimNPCs_GuildBanner").Trim());
         Client.Send("g_banner_buy");
