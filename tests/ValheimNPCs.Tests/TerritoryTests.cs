@@ -62,28 +62,35 @@ public class TerritoryTests
     }
 
     [Fact]
-    public void F1_PlacementRefusedNearPoiOverAnotherAndTwice()
+    public void F1_PlacementRefusedNearPoiOverAnotherInAWarZoneAndTwice()
     {
         using var w = new World();
         Plugin.TerritorySizes.Value = "Pequeno:20:100:50";
+        (int cost, int prep, int stake) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value);
+        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
         Client.Send("terr_admin_create", p => { p.Write(""); p.Write(""); p.Write(30f); p.Write(200f); p.Write(200f); p.Write(32f); });
         var bob = ZNet.instance.AddPeer("Bob");
         StartTests.Send(bob, "hello", Plugin.ModVersion);
+        // the host's guild at war with Bob's: the war has a zone
+        Client.Send("g_create", p => { p.Write("Anns"); p.Write("AN"); p.Write("#FF0000"); p.Write(0L); });
+        Op(bob, "g_create", "Bobs", "BO", "#0000FF", 0L);
+        D(w, "wait 0.5");
+        Client.Send("g_list", p => { });
+        D(w, "wait 0.5");
+        Client.Send("g_war_declare", p => { p.Write(Client.GuildList.Single(g => g.name == "Bobs").id); p.Write(0L); });
+        D(w, "wait 2");
+        var war = Client.MyWars.Single();
+        (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value) = (cost, prep, stake);
         Op(bob, "terr_buy", "Pequeno", 100L);
         D(w, "wait 0.5");
         var id = Client.Territories.Single(t => t.ownerName == "Bob").id;
-        Op(bob, "terr_place", id, 0f, 32f, 0f);
-        D(w, "wait 0.5");
-        Op(bob, "terr_place", id, 210f, 32f, 210f);
-        D(w, "wait 0.5");
-        Op(bob, "terr_place", id, 500f, 32f, 500f);
-        D(w, "wait 0.5");
-        Op(bob, "terr_place", id, 900f, 32f, 900f);
+        foreach (var (x, z) in new[] { (0f, 0f), (210f, 210f), (war.zoneX, war.zoneZ), (900f, 900f), (500f, 900f) })
+            Op(bob, "terr_place", id, x, 32f, z);
         Op(bob, "terr_abandon", Client.Territories.Single(t => t.adminZone).id);
         D(w, "wait 0.5");
-        var got = StartTests.Received(bob).Where(m => m.op == "msg").Select(m => m.key).ToList();
-        Assert.Equal(new[] { "msg_terr_bought", "msg_terr_poi_location", "msg_terr_overlap", "msg_terr_placed", "msg_terr_already_placed", "msg_terr_not_owner" }, got);
-        Assert.Equal(500f, Client.Territories.Single(t => t.ownerName == "Bob").x);
+        var got = StartTests.Received(bob).Where(m => m.op == "msg" && m.key.StartsWith("msg_terr")).Select(m => m.key);
+        Assert.Equal(new[] { "msg_terr_bought", "msg_terr_poi_location", "msg_terr_overlap", "msg_terr_war_zone", "msg_terr_placed", "msg_terr_already_placed", "msg_terr_not_owner" }, got);
+        Assert.Equal(900f, Client.Territories.Single(t => t.ownerName == "Bob").x);
     }
 
     [Fact]
@@ -163,21 +170,27 @@ public class TerritoryTests
     public void F3_AnOutsiderCanNotTouchAnythingUntilGrantedAndPiecesStayWhole()
     {
         using var w = new World();
-        var bob = BobsTerritory(w, "spawn Hammer", "equip Hammer", "spawn Wood 20", "spawn Stone 1", "drop Stone", "spawn piece_chest_wood", "spawn wood_door",
+        var bob = BobsTerritory(w, "spawn Hammer", "equip Hammer", "spawn PickaxeAntler", "spawn Wood 20", "spawn Stone 1", "drop Stone", "spawn piece_chest_wood", "spawn wood_door",
             "spawn portal_wood", "spawn Wolf", "tame Wolf");
         w.Do("spawn rock4_copper");   // an ore inside a placed claim (one would have kept it from being placed)
         foreach (var (line, perm) in new[] { ("place wood_pole", "Build"), ("remove", "Dismantle"), ("use Chest", "Chests"), ("use Door", "Doors"),
             ("use Portal", "Portals"), ("use Stone", "Pick up items"), ("hit Copper 5", "Chop/mine"), ("hit Door 5", "Break buildings"),
-            ("hit Wolf 5", "Tamed animals"), ("drop Wood", "Drop items") })
+            ("hit Wolf 5", "Tamed animals"), ("drop Wood", "Drop items"), ("equip PickaxeAntler", null), ("dig", "Terrain") })
         {
-            Assert.Contains($"Bob's territory: you can't {perm} here", D(w, line));
+            var said = D(w, line);
+            if (perm != null) Assert.Contains($"Bob's territory: you can't {perm} here", said);
             w.Do("wait 1");
         }
-        Op(bob, "terr_player", Client.Territories.Single(t => t.ownerName == "Bob").id, "Host", TerritoryRules.PChest | TerritoryRules.PDamage);
+        Op(bob, "terr_player", Client.Territories.Single(t => t.ownerName == "Bob").id, "Host", TerritoryRules.PChest | TerritoryRules.PDamage | TerritoryRules.PPlant);
+        Plugin.TerritorySeeds.Value = "sapling_turnip";
         w.Do("wait 0.5");
         Assert.DoesNotContain("nothing happens", D(w, "use Chest"));
         D(w, "hit Door 50");
         Assert.Equal(100f, Object.FindObjectsOfType<Door>().Single().GetComponent<WearNTear>().GetHealth());
+        w.Do("equip Hammer");
+        w.Do("spawn CarrotSeeds 1");
+        Assert.Contains("Bob's territory: this seed isn't allowed here.", D(w, "place sapling_carrot"));
+        Plugin.TerritorySeeds.Value = "";
         Plugin.AdminIgnoresTerritory.Value = true;
     }
 
