@@ -575,8 +575,8 @@ internal class NpcWindow : MonoBehaviour
             : rows.OrderByDescending(l => l.id);
         List<Listing> open = rows.ToList();
 
-        // Bank balance only, not the bag.
-        long have = Client.Balance(Client.Currency, false);
+        // Bank balance and bag coins together, as the payment (SplitPayment) takes them.
+        long have = Client.Balance(Client.Currency, false) + ItemUtil.Count(Client.Currency);
         string currency = ItemUtil.ItemName(Client.Currency);
 
         if (open.Count == 0)

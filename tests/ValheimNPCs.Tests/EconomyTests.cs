@@ -77,6 +77,9 @@ public class EconomyTests
         return peer;
     }
     static WorldData Data => (WorldData)typeof(Server).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+    /// Types into the field that now holds `now` (the chat's input, when shown, comes first).
+    static void Retype(World w, string now, string text) =>
+        w.Do("type " + System.Text.RegularExpressions.Regex.Match(w.Do("show"), @"\{(\d+): " + System.Text.RegularExpressions.Regex.Escape(now) + @"\}").Groups[1].Value + " " + text);
     static void Sell(World w, string item, int price)
     {
         w.Do("click Sell"); w.Do("click " + item); w.Do("type 1 " + price); w.Do("click List for sale");
@@ -101,6 +104,11 @@ public class EconomyTests
         w.Do("wait 0.5");
         Assert.Equal(190, Client.Balance("Coins"));
         Assert.Contains(bob.RemoteReceived(), d => d.MethodName == Net.RpcS2C && d.m_parameters.ReadPackage().ReadString() == "give_item");
+        // Bob's listing bought at the window: the bag pays what the bank lacks.
+        w.Do("spawn Coins 20");
+        Send(bob, "auc_sell", p => { p.Write(ItemUtil.Serialize(ItemUtil.Make("Stone", 3, 1))); p.Write("Stone"); p.Write("Stone"); p.Write(3); p.Write(1); p.Write(200L); p.Write(1); p.Write(0L); });
+        Retype(w, "wood", ""); w.Do("click All items"); w.Do("click Refresh"); w.Do("click Buy #2"); w.Do("click Confirm?");
+        Assert.Equal((3, 10, 0L), (Bag("Stone"), Bag("Coins"), Client.Balance("Coins")));
         Sell(w, "Flint axe", 50);
         w.Do("click My listings"); w.Do("click Cancel");
         Assert.Empty(Client.Listings);
