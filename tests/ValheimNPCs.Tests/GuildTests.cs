@@ -80,7 +80,8 @@ public class GuildTests
         Plugin.GuildCost.Value = 500; Plugin.GuildCapeCost.Value = 500;
     }
 
-    /// <summary>E2: the leader unlocks the banner; the guild banner piece on the hammer is placed and shows the crest.</summary>
+    /// <summary>E2: the leader makes the crest in the editor and unlocks the banner; the guild banner piece on the hammer
+    /// is placed and shows the crest.</summary>
     [Fact]
     public void E2_GuildBannerPlacedWithTheCrest()
     {
@@ -88,7 +89,12 @@ public class GuildTests
         Plugin.GuildCost.Value = 0; Plugin.GuildBannerCost.Value = 0;
         Client.Send("g_create", p => { p.Write("Flags"); p.Write("FL"); p.Write("#FF0000"); p.Write(0L); });
         w.Do("wait 0.5");
-        Client.Send("g_crest", p => p.Write("20A040;plain;D4AF37;;D4AF37"));
+        // The crest editor: the background colour typed in its field, saved.
+        w.Do("key O");
+        var field = System.Text.RegularExpressions.Regex.Match(w.Do("click Crest"), @"\{(\d+): #7A1E14\}").Groups[1].Value;
+        w.Do("type " + field + " #20A040");
+        Assert.Contains("Crest saved!", w.Do("click Save crest"));
+        w.Do("key O");
         w.Do("spawn Hammer"); w.Do("equip Hammer");
         Assert.Equal("not placed", w.Do("place ValheimNPCs_GuildBanner").Trim());
         Client.Send("g_banner_buy");
@@ -169,6 +175,44 @@ public class GuildTests
         As(bob, "g_info", k => { k.Write(""); k.Write("VK"); k.Write("#FF0000"); k.Write(false); });
         As(dave, "g_apply", k => { k.Write(id); k.Write("hi"); });
         Assert.Equal("msg_g_not_recruiting", LastMsg(w, dave));
+        Plugin.GuildCost.Value = 500;
+    }
+
+    /// <summary>E1 in the guild window (O): an application answered, motd and tag, a rank's permission, a kick,
+    /// an invite cancelled, and the leader disbanding.</summary>
+    [Fact]
+    public void E1_WindowApplicationInfoPermsKickCancelDisband()
+    {
+        using var w = new World();
+        Plugin.GuildCost.Value = 0;
+        var bob = ZNet.instance.AddPeer("Bob");
+        StartTests.Send(bob, "hello", Plugin.ModVersion);
+        Client.Send("g_create", p => { p.Write("Window"); p.Write("WN"); p.Write("#FF0000"); p.Write(0L); });
+        w.Do("wait 0.5");
+        As(bob, "g_apply", p => { p.Write(Client.MyGuild.id); p.Write("let me in"); });
+        w.Do("wait 0.5");
+        Assert.Contains("\"let me in\"", w.Do("key O"));
+        w.Do("click Accept");
+        Assert.NotNull(Client.MyGuild.Member(ZNet.UidOf("Bob")));
+        Client.Send("g_info", p => { p.Write("Welcome"); p.Write("WIN"); p.Write("#00FF00"); p.Write(true); });
+        w.Do("wait 0.5");
+        Assert.Equal(("Welcome", "WIN"), (Client.MyGuild.motd, Client.MyGuild.tag));
+        w.Do("click Ranks");
+        Assert.Equal(0, Client.MyGuild.rankPerms[2] & GuildRights.Withdraw);
+        w.Do("click ✖ Withdraw from bank");
+        Assert.NotEqual(0, Client.MyGuild.rankPerms[2] & GuildRights.Withdraw);
+        w.Do("click Members");
+        w.Do("click Kick");
+        w.Do("click Confirm");
+        Assert.Null(Client.MyGuild.Member(ZNet.UidOf("Bob")));
+        Assert.Contains(("msg", "msg_g_kicked"), StartTests.Received(bob));
+        Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
+        w.Do("wait 0.5");
+        w.Do("click Cancel");
+        Assert.Empty(Client.MyGuild.invites);
+        w.Do("click Settings");
+        w.Do("click Disband guild");
+        Assert.Contains("You're not in a guild.", w.Do("click Confirm"));
         Plugin.GuildCost.Value = 500;
     }
 }
