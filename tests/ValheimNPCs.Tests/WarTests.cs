@@ -197,11 +197,11 @@ public class WarTests
     }
 
     [Fact]
-    public void WarScoring_BannerAndLeaderKillThenTimeUpPaysWinnerBonusAndSplitAndGivesTruce()
+    public void WarScoring_BannerAndLeaderKillThenTimeUpPaysBonusAndSplitGivesTitleAndTruce()
     {
         using var w = new World();
-        (int cost, int prep, int stake, int banner) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value, Plugin.WarBannerSeconds.Value);
-        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 100; Plugin.WarBannerSeconds.Value = 3;
+        (int cost, int prep, int stake, int banner, int kills) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value, Plugin.WarBannerSeconds.Value, Plugin.WarMinKills.Value);
+        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 100; Plugin.WarBannerSeconds.Value = 3; Plugin.WarMinKills.Value = 1;
         try
         {
             var bob = Join(w, "Bob");
@@ -225,11 +225,13 @@ public class WarTests
             Assert.Equal(war.attackerId, war.winnerId);
             // 20% of 200 to the winner, the other 160 split 5 x 3.
             Assert.Equal((140L, 60L), (war.attackerGain, war.defenderGain));
+            // One kill on one victim makes the win count: the winners carry the title.
+            Assert.Equal(Plugin.WarTitle.Value, Client.Tags["Host"].Title);
             Client.Send("g_war_declare", p => { p.Write(war.defenderId); p.Write(0L); });
             w.Do("wait 0.5");
             Assert.Empty(Client.MyWars);
         }
-        finally { Plugin.GuildCost.Value = cost; Plugin.WarPrepMinutes.Value = prep; Plugin.WarCost.Value = stake; Plugin.WarBannerSeconds.Value = banner; }
+        finally { Plugin.GuildCost.Value = cost; Plugin.WarPrepMinutes.Value = prep; Plugin.WarCost.Value = stake; Plugin.WarBannerSeconds.Value = banner; Plugin.WarMinKills.Value = kills; }
     }
 
     [Fact]
