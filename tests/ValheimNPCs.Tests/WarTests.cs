@@ -42,6 +42,25 @@ public class WarTests
         return ZNetScene.instance.FindInstance(z).GetComponent<Player>();
     }
 
+    /// <summary>Runs the test with these settings and puts them back (the .cfg is shared by the tests).</summary>
+    static void With(Action test, params (BepInEx.Configuration.ConfigEntry<int> entry, int value)[] set)
+    {
+        var old = set.Select(x => x.entry.Value).ToArray();
+        try { foreach (var x in set) x.entry.Value = x.value; test(); }
+        finally { for (int i = 0; i < set.Length; i++) set[i].entry.Value = old[i]; }
+    }
+
+    /// <summary>Guilds Anns (the host) and Bobs (peer Bob), free, and the war Anns declares on Bobs.</summary>
+    static GuildWar Declare(World w, ZNetPeer bob, long bag = 0)
+    {
+        Guild(w, null, "Anns"); Guild(w, bob, "Bobs");
+        Client.Send("g_list", p => { });
+        w.Do("wait 0.3");
+        Client.Send("g_war_declare", p => { p.Write(Client.GuildList.First(g => g.name == "Bobs").id); p.Write(bag); });
+        w.Do("wait 1.5");
+        return Assert.Single(Client.MyWars);
+    }
+
     static void Hit(Character target, Character attacker, float damage)
     {
         var hit = new HitData(); hit.m_damage.m_slash = damage; hit.SetAttacker(attacker);
@@ -52,18 +71,10 @@ public class WarTests
     public void G1_WarKillScoredRespawnAtTheBannerWithoutLossThenSurrenderGivesThePot()
     {
         using var w = new World();
-        (int cost, int prep, int stake) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value);
-        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
-        try
+        With(() =>
         {
             var bob = Join(w, "Bob");
-            Guild(w, null, "Anns"); Guild(w, bob, "Bobs");
-            Client.Send("g_list", p => { });
-            w.Do("wait 0.3");
-            var bobs = Client.GuildList.First(g => g.name == "Bobs");
-            Client.Send("g_war_declare", p => { p.Write(bobs.id); p.Write(0L); });
-            w.Do("wait 2");
-            var war = Assert.Single(Client.MyWars);
+            var war = Declare(w, bob);
             Assert.True(war.live);
             w.Do(FormattableString.Invariant($"goto {war.zoneX} {war.zoneZ}"));
             var bobBody = Body(w, bob, Player.m_localPlayer.transform.position + Vector3.right);
@@ -91,18 +102,15 @@ public class WarTests
             w.Do("wait 0.5");
             war = Client.Wars.First(x => x.id == war.id);
             Assert.True(war.done);
-            Assert.Equal(bobs.id, war.winnerId);
-        }
-        finally { Plugin.GuildCost.Value = cost; Plugin.WarPrepMinutes.Value = prep; Plugin.WarCost.Value = stake; }
+            Assert.Equal(war.defenderId, war.winnerId);
+        }, (Plugin.GuildCost, 0), (Plugin.WarPrepMinutes, 0), (Plugin.WarCost, 0));
     }
 
     [Fact]
     public void G2_AllyJoinsTheWarAndAGuildlessPlayerIsHired()
     {
         using var w = new World();
-        (int cost, int prep, int stake) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value);
-        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
-        try
+        With(() =>
         {
             var (bob, carl, dave) = (Join(w, "Bob"), Join(w, "Carl"), Join(w, "Dave"));
             Guild(w, null, "Anns"); Guild(w, bob, "Bobs"); Guild(w, carl, "Carls");
@@ -127,8 +135,7 @@ public class WarTests
             Assert.Equal(new[] { "Carls" }, war.attackerAllyNames);
             Assert.Contains(war.mercs, m => m.name == "Dave" && m.side == 1);
             Assert.Contains(ZNet.UidOf("Dave"), war.attackerMembers);
-        }
-        finally { Plugin.GuildCost.Value = cost; Plugin.WarPrepMinutes.Value = prep; Plugin.WarCost.Value = stake; }
+        }, (Plugin.GuildCost, 0), (Plugin.WarPrepMinutes, 0), (Plugin.WarCost, 0));
     }
 
     [Fact]
@@ -200,17 +207,10 @@ public class WarTests
     public void WarScoring_BannerAndLeaderKillThenTimeUpPaysBonusAndSplitGivesTitleAndTruce()
     {
         using var w = new World();
-        (int cost, int prep, int stake, int banner, int kills) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value, Plugin.WarBannerSeconds.Value, Plugin.WarMinKills.Value);
-        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 100; Plugin.WarBannerSeconds.Value = 3; Plugin.WarMinKills.Value = 1;
-        try
+        With(() =>
         {
             var bob = Join(w, "Bob");
-            Guild(w, null, "Anns"); Guild(w, bob, "Bobs");
-            Client.Send("g_list", p => { });
-            w.Do("wait 0.3");
-            Client.Send("g_war_declare", p => { p.Write(Client.GuildList.First(g => g.name == "Bobs").id); p.Write(100L); });
-            w.Do("wait 1.5");
-            var war = Assert.Single(Client.MyWars);
+            var war = Declare(w, bob, 100L);
             Op(bob, "g_war_stake", p => { p.Write(war.id); p.Write(100L); });
             w.Do(FormattableString.Invariant($"goto {war.dBannerX} {war.dBannerZ}"));
             w.Do("wait 4");
@@ -230,8 +230,7 @@ public class WarTests
             Client.Send("g_war_declare", p => { p.Write(war.defenderId); p.Write(0L); });
             w.Do("wait 0.5");
             Assert.Empty(Client.MyWars);
-        }
-        finally { Plugin.GuildCost.Value = cost; Plugin.WarPrepMinutes.Value = prep; Plugin.WarCost.Value = stake; Plugin.WarBannerSeconds.Value = banner; Plugin.WarMinKills.Value = kills; }
+        }, (Plugin.GuildCost, 0), (Plugin.WarPrepMinutes, 0), (Plugin.WarCost, 100), (Plugin.WarBannerSeconds, 3), (Plugin.WarMinKills, 1));
     }
 
     [Fact]
@@ -254,9 +253,7 @@ public class WarTests
         Assert.Equal(bank + 100, ValheimNPCsAPI.Balance());
         Assert.True(Client.Hunts.Single(h => h.id == hunt.id).done);
 
-        int auto = Plugin.HuntAutoHours.Value;
-        Plugin.HuntAutoHours.Value = 1;
-        try
+        With(() =>
         {
             w.Do("wait 31");
             ServerMember("_nextAutoHunt", 1L);
@@ -267,25 +264,18 @@ public class WarTests
             w.Do("wait 31");
             Assert.True(Client.Hunts.Single(h => h.id == hunt.id).done);
             Assert.Equal("", Client.Hunts.Single(h => h.id == hunt.id).killerName);
-        }
-        finally { Plugin.HuntAutoHours.Value = auto; ServerMember("_nextAutoHunt", 0L); }
+            ServerMember("_nextAutoHunt", 0L);
+        }, (Plugin.HuntAutoHours, 1));
     }
 
     [Fact]
     public void WarPrep_NoPvpNoScoreUntilItGoesLive()
     {
         using var w = new World();
-        (int cost, int prep, int stake) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value);
-        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 15; Plugin.WarCost.Value = 0;
-        try
+        With(() =>
         {
             var bob = Join(w, "Bob");
-            Guild(w, null, "Anns"); Guild(w, bob, "Bobs");
-            Client.Send("g_list", p => { });
-            w.Do("wait 0.3");
-            Client.Send("g_war_declare", p => { p.Write(Client.GuildList.First(g => g.name == "Bobs").id); p.Write(0L); });
-            w.Do("wait 1.5");
-            var war = Assert.Single(Client.MyWars);
+            var war = Declare(w, bob);
             Assert.False(war.live);
             w.Do(FormattableString.Invariant($"goto {war.zoneX} {war.zoneZ}"));
             w.Do("wait 1.5");
@@ -294,9 +284,9 @@ public class WarTests
             Hit(ann, Body(w, bob, ann.transform.position), 100f);
             w.Do("wait 0.5");
             Assert.False(ann.IsDead());
-            Assert.Equal((0, 0), (Client.Wars.First(x => x.id == war.id).defenderScore, Client.Wars.First(x => x.id == war.id).attackerScore));
-        }
-        finally { Plugin.GuildCost.Value = cost; Plugin.WarPrepMinutes.Value = prep; Plugin.WarCost.Value = stake; }
+            war = Client.Wars.First(x => x.id == war.id);
+            Assert.Equal((0, 0), (war.attackerScore, war.defenderScore));
+        }, (Plugin.GuildCost, 0), (Plugin.WarPrepMinutes, 15), (Plugin.WarCost, 0));
     }
 
     [Fact]
