@@ -45,9 +45,10 @@ public class EconomyTests
     }
 
     [Fact]
-    public void D2_VaultPutTakeSortAndSlotsByVip()
+    public void D2_VaultPutTakeSortAndSlotsByVipAndGuild()
     {
         using var w = new World();
+        Guild(w);
         Npc(w, "Banker", "Banco");
         w.Do("spawn Wood 10"); w.Do("spawn Stone 7");
         w.Do("use Banco");
@@ -59,6 +60,11 @@ public class EconomyTests
         w.Do("click Sort");
         Assert.Equal(0, Client.Vault.slots.Single().slot);
         Assert.Equal(Plugin.VaultSlots.Value, Client.Vault.size);
+        Client.Send("admin_vip", p => { p.Write(Client.MyId); p.Write(30); p.Write(2); });
+        w.Do("click X"); w.Do("use Banco");
+        Assert.Equal(Plugin.VaultSlots.Value + 16, Client.Vault.size);
+        w.Do("click Guild: Vikings"); w.Do("click 10");
+        Assert.Equal(("Wood", Plugin.GuildVaultSlots.Value), (Client.GuildVault.slots.Single().prefab, Client.GuildVault.size));
     }
 
     /// A second player's request, written as the plug-in's client writes it.
