@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -45,16 +46,18 @@ public class QuestTests
     }
 
     [Fact]
-    public void C3_CraftCookHarvestFishTameAdvanceTheirObjectives()
+    public void C3_CraftBuildPlantCookHarvestFishTameAdvanceTheirObjectives()
     {
         using var w = new World();
         Npc(w, "Ferreiro");
-        Quests(w, "Ferreiro", "[oficios]\nFabricar = KnifeFlint 1\nCozinhar = CookedMeat 1\nColher = Raspberry 1\nPescar = Fish1 1\nDomar = Boar 1\n");
+        Quests(w, "Ferreiro", "[oficios]\nFabricar = KnifeFlint 1\nConstruir = wood_pole 1\nPlantar = sapling_carrot 1\nCozinhar = CookedMeat 1\n" +
+            "Colher = Raspberry 1\nPescar = Fish1 1\nDomar = Boar 1\n");
         Accept(w, "Ferreiro", "oficios");
-        foreach (var l in new[] { "spawn Wood 2", "spawn Stone 1", "craft KnifeFlint", "spawn RawMeat", "spawn piece_cookingstation", "cook RawMeat",
-                     "spawn RaspberryBush", "pick Raspberry", "fish Fish1", "spawn Boar", "tame Boar", "wait 0.5" })
+        foreach (var l in new[] { "spawn Wood 3", "spawn Stone 1", "craft KnifeFlint", "spawn Hammer", "equip Hammer", "spawn CarrotSeeds", "place wood_pole",
+                     "place sapling_carrot", "spawn RawMeat", "spawn piece_cookingstation", "cook RawMeat", "spawn RaspberryBush", "pick Raspberry",
+                     "fish Fish1", "spawn Boar", "tame Boar", "wait 0.5" })
             w.Do(l);
-        Assert.Equal(new[] { 1, 1, 1, 1, 1 }, Client.State("oficios").progress);
+        Assert.Equal(new[] { 1, 1, 1, 1, 1, 1, 1 }, Client.State("oficios").progress);
     }
 
     [Fact]
@@ -161,5 +164,144 @@ public class QuestTests
         Assert.Null(Client.Quest(q.id));
         Assert.DoesNotContain("Nome = Lobos do norte", File.ReadAllText(file));
         foreach (var l in new[] { "key Escape", "key F8", "click Players" }) w.Do(l);
+    }
+
+    [Fact]
+    public void C6_GuildQuestAndGuildEvent()
+    {
+        using var w = new World();
+        Plugin.GuildCost.Value = 0;
+        Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
+        Npc(w, "Ferreiro");
+        Plugin.GuildCost.Value = 500;
+        Quests(w, "Ferreiro", "[gq]\nNome = Javalis\nTipo = Guilda\nMatar = Boar 1\nColetar = Wood 2\nMoeda = 50\n\n" +
+            "[ev]\nNome = Festa\nTipo = Evento\nMatar = Boar 1\nColetar = Wood 2\nMoeda = 40\n");
+        foreach (var l in new[] { "use Ferreiro", "click Javalis", "click accept", "spawn Boar", "hit Boar 100", "spawn Wood 2", "key O", "click Quests",
+                     "click Deliver 2", "key Escape", "use Ferreiro", "click Javalis", "click Turn in", "wait 0.5", "key Escape" }) w.Do(l);
+        Assert.Equal(50, Client.Balance(Client.Currency, true));
+        w.Do("key F8"); w.Do("click Guild events");
+        // The event quest button shows the last pick (kept while the game runs) or "Pick an event quest".
+        w.Do("click " + System.Text.RegularExpressions.Regex.Match(w.Do("show"), @"Event quest:  \[([^\]]+)\]").Groups[1].Value);
+        foreach (var l in new[] { "click Festa", "click Start now", "wait 0.5", "key Escape",
+                     "spawn Boar", "hit Boar 100", "spawn Wood 2", "key O", "click Quests", "click Deliver 2", "wait 1", "key Escape" }) w.Do(l);
+        Assert.Equal(90, Client.Balance(Client.Currency, true));
+        foreach (var l in new[] { "key F8", "click Guild events", "click Schedule", "click End event now" }) w.Do(l);
+        Assert.Contains("1 guild(s) completed it: Vikings", w.Do("click Confirm") + w.Do("wait 0.5"));
+        Assert.Single(Client.Event.schedules);
+        w.Do("click Remove"); w.Do("wait 0.5");
+        Assert.Empty(Client.Event.schedules);
+        foreach (var l in new[] { "click Festa", "click Nothing", "click Players" }) w.Do(l);   // leave the panel as found
+    }
+
+    /// <summary>A guild member's kill counts for the others within DistanciaProgressoDividido (50 m), not beyond.</summary>
+    [Fact]
+    public void KillsAreSharedWithGuildMembersNearby()
+    {
+        using var w = new World();
+        Plugin.GuildCost.Value = 0;
+        Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
+        w.Do("wait 0.5");
+        Plugin.GuildCost.Value = 500;
+        var bob = ZNet.instance.AddPeer("Bob");
+        StartTests.Send(bob, "hello", Plugin.ModVersion);
+        w.Do("wait 0.5");
+        Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
+        w.Do("wait 0.5");
+        void Bob(string op, System.Action<ZPackage> args)
+        {
+            var p = new ZPackage();
+            p.Write(op); p.Write(ZNet.UidOf("Bob")); p.Write("Bob"); args(p);
+            bob.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
+            w.Do("wait 0.5");
+        }
+        Bob("g_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
+        Client.Send("accept", p => p.Write("cacar_javalis"));
+        w.Do("wait 3.5");   // the host's position reaches the server
+        var at = Player.m_localPlayer.transform.position;
+        foreach (var (dx, progress) in new[] { (30f, 1), (80f, 1) })
+        {
+            Bob("g_pos", p => { p.Write(at.x + dx); p.Write(at.y); p.Write(at.z); p.Write(0f); });
+            Bob("kill", p => { p.Write("Boar"); p.Write(10f); });
+            Assert.Equal(progress, Client.State("cacar_javalis").progress[0]);
+        }
+    }
+
+    [Fact]
+    public void QuestFiles_EveryKeyParsesAndWhatIsWrittenReadsBackTheSame()
+    {
+        var warnings = new List<string>();
+        var text = "# comentário\n[q1]\nNome = Lobos\nTipo = Diária\nTexto = Um\nTexto = Dois\nConcluir = Valeu\nMatar = Wolf,Wolf_cub 5\nObjetivo = Mate lobos\n" +
+            "Coletar = WolfPelt 3\nLevar = WolfPelt 2 Velho Taverneiro\nFalar = Taverneiro\nExplorar = 120 -340,5 30 Ruínas antigas\nHabilidade = Swords 20\n" +
+            "Fabricar = KnifeFlint\nConstruir = wood_pole 2\nCozinhar = CookedMeat x\nPlantar = sapling_carrot 1\nColher = Raspberry 4\nPescar = Fish1 1\nDomar = Wolf 1\n" +
+            "Ordem = sim\nTirar = não\nRecompensa = SwordIron 1 3\nRecompensa = Coins\nMoeda = 100\nXP = 500\nTreino = Swords 2\nRepetir = 2d\nRequer = outra\n" +
+            "Chefe = Ancião\nEntregar = Taverneiro\nNPC = Ferreiro\nSorteio = sim\nOculta = sim\nEscolha = Claro! -> outra\nEscolha = Hmm\nCondicao = dado  clan   red\n" +
+            "Raca = Elfo\nbobagem = 1\nsem igual\n";
+        var q = QuestFiles.Parse(text, "Pixie", "Pixie.txt", warnings.Add).Single();
+        Assert.Equal(2, warnings.Count);   // the unknown key and the line without '='
+        Assert.Equal(("q1", "Lobos", "diaria", true, 48f, "Um\nDois", "Valeu"), (q.id, q.title, q.kind, q.repeatable, q.cooldownHours, q.description, q.completeText));
+        Assert.Equal("kill Wolf,Wolf_cub 5 Mate lobos|collect WolfPelt 3 |deliver WolfPelt 2 |talk Taverneiro 1 |explore Ruínas antigas 1 |skill Swords 20 |" +
+            "craft KnifeFlint 1 |build wood_pole 2 |cook CookedMeat 1 |plant sapling_carrot 1 |harvest Raspberry 4 |fish Fish1 1 |tame Wolf 1 ",
+            string.Join("|", q.objectives.Select(o => $"{o.type} {o.target} {o.amount} {o.label}")));
+        Assert.Equal(("Velho Taverneiro", 120f, -340.5f, 30f), (q.objectives[2].npc, q.objectives[4].x, q.objectives[4].z, q.objectives[4].radius));
+        Assert.Equal((true, 2, 100, 500, "Swords", 2), (q.ordered, q.takeItems, q.rewardCurrency, q.rewardXp, q.rewardSkill, q.rewardSkillLevels));
+        Assert.Equal("SwordIron 1 3,Coins 1 1", string.Join(",", q.rewardItems.Select(r => $"{r.prefab} {r.amount} {r.quality}")));
+        Assert.Equal(("outra", "defeated_gdking", "Taverneiro", "Ferreiro", true, true), (q.requiredQuest, q.requiredGlobalKey, q.turnInNpc, q.npc, q.pool, q.hidden));
+        Assert.Equal("Claro!>outra,Hmm>fim", string.Join(",", q.choices.Select(c => c.text + ">" + c.action)));
+        Assert.Equal("dado=clan red,raca=Elfo", string.Join(",", q.conditions.Select(c => c.key + "=" + c.value)));
+        var again = QuestFiles.Parse(QuestFiles.Write(new[] { q }, "Pixie"), "Pixie", "Pixie.txt", warnings.Add).Single();
+        Assert.Equal(Json.Serialize(q, false), Json.Serialize(again, false));
+        Assert.Equal(2, warnings.Count);
+    }
+
+    [Fact]
+    public void QuestRules_CanAcceptRefusesInOrderWithCooldown()
+    {
+        using var w = new World();   // the world's global keys
+        long now = 1_000_000;
+        var def = new QuestDef { id = "a", requiredQuest = "b", requiredGlobalKey = "defeated_eikthyr", cooldownHours = 1.5f };
+        var b = new QuestState { id = "b", status = QuestRules.Active };
+        var states = new List<QuestState> { b };
+        string Why(int max = 5) => QuestRules.CanAccept(def, states, now, max);
+        Assert.Equal("msg_quest_unknown", QuestRules.CanAccept(null, states, now, 5));
+        Assert.Equal("msg_quest_locked", Why());   // b taken but never turned in
+        b.timesDone = 1;
+        Assert.Equal("msg_quest_locked", Why());   // the boss's global key
+        ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+        Assert.Null(Why());
+        Assert.Equal("msg_quest_max", Why(1));
+        var a = new QuestState { id = "A", status = QuestRules.Active };
+        states.Add(a);
+        Assert.Equal("msg_quest_active", Why(0));
+        a.status = QuestRules.Done; a.timesDone = 1; a.completedAt = now - 3600;
+        Assert.Equal("msg_quest_done", Why());
+        def.repeatable = true;
+        Assert.Equal("msg_quest_cooldown", Why());
+        a.completedAt = now - 5400;
+        Assert.Null(Why());
+    }
+
+    [Fact]
+    public void QuestRules_OrderedObjectivesAndThePoolOfTheDay()
+    {
+        var def = new QuestDef { ordered = true, objectives = { new QuestObjective { type = "kill", amount = 2 }, new QuestObjective { type = "collect" }, new QuestObjective { type = "talk" } } };
+        var st = new QuestState { progress = { 1, 0, 0 } };
+        Assert.False(QuestRules.Unlocked(def, st, 1));
+        st.progress[0] = 2;
+        Assert.True(QuestRules.Unlocked(def, st, 1));
+        Assert.False(QuestRules.Unlocked(def, st, 2, k => k == 0));   // the collect step is judged by the caller
+        Assert.True(QuestRules.Unlocked(def, st, 2, k => true));
+        def.ordered = false;
+        Assert.True(QuestRules.Unlocked(def, new QuestState(), 2, k => false));
+
+        var pool = Enumerable.Range(0, 6).Select(i => new QuestDef { id = "p" + i, npc = "Pixie", pool = true }).ToList();
+        pool.Add(new QuestDef { id = "hidden", npc = "Pixie", pool = true, hidden = true });
+        long day = 86400L * 20000;
+        var today = pool.Where(d => QuestRules.InPoolToday(d, pool, day + 10, 2)).Select(d => d.id).ToList();
+        Assert.Equal(2, today.Count);
+        Assert.DoesNotContain("hidden", today);
+        var reversed = Enumerable.Reverse(pool).ToList();   // the same subset whatever the order, all day long
+        Assert.Equal(today, pool.Where(d => QuestRules.InPoolToday(d, reversed, day + 86399, 2)).Select(d => d.id).ToList());
+        Assert.Equal(7, pool.Count(d => QuestRules.InPoolToday(d, pool, day, 7)));
+        Assert.True(QuestRules.InPoolToday(new QuestDef { npc = "Pixie" }, pool, day, 2));   // not a pool quest
     }
 }
