@@ -106,10 +106,12 @@ public class TerritoryTests
         var zone = Client.Territories.Single();
         Assert.True(zone.adminZone && zone.noPvp && zone.free);
         D(w, "click Edit");
-        foreach (var l in new[] { "click PvP off", "click Shield dome: on", "click Indestructible: on", "click Infinite fuel: off", "spawn fire_pit", "hit wood_pole 30", "hit Player 5" })
+        foreach (var l in new[] { "click PvP off", "click Shield dome: on", "click Indestructible: on", "click Infinite fuel: off", "spawn fire_pit", "hit wood_pole 30", "hit Player 5",
+            "type 6 40", "type 7 310", "click Apply" })
             D(w, l);
         zone = Client.Territories.Single();
         Assert.True(!zone.noPvp && zone.noDome && zone.breakable && zone.freeFuel);
+        Assert.Equal((40f, 310f), (zone.radius, zone.x));
         Assert.Equal(70f, Object.FindObjectsOfType<WearNTear>().Single(p => p.name.StartsWith("wood_pole")).GetHealth());
         var other = Object.FindObjectsOfType<Player>().Single(p => p != Player.m_localPlayer);
         Assert.Equal(other.GetMaxHealth() - 5f, other.GetHealth());
