@@ -1,16 +1,12 @@
 using System.IO;
 using System.Linq;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace ValheimNPCs.Tests;
 
 /// <summary>Economy jobs D1-D11 (JOBS.md) at the NPC of each function, and the rules they rest on.</summary>
 public class EconomyTests
 {
-    readonly ITestOutputHelper _out;
-    public EconomyTests(ITestOutputHelper o) => _out = o;
-
     /// An NPC set up as the admin does it: spawned, AltPlace+E, its function and name, saved.
     internal static void Npc(World w, string role, string name, int x = 0)
     {
