@@ -7,18 +7,27 @@ using Xunit.Abstractions;
 namespace ValheimNPCs.Tests;
 
 /// <summary>Jobs F1-F5 (JOBS.md): territories bought, placed, kept, protected, shown and paid for.</summary>
-public class TerritoryTests
+public class TerritoryTests : System.IDisposable
 {
     readonly ITestOutputHelper _out;
     public TerritoryTests(ITestOutputHelper o) { _out = o; }
+    /// <summary>The settings a test changed go back to their defaults (the .cfg is shared by the tests).</summary>
+    public void Dispose()
+    {
+        if (Plugin.TerritorySizes == null) return;
+        foreach (var e in new BepInEx.Configuration.ConfigEntryBase[] { Plugin.TerritorySizes, Plugin.TerritoryLevels, Plugin.TerritorySeeds, Plugin.AdminIgnoresTerritory, Plugin.TerritoryPoiIgnore, Plugin.TerritoryPoiDistance })
+            e.BoxedValue = e.DefaultValue;
+    }
     string D(World w, string l) { var s = w.Do(l); _out.WriteLine("> " + l + "\n" + s); return s; }
 
     [Fact]
     public void F1_BuyAtTheNpcPlaceEditGrantPayUpgradeAbandon()
     {
+        // cheaper sizes and levels, set before the world starts too, so the handshake carries them to the window
+        void Cheap() { if (Plugin.TerritorySizes == null) return; Plugin.TerritorySizes.Value = "Pequeno:20:100:50"; Plugin.TerritoryLevels.Value = "2:10:15:10,3:10:30:20"; }
+        Cheap();
         using var w = new World();
-        Plugin.TerritorySizes.Value = "Pequeno:20:100:50";
-        Plugin.TerritoryLevels.Value = "2:10:15:10,3:10:30:20";
+        Cheap();
         var bob = ZNet.instance.AddPeer("Bob");
         StartTests.Send(bob, "hello", Plugin.ModVersion);
         w.Do("spawn Coins 999");
@@ -47,7 +56,6 @@ public class TerritoryTests
         w.Do("click Abandon");
         Assert.Contains("Territory removed: Home", D(w, "click Confirm?"));
         Assert.Empty(Client.Territories);
-        Plugin.TerritoryLevels.Value = (string)Plugin.TerritoryLevels.DefaultValue;
     }
 
     /// <summary>A second player's request with its arguments, as the client writes them.</summary>
@@ -148,7 +156,6 @@ public class TerritoryTests
         Assert.False(late.overdue);
         Assert.True(late.paidUntil > Client.Now);
         Assert.Equal(10, Client.Balance("Coins"));
-        Plugin.TerritorySizes.Value = (string)Plugin.TerritorySizes.DefaultValue;
     }
 
     /// <summary>Bob's territory at (200, 200) over what the host (an admin, made to obey territories) set there.</summary>
@@ -198,8 +205,6 @@ public class TerritoryTests
         w.Do("equip Hammer");
         w.Do("spawn CarrotSeeds 1");
         Assert.Contains("Bob's territory: this seed isn't allowed here.", D(w, "place sapling_carrot"));
-        Plugin.TerritorySeeds.Value = "";
-        Plugin.AdminIgnoresTerritory.Value = true;
     }
 
     [Fact]
@@ -272,6 +277,5 @@ public class TerritoryTests
         Assert.Equal(TerritoryPoi.Kind.None, K(0f, 0f));
         Plugin.TerritoryPoiDistance.Value = 20f;
         Assert.Equal(TerritoryPoi.Kind.None, K(800f, 800f));
-        Plugin.TerritoryPoiIgnore.Value = "";
     }
 }
