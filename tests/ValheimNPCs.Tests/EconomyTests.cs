@@ -41,6 +41,26 @@ public class EconomyTests
     }
 
     [Fact]
+    public void Bank_RefusalsGuildRightAndFunds()
+    {
+        using var w = new World();
+        Guild(w);
+        var bob = Peer(w, "Bob");
+        void Bob(string op, string item, long n, bool guild) => Send(bob, op, p => { p.Write(item); p.Write(n); p.Write(guild); });
+        Bob("withdraw", "Coins", 5, true);
+        w.Do("wait 0.3");
+        Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
+        w.Do("wait 0.3");
+        Send(bob, "g_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
+        Bob("deposit", "Coins", 40, true); Bob("withdraw", "Coins", 5, true);   // a recruit deposits, may not withdraw
+        Bob("withdraw", "Coins", 50, false); Bob("deposit", "Wood", 5, false);
+        w.Do("wait 0.5");
+        var keys = new[] { "msg_no_guild", "msg_deposited", "msg_g_no_perm", "msg_no_bank_funds", "msg_bank_not_allowed" };
+        Assert.Equal(keys, StartTests.Received(bob).Select(m => m.key).Where(keys.Contains));
+        Assert.Equal(40, Client.Balance("Coins", true));
+    }
+
+    [Fact]
     public void D2_VaultPutTakeSortAndSlotsByVipAndGuild()
     {
         using var w = new World();
