@@ -171,6 +171,7 @@ namespace ValheimNPCs
             Crests.Clear();
             CrestsLoaded = false;
             Event = null;
+            WarZoneHere = null;
             Territories.Clear();
             TerritoriesLoaded = false;
             MyVipUntil = 0;

@@ -191,7 +191,9 @@ public class GuildTests
         w.Do("wait 0.5");
         As(bob, "g_apply", p => { p.Write(Client.MyGuild.id); p.Write("let me in"); });
         w.Do("wait 0.5");
-        Assert.Contains("\"let me in\"", w.Do("key O"));
+        // The window opens on the tab it was left on (kept while the game runs): the members tab holds the applications.
+        w.Do("key O"); w.Do("click Members");
+        Assert.Contains("\"let me in\"", w.Do("show"));
         w.Do("click Accept");
         Assert.NotNull(Client.MyGuild.Member(ZNet.UidOf("Bob")));
         Client.Send("g_info", p => { p.Write("Welcome"); p.Write("WIN"); p.Write("#00FF00"); p.Write(true); });
