@@ -185,8 +185,9 @@ public class QuestTests
         foreach (var l in new[] { "click Festa", "click Start now", "wait 0.5", "key Escape",
                      "spawn Boar", "hit Boar 100", "spawn Wood 2", "key O", "click Quests", "click Deliver 2", "wait 1", "key Escape" }) w.Do(l);
         Assert.Equal(90, Client.Balance(Client.Currency, true));
-        foreach (var l in new[] { "key F8", "click Guild events", "click Schedule", "click End event now" }) w.Do(l);
+        foreach (var l in new[] { "key F8", "click Guild events", "click End event now" }) w.Do(l);
         Assert.Contains("1 guild(s) completed it: Vikings", w.Do("click Confirm") + w.Do("wait 0.5"));
+        w.Do("click Schedule");
         Assert.Single(Client.Event.schedules);
         w.Do("click Remove"); w.Do("wait 0.5");
         Assert.Empty(Client.Event.schedules);
@@ -303,5 +304,32 @@ public class QuestTests
         Assert.Equal(today, pool.Where(d => QuestRules.InPoolToday(d, reversed, day + 86399, 2)).Select(d => d.id).ToList());
         Assert.Equal(7, pool.Count(d => QuestRules.InPoolToday(d, pool, day, 7)));
         Assert.True(QuestRules.InPoolToday(new QuestDef { npc = "Pixie" }, pool, day, 2));   // not a pool quest
+    }
+
+    /// <summary>The API's events as another mod hears them: buying and selling at a shop, a hunt's creature killed.</summary>
+    [Fact]
+    public void C7_ApiEventsOfShopAndHunt()
+    {
+        using var w = new World();
+        var seen = new List<string>();
+        System.Action<string, int> bought = (p, n) => seen.Add($"bought {p} {n}"), sold = (p, n) => seen.Add($"sold {p} {n}");
+        System.Action<string, string> hunted = (p, k) => seen.Add($"hunt {p} {k}");
+        ValheimNPCsAPI.ItemBought += bought; ValheimNPCsAPI.ItemSold += sold; ValheimNPCsAPI.HuntKilled += hunted;
+        try
+        {
+            EconomyTests.Npc(w, "Merchant", "Loja");
+            foreach (var l in new[] { "spawn Coins 999", "spawn TrophyBoar 1", "use Loja" }) w.Do(l);
+            w.Do($"click Buy ({Client.Shop.items.Single(i => i.prefab == "Wood").buy})");
+            w.Do($"click Sell ({Client.Shop.items.Single(i => i.prefab == "TrophyBoar").sell})");
+            w.Do("click X");
+            Client.Send("hunt_start", p =>
+            {
+                p.Write("Troll"); p.Write(0); p.Write(5); p.Write(100L); p.Write(200L); p.Write(1); p.Write(0L);
+                p.Write(50); p.Write(25); p.Write(0); p.Write(1.5f); p.Write(300L); p.Write(0f); p.Write(0f); p.Write(0f);
+            });
+            foreach (var l in new[] { "wait 0.5", "hit Troll 1000", "wait 0.5" }) w.Do(l);
+        }
+        finally { ValheimNPCsAPI.ItemBought -= bought; ValheimNPCsAPI.ItemSold -= sold; ValheimNPCsAPI.HuntKilled -= hunted; }
+        Assert.Equal(new[] { "bought Wood 1", "sold TrophyBoar 1", "hunt Troll Host" }, seen);
     }
 }
