@@ -12,7 +12,9 @@ public class QuestTests
     /// <summary>An NPC placed beside the player, named and made a quest giver in its config window (AltPlace+E).</summary>
     internal static void Npc(World w, string name)
     {
-        foreach (var l in new[] { "spawn ValheimNPC", "use NPC shift", "type 1 " + name, "click Quests", "click Save", "key Escape" }) w.Do(l);
+        w.Do("spawn ValheimNPC"); w.Do("use NPC shift");
+        var field = System.Text.RegularExpressions.Regex.Match(w.Do("show"), @"Name  \{(\d+): ").Groups[1].Value;   // the chat's field may come first
+        foreach (var l in new[] { $"type {field} {name}", "click Quests", "click Save", "key Escape" }) w.Do(l);
     }
 
     /// <summary>Writes missoes/NPC.txt and waits for the server to reload it.</summary>
@@ -183,7 +185,7 @@ public class QuestTests
         // The event quest button shows the last pick (kept while the game runs) or "Pick an event quest".
         w.Do("click " + System.Text.RegularExpressions.Regex.Match(w.Do("show"), @"Event quest:  \[([^\]]+)\]").Groups[1].Value);
         foreach (var l in new[] { "click Festa", "click Start now", "wait 0.5", "key Escape",
-                     "spawn Boar", "hit Boar 100", "spawn Wood 2", "key O", "click Quests", "click Deliver 2", "wait 1", "key Escape" }) w.Do(l);
+                     "spawn Boar", "hit Boar 100", "spawn Wood 2", "key O", "click Quests", "click Deliver 2", "wait 1", "click Members", "key Escape" }) w.Do(l);
         Assert.Equal(90, Client.Balance(Client.Currency, true));
         foreach (var l in new[] { "key F8", "click Guild events", "click End event now" }) w.Do(l);
         Assert.Contains("1 guild(s) completed it: Vikings", w.Do("click Confirm") + w.Do("wait 0.5"));
@@ -318,7 +320,7 @@ public class QuestTests
         try
         {
             EconomyTests.Npc(w, "Merchant", "Loja");
-            foreach (var l in new[] { "spawn Coins 999", "spawn TrophyBoar 1", "use Loja" }) w.Do(l);
+            foreach (var l in new[] { "spawn Coins 999", "spawn TrophyBoar 1", "use Loja", "type 1 2" }) w.Do(l);
             w.Do($"click Buy ({Client.Shop.items.Single(i => i.prefab == "Wood").buy})");
             w.Do($"click Sell ({Client.Shop.items.Single(i => i.prefab == "TrophyBoar").sell})");
             w.Do("click X");
@@ -330,6 +332,6 @@ public class QuestTests
             foreach (var l in new[] { "wait 0.5", "hit Troll 1000", "wait 0.5" }) w.Do(l);
         }
         finally { ValheimNPCsAPI.ItemBought -= bought; ValheimNPCsAPI.ItemSold -= sold; ValheimNPCsAPI.HuntKilled -= hunted; }
-        Assert.Equal(new[] { "bought Wood 1", "sold TrophyBoar 1", "hunt Troll Host" }, seen);
+        Assert.Equal(new[] { "bought Wood 2", "sold TrophyBoar 1", "hunt Troll Host" }, seen);
     }
 }
