@@ -1,16 +1,12 @@
 using System.IO;
 using System.Linq;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace ValheimNPCs.Tests;
 
 /// <summary>Economy jobs D1-D11 (JOBS.md) at the NPC of each function, and the rules they rest on.</summary>
 public class EconomyTests
 {
-    readonly ITestOutputHelper _out;
-    public EconomyTests(ITestOutputHelper o) => _out = o;
-
     /// An NPC set up as the admin does it: spawned, AltPlace+E, its function and name, saved.
     internal static void Npc(World w, string role, string name, int x = 0)
     {
@@ -45,9 +41,30 @@ public class EconomyTests
     }
 
     [Fact]
-    public void D2_VaultPutTakeSortAndSlotsByVip()
+    public void Bank_RefusalsGuildRightAndFunds()
     {
         using var w = new World();
+        Guild(w);
+        var bob = Peer(w, "Bob");
+        void Bob(string op, string item, long n, bool guild) => Send(bob, op, p => { p.Write(item); p.Write(n); p.Write(guild); });
+        Bob("withdraw", "Coins", 5, true);
+        w.Do("wait 0.3");
+        Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
+        w.Do("wait 0.3");
+        Send(bob, "g_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
+        Bob("deposit", "Coins", 40, true); Bob("withdraw", "Coins", 5, true);   // a recruit deposits, may not withdraw
+        Bob("withdraw", "Coins", 50, false); Bob("deposit", "Wood", 5, false);
+        w.Do("wait 0.5");
+        var keys = new[] { "msg_no_guild", "msg_deposited", "msg_g_no_perm", "msg_no_bank_funds", "msg_bank_not_allowed" };
+        Assert.Equal(keys, StartTests.Received(bob).Select(m => m.key).Where(keys.Contains));
+        Assert.Equal(40, Client.Balance("Coins", true));
+    }
+
+    [Fact]
+    public void D2_VaultPutTakeSortAndSlotsByVipAndGuild()
+    {
+        using var w = new World();
+        Guild(w);
         Npc(w, "Banker", "Banco");
         w.Do("spawn Wood 10"); w.Do("spawn Stone 7");
         w.Do("use Banco");
@@ -59,6 +76,11 @@ public class EconomyTests
         w.Do("click Sort");
         Assert.Equal(0, Client.Vault.slots.Single().slot);
         Assert.Equal(Plugin.VaultSlots.Value, Client.Vault.size);
+        Client.Send("admin_vip", p => { p.Write(Client.MyId); p.Write(30); p.Write(2); });
+        w.Do("click X"); w.Do("use Banco");
+        Assert.Equal(Plugin.VaultSlots.Value + 16, Client.Vault.size);
+        w.Do("click Guild: Vikings"); w.Do("click 10");
+        Assert.Equal(("Wood", Plugin.GuildVaultSlots.Value), (Client.GuildVault.slots.Single().prefab, Client.GuildVault.size));
     }
 
     /// A second player's request, written as the plug-in's client writes it.

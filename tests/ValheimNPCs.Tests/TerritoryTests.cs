@@ -7,24 +7,32 @@ using Xunit.Abstractions;
 namespace ValheimNPCs.Tests;
 
 /// <summary>Jobs F1-F5 (JOBS.md): territories bought, placed, kept, protected, shown and paid for.</summary>
-public class TerritoryTests
+public class TerritoryTests : System.IDisposable
 {
     readonly ITestOutputHelper _out;
     public TerritoryTests(ITestOutputHelper o) { _out = o; }
+    /// <summary>The settings a test changed go back to their defaults (the .cfg is shared by the tests).</summary>
+    public void Dispose()
+    {
+        if (Plugin.TerritorySizes == null) return;
+        foreach (var e in new BepInEx.Configuration.ConfigEntryBase[] { Plugin.TerritorySizes, Plugin.TerritoryLevels, Plugin.TerritorySeeds, Plugin.AdminIgnoresTerritory, Plugin.TerritoryPoiIgnore, Plugin.TerritoryPoiDistance })
+            e.BoxedValue = e.DefaultValue;
+    }
     string D(World w, string l) { var s = w.Do(l); _out.WriteLine("> " + l + "\n" + s); return s; }
 
     [Fact]
     public void F1_BuyAtTheNpcPlaceEditGrantPayUpgradeAbandon()
     {
+        // cheaper sizes and levels, set before the world starts too, so the handshake carries them to the window
+        void Cheap() { if (Plugin.TerritorySizes == null) return; Plugin.TerritorySizes.Value = "Pequeno:20:100:50"; Plugin.TerritoryLevels.Value = "2:10:15:10,3:10:30:20"; }
+        Cheap();
         using var w = new World();
-        Plugin.TerritorySizes.Value = "Pequeno:20:100:50";
-        Plugin.TerritoryLevels.Value = "2:10:15:10,3:10:30:20";
+        Cheap();
         var bob = ZNet.instance.AddPeer("Bob");
         StartTests.Send(bob, "hello", Plugin.ModVersion);
         w.Do("spawn Coins 999");
-        w.Do("spawn ValheimNPC");
-        Object.FindObjectOfType<NpcComponent>().GetComponent<ZNetView>().GetZDO().Set(NpcComponent.KRoles, NpcComponent.RoleTerritory);
-        w.Do("use Villager");
+        foreach (var l in new[] { "spawn ValheimNPC", "use Villager shift", "click Territories", "click Save", "key Escape", "use Villager" })
+            D(w, l);
         w.Do("click Buy");   // the tab; the guide shows first while one has no territory
         Assert.Contains("Territory bought (Pequeno)", D(w, "click Buy #2"));
         w.Do("key Escape");
@@ -48,7 +56,6 @@ public class TerritoryTests
         w.Do("click Abandon");
         Assert.Contains("Territory removed: Home", D(w, "click Confirm?"));
         Assert.Empty(Client.Territories);
-        Plugin.TerritoryLevels.Value = (string)Plugin.TerritoryLevels.DefaultValue;
     }
 
     /// <summary>A second player's request with its arguments, as the client writes them.</summary>
@@ -107,10 +114,12 @@ public class TerritoryTests
         var zone = Client.Territories.Single();
         Assert.True(zone.adminZone && zone.noPvp && zone.free);
         D(w, "click Edit");
-        foreach (var l in new[] { "click PvP off", "click Shield dome: on", "click Indestructible: on", "click Infinite fuel: off", "spawn fire_pit", "hit wood_pole 30", "hit Player 5" })
+        foreach (var l in new[] { "click PvP off", "click Shield dome: on", "click Indestructible: on", "click Infinite fuel: off", "spawn fire_pit", "hit wood_pole 30", "hit Player 5",
+            "type 6 40", "type 7 310", "click Apply" })
             D(w, l);
         zone = Client.Territories.Single();
         Assert.True(!zone.noPvp && zone.noDome && zone.breakable && zone.freeFuel);
+        Assert.Equal((40f, 310f), (zone.radius, zone.x));
         Assert.Equal(70f, Object.FindObjectsOfType<WearNTear>().Single(p => p.name.StartsWith("wood_pole")).GetHealth());
         var other = Object.FindObjectsOfType<Player>().Single(p => p != Player.m_localPlayer);
         Assert.Equal(other.GetMaxHealth() - 5f, other.GetHealth());
@@ -147,7 +156,6 @@ public class TerritoryTests
         Assert.False(late.overdue);
         Assert.True(late.paidUntil > Client.Now);
         Assert.Equal(10, Client.Balance("Coins"));
-        Plugin.TerritorySizes.Value = (string)Plugin.TerritorySizes.DefaultValue;
     }
 
     /// <summary>Bob's territory at (200, 200) over what the host (an admin, made to obey territories) set there.</summary>
@@ -187,11 +195,16 @@ public class TerritoryTests
         Assert.DoesNotContain("nothing happens", D(w, "use Chest"));
         D(w, "hit Door 50");
         Assert.Equal(100f, Object.FindObjectsOfType<Door>().Single().GetComponent<WearNTear>().GetHealth());
+        // a wild creature's hit on a tamed one inside is dropped too
+        w.Do("spawn Troll");
+        var wolf = Object.FindObjectsOfType<Character>().Single(c => c.IsTamed());
+        var bite = new HitData { m_point = wolf.transform.position };
+        bite.m_damage.m_slash = 5f; bite.SetAttacker(Object.FindObjectsOfType<Character>().Single(c => c.name.StartsWith("Troll")));
+        wolf.Damage(bite);
+        Assert.Equal(wolf.GetMaxHealth(), wolf.GetHealth());
         w.Do("equip Hammer");
         w.Do("spawn CarrotSeeds 1");
         Assert.Contains("Bob's territory: this seed isn't allowed here.", D(w, "place sapling_carrot"));
-        Plugin.TerritorySeeds.Value = "";
-        Plugin.AdminIgnoresTerritory.Value = true;
     }
 
     [Fact]
@@ -264,6 +277,5 @@ public class TerritoryTests
         Assert.Equal(TerritoryPoi.Kind.None, K(0f, 0f));
         Plugin.TerritoryPoiDistance.Value = 20f;
         Assert.Equal(TerritoryPoi.Kind.None, K(800f, 800f));
-        Plugin.TerritoryPoiIgnore.Value = "";
     }
 }
