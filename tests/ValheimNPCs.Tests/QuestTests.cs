@@ -142,6 +142,11 @@ public class QuestTests
         Accept(w, "Ferreiro", "mapa");
         Assert.Contains("Quests  (J)\n  Mapa\n     Go to Pedra", w.Do("show"));
         Assert.Contains("Go to Pedra", w.Do("key J"));
+        w.Do("click On screen list: yes");   // out of the tracker (MissoesForaDaLista), then back
+        Assert.Equal("mapa", Plugin.TrackerHidden.Value);
+        Assert.DoesNotContain("Quests  (J)", w.Do("show"));
+        w.Do("click On screen list: no");
+        Assert.Equal("", Plugin.TrackerHidden.Value);
         w.Do("key Escape");
         Assert.Contains("✔ Bring Wood", w.Do("spawn Wood 1") + w.Do("wait 1.5"));   // the toast
         w.Do("key M");
