@@ -9,12 +9,12 @@ namespace ValheimNPCs.Tests;
 /// quests and events, the public API; then the rules they rest on (QuestFiles, QuestRules).</summary>
 public class QuestTests
 {
-    /// <summary>An NPC placed beside the player, named and made a quest giver in its config window (AltPlace+E).</summary>
-    internal static void Npc(World w, string name)
+    /// <summary>An NPC placed beside the player, named and given its function (quest giver) in its config window (AltPlace+E).</summary>
+    internal static void Npc(World w, string name, string function = "Quests")
     {
         w.Do("spawn ValheimNPC"); w.Do("use NPC shift");
         var field = System.Text.RegularExpressions.Regex.Match(w.Do("show"), @"Name  \{(\d+): ").Groups[1].Value;   // the chat's field may come first
-        foreach (var l in new[] { $"type {field} {name}", "click Quests", "click Save", "key Escape" }) w.Do(l);
+        foreach (var l in new[] { $"type {field} {name}", "click " + function, "click Save", "key Escape" }) w.Do(l);
     }
 
     /// <summary>Writes missoes/NPC.txt and waits for the server to reload it.</summary>
@@ -313,18 +313,20 @@ public class QuestTests
         Assert.True(QuestRules.InPoolToday(new QuestDef { npc = "Pixie" }, pool, day, 2));   // not a pool quest
     }
 
-    /// <summary>The API's events as another mod hears them: buying and selling at a shop, a hunt's creature killed.</summary>
+    /// <summary>The API's events as another mod hears them: buying and selling at a shop, a hunt's creature killed,
+    /// another player's order filled at the board.</summary>
     [Fact]
-    public void C7_ApiEventsOfShopAndHunt()
+    public void C7_ApiEventsOfShopHuntAndOrder()
     {
         using var w = new World();
         var seen = new List<string>();
         System.Action<string, int> bought = (p, n) => seen.Add($"bought {p} {n}"), sold = (p, n) => seen.Add($"sold {p} {n}");
         System.Action<string, string> hunted = (p, k) => seen.Add($"hunt {p} {k}");
-        ValheimNPCsAPI.ItemBought += bought; ValheimNPCsAPI.ItemSold += sold; ValheimNPCsAPI.HuntKilled += hunted;
+        System.Action<string, int> filled = (p, n) => seen.Add($"order {p} {n}");
+        ValheimNPCsAPI.ItemBought += bought; ValheimNPCsAPI.ItemSold += sold; ValheimNPCsAPI.HuntKilled += hunted; ValheimNPCsAPI.OrderFilled += filled;
         try
         {
-            EconomyTests.Npc(w, "Merchant", "Loja");
+            Npc(w, "Loja", "Merchant");
             foreach (var l in new[] { "spawn Coins 999", "spawn TrophyBoar 1", "use Loja", "type 1 2" }) w.Do(l);
             w.Do($"click Buy ({Client.Shop.items.Single(i => i.prefab == "Wood").buy})");
             w.Do($"click Sell ({Client.Shop.items.Single(i => i.prefab == "TrophyBoar").sell})");
@@ -335,8 +337,16 @@ public class QuestTests
                 p.Write(50); p.Write(25); p.Write(0); p.Write(1.5f); p.Write(300L); p.Write(0f); p.Write(0f); p.Write(0f);
             });
             foreach (var l in new[] { "wait 0.5", "hit Troll 1000", "wait 0.5" }) w.Do(l);
+            var bob = ZNet.instance.AddPeer("Bob");
+            StartTests.Send(bob, "hello", Plugin.ModVersion);
+            var post = new ZPackage();   // Bob's order: 2 Wood for 5 coins paid from his bag
+            post.Write("ord_post"); post.Write(ZNet.UidOf("Bob")); post.Write("Bob"); post.Write("Wood"); post.Write(2); post.Write(5L); post.Write(1); post.Write(""); post.Write(5L);
+            bob.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, post);
+            w.Do("goto 10 0");
+            Npc(w, "Quadro", "Order board");
+            foreach (var l in new[] { "use Quadro", "click Deliver (2/2)", "wait 0.5" }) w.Do(l);
         }
-        finally { ValheimNPCsAPI.ItemBought -= bought; ValheimNPCsAPI.ItemSold -= sold; ValheimNPCsAPI.HuntKilled -= hunted; }
-        Assert.Equal(new[] { "bought Wood 2", "sold TrophyBoar 1", "hunt Troll Host" }, seen);
+        finally { ValheimNPCsAPI.ItemBought -= bought; ValheimNPCsAPI.ItemSold -= sold; ValheimNPCsAPI.HuntKilled -= hunted; ValheimNPCsAPI.OrderFilled -= filled; }
+        Assert.Equal(new[] { "bought Wood 2", "sold TrophyBoar 1", "hunt Troll Host", "order Wood 2" }, seen);
     }
 }
