@@ -20,6 +20,12 @@ public static class GameGui
         if (GameCamera.instance == null) { var cam = new GameObject("Main Camera") { tag = "MainCamera" }; cam.AddComponent<Camera>(); cam.AddComponent<GameCamera>(); cam.AddComponent<ShieldDomeImageEffect>(); }
         Add<Hud>("Hud"); Add<MessageHud>("MessageHud"); Add<EnemyHud>("EnemyHud"); Add<Minimap>("Minimap"); Add<Chat>("Chat"); Add<Console>("Console");
         Add<InventoryGui>("Inventory_screen"); Add<StoreGui>("Store_Screen"); Add<TextInput>("TextInput"); Add<Menu>("Menu");
+        // The game's own text fonts (their glyphs are not drawn here): each with its material and a character table.
+        foreach (var name in new[] { "AveriaSerifLibre SDF", "Norse SDF" })
+        {
+            var font = new TMPro.TMP_FontAsset { name = name, hashCode = TMPro.TMP_TextUtilities.GetHashCode(name), material = new Material((Shader)null) { name = name + " Material" } };
+            for (uint c = 32; c < 127; c++) font.characterTable.Add(new TMPro.TMP_Character(c));
+        }
     }
     static T Add<T>(string name) where T : Component { var go = new GameObject(name, typeof(RectTransform)); go.transform.SetParent(Root.transform, false); return go.AddComponent<T>(); }
     public static void Stop()

@@ -272,10 +272,9 @@ public class EconomyTests
         w.Do("click Take kit");
         Assert.True(VipKit.Active(Player.m_localPlayer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "Hammer")));
         w.Do("type 1 #FF0000"); w.Do("click Save");
-        Client.Send("vip_font", p => p.Write("Runes"));
-        w.Do("wait 0.3");
+        Assert.Contains("Name font saved.", w.Do("click Norse"));
         var me = Data.players.Single(p => p.name == "Host");
-        Assert.Equal(("#FF0000", "Runes"), (me.vipColor, me.vipFont));
+        Assert.Equal(("#FF0000", "Norse SDF"), (me.vipColor, me.vipFont));
         Assert.Contains("[VIP] Host: Hello all", w.Do("Hello all"));
     }
 
