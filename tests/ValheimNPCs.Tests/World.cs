@@ -39,5 +39,9 @@ public sealed class World : IDisposable
     {
         GameHost.Stop();
         Engine.Reset();
+        // The .cfg is shared by the tests: a setting a test changed (also one that failed half way, or edited the file)
+        // goes back to its default, so the next test starts from the plug-in's defaults.
+        foreach (var f in typeof(Plugin).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
+            if (f.GetValue(null) is BepInEx.Configuration.ConfigEntryBase e && !Equals(e.BoxedValue, e.DefaultValue)) e.BoxedValue = e.DefaultValue;
     }
 }
