@@ -29,6 +29,8 @@ public sealed class World : IDisposable
         // whichever test runs first); their plug-ins load only with mods.
         var modsAssembly = System.Reflection.Assembly.Load("ValheimMods");
         if (mods) Chainloader.LoadPlugins(modsAssembly);
+        // As in a fresh process: the server hooks the new plug-in's .cfg for "settings changed" (it hooks once per process).
+        typeof(Server).GetField("_settingsHooked", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
         Chainloader.LoadPlugin(typeof(Plugin));
         GameHost.Start(new GameHost.Options { World = Name, Data = Data, Port = 0, Dedicated = dedicated });
     }
