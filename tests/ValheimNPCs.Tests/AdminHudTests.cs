@@ -91,6 +91,7 @@ public class AdminHudTests
         w.Do("key F8");
         Assert.Contains("Villager  Talk only · X 0 Z 2", w.Do("click NPCs"));
         Assert.Contains("Configure NPC: Villager", w.Do("click Configure"));
+        w.Do("click General");   // the config window reopens on the page it was left at
         w.Do("type 2 Aaron");   // templates are kept for every world, listed by name: this one comes first
         w.Do("click Save as template");
         w.Do("key Escape");

@@ -10,7 +10,7 @@ public class EconomyTests
     /// An NPC set up as the admin does it: spawned, AltPlace+E, its function and name, saved.
     internal static void Npc(World w, string role, string name, int x = 0)
     {
-        w.Do($"goto {x} 0"); w.Do("spawn ValheimNPC"); w.Do("wait 1"); w.Do("use NPC shift");
+        w.Do($"goto {x} 0"); w.Do("spawn ValheimNPC"); w.Do("wait 1"); w.Do("use NPC shift"); w.Do("click General");   // the window reopens on the page it was left at
         w.Do("click " + role); w.Do("type 1 " + name); w.Do("click Save"); w.Do("wait 0.5"); w.Do("click X");
     }
     static int Bag(string prefab) => Player.m_localPlayer.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == prefab).Sum(i => i.m_stack);
@@ -241,7 +241,7 @@ public class EconomyTests
         using var w = new World();
         Npc(w, "Carter", "Carro2", 200);
         Npc(w, "Carter", "Carro", 0);
-        w.Do("use Carro shift"); w.Do("click Another carter"); w.Do("click Carro2"); w.Do("click Save"); w.Do("click X");
+        w.Do("use Carro shift"); w.Do("click General"); w.Do("click Another carter"); w.Do("click Carro2"); w.Do("click Save"); w.Do("click X");
         w.Do("spawn Coins 300");
         Assert.Contains("Carro2", w.Do("use Carro"));
         Assert.Contains("On the way to Carro2", w.Do("click Travel"));

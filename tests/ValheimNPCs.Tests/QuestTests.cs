@@ -12,7 +12,7 @@ public class QuestTests
     /// <summary>An NPC placed beside the player, named and given its function (quest giver) in its config window (AltPlace+E).</summary>
     internal static void Npc(World w, string name, string function = "Quests")
     {
-        w.Do("spawn ValheimNPC"); w.Do("use NPC shift");
+        w.Do("spawn ValheimNPC"); w.Do("use NPC shift"); w.Do("click General");   // it reopens on the page it was left at
         var field = System.Text.RegularExpressions.Regex.Match(w.Do("show"), @"Name  \{(\d+): ").Groups[1].Value;   // the chat's field may come first
         foreach (var l in new[] { $"type {field} {name}", "click " + function, "click Save", "key Escape" }) w.Do(l);
     }

@@ -31,7 +31,7 @@ public class TerritoryTests : System.IDisposable
         var bob = ZNet.instance.AddPeer("Bob");
         StartTests.Send(bob, "hello", Plugin.ModVersion);
         w.Do("spawn Coins 999");
-        foreach (var l in new[] { "spawn ValheimNPC", "use Villager shift", "click Territories", "click Save", "key Escape", "use Villager" })
+        foreach (var l in new[] { "spawn ValheimNPC", "use Villager shift", "click General", "click Territories", "click Save", "key Escape", "use Villager" })
             D(w, l);
         w.Do("click Buy");   // the tab; the guide shows first while one has no territory
         Assert.Contains("Territory bought (Pequeno)", D(w, "click Buy #2"));
