@@ -91,8 +91,7 @@ public class GuildTests
         w.Do("wait 0.5");
         // The crest editor: the background colour typed in its field, saved.
         w.Do("key O");
-        w.Do("click Crest");
-        var field = System.Text.RegularExpressions.Regex.Match(w.Do("show"), @"\{(\d+): #7A1E14\}").Groups[1].Value;
+        var field = System.Text.RegularExpressions.Regex.Match(w.Do("click Crest"), @"\{(\d+): #7A1E14\}").Groups[1].Value;
         w.Do("type " + field + " #20A040");
         Assert.Contains("Crest saved!", w.Do("click Save crest"));
         w.Do("key O");
