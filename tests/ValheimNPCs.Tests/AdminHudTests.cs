@@ -6,15 +6,6 @@ namespace ValheimNPCs.Tests;
 /// <summary>Jobs H1, H2 (the admin panel, F8) and I1 (the HUD) through the start's path.</summary>
 public class AdminHudTests
 {
-    /// <summary>A package of the plug-in from a second player's peer.</summary>
-    static void Send(ZNetPeer peer, string op, System.Action<ZPackage> args)
-    {
-        var p = new ZPackage();
-        p.Write(op); p.Write(ZNet.UidOf(peer.m_playerName)); p.Write(peer.m_playerName);
-        args(p);
-        peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
-    }
-
     /// <summary>A world whose quest folder holds this file when it starts.</summary>
     static World WithQuests(string file, string text)
     {
@@ -45,16 +36,16 @@ public class AdminHudTests
     {
         using var w = new World();
         var bob = ZNet.instance.AddPeer("Bob");
-        Send(bob, "hello", p => p.Write(Plugin.ModVersion));
+        World.As(bob, "hello", p => p.Write(Plugin.ModVersion));
         Plugin.GuildCost.Value = 0;
         Client.Send("g_create", p => { p.Write("Jarls"); p.Write("JR"); p.Write("#00FF00"); p.Write(0L); });
         w.Do("wait 0.5");
         Plugin.GuildCost.Value = 500;
         long bobId = ZNet.UidOf("Bob");
-        Send(bob, "admin_set_tag", p => { p.Write(bobId); p.Write("Boss"); p.Write("#FFFFFF"); });
-        Send(bob, "admin_vip", p => { p.Write(bobId); p.Write(30); p.Write(3); });
-        Send(bob, "admin_pvp_mode", p => p.Write("PvE"));
-        Send(bob, "admin_guild_disband", p => p.Write(Client.MyGuild.id));
+        World.As(bob, "admin_set_tag", p => { p.Write(bobId); p.Write("Boss"); p.Write("#FFFFFF"); });
+        World.As(bob, "admin_vip", p => { p.Write(bobId); p.Write(30); p.Write(3); });
+        World.As(bob, "admin_pvp_mode", p => p.Write("PvE"));
+        World.As(bob, "admin_guild_disband", p => p.Write(Client.MyGuild.id));
         w.Do("wait 0.5");
         Client.Send("admin_players", null);
         w.Do("wait 0.5");
@@ -123,12 +114,12 @@ public class AdminHudTests
         Assert.Contains("GUILD EVENT: Lenha da guilda", w.Do("click Start now"));
         Assert.Contains("Event: Lenha da guilda", w.Do("show"));
         var bob = ZNet.instance.AddPeer("Bob");
-        Send(bob, "hello", p => p.Write(Plugin.ModVersion));
+        World.As(bob, "hello", p => p.Write(Plugin.ModVersion));
         Plugin.GuildCost.Value = Plugin.WarCost.Value = 0;
         Client.Send("g_create", p => { p.Write("Jarls"); p.Write("JR"); p.Write("#00FF00"); p.Write(0L); });
-        Send(bob, "g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
+        World.As(bob, "g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
         w.Do("wait 0.5");
-        Send(bob, "g_war_declare", p => { p.Write(Client.MyGuild.id); p.Write(0L); });
+        World.As(bob, "g_war_declare", p => { p.Write(Client.MyGuild.id); p.Write(0L); });
         w.Do("wait 0.5");
         Plugin.GuildCost.Value = 500; Plugin.WarCost.Value = 1000;
         Assert.Contains("Vikings 0 x 0 Jarls", w.Do("click Guilds and wars"));
@@ -147,14 +138,14 @@ public class AdminHudTests
         using var w = new World();
         Assert.Contains("Day 1 · 06:", w.Do("show"));
         var bob = ZNet.instance.AddPeer("Bob");
-        Send(bob, "hello", p => p.Write(Plugin.ModVersion));
+        World.As(bob, "hello", p => p.Write(Plugin.ModVersion));
         w.Do("wait 0.5");
-        Send(bob, "mail_send", p => { p.Write(Client.MyId); p.Write("hi"); p.Write(""); p.Write(""); p.Write(""); p.Write(0); p.Write(0); p.Write(0L); p.Write(0L); });
+        World.As(bob, "mail_send", p => { p.Write(Client.MyId); p.Write("hi"); p.Write(""); p.Write(""); p.Write(""); p.Write(0); p.Write(0); p.Write(0L); p.Write(0L); });
         Assert.Contains("# ValheimNPCs_MailIcon\n  1\n  Mail", w.Do("wait 0.5"));
         Client.Send("p_invite", p => p.Write(ZNet.UidOf("Bob")));
         w.Do("wait 0.5");
-        Send(bob, "p_answer", p => { p.Write(Client.MyId); p.Write(true); });
-        Send(bob, "p_st", p => { p.Write(25f); p.Write(40f); p.Write(50f); p.Write(100f); p.Write(0f); p.Write(0f); p.Write(0f); p.Write(0f); });
+        World.As(bob, "p_answer", p => { p.Write(Client.MyId); p.Write(true); });
+        World.As(bob, "p_st", p => { p.Write(25f); p.Write(40f); p.Write(50f); p.Write(100f); p.Write(0f); p.Write(0f); p.Write(0f); p.Write(0f); });
         w.Do("wait 1");
         Assert.Contains("# ValheimNPCs_PartyHud\n  Bob\n  25 / 40", w.Do("show"));
         w.Do("goto 500 500");
@@ -179,7 +170,7 @@ public class AdminHudTests
     {
         using var w = new World();
         var bob = ZNet.instance.AddPeer("Bob");
-        Send(bob, "hello", p => p.Write(Plugin.ModVersion));
+        World.As(bob, "hello", p => p.Write(Plugin.ModVersion));
         w.Do("wait 0.3");
         var z = ZDOMan.instance.CreateNewZDO(Player.m_localPlayer.transform.position + UnityEngine.Vector3.right * 2f, "Player".GetStableHashCode());
         z.SetOwner(bob.m_uid); z.Set(ZDOVars.s_playerID, bob.m_uid); z.Set(ZDOVars.s_playerName, "Bob");

@@ -45,13 +45,13 @@ public class EconomyTests
     {
         using var w = new World();
         Guild(w);
-        var bob = Peer(w, "Bob");
-        void Bob(string op, string item, long n, bool guild) => Send(bob, op, p => { p.Write(item); p.Write(n); p.Write(guild); });
+        var bob = w.Join("Bob");
+        void Bob(string op, string item, long n, bool guild) => World.As(bob, op, p => { p.Write(item); p.Write(n); p.Write(guild); });
         Bob("withdraw", "Coins", 5, true);
         w.Do("wait 0.3");
         Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
         w.Do("wait 0.3");
-        Send(bob, "g_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
+        World.As(bob, "g_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
         Bob("deposit", "Coins", 40, true); Bob("withdraw", "Coins", 5, true);   // a recruit deposits, may not withdraw
         Bob("withdraw", "Coins", 50, false); Bob("deposit", "Wood", 5, false);
         w.Do("wait 0.5");
@@ -83,21 +83,6 @@ public class EconomyTests
         Assert.Equal(("Wood", Plugin.GuildVaultSlots.Value), (Client.GuildVault.slots.Single().prefab, Client.GuildVault.size));
     }
 
-    /// A second player's request, written as the plug-in's client writes it.
-    internal static void Send(ZNetPeer peer, string op, System.Action<ZPackage> args)
-    {
-        var p = new ZPackage();
-        p.Write(op); p.Write(ZNet.UidOf(peer.m_playerName)); p.Write(peer.m_playerName);
-        args(p);
-        peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
-    }
-    internal static ZNetPeer Peer(World w, string name)
-    {
-        var peer = ZNet.instance.AddPeer(name);
-        StartTests.Send(peer, "hello", Plugin.ModVersion);
-        w.Do("wait 0.3");
-        return peer;
-    }
     static WorldData Data => (WorldData)typeof(Server).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
     /// Types into the field that now holds `now` (the chat's input, when shown, comes first).
     static void Retype(World w, string now, string text) =>
@@ -111,7 +96,7 @@ public class EconomyTests
     public void D3_AuctionSellBrowseBuyCancelExpire()
     {
         using var w = new World();
-        var bob = Peer(w, "Bob");
+        var bob = w.Join("Bob");
         Npc(w, "Auctioneer", "Leilao");
         for (int i = 0; i < 3; i++) w.Do("spawn AxeFlint");
         w.Do("spawn Wood 5");
@@ -122,13 +107,13 @@ public class EconomyTests
         w.Do("type 1 wood");
         Assert.DoesNotContain("Seller: Host", w.Do("show"));
         var id = Client.Listings.Single().id;
-        Send(bob, "auc_buy", p => { p.Write(id); p.Write(200L); });
+        World.As(bob, "auc_buy", p => { p.Write(id); p.Write(200L); });
         w.Do("wait 0.5");
         Assert.Equal(190, Client.Balance("Coins"));
         Assert.Contains(bob.RemoteReceived(), d => d.MethodName == Net.RpcS2C && d.m_parameters.ReadPackage().ReadString() == "give_item");
         // Bob's listing bought at the window: the bag pays what the bank lacks.
         w.Do("spawn Coins 20");
-        Send(bob, "auc_sell", p => { p.Write(ItemUtil.Serialize(ItemUtil.Make("Stone", 3, 1))); p.Write("Stone"); p.Write("Stone"); p.Write(3); p.Write(1); p.Write(200L); p.Write(1); p.Write(0L); });
+        World.As(bob, "auc_sell", p => { p.Write(ItemUtil.Serialize(ItemUtil.Make("Stone", 3, 1))); p.Write("Stone"); p.Write("Stone"); p.Write(3); p.Write(1); p.Write(200L); p.Write(1); p.Write(0L); });
         Retype(w, "wood", ""); w.Do("click All items"); w.Do("click Refresh"); w.Do("click Buy #2"); w.Do("click Confirm?");
         Assert.Equal((3, 10, 0L), (Bag("Stone"), Bag("Coins"), Client.Balance("Coins")));
         Sell(w, "Flint axe", 50);
@@ -146,7 +131,7 @@ public class EconomyTests
     public void D4_MailTextCoinsAndItemBothWaysWithTheIconAndClaim()
     {
         using var w = new World();
-        var bob = Peer(w, "Bob");
+        var bob = w.Join("Bob");
         Npc(w, "Postman", "Correio");
         w.Do("spawn Wood 5"); w.Do("spawn Coins 100");
         w.Do("use Correio");
@@ -156,7 +141,7 @@ public class EconomyTests
         Assert.Equal(("hi bob", 30L, "Wood", 5), (got.text, got.currency, got.prefab, got.stack));
         Assert.Equal(70, Bag("Coins"));
         w.Do("click X");
-        Send(bob, "mail_send", p => { p.Write(ZNet.UidOf("Host")); p.Write("back"); p.Write(""); p.Write(""); p.Write(""); p.Write(0); p.Write(1); p.Write(12L); p.Write(12L); });
+        World.As(bob, "mail_send", p => { p.Write(ZNet.UidOf("Host")); p.Write("back"); p.Write(""); p.Write(""); p.Write(""); p.Write(0); p.Write(1); p.Write(12L); p.Write(12L); });
         Assert.Contains("ValheimNPCs_MailIcon", w.Do("wait 0.5"));
         w.Do("use Correio");
         Assert.Contains("From: Bob", w.Do("click Inbox"));
@@ -194,7 +179,7 @@ public class EconomyTests
     public void D6_OrderPostFillCancelExpire()
     {
         using var w = new World();
-        var bob = Peer(w, "Bob");
+        var bob = w.Join("Bob");
         Npc(w, "Order board", "Quadro");
         w.Do("spawn Coins 100");
         w.Do("use Quadro");
@@ -206,7 +191,7 @@ public class EconomyTests
         }
         Post(30);
         Assert.Equal((70, "Wood", 20), (Bag("Coins"), Client.Orders.Single().prefab, Client.Orders.Single().amount));
-        Send(bob, "ord_fill", p => { p.Write(Client.Orders.Single().id); p.Write("Wood"); p.Write(20); });
+        World.As(bob, "ord_fill", p => { p.Write(Client.Orders.Single().id); p.Write("Wood"); p.Write(20); });
         w.Do("wait 0.5");
         Assert.Equal(30, Data.players.Single(p => p.name == "Bob").bank.Single().amount);
         Assert.Equal(("Wood", 20), (Client.Mail.Single().prefab, Client.Mail.Single().stack));
@@ -310,12 +295,12 @@ public class EconomyTests
     public void Auction_FeeDurationLimitAndRefusals()
     {
         using var w = new World();
-        var bob = Peer(w, "Bob");
+        var bob = w.Join("Bob");
         var (days, fee, max) = (Plugin.ListingDays.Value, Plugin.ListingFee.Value, Plugin.MaxListings.Value);
         Plugin.ListingDays.Value = "3, 7,x,7,400"; Plugin.ListingFee.Value = 10; Plugin.MaxListings.Value = 2;
         try
         {
-            void Sell(long price, int d, long fromBag) => Send(bob, "auc_sell", p => { p.Write("item"); p.Write("Wood"); p.Write("Wood"); p.Write(1); p.Write(1); p.Write(price); p.Write(d); p.Write(fromBag); });
+            void Sell(long price, int d, long fromBag) => World.As(bob, "auc_sell", p => { p.Write("item"); p.Write("Wood"); p.Write("Wood"); p.Write(1); p.Write(1); p.Write(price); p.Write(d); p.Write(fromBag); });
             Sell(0, 3, 0); Sell(5, 3, 0);
             Sell(5, 5, 10); Sell(5, 7, 10); Sell(5, 3, 10);
             w.Do("wait 0.5");
@@ -358,8 +343,8 @@ public class EconomyTests
     public void D11_RankingsFromTheNpcAndTheInventoryButton()
     {
         using var w = new World();
-        var bob = Peer(w, "Bob");
-        Send(bob, "deposit", p => { p.Write("Coins"); p.Write(80L); p.Write(false); });
+        var bob = w.Join("Bob");
+        World.As(bob, "deposit", p => { p.Write("Coins"); p.Write(80L); p.Write(false); });
         Npc(w, "Banker", "Banco");
         w.Do("spawn Coins 50"); w.Do("use Banco"); w.Do("click Deposit all"); w.Do("click X");
         Npc(w, "Ranking", "Placar", 20);

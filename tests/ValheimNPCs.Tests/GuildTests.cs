@@ -129,14 +129,6 @@ public class GuildTests
             Assert.False(Crest.Valid(bad), bad);
     }
 
-    static void As(ZNetPeer peer, string op, System.Action<ZPackage> args)
-    {
-        var p = new ZPackage();
-        p.Write(op); p.Write(ZNet.UidOf(peer.m_playerName)); p.Write(peer.m_playerName);
-        args(p);
-        peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
-    }
-
     static string LastMsg(World w, ZNetPeer peer) { w.Do("wait 0.3"); return StartTests.Received(peer).LastOrDefault(m => m.op == "msg").key; }
 
     /// <summary>The server's guild rules: names, tags, one guild each, rank rights, the leader staying, size and recruiting.</summary>
@@ -146,7 +138,7 @@ public class GuildTests
         using var w = new World();
         Plugin.GuildCost.Value = 0; Plugin.GuildMembersBase.Value = 2;
         ZNetPeer Peer(string name) { var p = ZNet.instance.AddPeer(name); StartTests.Send(p, "hello", Plugin.ModVersion); return p; }
-        void Create(ZNetPeer p, string name, string tag) => As(p, "g_create", k => { k.Write(name); k.Write(tag); k.Write("#FF0000"); k.Write(0L); });
+        void Create(ZNetPeer p, string name, string tag) => World.As(p, "g_create", k => { k.Write(name); k.Write(tag); k.Write("#FF0000"); k.Write(0L); });
         ZNetPeer bob = Peer("Bob"), carl = Peer("Carl"), dave = Peer("Dave");
         w.Do("wait 0.5");
         Create(bob, "ab", "");
@@ -162,18 +154,18 @@ public class GuildTests
         Client.Send("g_list");
         w.Do("wait 0.3");
         var id = Client.GuildList.Single(g => g.name == "Vikings").id;
-        As(bob, "g_invite", k => { k.Write("Carl"); k.Write(false); });
-        As(carl, "g_answer", k => { k.Write(id); k.Write(true); });
+        World.As(bob, "g_invite", k => { k.Write("Carl"); k.Write(false); });
+        World.As(carl, "g_answer", k => { k.Write(id); k.Write(true); });
         // A recruit may not invite; the leader may not leave while others stay; the guild is full at 2.
-        As(carl, "g_invite", k => { k.Write("Dave"); k.Write(false); });
+        World.As(carl, "g_invite", k => { k.Write("Dave"); k.Write(false); });
         Assert.Equal("msg_g_no_perm", LastMsg(w, carl));
-        As(bob, "g_leave", k => { });
+        World.As(bob, "g_leave", k => { });
         Assert.Equal("msg_g_leader_leave", LastMsg(w, bob));
-        As(dave, "g_apply", k => { k.Write(id); k.Write("hi"); });
+        World.As(dave, "g_apply", k => { k.Write(id); k.Write("hi"); });
         Assert.Equal("msg_g_full", LastMsg(w, dave));
         Plugin.GuildMembersBase.Value = 10;
-        As(bob, "g_info", k => { k.Write(""); k.Write("VK"); k.Write("#FF0000"); k.Write(false); });
-        As(dave, "g_apply", k => { k.Write(id); k.Write("hi"); });
+        World.As(bob, "g_info", k => { k.Write(""); k.Write("VK"); k.Write("#FF0000"); k.Write(false); });
+        World.As(dave, "g_apply", k => { k.Write(id); k.Write("hi"); });
         Assert.Equal("msg_g_not_recruiting", LastMsg(w, dave));
         Plugin.GuildCost.Value = 500;
     }
@@ -189,7 +181,7 @@ public class GuildTests
         StartTests.Send(bob, "hello", Plugin.ModVersion);
         Client.Send("g_create", p => { p.Write("Window"); p.Write("WN"); p.Write("#FF0000"); p.Write(0L); });
         w.Do("wait 0.5");
-        As(bob, "g_apply", p => { p.Write(Client.MyGuild.id); p.Write("let me in"); });
+        World.As(bob, "g_apply", p => { p.Write(Client.MyGuild.id); p.Write("let me in"); });
         w.Do("wait 0.5");
         // The window opens on the tab it was left on (kept while the game runs): the members tab holds the applications.
         w.Do("key O"); w.Do("click Members");

@@ -7,25 +7,10 @@ namespace ValheimNPCs.Tests;
 /// <summary>Jobs E3 (party), E4 (chat) and E5 (map) through the start's path, with Bob as a second player's peer.</summary>
 public class PartyChatMapTests
 {
-    static void Send(ZNetPeer peer, string op, Action<ZPackage> args)
-    {
-        var p = new ZPackage();
-        p.Write(op); p.Write(ZNet.UidOf(peer.m_playerName)); p.Write(peer.m_playerName);
-        args(p);
-        peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
-    }
-
-    static ZNetPeer Bob(World w) => Bob2(w, "Bob");
-    static ZNetPeer Bob2(World w, string name)
-    {
-        var bob = ZNet.instance.AddPeer(name);
-        StartTests.Send(bob, "hello", Plugin.ModVersion);
-        w.Do("wait 0.5");
-        return bob;
-    }
+    static ZNetPeer Bob(World w) => w.Join("Bob");
 
     /// <summary>Bob's health, stamina and place, as his client reports them (he stands beside the host).</summary>
-    static void Vitals(ZNetPeer bob) => Send(bob, "p_st", p =>
+    static void Vitals(ZNetPeer bob) => World.As(bob, "p_st", p =>
     {
         var at = Player.m_localPlayer.transform.position;
         p.Write(30f); p.Write(50f); p.Write(10f); p.Write(20f); p.Write(at.x + 2f); p.Write(at.y); p.Write(at.z); p.Write(0f);
@@ -39,7 +24,7 @@ public class PartyChatMapTests
         w.Do("key P");
         Assert.Contains("Invite sent to Bob", w.Do("click Invite"));
         Assert.Contains(StartTests.Received(bob), m => m.op == "p_invite");
-        Send(bob, "p_answer", p => { p.Write(Client.MyId); p.Write(true); });
+        World.As(bob, "p_answer", p => { p.Write(Client.MyId); p.Write(true); });
         Vitals(bob);
         w.Do("wait 1");
         Assert.Contains("30 / 50", w.Do("show").Split("# ValheimNPCs_PartyHud")[1]);
@@ -49,7 +34,7 @@ public class PartyChatMapTests
         Assert.Contains(StartTests.Received(bob), m => m.op == "party_xp");
         w.Do("click Make leader");
         Assert.Equal(ZNet.UidOf("Bob"), Client.PartyLeader);
-        Send(bob, "p_kick", p => p.Write(Client.MyId));
+        World.As(bob, "p_kick", p => p.Write(Client.MyId));
         w.Do("wait 0.5");
         Assert.False(Client.InParty);
     }
@@ -66,7 +51,7 @@ public class PartyChatMapTests
         w.Do("wait 0.5");
         Assert.Contains("[To Bob]: psst", w.Do("/pm Bob psst"));
         Assert.Contains(StartTests.Received(bob), m => m.op == "pm_in");
-        Send(bob, "pm", p => p.Write("Host back"));
+        World.As(bob, "pm", p => p.Write("Host back"));
         w.Do("wait 0.5");
         Assert.Contains("[To Bob]: again", w.Do("/r again"));
         // The channel key cycles Say > Whisper > Party > Guild; a plain line then goes to the guild.
@@ -92,8 +77,8 @@ public class PartyChatMapTests
         w.Do("wait 0.5");
         Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
         w.Do("wait 0.5");
-        Send(bob, "g_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
-        Send(bob, "g_pos", p => { p.Write(300f); p.Write(30f); p.Write(-200f); p.Write(90f); });
+        World.As(bob, "g_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
+        World.As(bob, "g_pos", p => { p.Write(300f); p.Write(30f); p.Write(-200f); p.Write(90f); });
         w.Do("wait 3.5");
         // Bob has no character here (a peer only): his pin is the plug-in's, from the positions the guild shares.
         Assert.Contains("# Minimap\n  Bob", w.Do("key M"));
@@ -110,24 +95,24 @@ public class PartyChatMapTests
     {
         using var w = new World();
         Plugin.PartyMax.Value = 3;
-        ZNetPeer bob = Bob(w), carl = Bob2(w, "Carl"), dave = Bob2(w, "Dave");
+        ZNetPeer bob = Bob(w), carl = w.Join("Carl"), dave = w.Join("Dave");
         foreach (var p in new[] { bob, carl })
         {
             Client.Send("p_invite", k => k.Write(ZNet.UidOf(p.m_playerName)));
             w.Do("wait 0.3");
-            Send(p, "p_answer", k => { k.Write(Client.MyId); k.Write(true); });
+            World.As(p, "p_answer", k => { k.Write(Client.MyId); k.Write(true); });
             w.Do("wait 0.3");
         }
         Client.Send("p_invite", k => k.Write(ZNet.UidOf("Dave")));
         Assert.Contains("The party is full.", w.Do("wait 0.3"));
-        Send(bob, "p_invite", k => k.Write(ZNet.UidOf("Dave")));
+        World.As(bob, "p_invite", k => k.Write(ZNet.UidOf("Dave")));
         w.Do("wait 0.3");
         Assert.Contains(("msg", "msg_p_not_leader"), StartTests.Received(bob));
         // The leader leaves: the first member online leads; then one left alone ends the party.
         Client.Send("p_leave");
         w.Do("wait 0.3");
         Assert.Contains(("msg", "msg_p_new_leader"), StartTests.Received(carl));
-        Send(carl, "p_leave", k => { });
+        World.As(carl, "p_leave", k => { });
         w.Do("wait 0.3");
         Assert.Contains(("msg", "msg_p_disbanded"), StartTests.Received(bob));
         Plugin.PartyMax.Value = 5;

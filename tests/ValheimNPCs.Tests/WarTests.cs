@@ -8,27 +8,10 @@ namespace ValheimNPCs.Tests;
 /// <summary>Jobs G1-G4 (JOBS.md): guild wars, alliances and mercenaries, PvP modes, hunts and the levelling mods' XP.</summary>
 public class WarTests
 {
-    /// <summary>An op from a second player's peer, as its client sends it.</summary>
-    static void Op(ZNetPeer peer, string op, Action<ZPackage> args)
-    {
-        var p = new ZPackage();
-        p.Write(op); p.Write(ZNet.UidOf(peer.m_playerName)); p.Write(peer.m_playerName);
-        args(p);
-        peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
-    }
-
-    static ZNetPeer Join(World w, string name)
-    {
-        var peer = ZNet.instance.AddPeer(name);
-        StartTests.Send(peer, "hello", Plugin.ModVersion);
-        w.Do("wait 0.3");
-        return peer;
-    }
-
     static void Guild(World w, ZNetPeer peer, string name)
     {
         Action<ZPackage> a = p => { p.Write(name); p.Write(name.Substring(0, 2)); p.Write("#FF0000"); p.Write(0L); };
-        if (peer == null) Client.Send("g_create", a); else Op(peer, "g_create", a);
+        if (peer == null) Client.Send("g_create", a); else World.As(peer, "g_create", a);
         w.Do("wait 0.3");
     }
 
@@ -73,7 +56,7 @@ public class WarTests
         using var w = new World();
         With(() =>
         {
-            var bob = Join(w, "Bob");
+            var bob = w.Join("Bob");
             var war = Declare(w, bob);
             Assert.True(war.live);
             w.Do(FormattableString.Invariant($"goto {war.zoneX} {war.zoneZ}"));
@@ -112,24 +95,24 @@ public class WarTests
         using var w = new World();
         With(() =>
         {
-            var (bob, carl, dave) = (Join(w, "Bob"), Join(w, "Carl"), Join(w, "Dave"));
+            var (bob, carl, dave) = (w.Join("Bob"), w.Join("Carl"), w.Join("Dave"));
             Guild(w, null, "Anns"); Guild(w, bob, "Bobs"); Guild(w, carl, "Carls");
             Client.Send("g_list", p => { });
             w.Do("wait 0.3");
             string Id(string name) => Client.GuildList.First(g => g.name == name).id;
             Client.Send("g_ally_ask", p => p.Write(Id("Carls")));
             w.Do("wait 0.3");
-            Op(carl, "g_ally_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
+            World.As(carl, "g_ally_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
             w.Do("wait 0.3");
             Assert.Contains(Id("Carls"), Client.MyGuild.allies);
             Client.Send("g_war_declare", p => { p.Write(Id("Bobs")); p.Write(0L); });
             w.Do("wait 0.5");
             var war = Assert.Single(Client.MyWars);
-            Op(carl, "g_war_join", p => p.Write(war.id));
+            World.As(carl, "g_war_join", p => p.Write(war.id));
             Client.Send("g_war_merc", p => { p.Write(war.id); p.Write("Dave"); });
             w.Do("wait 0.3");
             Assert.Contains(StartTests.Received(dave), m => m.op == "war_merc_invite");
-            Op(dave, "war_merc_answer", p => { p.Write(war.id); p.Write(true); });
+            World.As(dave, "war_merc_answer", p => { p.Write(war.id); p.Write(true); });
             w.Do("wait 0.5");
             war = Client.Wars.First(x => x.id == war.id);
             Assert.Equal(new[] { "Carls" }, war.attackerAllyNames);
@@ -156,7 +139,7 @@ public class WarTests
             Assert.Equal("PvP on", w.Do("pvp on").Split('\n')[0]);
         }
         finally { Plugin.PvpMode.Value = "Livre"; }
-        var bob = Join(w, "Bob");
+        var bob = w.Join("Bob");
         var ann = Player.m_localPlayer;
         w.Do("spawn Wood 5");
         ann.GetSkills().CheatRaiseSkill("Swords", 50f, false);
@@ -209,9 +192,9 @@ public class WarTests
         using var w = new World();
         With(() =>
         {
-            var bob = Join(w, "Bob");
+            var bob = w.Join("Bob");
             var war = Declare(w, bob, 100L);
-            Op(bob, "g_war_stake", p => { p.Write(war.id); p.Write(100L); });
+            World.As(bob, "g_war_stake", p => { p.Write(war.id); p.Write(100L); });
             w.Do(FormattableString.Invariant($"goto {war.dBannerX} {war.dBannerZ}"));
             w.Do("wait 4");
             Hit(Player.m_localPlayer, Body(w, bob, Player.m_localPlayer.transform.position), 100f);
@@ -274,7 +257,7 @@ public class WarTests
         using var w = new World();
         With(() =>
         {
-            var bob = Join(w, "Bob");
+            var bob = w.Join("Bob");
             var war = Declare(w, bob);
             Assert.False(war.live);
             w.Do(FormattableString.Invariant($"goto {war.zoneX} {war.zoneZ}"));
@@ -301,13 +284,13 @@ public class WarTests
         Assert.Equal(12345f, Valheiman.Api.Grant.Earned[Valheiman.Api.XpKind.Combat]);
         Assert.Equal((12345L, 12345L), (EpicMMOSystem.LevelSystem.Instance.Exp, leveling.m_experience));
         // A party member's kill near the player: half the Troll's 600 health at 50%.
-        var bob = Join(w, "Bob");
+        var bob = w.Join("Bob");
         Client.Send("p_invite", p => p.Write(ZNet.UidOf("Bob")));
         w.Do("wait 0.5");
-        Op(bob, "p_answer", p => { p.Write(Client.MyId); p.Write(true); });
-        Op(bob, "p_st", p => { foreach (var f in new[] { 25f, 25f, 100f, 100f, 0f, 0f, 0f, 0f }) p.Write(f); });
+        World.As(bob, "p_answer", p => { p.Write(Client.MyId); p.Write(true); });
+        World.As(bob, "p_st", p => { foreach (var f in new[] { 25f, 25f, 100f, 100f, 0f, 0f, 0f, 0f }) p.Write(f); });
         w.Do("wait 1");
-        Op(bob, "kill", p => { p.Write("Troll"); p.Write(600f); });
+        World.As(bob, "kill", p => { p.Write("Troll"); p.Write(600f); });
         Assert.Contains("150", w.Do("wait 0.5"));
         Assert.Equal(150f, Valheiman.Api.Grant.Earned[Valheiman.Api.XpKind.Kills]);
         Assert.Equal((12345L + 150, 12345L + 150), (EpicMMOSystem.LevelSystem.Instance.Exp, leveling.m_experience));

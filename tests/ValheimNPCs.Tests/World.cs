@@ -37,6 +37,24 @@ public sealed class World : IDisposable
 
     internal string Do(string line) => GameHost.Do(line);
 
+    /// <summary>A second player's request, written as the plug-in's client writes it.</summary>
+    internal static void As(ZNetPeer peer, string op, Action<ZPackage> args)
+    {
+        var p = new ZPackage();
+        p.Write(op); p.Write(ZNet.UidOf(peer.m_playerName)); p.Write(peer.m_playerName);
+        args(p);
+        peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
+    }
+
+    /// <summary>A second player's peer joins the world and says hello.</summary>
+    internal ZNetPeer Join(string name)
+    {
+        var peer = ZNet.instance.AddPeer(name);
+        StartTests.Send(peer, "hello", Plugin.ModVersion);
+        Do("wait 0.5");
+        return peer;
+    }
+
     public void Dispose()
     {
         GameHost.Stop();
