@@ -20,6 +20,7 @@ for (int i = 0; i < args.Length; i++)
         case "--world": o.World = Next(); break;
         case "--data": o.Data = Next(); break;
         case "--mods": mods = true; break;
+        case "--language": o.Language = Next(); break;
         default: System.Console.Error.WriteLine("unknown option " + args[i]); return 2;
     }
 }

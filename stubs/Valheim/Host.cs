@@ -13,7 +13,7 @@ public static partial class GameHost
 {
     public class Options
     {
-        public bool Dedicated; public string Connect, Name = "Host", World = "World", Data = ".";
+        public bool Dedicated; public string Connect, Name = "Host", World = "World", Data = ".", Language = "English";
         public int Port = 2456;
     }
     public static bool Running { get; private set; }
@@ -36,6 +36,7 @@ public static partial class GameHost
         var save = Path.Combine(o.Data, "save");
         Directory.CreateDirectory(save);
         if (!Application.isBatchMode) GameGui.Start();
+        Localization.instance.SetLanguage(o.Language);   // the game's settings: the player's language
         CharacterPrefabs.Items();   // first: the items' Hammer then holds every piece (the pieces' costs look the items up)
         if (o.Connect != null)
         {

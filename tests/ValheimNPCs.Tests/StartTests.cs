@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ValheimNPCs.Tests;
 
-/// <summary>Jobs A1, A2, A4 (JOBS.md): the plug-in loads, its settings reload, the handshake.</summary>
+/// <summary>Jobs A1-A5 (JOBS.md): the plug-in loads, its settings reload, the language, the handshake, the saved world.</summary>
 public class StartTests
 {
     /// <summary>The ops the server sent to a second player's peer (op and first string).</summary>
@@ -99,5 +99,39 @@ public class StartTests
         Send(bob, "hello", "0.0.1");
         w.Do("wait 0.5");
         Assert.Contains(("msg", "msg_version"), Received(bob));
+    }
+
+    /// <summary>Texts follow the game's language, and a translation file's edited line is what the player reads.</summary>
+    [Fact]
+    public void A3_TextsFollowTheLanguageAndTheEditedFile()
+    {
+        using var w = new World();
+        Assert.Contains("You're not in a guild.", w.Do("/g hi"));
+        string file = Path.Combine(Plugin.Folder, "translations", "Portuguese_Brazilian.txt");
+        string text = File.ReadAllText(file);
+        File.WriteAllText(file, text.Replace("msg_no_guild = Você não está numa guilda.", "msg_no_guild = Sem guilda, amigo."));
+        try
+        {
+            Localization.instance.SetLanguage("Portuguese_Brazilian");
+            Assert.Contains("Sem guilda, amigo.", w.Do("/g oi"));
+        }
+        finally { File.WriteAllText(file, text); }
+    }
+
+    /// <summary>The world's state is saved under mundos/&lt;world&gt;/ when the world is left, and read again on its next start.</summary>
+    [Fact]
+    public void A5_StateSavedOnLeavingAndLoadedOnTheNextStart()
+    {
+        string name;
+        using (var w = new World())
+        {
+            name = w.Name;
+            Plugin.GuildCost.Value = 0;
+            Client.Send("g_create", p => { p.Write("Keepers"); p.Write("KP"); p.Write("#FF0000"); p.Write(0L); });
+            w.Do("wait 0.5");
+        }
+        Assert.Contains("Keepers", File.ReadAllText(Path.Combine(Plugin.Folder, "mundos", name, "guildas.json")));
+        using (var w = new World(name))
+            Assert.Equal("Keepers", Client.MyGuild?.name);
     }
 }
