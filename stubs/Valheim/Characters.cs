@@ -221,7 +221,7 @@ public partial class Player : Humanoid
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool localize = true)
     {
-        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, localize ? Localization.instance.Localize(msg) : msg, amount, icon);
     }
 
     public float GetStamina() => m_stamina;

@@ -39,7 +39,17 @@ public class Localization
     static Localization s_instance;
     public static Localization instance => s_instance ??= new Localization();
     string m_language = "English";
-    readonly Dictionary<string, string> m_words = new();
+    // The words of the stand-in's own pieces and messages (items and creatures add theirs as they are made).
+    readonly Dictionary<string, string> m_words = new()
+    {
+        ["piece_guardstone"] = "Ward", ["piece_banner01"] = "Banner", ["piece_woodpole"] = "Wood pole", ["piece_irongrate"] = "Iron grate",
+        ["piece_workbench"] = "Workbench", ["piece_firepit"] = "Campfire", ["piece_chestwood"] = "Chest", ["piece_chair"] = "Chair",
+        ["piece_bed"] = "Bed", ["piece_trainingdummy"] = "Training dummy", ["piece_archerytarget"] = "Archery target",
+        ["piece_wooddoor"] = "Wood door", ["piece_portal"] = "Portal",
+        ["msg_added"] = "Added", ["msg_crafted"] = "Crafted", ["msg_bought"] = "Bought", ["msg_spawnpointset"] = "Spawn point set",
+        ["msg_missingrequirement"] = "Missing requirements", ["inventory_full"] = "Inventory full", ["msg_notenoughcoins"] = "Not enough coins",
+        ["msg_noroom"] = "No room",
+    };
     static readonly Regex Token = new Regex(@"\$[A-Za-z0-9_]+");
     public string GetSelectedLanguage() => m_language;
     /// <summary>Stand-in: the host sets the game's language.</summary>
