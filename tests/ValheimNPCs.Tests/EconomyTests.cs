@@ -19,7 +19,6 @@ public class EconomyTests
         Plugin.GuildCost.Value = 0;
         Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
         w.Do("wait 0.5");
-        Plugin.GuildCost.Value = 500;
     }
 
     [Fact]
@@ -92,6 +91,18 @@ public class EconomyTests
         w.Do("click Sell"); w.Do("click " + item); w.Do("type 1 " + price); w.Do("click List for sale");
     }
 
+    /// <summary>The auction's categories (D3): by type, skill and food, a sub-category, none for all.</summary>
+    [Fact]
+    public void ItemCategories_MatchByTypeSkillAndFood()
+    {
+        using var w = new World();
+        Assert.True(ItemCategories.Matches("AxeFlint", "weapons", ""));
+        Assert.False(ItemCategories.Matches("AxeFlint", "armor", ""));
+        Assert.True(ItemCategories.Matches("CookedMeat", "food", ""));
+        Assert.True(ItemCategories.Matches("Wood", "", ""));
+        Assert.True(ItemCategories.Matches("CapeLinen", "armor", ItemCategories.Subs["armor"].First(s => s.Contains("cape"))));
+    }
+
     [Fact]
     public void D3_AuctionSellBrowseBuyCancelExpire()
     {
@@ -110,7 +121,7 @@ public class EconomyTests
         World.As(bob, "auc_buy", p => { p.Write(id); p.Write(200L); });
         w.Do("wait 0.5");
         Assert.Equal(190, Client.Balance("Coins"));
-        Assert.Contains(bob.RemoteReceived(), d => d.MethodName == Net.RpcS2C && d.m_parameters.ReadPackage().ReadString() == "give_item");
+        Assert.Contains(StartTests.Received(bob), m => m.op == "give_item");
         // Bob's listing bought at the window: the bag pays what the bank lacks.
         w.Do("spawn Coins 20");
         World.As(bob, "auc_sell", p => { p.Write(ItemUtil.Serialize(ItemUtil.Make("Stone", 3, 1))); p.Write("Stone"); p.Write("Stone"); p.Write(3); p.Write(1); p.Write(200L); p.Write(1); p.Write(0L); });
@@ -296,20 +307,15 @@ public class EconomyTests
     {
         using var w = new World();
         var bob = w.Join("Bob");
-        var (days, fee, max) = (Plugin.ListingDays.Value, Plugin.ListingFee.Value, Plugin.MaxListings.Value);
         Plugin.ListingDays.Value = "3, 7,x,7,400"; Plugin.ListingFee.Value = 10; Plugin.MaxListings.Value = 2;
-        try
-        {
-            void Sell(long price, int d, long fromBag) => World.As(bob, "auc_sell", p => { p.Write("item"); p.Write("Wood"); p.Write("Wood"); p.Write(1); p.Write(1); p.Write(price); p.Write(d); p.Write(fromBag); });
-            Sell(0, 3, 0); Sell(5, 3, 0);
-            Sell(5, 5, 10); Sell(5, 7, 10); Sell(5, 3, 10);
-            w.Do("wait 0.5");
-            var msgs = StartTests.Received(bob).Where(m => m.op == "msg").Select(m => m.key).ToList();
-            Assert.Equal(new[] { "msg_auc_bad_price", "msg_auc_fee", "msg_auc_listed", "msg_auc_listed", "msg_auc_max" }, msgs);
-            var now = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            Assert.Equal(new[] { 3L, 7L }, Data.listings.Select(l => (l.expiresAt - now + 60) / 86400));
-        }
-        finally { Plugin.ListingDays.Value = days; Plugin.ListingFee.Value = fee; Plugin.MaxListings.Value = max; }
+        void Sell(long price, int d, long fromBag) => World.As(bob, "auc_sell", p => { p.Write("item"); p.Write("Wood"); p.Write("Wood"); p.Write(1); p.Write(1); p.Write(price); p.Write(d); p.Write(fromBag); });
+        Sell(0, 3, 0); Sell(5, 3, 0);
+        Sell(5, 5, 10); Sell(5, 7, 10); Sell(5, 3, 10);
+        w.Do("wait 0.5");
+        var msgs = StartTests.Received(bob).Where(m => m.op == "msg").Select(m => m.key).ToList();
+        Assert.Equal(new[] { "msg_auc_bad_price", "msg_auc_fee", "msg_auc_listed", "msg_auc_listed", "msg_auc_max" }, msgs);
+        var now = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        Assert.Equal(new[] { 3L, 7L }, Data.listings.Select(l => (l.expiresAt - now + 60) / 86400));
     }
 
     [Fact]

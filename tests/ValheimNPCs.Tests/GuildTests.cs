@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ValheimNPCs.Tests;
 
-/// <summary>The guild rules the server rests on, the auction's categories, and a guild job through the server.</summary>
+/// <summary>Jobs E1, E2 (JOBS.md): guilds and their crest, and the guild rules the server rests on.</summary>
 public class GuildTests
 {
     [Fact]
@@ -24,37 +24,22 @@ public class GuildTests
     }
 
     [Fact]
-    public void ItemCategories_MatchByTypeSkillAndFood()
-    {
-        using var w = new World();
-        Assert.True(ItemCategories.Matches("AxeFlint", "weapons", ""));
-        Assert.False(ItemCategories.Matches("AxeFlint", "armor", ""));
-        Assert.True(ItemCategories.Matches("CookedMeat", "food", ""));
-        Assert.True(ItemCategories.Matches("Wood", "", ""));
-        Assert.True(ItemCategories.Matches("CapeLinen", "armor", ItemCategories.Subs["armor"].First(s => s.Contains("cape"))));
-    }
-
-    [Fact]
     public void E1_CreateInviteAnswerPromote()
     {
         using var w = new World();
         Plugin.GuildCost.Value = 0;
-        var bob = ZNet.instance.AddPeer("Bob");
-        StartTests.Send(bob, "hello", Plugin.ModVersion);
+        var bob = w.Join("Bob");
         Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
         w.Do("wait 0.5");
         Assert.Equal("Vikings", Client.MyGuild?.name);
         Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
         w.Do("wait 0.5");
-        var answer = new ZPackage();
-        answer.Write("g_answer"); answer.Write(ZNet.UidOf("Bob")); answer.Write("Bob"); answer.Write(Client.MyGuild.id); answer.Write(true);
-        bob.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, answer);
+        World.As(bob, "g_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
         w.Do("wait 0.5");
         Assert.Equal(0, Client.MyGuild.Member(ZNet.UidOf("Bob"))?.rank);
         Client.Send("g_rank", p => { p.Write(ZNet.UidOf("Bob")); p.Write(2); });
         w.Do("wait 0.5");
         Assert.Equal(2, Client.MyGuild.Member(ZNet.UidOf("Bob")).rank);
-        Plugin.GuildCost.Value = 500;
     }
 
     /// <summary>E2: the leader's crest is painted on a member's guild cape, on the mirrored cloth.</summary>
@@ -77,7 +62,6 @@ public class GuildTests
         Assert.Equal(GuildCapeMirror.Prefix + "CapeLinen_cloth", mark.Cloth.sharedMesh.name);
         var tex = (Texture2D)mark.Cloth.sharedMaterial.GetTexture("_MainTex");
         Assert.Equal(new Color32(0x10, 0x30, 0xA0, 255), tex.GetPixels32()[512 * tex.width + 512]);
-        Plugin.GuildCost.Value = 500; Plugin.GuildCapeCost.Value = 500;
     }
 
     /// <summary>E2: the leader makes the crest in the editor and unlocks the banner; the guild banner piece on the hammer
@@ -107,7 +91,6 @@ public class GuildTests
         for (int i = 0; i < 100 && banner.GetComponent<CrestMark>()?.Crest == null; i++) { System.Threading.Thread.Sleep(100); w.Do("wait 0.1"); }
         var tex = (Texture2D)cloth.sharedMaterial.GetTexture("_MainTex");
         Assert.Equal(new Color32(0x20, 0xA0, 0x40, 255), (Color32)tex.GetPixel(tex.width / 2, tex.height / 2));
-        Plugin.GuildCost.Value = 500; Plugin.GuildBannerCost.Value = 5000;
     }
 
     [Fact]
@@ -137,10 +120,8 @@ public class GuildTests
     {
         using var w = new World();
         Plugin.GuildCost.Value = 0; Plugin.GuildMembersBase.Value = 2;
-        ZNetPeer Peer(string name) { var p = ZNet.instance.AddPeer(name); StartTests.Send(p, "hello", Plugin.ModVersion); return p; }
         void Create(ZNetPeer p, string name, string tag) => World.As(p, "g_create", k => { k.Write(name); k.Write(tag); k.Write("#FF0000"); k.Write(0L); });
-        ZNetPeer bob = Peer("Bob"), carl = Peer("Carl"), dave = Peer("Dave");
-        w.Do("wait 0.5");
+        ZNetPeer bob = w.Join("Bob"), carl = w.Join("Carl"), dave = w.Join("Dave");
         Create(bob, "ab", "");
         Assert.Equal("msg_g_bad_name", LastMsg(w, bob));
         Create(bob, "Vikings", "VK");
@@ -167,7 +148,6 @@ public class GuildTests
         World.As(bob, "g_info", k => { k.Write(""); k.Write("VK"); k.Write("#FF0000"); k.Write(false); });
         World.As(dave, "g_apply", k => { k.Write(id); k.Write("hi"); });
         Assert.Equal("msg_g_not_recruiting", LastMsg(w, dave));
-        Plugin.GuildCost.Value = 500;
     }
 
     /// <summary>E1 in the guild window (O): an application answered, motd and tag, a rank's permission, a kick,
@@ -177,8 +157,7 @@ public class GuildTests
     {
         using var w = new World();
         Plugin.GuildCost.Value = 0;
-        var bob = ZNet.instance.AddPeer("Bob");
-        StartTests.Send(bob, "hello", Plugin.ModVersion);
+        var bob = w.Join("Bob");
         Client.Send("g_create", p => { p.Write("Window"); p.Write("WN"); p.Write("#FF0000"); p.Write(0L); });
         w.Do("wait 0.5");
         World.As(bob, "g_apply", p => { p.Write(Client.MyGuild.id); p.Write("let me in"); });
@@ -207,6 +186,5 @@ public class GuildTests
         w.Do("click Settings");
         w.Do("click Disband guild");
         Assert.Contains("You're not in a guild.", w.Do("click Confirm"));
-        Plugin.GuildCost.Value = 500;
     }
 }

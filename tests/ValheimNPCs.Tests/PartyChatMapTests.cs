@@ -7,8 +7,6 @@ namespace ValheimNPCs.Tests;
 /// <summary>Jobs E3 (party), E4 (chat) and E5 (map) through the start's path, with Bob as a second player's peer.</summary>
 public class PartyChatMapTests
 {
-    static ZNetPeer Bob(World w) => w.Join("Bob");
-
     /// <summary>Bob's health, stamina and place, as his client reports them (he stands beside the host).</summary>
     static void Vitals(ZNetPeer bob) => World.As(bob, "p_st", p =>
     {
@@ -20,7 +18,7 @@ public class PartyChatMapTests
     public void E3_PartyWindowInviteAnswerHudKillXpLeadKick()
     {
         using var w = new World();
-        var bob = Bob(w);
+        var bob = w.Join("Bob");
         w.Do("key P");
         Assert.Contains("Invite sent to Bob", w.Do("click Invite"));
         Assert.Contains(StartTests.Received(bob), m => m.op == "p_invite");
@@ -44,7 +42,7 @@ public class PartyChatMapTests
     {
         using var w = new World();
         Plugin.GuildCost.Value = 0;
-        var bob = Bob(w);
+        var bob = w.Join("Bob");
         Assert.Contains("/gl [text] - Global chat", w.Do("key Return"));
         Assert.Contains("You're not in a guild.", w.Do("/g hi"));
         Client.Send("g_create", p => { p.Write("Chatters"); p.Write("CH"); p.Write("#FF0000"); p.Write(0L); });
@@ -64,7 +62,6 @@ public class PartyChatMapTests
         // Global, then round to Say again (the channel stays chosen for the next chats).
         w.Do("key Return"); w.Do("key Tab");
         Assert.Contains("[Normal]", w.Do("key Tab"));
-        Plugin.GuildCost.Value = 500;
     }
 
     [Fact]
@@ -72,7 +69,7 @@ public class PartyChatMapTests
     {
         using var w = new World();
         Plugin.GuildCost.Value = 0;
-        var bob = Bob(w);
+        var bob = w.Join("Bob");
         Client.Send("g_create", p => { p.Write("Mappers"); p.Write("MP"); p.Write("#FF0000"); p.Write(0L); });
         w.Do("wait 0.5");
         Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
@@ -86,7 +83,6 @@ public class PartyChatMapTests
         Assert.Contains(StartTests.Received(bob), m => m.op == "ping");
         w.Do("wait 1.5");
         Assert.Contains("You're not in a party.", w.Do("key LeftAlt+Mouse2"));
-        Plugin.GuildCost.Value = 500;
     }
 
     /// <summary>The party's rules on the server: its size, only the leader invites, the lead passes on, two make a party.</summary>
@@ -95,7 +91,7 @@ public class PartyChatMapTests
     {
         using var w = new World();
         Plugin.PartyMax.Value = 3;
-        ZNetPeer bob = Bob(w), carl = w.Join("Carl"), dave = w.Join("Dave");
+        ZNetPeer bob = w.Join("Bob"), carl = w.Join("Carl"), dave = w.Join("Dave");
         foreach (var p in new[] { bob, carl })
         {
             Client.Send("p_invite", k => k.Write(ZNet.UidOf(p.m_playerName)));
@@ -115,6 +111,5 @@ public class PartyChatMapTests
         World.As(carl, "p_leave", k => { });
         w.Do("wait 0.3");
         Assert.Contains(("msg", "msg_p_disbanded"), StartTests.Received(bob));
-        Plugin.PartyMax.Value = 5;
     }
 }

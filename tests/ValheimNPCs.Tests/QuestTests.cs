@@ -153,7 +153,6 @@ public class QuestTests
         var map = w.Do("show");
         Assert.Contains("Pedra (Mapa)", map);
         Assert.Contains("  Ferreiro", map.Substring(map.IndexOf("# Minimap")));
-        Plugin.QuestToasts.Value = false;
     }
 
     [Fact]
@@ -180,7 +179,6 @@ public class QuestTests
         Plugin.GuildCost.Value = 0;
         Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
         Npc(w, "Ferreiro");
-        Plugin.GuildCost.Value = 500;
         Quests(w, "Ferreiro", "[gq]\nNome = Javalis\nTipo = Guilda\nMatar = Boar 1\nColetar = Wood 2\nMoeda = 50\n\n" +
             "[ev]\nNome = Festa\nTipo = Evento\nMatar = Boar 1\nColetar = Wood 2\nMoeda = 40\n");
         foreach (var l in new[] { "use Ferreiro", "click Javalis", "click accept", "spawn Boar", "hit Boar 100", "spawn Wood 2", "key O", "click Quests",
@@ -209,19 +207,10 @@ public class QuestTests
         Plugin.GuildCost.Value = 0;
         Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
         w.Do("wait 0.5");
-        Plugin.GuildCost.Value = 500;
-        var bob = ZNet.instance.AddPeer("Bob");
-        StartTests.Send(bob, "hello", Plugin.ModVersion);
-        w.Do("wait 0.5");
+        var bob = w.Join("Bob");
         Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
         w.Do("wait 0.5");
-        void Bob(string op, System.Action<ZPackage> args)
-        {
-            var p = new ZPackage();
-            p.Write(op); p.Write(ZNet.UidOf("Bob")); p.Write("Bob"); args(p);
-            bob.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
-            w.Do("wait 0.5");
-        }
+        void Bob(string op, System.Action<ZPackage> args) { World.As(bob, op, args); w.Do("wait 0.5"); }
         Bob("g_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
         Client.Send("accept", p => p.Write("cacar_javalis"));
         w.Do("wait 3.5");   // the host's position reaches the server
@@ -337,11 +326,8 @@ public class QuestTests
                 p.Write(50); p.Write(25); p.Write(0); p.Write(1.5f); p.Write(300L); p.Write(0f); p.Write(0f); p.Write(0f);
             });
             foreach (var l in new[] { "wait 0.5", "hit Troll 1000", "wait 0.5" }) w.Do(l);
-            var bob = ZNet.instance.AddPeer("Bob");
-            StartTests.Send(bob, "hello", Plugin.ModVersion);
-            var post = new ZPackage();   // Bob's order: 2 Wood for 5 coins paid from his bag
-            post.Write("ord_post"); post.Write(ZNet.UidOf("Bob")); post.Write("Bob"); post.Write("Wood"); post.Write(2); post.Write(5L); post.Write(1); post.Write(""); post.Write(5L);
-            bob.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, post);
+            // Bob's order: 2 Wood for 5 coins paid from his bag
+            World.As(w.Join("Bob"), "ord_post", p => { p.Write("Wood"); p.Write(2); p.Write(5L); p.Write(1); p.Write(""); p.Write(5L); });
             w.Do("goto 10 0");
             Npc(w, "Quadro", "Order board");
             foreach (var l in new[] { "use Quadro", "click Deliver (2/2)", "wait 0.5" }) w.Do(l);

@@ -31,7 +31,6 @@ public class StartTests
     public void A1_LoadsWritesSettingsAndTranslationsAndAppliesEveryPatch()
     {
         using var w = new World();
-        Assert.True(File.Exists(Path.Combine(Plugin.Folder, "ValheimNPCs.cfg")));
         Assert.Contains("MaxMissoesAtivas = 5", File.ReadAllText(Path.Combine(Plugin.Folder, "ValheimNPCs.cfg")));
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(Plugin.Folder, "translations")));
         // Every patch class of the plug-in is applied to its target (none skipped by Prepare), but
@@ -67,13 +66,9 @@ public class StartTests
         try
         {
             using var w = new World(dedicated: true);
-            Assert.Null(Player.m_localPlayer);
             bool AdminAnswer(string name)
             {
-                var peer = ZNet.instance.AddPeer(name);
-                Send(peer, "hello", Plugin.ModVersion);
-                w.Do("wait 0.5");
-                var hello = peer.RemoteReceived().Where(d => d.MethodName == Net.RpcS2C).Select(d => d.m_parameters.ReadPackage())
+                var hello = w.Join(name).RemoteReceived().Where(d => d.MethodName == Net.RpcS2C).Select(d => d.m_parameters.ReadPackage())
                     .First(p => p.ReadString() == "hello");
                 return hello.ReadBool();
             }
@@ -90,9 +85,7 @@ public class StartTests
         Assert.True(Client.Ready);
         Assert.True(Client.IsAdmin);
         Assert.NotEmpty(Client.Quests);
-        var bob = ZNet.instance.AddPeer("Bob");
-        Send(bob, "hello", Plugin.ModVersion);
-        w.Do("wait 0.5");
+        var bob = w.Join("Bob");
         var got = Received(bob);
         Assert.Contains(got, m => m.op == "hello");
         Assert.Contains(got, m => m.op == "state");

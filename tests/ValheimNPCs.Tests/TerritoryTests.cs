@@ -7,17 +7,10 @@ using Xunit.Abstractions;
 namespace ValheimNPCs.Tests;
 
 /// <summary>Jobs F1-F5 (JOBS.md): territories bought, placed, kept, protected, shown and paid for.</summary>
-public class TerritoryTests : System.IDisposable
+public class TerritoryTests
 {
     readonly ITestOutputHelper _out;
     public TerritoryTests(ITestOutputHelper o) { _out = o; }
-    /// <summary>The settings a test changed go back to their defaults (the .cfg is shared by the tests).</summary>
-    public void Dispose()
-    {
-        if (Plugin.TerritorySizes == null) return;
-        foreach (var e in new BepInEx.Configuration.ConfigEntryBase[] { Plugin.TerritorySizes, Plugin.TerritoryLevels, Plugin.TerritorySeeds, Plugin.AdminIgnoresTerritory, Plugin.TerritoryPoiIgnore, Plugin.TerritoryPoiDistance })
-            e.BoxedValue = e.DefaultValue;
-    }
     string D(World w, string l) { var s = w.Do(l); _out.WriteLine("> " + l + "\n" + s); return s; }
 
     [Fact]
@@ -28,8 +21,7 @@ public class TerritoryTests : System.IDisposable
         Cheap();
         using var w = new World();
         Cheap();
-        var bob = ZNet.instance.AddPeer("Bob");
-        StartTests.Send(bob, "hello", Plugin.ModVersion);
+        w.Join("Bob");
         w.Do("spawn Coins 999");
         foreach (var l in new[] { "spawn ValheimNPC", "use Villager shift", "click General", "click Territories", "click Save", "key Escape", "use Villager" })
             D(w, l);
@@ -59,25 +51,20 @@ public class TerritoryTests : System.IDisposable
     }
 
     /// <summary>A second player's request with its arguments, as the client writes them.</summary>
-    static void Op(ZNetPeer peer, string op, params object[] args)
+    static void Op(ZNetPeer peer, string op, params object[] args) => World.As(peer, op, p =>
     {
-        var p = new ZPackage();
-        p.Write(op); p.Write(ZNet.UidOf(peer.m_playerName)); p.Write(peer.m_playerName);
         foreach (var a in args)
             switch (a) { case string s: p.Write(s); break; case long l: p.Write(l); break; case float f: p.Write(f); break; case int i: p.Write(i); break; case bool b: p.Write(b); break; }
-        peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
-    }
+    });
 
     [Fact]
     public void F1_PlacementRefusedNearPoiOverAnotherInAWarZoneAndTwice()
     {
         using var w = new World();
         Plugin.TerritorySizes.Value = "Pequeno:20:100:50";
-        (int cost, int prep, int stake) = (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value);
         Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
         Client.Send("terr_admin_create", p => { p.Write(""); p.Write(""); p.Write(30f); p.Write(200f); p.Write(200f); p.Write(32f); });
-        var bob = ZNet.instance.AddPeer("Bob");
-        StartTests.Send(bob, "hello", Plugin.ModVersion);
+        var bob = w.Join("Bob");
         // the host's guild at war with Bob's: the war has a zone
         Client.Send("g_create", p => { p.Write("Anns"); p.Write("AN"); p.Write("#FF0000"); p.Write(0L); });
         Op(bob, "g_create", "Bobs", "BO", "#0000FF", 0L);
@@ -87,7 +74,6 @@ public class TerritoryTests : System.IDisposable
         Client.Send("g_war_declare", p => { p.Write(Client.GuildList.Single(g => g.name == "Bobs").id); p.Write(0L); });
         D(w, "wait 2");
         var war = Client.MyWars.Single();
-        (Plugin.GuildCost.Value, Plugin.WarPrepMinutes.Value, Plugin.WarCost.Value) = (cost, prep, stake);
         Op(bob, "terr_buy", "Pequeno", 100L);
         D(w, "wait 0.5");
         var id = Client.Territories.Single(t => t.ownerName == "Bob").id;
@@ -104,8 +90,7 @@ public class TerritoryTests : System.IDisposable
     public void F2_AdminZoneWithItsFlagsAndAGift()
     {
         using var w = new World();
-        var bob = ZNet.instance.AddPeer("Bob");
-        StartTests.Send(bob, "hello", Plugin.ModVersion);
+        var bob = w.Join("Bob");
         foreach (var l in new[] { "goto 300 300", "spawn wood_pole", "spawn Player", "pvp on" })
             D(w, l);
         Object.FindObjectsOfType<Player>().Single(p => p != Player.m_localPlayer).SetPVP(true);   // the other player's own PvP toggle
@@ -165,8 +150,7 @@ public class TerritoryTests : System.IDisposable
         Plugin.AdminIgnoresTerritory.Value = false;
         w.Do("goto 200 200");
         foreach (var l in before) w.Do(l);
-        var bob = ZNet.instance.AddPeer("Bob");
-        StartTests.Send(bob, "hello", Plugin.ModVersion);
+        var bob = w.Join("Bob");
         Op(bob, "terr_buy", "Pequeno", 100L);
         w.Do("wait 0.5");
         Op(bob, "terr_place", Client.Territories.Single(t => t.ownerName == "Bob").id, 200f, 32f, 200f);

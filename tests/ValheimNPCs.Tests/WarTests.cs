@@ -25,14 +25,6 @@ public class WarTests
         return ZNetScene.instance.FindInstance(z).GetComponent<Player>();
     }
 
-    /// <summary>Runs the test with these settings and puts them back (the .cfg is shared by the tests).</summary>
-    static void With(Action test, params (BepInEx.Configuration.ConfigEntry<int> entry, int value)[] set)
-    {
-        var old = set.Select(x => x.entry.Value).ToArray();
-        try { foreach (var x in set) x.entry.Value = x.value; test(); }
-        finally { for (int i = 0; i < set.Length; i++) set[i].entry.Value = old[i]; }
-    }
-
     /// <summary>Guilds Anns (the host) and Bobs (peer Bob), free, and the war Anns declares on Bobs.</summary>
     static GuildWar Declare(World w, ZNetPeer bob, long bag = 0)
     {
@@ -54,71 +46,67 @@ public class WarTests
     public void G1_WarKillScoredRespawnAtTheBannerWithoutLossThenSurrenderGivesThePot()
     {
         using var w = new World();
-        With(() =>
-        {
-            var bob = w.Join("Bob");
-            var war = Declare(w, bob);
-            Assert.True(war.live);
-            w.Do(FormattableString.Invariant($"goto {war.zoneX} {war.zoneZ}"));
-            var bobBody = Body(w, bob, Player.m_localPlayer.transform.position + Vector3.right);
-            w.Do("spawn Wood 5");
-            w.Do("wait 1.5");
-            Assert.True(Player.m_localPlayer.IsPVPEnabled());
-            // WarField: a ring for each banner and control point, a crest banner model for each side.
-            Assert.Equal(5, UnityEngine.Object.FindObjectsOfType<CircleProjector>().Length);
-            Assert.Equal(2, Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g.name == "ValheimNPCs_WarBanner"));
-            var ann = Player.m_localPlayer;
-            ann.GetSkills().CheatRaiseSkill("Swords", 50f, false);
-            Hit(ann, bobBody, 100f);
-            w.Do("wait 1");
-            war = Client.Wars.First(x => x.id == war.id);
-            Assert.Equal(1, war.defenderKills);
-            Assert.True(war.defenderScore > 0);
-            Assert.Contains(StartTests.Received(bob), m => m.op == "war_trophy");
-            w.Do("wait 11");
-            Assert.NotSame(ann, Player.m_localPlayer);
-            Assert.InRange(Vector3.Distance(Player.m_localPlayer.transform.position, new Vector3(war.aBannerX, Player.m_localPlayer.transform.position.y, war.aBannerZ)), 0f, 1f);
-            Assert.Contains(Player.m_localPlayer.GetInventory().GetAllItems(), i => i.m_dropPrefab?.name == "Wood");
-            Assert.Empty(UnityEngine.Object.FindObjectsOfType<TombStone>());
-            Assert.Equal(50f, Player.m_localPlayer.GetSkills().GetSkillLevel(Skills.SkillType.Swords));
-            Client.Send("g_war_surrender", p => p.Write(war.id));
-            w.Do("wait 0.5");
-            war = Client.Wars.First(x => x.id == war.id);
-            Assert.True(war.done);
-            Assert.Equal(war.defenderId, war.winnerId);
-        }, (Plugin.GuildCost, 0), (Plugin.WarPrepMinutes, 0), (Plugin.WarCost, 0));
+        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
+        var bob = w.Join("Bob");
+        var war = Declare(w, bob);
+        Assert.True(war.live);
+        w.Do(FormattableString.Invariant($"goto {war.zoneX} {war.zoneZ}"));
+        var bobBody = Body(w, bob, Player.m_localPlayer.transform.position + Vector3.right);
+        w.Do("spawn Wood 5");
+        w.Do("wait 1.5");
+        Assert.True(Player.m_localPlayer.IsPVPEnabled());
+        // WarField: a ring for each banner and control point, a crest banner model for each side.
+        Assert.Equal(5, UnityEngine.Object.FindObjectsOfType<CircleProjector>().Length);
+        Assert.Equal(2, Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g.name == "ValheimNPCs_WarBanner"));
+        var ann = Player.m_localPlayer;
+        ann.GetSkills().CheatRaiseSkill("Swords", 50f, false);
+        Hit(ann, bobBody, 100f);
+        w.Do("wait 1");
+        war = Client.Wars.First(x => x.id == war.id);
+        Assert.Equal(1, war.defenderKills);
+        Assert.True(war.defenderScore > 0);
+        Assert.Contains(StartTests.Received(bob), m => m.op == "war_trophy");
+        w.Do("wait 11");
+        Assert.NotSame(ann, Player.m_localPlayer);
+        Assert.InRange(Vector3.Distance(Player.m_localPlayer.transform.position, new Vector3(war.aBannerX, Player.m_localPlayer.transform.position.y, war.aBannerZ)), 0f, 1f);
+        Assert.Contains(Player.m_localPlayer.GetInventory().GetAllItems(), i => i.m_dropPrefab?.name == "Wood");
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<TombStone>());
+        Assert.Equal(50f, Player.m_localPlayer.GetSkills().GetSkillLevel(Skills.SkillType.Swords));
+        Client.Send("g_war_surrender", p => p.Write(war.id));
+        w.Do("wait 0.5");
+        war = Client.Wars.First(x => x.id == war.id);
+        Assert.True(war.done);
+        Assert.Equal(war.defenderId, war.winnerId);
     }
 
     [Fact]
     public void G2_AllyJoinsTheWarAndAGuildlessPlayerIsHired()
     {
         using var w = new World();
-        With(() =>
-        {
-            var (bob, carl, dave) = (w.Join("Bob"), w.Join("Carl"), w.Join("Dave"));
-            Guild(w, null, "Anns"); Guild(w, bob, "Bobs"); Guild(w, carl, "Carls");
-            Client.Send("g_list", p => { });
-            w.Do("wait 0.3");
-            string Id(string name) => Client.GuildList.First(g => g.name == name).id;
-            Client.Send("g_ally_ask", p => p.Write(Id("Carls")));
-            w.Do("wait 0.3");
-            World.As(carl, "g_ally_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
-            w.Do("wait 0.3");
-            Assert.Contains(Id("Carls"), Client.MyGuild.allies);
-            Client.Send("g_war_declare", p => { p.Write(Id("Bobs")); p.Write(0L); });
-            w.Do("wait 0.5");
-            var war = Assert.Single(Client.MyWars);
-            World.As(carl, "g_war_join", p => p.Write(war.id));
-            Client.Send("g_war_merc", p => { p.Write(war.id); p.Write("Dave"); });
-            w.Do("wait 0.3");
-            Assert.Contains(StartTests.Received(dave), m => m.op == "war_merc_invite");
-            World.As(dave, "war_merc_answer", p => { p.Write(war.id); p.Write(true); });
-            w.Do("wait 0.5");
-            war = Client.Wars.First(x => x.id == war.id);
-            Assert.Equal(new[] { "Carls" }, war.attackerAllyNames);
-            Assert.Contains(war.mercs, m => m.name == "Dave" && m.side == 1);
-            Assert.Contains(ZNet.UidOf("Dave"), war.attackerMembers);
-        }, (Plugin.GuildCost, 0), (Plugin.WarPrepMinutes, 0), (Plugin.WarCost, 0));
+        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
+        var (bob, carl, dave) = (w.Join("Bob"), w.Join("Carl"), w.Join("Dave"));
+        Guild(w, null, "Anns"); Guild(w, bob, "Bobs"); Guild(w, carl, "Carls");
+        Client.Send("g_list", p => { });
+        w.Do("wait 0.3");
+        string Id(string name) => Client.GuildList.First(g => g.name == name).id;
+        Client.Send("g_ally_ask", p => p.Write(Id("Carls")));
+        w.Do("wait 0.3");
+        World.As(carl, "g_ally_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });
+        w.Do("wait 0.3");
+        Assert.Contains(Id("Carls"), Client.MyGuild.allies);
+        Client.Send("g_war_declare", p => { p.Write(Id("Bobs")); p.Write(0L); });
+        w.Do("wait 0.5");
+        var war = Assert.Single(Client.MyWars);
+        World.As(carl, "g_war_join", p => p.Write(war.id));
+        Client.Send("g_war_merc", p => { p.Write(war.id); p.Write("Dave"); });
+        w.Do("wait 0.3");
+        Assert.Contains(StartTests.Received(dave), m => m.op == "war_merc_invite");
+        World.As(dave, "war_merc_answer", p => { p.Write(war.id); p.Write(true); });
+        w.Do("wait 0.5");
+        war = Client.Wars.First(x => x.id == war.id);
+        Assert.Equal(new[] { "Carls" }, war.attackerAllyNames);
+        Assert.Contains(war.mercs, m => m.name == "Dave" && m.side == 1);
+        Assert.Contains(ZNet.UidOf("Dave"), war.attackerMembers);
     }
 
     [Fact]
@@ -131,14 +119,10 @@ public class WarTests
             w.Do("wait 1.2");
             return w.Do("pvp " + toggle).Split('\n')[0];
         }
-        try
-        {
-            Assert.Equal("PvP off", Mode("PvE", "on"));
-            Assert.Equal("PvP on", Mode("PvP", "off"));
-            Assert.Equal("PvP off", Mode("Livre", "off"));
-            Assert.Equal("PvP on", w.Do("pvp on").Split('\n')[0]);
-        }
-        finally { Plugin.PvpMode.Value = "Livre"; }
+        Assert.Equal("PvP off", Mode("PvE", "on"));
+        Assert.Equal("PvP on", Mode("PvP", "off"));
+        Assert.Equal("PvP off", Mode("Livre", "off"));
+        Assert.Equal("PvP on", w.Do("pvp on").Split('\n')[0]);
         var bob = w.Join("Bob");
         var ann = Player.m_localPlayer;
         w.Do("spawn Wood 5");
@@ -190,30 +174,28 @@ public class WarTests
     public void WarScoring_BannerAndLeaderKillThenTimeUpPaysBonusAndSplitGivesTitleAndTruce()
     {
         using var w = new World();
-        With(() =>
-        {
-            var bob = w.Join("Bob");
-            var war = Declare(w, bob, 100L);
-            World.As(bob, "g_war_stake", p => { p.Write(war.id); p.Write(100L); });
-            w.Do(FormattableString.Invariant($"goto {war.dBannerX} {war.dBannerZ}"));
-            w.Do("wait 4");
-            Hit(Player.m_localPlayer, Body(w, bob, Player.m_localPlayer.transform.position), 100f);
-            w.Do("wait 1");
-            war = Client.Wars.First(x => x.id == war.id);
-            Assert.Equal((200L, Plugin.WarPtsBanner.Value, Plugin.WarPtsLeader.Value), (war.pot, war.attackerScore, war.defenderScore));
-            ((System.Collections.Generic.List<GuildWar>)ServerMember("Wars")).First(x => x.id == war.id).endsAt = 0;
-            w.Do("wait 31");
-            war = Client.Wars.First(x => x.id == war.id);
-            Assert.True(war.done);
-            Assert.Equal(war.attackerId, war.winnerId);
-            // 20% of 200 to the winner, the other 160 split 5 x 3.
-            Assert.Equal((140L, 60L), (war.attackerGain, war.defenderGain));
-            // One kill on one victim makes the win count: the winners carry the title.
-            Assert.Equal(Plugin.WarTitle.Value, Client.Tags["Host"].Title);
-            Client.Send("g_war_declare", p => { p.Write(war.defenderId); p.Write(0L); });
-            w.Do("wait 0.5");
-            Assert.Empty(Client.MyWars);
-        }, (Plugin.GuildCost, 0), (Plugin.WarPrepMinutes, 0), (Plugin.WarCost, 100), (Plugin.WarBannerSeconds, 3), (Plugin.WarMinKills, 1));
+        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 100; Plugin.WarBannerSeconds.Value = 3; Plugin.WarMinKills.Value = 1;
+        var bob = w.Join("Bob");
+        var war = Declare(w, bob, 100L);
+        World.As(bob, "g_war_stake", p => { p.Write(war.id); p.Write(100L); });
+        w.Do(FormattableString.Invariant($"goto {war.dBannerX} {war.dBannerZ}"));
+        w.Do("wait 4");
+        Hit(Player.m_localPlayer, Body(w, bob, Player.m_localPlayer.transform.position), 100f);
+        w.Do("wait 1");
+        war = Client.Wars.First(x => x.id == war.id);
+        Assert.Equal((200L, Plugin.WarPtsBanner.Value, Plugin.WarPtsLeader.Value), (war.pot, war.attackerScore, war.defenderScore));
+        ((System.Collections.Generic.List<GuildWar>)ServerMember("Wars")).First(x => x.id == war.id).endsAt = 0;
+        w.Do("wait 31");
+        war = Client.Wars.First(x => x.id == war.id);
+        Assert.True(war.done);
+        Assert.Equal(war.attackerId, war.winnerId);
+        // 20% of 200 to the winner, the other 160 split 5 x 3.
+        Assert.Equal((140L, 60L), (war.attackerGain, war.defenderGain));
+        // One kill on one victim makes the win count: the winners carry the title.
+        Assert.Equal(Plugin.WarTitle.Value, Client.Tags["Host"].Title);
+        Client.Send("g_war_declare", p => { p.Write(war.defenderId); p.Write(0L); });
+        w.Do("wait 0.5");
+        Assert.Empty(Client.MyWars);
     }
 
     [Fact]
@@ -236,40 +218,36 @@ public class WarTests
         Assert.Equal(bank + 100, ValheimNPCsAPI.Balance());
         Assert.True(Client.Hunts.Single(h => h.id == hunt.id).done);
 
-        With(() =>
-        {
-            w.Do("wait 31");
-            ServerMember("_nextAutoHunt", 1L);
-            w.Do("wait 31");
-            hunt = Client.Hunts.Single(h => !h.done);
-            Assert.Contains(hunt.prefab, Plugin.HuntList.Value);
-            ((System.Collections.Generic.List<Hunt>)ServerMember("Hunts")).First(h => h.id == hunt.id).endsAt = 0;
-            w.Do("wait 31");
-            Assert.True(Client.Hunts.Single(h => h.id == hunt.id).done);
-            Assert.Equal("", Client.Hunts.Single(h => h.id == hunt.id).killerName);
-            ServerMember("_nextAutoHunt", 0L);
-        }, (Plugin.HuntAutoHours, 1));
+        Plugin.HuntAutoHours.Value = 1;
+        w.Do("wait 31");
+        ServerMember("_nextAutoHunt", 1L);
+        w.Do("wait 31");
+        hunt = Client.Hunts.Single(h => !h.done);
+        Assert.Contains(hunt.prefab, Plugin.HuntList.Value);
+        ((System.Collections.Generic.List<Hunt>)ServerMember("Hunts")).First(h => h.id == hunt.id).endsAt = 0;
+        w.Do("wait 31");
+        Assert.True(Client.Hunts.Single(h => h.id == hunt.id).done);
+        Assert.Equal("", Client.Hunts.Single(h => h.id == hunt.id).killerName);
+        ServerMember("_nextAutoHunt", 0L);
     }
 
     [Fact]
     public void WarPrep_NoPvpNoScoreUntilItGoesLive()
     {
         using var w = new World();
-        With(() =>
-        {
-            var bob = w.Join("Bob");
-            var war = Declare(w, bob);
-            Assert.False(war.live);
-            w.Do(FormattableString.Invariant($"goto {war.zoneX} {war.zoneZ}"));
-            w.Do("wait 1.5");
-            Assert.False(Player.m_localPlayer.IsPVPEnabled());
-            var ann = Player.m_localPlayer;
-            Hit(ann, Body(w, bob, ann.transform.position), 100f);
-            w.Do("wait 0.5");
-            Assert.False(ann.IsDead());
-            war = Client.Wars.First(x => x.id == war.id);
-            Assert.Equal((0, 0), (war.attackerScore, war.defenderScore));
-        }, (Plugin.GuildCost, 0), (Plugin.WarPrepMinutes, 15), (Plugin.WarCost, 0));
+        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 15; Plugin.WarCost.Value = 0;
+        var bob = w.Join("Bob");
+        var war = Declare(w, bob);
+        Assert.False(war.live);
+        w.Do(FormattableString.Invariant($"goto {war.zoneX} {war.zoneZ}"));
+        w.Do("wait 1.5");
+        Assert.False(Player.m_localPlayer.IsPVPEnabled());
+        var ann = Player.m_localPlayer;
+        Hit(ann, Body(w, bob, ann.transform.position), 100f);
+        w.Do("wait 0.5");
+        Assert.False(ann.IsDead());
+        war = Client.Wars.First(x => x.id == war.id);
+        Assert.Equal((0, 0), (war.attackerScore, war.defenderScore));
     }
 
     [Fact]
