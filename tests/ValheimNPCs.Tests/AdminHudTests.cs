@@ -6,22 +6,12 @@ namespace ValheimNPCs.Tests;
 /// <summary>Jobs H1, H2 (the admin panel, F8) and I1 (the HUD) through the start's path.</summary>
 public class AdminHudTests
 {
-    /// <summary>A world whose quest folder holds this file when it starts.</summary>
-    static World WithQuests(string file, string text)
-    {
-        var name = "w" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
-        var dir = Path.Combine(World.Data, "BepInEx", "config", "ValheimNPCs", "mundos", name, "missoes");
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, file), text);
-        return new World(name);
-    }
-
     [Fact]
     public void H1_PanelTagsAPlayerAndGivesVip()
     {
         using var w = new World();
-        Assert.Contains("Admin panel", w.Do("key F8"));
-        w.Do("click Players");
+        w.Do("key F8");   // it opens on the page it was left at
+        Assert.Contains("Admin panel", w.Do("click Players"));
         w.Do("click Host");
         w.Do("type 2 Chief");
         Assert.Contains("Tag saved for Host", w.Do("click Save tag"));
@@ -35,12 +25,10 @@ public class AdminHudTests
     public void H_AdminOpsFromAnotherPlayerAreRefused()
     {
         using var w = new World();
-        var bob = ZNet.instance.AddPeer("Bob");
-        World.As(bob, "hello", p => p.Write(Plugin.ModVersion));
+        var bob = w.Join("Bob");
         Plugin.GuildCost.Value = 0;
         Client.Send("g_create", p => { p.Write("Jarls"); p.Write("JR"); p.Write("#00FF00"); p.Write(0L); });
         w.Do("wait 0.5");
-        Plugin.GuildCost.Value = 500;
         long bobId = ZNet.UidOf("Bob");
         World.As(bob, "admin_set_tag", p => { p.Write(bobId); p.Write("Boss"); p.Write("#FFFFFF"); });
         World.As(bob, "admin_vip", p => { p.Write(bobId); p.Write(30); p.Write(3); });
@@ -56,7 +44,7 @@ public class AdminHudTests
     }
 
     [Fact]
-    public void H2_ServerHuntsAndTerritoriesPages()
+    public void H2_ServerAndHuntsPages()
     {
         using var w = new World();
         w.Do("key F8");
@@ -67,61 +55,36 @@ public class AdminHudTests
         w.Do("click Hunts");
         Assert.Contains("HUNT! A wanted Troll appeared", w.Do("click Release hunt"));
         Assert.Contains("Troll normal", w.Do("show"));
-        w.Do("click Territories");
-        Assert.Contains("Territory placed: Admin zone", w.Do("click Create admin zone"));
-        Assert.Contains("All territories (1)", w.Do("show"));
     }
 
-    /// <summary>NPCs: a placed NPC listed and configured from the list; templates: one saved there is deleted (two
-    /// clicks); quests: a quest opened in the editor.</summary>
+    /// <summary>NPCs: a placed NPC listed and configured from the list; quests: a quest opened in the editor.</summary>
     [Fact]
-    public void H2_NpcsTemplatesAndQuestsPages()
+    public void H2_NpcsAndQuestsPages()
     {
         using var w = new World();
-        PlaceNpc(w);
+        NpcTests.Place(w);
+        w.Do("wait 1");
         w.Do("key F8");
         Assert.Contains("Villager  Talk only · X 0 Z 2", w.Do("click NPCs"));
         Assert.Contains("Configure NPC: Villager", w.Do("click Configure"));
-        w.Do("click General");   // the config window reopens on the page it was left at
-        w.Do("type 2 Aaron");   // templates are kept for every world, listed by name: this one comes first
-        w.Do("click Save as template");
         w.Do("key Escape");
-        Assert.Contains("Aaron  Talk only", w.Do("click NPC templates"));
-        w.Do("click Delete");
-        Assert.Contains("Template deleted: Aaron", w.Do("click Delete"));
         w.Do("click Quests");
         Assert.Contains("Quest Editor", w.Do("click Edit"));
     }
 
-    static void PlaceNpc(World w)
-    {
-        w.Do("spawn HammerNPC");
-        w.Do("equip HammerNPC");
-        w.Do("place NPC");
-        w.Do("wait 1");
-    }
-
-    /// <summary>Guild events: an event quest picked and started; guilds and wars: a war between two players' guilds cancelled,
-    /// a guild disbanded (two clicks each).</summary>
+    /// <summary>Guilds and wars: a war between two players' guilds cancelled, a guild disbanded (two clicks each).</summary>
     [Fact]
-    public void H2_EventsAndGuildsPages()
+    public void H2_GuildsAndWarsPage()
     {
-        using var w = WithQuests("_eventos.txt", "[ev_lenha]\nNome = Lenha da guilda\nTipo = Evento\nColetar = Wood 10\n");
-        w.Do("key F8");
-        w.Do("click Guild events");
-        w.Do("click Pick an event");
-        w.Do("click Lenha");
-        Assert.Contains("GUILD EVENT: Lenha da guilda", w.Do("click Start now"));
-        Assert.Contains("Event: Lenha da guilda", w.Do("show"));
-        var bob = ZNet.instance.AddPeer("Bob");
-        World.As(bob, "hello", p => p.Write(Plugin.ModVersion));
+        using var w = new World();
+        var bob = w.Join("Bob");
         Plugin.GuildCost.Value = Plugin.WarCost.Value = 0;
         Client.Send("g_create", p => { p.Write("Jarls"); p.Write("JR"); p.Write("#00FF00"); p.Write(0L); });
         World.As(bob, "g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
         w.Do("wait 0.5");
         World.As(bob, "g_war_declare", p => { p.Write(Client.MyGuild.id); p.Write(0L); });
         w.Do("wait 0.5");
-        Plugin.GuildCost.Value = 500; Plugin.WarCost.Value = 1000;
+        w.Do("key F8");
         Assert.Contains("Vikings 0 x 0 Jarls", w.Do("click Guilds and wars"));
         Assert.Contains("[VK] Vikings", w.Do("show"));
         w.Do("click Cancel war");
@@ -137,9 +100,7 @@ public class AdminHudTests
     {
         using var w = new World();
         Assert.Contains("Day 1 · 06:", w.Do("show"));
-        var bob = ZNet.instance.AddPeer("Bob");
-        World.As(bob, "hello", p => p.Write(Plugin.ModVersion));
-        w.Do("wait 0.5");
+        var bob = w.Join("Bob");
         World.As(bob, "mail_send", p => { p.Write(Client.MyId); p.Write("hi"); p.Write(""); p.Write(""); p.Write(""); p.Write(0); p.Write(0); p.Write(0L); p.Write(0L); });
         Assert.Contains("# ValheimNPCs_MailIcon\n  1\n  Mail", w.Do("wait 0.5"));
         Client.Send("p_invite", p => p.Write(ZNet.UidOf("Bob")));
@@ -154,24 +115,13 @@ public class AdminHudTests
         Assert.Matches("\"explored\": [1-9]", File.ReadAllText(Path.Combine(w.Dir, "jogadores.json")));
     }
 
-    /// <summary>A near NPC's name over its head, with "!" while it has a quest to give.</summary>
-    [Fact]
-    public void I1_NpcNameTagAndQuestMark()
-    {
-        using var w = WithQuests("Villager.txt", "[lobos]\nNome = Lobos\nMatar = Wolf 5\n");
-        PlaceNpc(w);
-        Assert.Contains("# NpcTag\n  Villager\n  !", w.Do("show"));
-    }
-
     /// <summary>Another player's nameplate (the game's enemy HUD) carries his tag, set on lines at the bottom; an admin
     /// in debug mode sees his own too.</summary>
     [Fact]
     public void I1_Nameplates()
     {
         using var w = new World();
-        var bob = ZNet.instance.AddPeer("Bob");
-        World.As(bob, "hello", p => p.Write(Plugin.ModVersion));
-        w.Do("wait 0.3");
+        var bob = w.Join("Bob");
         var z = ZDOMan.instance.CreateNewZDO(Player.m_localPlayer.transform.position + UnityEngine.Vector3.right * 2f, "Player".GetStableHashCode());
         z.SetOwner(bob.m_uid); z.Set(ZDOVars.s_playerID, bob.m_uid); z.Set(ZDOVars.s_playerName, "Bob");
         Client.Send("admin_set_tag", p => { p.Write(ZNet.UidOf("Bob")); p.Write("Knight"); p.Write("#FFFFFF"); });

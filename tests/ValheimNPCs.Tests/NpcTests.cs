@@ -9,7 +9,7 @@ namespace ValheimNPCs.Tests;
 public class NpcTests
 {
     /// <summary>The admin's hammer places an NPC 2 m in front of the player.</summary>
-    static NpcComponent Place(World w)
+    internal static NpcComponent Place(World w)
     {
         w.Do("spawn HammerNPC");
         w.Do("equip HammerNPC");
