@@ -49,7 +49,7 @@ namespace LevelingSystemRevival
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Character_OnDeath()
         {
-            var killer = _character != null ? _character.m_lastHit?.GetAttacker() as Player : null;
+            var killer = _character.m_lastHit?.GetAttacker() as Player;
             if (killer == null || killer != Player.m_localPlayer) return;
             var nv = _character.GetComponent<ZNetView>();
             int level = nv != null && nv.IsValid() ? nv.GetZDO().GetInt("LevelingSystem.CustomCreatureLevel", _character.GetLevel()) : _character.GetLevel();

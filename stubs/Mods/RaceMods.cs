@@ -1,6 +1,6 @@
 // Stand-ins for the race mods the plug-in talks to by reflection (src/RaceMods.cs): Linejaeseras Race, Valheim Races and
 // Valheim Races Fantasy. Each is a plug-in with only the members those adapters reach, written from their calls. A
-// player's race is kept in the player's ZDO under the mod's key (ChooseRace: what the mod's race pick does).
+// player's race is kept in the player's ZDO under the mod's key (Valheim Races' ChooseRace: what the mod's race pick does).
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
@@ -14,7 +14,6 @@ namespace LinejaeserasRace
     public class LinejaeserasRacePlugin : BaseUnityPlugin
     {
         void Awake() => new Harmony("Azathoth.LinejaeserasRace").CreateClassProcessor(typeof(Systems.LNE_RacialItems)).Patch();
-        public static void ChooseRace(Player p, string prefab) => p.GetComponent<ZNetView>().GetZDO().Set("LNE_CurrentRacePrefab", prefab);
     }
 }
 
@@ -83,10 +82,7 @@ public class ValheimRacesPlugin : BaseUnityPlugin
 namespace ValheimRacesFantasy
 {
     [BepInPlugin("morgnar.valheimracesfantasy", "Valheim Races Fantasy", "1.0.0")]
-    public class ValheimRacesFantasyPlugin : BaseUnityPlugin
-    {
-        public static void ChooseRace(Player p, string id) => p.GetComponent<ZNetView>().GetZDO().Set("VRF_Race", id);
-    }
+    public class ValheimRacesFantasyPlugin : BaseUnityPlugin {}
     public static class RacesAPI
     {
         internal static readonly Dictionary<string, string> Names = new Dictionary<string, string>
@@ -101,7 +97,7 @@ namespace ValheimRacesFantasy
         public static string Normalize(string id) => id == "elf" ? "elarien" : id == "dwarf" ? "durvani" : RacesAPI.Names.ContainsKey(id) ? id : "";
     }
     /// The race a character has; the visuals follow it.
-    public class RaceTag : MonoBehaviour { public string m_race = "", m_variant = ""; public void Set(string race, string variant) { m_race = race ?? ""; m_variant = variant ?? ""; } }
+    public class RaceTag : MonoBehaviour { public string m_race = ""; public void Set(string race, string variant) => m_race = race ?? ""; }
     /// Keeps the race's skin: Durvani are stone grey.
     public class RaceVisuals : MonoBehaviour
     {
