@@ -6,7 +6,7 @@ using UnityEngine;
 public static class Models
 {
     /// A material whose _MainTex is a small texture of one colour (the pixels are kept) and _Color white.
-    public static Material Material(string name, Color color)
+    static Material Material(string name, Color color)
     {
         var tex = new Texture2D(16, 16) { name = name + "_d" }; var px = new Color[256];
         for (int i = 0; i < px.Length; i++) px[i] = color;
@@ -18,7 +18,7 @@ public static class Models
 
     /// A cloth under the parent: a skinned 5x5 grid hanging from its top edge (x side, y up; u runs with -x, v with y),
     /// with a Cloth and its own material (named after the parent).
-    public static SkinnedMeshRenderer Cloth(Transform parent, Color color, Vector3 bottom, float width, float height)
+    public static void Cloth(Transform parent, Color color, Vector3 bottom, float width, float height)
     {
         var go = new GameObject("cloth"); go.transform.SetParent(parent, false);
         var v = new List<Vector3>(); var uv = new List<Vector2>(); var t = new List<int>();
@@ -27,11 +27,10 @@ public static class Models
         var mesh = new Mesh { name = parent.name + "_cloth" }; mesh.SetVertices(v); mesh.SetUVs(0, uv); mesh.SetTriangles(t, 0);
         var sk = go.AddComponent<SkinnedMeshRenderer>(); sk.sharedMesh = mesh; sk.sharedMaterial = Material(parent.name + "_mat", color);
         go.AddComponent<Cloth>();
-        return sk;
     }
 
     /// A solid part under the parent: a box mesh (MeshFilter + MeshRenderer) with a material of that name.
-    public static MeshRenderer Solid(Transform parent, string material, Color color, Vector3 center, Vector3 size)
+    public static void Solid(Transform parent, string material, Color color, Vector3 center, Vector3 size)
     {
         var go = new GameObject("model"); go.transform.SetParent(parent, false);
         var v = new List<Vector3>(); var uv = new List<Vector2>(); var t = new List<int>();
@@ -39,7 +38,6 @@ public static class Models
         foreach (var f in new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }) t.Add(f);
         var mesh = new Mesh { name = parent.name + "_mesh" }; mesh.SetVertices(v); mesh.SetUVs(0, uv); mesh.SetTriangles(t, 0);
         go.AddComponent<MeshFilter>().sharedMesh = mesh;
-        var r = go.AddComponent<MeshRenderer>(); r.sharedMaterial = Material(material, color);
-        return r;
+        go.AddComponent<MeshRenderer>().sharedMaterial = Material(material, color);
     }
 }

@@ -38,7 +38,6 @@ public static class FarmPrefabs
         station.m_conversion.Add(new CookingStation.ItemConversion { m_from = item("RawMeat")?.GetComponent<ItemDrop>(), m_to = item("CookedMeat")?.GetComponent<ItemDrop>(), m_cookTime = 10f });
         var plant = make("sapling_carrot", "$piece_sapling_carrot", new[] { ("CarrotSeeds", 1) }).gameObject.AddComponent<Plant>();
         plant.m_name = "Carrot sapling"; plant.m_growTime = 60f;
-        Localization.instance.AddWord("piece_cookingstation", "Cooking station"); Localization.instance.AddWord("piece_sapling_carrot", "Carrot sapling");
         plant.m_grownPrefabs = new[] { Pickables(item)[1] };
     }
 
