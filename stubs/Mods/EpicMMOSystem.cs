@@ -25,7 +25,7 @@ namespace EpicMMOSystem
             var nv = __instance.GetComponent<ZNetView>();
             var z = nv != null && nv.IsValid() ? nv.GetZDO() : null;
             int level = z != null ? z.GetInt("EpicMMOSystem_LevelOverride", __instance.GetLevel()) : __instance.GetLevel();
-            LevelSystem.Instance?.AddExp(z != null ? z.GetInt("EpicMMOSystem_XPOverride", level * 10) : level * 10);
+            LevelSystem.Instance.AddExp(z != null ? z.GetInt("EpicMMOSystem_XPOverride", level * 10) : level * 10);
         }
     }
 
