@@ -93,22 +93,13 @@ public class AdminHudTests
         Assert.Contains("Guilds (1)", w.Do("click Confirm"));
     }
 
-    /// <summary>The clock under the minimap, the mail icon when a letter comes, the party frames with a
-    /// member's health, and the explored share sent to the server (saved with the player).</summary>
+    /// <summary>The clock under the minimap and the explored share sent to the server (saved with the player); the mail
+    /// icon is D4's test, the party frames E3's.</summary>
     [Fact]
-    public void I1_ClockMailIconPartyFramesAndExplore()
+    public void I1_ClockAndExplore()
     {
         using var w = new World();
         Assert.Contains("Day 1 · 06:", w.Do("show"));
-        var bob = w.Join("Bob");
-        World.As(bob, "mail_send", p => { p.Write(Client.MyId); p.Write("hi"); p.Write(""); p.Write(""); p.Write(""); p.Write(0); p.Write(0); p.Write(0L); p.Write(0L); });
-        Assert.Contains("# ValheimNPCs_MailIcon\n  1\n  Mail", w.Do("wait 0.5"));
-        Client.Send("p_invite", p => p.Write(ZNet.UidOf("Bob")));
-        w.Do("wait 0.5");
-        World.As(bob, "p_answer", p => { p.Write(Client.MyId); p.Write(true); });
-        World.As(bob, "p_st", p => { p.Write(25f); p.Write(40f); p.Write(50f); p.Write(100f); p.Write(0f); p.Write(0f); p.Write(0f); p.Write(0f); });
-        w.Do("wait 1");
-        Assert.Contains("# ValheimNPCs_PartyHud\n  Bob\n  25 / 40", w.Do("show"));
         w.Do("goto 500 500");
         w.Do("wait 21");
         w.Dispose();

@@ -7,11 +7,11 @@ namespace ValheimNPCs.Tests;
 /// <summary>Economy jobs D1-D11 (JOBS.md) at the NPC of each function, and the rules they rest on.</summary>
 public class EconomyTests
 {
-    /// An NPC set up as the admin does it: spawned, AltPlace+E, its function and name, saved.
+    /// An NPC of this function set up as the admin does it (QuestTests.Npc), x m east of the start.
     internal static void Npc(World w, string role, string name, int x = 0)
     {
-        w.Do($"goto {x} 0"); w.Do("spawn ValheimNPC"); w.Do("wait 1"); w.Do("use NPC shift"); w.Do("click General");   // the window reopens on the page it was left at
-        w.Do("click " + role); w.Do("type 1 " + name); w.Do("click Save"); w.Do("wait 0.5"); w.Do("click X");
+        w.Do($"goto {x} 0");
+        QuestTests.Npc(w, name, role);
     }
     static int Bag(string prefab) => Player.m_localPlayer.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == prefab).Sum(i => i.m_stack);
     static void Guild(World w)
@@ -153,7 +153,7 @@ public class EconomyTests
         Assert.Equal(70, Bag("Coins"));
         w.Do("click X");
         World.As(bob, "mail_send", p => { p.Write(ZNet.UidOf("Host")); p.Write("back"); p.Write(""); p.Write(""); p.Write(""); p.Write(0); p.Write(1); p.Write(12L); p.Write(12L); });
-        Assert.Contains("ValheimNPCs_MailIcon", w.Do("wait 0.5"));
+        Assert.Contains("# ValheimNPCs_MailIcon\n  1\n  Mail", w.Do("wait 0.5"));
         w.Do("use Correio");
         Assert.Contains("From: Bob", w.Do("click Inbox"));
         w.Do("click Claim");

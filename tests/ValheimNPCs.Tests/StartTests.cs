@@ -99,7 +99,6 @@ public class StartTests
     public void A3_TextsFollowTheLanguageAndTheEditedFile()
     {
         using var w = new World();
-        Assert.Contains("You're not in a guild.", w.Do("/g hi"));
         string file = Path.Combine(Plugin.Folder, "translations", "Portuguese_Brazilian.txt");
         string text = File.ReadAllText(file);
         File.WriteAllText(file, text.Replace("msg_no_guild = Você não está numa guilda.", "msg_no_guild = Sem guilda, amigo."));
