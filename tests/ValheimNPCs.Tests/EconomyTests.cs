@@ -82,7 +82,7 @@ public class EconomyTests
         Assert.Equal(("Wood", Plugin.GuildVaultSlots.Value), (Client.GuildVault.slots.Single().prefab, Client.GuildVault.size));
     }
 
-    static WorldData Data => (WorldData)typeof(Server).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+    static WorldData Data => (WorldData)WarTests.ServerMember("_data");
     /// Types into the field that now holds `now` (the chat's input, when shown, comes first).
     static void Retype(World w, string now, string text) =>
         w.Do("type " + System.Text.RegularExpressions.Regex.Match(w.Do("show"), @"\{(\d+): " + System.Text.RegularExpressions.Regex.Escape(now) + @"\}").Groups[1].Value + " " + text);

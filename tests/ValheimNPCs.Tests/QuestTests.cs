@@ -25,7 +25,7 @@ public class QuestTests
         for (int i = 0; i < 40 && !Client.Quests.Any(q => q.npc == npc); i++) { w.Do("wait 0.5"); System.Threading.Thread.Sleep(20); }
     }
 
-    static void Accept(World w, string npc, string quest)
+    internal static void Accept(World w, string npc, string quest)
     {
         w.Do("use " + npc); w.Do("click " + quest); w.Do("click I accept"); w.Do("wait 0.3");
         Assert.True(Client.IsActive(Client.Quest(quest)));
@@ -320,11 +320,7 @@ public class QuestTests
             w.Do($"click Buy ({Client.Shop.items.Single(i => i.prefab == "Wood").buy})");
             w.Do($"click Sell ({Client.Shop.items.Single(i => i.prefab == "TrophyBoar").sell})");
             w.Do("click X");
-            Client.Send("hunt_start", p =>
-            {
-                p.Write("Troll"); p.Write(0); p.Write(5); p.Write(100L); p.Write(200L); p.Write(1); p.Write(0L);
-                p.Write(50); p.Write(25); p.Write(0); p.Write(1.5f); p.Write(300L); p.Write(0f); p.Write(0f); p.Write(0f);
-            });
+            WarTests.TrollHunt();
             foreach (var l in new[] { "wait 0.5", "hit Troll 1000", "wait 0.5" }) w.Do(l);
             // Bob's order: 2 Wood for 5 coins paid from his bag
             World.As(w.Join("Bob"), "ord_post", p => { p.Write("Wood"); p.Write(2); p.Write(5L); p.Write(1); p.Write(""); p.Write(5L); });

@@ -135,15 +135,18 @@ public class WarTests
         Assert.True(Player.m_localPlayer.GetSkills().GetSkillLevel(Skills.SkillType.Swords) < 50f);
     }
 
-    [Fact]
-    public void G4_HuntCreatureIsMarkedAndItsKillPaysTheRewardAndTheLevelModsXp()
-    {
-        using var w = new World(mods: true);
-        Client.Send("hunt_start", p =>
+    /// <summary>The admin starts a hunt for one marked Troll (scale 1.5; the values G4 checks).</summary>
+    internal static void TrollHunt() => Client.Send("hunt_start", p =>
         {
             p.Write("Troll"); p.Write(0); p.Write(5); p.Write(100L); p.Write(200L); p.Write(1); p.Write(0L);
             p.Write(50); p.Write(25); p.Write(0); p.Write(1.5f); p.Write(300L); p.Write(0f); p.Write(0f); p.Write(0f);
         });
+
+    [Fact]
+    public void G4_HuntCreatureIsMarkedAndItsKillPaysTheRewardAndTheLevelModsXp()
+    {
+        using var w = new World(mods: true);
+        TrollHunt();
         w.Do("wait 0.5");
         var troll = UnityEngine.Object.FindObjectsOfType<Character>().Single(c => c.GetHoverName().Contains("Troll"));
         Assert.Contains("[Wanted]", troll.GetHoverName());
@@ -161,7 +164,7 @@ public class WarTests
     }
 
     /// <summary>A private static member of the server (its lists and timers).</summary>
-    static object ServerMember(string name, object set = null)
+    internal static object ServerMember(string name, object set = null)
     {
         var t = typeof(Plugin).Assembly.GetType("ValheimNPCs.Server");
         const System.Reflection.BindingFlags f = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
@@ -256,8 +259,8 @@ public class WarTests
         using var w = new World(mods: true);
         QuestTests.Npc(w, "Ferreiro");
         QuestTests.Quests(w, "Ferreiro", "[treino]\nColetar = Wood 1\nXP = 12345\n");
-        foreach (var l in new[] { "use Ferreiro", "click treino", "click I accept", "wait 0.3", "spawn Wood 1", "use Ferreiro", "click treino", "click Turn in", "wait 0.5" })
-            w.Do(l);
+        QuestTests.Accept(w, "Ferreiro", "treino");
+        foreach (var l in new[] { "spawn Wood 1", "use Ferreiro", "click treino", "click Turn in", "wait 0.5" }) w.Do(l);
         var leveling = Player.m_localPlayer.GetComponent<LevelingSystemRevival.PlayerLevelProgression>();
         Assert.Equal(12345f, Valheiman.Api.Grant.Earned[Valheiman.Api.XpKind.Combat]);
         Assert.Equal((12345L, 12345L), (EpicMMOSystem.LevelSystem.Instance.Exp, leveling.m_experience));
