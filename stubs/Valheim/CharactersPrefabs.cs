@@ -19,7 +19,8 @@ public static class CharacterPrefabs
         Object.DontDestroyOnLoad(s_holder);
         return s_holder;
     }
-    static GameObject New(string name)
+    /// A new prefab object under the inactive holder (the other prefab makers of the stand-in use it too).
+    internal static GameObject New(string name)
     {
         var go = new GameObject(name);
         go.transform.SetParent(Holder().transform, false);

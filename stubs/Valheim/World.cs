@@ -492,19 +492,14 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
 /// (hand them to ZNet.StartServer and to the hammer's PieceTable). `item` finds an item prefab by name for the build costs.</summary>
 public static class WorldPrefabs
 {
-    static GameObject s_holder;
     static readonly List<GameObject> s_pieces = new List<GameObject>();
     public static List<GameObject> Pieces(System.Func<string, GameObject> item)
     {
-        if (s_holder != null) return s_pieces;
+        if (s_pieces.Count > 0 && s_pieces[0] != null) return s_pieces;
         s_pieces.Clear();   // a new world after Engine.Reset makes them again
-        s_holder = new GameObject("_WorldPrefabs");
-        s_holder.SetActive(false);
-        Object.DontDestroyOnLoad(s_holder);
         Piece Make(string name, string title, params (string item, int amount)[] cost)
         {
-            var go = new GameObject(name);
-            go.transform.SetParent(s_holder.transform, false);
+            var go = CharacterPrefabs.New(name);
             go.AddComponent<ZNetView>();
             go.layer = LayerMask.NameToLayer("piece");   // a solid body: found by physics queries (seats, fires, beds near an NPC)
             var box = go.AddComponent<BoxCollider>(); box.center = new Vector3(0f, 0.4f, 0f); box.size = new Vector3(0.8f, 0.8f, 0.8f);
@@ -524,9 +519,7 @@ public static class WorldPrefabs
         marker.transform.SetParent(ward.transform, false);
         area.m_areaMarker = marker.AddComponent<CircleProjector>();
         area.m_areaMarker.m_radius = area.m_radius;
-        var segment = new GameObject("AreaMarkerSegment");
-        segment.transform.SetParent(s_holder.transform, false);
-        area.m_areaMarker.m_prefab = segment;
+        area.m_areaMarker.m_prefab = CharacterPrefabs.New("AreaMarkerSegment");
         var banner = Make("piece_banner01", "$piece_banner01", ("Wood", 2)); banner.m_comfortGroup = Piece.ComfortGroup.Banner;
         Models.Solid(banner.transform, "wood_mat", new Color(0.5f, 0.35f, 0.2f), new Vector3(0f, 1f, 0f), new Vector3(0.1f, 2f, 0.1f));
         Models.Cloth(banner.transform, new Color(0.6f, 0.1f, 0.1f), new Vector3(0f, 0.6f, 0.05f), 0.8f, 1.3f);

@@ -6,21 +6,16 @@ using UnityEngine;
 
 public static class FarmPrefabs
 {
-    static GameObject s_holder;
     static readonly List<GameObject> s_pickables = new List<GameObject>();
 
     /// The pickables (a bush and the grown crop): E gives their item.
     public static List<GameObject> Pickables(Func<string, GameObject> item)
     {
-        if (s_holder != null) return s_pickables;
+        if (s_pickables.Count > 0 && s_pickables[0] != null) return s_pickables;
         s_pickables.Clear();   // a new world after Engine.Reset makes them again
-        s_holder = new GameObject("_FarmPrefabs");
-        s_holder.SetActive(false);
-        UnityEngine.Object.DontDestroyOnLoad(s_holder);
         foreach (var (name, drop) in new[] { ("RaspberryBush", "Raspberry"), ("Pickable_Carrot", "Carrot") })
         {
-            var go = new GameObject(name);
-            go.transform.SetParent(s_holder.transform, false);
+            var go = CharacterPrefabs.New(name);
             go.AddComponent<ZNetView>();
             var p = go.AddComponent<Pickable>();
             p.m_itemPrefab = item(drop);

@@ -44,21 +44,16 @@ public class MineRock : MonoBehaviour, Hoverable
 
 public static class GuardPrefabs
 {
-    static GameObject s_holder;
     static readonly List<GameObject> s_nature = new List<GameObject>();
 
     /// The world's own objects that a claim may not cover: an ore deposit and a creature spawner.
     public static List<GameObject> Nature()
     {
-        if (s_holder != null) return s_nature;
+        if (s_nature.Count > 0 && s_nature[0] != null) return s_nature;
         s_nature.Clear();   // a new world after Engine.Reset makes them again
-        s_holder = new GameObject("_GuardPrefabs");
-        s_holder.SetActive(false);
-        Object.DontDestroyOnLoad(s_holder);
         GameObject Make(string name)
         {
-            var go = new GameObject(name);
-            go.transform.SetParent(s_holder.transform, false);
+            var go = CharacterPrefabs.New(name);
             go.AddComponent<ZNetView>();
             s_nature.Add(go);
             return go;
@@ -71,9 +66,7 @@ public static class GuardPrefabs
     /// What a pickaxe makes where it hits the ground: a terrain op that lowers it in a 2 m circle.
     public static GameObject Dig()
     {
-        Nature();
-        var go = new GameObject("digg");
-        go.transform.SetParent(s_holder.transform, false);
+        var go = CharacterPrefabs.New("digg");
         var op = go.AddComponent<TerrainOp>();
         op.m_settings.m_level = true; op.m_settings.m_levelRadius = 2f;
         return go;

@@ -10,11 +10,7 @@ public static class TraderPrefabs
     public static GameObject Haldor(Func<string, GameObject> item)
     {
         if (s_haldor != null) return s_haldor;
-        var holder = new GameObject("_TraderPrefabs");
-        holder.SetActive(false);
-        UnityEngine.Object.DontDestroyOnLoad(holder);
-        s_haldor = new GameObject("Haldor");
-        s_haldor.transform.SetParent(holder.transform, false);
+        s_haldor = CharacterPrefabs.New("Haldor");
         s_haldor.AddComponent<ZNetView>();
         var t = s_haldor.AddComponent<Trader>();
         t.m_name = "Haldor";
