@@ -48,12 +48,7 @@ public static partial class GameHost
         CharacterPrefabs.StartObjectDB(WorldPrefabs.Pieces(CharacterPrefabs.GetItem).Where(p => p.GetComponent<ItemDrop>() != null));
         CharacterPrefabs.SetupSpawns();
         Engine.Frame();
-        if (!o.Dedicated)
-        {
-            float h = 32f;
-            ZoneSystem.instance?.GetGroundHeight(Vector3.zero, out h);
-            CharacterPrefabs.SpawnLocalPlayer(o.Name, ZNet.UidOf(o.Name), new Vector3(0f, h, 0f));
-        }
+        if (!o.Dedicated) CharacterPrefabs.SpawnLocalPlayer(o.Name, ZNet.UidOf(o.Name), Game.StartSpot());
         Running = true;
         Run(1f);
     }
@@ -207,31 +202,15 @@ public static partial class GameHost
         return null;
     }
 
-    /// The nearest live object whose hover name holds the name.
-    static GameObject Find(string name, out Hoverable hover)
-    {
-        hover = null;
-        var me = Player.m_localPlayer;
-        var from = me != null ? me.transform.position : Vector3.zero;
-        GameObject best = null; float bestD = float.MaxValue;
-        foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
-        {
-            if (!(mb is Hoverable h) || mb == me || !mb.gameObject.activeInHierarchy) continue;
-            string hn;
-            try { hn = ScreenText.StripTags(Localization.instance.Localize(h.GetHoverName() ?? "")); } catch { continue; }
-            if (hn.IndexOf(name, StringComparison.OrdinalIgnoreCase) < 0 && mb.gameObject.name.IndexOf(name, StringComparison.OrdinalIgnoreCase) < 0) continue;
-            float d = Vector3.Distance(from, mb.transform.position);
-            if (d < bestD) { bestD = d; best = mb.gameObject; hover = h; }
-        }
-        return best;
-    }
+    /// The nearest live object (not the player) with something to hover whose object name or hover name holds the name.
+    static GameObject Find(string name) => Nearest<MonoBehaviour>(name, hoverableOnly: true)?.gameObject;
 
     /// Looks at the object and presses E (the game's interact): Alt held for `alt`, AltPlace for `shift`.
     static string Use(string name, bool alt, bool shift)
     {
         var me = Player.m_localPlayer;
         if (me == null) return "no player";
-        var go = Find(name, out _);
+        var go = Find(name);
         if (go == null) return "nothing called " + name;
         if (Hud.instance != null) Hud.instance.m_hoverObject = go;
         if (alt) Input.Hold(KeyCode.LeftAlt);
@@ -268,7 +247,7 @@ public static partial class GameHost
     {
         int cut = args.LastIndexOf(' ');
         if (cut < 0) return "hit NAME DAMAGE";
-        var go = Find(args.Substring(0, cut), out _);
+        var go = Find(args.Substring(0, cut));
         var c = go != null ? go.GetComponentInParent<Character>() : null;
         if (go == null) return "no character: " + args.Substring(0, cut);
         var hit = new HitData { m_point = go.transform.position };

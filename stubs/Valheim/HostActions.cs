@@ -6,13 +6,20 @@ using UnityEngine;
 
 public static partial class GameHost
 {
-    /// The nearest live T whose object name or hover name holds the name.
-    static T Nearest<T>(string name) where T : MonoBehaviour
+    /// The nearest live T (not the player) whose object name or hover name holds the name; a hover name that can't
+    /// be read counts as no match.
+    static T Nearest<T>(string name, bool hoverableOnly = false) where T : MonoBehaviour
     {
-        var from = Player.m_localPlayer.transform.position;
+        var me = Player.m_localPlayer;
+        var from = me != null ? me.transform.position : Vector3.zero;
         bool Named(string s) => (s ?? "").IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0;
-        return UnityEngine.Object.FindObjectsOfType<T>().Where(c => c.gameObject.activeInHierarchy
-                && (Named(c.gameObject.name) || c is Hoverable h && Named(UnityEngine.UI.ScreenText.StripTags(Localization.instance.Localize(h.GetHoverName())))))
+        bool Matches(T c)
+        {
+            if (!(c is Hoverable h)) return !hoverableOnly && Named(c.gameObject.name);
+            try { return Named(UnityEngine.UI.ScreenText.StripTags(Localization.instance.Localize(h.GetHoverName() ?? ""))) || Named(c.gameObject.name); }
+            catch { return false; }
+        }
+        return UnityEngine.Object.FindObjectsOfType<T>().Where(c => c != me && c.gameObject.activeInHierarchy && Matches(c))
             .OrderBy(c => Vector3.Distance(from, c.transform.position)).FirstOrDefault();
     }
 

@@ -55,6 +55,8 @@ public partial class Player
 public partial class Game
 {
     float m_respawnAt = -1f;
+    /// The world's start spot: on the ground at the world's centre.
+    internal static Vector3 StartSpot() => new Vector3(0f, ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(Vector3.zero) : 32f, 0f);
     /// The local player died: after the delay a new body spawns at the world's start spot.
     public void RequestRespawn(float delay) => m_respawnAt = Time.time + delay;
     void Update()
@@ -63,9 +65,7 @@ public partial class Game
         m_respawnAt = -1f;
         var dead = Player.m_localPlayer;
         if (dead == null || !dead.IsDead()) return;
-        float h = 32f;
-        ZoneSystem.instance?.GetGroundHeight(Vector3.zero, out h);
-        CharacterPrefabs.SpawnLocalPlayer(dead.GetPlayerName(), dead.GetPlayerID(), new Vector3(0f, h, 0f)).TakeOver(dead);
+        CharacterPrefabs.SpawnLocalPlayer(dead.GetPlayerName(), dead.GetPlayerID(), StartSpot()).TakeOver(dead);
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(dead.gameObject); else Destroy(dead.gameObject);
     }
 }
