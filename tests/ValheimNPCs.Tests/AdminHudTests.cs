@@ -26,9 +26,7 @@ public class AdminHudTests
     {
         using var w = new World();
         var bob = w.Join("Bob");
-        Plugin.GuildCost.Value = 0;
-        Client.Send("g_create", p => { p.Write("Jarls"); p.Write("JR"); p.Write("#00FF00"); p.Write(0L); });
-        w.Do("wait 0.5");
+        w.Guild("Jarls", "JR", color: "#00FF00");
         long bobId = ZNet.UidOf("Bob");
         World.As(bob, "admin_set_tag", p => { p.Write(bobId); p.Write("Boss"); p.Write("#FFFFFF"); });
         World.As(bob, "admin_vip", p => { p.Write(bobId); p.Write(30); p.Write(3); });
@@ -78,10 +76,9 @@ public class AdminHudTests
     {
         using var w = new World();
         var bob = w.Join("Bob");
-        Plugin.GuildCost.Value = Plugin.WarCost.Value = 0;
-        Client.Send("g_create", p => { p.Write("Jarls"); p.Write("JR"); p.Write("#00FF00"); p.Write(0L); });
-        World.As(bob, "g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
-        w.Do("wait 0.5");
+        Plugin.WarCost.Value = 0;
+        w.Guild("Jarls", "JR", color: "#00FF00");
+        w.Guild("Vikings", "VK", bob);
         World.As(bob, "g_war_declare", p => { p.Write(Client.MyGuild.id); p.Write(0L); });
         w.Do("wait 0.5");
         w.Do("key F8");

@@ -14,18 +14,12 @@ public class EconomyTests
         QuestTests.Npc(w, name, role);
     }
     static int Bag(string prefab) => Player.m_localPlayer.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == prefab).Sum(i => i.m_stack);
-    static void Guild(World w)
-    {
-        Plugin.GuildCost.Value = 0;
-        Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
-        w.Do("wait 0.5");
-    }
 
     [Fact]
     public void D1_BankDepositAndWithdrawPersonalAndGuild()
     {
         using var w = new World();
-        Guild(w);
+        w.Guild("Vikings", "VK");
         Npc(w, "Banker", "Banco");
         w.Do("spawn Coins 50");
         w.Do("use Banco");
@@ -43,7 +37,7 @@ public class EconomyTests
     public void Bank_RefusalsGuildRightAndFunds()
     {
         using var w = new World();
-        Guild(w);
+        w.Guild("Vikings", "VK");
         var bob = w.Join("Bob");
         void Bob(string op, string item, long n, bool guild) => World.As(bob, op, p => { p.Write(item); p.Write(n); p.Write(guild); });
         Bob("withdraw", "Coins", 5, true);
@@ -63,7 +57,7 @@ public class EconomyTests
     public void D2_VaultPutTakeSortAndSlotsByVipAndGuild()
     {
         using var w = new World();
-        Guild(w);
+        w.Guild("Vikings", "VK");
         Npc(w, "Banker", "Banco");
         w.Do("spawn Wood 10"); w.Do("spawn Stone 7");
         w.Do("use Banco");

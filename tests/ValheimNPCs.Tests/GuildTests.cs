@@ -27,10 +27,8 @@ public class GuildTests
     public void E1_CreateInviteAnswerPromote()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0;
         var bob = w.Join("Bob");
-        Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
-        w.Do("wait 0.5");
+        w.Guild("Vikings", "VK");
         Assert.Equal("Vikings", Client.MyGuild?.name);
         Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
         w.Do("wait 0.5");
@@ -47,9 +45,8 @@ public class GuildTests
     public void E2_CrestPaintedOnTheGuildCape()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0; Plugin.GuildCapeCost.Value = 0;
-        Client.Send("g_create", p => { p.Write("Capes"); p.Write("CP"); p.Write("#FF0000"); p.Write(0L); });
-        w.Do("wait 0.5");
+        Plugin.GuildCapeCost.Value = 0;
+        w.Guild("Capes", "CP");
         Client.Send("g_crest", p => p.Write("1030A0;plain;D4AF37;;D4AF37"));
         Client.Send("g_cape_buy", p => p.Write(0L));
         w.Do("spawn Coins 100"); w.Do("spawn CapeLinen"); w.Do("equip CapeLinen");
@@ -70,9 +67,8 @@ public class GuildTests
     public void E2_GuildBannerPlacedWithTheCrest()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0; Plugin.GuildBannerCost.Value = 0;
-        Client.Send("g_create", p => { p.Write("Flags"); p.Write("FL"); p.Write("#FF0000"); p.Write(0L); });
-        w.Do("wait 0.5");
+        Plugin.GuildBannerCost.Value = 0;
+        w.Guild("Flags", "FL");
         // The crest editor: the background colour typed in its field, saved.
         w.Do("key O");
         var field = System.Text.RegularExpressions.Regex.Match(w.Do("click Crest"), @"\{(\d+): #7A1E14\}").Groups[1].Value;
@@ -156,10 +152,8 @@ public class GuildTests
     public void E1_WindowApplicationInfoPermsKickCancelDisband()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0;
         var bob = w.Join("Bob");
-        Client.Send("g_create", p => { p.Write("Window"); p.Write("WN"); p.Write("#FF0000"); p.Write(0L); });
-        w.Do("wait 0.5");
+        w.Guild("Window", "WN");
         World.As(bob, "g_apply", p => { p.Write(Client.MyGuild.id); p.Write("let me in"); });
         w.Do("wait 0.5");
         // The window opens on the tab it was left on (kept while the game runs): the members tab holds the applications.

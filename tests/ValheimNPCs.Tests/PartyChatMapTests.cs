@@ -40,12 +40,10 @@ public class PartyChatMapTests
     public void E4_ChatCommandsChannelKeyAndDecoratedNames()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0;
         var bob = w.Join("Bob");
         Assert.Contains("/gl [text] - Global chat", w.Do("key Return"));
         Assert.Contains("You're not in a guild.", w.Do("/g hi"));
-        Client.Send("g_create", p => { p.Write("Chatters"); p.Write("CH"); p.Write("#FF0000"); p.Write(0L); });
-        w.Do("wait 0.5");
+        w.Guild("Chatters", "CH");
         Assert.Contains("[To Bob]: psst", w.Do("/pm Bob psst"));
         Assert.Contains(StartTests.Received(bob), m => m.op == "pm_in");
         World.As(bob, "pm", p => p.Write("Host back"));
@@ -67,10 +65,8 @@ public class PartyChatMapTests
     public void E5_GuildMemberOnTheMapAndPings()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0;
         var bob = w.Join("Bob");
-        Client.Send("g_create", p => { p.Write("Mappers"); p.Write("MP"); p.Write("#FF0000"); p.Write(0L); });
-        w.Do("wait 0.5");
+        w.Guild("Mappers", "MP");
         Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
         w.Do("wait 0.5");
         World.As(bob, "g_answer", p => { p.Write(Client.MyGuild.id); p.Write(true); });

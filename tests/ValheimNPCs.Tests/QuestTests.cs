@@ -176,8 +176,7 @@ public class QuestTests
     public void C6_GuildQuestAndGuildEvent()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0;
-        Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
+        w.Guild("Vikings", "VK");
         Npc(w, "Ferreiro");
         Quests(w, "Ferreiro", "[gq]\nNome = Javalis\nTipo = Guilda\nMatar = Boar 1\nColetar = Wood 2\nMoeda = 50\n\n" +
             "[ev]\nNome = Festa\nTipo = Evento\nMatar = Boar 1\nColetar = Wood 2\nMoeda = 40\n");
@@ -204,9 +203,7 @@ public class QuestTests
     public void KillsAreSharedWithGuildMembersNearby()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0;
-        Client.Send("g_create", p => { p.Write("Vikings"); p.Write("VK"); p.Write("#FF0000"); p.Write(0L); });
-        w.Do("wait 0.5");
+        w.Guild("Vikings", "VK");
         var bob = w.Join("Bob");
         Client.Send("g_invite", p => { p.Write("Bob"); p.Write(false); });
         w.Do("wait 0.5");

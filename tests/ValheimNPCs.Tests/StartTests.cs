@@ -118,9 +118,7 @@ public class StartTests
         using (var w = new World())
         {
             name = w.Name;
-            Plugin.GuildCost.Value = 0;
-            Client.Send("g_create", p => { p.Write("Keepers"); p.Write("KP"); p.Write("#FF0000"); p.Write(0L); });
-            w.Do("wait 0.5");
+            w.Guild("Keepers", "KP");
         }
         Assert.Contains("Keepers", File.ReadAllText(Path.Combine(Plugin.Folder, "mundos", name, "guildas.json")));
         using (var w = new World(name))

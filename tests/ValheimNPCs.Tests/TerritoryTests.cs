@@ -62,13 +62,12 @@ public class TerritoryTests
     {
         using var w = new World();
         Plugin.TerritorySizes.Value = "Pequeno:20:100:50";
-        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
+        Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
         Client.Send("terr_admin_create", p => { p.Write(""); p.Write(""); p.Write(30f); p.Write(200f); p.Write(200f); p.Write(32f); });
         var bob = w.Join("Bob");
         // the host's guild at war with Bob's: the war has a zone
-        Client.Send("g_create", p => { p.Write("Anns"); p.Write("AN"); p.Write("#FF0000"); p.Write(0L); });
-        Op(bob, "g_create", "Bobs", "BO", "#0000FF", 0L);
-        D(w, "wait 0.5");
+        w.Guild("Anns", "AN");
+        w.Guild("Bobs", "BO", bob, "#0000FF");
         Client.Send("g_list", p => { });
         D(w, "wait 0.5");
         Client.Send("g_war_declare", p => { p.Write(Client.GuildList.Single(g => g.name == "Bobs").id); p.Write(0L); });

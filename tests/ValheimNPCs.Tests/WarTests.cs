@@ -8,12 +8,6 @@ namespace ValheimNPCs.Tests;
 /// <summary>Jobs G1-G4 (JOBS.md): guild wars, alliances and mercenaries, PvP modes, hunts and the levelling mods' XP.</summary>
 public class WarTests
 {
-    static void Guild(World w, ZNetPeer peer, string name)
-    {
-        Action<ZPackage> a = p => { p.Write(name); p.Write(name.Substring(0, 2)); p.Write("#FF0000"); p.Write(0L); };
-        if (peer == null) Client.Send("g_create", a); else World.As(peer, "g_create", a);
-        w.Do("wait 0.3");
-    }
 
     /// <summary>The second player's character in this process (its ZDO is owned by its peer), with PvP on.</summary>
     static Player Body(World w, ZNetPeer peer, Vector3 at)
@@ -28,7 +22,7 @@ public class WarTests
     /// <summary>Guilds Anns (the host) and Bobs (peer Bob), free, and the war Anns declares on Bobs.</summary>
     static GuildWar Declare(World w, ZNetPeer bob, long bag = 0)
     {
-        Guild(w, null, "Anns"); Guild(w, bob, "Bobs");
+        w.Guild("Anns", "An"); w.Guild("Bobs", "Bo", bob);
         Client.Send("g_list", p => { });
         w.Do("wait 0.3");
         Client.Send("g_war_declare", p => { p.Write(Client.GuildList.First(g => g.name == "Bobs").id); p.Write(bag); });
@@ -46,7 +40,7 @@ public class WarTests
     public void G1_WarKillScoredRespawnAtTheBannerWithoutLossThenSurrenderGivesThePot()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
+        Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
         var bob = w.Join("Bob");
         var war = Declare(w, bob);
         Assert.True(war.live);
@@ -83,9 +77,9 @@ public class WarTests
     public void G2_AllyJoinsTheWarAndAGuildlessPlayerIsHired()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
+        Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
         var (bob, carl, dave) = (w.Join("Bob"), w.Join("Carl"), w.Join("Dave"));
-        Guild(w, null, "Anns"); Guild(w, bob, "Bobs"); Guild(w, carl, "Carls");
+        w.Guild("Anns", "An"); w.Guild("Bobs", "Bo", bob); w.Guild("Carls", "Ca", carl);
         Client.Send("g_list", p => { });
         w.Do("wait 0.3");
         string Id(string name) => Client.GuildList.First(g => g.name == name).id;
@@ -177,7 +171,7 @@ public class WarTests
     public void WarScoring_BannerAndLeaderKillThenTimeUpPaysBonusAndSplitGivesTitleAndTruce()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 100; Plugin.WarBannerSeconds.Value = 3; Plugin.WarMinKills.Value = 1;
+        Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 100; Plugin.WarBannerSeconds.Value = 3; Plugin.WarMinKills.Value = 1;
         var bob = w.Join("Bob");
         var war = Declare(w, bob, 100L);
         World.As(bob, "g_war_stake", p => { p.Write(war.id); p.Write(100L); });
@@ -238,7 +232,7 @@ public class WarTests
     public void WarPrep_NoPvpNoScoreUntilItGoesLive()
     {
         using var w = new World();
-        Plugin.GuildCost.Value = 0; Plugin.WarPrepMinutes.Value = 15; Plugin.WarCost.Value = 0;
+        Plugin.WarPrepMinutes.Value = 15; Plugin.WarCost.Value = 0;
         var bob = w.Join("Bob");
         var war = Declare(w, bob);
         Assert.False(war.live);

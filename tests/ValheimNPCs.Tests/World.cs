@@ -46,6 +46,15 @@ public sealed class World : IDisposable
         peer.RemoteInvoke(ZNet.GetUID(), Net.RpcC2S, p);
     }
 
+    /// <summary>A guild made for free by the host, or by a second player's peer.</summary>
+    internal void Guild(string name, string tag, ZNetPeer peer = null, string color = "#FF0000")
+    {
+        Plugin.GuildCost.Value = 0;
+        Action<ZPackage> create = p => { p.Write(name); p.Write(tag); p.Write(color); p.Write(0L); };
+        if (peer == null) Client.Send("g_create", create); else As(peer, "g_create", create);
+        Do("wait 0.5");
+    }
+
     /// <summary>A second player's peer joins the world and says hello.</summary>
     internal ZNetPeer Join(string name)
     {
