@@ -2,17 +2,12 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace ValheimNPCs.Tests;
 
 /// <summary>Jobs F1-F5 (JOBS.md): territories bought, placed, kept, protected, shown and paid for.</summary>
 public class TerritoryTests
 {
-    readonly ITestOutputHelper _out;
-    public TerritoryTests(ITestOutputHelper o) { _out = o; }
-    string D(World w, string l) { var s = w.Do(l); _out.WriteLine("> " + l + "\n" + s); return s; }
-
     [Fact]
     public void F1_BuyAtTheNpcPlaceEditGrantPayUpgradeAbandon()
     {
@@ -24,20 +19,20 @@ public class TerritoryTests
         w.Join("Bob");
         w.Do("spawn Coins 999");
         foreach (var l in new[] { "spawn ValheimNPC", "use Villager shift", "click General", "click Territories", "click Save", "key Escape", "use Villager" })
-            D(w, l);
+            w.Do(l);
         w.Do("click Buy");   // the tab; the guide shows first while one has no territory
-        Assert.Contains("Territory bought (Pequeno)", D(w, "click Buy #2"));
+        Assert.Contains("Territory bought (Pequeno)", w.Do("click Buy #2"));
         w.Do("key Escape");
         w.Do("goto 200 200");
         w.Do("key L");
-        Assert.Contains("Territory placed", D(w, "click Place it here"));
+        Assert.Contains("Territory placed", w.Do("click Place it here"));
         w.Do("type 1 Home");
-        Assert.Contains("Territory saved", D(w, "click Save"));
+        Assert.Contains("Territory saved", w.Do("click Save"));
         w.Do("type 2 Bob");
         w.Do("click Add");
-        Assert.Contains("Upkeep paid: Home", D(w, "click Pay 1 week"));
+        Assert.Contains("Upkeep paid: Home", w.Do("click Pay 1 week"));
         Assert.NotEmpty(RandEventSystem.instance.GetValidEventPoints(null, Player.GetAllPlayers()));
-        Assert.Contains("Home is now level 2", D(w, "click Level 2"));
+        Assert.Contains("Home is now level 2", w.Do("click Level 2"));
         w.Do("click Level 3");
         var t = Client.MyTerritories.Single();
         Assert.Equal(("Home", 3, 26f, TerritoryRules.Everything), (t.name, t.level, t.radius, t.players.Single(a => a.name == "Bob").perms));
@@ -46,7 +41,7 @@ public class TerritoryTests
         // from level 3 (NivelSemInvasao) no raid starts where a player stands inside
         Assert.Empty(RandEventSystem.instance.GetValidEventPoints(null, Player.GetAllPlayers()));
         w.Do("click Abandon");
-        Assert.Contains("Territory removed: Home", D(w, "click Confirm?"));
+        Assert.Contains("Territory removed: Home", w.Do("click Confirm?"));
         Assert.Empty(Client.Territories);
     }
 
@@ -69,17 +64,17 @@ public class TerritoryTests
         w.Guild("Anns", "AN");
         w.Guild("Bobs", "BO", bob, "#0000FF");
         Client.Send("g_list", p => { });
-        D(w, "wait 0.5");
+        w.Do("wait 0.5");
         Client.Send("g_war_declare", p => { p.Write(Client.GuildList.Single(g => g.name == "Bobs").id); p.Write(0L); });
-        D(w, "wait 2");
+        w.Do("wait 2");
         var war = Client.MyWars.Single();
         Op(bob, "terr_buy", "Pequeno", 100L);
-        D(w, "wait 0.5");
+        w.Do("wait 0.5");
         var id = Client.Territories.Single(t => t.ownerName == "Bob").id;
         foreach (var (x, z) in new[] { (0f, 0f), (210f, 210f), (war.zoneX, war.zoneZ), (900f, 900f), (500f, 900f) })
             Op(bob, "terr_place", id, x, 32f, z);
         Op(bob, "terr_abandon", Client.Territories.Single(t => t.adminZone).id);
-        D(w, "wait 0.5");
+        w.Do("wait 0.5");
         var got = StartTests.Received(bob).Where(m => m.op == "msg" && m.key.StartsWith("msg_terr")).Select(m => m.key);
         Assert.Equal(new[] { "msg_terr_bought", "msg_terr_poi_location", "msg_terr_overlap", "msg_terr_war_zone", "msg_terr_placed", "msg_terr_already_placed", "msg_terr_not_owner" }, got);
         Assert.Equal(900f, Client.Territories.Single(t => t.ownerName == "Bob").x);
@@ -91,16 +86,16 @@ public class TerritoryTests
         using var w = new World();
         var bob = w.Join("Bob");
         foreach (var l in new[] { "goto 300 300", "spawn wood_pole", "spawn Player", "pvp on" })
-            D(w, l);
+            w.Do(l);
         Object.FindObjectsOfType<Player>().Single(p => p != Player.m_localPlayer).SetPVP(true);   // the other player's own PvP toggle
         foreach (var l in new[] { "key F8", "click Territories", "click Create admin zone", "hit wood_pole 30", "hit Player 5" })
-            D(w, l);
+            w.Do(l);
         var zone = Client.Territories.Single();
         Assert.True(zone.adminZone && zone.noPvp && zone.free);
-        D(w, "click Edit");
+        w.Do("click Edit");
         foreach (var l in new[] { "click PvP off", "click Shield dome: on", "click Indestructible: on", "click Infinite fuel: off", "spawn fire_pit", "hit wood_pole 30", "hit Player 5",
             "type 6 40", "type 7 310", "click Apply" })
-            D(w, l);
+            w.Do(l);
         zone = Client.Territories.Single();
         Assert.True(!zone.noPvp && zone.noDome && zone.breakable && zone.freeFuel);
         Assert.Equal((40f, 310f), (zone.radius, zone.x));
@@ -109,8 +104,8 @@ public class TerritoryTests
         Assert.Equal(other.GetMaxHealth() - 5f, other.GetHealth());
         var fire = Object.FindObjectOfType<Fireplace>();
         Assert.True(fire.GetFuel() > fire.m_maxFuel - 0.1f);   // topped up every frame (it starts at 3)
-        D(w, "type 1 Bob");   // an owner: the same button gives him a free territory here
-        Assert.Contains("Territory placed: Bob's territory", D(w, "click Create admin zone"));
+        w.Do("type 1 Bob");   // an owner: the same button gives him a free territory here
+        Assert.Contains("Territory placed: Bob's territory", w.Do("click Create admin zone"));
         Assert.True(Client.Territories.Single(t => t.ownerName == "Bob").free);
         Assert.Contains(("msg", "msg_terr_given"), StartTests.Received(bob));
         w.Do("type 1");   // the panel keeps the owner field for the next world
@@ -168,15 +163,15 @@ public class TerritoryTests
             ("use Portal", "Portals"), ("use Stone", "Pick up items"), ("hit Copper 5", "Chop/mine"), ("hit Door 5", "Break buildings"),
             ("hit Wolf 5", "Tamed animals"), ("drop Wood", "Drop items"), ("equip PickaxeAntler", null), ("dig", "Terrain") })
         {
-            var said = D(w, line);
+            var said = w.Do(line);
             if (perm != null) Assert.Contains($"Bob's territory: you can't {perm} here", said);
             w.Do("wait 1");
         }
         Op(bob, "terr_player", Client.Territories.Single(t => t.ownerName == "Bob").id, "Host", TerritoryRules.PChest | TerritoryRules.PDamage | TerritoryRules.PPlant);
         Plugin.TerritorySeeds.Value = "sapling_turnip";
         w.Do("wait 0.5");
-        Assert.DoesNotContain("nothing happens", D(w, "use Chest"));
-        D(w, "hit Door 50");
+        Assert.DoesNotContain("nothing happens", w.Do("use Chest"));
+        w.Do("hit Door 50");
         Assert.Equal(100f, Object.FindObjectsOfType<Door>().Single().GetComponent<WearNTear>().GetHealth());
         // a wild creature's hit on a tamed one inside is dropped too
         w.Do("spawn Troll");
@@ -187,7 +182,7 @@ public class TerritoryTests
         Assert.Equal(wolf.GetMaxHealth(), wolf.GetHealth());
         w.Do("equip Hammer");
         w.Do("spawn CarrotSeeds 1");
-        Assert.Contains("Bob's territory: this seed isn't allowed here.", D(w, "place sapling_carrot"));
+        Assert.Contains("Bob's territory: this seed isn't allowed here.", w.Do("place sapling_carrot"));
     }
 
     [Fact]
@@ -195,13 +190,13 @@ public class TerritoryTests
     {
         using var w = new World();
         Client.Send("terr_admin_create", p => { p.Write(""); p.Write(""); p.Write(20f); p.Write(200f); p.Write(200f); p.Write(32f); });
-        Assert.Contains("Admin zone  ·  no PvP", D(w, "goto 200 200"));
+        Assert.Contains("Admin zone  ·  no PvP", w.Do("goto 200 200"));
         w.Do("wait 1");
         bool Border() => Object.FindObjectsOfType<CircleProjector>().Any(c => c.name == "ValheimNPCs_TerritoryBorder" && c.m_radius == 20f);
         Assert.True(Border());
         Assert.Equal(20f, ShieldGenerator.m_shieldDomeEffect.m_domes.Values.Single().m_radius);
         Assert.Contains(Object.FindObjectsOfType<UnityEngine.UI.Image>(), i => i.name == "ValheimNPCs_TerritoryRing");
-        Assert.Contains("you left this territory", D(w, "goto 400 400"));
+        Assert.Contains("you left this territory", w.Do("goto 400 400"));
         w.Do("wait 1");
         Assert.False(Border());
         Assert.Empty(ShieldGenerator.m_shieldDomeEffect.m_domes);
