@@ -201,8 +201,7 @@ namespace ValheimNPCs
             var st = StateOf(npc, item);
             if (item.stock > 0 && st.stock < amount)
             { RefundBag(sender, fromBag); Msg(sender, "msg_shop_no_stock", st.stock.ToString()); SendShop(sender, npc, pl); return; }
-            int stockAfterBuy = item.stock > 0 ? st.stock - amount : st.stock;
-            long total = BuyPriceFor(pl, BuyPrice(npc, items, item, stockAfterBuy)) * amount;
+            long total = BuyPriceFor(pl, BuyPrice(npc, items, item, Math.Max(0, st.stock - 1))) * amount;
             if (Bank.Get(pl.bank, CurrencyPrefab) < total - fromBag)
             { RefundBag(sender, fromBag); Msg(sender, "msg_no_funds"); return; }
             Charge(pl, total, fromBag);

@@ -166,8 +166,8 @@ public class EconomyTests
         Assert.Contains("[Wood]", File.ReadAllText(file));
         ShopViewItem Wood() => Client.Shop.items.Single(i => i.prefab == "Wood");
         long before = Wood().buy;
-        w.Do("type 1 50"); w.Do($"click Buy ({before})"); w.Do($"click Buy ({Wood().buy})");
-        Assert.Equal((100, 100), (Bag("Wood"), Wood().stock));
+        w.Do("type 1 100"); w.Do($"click Buy ({before})");   // paid from the bag: 100 × the shown price
+        Assert.Equal((100, 100, 999 - 100 * before), (Bag("Wood"), Wood().stock, Bag("Coins")));
         Assert.True(Wood().buy > before);
         w.Do($"click Sell ({Client.Shop.items.Single(i => i.prefab == "TrophyBoar").sell})");
         Assert.Equal(0, Bag("TrophyBoar"));
