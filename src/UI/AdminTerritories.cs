@@ -36,7 +36,7 @@ namespace ValheimNPCs.UI
             V.Label(box, Translations.Get("admin_terr_create"), 20, V.Gold);
             var row = V.Row(box);
             V.Label(row, Translations.Get("admin_terr_owner"));
-            V.Input(row, _owner, v => _owner = v, 260f);
+            V.Input(row, _owner, v => _owner = v, 260f).onEndEdit.AddListener(_ => rebuild());
             // A blank or whitespace-only owner means an admin zone.
             bool zone = string.IsNullOrEmpty(_owner.Trim());
 

@@ -104,9 +104,10 @@ public class TerritoryTests
         Assert.Equal(other.GetMaxHealth() - 5f, other.GetHealth());
         var fire = Object.FindObjectOfType<Fireplace>();
         Assert.True(fire.GetFuel() > fire.m_maxFuel - 0.1f);   // topped up every frame (it starts at 3)
-        w.Do("type 1 Bob");   // an owner: the same button gives him a free territory here
-        Assert.Contains("Territory placed: Bob's territory", w.Do("click Create admin zone"));
-        Assert.True(Client.Territories.Single(t => t.ownerName == "Bob").free);
+        w.Do("type 1 Bob");   // an owner: the row turns into a gift of a configured size
+        Assert.Contains("Territory placed: Bob's territory", w.Do("click Give territory"));
+        var gift = Client.Territories.Single(t => t.ownerName == "Bob");
+        Assert.Equal((true, 20f), (gift.free, gift.radius));   // Pequeno's radius
         Assert.Contains(("msg", "msg_terr_given"), StartTests.Received(bob));
         w.Do("type 1");   // the panel keeps the owner field for the next world
     }
