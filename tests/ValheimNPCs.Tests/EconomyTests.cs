@@ -74,6 +74,8 @@ public class EconomyTests
         Assert.Equal(Plugin.VaultSlots.Value + 16, Client.Vault.size);
         w.Do("click Guild: Vikings"); w.Do("click 10");
         Assert.Equal(("Wood", Plugin.GuildVaultSlots.Value), (Client.GuildVault.slots.Single().prefab, Client.GuildVault.size));
+        w.Do("click X"); w.Do("key O");
+        Assert.Contains("Host stored 10x Wood", w.Do("click Bank"));   // the guild's log
     }
 
     static WorldData Data => (WorldData)WarTests.ServerMember("_data");
