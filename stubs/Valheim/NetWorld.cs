@@ -96,7 +96,7 @@ public class Location : MonoBehaviour
     void OnDisable() => s_allLocations.Remove(this);
 }
 
-/// <summary>The world's zones: flat ground above the water, locations, global keys.</summary>
+/// <summary>The world's zones: ground heights (WorldGenerator's), locations, global keys.</summary>
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
@@ -129,14 +129,14 @@ public class ZoneSystem : MonoBehaviour
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
 }
 
-/// <summary>Terrain heights: the stand-in world is flat.</summary>
+/// <summary>Terrain heights: the stand-in world is flat, but for one lake of 100 m radius round (-1000, 0).</summary>
 public class WorldGenerator
 {
     public static WorldGenerator instance = new WorldGenerator();
-    /// <summary>The height of the flat ground (2 above ZoneSystem's water level).</summary>
+    /// <summary>The height of the flat ground (2 above ZoneSystem's water level); the lake's bottom is 10 below the water.</summary>
     public static float FlatHeight = 32f;
-    internal static float GetFlatHeight(float x, float z) => FlatHeight;
-    public float GetHeight(float wx, float wy) => FlatHeight;
+    internal static float GetFlatHeight(float x, float z) => new Vector2(x + 1000f, z).magnitude < 100f ? FlatHeight - 12f : FlatHeight;
+    public float GetHeight(float wx, float wy) => GetFlatHeight(wx, wy);
 }
 
 public class DungeonDB : MonoBehaviour

@@ -42,8 +42,10 @@ public class WarTests
         using var w = new World();
         Plugin.WarPrepMinutes.Value = 0; Plugin.WarCost.Value = 0;
         var bob = w.Join("Bob");
+        w.Do("goto -1000 0");   // in the lake: the zone is put on land
         var war = Declare(w, bob);
         Assert.True(war.live);
+        Assert.True(ZoneSystem.instance.GetGroundHeight(new Vector3(war.zoneX, 0f, war.zoneZ)) > ZoneSystem.instance.m_waterLevel);
         w.Do(FormattableString.Invariant($"goto {war.zoneX} {war.zoneZ}"));
         var bobBody = Body(w, bob, Player.m_localPlayer.transform.position + Vector3.right);
         w.Do("spawn Wood 5");
@@ -216,11 +218,13 @@ public class WarTests
         Assert.True(Client.Hunts.Single(h => h.id == hunt.id).done);
 
         Plugin.HuntAutoHours.Value = 1;
-        w.Do("wait 31");
+        w.Do("goto -1000 0");   // in the lake: an automatic hunt looks for land
         ServerMember("_nextAutoHunt", 1L);
         w.Do("wait 31");
         hunt = Client.Hunts.Single(h => !h.done);
         Assert.Contains(hunt.prefab, Plugin.HuntList.Value);
+        Assert.All(UnityEngine.Object.FindObjectsOfType<Character>().Where(c => c.name.StartsWith(hunt.prefab)),
+            c => Assert.True(ZoneSystem.instance.GetGroundHeight(c.transform.position) > ZoneSystem.instance.m_waterLevel));
         ((System.Collections.Generic.List<Hunt>)ServerMember("Hunts")).First(h => h.id == hunt.id).endsAt = 0;
         w.Do("wait 31");
         Assert.True(Client.Hunts.Single(h => h.id == hunt.id).done);
