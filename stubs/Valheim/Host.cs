@@ -92,7 +92,14 @@ public static partial class GameHost
             case "show": Run(0.1f); Changes(); return ScreenText.Render();
             case "wait": Run(Parse(rest, 1f)); break;
             case "key": Key(rest); break;
-            case "click": answer = ScreenText.Click(rest) ? null : "no button: " + rest; Run(0.2f); break;
+            case "click":   // `click TEXT shift`: with Shift held
+                {
+                    bool shift = rest.EndsWith(" shift");
+                    if (shift) { rest = rest.Substring(0, rest.Length - 6); Input.Hold(KeyCode.LeftShift); }
+                    answer = ScreenText.Click(rest) ? null : "no button: " + rest;
+                    if (shift) Input.Release(KeyCode.LeftShift);
+                    Run(0.2f); break;
+                }
             case "type":
                 {
                     var sp = rest.Split(new[] { ' ' }, 2);
@@ -101,6 +108,11 @@ public static partial class GameHost
                 }
             case "inv":
                 if (me == null) return "no player\n";
+                if (rest.Length > 0)   // `inv ITEM`: its tooltip, as the inventory shows it on hover
+                {
+                    var it = me.GetInventory().GetAllItems().FirstOrDefault(i => Is(i, rest));
+                    return it == null ? "no item: " + rest + "\n" : ScreenText.StripTags(Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(it, it.m_quality, false, it.m_worldLevel))) + "\n";
+                }
                 return string.Join("", me.GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab?.name ?? i.m_shared.m_name} x{i.m_stack}" + (i.m_quality > 1 ? $" q{i.m_quality}" : "") + (i.m_equipped ? " (equipped)" : "") + "\n"));
             case "spawn": answer = Spawn(rest); Run(0.2f); break;
             case "goto":
@@ -111,6 +123,14 @@ public static partial class GameHost
                     float h = p.y; ZoneSystem.instance?.GetGroundHeight(p, out h); p.y = h;
                     me.transform.position = p;
                     Run(0.5f); break;
+                }
+            case "point":   // `point X Z`: the pointer over that world spot of the open map (its screen-to-world maths is linear)
+                {
+                    if (Minimap.instance == null) return "no map\n";
+                    var sp = rest.Split(' ');
+                    Vector3 o0 = Minimap.instance.ScreenToWorldPoint(Vector3.zero), d = Minimap.instance.ScreenToWorldPoint(Vector3.one) - o0;
+                    Input.mousePosition = new Vector3((Parse(sp[0], 0f) - o0.x) / d.x, (Parse(sp.Length > 1 ? sp[1] : "0", 0f) - o0.z) / d.z, 0f);
+                    Run(0.1f); break;
                 }
             case "use":
                 {
@@ -242,9 +262,13 @@ public static partial class GameHost
         return UnityEngine.Object.FindObjectsOfType<Piece>().Any(p => !before.Contains(p)) ? null : "not placed";
     }
 
-    /// `hit NAME DAMAGE`: the local player hits the nearest character (or rock, piece) of that name.
+    /// `hit NAME DAMAGE [by CREATURE]`: the local player (or the nearest CREATURE) hits the nearest character (or rock, piece) of that name.
     static string Hit(string args)
     {
+        var by = args.Split(new[] { " by " }, 2, StringSplitOptions.None);
+        Character attacker = by.Length > 1 ? Nearest<Character>(by[1].Trim()) : Player.m_localPlayer;
+        if (by.Length > 1 && attacker == null) return "no creature: " + by[1].Trim();
+        args = by[0];
         int cut = args.LastIndexOf(' ');
         if (cut < 0) return "hit NAME DAMAGE";
         var go = Find(args.Substring(0, cut));
@@ -252,7 +276,7 @@ public static partial class GameHost
         if (go == null) return "no character: " + args.Substring(0, cut);
         var hit = new HitData { m_point = go.transform.position };
         hit.m_damage.m_slash = Parse(args.Substring(cut + 1), 0f);
-        hit.SetAttacker(Player.m_localPlayer);
+        hit.SetAttacker(attacker);
         // a character, else what breaks: an ore rock, a tree or rock, a built piece
         if (c != null) c.Damage(hit);
         else if (go.GetComponent<MineRock>() is MineRock rock) rock.Damage(hit);
