@@ -262,7 +262,8 @@ public static partial class GameHost
         return UnityEngine.Object.FindObjectsOfType<Piece>().Any(p => !before.Contains(p)) ? null : "not placed";
     }
 
-    /// `hit NAME DAMAGE [by CREATURE]`: the local player (or the nearest CREATURE) hits the nearest character (or rock, piece) of that name.
+    /// `hit NAME DAMAGE [by CREATURE]`: the local player (or the nearest CREATURE) hits the nearest character (or rock, piece) of that
+    /// name; a character's health after it is the answer.
     static string Hit(string args)
     {
         var by = args.Split(new[] { " by " }, 2, StringSplitOptions.None);
@@ -284,6 +285,6 @@ public static partial class GameHost
         else if (go.GetComponent<WearNTear>() is WearNTear wnt) wnt.Damage(hit);
         else return "nothing to hit: " + args.Substring(0, cut);
         Run(0.3f);
-        return null;
+        return c != null ? FormattableString.Invariant($"{c.GetHoverName()}: health {c.GetHealth():0}/{c.GetMaxHealth():0}") : null;
     }
 }

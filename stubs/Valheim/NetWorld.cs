@@ -174,15 +174,14 @@ public class RandEventSystem : MonoBehaviour
             if (p != null && (ZoneSystem.instance == null || ZoneSystem.instance.GetGroundHeight(p.transform.position) > water)) list.Add(p.transform.position);
         return list;
     }
-    /// <summary>The console's randomevent: an event at one of the valid points around the players, else no place.</summary>
-    public string StartRandomEvent()
+    /// <summary>The console's randomevent: an event starts at one of the valid points around the players (logged), else none.</summary>
+    public void StartRandomEvent()
     {
         var ev = m_events.Where(e => e.m_enabled).OrderBy(_ => UnityEngine.Random.value).FirstOrDefault();
-        if (ev == null) return "No random events";
-        var points = GetValidEventPoints(ev, Player.GetAllPlayers());
-        if (points.Count == 0) return "Random event " + ev.m_name + ": no place found";
+        var points = ev != null ? GetValidEventPoints(ev, Player.GetAllPlayers()) : new List<Vector3>();
+        if (points.Count == 0) { Debug.Log("Random event " + ev?.m_name + ": no place found"); return; }
         var at = points[UnityEngine.Random.Range(0, points.Count)];
-        return FormattableString.Invariant($"Random event {ev.m_name} starts at {at.x:0} {at.z:0}");
+        Debug.Log(FormattableString.Invariant($"Random event {ev.m_name} starts at {at.x:0} {at.z:0}"));
     }
 }
 public class RandomEvent { public string m_name = ""; public bool m_enabled = true, m_devDisabled; public List<SpawnSystem.SpawnData> m_spawn = new(); }

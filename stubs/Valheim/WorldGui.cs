@@ -172,7 +172,7 @@ public class Terminal : MonoBehaviour
         new ConsoleCommand("raiseskill", "[skill] [amount] Raises a skill", a => { if (a.Length > 2) Player.m_localPlayer?.GetSkills()?.CheatRaiseSkill(a[1], float.Parse(a[2], System.Globalization.CultureInfo.InvariantCulture)); });
         new ConsoleCommand("setkey", "[name] Sets a global key", a => { if (a.Length > 1) ZoneSystem.instance?.SetGlobalKey(a[1]); });
         new ConsoleCommand("skiptime", "[seconds] Skips time", a => ZNet.instance?.SetNetTime(ZNet.instance.GetTimeSeconds() + (a.Length > 1 ? double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) : 240.0)));
-        new ConsoleCommand("randomevent", "Starts a random event (raid)", a => a.Context?.AddString(RandEventSystem.instance != null ? RandEventSystem.instance.StartRandomEvent() : "No random events"));
+        new ConsoleCommand("randomevent", "Starts a random event (raid)", a => RandEventSystem.instance?.StartRandomEvent());
         new ConsoleCommand("debugmode", "Toggles debug mode", a => { Player.m_debugMode = !Player.m_debugMode; a.Context?.AddString("Debugmode " + Player.m_debugMode); }, true);
     }
 
