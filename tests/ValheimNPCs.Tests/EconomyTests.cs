@@ -74,6 +74,8 @@ public class EconomyTests
         Assert.Equal(Plugin.VaultSlots.Value + 16, Client.Vault.size);
         w.Do("click Guild: Vikings"); w.Do("click 10");
         Assert.Equal(("Wood", Plugin.GuildVaultSlots.Value), (Client.GuildVault.slots.Single().prefab, Client.GuildVault.size));
+        w.Do("click 10 shift"); w.Do("key Return");   // Shift splits the stack: half of it is taken
+        Assert.Equal(5, Bag("Wood"));
     }
 
     static WorldData Data => (WorldData)WarTests.ServerMember("_data");
@@ -260,7 +262,9 @@ public class EconomyTests
         Assert.Contains("You are VIP Ouro!", w.Do("click Buy #3"));
         Assert.Equal((true, 3, 993), (Client.IsVip, Client.MyVipLevel, Bag("Coins")));
         w.Do("click Take kit");
-        Assert.True(VipKit.Active(Player.m_localPlayer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "Hammer")));
+        var kit = Player.m_localPlayer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "Hammer");
+        Assert.True(VipKit.Active(kit));
+        Assert.Contains("VIP kit: never breaks", ItemDrop.ItemData.GetTooltip(kit, 1, false, 0f));
         w.Do("type 1 #FF0000"); w.Do("click Save");
         Assert.Contains("Name font saved.", w.Do("click Norse"));
         var me = Data.players.Single(p => p.name == "Host");

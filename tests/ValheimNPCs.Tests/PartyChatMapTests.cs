@@ -74,7 +74,8 @@ public class PartyChatMapTests
         w.Do("wait 3.5");
         // Bob has no character here (a peer only): his pin is the plug-in's, from the positions the guild shares.
         Assert.Contains("# Minimap\n  Bob", w.Do("key M"));
-        Assert.Contains("pinged the map", w.Do("key LeftControl+Mouse2"));
+        w.Do("point 300 -200");
+        Assert.Contains("pinged the map (361 m away)", w.Do("key LeftControl+Mouse2"));
         Assert.Contains(StartTests.Received(bob), m => m.op == "ping");
         w.Do("wait 1.5");
         Assert.Contains("You're not in a party.", w.Do("key LeftAlt+Mouse2"));

@@ -40,6 +40,8 @@ public class TerritoryTests
         Assert.Equal(999 - 100 - 50 - 10 - 10, ItemUtil.Count("Coins"));
         // from level 3 (NivelSemInvasao) no raid starts where a player stands inside
         Assert.Empty(RandEventSystem.instance.GetValidEventPoints(null, Player.GetAllPlayers()));
+        w.Do("goto 260 200");   // outside it one does
+        Assert.NotEmpty(RandEventSystem.instance.GetValidEventPoints(null, Player.GetAllPlayers()));
         w.Do("click Abandon");
         Assert.Contains("Territory removed: Home", w.Do("click Confirm?"));
         Assert.Empty(Client.Territories);
@@ -173,13 +175,14 @@ public class TerritoryTests
         Assert.DoesNotContain("nothing happens", w.Do("use Chest"));
         w.Do("hit Door 50");
         Assert.Equal(100f, Object.FindObjectsOfType<Door>().Single().GetComponent<WearNTear>().GetHealth());
-        // a wild creature's hit on a tamed one inside is dropped too
+        // a wild creature's hit on a tamed one inside is dropped too; outside it lands
         w.Do("spawn Troll");
         var wolf = Object.FindObjectsOfType<Character>().Single(c => c.IsTamed());
-        var bite = new HitData { m_point = wolf.transform.position };
-        bite.m_damage.m_slash = 5f; bite.SetAttacker(Object.FindObjectsOfType<Character>().Single(c => c.name.StartsWith("Troll")));
-        wolf.Damage(bite);
+        w.Do("hit Wolf 5 by Troll");
         Assert.Equal(wolf.GetMaxHealth(), wolf.GetHealth());
+        wolf.transform.position += new Vector3(100f, 0f, 0f);
+        w.Do("hit Wolf 5 by Troll");
+        Assert.Equal(wolf.GetMaxHealth() - 5f, wolf.GetHealth());
         w.Do("equip Hammer");
         w.Do("spawn CarrotSeeds 1");
         Assert.Contains("Bob's territory: this seed isn't allowed here.", w.Do("place sapling_carrot"));
