@@ -241,6 +241,8 @@ public class Chat : Terminal
     void OnDestroy() { if (instance == this) instance = null; }
 
     public bool HasFocus() => m_input != null && m_input.isFocused;
+    /// <summary>Stand-in only: a line typed into the chat, which shows it (and what the line answers) for its hide delay.</summary>
+    public new void TypeLine(string text) { m_hideTimer = 0f; base.TypeLine(text); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void Update()
