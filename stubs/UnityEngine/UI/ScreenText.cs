@@ -138,7 +138,8 @@ namespace UnityEngine.UI
             var toggle = t.GetComponent<Toggle>();
             if (On(toggle)) { w.Clickables.Add(toggle); o.Add((toggle.isOn ? "[x] " : "[ ] ") + Label(toggle) + (toggle.IsInteractable() ? "" : " (off)")); return o; }
             var button = t.GetComponent<Button>();
-            if (On(button)) { w.Clickables.Add(button); o.Add("[" + Label(button) + "]" + (button.IsInteractable() ? "" : " (off)")); return o; }
+            // a button that holds other controls (a popup's backdrop) is a surface: its controls are read and clicked
+            if (On(button) && !button.GetComponentsInChildren<Selectable>().Any(c => c != button)) { w.Clickables.Add(button); o.Add("[" + Label(button) + "]" + (button.IsInteractable() ? "" : " (off)")); return o; }
             var slider = t.GetComponent<Slider>();
             if (On(slider)) { o.Add("<slider " + slider.value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + ">"); return o; }
             if (On(t.GetComponent<Scrollbar>())) return o;
