@@ -23,12 +23,12 @@ public static partial class GameHost
             .OrderBy(c => Vector3.Distance(from, c.transform.position)).FirstOrDefault();
     }
 
-    /// `craft ITEM`: the recipe is picked in the crafting panel and its Craft button pressed (InventoryGui.DoCrafting).
+    /// `craft ITEM`: the recipe (a switched-on one: the panel lists no other) is picked in the crafting panel and its Craft button pressed (InventoryGui.DoCrafting).
     static string Craft(string item)
     {
         var gui = InventoryGui.instance;
         if (Player.m_localPlayer == null || gui == null) return "no player";
-        var r = ObjectDB.instance.m_recipes.FirstOrDefault(x => x.m_item != null && (string.Equals(x.m_item.gameObject.name, item, StringComparison.OrdinalIgnoreCase)
+        var r = ObjectDB.instance.m_recipes.FirstOrDefault(x => x.m_item != null && x.m_enabled && (string.Equals(x.m_item.gameObject.name, item, StringComparison.OrdinalIgnoreCase)
             || string.Equals(Localization.instance.Localize(x.m_item.m_itemData.m_shared.m_name), item, StringComparison.OrdinalIgnoreCase)));
         if (r == null) return "no recipe: " + item;
         gui.Show(null);

@@ -182,7 +182,7 @@ public class InventoryGui : MonoBehaviour
     void DoCrafting(Player player)
     {
         var r = m_craftRecipe;
-        if (player == null || r == null || r.m_item == null) return;
+        if (player == null || r == null || r.m_item == null || !r.m_enabled) return;
         var inv = player.GetInventory();
         foreach (var req in r.m_resources ?? new Piece.Requirement[0])
             if (req.m_resItem != null && inv.CountItems(req.m_resItem.m_itemData.m_shared.m_name, -1, true) < req.m_amount)
