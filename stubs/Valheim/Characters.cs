@@ -337,7 +337,7 @@ public partial class Player : Humanoid
 
     /// The host's `remove`: the hammer's remove (middle click) on what is in front.
     public bool RequestRemove() => RemovePiece();
-    /// Removes the nearest piece in front of the player (within 5 m).
+    /// Removes the nearest piece in front of the player (within 5 m) unless it can't be removed; through its ZDO, so every process and the save lose it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool RemovePiece()
     {
@@ -349,8 +349,9 @@ public partial class Player : Humanoid
             float d = (p.transform.position - at).sqrMagnitude;
             if (d < bestD) { bestD = d; best = p; }
         }
-        if (best == null) return false;
-        Destroy(best.gameObject);
+        if (best == null || !best.m_canBeRemoved) return false;
+        best.GetComponent<ZNetView>()?.ClaimOwnership();
+        ZNetScene.instance.Destroy(best.gameObject);
         return true;
     }
 
