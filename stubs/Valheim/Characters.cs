@@ -197,7 +197,7 @@ public partial class Player : Humanoid
     protected bool m_pvp;
     protected Skills m_skills;
     protected readonly HashSet<string> m_uniqueKeys = new HashSet<string>();
-    protected GameObject m_placementGhost;
+    protected internal GameObject m_placementGhost;
     protected PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     protected Piece m_selectedPiece;
 

@@ -6,8 +6,8 @@ using UnityEngine;
 
 public static partial class GameHost
 {
-    /// The nearest live T (not the player) whose object name or hover name holds the name; a hover name that can't
-    /// be read counts as no match.
+    /// The nearest live T (not the player, nor its placement ghost) whose object name or hover name holds the name; a hover
+    /// name that can't be read counts as no match.
     static T Nearest<T>(string name, bool hoverableOnly = false) where T : MonoBehaviour
     {
         var me = Player.m_localPlayer;
@@ -19,7 +19,7 @@ public static partial class GameHost
             try { return Named(UnityEngine.UI.ScreenText.StripTags(Localization.instance.Localize(h.GetHoverName() ?? ""))) || Named(c.gameObject.name); }
             catch { return false; }
         }
-        return UnityEngine.Object.FindObjectsOfType<T>().Where(c => c != me && c.gameObject.activeInHierarchy && Matches(c))
+        return UnityEngine.Object.FindObjectsOfType<T>().Where(c => c != me && c.transform.root.gameObject != me?.m_placementGhost && c.gameObject.activeInHierarchy && Matches(c))
             .OrderBy(c => Vector3.Distance(from, c.transform.position)).FirstOrDefault();
     }
 
