@@ -379,7 +379,10 @@ public class Hud : MonoBehaviour
     internal static Hoverable Hovering(GameObject go)
     {
         for (var t = go != null ? go.transform : null; t != null; t = t.parent)
-            foreach (var c in t.GetComponents<MonoBehaviour>()) if (c is Hoverable h) return h;
+        {
+            foreach (var c in t.GetComponents<MonoBehaviour>()) if (c is Hoverable h && !(c is Piece)) return h;
+            if (t.GetComponent<Piece>() is Piece p) return p;
+        }
         return null;
     }
 }
