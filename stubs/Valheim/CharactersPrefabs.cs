@@ -66,6 +66,8 @@ public static class CharacterPrefabs
         var hammer = Item("Hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool);
         hammer.m_useDurability = true; hammer.m_skillType = Skills.SkillType.Clubs;
         hammer.m_buildPieces = GetItem("Hammer").AddComponent<PieceTable>();
+        foreach (var (tool, text) in new[] { ("Hoe", "Hoe"), ("Cultivator", "Cultivator"), ("Scythe", "Scythe") })
+            Item(tool, text, ItemDrop.ItemData.ItemType.Tool).m_useDurability = true;
         var axe = Item("AxeFlint", "Flint axe", ItemDrop.ItemData.ItemType.OneHandedWeapon);
         axe.m_useDurability = true; axe.m_maxQuality = 4; axe.m_skillType = Skills.SkillType.Axes; axe.m_damages.m_slash = 20f; axe.m_damages.m_chop = 25f; axe.m_toolTier = 1; axe.m_attackForce = 20f;
         axe.m_attack.m_attackAnimation = "swing_axe"; axe.m_attack.m_attackChainLevels = 3; axe.m_attack.m_attackRange = 1.8f;
@@ -81,6 +83,8 @@ public static class CharacterPrefabs
         staff.m_attack.m_attackProjectile = New("staff_fireball_projectile"); staff.m_attack.m_attackProjectile.AddComponent<Projectile>();
         Item("CapeLinen", "Linen cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
         Item("CapeLox", "Lox cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
+        Item("CapeAsh", "Ashen cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
+        Item("CapeOdin", "Cape of Odin", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
         Models.Cloth(GetItem("CapeLinen").transform, new Color(0.8f, 0.75f, 0.6f), new Vector3(0f, 0.3f, -0.25f), 0.8f, 1.2f);
         Models.Cloth(GetItem("CapeLox").transform, new Color(0.45f, 0.3f, 0.2f), new Vector3(0f, 0.3f, -0.25f), 0.8f, 1.2f);
         Item("HelmetMage", "Mage hood", ItemDrop.ItemData.ItemType.Helmet).m_useDurability = true;

@@ -39,7 +39,7 @@ public class Localization
     static Localization s_instance;
     public static Localization instance => s_instance ??= new Localization();
     string m_language = "English";
-    // The words of the stand-in's own pieces and messages (items and creatures add theirs as they are made).
+    // The words of the stand-in's own pieces and messages and of the bosses the plug-in names (items and creatures add theirs as they are made).
     readonly Dictionary<string, string> m_words = new()
     {
         ["piece_guardstone"] = "Ward", ["piece_banner01"] = "Banner", ["piece_woodpole"] = "Wood pole", ["piece_irongrate"] = "Iron grate",
@@ -49,6 +49,7 @@ public class Localization
         ["msg_added"] = "Added", ["msg_crafted"] = "Crafted", ["msg_bought"] = "Bought", ["msg_spawnpointset"] = "Spawn point set",
         ["msg_missingrequirement"] = "Missing requirements", ["inventory_full"] = "Inventory full", ["msg_notenoughcoins"] = "Not enough coins",
         ["msg_noroom"] = "No room",
+        ["enemy_eikthyr"] = "Eikthyr", ["enemy_gdking"] = "The Elder", ["enemy_bonemass"] = "Bonemass", ["enemy_goblinking"] = "Yagluth",
     };
     static readonly Regex Token = new Regex(@"\$[A-Za-z0-9_]+");
     public string GetSelectedLanguage() => m_language;
