@@ -235,6 +235,8 @@ public partial class Player : Humanoid
     public bool IsPVPEnabled() { var z = Zdo; return z != null && !z.IsOwner() ? z.GetBool("pvp") : m_pvp; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPVP(bool enabled) { m_pvp = enabled; var z = Zdo; if (z != null && z.IsOwner()) z.Set("pvp", enabled); }
+    /// The player's choice to share the position on the others' maps (off by default), in the ZDO like the PvP flag.
+    internal bool IsPositionPublic() { var z = Zdo; return z != null && z.GetBool("publicPos"); }
 
     public Skills GetSkills() => m_skills;
     public bool HaveUniqueKey(string name) => m_uniqueKeys.Contains(name);

@@ -82,7 +82,7 @@ public class Minimap : MonoBehaviour
     void UpdatePlayerPins(Player me)
     {
         var others = new List<Player>();
-        foreach (var pl in Player.GetAllPlayers()) if (pl != null && pl != me) others.Add(pl);
+        foreach (var pl in Player.GetAllPlayers()) if (pl != null && pl != me && pl.IsPositionPublic()) others.Add(pl);
         while (m_playerPins.Count > others.Count) { DestroyPinMarker(m_playerPins[m_playerPins.Count - 1]); m_playerPins.RemoveAt(m_playerPins.Count - 1); }
         while (m_playerPins.Count < others.Count) m_playerPins.Add(new PinData { m_type = PinType.Player });
         for (int i = 0; i < others.Count; i++) { m_playerPins[i].m_name = others[i].GetPlayerName(); m_playerPins[i].m_pos = others[i].transform.position; }
