@@ -376,6 +376,7 @@ public class Hud : MonoBehaviour
         m_crosshair.color = h != null ? Color.white : new Color(1f, 1f, 1f, 0.5f);
         m_crosshairBow.color = new Color(1f, 1f, 1f, bowDrawPercentage > 0f ? 1f : 0f);
     }
+    /// <summary>The looked-at component's own hover: a piece's words only where nothing else on its object hovers (a fire shows its fuel).</summary>
     internal static Hoverable Hovering(GameObject go)
     {
         for (var t = go != null ? go.transform : null; t != null; t = t.parent)

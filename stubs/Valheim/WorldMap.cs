@@ -78,7 +78,7 @@ public class Minimap : MonoBehaviour
         UpdatePins();
     }
 
-    /// <summary>Pins of the other players, from their positions.</summary>
+    /// <summary>Pins of the other players who share their position, from their positions.</summary>
     void UpdatePlayerPins(Player me)
     {
         var others = new List<Player>();
