@@ -260,7 +260,8 @@ public class EconomyTests
         Assert.Contains("You are VIP Ouro!", w.Do("click Buy #3"));
         Assert.Equal((true, 3, 993), (Client.IsVip, Client.MyVipLevel, Bag("Coins")));
         w.Do("click Take kit");
-        Assert.True(VipKit.Active(Player.m_localPlayer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "Hammer")));
+        foreach (var tool in new[] { "Hammer", "Hoe", "Cultivator", "Scythe" })   // the default Ouro kit
+            Assert.True(VipKit.Active(Player.m_localPlayer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == tool)));
         w.Do("type 1 #FF0000"); w.Do("click Save");
         Assert.Contains("Name font saved.", w.Do("click Norse"));
         var me = Data.players.Single(p => p.name == "Host");

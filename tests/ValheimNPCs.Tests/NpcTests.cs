@@ -115,6 +115,7 @@ public class NpcTests
         var uid = npc.Uid;
         w.Do("wait 2");
         Assert.Contains(Client.Npcs, n => n.uid == uid);
+        Assert.Contains("nothing removed", w.Do("remove"));   // the hammer does not remove an NPC
         Config(w);
         w.Do("click Delete NPC");
         w.Do("click Click again");
