@@ -197,7 +197,7 @@ public partial class Player : Humanoid
     protected bool m_pvp;
     protected Skills m_skills;
     protected readonly HashSet<string> m_uniqueKeys = new HashSet<string>();
-    protected GameObject m_placementGhost;
+    protected internal GameObject m_placementGhost;
     protected PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     protected Piece m_selectedPiece;
 
@@ -235,6 +235,8 @@ public partial class Player : Humanoid
     public bool IsPVPEnabled() { var z = Zdo; return z != null && !z.IsOwner() ? z.GetBool("pvp") : m_pvp; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPVP(bool enabled) { m_pvp = enabled; var z = Zdo; if (z != null && z.IsOwner()) z.Set("pvp", enabled); }
+    /// The player's choice to share the position on the others' maps (off by default), in the ZDO like the PvP flag.
+    internal bool IsPositionPublic() { var z = Zdo; return z != null && z.GetBool("publicPos"); }
 
     public Skills GetSkills() => m_skills;
     public bool HaveUniqueKey(string name) => m_uniqueKeys.Contains(name);
@@ -337,7 +339,7 @@ public partial class Player : Humanoid
 
     /// The host's `remove`: the hammer's remove (middle click) on what is in front.
     public bool RequestRemove() => RemovePiece();
-    /// Removes the nearest piece in front of the player (within 5 m).
+    /// Removes the nearest piece in front of the player (within 5 m) unless it can't be removed; through its ZDO, so every process and the save lose it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool RemovePiece()
     {
@@ -349,8 +351,9 @@ public partial class Player : Humanoid
             float d = (p.transform.position - at).sqrMagnitude;
             if (d < bestD) { bestD = d; best = p; }
         }
-        if (best == null) return false;
-        Destroy(best.gameObject);
+        if (best == null || !best.m_canBeRemoved) return false;
+        best.GetComponent<ZNetView>()?.ClaimOwnership();
+        ZNetScene.instance.Destroy(best.gameObject);
         return true;
     }
 

@@ -6,8 +6,8 @@ using UnityEngine;
 
 public static partial class GameHost
 {
-    /// The nearest live T (not the player) whose object name or hover name holds the name; a hover name that can't
-    /// be read counts as no match.
+    /// The nearest live T (not the player, nor its placement ghost) whose object name or hover name holds the name; a hover
+    /// name that can't be read counts as no match.
     static T Nearest<T>(string name, bool hoverableOnly = false) where T : MonoBehaviour
     {
         var me = Player.m_localPlayer;
@@ -19,16 +19,16 @@ public static partial class GameHost
             try { return Named(UnityEngine.UI.ScreenText.StripTags(Localization.instance.Localize(h.GetHoverName() ?? ""))) || Named(c.gameObject.name); }
             catch { return false; }
         }
-        return UnityEngine.Object.FindObjectsOfType<T>().Where(c => c != me && c.gameObject.activeInHierarchy && Matches(c))
+        return UnityEngine.Object.FindObjectsOfType<T>().Where(c => c != me && c.transform.root.gameObject != me?.m_placementGhost && c.gameObject.activeInHierarchy && Matches(c))
             .OrderBy(c => Vector3.Distance(from, c.transform.position)).FirstOrDefault();
     }
 
-    /// `craft ITEM`: the recipe is picked in the crafting panel and its Craft button pressed (InventoryGui.DoCrafting).
+    /// `craft ITEM`: the recipe (a switched-on one: the panel lists no other) is picked in the crafting panel and its Craft button pressed (InventoryGui.DoCrafting).
     static string Craft(string item)
     {
         var gui = InventoryGui.instance;
         if (Player.m_localPlayer == null || gui == null) return "no player";
-        var r = ObjectDB.instance.m_recipes.FirstOrDefault(x => x.m_item != null && (string.Equals(x.m_item.gameObject.name, item, StringComparison.OrdinalIgnoreCase)
+        var r = ObjectDB.instance.m_recipes.FirstOrDefault(x => x.m_item != null && x.m_enabled && (string.Equals(x.m_item.gameObject.name, item, StringComparison.OrdinalIgnoreCase)
             || string.Equals(Localization.instance.Localize(x.m_item.m_itemData.m_shared.m_name), item, StringComparison.OrdinalIgnoreCase)));
         if (r == null) return "no recipe: " + item;
         gui.Show(null);

@@ -264,9 +264,9 @@ public class EconomyTests
         Assert.Contains("You are VIP Ouro!", w.Do("click Buy #3"));
         Assert.Equal((true, 3, 993), (Client.IsVip, Client.MyVipLevel, Bag("Coins")));
         w.Do("click Take kit");
-        var kit = Player.m_localPlayer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "Hammer");
-        Assert.True(VipKit.Active(kit));
-        Assert.Contains("VIP kit: never breaks", ItemDrop.ItemData.GetTooltip(kit, 1, false, 0f));
+        ItemDrop.ItemData Kit(string tool) => Player.m_localPlayer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == tool);
+        Assert.All(new[] { "Hammer", "Hoe", "Cultivator", "Scythe" }, tool => Assert.True(VipKit.Active(Kit(tool))));   // the default Ouro kit
+        Assert.Contains("VIP kit: never breaks", ItemDrop.ItemData.GetTooltip(Kit("Hammer"), 1, false, 0f));
         w.Do("type 1 #FF0000"); w.Do("click Save");
         Assert.Contains("Name font saved.", w.Do("click Norse"));
         var me = Data.players.Single(p => p.name == "Host");
