@@ -171,7 +171,7 @@ public static class CharacterPrefabs
         s_player.AddComponent<Player>();
         s_player.AddComponent<VisEquipment>();
         s_player.AddComponent<Skills>();
-        Child(s_player, "Visual").AddComponent<Animator>();
+        Child(s_player, "Visual").AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { name = "player" };   // animated (no clips)
         return s_player;
     }
 

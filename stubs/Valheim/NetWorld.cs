@@ -44,7 +44,7 @@ public class Localization
     {
         ["piece_guardstone"] = "Ward", ["piece_banner01"] = "Banner", ["piece_woodpole"] = "Wood pole", ["piece_irongrate"] = "Iron grate",
         ["piece_workbench"] = "Workbench", ["piece_firepit"] = "Campfire", ["piece_chestwood"] = "Chest", ["piece_chair"] = "Chair",
-        ["piece_bed"] = "Bed", ["piece_trainingdummy"] = "Training dummy", ["piece_archerytarget"] = "Archery target",
+        ["piece_bed"] = "Bed", ["piece_bathtub"] = "Hot tub", ["piece_trainingdummy"] = "Training dummy", ["piece_archerytarget"] = "Archery target",
         ["piece_wooddoor"] = "Wood door", ["piece_portal"] = "Portal", ["piece_cookingstation"] = "Cooking station", ["piece_sapling_carrot"] = "Carrot sapling",
         ["msg_added"] = "Added", ["msg_crafted"] = "Crafted", ["msg_bought"] = "Bought", ["msg_spawnpointset"] = "Spawn point set",
         ["msg_missingrequirement"] = "Missing requirements", ["inventory_full"] = "Inventory full", ["msg_notenoughcoins"] = "Not enough coins",

@@ -532,6 +532,9 @@ public static class WorldPrefabs
         Make("piece_chest_wood", "$piece_chestwood", ("Wood", 10)).gameObject.AddComponent<Container>();
         Make("piece_chair", "$piece_chair", ("Wood", 2)).gameObject.AddComponent<Chair>();
         Make("bed", "$piece_bed", ("Wood", 8)).gameObject.AddComponent<Bed>();
+        var tub = Make("piece_bathtub", "$piece_bathtub", ("Wood", 10));   // a seat in a tub (NPCs bathe in it)
+        tub.GetComponent<BoxCollider>().size = new Vector3(2f, 0.8f, 1.4f);
+        tub.gameObject.AddComponent<Chair>().m_name = "$piece_bathtub";
         var dummy = Make("piece_TrainingDummy", "$piece_trainingdummy", ("Wood", 4)).gameObject;   // guards train here
         var target = new GameObject("dummy"); target.transform.SetParent(dummy.transform, false);
         var body = target.AddComponent<Character>(); body.m_faction = Character.Faction.TrainingDummy; body.m_health = 100000f; body.m_name = "$piece_trainingdummy";

@@ -146,6 +146,22 @@ public class NpcTests
         Assert.Contains("Hello, Host!", w.Do("goto 6 -2"));
     }
 
+    [Fact]
+    public void B7_AutoLifeBathesInATubWithItsOutfitHidden()
+    {
+        using var w = new World();
+        var npc = Place(w);
+        Config(w);
+        w.Do("click Routine");
+        w.Do("click Off");
+        w.Do("key Escape");
+        Assert.NotNull(npc.transform.Find("ArmorRagsChest"));   // the tunic's model, worn
+        foreach (var l in new[] { "spawn Hammer", "spawn Wood 10", "equip Hammer", "goto 6 0", "place piece_bathtub", "goto 0 -8", "wait 25" }) w.Do(l);
+        Assert.Equal("attach_chair" + NpcLife.BathTag, npc.Zdo.GetString(NpcLife.KAct));
+        Assert.Equal(new Vector3(6f, 32f, 2f), npc.transform.position);
+        Assert.Null(npc.transform.Find("ArmorRagsChest"));
+    }
+
     /// <summary>The schedule: open and close hours (wrapping past midnight), against the game's time of day.</summary>
     [Fact]
     public void B7_OpeningHoursFollowTheTimeOfDay()
