@@ -79,6 +79,8 @@ public static class CharacterPrefabs
         var staff = Item("StaffFireball", "Staff of embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon);
         staff.m_skillType = Skills.SkillType.ElementalMagic; staff.m_damages.m_fire = 40f; staff.m_attack.m_attackType = Attack.AttackType.Projectile; staff.m_attack.m_attackAnimation = "staff_fireball";
         staff.m_attack.m_attackProjectile = New("staff_fireball_projectile"); staff.m_attack.m_attackProjectile.AddComponent<Projectile>();
+        var raiser = Item("StaffSkeleton", "Dead raiser", ItemDrop.ItemData.ItemType.TwoHandedWeapon);   // its attack raises a skeleton (Creatures)
+        raiser.m_skillType = Skills.SkillType.BloodMagic; raiser.m_attack.m_attackAnimation = "staff_summon";
         Item("CapeLinen", "Linen cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
         Item("CapeLox", "Lox cape", ItemDrop.ItemData.ItemType.Shoulder).m_useDurability = true;
         Models.Cloth(GetItem("CapeLinen").transform, new Color(0.8f, 0.75f, 0.6f), new Vector3(0f, 0.3f, -0.25f), 0.8f, 1.2f);
@@ -140,6 +142,7 @@ public static class CharacterPrefabs
         foreach (var n in new[] { "Deer", "Neck", "Greydwarf", "Skeleton", "Draugr", "Blob", "Leech", "Surtling", "Wraith", "Wolf_cub", "Eikthyr" })
             Creature(n, n.Replace('_', ' '), 50f, n == "Deer" ? Character.Faction.AnimalsVeg : n == "Eikthyr" ? Character.Faction.Boss : Character.Faction.ForestMonsters, false, false, "");
         s_creatures.Find(g => g.name == "Wolf").AddComponent<Procreation>().m_offspring = s_creatures.Find(g => g.name == "Wolf_cub");
+        GetItem("StaffSkeleton").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_spawnOnTrigger = s_creatures.Find(g => g.name == "Skeleton");
         return s_creatures;
     }
     static GameObject Child(GameObject parent, string name) { var c = New(name); c.transform.SetParent(parent.transform, false); return c; }

@@ -211,6 +211,25 @@ public class NpcTests
     }
 
     [Fact]
+    public void B8_GuardWithADeadRaiserSummonsAtMostTwoSkeletonsForAMinute()
+    {
+        using var w = new World();
+        var npc = Place(w);
+        Config(w);
+        w.Do("click Guard");
+        w.Do("click Save");
+        foreach (var l in new[] { "key Escape", "use Villager alt", "click Remove gear", "click Right hand", "click Dead raiser", "key Escape", "goto 0 -10", "spawn Troll", "wait 2" }) w.Do(l);
+        Character[] Summons() => Character.GetAllCharacters().Where(c => c.name.StartsWith("Skeleton") && c.IsTamed()).ToArray();
+        var first = Assert.Single(Summons());
+        Assert.Equal("staff_summon", npc.Zdo.GetString("vnpc_atk"));
+        w.Do("wait 30");
+        Assert.Equal(2, Summons().Length);
+        w.Do("wait 30");                    // the first one's minute is over
+        Assert.True(first == null);
+        Assert.Equal(2, Summons().Length);
+    }
+
+    [Fact]
     public void B9_CreatureBodyAndRacesOfTheRaceMods()
     {
         using var w = new World(mods: true);
