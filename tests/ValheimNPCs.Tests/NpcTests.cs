@@ -230,6 +230,20 @@ public class NpcTests
     }
 
     [Fact]
+    public void B8_GuardWithABowTrainsAtTheArcheryTarget()
+    {
+        using var w = new World();
+        var npc = Place(w);
+        Config(w);
+        w.Do("click Guard");
+        w.Do("click Save");
+        foreach (var l in new[] { "key Escape", "use Villager alt", "click Remove gear", "click Left hand", "click Crude bow", "key Escape",
+                     "spawn Hammer", "spawn Wood 4", "equip Hammer", "goto 5 0", "place piece_ArcheryTarget", "goto 0 -8", "wait 260" }) w.Do(l);
+        Assert.Equal("bow_fire", npc.Zdo.GetString("vnpc_atk"));
+        Assert.Equal(new Vector3(5f, 33f, 2f), npc.Zdo.GetVec3("vnpc_atkto", Vector3.zero));   // shot at the target
+    }
+
+    [Fact]
     public void B9_CreatureBodyAndRacesOfTheRaceMods()
     {
         using var w = new World(mods: true);
