@@ -294,7 +294,10 @@ public partial class Player : Humanoid
     protected void UpdatePlacementGhost(bool flashGuardStone)
     {
         if (m_placementGhost == null) { m_placementStatus = PlacementStatus.Invalid; return; }
-        m_placementGhost.transform.position = transform.position + transform.forward * 2f;
+        var at = transform.position + transform.forward * 2f;
+        // on the piece there, if any (the placement ray lands on its top)
+        if (Physics.Raycast(at + Vector3.up * 50f, Vector3.down, out var top, 60f, LayerMask.GetMask("piece"))) at.y = Mathf.Max(at.y, top.point.y);
+        m_placementGhost.transform.position = at;
         m_placementGhost.transform.rotation = transform.rotation;
         m_placementStatus = HaveRequirements(m_selectedPiece, RequirementMode.CanBuild) ? PlacementStatus.Valid : PlacementStatus.Invalid;
         SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);

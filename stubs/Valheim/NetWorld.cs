@@ -45,6 +45,7 @@ public class Localization
         ["piece_guardstone"] = "Ward", ["piece_banner01"] = "Banner", ["piece_woodpole"] = "Wood pole", ["piece_irongrate"] = "Iron grate",
         ["piece_workbench"] = "Workbench", ["piece_firepit"] = "Campfire", ["piece_chestwood"] = "Chest", ["piece_chair"] = "Chair",
         ["piece_bed"] = "Bed", ["piece_bathtub"] = "Hot tub", ["piece_trainingdummy"] = "Training dummy", ["piece_archerytarget"] = "Archery target",
+        ["piece_woodfloor"] = "Wood floor", ["piece_woodladder"] = "Wood ladder",
         ["piece_wooddoor"] = "Wood door", ["piece_portal"] = "Portal", ["piece_cookingstation"] = "Cooking station", ["piece_sapling_carrot"] = "Carrot sapling",
         ["msg_added"] = "Added", ["msg_crafted"] = "Crafted", ["msg_bought"] = "Bought", ["msg_spawnpointset"] = "Spawn point set",
         ["msg_missingrequirement"] = "Missing requirements", ["inventory_full"] = "Inventory full", ["msg_notenoughcoins"] = "Not enough coins",
@@ -203,6 +204,8 @@ public class Pathfinding : MonoBehaviour
     public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireFullPath = false, bool cleanup = true, bool havePath = false)
     {
         path.Clear();
+        // the navmesh is the ground: a point up on a floor (higher than a step) is off it
+        if (from.y > WorldGenerator.GetFlatHeight(from.x, from.z) + 1f || to.y > WorldGenerator.GetFlatHeight(to.x, to.z) + 1f) return false;
         var a = from; a.y = WorldGenerator.FlatHeight; var b = to; b.y = WorldGenerator.FlatHeight;
         path.Add(a); path.Add(b);
         return true;

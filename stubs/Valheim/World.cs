@@ -523,7 +523,9 @@ public static class WorldPrefabs
         var banner = Make("piece_banner01", "$piece_banner01", ("Wood", 2)); banner.m_comfortGroup = Piece.ComfortGroup.Banner;
         Models.Solid(banner.transform, "wood_mat", new Color(0.5f, 0.35f, 0.2f), new Vector3(0f, 1f, 0f), new Vector3(0.1f, 2f, 0.1f));
         Models.Cloth(banner.transform, new Color(0.6f, 0.1f, 0.1f), new Vector3(0f, 0.6f, 0.05f), 0.8f, 1.3f);
-        Models.Solid(Make("wood_pole", "$piece_woodpole", ("Wood", 1)).transform, "wood_mat", new Color(0.5f, 0.35f, 0.2f), new Vector3(0f, 1f, 0f), new Vector3(0.2f, 2f, 0.2f));
+        var pole = Make("wood_pole", "$piece_woodpole", ("Wood", 1));
+        Models.Solid(pole.transform, "wood_mat", new Color(0.5f, 0.35f, 0.2f), new Vector3(0f, 1f, 0f), new Vector3(0.2f, 2f, 0.2f));
+        var poleBox = pole.GetComponent<BoxCollider>(); poleBox.center = new Vector3(0f, 1f, 0f); poleBox.size = new Vector3(0.2f, 2f, 0.2f);   // a floor rests on its top
         Models.Solid(Make("iron_grate", "$piece_irongrate", ("Wood", 2)).transform, "iron_mat", new Color(0.3f, 0.3f, 0.32f), new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 0.1f));
         Make("piece_workbench", "$piece_workbench", ("Wood", 10)).gameObject.AddComponent<CraftingStation>();
         var fire = Make("fire_pit", "$piece_firepit", ("Stone", 5), ("Wood", 2));
@@ -535,6 +537,14 @@ public static class WorldPrefabs
         var tub = Make("piece_bathtub", "$piece_bathtub", ("Wood", 10));   // a seat in a tub (NPCs bathe in it)
         tub.GetComponent<BoxCollider>().size = new Vector3(2f, 0.8f, 1.4f);
         tub.gameObject.AddComponent<Chair>().m_name = "$piece_bathtub";
+        var floor = Make("wood_floor", "$piece_woodfloor", ("Wood", 2)).GetComponent<BoxCollider>();   // 2x2 m
+        floor.center = new Vector3(0f, 0.1f, 0f); floor.size = new Vector3(2f, 0.2f, 2f);
+        var ladder = Make("wood_ladder", "$piece_woodladder", ("Wood", 4)).gameObject;   // NPCs climb it between floors
+        for (int i = 0; i < 8; i++)   // its rungs, 0.3 m apart, rising away from the builder
+        {
+            var rung = i == 0 ? ladder.GetComponent<BoxCollider>() : ladder.AddComponent<BoxCollider>();
+            rung.center = new Vector3(0f, 0.3f * (i + 1), 0.1f * i); rung.size = new Vector3(0.6f, 0.08f, 0.1f);
+        }
         var dummy = Make("piece_TrainingDummy", "$piece_trainingdummy", ("Wood", 4)).gameObject;   // guards train here
         var target = new GameObject("dummy"); target.transform.SetParent(dummy.transform, false);
         var body = target.AddComponent<Character>(); body.m_faction = Character.Faction.TrainingDummy; body.m_health = 100000f; body.m_name = "$piece_trainingdummy";

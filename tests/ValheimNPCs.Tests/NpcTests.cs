@@ -162,6 +162,30 @@ public class NpcTests
         Assert.Null(npc.transform.Find("ArmorRagsChest"));
     }
 
+    /// <summary>A chair up on a floor of two poles and two floors: the NPC climbs the ladder to it.</summary>
+    [Fact]
+    public void B7_AutoLifeClimbsALadderToASeatUpstairs()
+    {
+        using var w = new World();
+        var npc = Place(w);
+        Config(w);
+        w.Do("click Routine");
+        w.Do("click Off");
+        w.Do("key Escape");
+        foreach (var l in new[] { "spawn Hammer", "spawn Wood 20", "equip Hammer", "goto 6 1", "place wood_pole", "place wood_floor", "goto 8 1", "place wood_pole",
+                     "place wood_floor", "goto 8 -1", "place wood_ladder", "goto 6 1", "place piece_chair", "goto 0 -8" }) w.Do(l);
+        bool onTheLadder = false;
+        for (int i = 0; i < 80 && !onTheLadder; i++)
+        {
+            w.Do("wait 0.5");
+            onTheLadder = npc.transform.position.z < 2f && npc.transform.position.y > 32.5f;   // half way up, in front of the floor
+        }
+        Assert.True(onTheLadder);
+        w.Do("wait 10");
+        Assert.Equal("attach_chair", npc.Zdo.GetString(NpcLife.KAct));
+        Assert.InRange(Vector3.Distance(new Vector3(6f, 34.2f, 3f), npc.transform.position), 0f, 0.01f);   // on the chair upstairs
+    }
+
     /// <summary>The schedule: open and close hours (wrapping past midnight), against the game's time of day.</summary>
     [Fact]
     public void B7_OpeningHoursFollowTheTimeOfDay()
