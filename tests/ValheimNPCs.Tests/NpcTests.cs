@@ -147,6 +147,46 @@ public class NpcTests
         Assert.Contains("Hello, Host!", w.Do("goto 6 -2"));
     }
 
+    [Fact]
+    public void B7_AutoLifeBathesInATubWithItsOutfitHidden()
+    {
+        using var w = new World();
+        var npc = Place(w);
+        Config(w);
+        w.Do("click Routine");
+        w.Do("click Off");
+        w.Do("key Escape");
+        Assert.NotNull(npc.transform.Find("ArmorRagsChest"));   // the tunic's model, worn
+        foreach (var l in new[] { "spawn Hammer", "spawn Wood 10", "equip Hammer", "goto 6 0", "place piece_bathtub", "goto 0 -8", "wait 25" }) w.Do(l);
+        Assert.Equal("attach_chair" + NpcLife.BathTag, npc.Zdo.GetString(NpcLife.KAct));
+        Assert.Equal(new Vector3(6f, 32f, 2f), npc.transform.position);
+        Assert.Null(npc.transform.Find("ArmorRagsChest"));
+    }
+
+    /// <summary>A chair up on a floor of two poles and two floors: the NPC climbs the ladder to it.</summary>
+    [Fact]
+    public void B7_AutoLifeClimbsALadderToASeatUpstairs()
+    {
+        using var w = new World();
+        var npc = Place(w);
+        Config(w);
+        w.Do("click Routine");
+        w.Do("click Off");
+        w.Do("key Escape");
+        foreach (var l in new[] { "spawn Hammer", "spawn Wood 20", "equip Hammer", "goto 6 1", "place wood_pole", "place wood_floor", "goto 8 1", "place wood_pole",
+                     "place wood_floor", "goto 8 -1", "place wood_ladder", "goto 6 1", "place piece_chair", "goto 0 -8" }) w.Do(l);
+        bool onTheLadder = false;
+        for (int i = 0; i < 80 && !onTheLadder; i++)
+        {
+            w.Do("wait 0.5");
+            onTheLadder = npc.transform.position.z < 2f && npc.transform.position.y > 32.5f;   // half way up, in front of the floor
+        }
+        Assert.True(onTheLadder);
+        w.Do("wait 10");
+        Assert.Equal("attach_chair", npc.Zdo.GetString(NpcLife.KAct));
+        Assert.InRange(Vector3.Distance(new Vector3(6f, 34.2f, 3f), npc.transform.position), 0f, 0.01f);   // on the chair upstairs
+    }
+
     /// <summary>The schedule: open and close hours (wrapping past midnight), against the game's time of day.</summary>
     [Fact]
     public void B7_OpeningHoursFollowTheTimeOfDay()
@@ -193,6 +233,39 @@ public class NpcTests
         var dummy = Character.GetAllCharacters().Last();
         w.Do("wait 260");
         Assert.True(dummy.GetHealth() < dummy.GetMaxHealth());
+    }
+
+    [Fact]
+    public void B8_GuardWithADeadRaiserSummonsAtMostTwoSkeletonsForAMinute()
+    {
+        using var w = new World();
+        var npc = Place(w);
+        Config(w);
+        w.Do("click Guard");
+        w.Do("click Save");
+        foreach (var l in new[] { "key Escape", "use Villager alt", "click Remove gear", "click Right hand", "click Dead raiser", "key Escape", "goto 0 -10", "spawn Troll", "wait 2" }) w.Do(l);
+        Character[] Summons() => Character.GetAllCharacters().Where(c => c.name.StartsWith("Skeleton") && c.IsTamed()).ToArray();
+        var first = Assert.Single(Summons());
+        Assert.Equal("staff_summon", npc.Zdo.GetString("vnpc_atk"));
+        w.Do("wait 30");
+        Assert.Equal(2, Summons().Length);
+        w.Do("wait 30");                    // the first one's minute is over
+        Assert.True(first == null);
+        Assert.Equal(2, Summons().Length);
+    }
+
+    [Fact]
+    public void B8_GuardWithABowTrainsAtTheArcheryTarget()
+    {
+        using var w = new World();
+        var npc = Place(w);
+        Config(w);
+        w.Do("click Guard");
+        w.Do("click Save");
+        foreach (var l in new[] { "key Escape", "use Villager alt", "click Remove gear", "click Left hand", "click Crude bow", "key Escape",
+                     "spawn Hammer", "spawn Wood 4", "equip Hammer", "goto 5 0", "place piece_ArcheryTarget", "goto 0 -8", "wait 260" }) w.Do(l);
+        Assert.Equal("bow_fire", npc.Zdo.GetString("vnpc_atk"));
+        Assert.Equal(new Vector3(5f, 33f, 2f), npc.Zdo.GetVec3("vnpc_atkto", Vector3.zero));   // shot at the target
     }
 
     [Fact]
