@@ -216,7 +216,7 @@ public class Pathfinding : MonoBehaviour
         path.Clear();
         // the navmesh is the ground: a point up on a floor (higher than a step) is off it
         if (from.y > WorldGenerator.GetFlatHeight(from.x, from.z) + 1f || to.y > WorldGenerator.GetFlatHeight(to.x, to.z) + 1f) return false;
-        var a = from; a.y = WorldGenerator.FlatHeight; var b = to; b.y = WorldGenerator.FlatHeight;
+        var a = from; a.y = WorldGenerator.GetFlatHeight(a.x, a.z); var b = to; b.y = WorldGenerator.GetFlatHeight(b.x, b.z);
         path.Add(a); path.Add(b);
         return true;
     }
