@@ -24,6 +24,30 @@ public class NpcTests
         return shown + w.Do("click General");
     }
 
+    /// <summary>An NPC placed with auto life on (Routine: "use what's nearby").</summary>
+    static NpcComponent AutoLife(World w)
+    {
+        var npc = Place(w);
+        Config(w);
+        foreach (var l in new[] { "click Routine", "click Off", "key Escape" }) w.Do(l);
+        return npc;
+    }
+
+    /// <summary>An NPC placed as a guard.</summary>
+    static NpcComponent Guard(World w)
+    {
+        var npc = Place(w);
+        Config(w);
+        foreach (var l in new[] { "click Guard", "click Save", "key Escape" }) w.Do(l);
+        return npc;
+    }
+
+    /// <summary>Alt+E: the guard's gear taken off, then the item put in that hand.</summary>
+    static void Hold(World w, string hand, string item)
+    {
+        foreach (var l in new[] { "use Villager alt", "click Remove gear", "click " + hand, "click " + item, "key Escape" }) w.Do(l);
+    }
+
     static string SavedNpcs(World w)
     {
         Server.Save(true);
@@ -151,11 +175,7 @@ public class NpcTests
     public void B7_AutoLifeBathesInATubWithItsOutfitHidden()
     {
         using var w = new World();
-        var npc = Place(w);
-        Config(w);
-        w.Do("click Routine");
-        w.Do("click Off");
-        w.Do("key Escape");
+        var npc = AutoLife(w);
         Assert.NotNull(npc.transform.Find("ArmorRagsChest"));   // the tunic's model, worn
         foreach (var l in new[] { "spawn Hammer", "spawn Wood 10", "equip Hammer", "goto 6 0", "place piece_bathtub", "goto 0 -8", "wait 25" }) w.Do(l);
         Assert.Equal("attach_chair" + NpcLife.BathTag, npc.Zdo.GetString(NpcLife.KAct));
@@ -168,11 +188,7 @@ public class NpcTests
     public void B7_AutoLifeClimbsALadderToASeatUpstairs()
     {
         using var w = new World();
-        var npc = Place(w);
-        Config(w);
-        w.Do("click Routine");
-        w.Do("click Off");
-        w.Do("key Escape");
+        var npc = AutoLife(w);
         foreach (var l in new[] { "spawn Hammer", "spawn Wood 20", "equip Hammer", "goto 6 1", "place wood_pole", "place wood_floor", "goto 8 1", "place wood_pole",
                      "place wood_floor", "goto 8 -1", "place wood_ladder", "goto 6 1", "place piece_chair", "goto 0 -8" }) w.Do(l);
         bool onTheLadder = false;
@@ -207,18 +223,10 @@ public class NpcTests
     public void B8_GuardFightsWithAxeBowAndStaff()
     {
         using var w = new World();
-        var npc = Place(w);
-        Config(w);
-        w.Do("click Guard");
-        w.Do("click Save");
-        w.Do("key Escape");
+        var npc = Guard(w);
         foreach (var (slot, item, anim) in new[] { ("Right hand", "Flint axe", "swing_axe"), ("Left hand", "Crude bow", "bow_fire"), ("Right hand", "Staff of embers", "staff_fireball") })
         {
-            w.Do("use Villager alt");
-            w.Do("click Remove gear");
-            w.Do("click " + slot);
-            w.Do("click " + item);
-            w.Do("key Escape");
+            Hold(w, slot, item);
             w.Do("goto 0 -10");
             w.Do("spawn Greyling");
             var foe = Character.GetAllCharacters().Last();
@@ -228,7 +236,7 @@ public class NpcTests
             w.Do("goto 0 0");
         }
         // With no foe, the melee guard trains at a training dummy near its post.
-        w.Do("use Villager alt"); w.Do("click Remove gear"); w.Do("click Right hand"); w.Do("click Flint axe"); w.Do("key Escape");
+        Hold(w, "Right hand", "Flint axe");
         foreach (var l in new[] { "spawn Hammer", "spawn Wood 4", "equip Hammer", "goto 5 0", "place piece_TrainingDummy", "goto 0 -8" }) w.Do(l);
         var dummy = Character.GetAllCharacters().Last();
         w.Do("wait 260");
@@ -239,11 +247,9 @@ public class NpcTests
     public void B8_GuardWithADeadRaiserSummonsAtMostTwoSkeletonsForAMinute()
     {
         using var w = new World();
-        var npc = Place(w);
-        Config(w);
-        w.Do("click Guard");
-        w.Do("click Save");
-        foreach (var l in new[] { "key Escape", "use Villager alt", "click Remove gear", "click Right hand", "click Dead raiser", "key Escape", "goto 0 -10", "spawn Troll", "wait 2" }) w.Do(l);
+        var npc = Guard(w);
+        Hold(w, "Right hand", "Dead raiser");
+        foreach (var l in new[] { "goto 0 -10", "spawn Troll", "wait 2" }) w.Do(l);
         Character[] Summons() => Character.GetAllCharacters().Where(c => c.name.StartsWith("Skeleton") && c.IsTamed()).ToArray();
         var first = Assert.Single(Summons());
         Assert.Equal("staff_summon", npc.Zdo.GetString("vnpc_atk"));
@@ -258,12 +264,9 @@ public class NpcTests
     public void B8_GuardWithABowTrainsAtTheArcheryTarget()
     {
         using var w = new World();
-        var npc = Place(w);
-        Config(w);
-        w.Do("click Guard");
-        w.Do("click Save");
-        foreach (var l in new[] { "key Escape", "use Villager alt", "click Remove gear", "click Left hand", "click Crude bow", "key Escape",
-                     "spawn Hammer", "spawn Wood 4", "equip Hammer", "goto 5 0", "place piece_ArcheryTarget", "goto 0 -8", "wait 260" }) w.Do(l);
+        var npc = Guard(w);
+        Hold(w, "Left hand", "Crude bow");
+        foreach (var l in new[] { "spawn Hammer", "spawn Wood 4", "equip Hammer", "goto 5 0", "place piece_ArcheryTarget", "goto 0 -8", "wait 260" }) w.Do(l);
         Assert.Equal("bow_fire", npc.Zdo.GetString("vnpc_atk"));
         Assert.Equal(new Vector3(5f, 33f, 2f), npc.Zdo.GetVec3("vnpc_atkto", Vector3.zero));   // shot at the target
     }
