@@ -575,29 +575,7 @@ namespace ValheimNPCs
 
         private void SummonTick(ZDO z, Weapon w)
         {
-            // Walks backwards because entries are removed during the loop.
-            for (int i = _summons.Count - 1; i >= 0; i--)
-            {
-                var go = _summons[i].Key;
-                var ch = go != null ? go.GetComponent<Character>() : null;
-                if (go == null || ch != null && ch.IsDead())
-                {
-                    _summons.RemoveAt(i);
-                    continue;
-                }
-                if (Time.time - _summons[i].Value > SummonLife)
-                {
-                    // Summons past their 60 s life are destroyed over the network after this
-                    // client takes ownership.
-                    var view = go.GetComponent<ZNetView>();
-                    if (view != null && view.IsValid() && ZNetScene.instance != null)
-                    {
-                        view.ClaimOwnership();
-                        ZNetScene.instance.Destroy(go);
-                    }
-                    _summons.RemoveAt(i);
-                }
-            }
+            ExpireSummons(false);
             if (_summons.Count >= MaxSummons || Time.time < _nextSummon) return;
             _nextSummon = Time.time + UnityEngine.Random.Range(8f, 12f);
             var side = transform.right * UnityEngine.Random.Range(-1.5f, 1.5f);
@@ -617,6 +595,33 @@ namespace ValheimNPCs
             catch (Exception e)
             {
                 Plugin.Log.LogDebug("Guarda: invocação: " + e.Message);
+            }
+        }
+
+        private void ExpireSummons(bool all)
+        {
+            // Walks backwards because entries are removed during the loop.
+            for (int i = _summons.Count - 1; i >= 0; i--)
+            {
+                var go = _summons[i].Key;
+                var ch = go != null ? go.GetComponent<Character>() : null;
+                if (go == null || ch != null && ch.IsDead())
+                {
+                    _summons.RemoveAt(i);
+                    continue;
+                }
+                if (all || Time.time - _summons[i].Value > SummonLife)
+                {
+                    // Summons past their 60 s life, or all of them when all is set, are destroyed
+                    // over the network after this client takes ownership.
+                    var view = go.GetComponent<ZNetView>();
+                    if (view != null && view.IsValid() && ZNetScene.instance != null)
+                    {
+                        view.ClaimOwnership();
+                        ZNetScene.instance.Destroy(go);
+                    }
+                    _summons.RemoveAt(i);
+                }
             }
         }
 
@@ -1145,6 +1150,7 @@ namespace ValheimNPCs
             var z = Zdo;
             if (z == null) return;
             SyncBody();
+            if (_summons.Count > 0) ExpireSummons(false);
             // Only the ZDO owner moves the NPC. Other clients drop any local spot, tween or climb,
             // so a regained ownership starts fresh.
             if (_npc.NView.IsOwner())
@@ -2301,6 +2307,7 @@ namespace ValheimNPCs
             // Bathers is static, so destroyed NPCs must leave it.
             if (_vis != null) Bathers.Remove(_vis);
             if (_tankard != null) Destroy(_tankard);
+            if (_summons.Count > 0) ExpireSummons(true);
         }
 
         private void Activity(string act)

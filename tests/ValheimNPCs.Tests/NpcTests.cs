@@ -258,6 +258,9 @@ public class NpcTests
         w.Do("wait 30");                    // the first one's minute is over
         Assert.True(first == null);
         Assert.Equal(2, Summons().Length);
+        ZNetScene.instance.Destroy(Character.GetAllCharacters().Single(c => c.name.StartsWith("Troll")).gameObject);
+        w.Do("wait 61");                    // the fight is over, and the summons still go at their minute
+        Assert.Empty(Summons());
     }
 
     [Fact]
