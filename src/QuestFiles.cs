@@ -303,9 +303,8 @@ namespace ValheimNPCs
                 if (q.rewardXp > 0) Line(sb, "XP", q.rewardXp.ToString(Inv));
                 if (!string.IsNullOrEmpty(q.rewardSkill) && q.rewardSkillLevels > 0)
                     Line(sb, "Treino", string.Format("{0} {1}", q.rewardSkill, q.rewardSkillLevels));
-                // A daily at exactly 24 h, or a pooled quest at exactly 20 h, gets no Repetir
-                // line.
-                var poolKind = (q.kind == "diaria" && Math.Abs(q.cooldownHours - 24f) < 0.01f) || (q.pool && Math.Abs(q.cooldownHours - 20f) < 0.01f);
+                // A daily at exactly 24 h gets no Repetir line.
+                var poolKind = q.kind == "diaria" && Math.Abs(q.cooldownHours - 24f) < 0.01f;
                 if (q.repeatable && !poolKind)
                     Line(sb, "Repetir", HoursText(q.cooldownHours));
                 Line(sb, "Requer", q.requiredQuest);

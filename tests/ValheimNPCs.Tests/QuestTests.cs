@@ -245,6 +245,8 @@ public class QuestTests
         var again = QuestFiles.Parse(QuestFiles.Write(new[] { q }, "Pixie"), "Pixie", "Pixie.txt", warnings.Add).Single();
         Assert.Equal(Json.Serialize(q, false), Json.Serialize(again, false));
         Assert.Equal(2, warnings.Count);
+        q.cooldownHours = 20f;   // a pooled daily's own default
+        Assert.Equal(20f, QuestFiles.Parse(QuestFiles.Write(new[] { q }, "Pixie"), "Pixie", "Pixie.txt", warnings.Add).Single().cooldownHours);
     }
 
     [Fact]
