@@ -403,8 +403,8 @@ EventTick();
                     return;
                 }
 
-                // Id 0, or an id belonging to another character, drops the request before Peers or
-                // any player record is touched.
+                // Id 0, or an id that is not the sender's own character's, drops the request before
+                // Peers or any player record is touched.
                 if (playerId == 0 || !PidMatches(sender, playerId))
                     return;
                 // Stored before any handler runs, so replies that look the peer up here, such as
@@ -663,9 +663,9 @@ EventTick();
                 ? ZDOMan.instance.GetZDO(peer.m_characterID)
                 : null;
             // A character object that is not found or carries no player id gives 0, and 0 is
-            // accepted without comparison; only a non-zero mismatch is refused.
+            // refused; only a matching non-zero id is accepted.
             var realId = zdo != null ? zdo.GetLong(ZDOVars.s_playerID) : 0L;
-            if (realId == 0 || realId == pid)
+            if (realId != 0 && realId == pid)
                 return true;
             Plugin.Log.LogWarning(
                 $"Pedido com ID de outro jogador (peer {sender} mandou {pid}, o personagem é {realId}): " +

@@ -74,7 +74,11 @@ public class TerritoryTests
         w.Do("wait 0.5");
         var id = Client.Territories.Single(t => t.ownerName == "Bob").id;
         foreach (var (x, z) in new[] { (0f, 0f), (210f, 210f), (war.zoneX, war.zoneZ), (900f, 900f), (500f, 900f) })
+        {
+            ZDOMan.instance.GetZDO(bob.m_characterID).SetPosition(new Vector3(x, 32f, z));   // Bob stands where he places it
             Op(bob, "terr_place", id, x, 32f, z);
+            w.Do("wait 0.1");
+        }
         Op(bob, "terr_abandon", Client.Territories.Single(t => t.adminZone).id);
         w.Do("wait 0.5");
         var got = StartTests.Received(bob).Where(m => m.op == "msg" && m.key.StartsWith("msg_terr")).Select(m => m.key);

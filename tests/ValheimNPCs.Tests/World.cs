@@ -59,6 +59,11 @@ public sealed class World : IDisposable
     internal ZNetPeer Join(string name)
     {
         var peer = ZNet.instance.AddPeer(name);
+        // As in the game, the server knows the player's character (its ZDO carries his id) before his client says hello. It
+        // stands where the host does; no body is made for it here (a test that needs one makes it).
+        var z = ZDOMan.instance.CreateNewZDO(Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero, 0);
+        z.SetOwner(peer.m_uid); z.Set(ZDOVars.s_playerID, peer.m_uid);
+        peer.m_characterID = z.m_uid;
         StartTests.Send(peer, "hello", Plugin.ModVersion);
         Do("wait 0.5");
         return peer;
