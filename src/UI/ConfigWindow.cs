@@ -221,6 +221,8 @@ namespace ValheimNPCs.UI
             V.Size(V.Label(footer, "ID: " + NpcEditor.Target.Uid, 14, V.Muted), 110);
             // Kept so OnDelete can relabel the button that was clicked.
             _deleteButton = V.Button(footer, Translations.Get("btn_delete"), OnDelete, 200, 44);
+            // A freshly drawn button shows the plain label, so delete starts unarmed again.
+            _confirmDelete = false;
 
             LayoutRebuilder.ForceRebuildLayoutImmediate(_root);
         }

@@ -522,6 +522,8 @@ namespace ValheimNPCs.UI
         private static void BuildBottom()
         {
             V.Clear(_bottom);
+            // A freshly drawn delete button shows the plain label, so delete starts unarmed again.
+            _confirmDelete = false;
             V.Mark(V.Button(_bottom, Translations.Get("btn_save"), Save, width: 200f, height: 44f), true);
             V.Flex(_bottom);
             V.Button(_bottom, Translations.Get("btn_reload_files"), () => Client.Send("reload", null), height: 44f);

@@ -141,7 +141,8 @@ public class NpcTests
         Assert.Contains(Client.Npcs, n => n.uid == uid);
         Assert.Contains("nothing removed", w.Do("remove"));   // the hammer does not remove an NPC
         Config(w);
-        w.Do("click Delete NPC");
+        foreach (var l in new[] { "click Delete NPC", "click General", "click Delete NPC" }) w.Do(l);   // a redraw unarms it
+        Assert.NotEmpty(NpcComponent.All);
         w.Do("click Click again");
         Assert.Empty(NpcComponent.All);
         Assert.DoesNotContain(Client.Npcs, n => n.uid == uid);
