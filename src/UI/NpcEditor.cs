@@ -98,8 +98,11 @@ namespace ValheimNPCs.UI
 
             foreach (var s in Slots)
             {
-                // An empty or unknown hash reads back as "".
-                s.Value   = NameOf(z.GetInt(s.Hash, 0));
+                // An empty hash reads back as "". An unknown hash reads back as its number, so
+                // ApplyLook keeps the stored item.
+                int h     = z.GetInt(s.Hash, 0);
+                s.Value   = NameOf(h);
+                if (s.Value.Length == 0 && h != 0) s.Value = h.ToString();
                 s.Variant = s.VariantHash != 0 ? z.GetInt(s.VariantHash, 0) : 0;
             }
         }
