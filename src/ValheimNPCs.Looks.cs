@@ -323,7 +323,9 @@ namespace ValheimNPCs
         internal static void TintConfirmed(string hex)
         {
             ItemDrop.ItemData item = _pendingTintItem;
-            // Cleared first, so one reply settles one request whether or not it is accepted below.
+            // A reply for another tint leaves the pending request in place.
+            if (hex != _pendingTint) return;
+            // Cleared next, so one matching reply settles one request whether or not it is accepted below.
             _pendingTintItem = null;
             Player p = Player.m_localPlayer;
             // The item must still be in the inventory, and the hex must equal the one bought.
@@ -392,7 +394,9 @@ namespace ValheimNPCs
         internal static void Confirmed(string look)
         {
             ItemDrop.ItemData item = _pendingItem;
-            // Cleared first, so one reply settles one request, accepted or not.
+            // A reply for another look leaves the pending request in place.
+            if (look != _pendingLook) return;
+            // Cleared next, so one matching reply settles one request, accepted or not.
             _pendingItem = null;
             Player p = Player.m_localPlayer;
             if (item == null || p == null || look != _pendingLook ||
