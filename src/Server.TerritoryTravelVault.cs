@@ -14,12 +14,12 @@ internal static partial class Server
 {
     private static void TerritoryPlace(long sender, PlayerData pl, bool admin, string id, float x, float y, float z)
     {
-        TerritoryData territoryData = Editable(sender, pl, admin, id);
-        if (territoryData == null)
+        TerritoryData territory = Editable(sender, pl, admin, id);
+        if (territory == null)
         {
             return;
         }
-        if (territoryData.placed && !admin)
+        if (territory.placed && !admin)
         {
             Msg(sender, "msg_terr_already_placed");
             return;
@@ -28,48 +28,48 @@ internal static partial class Server
         {
             return;
         }
-        Vector3? vector = (admin ? null : PeerPosition(sender));
-        if (vector.HasValue && (new Vector2(vector.Value.x - x, vector.Value.z - z)).sqrMagnitude > 30f * 30f)
+        Vector3? senderPos = (admin ? null : PeerPosition(sender));
+        if (senderPos.HasValue && (new Vector2(senderPos.Value.x - x, senderPos.Value.z - z)).sqrMagnitude > 30f * 30f)
         {
             return;
         }
-        if (!admin && TerritoryRules.Overlaps(Territories, x, z, territoryData.radius, territoryData.id))
+        if (!admin && TerritoryRules.Overlaps(Territories, x, z, territory.radius, territory.id))
         {
             Msg(sender, "msg_terr_overlap");
             return;
         }
-        if (!admin && InWarZone(x, z, territoryData.radius))
+        if (!admin && InWarZone(x, z, territory.radius))
         {
             Msg(sender, "msg_terr_war_zone");
             return;
         }
-        string text = (admin ? null : TerritoryPoi.MessageKey(TerritoryPoi.Blocker(x, z, territoryData.radius)));
-        if (text != null)
+        string blockerKey = (admin ? null : TerritoryPoi.MessageKey(TerritoryPoi.Blocker(x, z, territory.radius)));
+        if (blockerKey != null)
         {
-            Msg(sender, text);
+            Msg(sender, blockerKey);
             return;
         }
-        territoryData.placed = true;
-        territoryData.x = x;
-        territoryData.y = y;
-        territoryData.z = z;
-        Msg(sender, "msg_terr_placed", territoryData.name);
+        territory.placed = true;
+        territory.x = x;
+        territory.y = y;
+        territory.z = z;
+        Msg(sender, "msg_terr_placed", territory.name);
         BroadcastTerritories();
     }
 
     private static void TerritoryEdit(long sender, PlayerData pl, bool admin, string id, string name, int guildPerms, int publicPerms)
     {
-        TerritoryData territoryData = Editable(sender, pl, admin, id);
-        if (territoryData != null)
+        TerritoryData territory = Editable(sender, pl, admin, id);
+        if (territory != null)
         {
             name = GuildRules.Clean(name, 32);
             if (name.Length > 0)
             {
-                territoryData.name = name;
+                territory.name = name;
             }
             int everything = TerritoryRules.Everything;
-            territoryData.guildPerms = guildPerms & everything;
-            territoryData.publicPerms = publicPerms & everything;
+            territory.guildPerms = guildPerms & everything;
+            territory.publicPerms = publicPerms & everything;
             Msg(sender, "msg_terr_saved");
             BroadcastTerritories();
         }
@@ -77,31 +77,31 @@ internal static partial class Server
 
     private static void TerritoryPlayer(long sender, PlayerData pl, bool admin, string id, string playerName, int perms)
     {
-        TerritoryData territoryData = Editable(sender, pl, admin, id);
-        if (territoryData != null)
+        TerritoryData territory = Editable(sender, pl, admin, id);
+        if (territory != null)
         {
-            PlayerData playerData = FindPlayer(playerName);
-            if (playerData == null)
+            PlayerData player = FindPlayer(playerName);
+            if (player == null)
             {
                 Msg(sender, "msg_g_no_player", playerName);
             }
             else
             {
-                TerritoryAccess territoryAccess = territoryData.players.Find((TerritoryAccess x) => x.id == playerData.id);
-                if (territoryAccess == null)
+                TerritoryAccess access = territory.players.Find((TerritoryAccess x) => x.id == player.id);
+                if (access == null)
                 {
-                    if (territoryData.players.Count >= 50)
+                    if (territory.players.Count >= 50)
                     {
                         return;
                     }
-                    territoryAccess = new TerritoryAccess
+                    access = new TerritoryAccess
                     {
-                        id = playerData.id,
-                        name = playerData.name
+                        id = player.id,
+                        name = player.name
                     };
-                    territoryData.players.Add(territoryAccess);
+                    territory.players.Add(access);
                 }
-                territoryAccess.perms = perms & TerritoryRules.Everything;
+                access.perms = perms & TerritoryRules.Everything;
                 BroadcastTerritories();
             }
         }
@@ -109,8 +109,8 @@ internal static partial class Server
 
     private static void TerritoryPlayerDel(long sender, PlayerData pl, bool admin, string id, long playerId)
     {
-        TerritoryData territoryData = Editable(sender, pl, admin, id);
-        if (territoryData != null && territoryData.players.RemoveAll((TerritoryAccess x) => x.id == playerId) != 0)
+        TerritoryData territory = Editable(sender, pl, admin, id);
+        if (territory != null && territory.players.RemoveAll((TerritoryAccess x) => x.id == playerId) != 0)
         {
             BroadcastTerritories();
         }
@@ -118,24 +118,24 @@ internal static partial class Server
 
     private static void TerritoryPay(long sender, PlayerData pl, string id, long fromBag)
     {
-        TerritoryData territoryData = TerritoryById(id);
-        TerritorySize territorySize = ((territoryData != null) ? SizeByName(territoryData.size) : null);
-        long num = ((territoryData != null) ? UpkeepOf(territoryData) : 0);
-        if (territoryData == null || territoryData.free || territoryData.adminZone || territorySize == null || num <= 0 || territoryData.ownerId != pl.id)
+        TerritoryData territory = TerritoryById(id);
+        TerritorySize size = ((territory != null) ? SizeByName(territory.size) : null);
+        long upkeep = ((territory != null) ? UpkeepOf(territory) : 0);
+        if (territory == null || territory.free || territory.adminZone || size == null || upkeep <= 0 || territory.ownerId != pl.id)
         {
             RefundBag(sender, fromBag);
         }
-        else if (Bank.Get(pl.bank, CurrencyPrefab) < num - fromBag)
+        else if (Bank.Get(pl.bank, CurrencyPrefab) < upkeep - fromBag)
         {
             RefundBag(sender, fromBag);
             Msg(sender, "msg_no_funds");
         }
         else
         {
-            Charge(pl, num, fromBag);
-            territoryData.paidUntil = Math.Max(Now, territoryData.paidUntil) + 604800;
-            territoryData.notified = false;
-            Msg(sender, "msg_terr_paid", territoryData.name);
+            Charge(pl, upkeep, fromBag);
+            territory.paidUntil = Math.Max(Now, territory.paidUntil) + 604800;
+            territory.notified = false;
+            Msg(sender, "msg_terr_paid", territory.name);
             SendState(pl);
             BroadcastTerritories();
         }
@@ -143,14 +143,14 @@ internal static partial class Server
 
     private static void TerritoryAbandon(long sender, PlayerData pl, bool admin, string id)
     {
-        TerritoryData territoryData = Editable(sender, pl, admin, id);
-        if (territoryData != null)
+        TerritoryData territory = Editable(sender, pl, admin, id);
+        if (territory != null)
         {
-            Territories.Remove(territoryData);
-            Msg(sender, "msg_terr_removed", territoryData.name);
-            if (territoryData.ownerId != 0 && territoryData.ownerId != pl.id)
+            Territories.Remove(territory);
+            Msg(sender, "msg_terr_removed", territory.name);
+            if (territory.ownerId != 0 && territory.ownerId != pl.id)
             {
-                MsgPlayer(territoryData.ownerId, "msg_terr_removed", territoryData.name);
+                MsgPlayer(territory.ownerId, "msg_terr_removed", territory.name);
             }
             BroadcastTerritories();
         }
@@ -158,7 +158,7 @@ internal static partial class Server
 
     private static void TerritoryAdminCreate(long sender, string ownerName, string sizeName, float radius, float x, float z, float y)
     {
-        TerritoryData territoryData = new TerritoryData
+        TerritoryData territory = new TerritoryData
         {
             id = "t_" + Guid.NewGuid().ToString("N").Substring(0, 10),
             createdAt = Now,
@@ -170,68 +170,68 @@ internal static partial class Server
         };
         if (string.IsNullOrEmpty((ownerName ?? "").Trim()))
         {
-            territoryData.adminZone = true;
-            territoryData.radius = Mathf.Clamp(radius, 5f, 500f);
-            territoryData.name = Translations.Get("terr_admin_zone");
-            territoryData.publicPerms = 22640;
-            territoryData.noPvp = true;
+            territory.adminZone = true;
+            territory.radius = Mathf.Clamp(radius, 5f, 500f);
+            territory.name = Translations.Get("terr_admin_zone");
+            territory.publicPerms = 22640;
+            territory.noPvp = true;
         }
         else
         {
-            PlayerData playerData = FindPlayer(ownerName);
-            TerritorySize territorySize = SizeByName(sizeName);
-            if (playerData == null)
+            PlayerData owner = FindPlayer(ownerName);
+            TerritorySize size = SizeByName(sizeName);
+            if (owner == null)
             {
                 Msg(sender, "msg_g_no_player", ownerName);
                 return;
             }
-            territoryData.ownerId = playerData.id;
-            territoryData.ownerName = playerData.name;
-            territoryData.size = territorySize?.Name ?? "";
-            territoryData.radius = ((territorySize != null) ? territorySize.Radius : Mathf.Clamp(radius, 5f, 500f));
-            territoryData.name = Translations.F("terr_default_name", playerData.name);
-            MsgPlayer(playerData.id, "msg_terr_given", territoryData.name);
+            territory.ownerId = owner.id;
+            territory.ownerName = owner.name;
+            territory.size = size?.Name ?? "";
+            territory.radius = ((size != null) ? size.Radius : Mathf.Clamp(radius, 5f, 500f));
+            territory.name = Translations.F("terr_default_name", owner.name);
+            MsgPlayer(owner.id, "msg_terr_given", territory.name);
         }
-        Territories.Add(territoryData);
-        Msg(sender, "msg_terr_placed", territoryData.name);
+        Territories.Add(territory);
+        Msg(sender, "msg_terr_placed", territory.name);
         BroadcastTerritories();
     }
 
     private static void TerritoryAdminSet(long sender, string id, string name, string ownerName, float radius, float x, float y, float z)
     {
-        TerritoryData territoryData = TerritoryById(id);
-        if (territoryData != null)
+        TerritoryData territory = TerritoryById(id);
+        if (territory != null)
         {
             name = GuildRules.Clean(name ?? "", 32);
             if (name.Length > 0)
             {
-                territoryData.name = name;
+                territory.name = name;
             }
             if (radius > 0f && !float.IsNaN(radius))
             {
-                territoryData.radius = Mathf.Clamp(radius, 5f, 500f);
-                territoryData.baseRadius = territoryData.radius / TerritoryRules.RadiusAt(1f, Levels, territoryData.level);
+                territory.radius = Mathf.Clamp(radius, 5f, 500f);
+                territory.baseRadius = territory.radius / TerritoryRules.RadiusAt(1f, Levels, territory.level);
             }
             if (!float.IsNaN(x) && !float.IsNaN(z))
             {
-                territoryData.x = x;
-                territoryData.y = y;
-                territoryData.z = z;
-                territoryData.placed = true;
+                territory.x = x;
+                territory.y = y;
+                territory.z = z;
+                territory.placed = true;
             }
             ownerName = (ownerName ?? "").Trim();
-            if (!territoryData.adminZone && ownerName.Length > 0 && !string.Equals(ownerName, territoryData.ownerName, StringComparison.OrdinalIgnoreCase))
+            if (!territory.adminZone && ownerName.Length > 0 && !string.Equals(ownerName, territory.ownerName, StringComparison.OrdinalIgnoreCase))
             {
-                PlayerData playerData = FindPlayer(ownerName);
-                if (playerData == null)
+                PlayerData owner = FindPlayer(ownerName);
+                if (owner == null)
                 {
                     Msg(sender, "msg_g_no_player", ownerName);
                     return;
                 }
-                territoryData.ownerId = playerData.id;
-                territoryData.ownerName = playerData.name;
-                territoryData.players.RemoveAll((TerritoryAccess a) => a.id == playerData.id);
-                MsgPlayer(playerData.id, "msg_terr_given", territoryData.name);
+                territory.ownerId = owner.id;
+                territory.ownerName = owner.name;
+                territory.players.RemoveAll((TerritoryAccess a) => a.id == owner.id);
+                MsgPlayer(owner.id, "msg_terr_given", territory.name);
             }
             Msg(sender, "msg_terr_saved");
             BroadcastTerritories();
@@ -240,10 +240,10 @@ internal static partial class Server
 
     private static void TerritorySeeds(long sender, string id, string csv)
     {
-        TerritoryData territoryData = TerritoryById(id);
-        if (territoryData != null)
+        TerritoryData territory = TerritoryById(id);
+        if (territory != null)
         {
-            territoryData.seeds = (from s in (csv ?? "").Split(',').Select(s => s.Trim())
+            territory.seeds = (from s in (csv ?? "").Split(',').Select(s => s.Trim())
                 where s.Length > 0
                 select s).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             Msg(sender, "msg_terr_saved");
@@ -253,10 +253,10 @@ internal static partial class Server
 
     private static void TerritoryPvp(string id, bool noPvp)
     {
-        TerritoryData territoryData = TerritoryById(id);
-        if (territoryData != null)
+        TerritoryData territory = TerritoryById(id);
+        if (territory != null)
         {
-            territoryData.noPvp = noPvp;
+            territory.noPvp = noPvp;
             BroadcastTerritories();
         }
     }
@@ -282,49 +282,49 @@ internal static partial class Server
         if (_data != null && !(UnityEngine.Time.time - _lastTerritoryTick < BudgetPerSecond))
         {
             _lastTerritoryTick = UnityEngine.Time.time;
-            bool flag = false;
-            long num = (long)Plugin.TerritoryGraceDays.Value * 86400L;
-            foreach (TerritoryData item in Territories.ToList())
+            bool changed = false;
+            long graceSeconds = (long)Plugin.TerritoryGraceDays.Value * 86400L;
+            foreach (TerritoryData territory in Territories.ToList())
             {
-                if (!item.free && !item.adminZone && Now >= item.paidUntil)
+                if (!territory.free && !territory.adminZone && Now >= territory.paidUntil)
                 {
-                    long num2 = UpkeepOf(item);
-                    Players.TryGetValue(item.ownerId, out PlayerData owner);
-                    if (num2 <= 0 || (owner != null && Bank.Get(owner.bank, CurrencyPrefab) >= num2))
+                    long upkeep = UpkeepOf(territory);
+                    Players.TryGetValue(territory.ownerId, out PlayerData owner);
+                    if (upkeep <= 0 || (owner != null && Bank.Get(owner.bank, CurrencyPrefab) >= upkeep))
                     {
-                        if (owner != null && num2 > 0)
+                        if (owner != null && upkeep > 0)
                         {
-                            Bank.Add(owner.bank, CurrencyPrefab, -num2);
+                            Bank.Add(owner.bank, CurrencyPrefab, -upkeep);
                         }
-                        item.paidUntil += 604800;
-                        item.notified = false;
-                        if (owner != null && num2 > 0)
+                        territory.paidUntil += 604800;
+                        territory.notified = false;
+                        if (owner != null && upkeep > 0)
                         {
-                            MsgPlayer(owner.id, "msg_terr_auto_paid", item.name, num2.ToString());
+                            MsgPlayer(owner.id, "msg_terr_auto_paid", territory.name, upkeep.ToString());
                         }
                         if (owner != null)
                         {
                             SendState(owner);
                         }
-                        flag = true;
+                        changed = true;
                     }
-                    else if (Now >= item.paidUntil + num)
+                    else if (Now >= territory.paidUntil + graceSeconds)
                     {
-                        Territories.Remove(item);
-                        TerritoryMail(item.ownerId, Translations.F("terr_mail_lost", item.name));
-                        MsgPlayer(item.ownerId, "msg_terr_lost", item.name);
-                        flag = true;
+                        Territories.Remove(territory);
+                        TerritoryMail(territory.ownerId, Translations.F("terr_mail_lost", territory.name));
+                        MsgPlayer(territory.ownerId, "msg_terr_lost", territory.name);
+                        changed = true;
                     }
-                    else if (!item.notified)
+                    else if (!territory.notified)
                     {
-                        item.notified = true;
-                        TerritoryMail(item.ownerId, Translations.F("terr_mail_overdue", item.name, num2.ToString(), Plugin.TerritoryGraceDays.Value.ToString()));
-                        MsgPlayer(item.ownerId, "msg_terr_overdue", item.name);
-                        flag = true;
+                        territory.notified = true;
+                        TerritoryMail(territory.ownerId, Translations.F("terr_mail_overdue", territory.name, upkeep.ToString(), Plugin.TerritoryGraceDays.Value.ToString()));
+                        MsgPlayer(territory.ownerId, "msg_terr_overdue", territory.name);
+                        changed = true;
                     }
                 }
             }
-            if (flag)
+            if (changed)
             {
                 BroadcastTerritories();
             }
@@ -338,41 +338,41 @@ internal static partial class Server
             return;
         }
         string uid = pkg.ReadString();
-        int num = pkg.ReadInt();
-        long value = Math.Max(0L, pkg.ReadLong());
-        NpcInfo npcInfo = _data.npcs.Find((NpcInfo n) => n.uid == uid);
-        List<TravelDest> list = ((npcInfo != null && npcInfo.function == 1024) ? TravelRules.Parse(npcInfo.travel) : null);
-        if (list == null || num < 0 || num >= list.Count || !TravelTarget(list[num], out var pos, out var rot))
+        int destIndex = pkg.ReadInt();
+        long fromBag = Math.Max(0L, pkg.ReadLong());
+        NpcInfo npc = _data.npcs.Find((NpcInfo n) => n.uid == uid);
+        List<TravelDest> dests = ((npc != null && npc.function == 1024) ? TravelRules.Parse(npc.travel) : null);
+        if (dests == null || destIndex < 0 || destIndex >= dests.Count || !TravelTarget(dests[destIndex], out var pos, out var rot))
         {
-            RefundBag(sender, value);
+            RefundBag(sender, fromBag);
             Msg(sender, "msg_travel_bad");
             return;
         }
-        Vector3? vector = PeerPosition(sender);
-        if (vector.HasValue && (vector.Value - new Vector3(npcInfo.x, npcInfo.y, npcInfo.z)).sqrMagnitude > 1600f)
+        Vector3? senderPos = PeerPosition(sender);
+        if (senderPos.HasValue && (senderPos.Value - new Vector3(npc.x, npc.y, npc.z)).sqrMagnitude > 1600f)
         {
-            RefundBag(sender, value);
+            RefundBag(sender, fromBag);
             Msg(sender, "msg_travel_far");
             return;
         }
-        TravelDest travelDest = list[num];
-        long num2 = VipRules.Off(Math.Max(0L, travelDest.price), VipOf(pl)?.Travel ?? 0);
-        if (Bank.Get(pl.bank, CurrencyPrefab) < num2 - value)
+        TravelDest dest = dests[destIndex];
+        long price = VipRules.Off(Math.Max(0L, dest.price), VipOf(pl)?.Travel ?? 0);
+        if (Bank.Get(pl.bank, CurrencyPrefab) < price - fromBag)
         {
-            RefundBag(sender, value);
+            RefundBag(sender, fromBag);
             Msg(sender, "msg_no_funds");
             return;
         }
-        Charge(pl, num2, value);
+        Charge(pl, price, fromBag);
         _dirty = true;
         SendState(pl);
-        ZPackage zPackage = Pkg("travel_ok");
-        zPackage.Write(pos.x);
-        zPackage.Write(pos.y);
-        zPackage.Write(pos.z);
-        zPackage.Write(rot);
-        zPackage.Write(TravelName(travelDest));
-        Send(sender, zPackage);
+        ZPackage reply = Pkg("travel_ok");
+        reply.Write(pos.x);
+        reply.Write(pos.y);
+        reply.Write(pos.z);
+        reply.Write(rot);
+        reply.Write(TravelName(dest));
+        Send(sender, reply);
     }
 
     private static bool TravelTarget(TravelDest d, out Vector3 pos, out float rot)
@@ -385,14 +385,14 @@ internal static partial class Server
             rot = d.rot;
             return pos != Vector3.zero;
         }
-        NpcInfo npcInfo = _data.npcs.Find((NpcInfo n) => n.uid == d.npc);
-        if (npcInfo == null)
+        NpcInfo npc = _data.npcs.Find((NpcInfo n) => n.uid == d.npc);
+        if (npc == null)
         {
             return false;
         }
-        Vector3 vector = Quaternion.Euler(0f, npcInfo.rot, 0f) * Vector3.forward;
-        pos = new Vector3(npcInfo.x, npcInfo.y, npcInfo.z) + vector * 2.5f;
-        rot = npcInfo.rot + 180f;
+        Vector3 forward = Quaternion.Euler(0f, npc.rot, 0f) * Vector3.forward;
+        pos = new Vector3(npc.x, npc.y, npc.z) + forward * 2.5f;
+        rot = npc.rot + 180f;
         return true;
     }
 
@@ -415,15 +415,15 @@ internal static partial class Server
         {
             return true;
         }
-        if (!Peers.TryGetValue(killerId, out var value))
+        if (!Peers.TryGetValue(killerId, out var killerPeer))
         {
             return false;
         }
-        Vector3? vector = PeerPosition(sender);
-        Vector3? vector2 = PeerPosition(value);
-        if (vector.HasValue && vector2.HasValue)
+        Vector3? senderPos = PeerPosition(sender);
+        Vector3? killerPos = PeerPosition(killerPeer);
+        if (senderPos.HasValue && killerPos.HasValue)
         {
-            return (vector.Value - vector2.Value).sqrMagnitude < 150f * 150f;
+            return (senderPos.Value - killerPos.Value).sqrMagnitude < 150f * 150f;
         }
         return false;
     }
@@ -438,17 +438,17 @@ internal static partial class Server
             }
             return Player.m_localPlayer.transform.position;
         }
-        ZNetPeer zNetPeer = ((ZNet.instance != null) ? ZNet.instance.GetPeer(sender) : null);
-        if (zNetPeer == null || zNetPeer.m_characterID.IsNone() || ZDOMan.instance == null)
+        ZNetPeer peer = ((ZNet.instance != null) ? ZNet.instance.GetPeer(sender) : null);
+        if (peer == null || peer.m_characterID.IsNone() || ZDOMan.instance == null)
         {
             return null;
         }
-        ZDO zDO = ZDOMan.instance.GetZDO(zNetPeer.m_characterID);
-        if (zDO == null)
+        ZDO character = ZDOMan.instance.GetZDO(peer.m_characterID);
+        if (character == null)
         {
             return null;
         }
-        return zDO.GetPosition();
+        return character.GetPosition();
     }
 
     private static int VaultSize(PlayerData pl) => Plugin.VaultSlots.Value + VipRules.Slots(VipLevelList(), IsVip(pl), pl.vipLevel);
@@ -457,20 +457,20 @@ internal static partial class Server
 
     private static void OnVault(long sender, PlayerData pl, string op, ZPackage pkg)
     {
-        bool flag = pkg.ReadBool();
+        bool guild = pkg.ReadBool();
         switch (op)
         {
             case "vault_view":
-                SendVault(sender, pl, flag);
+                SendVault(sender, pl, guild);
                 break;
             case "vault_put":
-                VaultPut(sender, pl, flag, pkg.ReadString(), pkg.ReadString(), pkg.ReadInt());
+                VaultPut(sender, pl, guild, pkg.ReadString(), pkg.ReadString(), pkg.ReadInt());
                 break;
             case "vault_take":
-                VaultTake(sender, pl, flag, pkg.ReadInt(), pkg.ReadInt());
+                VaultTake(sender, pl, guild, pkg.ReadInt(), pkg.ReadInt());
                 break;
             case "vault_sort":
-                VaultSort(sender, pl, flag);
+                VaultSort(sender, pl, guild);
                 break;
         }
     }
@@ -503,17 +503,17 @@ internal static partial class Server
 
     private static void SendVault(long peer, PlayerData pl, bool guild)
     {
-        List<VaultSlot> list = VaultOf(peer, pl, guild, take: false, out var size, out var _);
-        if (list != null)
+        List<VaultSlot> slots = VaultOf(peer, pl, guild, take: false, out var size, out var _);
+        if (slots != null)
         {
-            ZPackage zPackage = Pkg("vault");
-            zPackage.Write(Json.Serialize(new VaultView
+            ZPackage pkg = Pkg("vault");
+            pkg.Write(Json.Serialize(new VaultView
             {
                 guild = guild,
                 size = size,
-                slots = list
+                slots = slots
             }));
-            Send(peer, zPackage);
+            Send(peer, pkg);
         }
     }
 
@@ -521,39 +521,39 @@ internal static partial class Server
     {
         foreach (GuildMember member in g.members)
         {
-            if (Peers.TryGetValue(member.id, out var sender) && Online(sender))
+            if (Peers.TryGetValue(member.id, out var peer) && Online(peer))
             {
-                ZPackage zPackage = Pkg("vault");
-                zPackage.Write(Json.Serialize(new VaultView
+                ZPackage pkg = Pkg("vault");
+                pkg.Write(Json.Serialize(new VaultView
                 {
                     guild = true,
                     size = VaultSize(g),
                     slots = g.vault
                 }));
-                Send(sender, zPackage);
+                Send(peer, pkg);
             }
         }
     }
 
     private static string WithStack(string b64, int stack)
     {
-        ItemDrop.ItemData itemData = ItemUtil.Deserialize(b64);
-        if (itemData == null)
+        ItemDrop.ItemData item = ItemUtil.Deserialize(b64);
+        if (item == null)
         {
             return null;
         }
-        itemData.m_stack = stack;
-        return ItemUtil.Serialize(itemData);
+        item.m_stack = stack;
+        return ItemUtil.Serialize(item);
     }
 
     private static void GiveItemBack(long peer, string b64, int stack)
     {
-        string text = WithStack(b64, stack);
-        if (!string.IsNullOrEmpty(text))
+        string restacked = WithStack(b64, stack);
+        if (!string.IsNullOrEmpty(restacked))
         {
-            ZPackage zPackage = Pkg("give_item");
-            zPackage.Write(text);
-            Send(peer, zPackage);
+            ZPackage pkg = Pkg("give_item");
+            pkg.Write(restacked);
+            Send(peer, pkg);
         }
     }
 
@@ -563,121 +563,121 @@ internal static partial class Server
         {
             return;
         }
-        ItemDrop.ItemData itemData = ItemUtil.Deserialize(b64);
-        if (itemData == null)
+        ItemDrop.ItemData item = ItemUtil.Deserialize(b64);
+        if (item == null)
         {
-            ZPackage zPackage = Pkg("give_item");
-            zPackage.Write(b64);
-            Send(sender, zPackage);
+            ZPackage pkg = Pkg("give_item");
+            pkg.Write(b64);
+            Send(sender, pkg);
             return;
         }
-        List<VaultSlot> list = VaultOf(sender, pl, guild, take: false, out var size, out var g);
-        if (list == null)
+        List<VaultSlot> slots = VaultOf(sender, pl, guild, take: false, out var size, out var g);
+        if (slots == null)
         {
             GiveItemBack(sender, b64, amount);
             return;
         }
-        prefab = ((itemData.m_dropPrefab != null) ? itemData.m_dropPrefab.name : prefab);
+        prefab = ((item.m_dropPrefab != null) ? item.m_dropPrefab.name : prefab);
         if (AllowedBankItems().Any((string x) => string.Equals(x, prefab, StringComparison.OrdinalIgnoreCase)))
         {
             GiveItemBack(sender, b64, amount);
             Msg(sender, "msg_vault_coin");
             return;
         }
-        if (Plugin.VaultBlockNonTeleport.Value && !itemData.m_shared.m_teleportable && (guild || VipOf(pl)?.VaultOre != true))
+        if (Plugin.VaultBlockNonTeleport.Value && !item.m_shared.m_teleportable && (guild || VipOf(pl)?.VaultOre != true))
         {
             GiveItemBack(sender, b64, amount);
             Msg(sender, "msg_vault_no_teleport");
             return;
         }
-        int num = Math.Max(1, itemData.m_shared.m_maxStackSize);
-        int quality = itemData.m_quality;
-        string text = WithStack(b64, 1);
-        int num2 = amount;
-        if (num > 1)
+        int maxStack = Math.Max(1, item.m_shared.m_maxStackSize);
+        int quality = item.m_quality;
+        string unitItem = WithStack(b64, 1);
+        int remaining = amount;
+        if (maxStack > 1)
         {
-            foreach (VaultSlot item in from s in list
-                where s.slot < size && s.prefab == prefab && s.quality == quality && s.stack < num
+            foreach (VaultSlot slot in from s in slots
+                where s.slot < size && s.prefab == prefab && s.quality == quality && s.stack < maxStack
                 orderby s.slot
                 select s)
             {
-                int num3 = Math.Min(num2, num - item.stack);
-                item.stack += num3;
-                num2 -= num3;
-                if (num2 <= 0)
+                int moved = Math.Min(remaining, maxStack - slot.stack);
+                slot.stack += moved;
+                remaining -= moved;
+                if (remaining <= 0)
                 {
                     break;
                 }
             }
         }
-        while (num2 > 0)
+        while (remaining > 0)
         {
-            int num4 = -1;
-            for (int i = 0; i < size && num4 < 0; i++)
+            int freeSlot = -1;
+            for (int i = 0; i < size && freeSlot < 0; i++)
             {
-                if (!list.Exists((VaultSlot x) => x.slot == i))
+                if (!slots.Exists((VaultSlot x) => x.slot == i))
                 {
-                    num4 = i;
+                    freeSlot = i;
                 }
             }
-            if (num4 < 0)
+            if (freeSlot < 0)
             {
                 break;
             }
-            int num5 = Math.Min(num2, num);
-            list.Add(new VaultSlot
+            int put = Math.Min(remaining, maxStack);
+            slots.Add(new VaultSlot
             {
-                slot = num4,
+                slot = freeSlot,
                 prefab = prefab,
                 quality = quality,
-                stack = num5,
-                maxStack = num,
-                item = text
+                stack = put,
+                maxStack = maxStack,
+                item = unitItem
             });
-            num2 -= num5;
+            remaining -= put;
         }
-        if (num2 > 0)
+        if (remaining > 0)
         {
-            GiveItemBack(sender, b64, num2);
+            GiveItemBack(sender, b64, remaining);
             Msg(sender, "msg_vault_full");
         }
-        int num6 = amount - num2;
+        int stored = amount - remaining;
         _dirty = true;
-        if (num6 > 0 && g != null)
+        if (stored > 0 && g != null)
         {
-            GLog(g, pl.name, "glog_vault_put", num6.ToString(), itemData.m_shared.m_name);
+            GLog(g, pl.name, "glog_vault_put", stored.ToString(), item.m_shared.m_name);
         }
         AfterVault(sender, pl, guild, g);
     }
 
     private static void VaultTake(long sender, PlayerData pl, bool guild, int slot, int amount)
     {
-        List<VaultSlot> obj = VaultOf(sender, pl, guild, take: true, out var _, out var g);
-        VaultSlot vaultSlot = obj?.Find((VaultSlot x) => x.slot == slot);
-        if (vaultSlot == null || amount <= 0)
+        List<VaultSlot> slots = VaultOf(sender, pl, guild, take: true, out var _, out var g);
+        VaultSlot entry = slots?.Find((VaultSlot x) => x.slot == slot);
+        if (entry == null || amount <= 0)
         {
-            if (obj != null)
+            if (slots != null)
             {
                 SendVault(sender, pl, guild);
             }
             return;
         }
-        int num = Math.Min(amount, vaultSlot.stack);
-        string text = WithStack(vaultSlot.item, num);
-        if (!string.IsNullOrEmpty(text))
+        int taken = Math.Min(amount, entry.stack);
+        string item = WithStack(entry.item, taken);
+        if (!string.IsNullOrEmpty(item))
         {
-            vaultSlot.stack -= num;
-            if (vaultSlot.stack <= 0)
+            entry.stack -= taken;
+            if (entry.stack <= 0)
             {
-                obj.Remove(vaultSlot);
+                slots.Remove(entry);
             }
             _dirty = true;
-            ZPackage zPackage = Pkg("give_item");
-            zPackage.Write(text);
-            Send(sender, zPackage);
+            ZPackage pkg = Pkg("give_item");
+            pkg.Write(item);
+            Send(sender, pkg);
             if (g != null)
             {
-                GLog(g, pl.name, "glog_vault_take", num.ToString(), ItemUtil.SharedName(vaultSlot.prefab));
+                GLog(g, pl.name, "glog_vault_take", taken.ToString(), ItemUtil.SharedName(entry.prefab));
             }
             AfterVault(sender, pl, guild, g);
         }
@@ -685,40 +685,40 @@ internal static partial class Server
 
     private static void VaultSort(long sender, PlayerData pl, bool guild)
     {
-        List<VaultSlot> list = VaultOf(sender, pl, guild, take: false, out var _, out var g);
-        if (list == null)
+        List<VaultSlot> slots = VaultOf(sender, pl, guild, take: false, out var _, out var g);
+        if (slots == null)
         {
             return;
         }
-        List<VaultSlot> list2 = new List<VaultSlot>();
-        foreach (VaultSlot item in list.OrderBy((VaultSlot x) => x.prefab, StringComparer.OrdinalIgnoreCase).ThenByDescending((VaultSlot x) => x.quality))
+        List<VaultSlot> packed = new List<VaultSlot>();
+        foreach (VaultSlot entry in slots.OrderBy((VaultSlot x) => x.prefab, StringComparer.OrdinalIgnoreCase).ThenByDescending((VaultSlot x) => x.quality))
         {
-            int num = item.stack;
-            if (item.maxStack > 1)
+            int remaining = entry.stack;
+            if (entry.maxStack > 1)
             {
-                foreach (VaultSlot item2 in list2.Where((VaultSlot m) => m.prefab == item.prefab && m.quality == item.quality && m.stack < m.maxStack))
+                foreach (VaultSlot target in packed.Where((VaultSlot m) => m.prefab == entry.prefab && m.quality == entry.quality && m.stack < m.maxStack))
                 {
-                    int num2 = Math.Min(num, item2.maxStack - item2.stack);
-                    item2.stack += num2;
-                    num -= num2;
-                    if (num <= 0)
+                    int moved = Math.Min(remaining, target.maxStack - target.stack);
+                    target.stack += moved;
+                    remaining -= moved;
+                    if (remaining <= 0)
                     {
                         break;
                     }
                 }
             }
-            if (num > 0)
+            if (remaining > 0)
             {
-                item.stack = num;
-                list2.Add(item);
+                entry.stack = remaining;
+                packed.Add(entry);
             }
         }
-        for (int i = 0; i < list2.Count; i++)
+        for (int i = 0; i < packed.Count; i++)
         {
-            list2[i].slot = i;
+            packed[i].slot = i;
         }
-        list.Clear();
-        list.AddRange(list2);
+        slots.Clear();
+        slots.AddRange(packed);
         _dirty = true;
         AfterVault(sender, pl, guild, g);
     }
@@ -741,47 +741,47 @@ internal static partial class Server
 
     private static ZPackage WarsPackage()
     {
-        ZPackage zPackage = Pkg("wars");
-        zPackage.Write(Now);
-        List<GuildWar> list = (from w in Wars
+        ZPackage pkg = Pkg("wars");
+        pkg.Write(Now);
+        List<GuildWar> shown = (from w in Wars
             where !w.done
             select w).Concat((from w in Wars
             where w.done
             orderby w.endsAt descending
             select w).Take(10)).ToList();
-        foreach (GuildWar item in list)
+        foreach (GuildWar war in shown)
         {
-            item.Normalize();
-            item.attackerMembers = (item.done ? new List<long>() : SideMembers(item, 1));
-            item.defenderMembers = (item.done ? new List<long>() : SideMembers(item, 2));
-            item.live = IsLive(item);
+            war.Normalize();
+            war.attackerMembers = (war.done ? new List<long>() : SideMembers(war, 1));
+            war.defenderMembers = (war.done ? new List<long>() : SideMembers(war, 2));
+            war.live = IsLive(war);
         }
-        zPackage.Write(Json.Serialize(new WarFile { wars = list }));
-        zPackage.Write(Plugin.WarCost.Value);
-        zPackage.Write(Plugin.WarMinutes.Value);
-        zPackage.Write(Plugin.WarForcePvp.Value);
-        zPackage.Write(Plugin.WarWinnerBonus.Value);
-        zPackage.Write(Plugin.WarKeepLoot.Value);
-        zPackage.Write(Plugin.WarRespawnInZone.Value);
-        zPackage.Write(Plugin.WarBannerSeconds.Value);
-        zPackage.Write(Plugin.WarMaxMercs.Value);
-        zPackage.Write(Plugin.WarMercPercent.Value);
-        zPackage.Write(Plugin.WarMaxAllies.Value);
-        zPackage.Write(Plugin.WarPrepMinutes.Value);
-        zPackage.Write(Plugin.WarPtsKill.Value);
-        zPackage.Write(Plugin.WarPtsLeader.Value);
-        zPackage.Write(Plugin.WarPtsBanner.Value);
-        zPackage.Write(Plugin.WarPtsPoint.Value);
-        zPackage.Write(Plugin.WarPtsSmaller.Value);
-        zPackage.Write(Plugin.WarPoints.Value);
-        zPackage.Write(Plugin.WarSameVictimMinutes.Value);
-        zPackage.Write(Plugin.WarMinKills.Value);
-        zPackage.Write(Plugin.WarTruceDays.Value);
-        zPackage.Write(Plugin.WarTitleDays.Value);
-        zPackage.Write(Plugin.WarTitle.Value ?? "");
-        zPackage.Write(Plugin.WarZoneRadius.Value);
-        zPackage.Write(Plugin.WarBannerDownMinutes.Value);
-        return zPackage;
+        pkg.Write(Json.Serialize(new WarFile { wars = shown }));
+        pkg.Write(Plugin.WarCost.Value);
+        pkg.Write(Plugin.WarMinutes.Value);
+        pkg.Write(Plugin.WarForcePvp.Value);
+        pkg.Write(Plugin.WarWinnerBonus.Value);
+        pkg.Write(Plugin.WarKeepLoot.Value);
+        pkg.Write(Plugin.WarRespawnInZone.Value);
+        pkg.Write(Plugin.WarBannerSeconds.Value);
+        pkg.Write(Plugin.WarMaxMercs.Value);
+        pkg.Write(Plugin.WarMercPercent.Value);
+        pkg.Write(Plugin.WarMaxAllies.Value);
+        pkg.Write(Plugin.WarPrepMinutes.Value);
+        pkg.Write(Plugin.WarPtsKill.Value);
+        pkg.Write(Plugin.WarPtsLeader.Value);
+        pkg.Write(Plugin.WarPtsBanner.Value);
+        pkg.Write(Plugin.WarPtsPoint.Value);
+        pkg.Write(Plugin.WarPtsSmaller.Value);
+        pkg.Write(Plugin.WarPoints.Value);
+        pkg.Write(Plugin.WarSameVictimMinutes.Value);
+        pkg.Write(Plugin.WarMinKills.Value);
+        pkg.Write(Plugin.WarTruceDays.Value);
+        pkg.Write(Plugin.WarTitleDays.Value);
+        pkg.Write(Plugin.WarTitle.Value ?? "");
+        pkg.Write(Plugin.WarZoneRadius.Value);
+        pkg.Write(Plugin.WarBannerDownMinutes.Value);
+        return pkg;
     }
 
     internal static string DurationText(int minutes)
