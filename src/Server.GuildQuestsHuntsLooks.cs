@@ -641,7 +641,7 @@ namespace ValheimNPCs
             }
             Charge(pl, cost, fromBag);
             _dirty = true;
-            ZPackage ok2 = Pkg("tm_tint_ok"); ok2.Write(hex); Send(sender, ok2);
+            ZPackage reply = Pkg("tm_tint_ok"); reply.Write(hex); Send(sender, reply);
             SendState(pl);
         }
 
@@ -665,7 +665,7 @@ namespace ValheimNPCs
             }
             Charge(pl, cost, fromBag);
             _dirty = true;
-            ZPackage ok2 = Pkg("tm_ok"); ok2.Write(look); Send(sender, ok2);
+            ZPackage reply = Pkg("tm_ok"); reply.Write(look); Send(sender, reply);
             SendState(pl);
         }
 

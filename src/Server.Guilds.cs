@@ -182,13 +182,13 @@ namespace ValheimNPCs
         // Полный список гильдий
         private static void SendGuildList(long sender, PlayerData pl)
         {
-            GuildBrowse pkg = new GuildBrowse();
+            GuildBrowse browse = new GuildBrowse();
             // Guilds are sorted by level, then by member count, both descending.
             foreach (GuildData g in _data.guilds.OrderByDescending(x => x.level).ThenByDescending(x => x.members.Count))
             {
                 // The leader may be missing from Players, and then the name is sent empty.
                 PlayerData leader; Players.TryGetValue(g.leader, out leader);
-                pkg.guilds.Add(new GuildBrief
+                browse.guilds.Add(new GuildBrief
                 {
                     id = g.id, name = g.name, tag = g.tag, color = g.color, level = g.level,
                     motd = (g.motd ?? "").Length <= 160 ? (g.motd ?? "") : g.motd.Substring(0, 160) + "...",
@@ -198,7 +198,7 @@ namespace ValheimNPCs
                     truceUntil = g.truceUntil, warFrom = g.warFrom, warTo = g.warTo
                 });
             }
-            ZPackage pk = Pkg("g_list"); pk.Write(Json.Serialize(pkg)); Send(sender, pk);
+            ZPackage pk = Pkg("g_list"); pk.Write(Json.Serialize(browse)); Send(sender, pk);
         }
 
         private static void GuildApply(long sender, PlayerData pl, string guildId, string text)
@@ -488,11 +488,11 @@ namespace ValheimNPCs
             if (text.Length == 0) return;
             if (text.Length > MailMax) text = text.Substring(0, MailMax);
             float now = Time.time;
-            float left;
+            float lastSent;
             // The timestamp is set only when a message goes through, so rejected attempts do not
             // extend the wait. With a cooldown of 10 and the last send at 100, a send at 105 is
             // refused and one at 110 passes.
-            if (LastGlobal.TryGetValue(pl.id, out left) && now - left < Plugin.GlobalChatCooldown.Value)
+            if (LastGlobal.TryGetValue(pl.id, out lastSent) && now - lastSent < Plugin.GlobalChatCooldown.Value)
             { Msg(sender, "msg_global_wait"); return; }
             LastGlobal[pl.id] = now;
             ZPackage pk = Pkg("chat_global");

@@ -415,9 +415,9 @@ namespace ValheimNPCs
                         if (pi.m_name != p.name) continue;
                         object info = pi.m_userInfo;
                         if (_platformField == null) _platformField = info.GetType().GetField("m_id");
-                        string id2 = _platformField?.GetValue(info)?.ToString() ?? "";
-                        if (id2.IndexOf("Steam", StringComparison.OrdinalIgnoreCase) < 0) break;  // outra plataforma: sem SteamID
-                        string n = SteamNumber(id2);
+                        string platformId = _platformField?.GetValue(info)?.ToString() ?? "";
+                        if (platformId.IndexOf("Steam", StringComparison.OrdinalIgnoreCase) < 0) break;  // outra plataforma: sem SteamID
+                        string n = SteamNumber(platformId);
                         if (n == null) break;
                         found = n;
                         break;

@@ -133,13 +133,13 @@ namespace ValheimNPCs
                     }
                     // A point flips only when exactly one side is near it. A contested or empty
                     // point keeps its current owner.
-                    int now = (withA && !withD) ? 1 : (withD && !withA) ? 2 : p.owner;
-                    if (now != p.owner)
+                    int newOwner = (withA && !withD) ? 1 : (withD && !withA) ? 2 : p.owner;
+                    if (newOwner != p.owner)
                     {
-                        p.owner = now;
+                        p.owner = newOwner;
                         changed = true;
                         // The point number shown in chat is one-based.
-                        WarChat(w, "msg_war_point_taken", w.SideName(now), (w.points.IndexOf(p) + 1).ToString());
+                        WarChat(w, "msg_war_point_taken", w.SideName(newOwner), (w.points.IndexOf(p) + 1).ToString());
                     }
                     // Owned points keep scoring every minute tick even when nobody stands on them.
                     if (minuteTick && p.owner != 0) AddScore(w, p.owner, Plugin.WarPtsPoint.Value);

@@ -138,20 +138,20 @@ namespace ValheimNPCs
 
             if (op == "terr_place")
             {
-                string id = pkg.ReadString(); float x = pkg.ReadSingle(), z = pkg.ReadSingle(), y = pkg.ReadSingle();
-                TerritoryPlace(sender, pl, isAdmin, id, x, z, y); return;
+                string id = pkg.ReadString(); float x = pkg.ReadSingle(), y = pkg.ReadSingle(), z = pkg.ReadSingle();
+                TerritoryPlace(sender, pl, isAdmin, id, x, y, z); return;
             }
 
             if (op == "terr_edit")
             {
-                string id = pkg.ReadString(); string name = pkg.ReadString(); int open = pkg.ReadInt(); int seeds = pkg.ReadInt();
-                TerritoryEdit(sender, pl, isAdmin, id, name, open, seeds); return;
+                string id = pkg.ReadString(); string name = pkg.ReadString(); int guildPerms = pkg.ReadInt(); int publicPerms = pkg.ReadInt();
+                TerritoryEdit(sender, pl, isAdmin, id, name, guildPerms, publicPerms); return;
             }
 
             if (op == "terr_player")
             {
-                string id = pkg.ReadString(); string who = pkg.ReadString(); int level = pkg.ReadInt();
-                TerritoryPlayer(sender, pl, isAdmin, id, who, level); return;
+                string id = pkg.ReadString(); string who = pkg.ReadString(); int perms = pkg.ReadInt();
+                TerritoryPlayer(sender, pl, isAdmin, id, who, perms); return;
             }
 
             if (op == "terr_player_del")
@@ -169,18 +169,18 @@ namespace ValheimNPCs
             if (!isAdmin) return;
             if (op == "terr_admin_create")
             {
-                string sizeName = pkg.ReadString(); string name = pkg.ReadString();
-                float x = pkg.ReadSingle(), z = pkg.ReadSingle(), y = pkg.ReadSingle(), r = pkg.ReadSingle();
-                TerritoryAdminCreate(sender, sizeName, name, x, z, y, r); return;
+                string ownerName = pkg.ReadString(); string sizeName = pkg.ReadString();
+                float radius = pkg.ReadSingle(), x = pkg.ReadSingle(), z = pkg.ReadSingle(), y = pkg.ReadSingle();
+                TerritoryAdminCreate(sender, ownerName, sizeName, radius, x, z, y); return;
             }
             if (op == "terr_admin_seeds") { TerritorySeeds(sender, pkg.ReadString(), pkg.ReadString()); return; }
             if (op == "terr_admin_pvp") { TerritoryPvp(pkg.ReadString(), pkg.ReadBool()); return; }
 
             if (op == "terr_admin_set")
             {
-                string id = pkg.ReadString(); string ownerName = pkg.ReadString(); string size = pkg.ReadString();
-                float x = pkg.ReadSingle(), z = pkg.ReadSingle(), y = pkg.ReadSingle(), freeRadius = pkg.ReadSingle();
-                TerritoryAdminSet(sender, id, ownerName, size, x, z, y, freeRadius); return;
+                string id = pkg.ReadString(); string name = pkg.ReadString(); string ownerName = pkg.ReadString();
+                float radius = pkg.ReadSingle(), x = pkg.ReadSingle(), y = pkg.ReadSingle(), z = pkg.ReadSingle();
+                TerritoryAdminSet(sender, id, name, ownerName, radius, x, y, z); return;
             }
 
             if (op == "terr_admin_dome")

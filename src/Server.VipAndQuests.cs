@@ -567,8 +567,8 @@ namespace ValheimNPCs
         private static void BroadcastTemplates()
         {
             var p = TemplatesPackage();
-            foreach (long pid in Peers.Values.Distinct())
-                if (IsAdmin(pid)) Send(pid, p);
+            foreach (long peer in Peers.Values.Distinct())
+                if (IsAdmin(peer)) Send(peer, p);
         }
 
         private static void OnTemplateSave(long sender, string json)
