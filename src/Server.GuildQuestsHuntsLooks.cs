@@ -426,7 +426,7 @@ namespace ValheimNPCs
                     ZPackage xp = Pkg("hunt_xp");
                     // Rolls a random XP amount starting at xpMin across the xpMin..xpMax span;
                     // sent only to the killer's own peer.
-                    xp.Write(h.xpMin + (long)Math.Floor((double)(UnityEngine.Random.value * (h.xpMax - h.xpMin + 1L))));
+                    xp.Write(h.xpMin + (long)Math.Floor(UnityEngine.Random.value * (h.xpMax - h.xpMin + 1L)));
                     Send(peer, xp);
                 }
                 ZPackage killed = Pkg("hunt_killed");

@@ -283,7 +283,7 @@ internal static partial class Server
         {
             _lastTerritoryTick = UnityEngine.Time.time;
             bool changed = false;
-            long graceSeconds = (long)Plugin.TerritoryGraceDays.Value * 86400L;
+            long graceSeconds = Plugin.TerritoryGraceDays.Value * 86400L;
             foreach (TerritoryData territory in Territories.ToList())
             {
                 if (!territory.free && !territory.adminZone && Now >= territory.paidUntil)
