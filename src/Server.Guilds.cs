@@ -211,8 +211,8 @@ namespace ValheimNPCs
             bool exists = g.applications.Exists(a => a.id == pl.id);
             // A player may have applications pending in at most 3 guilds. Re-applying to the same
             // guild is not a new one.
-            if (!exists && _data.guilds.Count(x => x.applications.Exists(a => a.id == pl.id)) >= 3)
-            { Msg(sender, "msg_g_apply_max", 3.ToString()); return; }
+            if (!exists && _data.guilds.Count(x => x.applications.Exists(a => a.id == pl.id)) >= MaxApplications)
+            { Msg(sender, "msg_g_apply_max", MaxApplications.ToString()); return; }
             // Angle brackets are stripped so the text cannot carry Unity rich-text tags.
             text = (text ?? "").Replace("<", "").Replace(">", "").Trim();
             if (text.Length > MailMax) text = text.Substring(0, MailMax);

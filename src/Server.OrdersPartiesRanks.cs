@@ -208,7 +208,7 @@ namespace ValheimNPCs
         private static void PartyAnswer(long sender, PlayerData pl, long from, bool yes)
         {
             PartyInviteIn inv;
-            if (!PartyInvites.TryGetValue(pl.id, out inv) || inv.from != from || Now - inv.at > 60) { Msg(sender, "msg_p_invite_gone", "", ""); return; }
+            if (!PartyInvites.TryGetValue(pl.id, out inv) || inv.from != from || Now - inv.at > PartyInviteSeconds) { Msg(sender, "msg_p_invite_gone", "", ""); return; }
             PartyInvites.Remove(pl.id);
             if (!yes) { MsgPlayer(from, "msg_p_declined", pl.name, ""); return; }
             if (PartyOf(pl.id) != null) { Msg(sender, "msg_p_already", "", ""); return; }

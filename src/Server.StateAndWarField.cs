@@ -128,7 +128,7 @@ namespace ValheimNPCs
                     foreach (KeyValuePair<long, Vector3> kv in pos)
                     {
                         // Horizontal 10 m radius compared squared, and height is ignored.
-                        if (new Vector2(kv.Value.x - p.x, kv.Value.z - p.z).sqrMagnitude > 10f * 10f) continue;
+                        if (new Vector2(kv.Value.x - p.x, kv.Value.z - p.z).sqrMagnitude > PointReach * PointReach) continue;
                         if (sideOf[kv.Key] == 1) withA = true; else withD = true;
                     }
                     // A point flips only when exactly one side is near it. A contested or empty
@@ -166,7 +166,7 @@ namespace ValheimNPCs
             // A banner at exactly (0,0) is treated as not placed.
             if (bx == 0f && bz == 0f) return false;
             bool with = false, against = false;
-            const float r2 = 6f * 6f;
+            const float r2 = BannerReach * BannerReach;
             foreach (KeyValuePair<long, Vector3> kv in pos)
             {
                 if (new Vector2(kv.Value.x - bx, kv.Value.z - bz).sqrMagnitude > r2) continue;

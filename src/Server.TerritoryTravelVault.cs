@@ -133,7 +133,7 @@ internal static partial class Server
         else
         {
             Charge(pl, upkeep, fromBag);
-            territory.paidUntil = Math.Max(Now, territory.paidUntil) + 604800;
+            territory.paidUntil = Math.Max(Now, territory.paidUntil) + Week;
             territory.notified = false;
             Msg(sender, "msg_terr_paid", territory.name);
             SendState(pl);
@@ -296,7 +296,7 @@ internal static partial class Server
                         {
                             Bank.Add(owner.bank, CurrencyPrefab, -upkeep);
                         }
-                        territory.paidUntil += 604800;
+                        territory.paidUntil += Week;
                         territory.notified = false;
                         if (owner != null && upkeep > 0)
                         {
@@ -349,7 +349,7 @@ internal static partial class Server
             return;
         }
         Vector3? senderPos = PeerPosition(sender);
-        if (senderPos.HasValue && (senderPos.Value - new Vector3(npc.x, npc.y, npc.z)).sqrMagnitude > 1600f)
+        if (senderPos.HasValue && (senderPos.Value - new Vector3(npc.x, npc.y, npc.z)).sqrMagnitude > TravelReach * TravelReach)
         {
             RefundBag(sender, fromBag);
             Msg(sender, "msg_travel_far");
