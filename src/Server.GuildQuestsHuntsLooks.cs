@@ -37,7 +37,7 @@ namespace ValheimNPCs
             GuildData g = GuildOf(pl.id);
             if (!Plugin.GuildBank.Value || g == null) { Msg(sender, "msg_no_guild"); return null; }
             // Deposits are open to any member; withdrawals need permission 4.
-            if (!deposit && !GuildRules.Can(g, g.Member(pl.id), 4)) { Msg(sender, "msg_g_no_perm"); return null; }
+            if (!deposit && !GuildRules.Can(g, g.Member(pl.id), GuildRights.Withdraw)) { Msg(sender, "msg_g_no_perm"); return null; }
             return g;
         }
 
@@ -75,7 +75,7 @@ namespace ValheimNPCs
         {
             GuildData g = GuildOf(pl.id);
             if (g == null) { Msg(sender, "msg_no_guild"); return; }
-            if (!GuildRules.Can(g, g.Member(pl.id), 32)) { Msg(sender, "msg_g_no_perm"); return; }
+            if (!GuildRules.Can(g, g.Member(pl.id), GuildRights.ManageQuests)) { Msg(sender, "msg_g_no_perm"); return; }
             string err = QuestRules.CanAccept(def, GuildStates(g), Now, Plugin.GuildMaxQuests.Value);
             if (err != null) { Msg(sender, err); return; }
             GuildQuestState st = GuildQuest(g, def.id);
@@ -84,7 +84,7 @@ namespace ValheimNPCs
                 st = new GuildQuestState { id = def.id };
                 g.quests.Add(st);
             }
-            st.status = 1;
+            st.status = QuestRules.Active;
             // Accepting again resets progress and helpers, including for a quest completed before.
             st.progress = new List<int>(new int[def.objectives.Count]);
             st.helpers.Clear();
@@ -97,13 +97,13 @@ namespace ValheimNPCs
         {
             GuildData g = GuildOf(pl.id);
             GuildQuestState st = g != null ? GuildQuest(g, def.id) : null;
-            if (st == null || st.status != 1) return;
-            if (!GuildRules.Can(g, g.Member(pl.id), 32)) { Msg(sender, "msg_g_no_perm"); return; }
+            if (st == null || st.status != QuestRules.Active) return;
+            if (!GuildRules.Can(g, g.Member(pl.id), GuildRights.ManageQuests)) { Msg(sender, "msg_g_no_perm"); return; }
             // A quest completed before keeps its record, with status 2 and timesDone kept; a quest
             // never completed is removed entirely.
             if (st.timesDone > 0)
             {
-                st.status = 2;
+                st.status = QuestRules.Done;
                 st.progress.Clear();
             }
             else g.quests.Remove(st);
@@ -116,14 +116,14 @@ namespace ValheimNPCs
         {
             GuildData g = GuildOf(pl.id);
             GuildQuestState st = g != null ? GuildQuest(g, def.id) : null;
-            if (st == null || st.status != 1) { Msg(sender, "msg_quest_not_active"); return; }
+            if (st == null || st.status != QuestRules.Active) { Msg(sender, "msg_quest_not_active"); return; }
             for (int i = 0; i < def.objectives.Count; i++)
             {
                 // Progress entries past the end of the list count as zero.
                 int have = i < st.progress.Count ? st.progress[i] : 0;
                 if (have < def.objectives[i].amount) { Msg(sender, "msg_quest_incomplete"); return; }
             }
-            st.status = 2;
+            st.status = QuestRules.Done;
             st.timesDone++;
             st.completedAt = Now;
             st.progress.Clear();
@@ -155,7 +155,7 @@ namespace ValheimNPCs
             if (d == null || index < 0 || index >= d.objectives.Count || amount <= 0) return;
             string prefab = QuestRules.FirstTarget(d.objectives[index].target);
             // Items for an inactive quest or a non-collect objective are handed back in full.
-            if (st == null || st.status != 1 || !d.objectives[index].IsCollect) { GiveBack(sender, prefab, amount); return; }
+            if (st == null || st.status != QuestRules.Active || !d.objectives[index].IsCollect) { GiveBack(sender, prefab, amount); return; }
             while (st.progress.Count <= index) st.progress.Add(0);
             // Only what the objective still needs is taken, and the rest is returned: need 10,
             // have 7, give 5 → 3 used, 2 back.
@@ -173,7 +173,7 @@ namespace ValheimNPCs
             bool changed = false;
             foreach (GuildQuestState st in g.quests)
             {
-                if (st.status != 1) continue;
+                if (st.status != QuestRules.Active) continue;
                 QuestDef d; if (!Quests.TryGetValue(st.id, out d)) continue;
                 for (int i = 0; i < d.objectives.Count; i++)
                 {
@@ -197,7 +197,7 @@ namespace ValheimNPCs
             bool changed = false;
             foreach (GuildQuestState st in g.quests)
             {
-                if (st.status != 1) continue;
+                if (st.status != QuestRules.Active) continue;
                 QuestDef d; if (!Quests.TryGetValue(st.id, out d)) continue;
                 for (int i = 0; i < d.objectives.Count; i++)
                 {
@@ -220,7 +220,7 @@ namespace ValheimNPCs
             bool changed = false;
             foreach (GuildQuestState st in g.quests)
             {
-                if (st.status != 1) continue;
+                if (st.status != QuestRules.Active) continue;
                 QuestDef d; if (!Quests.TryGetValue(st.id, out d)) continue;
                 for (int i = 0; i < d.objectives.Count; i++)
                 {

@@ -86,7 +86,7 @@ namespace ValheimNPCs
             GuildRules.Normalize(g);
             // Rank 3 marks the leader. The leave, handover, permission and disband checks all test
             // for it.
-            g.members.Add(new GuildMember { id = pl.id, name = pl.name, rank = 3, joinedAt = Now });
+            g.members.Add(new GuildMember { id = pl.id, name = pl.name, rank = GuildRules.Leader, joinedAt = Now });
             GLog(g, pl.name, "glog_create", name);
             _data.guilds.Add(g);
             foreach (GuildData x in _data.guilds)
@@ -115,7 +115,7 @@ namespace ValheimNPCs
         {
             if (g == null) return;
             // Guest invites need permission 128, and member invites need permission 1.
-            if (!GuildRules.Can(g, me, guest ? 128 : 1)) { Msg(sender, "msg_g_no_perm"); return; }
+            if (!GuildRules.Can(g, me, guest ? GuildRights.InviteGuests : GuildRights.Invite)) { Msg(sender, "msg_g_no_perm"); return; }
             PlayerData t = FindPlayer(targetName);
             if (t == null) { Msg(sender, "msg_g_no_player", targetName); return; }
             if (g.Member(t.id) != null) { Msg(sender, "msg_g_is_member", t.name); return; }
@@ -222,7 +222,7 @@ namespace ValheimNPCs
             GLog(g, pl.name, "glog_apply");
             Msg(sender, "msg_g_applied", g.name);
             // Only members holding permission 1 are notified.
-            foreach (GuildMember m in g.members) if (GuildRules.Can(g, m, 1)) MsgPlayer(m.id, "msg_g_new_app", pl.name);
+            foreach (GuildMember m in g.members) if (GuildRules.Can(g, m, GuildRights.Invite)) MsgPlayer(m.id, "msg_g_new_app", pl.name);
             SyncGuild(g);
             // Resending the list refreshes the applied flag for this guild.
             SendGuildList(sender, pl);
@@ -242,7 +242,7 @@ namespace ValheimNPCs
             // silently.
             GuildApplication app = g?.applications.Find(a => a.id == id);
             if (app == null) return;
-            if (!GuildRules.Can(g, me, 1)) { Msg(sender, "msg_g_no_perm"); return; }
+            if (!GuildRules.Can(g, me, GuildRights.Invite)) { Msg(sender, "msg_g_no_perm"); return; }
             // The application is removed before the join checks, and only the full-guild case
             // below restores it.
             g.applications.Remove(app);
@@ -268,7 +268,7 @@ namespace ValheimNPCs
         private static void GuildCancelInvite(GuildData g, GuildMember me, long id)
         {
             // Either invite permission (1 or 128) may cancel any invite, member or guest.
-            if (g == null || (!GuildRules.Can(g, me, 1) && !GuildRules.Can(g, me, 128))) return;
+            if (g == null || (!GuildRules.Can(g, me, GuildRights.Invite) && !GuildRules.Can(g, me, GuildRights.InviteGuests))) return;
             if (g.invites.RemoveAll(i => i.id == id) == 0) return;
             SyncGuild(g);
             // The invited player's view is refreshed so the withdrawn invite disappears.
@@ -289,7 +289,7 @@ namespace ValheimNPCs
         {
             if (g == null || me == null) return;
             // Guests and non-members are rejected by the null checks above.
-            if (me.rank == 3)
+            if (me.rank == GuildRules.Leader)
             {
                 // The leader cannot leave while others remain. A lone leader leaving disbands the
                 // guild instead.
@@ -320,7 +320,7 @@ namespace ValheimNPCs
             if (target == null || target.id == pl.id) return;
             // Only members of strictly lower rank can be kicked. Nobody can kick the leader or an
             // equal.
-            if (!GuildRules.Can(g, me, 2) || target.rank >= me.rank) { Msg(sender, "msg_g_no_perm"); return; }
+            if (!GuildRules.Can(g, me, GuildRights.Kick) || target.rank >= me.rank) { Msg(sender, "msg_g_no_perm"); return; }
             RemoveMember(g, id);
             GLog(g, pl.name, "glog_kick", target.name);
             MsgPlayer(id, "msg_g_kicked", g.name);
@@ -331,7 +331,7 @@ namespace ValheimNPCs
         private static void GuildRemoveGuest(long sender, PlayerData pl, GuildData g, GuildMember me, long id)
         {
             if (g == null) return;
-            if (!GuildRules.Can(g, me, 128)) { Msg(sender, "msg_g_no_perm"); return; }
+            if (!GuildRules.Can(g, me, GuildRights.InviteGuests)) { Msg(sender, "msg_g_no_perm"); return; }
             GuildGuest guest = g.guests.Find(x => x.id == id);
             if (guest == null) return;
             g.guests.Remove(guest);
@@ -348,7 +348,7 @@ namespace ValheimNPCs
             // The clamp keeps rank 3 out of reach here, so the leader only changes through the
             // handover. Together with rank < me.rank, an officer of rank 2 can only set 0 or 1.
             rank = Mathf.Clamp(rank, 0, 2);
-            if (!GuildRules.Can(g, me, 8) || target.rank >= me.rank || rank >= me.rank)
+            if (!GuildRules.Can(g, me, GuildRights.Promote) || target.rank >= me.rank || rank >= me.rank)
             { Msg(sender, "msg_g_no_perm"); return; }
             // Setting the same rank is a no-op and is not logged.
             if (target.rank == rank) return;
@@ -362,11 +362,11 @@ namespace ValheimNPCs
         private static void GuildLeader(PlayerData pl, GuildData g, GuildMember me, long id)
         {
             GuildMember target = g?.Member(id);
-            if (target == null || me == null || me.rank != 3 || target.id == pl.id) return;
+            if (target == null || me == null || me.rank != GuildRules.Leader || target.id == pl.id) return;
             // Rank and g.leader change together, and the old leader drops to 2. Rank checks
             // elsewhere rely on exactly one member holding rank 3.
             me.rank = 2;
-            target.rank = 3;
+            target.rank = GuildRules.Leader;
             g.leader = target.id;
             GLog(g, pl.name, "glog_leader", target.name);
             MsgGuild(g, "msg_g_new_leader", target.name);
@@ -377,7 +377,7 @@ namespace ValheimNPCs
         private static void GuildPerms(PlayerData pl, GuildData g, GuildMember me, int rank, int perms)
         {
             // The rank index must fall inside rankPerms, and only the leader passes.
-            if (g == null || me == null || me.rank != 3 || rank < 0 || rank >= g.rankPerms.Count) return;
+            if (g == null || me == null || me.rank != GuildRules.Leader || rank < 0 || rank >= g.rankPerms.Count) return;
             int all = GuildRules.AllPerms.Aggregate(0, (a, b) => a | b);
             // Bits outside the known permission set are masked off.
             g.rankPerms[rank] = perms & all;
@@ -388,7 +388,7 @@ namespace ValheimNPCs
         private static void GuildInfo(long sender, PlayerData pl, GuildData g, GuildMember me, string motd, string tag, string color, bool recruiting)
         {
             if (g == null) return;
-            if (!GuildRules.Can(g, me, 64)) { Msg(sender, "msg_g_no_perm"); return; }
+            if (!GuildRules.Can(g, me, GuildRights.EditInfo)) { Msg(sender, "msg_g_no_perm"); return; }
             tag = GuildRules.Clean(tag, 5).Replace(" ", "");
             // The tag must be unique among the other guilds. A guild may keep its own tag.
             if (tag.Length > 0 && _data.guilds.Any(x => !ReferenceEquals(x, g) && string.Equals(x.tag, tag, StringComparison.OrdinalIgnoreCase)))
@@ -410,7 +410,7 @@ namespace ValheimNPCs
 
         private static void GuildDisband(PlayerData pl, GuildData g, GuildMember me)
         {
-            if (g == null || me == null || me.rank != 3) return;
+            if (g == null || me == null || me.rank != GuildRules.Leader) return;
             DisbandGuild(g, pl);
         }
 

@@ -72,7 +72,7 @@ namespace ValheimNPCs
                 reward = reward,
                 note = note,
                 createdAt = Now,
-                expiresAt = noLimit ? 9000000000000L : Now + days * 86400L
+                expiresAt = noLimit ? Expiry.Never : Now + days * 86400L
             });
             _dirty = true;
             Msg(sender, "msg_ord_posted", ItemUtil.SharedName(prefab), "");

@@ -162,7 +162,7 @@ namespace ValheimNPCs
 
         private static void SendShop(long peer, string npc, PlayerData pl)
         {
-            bool vendor = _data.npcs.Exists(n => string.Equals(n.name, npc, StringComparison.OrdinalIgnoreCase) && n.function == 256);
+            bool vendor = _data.npcs.Exists(n => string.Equals(n.name, npc, StringComparison.OrdinalIgnoreCase) && n.function == NpcComponent.RoleShop);
             var items = ShopOf(npc, vendor);
             var sale = SaleOf(npc, items);
             var view = new ShopView { npc = npc, salePercent = Plugin.ShopSalePercent.Value, showLocked = Plugin.ShopShowLocked.Value };

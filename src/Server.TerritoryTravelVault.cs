@@ -341,7 +341,7 @@ internal static partial class Server
         int destIndex = pkg.ReadInt();
         long fromBag = Math.Max(0L, pkg.ReadLong());
         NpcInfo npc = _data.npcs.Find((NpcInfo n) => n.uid == uid);
-        List<TravelDest> dests = ((npc != null && npc.function == 1024) ? TravelRules.Parse(npc.travel) : null);
+        List<TravelDest> dests = ((npc != null && npc.function == NpcComponent.RoleTravel) ? TravelRules.Parse(npc.travel) : null);
         if (dests == null || destIndex < 0 || destIndex >= dests.Count || !TravelTarget(dests[destIndex], out var pos, out var rot))
         {
             RefundBag(sender, fromBag);

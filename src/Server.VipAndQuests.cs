@@ -242,7 +242,7 @@ namespace ValheimNPCs
             string why = QuestRules.CanAccept(def, pl.quests, Now,
                 Plugin.MaxActiveQuests.Value + (VipOf(pl)?.Quests ?? 0));
             var st = def != null ? QuestRules.Find(pl.quests, def.id) : null;
-            if (why == null && (st == null || st.status != 1)
+            if (why == null && (st == null || st.status != QuestRules.Active)
                 && !QuestRules.InPoolToday(def, Quests.Values, Now, Plugin.PoolPerDay.Value))
                 why = "msg_quest_not_today";
             if (why != null)
@@ -252,7 +252,7 @@ namespace ValheimNPCs
             }
             var state = QuestRules.Find(pl.quests, def.id);
             if (state == null) { state = new QuestState { id = def.id }; pl.quests.Add(state); }
-            state.status = 1;
+            state.status = QuestRules.Active;
             state.progress = new List<int>(new int[def.objectives.Count]);
             _dirty = true;
             Msg(sender, "msg_quest_accepted", def.title, "");
@@ -264,8 +264,8 @@ namespace ValheimNPCs
             QuestDef gdef;
             if (Quests.TryGetValue(id ?? "", out gdef) && gdef.guild) { GuildAbandon(sender, pl, gdef); return; }
             var st = QuestRules.Find(pl.quests, id ?? "");
-            if (st == null || st.status != 1) return;
-            if (st.timesDone > 0) { st.status = 2; st.progress.Clear(); } // repetível cumprida: volta ao início do ciclo
+            if (st == null || st.status != QuestRules.Active) return;
+            if (st.timesDone > 0) { st.status = QuestRules.Done; st.progress.Clear(); } // repetível cumprida: volta ao início do ciclo
             else pl.quests.Remove(st); // nunca concluída: abandonar zera tudo
             _dirty = true;
             QuestDef def;
@@ -280,7 +280,7 @@ namespace ValheimNPCs
             Quests.TryGetValue(id ?? "", out def);
             if (def != null && def.guild) { GuildTurnIn(sender, pl, def); return; }
             var st = def != null ? QuestRules.Find(pl.quests, def.id) : null;
-            if (def == null || st == null || st.status != 1)
+            if (def == null || st == null || st.status != QuestRules.Active)
             {
                 Msg(sender, "msg_quest_not_active", "", "");
                 return;
@@ -295,7 +295,7 @@ namespace ValheimNPCs
                     return;
                 }
             }
-            st.status = 2;
+            st.status = QuestRules.Done;
             st.timesDone++;
             st.completedAt = Now;
             st.progress.Clear();
@@ -345,7 +345,7 @@ namespace ValheimNPCs
             foreach (var st in pl.quests)
             {
                 QuestDef def;
-                if (st.status != 1 || !Quests.TryGetValue(st.id, out def)) continue;
+                if (st.status != QuestRules.Active || !Quests.TryGetValue(st.id, out def)) continue;
                 for (int i = 0; i < def.objectives.Count; i++)
                 {
                     var o = def.objectives[i];
@@ -365,7 +365,7 @@ namespace ValheimNPCs
         {
             var st = QuestRules.Find(pl.quests, id ?? "");
             QuestDef def;
-            if (st == null || st.status != 1 || !Quests.TryGetValue(st.id, out def)) return;
+            if (st == null || st.status != QuestRules.Active || !Quests.TryGetValue(st.id, out def)) return;
             if (idx < 0 || idx >= def.objectives.Count || !def.objectives[idx].IsExplore) return;
             if (!QuestRules.Unlocked(def, st, idx)) return;
             while (st.progress.Count <= idx) st.progress.Add(0);
@@ -381,7 +381,7 @@ namespace ValheimNPCs
             int taken = 0;
             var st = QuestRules.Find(pl.quests, id ?? "");
             QuestDef def;
-            if (amount > 0 && st != null && st.status == 1 && Quests.TryGetValue(st.id, out def)
+            if (amount > 0 && st != null && st.status == QuestRules.Active && Quests.TryGetValue(st.id, out def)
                 && idx >= 0 && idx < def.objectives.Count && QuestRules.Unlocked(def, st, idx))
             {
                 var o = def.objectives[idx];
@@ -428,7 +428,7 @@ namespace ValheimNPCs
             foreach (var st in pl.quests)
             {
                 QuestDef def;
-                if (st.status != 1 || !Quests.TryGetValue(st.id, out def)) continue;
+                if (st.status != QuestRules.Active || !Quests.TryGetValue(st.id, out def)) continue;
                 for (int i = 0; i < def.objectives.Count; i++)
                 {
                     var o = def.objectives[i];
@@ -449,7 +449,7 @@ namespace ValheimNPCs
             foreach (var st in pl.quests)
             {
                 QuestDef def;
-                if (st.status != 1 || !Quests.TryGetValue(st.id, out def)) continue;
+                if (st.status != QuestRules.Active || !Quests.TryGetValue(st.id, out def)) continue;
                 for (int i = 0; i < def.objectives.Count; i++)
                 {
                     var o = def.objectives[i];
@@ -700,7 +700,7 @@ namespace ValheimNPCs
                 id = _data.nextId++, sellerId = pl.id, sellerName = pl.name,
                 item = ser, prefab = prefab ?? "", itemName = name ?? "",
                 stack = Math.Max(1, stack), quality = Math.Max(1, quality), price = price,
-                expiresAt = days == 0 ? 9000000000000L : Now + days * 86400L
+                expiresAt = days == 0 ? Expiry.Never : Now + days * 86400L
             });
             _dirty = true;
             Msg(sender, "msg_auc_listed", name, "");

@@ -12,7 +12,7 @@ namespace ValheimNPCs {
                                string targetId, long fromBag) {
             var target = _data.guilds.Find(x => x.id == targetId);
 
-            if (g == null || !GuildRules.Can(g, me, 256)) {
+            if (g == null || !GuildRules.Can(g, me, GuildRights.DeclareWar)) {
                 // The bag amount was already taken by the caller, so every refusal must refund it.
                 // All checks and the zone search run before PayWar, so a refusal never charges
                 // anything.
@@ -118,7 +118,7 @@ namespace ValheimNPCs {
 
             // Only the defender may stake, and only once. A stake above 0 blocks a second one.
             if (war == null || g == null || war.defenderId != g.id || war.defenderStake > 0
-                || !GuildRules.Can(g, me, 256)) {
+                || !GuildRules.Can(g, me, GuildRights.DeclareWar)) {
                 RefundBag(sender, fromBag);
                 Msg(sender, "msg_g_no_perm");
                 return;
@@ -268,7 +268,7 @@ namespace ValheimNPCs {
 
         static void WarSurrender(long sender, GuildData g, GuildMember me, string warId) {
             var war = Wars.Find(w => w.id == warId && !w.done);
-            if (war == null || g == null || !war.Involves(g.id) || !GuildRules.Can(g, me, 256)) {
+            if (war == null || g == null || !war.Involves(g.id) || !GuildRules.Can(g, me, GuildRights.DeclareWar)) {
                 Msg(sender, "msg_g_no_perm"); return;
             }
             // The enemy of the surrendering guild wins by forfeit and takes the whole pot.
@@ -560,7 +560,7 @@ namespace ValheimNPCs {
         }
 
         static void WarHoursSet(long sender, GuildData g, GuildMember me, int from, int to) {
-            if (g == null || !GuildRules.Can(g, me, 256)) { Msg(sender, "msg_g_no_perm"); return; }
+            if (g == null || !GuildRules.Can(g, me, GuildRights.DeclareWar)) { Msg(sender, "msg_g_no_perm"); return; }
             // Hours are locked while the guild has any open war, so the live window cannot shift
             // mid-war.
             if (System.Linq.Enumerable.Any(Wars, w => { return !w.done && w.Involves(g.id); })) { Msg(sender, "msg_war_hours_locked"); return; }
