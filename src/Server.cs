@@ -117,7 +117,7 @@ if (p.mail == null)
 
             if (ZNet.instance == null)
             {
-                // A session has ended without Reset(): persist out of schedule (#15).
+                // A session has ended without Reset(): persist out of schedule.
                 Save(force: true);
                 Reset();
                 return;
@@ -734,7 +734,7 @@ EventTick();
         }
 
         /// <summary>Quais itens o servidor aceita como moeda e no banco.
-        /// A moeda principal vem sempre primeiro (#7).</summary>
+        /// A moeda principal vem sempre primeiro.</summary>
         private static List<string> AllowedBankItems()
         {
             // The main currency is always first and is not checked against ObjectDB.
@@ -747,7 +747,7 @@ EventTick();
                 if (prefab.Length == 0 ||
                     list.Any(s => string.Equals(s, prefab, StringComparison.OrdinalIgnoreCase)))
                     continue;
-                // Only accept prefabs the game actually has (#20)
+                // Only accept prefabs the game actually has
                 if (ObjectDB.instance != null &&
                     ObjectDB.instance.GetItemPrefab(prefab) == null)
                 {
@@ -843,7 +843,7 @@ EventTick();
             p.Write(Plugin.VipTag.Value ?? "");
             p.Write(Plugin.VipColor.Value ?? "");
             p.Write(_questsJson);
-            // regras de guilda pra exibição na UI: servidor é autoritativo (#11)
+            // regras de guilda pra exibição na UI: servidor é autoritativo
             p.Write(Plugin.GuildCost.Value);
             p.Write(Plugin.GuildMembersBase.Value);
             p.Write(Plugin.GuildMembersPerLevel.Value);
@@ -988,7 +988,7 @@ EventTick();
             _data.npcs.Add(info);
             _dirty = true;
             BroadcastNpcs();
-            // Troca de nome do NPC: as missões presas a ele seguem junto (#2)
+            // Troca de nome do NPC: as missões presas a ele seguem junto
             var changed = false;
             foreach (var q in Quests.Values)
             {
