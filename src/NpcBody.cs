@@ -113,12 +113,12 @@ internal class NpcBody : MonoBehaviour
         get
         {
             if (_noNet != null) return _noNet;
-            var hodeApenas = new GameObject("ValheimNPCs_NoNet");
+            var holder = new GameObject("ValheimNPCs_NoNet");
             // An inactive ZNetView gives VisEquipment a non-null view without joining the network.
             // It is made once and kept across scene loads.
-            hodeApenas.SetActive(false);                   // Awake só corre ao ser ativado
-            DontDestroyOnLoad(hodeApenas);
-            return _noNet = hodeApenas.AddComponent<ZNetView>();
+            holder.SetActive(false);                   // Awake só corre ao ser ativado
+            DontDestroyOnLoad(holder);
+            return _noNet = holder.AddComponent<ZNetView>();
         }
     }
 
@@ -188,38 +188,38 @@ internal class NpcBody : MonoBehaviour
 
     private static void Strip(GameObject go)
     {
-        var bobetas = new List<MonoBehaviour>();
+        var scripts = new List<MonoBehaviour>();
         foreach (var mb in go.GetComponentsInChildren<MonoBehaviour>(true))
-            if (mb != null && !(mb is VisEquipment)) bobetas.Add(mb);
+            if (mb != null && !(mb is VisEquipment)) scripts.Add(mb);
         // A component stays while another remaining one on the same object requires it. Once that
         // one is gone, a later pass can remove it. If A requires B, B survives the pass that
         // destroys A and goes in the next. Chains deeper than 8 passes end up only disabled.
-        for (int rodadas = 0; rodadas < 8 && bobetas.Count > 0; rodadas++)
+        for (int pass = 0; pass < 8 && scripts.Count > 0; pass++)
         {
-            var dnn = false;
+            var removed = false;
             // Walks backwards so RemoveAt does not skip the next entry.
-            for (int k = bobetas.Count - 1; k >= 0; k--)
+            for (int k = scripts.Count - 1; k >= 0; k--)
             {
-                var fox = bobetas[k];
-                if (fox == null) { bobetas.RemoveAt(k); continue; }
-                if (Needed(fox, bobetas)) continue;
-                UnityEngine.Object.DestroyImmediate(fox);
-                bobetas.RemoveAt(k);
-                dnn = true;
+                var script = scripts[k];
+                if (script == null) { scripts.RemoveAt(k); continue; }
+                if (Needed(script, scripts)) continue;
+                UnityEngine.Object.DestroyImmediate(script);
+                scripts.RemoveAt(k);
+                removed = true;
             }
-            if (!dnn) break;
+            if (!removed) break;
         }
-        foreach (var gatos in bobetas) if (gatos != null) gatos.enabled = false;
+        foreach (var script in scripts) if (script != null) script.enabled = false;
     }
 
     private static bool Needed(MonoBehaviour mb, List<MonoBehaviour> left)
     {
-        var tipo = mb.GetType();
-        foreach (var outro in left)
+        var type = mb.GetType();
+        foreach (var other in left)
         {
-            if (outro == null || outro == mb || outro.gameObject != mb.gameObject) continue;
-            foreach (var exigido in RequiresOf(outro.GetType()))
-                if (exigido.IsAssignableFrom(tipo)) return true;
+            if (other == null || other == mb || other.gameObject != mb.gameObject) continue;
+            foreach (var required in RequiresOf(other.GetType()))
+                if (required.IsAssignableFrom(type)) return true;
         }
         return false;
     }
@@ -250,29 +250,29 @@ internal class NpcBody : MonoBehaviour
         if (hum.m_randomWeapon != null && hum.m_randomWeapon.Length != 0) items.Add(hum.m_randomWeapon[0]);
         if (hum.m_randomArmor != null && hum.m_randomArmor.Length != 0) items.Add(hum.m_randomArmor[0]);
         if (hum.m_randomShield != null && hum.m_randomShield.Length != 0) items.Add(hum.m_randomShield[0]);
-        foreach (var first in items)
+        foreach (var item in items)
         {
-            var data = first != null ? first.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
+            var data = item != null ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
             if (data == null) continue;
-            string aqui;
+            string setter;
             switch (data.m_itemType)
             {
-                case ItemDrop.ItemData.ItemType.Helmet: aqui = "SetHelmetItem"; break;
-                case ItemDrop.ItemData.ItemType.Chest: aqui = "SetChestItem"; break;
-                case ItemDrop.ItemData.ItemType.Legs: aqui = "SetLegItem"; break;
-                case ItemDrop.ItemData.ItemType.Shoulder: aqui = "SetShoulderItem"; break;
-                case ItemDrop.ItemData.ItemType.Utility: aqui = "SetUtilityItem"; break;
+                case ItemDrop.ItemData.ItemType.Helmet: setter = "SetHelmetItem"; break;
+                case ItemDrop.ItemData.ItemType.Chest: setter = "SetChestItem"; break;
+                case ItemDrop.ItemData.ItemType.Legs: setter = "SetLegItem"; break;
+                case ItemDrop.ItemData.ItemType.Shoulder: setter = "SetShoulderItem"; break;
+                case ItemDrop.ItemData.ItemType.Utility: setter = "SetUtilityItem"; break;
                 case ItemDrop.ItemData.ItemType.Bow:
-                case ItemDrop.ItemData.ItemType.Shield: aqui = "SetLeftItem"; break;
+                case ItemDrop.ItemData.ItemType.Shield: setter = "SetLeftItem"; break;
                 case ItemDrop.ItemData.ItemType.OneHandedWeapon:
                 case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
                 case ItemDrop.ItemData.ItemType.Torch:
                 case ItemDrop.ItemData.ItemType.Tool:
-                case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft: aqui = "SetRightItem"; break;
+                case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft: setter = "SetRightItem"; break;
                 default: continue;
             }
             // A failing item is logged and skipped, so the rest still go on.
-            try { NpcEditor.CallVis(vis, aqui, first.name, 0); }
+            try { NpcEditor.CallVis(vis, setter, item.name, 0); }
             catch (Exception e) { Plugin.Log.LogDebug("Corpo " + prefab.name + ": " + e.Message); }
         }
         try { RefreshVisuals(vis); }
@@ -293,27 +293,27 @@ internal class NpcBody : MonoBehaviour
     private static float StandOnGround(GameObject go)
     {
         var found = false;
-        Bounds hmm = default;
+        Bounds bounds = default;
         // Only active, enabled mesh renderers count, not particles. The body is lifted so its
         // lowest point sits at the parent's height. With no mesh renderers it returns 1.
-        foreach (var liv in go.GetComponentsInChildren<Renderer>())
+        foreach (var r in go.GetComponentsInChildren<Renderer>())
         {
-            if (liv == null || !liv.enabled) continue;
-            switch (liv)
+            if (r == null || !r.enabled) continue;
+            switch (r)
             {
                 case MeshRenderer _:
                 case SkinnedMeshRenderer _:
-                    if (found) hmm.Encapsulate(liv.bounds);
-                    else hmm = liv.bounds;
+                    if (found) bounds.Encapsulate(r.bounds);
+                    else bounds = r.bounds;
                     found = true;
                     break;
             }
         }
         if (!found) return 1f;
-        var pai = go.transform.parent;
-        var altru = pai != null ? pai.position.y : 0f;
-        go.transform.position += Vector3.up * (altru - hmm.min.y);
-        return Mathf.Max(MinScale, hmm.size.y);
+        var parent = go.transform.parent;
+        var baseY = parent != null ? parent.position.y : 0f;
+        go.transform.position += Vector3.up * (baseY - bounds.min.y);
+        return Mathf.Max(MinScale, bounds.size.y);
     }
 
     internal static GameObject VisualOf(GameObject prefab)
