@@ -71,7 +71,7 @@ internal static partial class BannerModels
             }
 
             // Base index for this part; its own indices start at zero.
-            var aa = _v.Count;
+            var baseIndex = _v.Count;
             // Normals transform by the inverse transpose: still vertical under a
             // mirror or a squash.
             var nm = m.inverse.transpose;
@@ -86,7 +86,7 @@ internal static partial class BannerModels
 
             foreach (var a in p.Idx)
             {
-                _t.Add(aa + a);
+                _t.Add(baseIndex + a);
             }
 
             return this;
@@ -154,11 +154,11 @@ internal static partial class BannerModels
         {
             var p = edge[a];
             // Edge direction from the neighbours, clamped at the ends. Each tassel is 0.01 wide.
-            var near = (edge[Mathf.Min(a + 1, edge.Count - 1)] - edge[Mathf.Max(a - 1, 0)]).normalized * 0.005f;
+            var halfWidth = (edge[Mathf.Min(a + 1, edge.Count - 1)] - edge[Mathf.Max(a - 1, 0)]).normalized * 0.005f;
             // Perlin noise at a fixed input varies the length to about 0.85 to 1.15 of the hang,
             // the same on every build.
-            var e = hang[a] * (0.85f + (0.3f * Mathf.PerlinNoise(a * 0.7f, 0.3f)));
-            Quad(p - near, p + near, p + near + e, p - near + e, edgeUv[a], edgeUv[a]);
+            var tassel = hang[a] * (0.85f + (0.3f * Mathf.PerlinNoise(a * 0.7f, 0.3f)));
+            Quad(p - halfWidth, p + halfWidth, p + halfWidth + tassel, p - halfWidth + tassel, edgeUv[a], edgeUv[a]);
             // The joining band links consecutive points, so the last point has none.
             if (a + 1 < edge.Count)
             {
@@ -227,11 +227,11 @@ internal static partial class BannerModels
             {
                 for (var c = 0; c <= 26; c++)
                 {
-                    float g = c / 26f, hv = r / 16f;
+                    float x = c / 26f, hv = r / 16f;
                     // The cloth starts 0.14 out from the mast axis and hangs down from FlagTop.
-                    V.Add(new Vector3(0.14f + (g * FlagW), FlagTop - (hv * FlagH), z));
+                    V.Add(new Vector3(0.14f + (x * FlagW), FlagTop - (hv * FlagH), z));
                     // The front mirrors u so the texture reads the right way round from each side.
-                    Uv.Add(new Vector2(side == 0 ? 1f - g : g, 1f - hv));
+                    Uv.Add(new Vector2(side == 0 ? 1f - x : x, 1f - hv));
                 }
             }
 
@@ -285,12 +285,12 @@ internal static partial class BannerModels
 
         var go = ClothObject(holder, "ValheimNPCs_FlagCloth", V, Uv, Tr,
                              Fringe(V, Uv, edge, edgeUv, hang));
-        var cc = go.AddComponent<CrestCloth>();
+        var cloth = go.AddComponent<CrestCloth>();
         // Root matches the cloth's mast-side x, so the swing is zero at the mast.
-        cc.Aspect = 1.5714287f; cc.Shape = 0; cc.Flag = true;
-        cc.Root = 0.14f; cc.Length = FlagW; cc.TexSize = 1024;
+        cloth.Aspect = 1.5714287f; cloth.Shape = 0; cloth.Flag = true;
+        cloth.Root = 0.14f; cloth.Length = FlagW; cloth.TexSize = 1024;
         // Range is wider than the default 60, so the tall flag moves from further away.
-        cc.Range = 160f;
+        cloth.Range = 160f;
     }
 
     // A double-sided banner cloth hanging from its top edge, its bottom edge shaped
@@ -305,7 +305,7 @@ internal static partial class BannerModels
         for (var side = 0; side < 2; side++)
         {
             var st = V.Count;
-            float z3 = side == 0 ? 0f : -0.004f;
+            float faceZ = side == 0 ? 0f : -0.004f;
             for (var r = 0; r <= 22; r++)
             {
                 for (var c = 0; c <= 12; c++)
@@ -316,7 +316,7 @@ internal static partial class BannerModels
                     // Rows spread evenly down to the column's own bottom, so the cut shortens the
                     // column rather than clipping it.
                     float h = Mathf.Lerp(top, low, hv);
-                    V.Add(new Vector3(x0 + ((x - 0.5f) * width), h, z + z3));
+                    V.Add(new Vector3(x0 + ((x - 0.5f) * width), h, z + faceZ));
                     // v measures height above the uncut bottom. With height 1.9 and a cut of 0.38,
                     // the bottom row gets v 0.2, so the texture is cropped, not stretched.
                     Uv.Add(new Vector2(side == 0 ? 1f - x : x, (h - (top - height)) / height));
@@ -359,9 +359,9 @@ internal static partial class BannerModels
 
         var go = ClothObject(holder, "ValheimNPCs_BannerCloth", V, Uv, Tr,
                              Fringe(V, Uv, edge, edgeUv, hang));
-        var bg = go.AddComponent<CrestCloth>();
+        var cloth = go.AddComponent<CrestCloth>();
         // Top and Height set where the ripple starts and how far down it reaches full strength.
-        bg.Aspect = width / height; bg.Shape = shape; bg.Top = top; bg.Height = height;
+        cloth.Aspect = width / height; cloth.Shape = shape; cloth.Top = top; cloth.Height = height;
     }
 
     // The banner built standing: the cloth hangs below the top of its pole.
@@ -441,7 +441,7 @@ internal static partial class BannerModels
         // degrees when that is z.
         var sideways = b.size.z > b.size.x;
         // Width clamped to 0.8..2.
-        var thick = Mathf.Clamp(sideways ? b.size.z : b.size.x, 0.8f, 2f);
+        var width = Mathf.Clamp(sideways ? b.size.z : b.size.x, 0.8f, 2f);
         var plate = b.max.y;
         var drop = b.min.y;
 
@@ -453,7 +453,7 @@ internal static partial class BannerModels
             h.localRotation = Quaternion.Euler(0f, 90f, 0f);
         }
 
-        float west = -thick * 0.5f, east = thick * 0.5f;
+        float west = -width * 0.5f, east = width * 0.5f;
         // The cloth spans 0.3 in from the west end, where the fixed fitting sits, to 0.08 from the
         // east. For width 1.2 that is -0.3 to 0.52, a cloth 0.82 wide.
         float eyeW = west + 0.3f, eyeE = east - 0.08f;

@@ -152,7 +152,7 @@ internal static partial class BannerModels
   // renderers e MeshFilters do objeto. Devolve a caixa medida.
   internal static Bounds Strip(GameObject go)
   {
-    Transform t0 = go.transform;
+    Transform root = go.transform;
     bool any = false;
     Bounds box = default;
     foreach (Renderer r in go.GetComponentsInChildren<Renderer>(true))
@@ -163,10 +163,10 @@ internal static partial class BannerModels
       for (int k = 0; k < 8; k++)
       {
         // Bits 0, 1 and 2 of k pick the sign on x, y and z. For example, k=5 gives (+,−,+).
-        Vector3 lc = b.center + Vector3.Scale(b.extents, new Vector3((k & 1) == 0 ? -1 : 1, (k & 2) == 0 ? -1 : 1, (k & 4) == 0 ? -1 : 1));
+        Vector3 corner = b.center + Vector3.Scale(b.extents, new Vector3((k & 1) == 0 ? -1 : 1, (k & 2) == 0 ? -1 : 1, (k & 4) == 0 ? -1 : 1));
         // Corners are carried from the part into go's space, so rotated or offset parts are
         // measured where they sit.
-        Vector3 v = t0.InverseTransformPoint(r.transform.TransformPoint(lc));
+        Vector3 v = root.InverseTransformPoint(r.transform.TransformPoint(corner));
         // The first corner seeds the box so the origin is not swallowed. With no meshes, default
         // bounds are returned (zero centre and size).
         if (!any) box = new Bounds(v, Vector3.zero); else box.Encapsulate(v); any = true;

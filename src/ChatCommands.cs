@@ -106,16 +106,16 @@ namespace ValheimNPCs {
                 };
                 // If m_chatBuffer can't be read, the help goes through Client.AddChatLine one line
                 // at a time.
-                List<string> list = Traverse.Create(__instance).Field("m_chatBuffer").GetValue<List<string>>();
-                if (list == null) {
+                List<string> buffer = Traverse.Create(__instance).Field("m_chatBuffer").GetValue<List<string>>();
+                if (buffer == null) {
                     foreach (string line in all) Client.AddChatLine(__instance, line);
                     return;
                 }
                 // When the buffer ends with an empty line, the help goes in before it so the blank
                 // stays last. For example, with 3 entries whose last is "", the help is inserted
                 // at index 2.
-                var n = list.Count > 0 && string.IsNullOrEmpty(list[list.Count - 1]) ? list.Count - 1 : list.Count;
-                list.InsertRange(n, all);
+                var n = buffer.Count > 0 && string.IsNullOrEmpty(buffer[buffer.Count - 1]) ? buffer.Count - 1 : buffer.Count;
+                buffer.InsertRange(n, all);
                 // InsertRange only edits the list. UpdateChat is called so the new lines are
                 // displayed.
                 Traverse.Create(__instance).Method("UpdateChat").GetValue();

@@ -602,11 +602,11 @@ namespace ValheimNPCs
             var best = Mark.None;
             QuestDef bestDef = null;
             bool Is(string target) => QuestRules.Match(target, uid) || QuestRules.Match(target, name);
-            void Take(Mark m, QuestDef i)
+            void Take(Mark m, QuestDef def)
             {
-                if (m < best || (m == best && bestDef != null && KindRank(i) <= KindRank(bestDef))) return;
+                if (m < best || (m == best && bestDef != null && KindRank(def) <= KindRank(bestDef))) return;
                 best = m;
-                bestDef = i;
+                bestDef = def;
             }
             foreach (var d in Quests)
             {
@@ -645,14 +645,14 @@ namespace ValheimNPCs
 
         private static readonly Dictionary<string, string> NameCache =
             new Dictionary<string, string>();
-        private static readonly Dictionary<string, string> NameCache1 = new Dictionary<string, string>();
-        private static readonly Dictionary<string, string> NameCache2 = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> DecoratedCache = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> DecoratedTwoLineCache = new Dictionary<string, string>();
 
         private static void ClearNames()
         {
             NameCache.Clear();
-            NameCache1.Clear();
-            NameCache2.Clear();
+            DecoratedCache.Clear();
+            DecoratedTwoLineCache.Clear();
         }
 
         /// <summary>O nome pronto para pôr no HoverText: VIP, tag e título nas cores
@@ -661,7 +661,7 @@ namespace ValheimNPCs
         internal static string Decorate(string name, bool twoLines = false)
         {
             if (string.IsNullOrEmpty(name) || name[0] == '<' || !Tags.ContainsKey(name)) return name;
-            var cache = twoLines ? NameCache2 : NameCache1;
+            var cache = twoLines ? DecoratedTwoLineCache : DecoratedCache;
             if (cache.TryGetValue(name, out var hit)) return hit;
             if (cache.Count > 500) cache.Clear();
             return cache[name] = BuildDecorated(name, twoLines);
@@ -1166,9 +1166,9 @@ namespace ValheimNPCs
             var prefab = pkg.ReadString();
             var war = pkg.ReadString();
             var src = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
-            var src2 = src != null ? src.GetComponent<ItemDrop>() : null;
-            if (src2 == null) return;
-            var item = src2.m_itemData.Clone();
+            var drop = src != null ? src.GetComponent<ItemDrop>() : null;
+            if (drop == null) return;
+            var item = drop.m_itemData.Clone();
             item.m_dropPrefab = src;
             item.m_stack = 1;
             item.m_customData = new Dictionary<string, string>(item.m_customData ?? new Dictionary<string, string>())
@@ -2243,8 +2243,8 @@ namespace ValheimNPCs
             if (!Trophies.TryGetValue(prefab, out var trophy))
             {
                 trophy = "";
-                var crt = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
-                var drop = crt != null ? crt.GetComponent<CharacterDrop>() : null;
+                var creature = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
+                var drop = creature != null ? creature.GetComponent<CharacterDrop>() : null;
                 if (drop != null)
                     foreach (var entry in drop.m_drops)
                         if (entry.m_prefab != null && entry.m_prefab.name.StartsWith("Trophy", StringComparison.OrdinalIgnoreCase))

@@ -199,18 +199,18 @@ namespace ValheimNPCs
         internal static void Give(string prefab, int amount, int quality = 1)
         {
             GameObject go = Prefab(prefab);
-            ItemDrop id = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (id == null || amount <= 0) return;
+            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+            if (drop == null || amount <= 0) return;
 
             // The amount is split into full stacks plus a remainder. Example: 120 with a max stack
             // of 50 gives 50, 50 and 20.
-            int stack = Mathf.Max(1, id.m_itemData.m_shared.m_maxStackSize);
+            int stack = Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize);
             bool dropped = false;
             while (amount > 0)
             {
                 int part = Mathf.Min(stack, amount);
 
-                ItemDrop.ItemData item = id.m_itemData.Clone();
+                ItemDrop.ItemData item = drop.m_itemData.Clone();
                 item.m_dropPrefab = go;
                 item.m_stack = part;
                 item.m_quality = Mathf.Clamp(quality, 1, Mathf.Max(1, item.m_shared.m_maxQuality));

@@ -210,13 +210,13 @@ namespace ValheimNPCs
             }
             // Painter is built on the calling thread, so LoadArts, which creates a Texture2D,
             // never runs inside the Task. The closure only reads byte arrays.
-            var closure = Painter(crest, aspect, symV, symScale, shape);
+            var paint = Painter(crest, aspect, symV, symScale, shape);
             Jobs[cacheKey] = Task.Run(() =>
             {
                 var px = new Color32[size * size];
                 for (int y = 0; y < size; y++)
                     for (int x = 0; x < size; x++)
-                        px[y * size + x] = closure((x + .5f) / size, (y + .5f) / size);
+                        px[y * size + x] = paint((x + .5f) / size, (y + .5f) / size);
                 return px;
             });
             return null;
@@ -233,10 +233,10 @@ namespace ValheimNPCs
         private static void Paint(Texture2D tex, string crest, float aspect, float symV, float symScale, int shape = -1)
         {
             int w = tex.width, h = tex.height;
-            var f = Painter(crest, aspect, symV, symScale, shape);
+            var paint = Painter(crest, aspect, symV, symScale, shape);
             var px = new Color[w * h];
             for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++) px[y * w + x] = f((x + .5f) / w, (y + .5f) / h);
+                for (int x = 0; x < w; x++) px[y * w + x] = paint((x + .5f) / w, (y + .5f) / h);
             tex.SetPixels(px);
         }
 
@@ -317,19 +317,19 @@ namespace ValheimNPCs
                 {
                     float u = i / (float)n, v = j / (float)n;
                     float r = Mathf.Sqrt((u - .5f) * (u - .5f) + (v - .5f) * (v - .5f));
-                    float tex = 0, lum = 0;
+                    float alpha = 0, lum = 0;
                     for (int k = 0; k < 5; k++)
                     {
                         // An offset of 0.00625 is 1.2 art pixels at 192 px.
                         float uu = u + (k==1 ? .00625f : k==2 ? -.00625f : 0), vv = v + (k==3 ? .00625f : k==4 ? -.00625f : 0);
-                        tex += Sample(art.A, uu, vv);
+                        alpha += Sample(art.A, uu, vv);
                         lum += Sample(art.L, uu, vv);
                     }
                     // The luminance weight rises from 0 at 0.3 to 1 at 0.6. The circle mask is 1
                     // up to r 0.4775, 0.5 at 0.49 and 0 from 0.5025.
-                    tex /= 5f; lum /= 5f;
+                    alpha /= 5f; lum /= 5f;
                     // alfa ponderado pela luminância acima de 0.3, cortado fora do raio 0.49
-                    f[j * fn + i] = Mathf.Min(tex * Mathf.Clamp01((lum - .3f) / .3f), Mathf.Clamp01((.49f - r) * 40f + .5f));
+                    f[j * fn + i] = Mathf.Min(alpha * Mathf.Clamp01((lum - .3f) / .3f), Mathf.Clamp01((.49f - r) * 40f + .5f));
                 }
             return f;
         }

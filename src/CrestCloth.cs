@@ -65,9 +65,9 @@ internal class CrestCloth : MonoBehaviour
         }
 
         var cam = Utils.GetMainCamera();
-        var bc = _renderer != null ? _renderer.bounds.center : transform.position;
+        var center = _renderer != null ? _renderer.bounds.center : transform.position;
         // With no camera the distance counts as infinite, which is out of range.
-        var dsq = cam != null ? (cam.transform.position - bc).sqrMagnitude : float.MaxValue;
+        var dsq = cam != null ? (cam.transform.position - center).sqrMagnitude : float.MaxValue;
 
         // Out of range, nothing moves.
         if (dsq > (Range * Range))
@@ -89,9 +89,9 @@ internal class CrestCloth : MonoBehaviour
             var env = EnvMan.instance;
             // Wind intensity 0 gives 0.55, intensity 1 gives 1.45. Without EnvMan the value is 1.
             var windswing = env != null ? 0.55f + (env.GetWindIntensity() * 0.9f) : 1f;
-            for (var z = 0; z < _base.Length; z++)
+            for (var i = 0; i < _base.Length; i++)
             {
-                var o = _base[z];
+                var o = _base[i];
                 // 0 at the mast root, 1 at the free end. Sway scales by it, so the root stays
                 // still.
                 float farX = Mathf.Clamp01((o.x - Root) / Length);
@@ -101,21 +101,21 @@ internal class CrestCloth : MonoBehaviour
                             (Mathf.Sin((t * 4.3f) - (farX * 12f) + (o.y * 1.4f)) * 0.06f)) * farX * windswing;
                 // The free end pulls toward the mast as it swings and sags less in
                 // stronger wind.
-                _now[z] = new Vector3(o.x - (Mathf.Abs(sway) * 0.2f), o.y - ((farX * farX * 0.35f) / windswing), o.z + sway);
+                _now[i] = new Vector3(o.x - (Mathf.Abs(sway) * 0.2f), o.y - ((farX * farX * 0.35f) / windswing), o.z + sway);
             }
         }
         else
         {
-            for (var z = 0; z < _base.Length; z++)
+            for (var i = 0; i < _base.Length; i++)
             {
-                var o = _base[z];
+                var o = _base[i];
                 // 0 at Top, 1 at Top - Height, then squared, so the bottom moves most.
                 var far = Mathf.Clamp01((Top - o.y) / Height);
                 far *= far;
                 var sw = (Mathf.Sin((t * 1.7f) + (o.x * 2.4f) + (o.y * 1.3f)) * 0.07f) +
                          (Mathf.Sin((t * 3.3f) + (o.x * 5.1f)) * 0.018f);
                 // Only z moves, by at most about 0.088.
-                _now[z] = new Vector3(o.x, o.y, o.z + (sw * far));
+                _now[i] = new Vector3(o.x, o.y, o.z + (sw * far));
             }
         }
 

@@ -176,14 +176,14 @@ namespace ValheimNPCs
                         if (!tocado[i] || !tocado[j]) continue; // não é trecho de contorno
                         Vector3 a1 = P(pts[i], frontZ), b1 = P(pts[j], frontZ), b0 = P(pts[j], backZ), a0 = P(pts[i], backZ);
                         Vector2 coord = (pts[i] + pts[j]) * 0.5f - cantos[0];
-                        // Despite the names, dfy is the change along x and dfx the change along y,
-                        // so (dfy, dfx) is the field gradient at the edge midpoint.
-                        float dfy = Mathf.Lerp(valores[1] - valores[0], valores[2] - valores[3], coord.y);
-                        float dfx = Mathf.Lerp(valores[3] - valores[0], valores[2] - valores[1], coord.x);
+                        // dfx is the change along x and dfy the change along y, so (dfx, dfy) is the
+                        // field gradient at the edge midpoint.
+                        float dfx = Mathf.Lerp(valores[1] - valores[0], valores[2] - valores[3], coord.y);
+                        float dfy = Mathf.Lerp(valores[3] - valores[0], valores[2] - valores[1], coord.x);
                         Vector2 centro = cantos[0] + coord;
                         // Perpendicular to the wall edge within the face plane.
                         Vector3 n = Vector3.Cross(b1 - a1, Vector3.forward).normalized;
-                        if (Vector3.Dot(n, P(centro - new Vector2(dfy, dfx).normalized * 0.25f, 0) - P(centro, 0)) < 0) n = -n; // voltada para fora do símbolo
+                        if (Vector3.Dot(n, P(centro - new Vector2(dfx, dfy).normalized * 0.25f, 0) - P(centro, 0)) < 0) n = -n; // voltada para fora do símbolo
                         tri(a1, b1, b0, n);
                         tri(a1, b0, a0, n);
                     }
@@ -192,11 +192,11 @@ namespace ValheimNPCs
             return new Geo { V = v.ToArray(), N = nrm.ToArray(), T = t.ToArray() };
         }
 
-        private static Vector3 P(Vector2 cz, float fx)
+        private static Vector3 P(Vector2 p, float z)
         {
-            // Mirrors x and maps 0..112 to -0.5..0.5, so cz.x = 0 becomes 0.5. tri's normal check
+            // Mirrors x and maps 0..112 to -0.5..0.5, so p.x = 0 becomes 0.5. tri's normal check
             // absorbs the flipped winding.
-            return new Vector3(-(cz.x / 112f - 0.5f), cz.y / 112f - 0.5f, fx);
+            return new Vector3(-(p.x / 112f - 0.5f), p.y / 112f - 0.5f, z);
         }
     }
 }

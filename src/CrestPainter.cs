@@ -574,17 +574,17 @@ internal class CrestPainter : MonoBehaviour
         if (cloths.Length > 0)
         {
             // Peças com pano e emblemas próprios: só ficam marcadas quando tudo ficou pronto
-            bool hand = true;
-            foreach (var e in go.GetComponentsInChildren<CrestEmblem>(true)) hand &= e.Show(crest);
+            bool ready = true;
+            foreach (var e in go.GetComponentsInChildren<CrestEmblem>(true)) ready &= e.Show(crest);
             foreach (var c in cloths)
             {
-                var rr = c.GetComponent<Renderer>();
-                if (rr == null) continue;
+                var renderer = c.GetComponent<Renderer>();
+                if (renderer == null) continue;
                 var tex = Crest.TextureAsync(crest, c.TexSize, c.Aspect, 0.5f, BannerSymbolScale, c.Shape);
-                if (tex == null) { hand = false; continue; }
+                if (tex == null) { ready = false; continue; }
                 // .material gives this renderer its own copy, so other users of the shared
                 // material keep their look.
-                var mat = rr.material;
+                var mat = renderer.material;
                 mat.SetTexture("_MainTex", tex);
                 mat.mainTextureScale = Vector2.one;
                 mat.mainTextureOffset = Vector2.zero;
@@ -595,7 +595,7 @@ internal class CrestPainter : MonoBehaviour
             }
             // If any emblem or cloth texture is missing, the crest stays unrecorded, so the next
             // pass tries again.
-            mark.Crest = hand ? crest : null;
+            mark.Crest = ready ? crest : null;
             return;
         }
         mark.Crest = crest;

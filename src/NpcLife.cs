@@ -259,7 +259,7 @@ namespace ValheimNPCs
         private Vector3 _workAt;
         private float _nextWorkSound;
         private VisEquipment _vis;
-        private GameObject _tankard;
+        private GameObject _prop;
         private string _propName = "";
         private float _tankardUntil;
         private float _nextSip;
@@ -422,9 +422,9 @@ namespace ValheimNPCs
                 {
                     foreach (object entry in list)
                     {
-                        if (entry is GameObject obj)
+                        if (entry is GameObject element)
                         {
-                            var found = CreatureIn(obj, depth + 1);
+                            var found = CreatureIn(element, depth + 1);
                             if (found != null) return found;
                         }
                     }
@@ -1222,12 +1222,12 @@ namespace ValheimNPCs
             }
 
             bool night = !IsOpen(z);
-            bool lit = z.GetInt(Hashes.HasNight, 0) == 1 & night;
+            bool atNightPost = z.GetInt(Hashes.HasNight, 0) == 1 & night;
             // The night post applies only when one is set and the NPC is closed. Wandering is off
             // while it is there.
-            var post = lit ? z.GetVec3(Hashes.Night, day) : day;
-            float wander = lit ? 0f : z.GetFloat(Hashes.Wander, 0f);
-            bool open = NpcWindow.Npc == _npc || ConfigWindow.IsOpen && NpcEditor.Target == _npc;
+            var post = atNightPost ? z.GetVec3(Hashes.Night, day) : day;
+            float wander = atNightPost ? 0f : z.GetFloat(Hashes.Wander, 0f);
+            bool windowOpen = NpcWindow.Npc == _npc || ConfigWindow.IsOpen && NpcEditor.Target == _npc;
 
             bool guard = IsGuard;
             if (guard)
@@ -1249,7 +1249,7 @@ namespace ValheimNPCs
 
             // Guards never go to bed.
             bool sleeping = !guard && SleepTime(z);
-            if (auto && HumanBody && Activities(z, post, sleeping, open, guard)) return;
+            if (auto && HumanBody && Activities(z, post, sleeping, windowOpen, guard)) return;
 
             // Default wander radius when none is set. For guards it is half the guard radius
             // clamped to 4–12 m (radius 20 gives 10). For others it is half the auto radius capped
@@ -1280,7 +1280,7 @@ namespace ValheimNPCs
 
             // Stand still while this NPC's window is open. Non-auto NPCs also stop while a player
             // is within 3 m.
-            if (open || !auto && SomeoneClose())
+            if (windowOpen || !auto && SomeoneClose())
             {
                 _walking = false;
                 return;
@@ -2274,10 +2274,10 @@ namespace ValheimNPCs
             if (_vis == null) _vis = GetComponent<VisEquipment>();
             if (_vis == null || _vis.m_rightHand == null) return;
             GameObject held = RightInstance(_vis);
-            if (prefabName != _propName && _tankard != null)
+            if (prefabName != _propName && _prop != null)
             {
-                Destroy(_tankard);
-                _tankard = null;
+                Destroy(_prop);
+                _prop = null;
             }
             _propName = prefabName;
             if (prefabName.Length == 0)
@@ -2288,25 +2288,25 @@ namespace ValheimNPCs
             // The equipped right-hand item is hidden while a prop is shown and shown again once
             // the prop is gone.
             if (held != null && held.activeSelf) held.SetActive(false);
-            if (_tankard != null) return;
+            if (_prop != null) return;
             var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
             var attach = prefab != null ? prefab.transform.Find("attach") : null;
             if (attach == null) return;
             // Only the item's "attach" child is copied into the hand, and its colliders are
             // removed so the prop cannot push anything.
-            _tankard = Instantiate(attach.gameObject, _vis.m_rightHand, false);
-            _tankard.name = "ValheimNPCs_HandProp";
-            _tankard.transform.localPosition = Vector3.zero;
-            _tankard.transform.localRotation = Quaternion.identity;
-            foreach (var col in _tankard.GetComponentsInChildren<Collider>(true)) Destroy(col);
-            _tankard.SetActive(true);
+            _prop = Instantiate(attach.gameObject, _vis.m_rightHand, false);
+            _prop.name = "ValheimNPCs_HandProp";
+            _prop.transform.localPosition = Vector3.zero;
+            _prop.transform.localRotation = Quaternion.identity;
+            foreach (var col in _prop.GetComponentsInChildren<Collider>(true)) Destroy(col);
+            _prop.SetActive(true);
         }
 
         private void OnDestroy()
         {
             // Bathers is static, so destroyed NPCs must leave it.
             if (_vis != null) Bathers.Remove(_vis);
-            if (_tankard != null) Destroy(_tankard);
+            if (_prop != null) Destroy(_prop);
             if (_summons.Count > 0) ExpireSummons(true);
         }
 
@@ -2366,17 +2366,17 @@ namespace ValheimNPCs
             // While any UI is open, the greeting waits without marking the player as near.
             if (Time.time - _lastGreet < GreetCooldown || UiState.AnyOpen) return;
             _playerNear = true;
-            string text = z.GetString(Hashes.Greet, "");
+            string greeting = z.GetString(Hashes.Greet, "");
             // With no text the player is marked near, but no cooldown starts and nothing is said.
-            if (string.IsNullOrEmpty(text)) return;
+            if (string.IsNullOrEmpty(greeting)) return;
             _lastGreet = Time.time;
             _faceUntil = Time.time + 4f;
-            if (!IsOpen(z)) text = ClosedText(z);
-            else text = text.Replace("{nome}", player.GetPlayerName()).Replace("{name}", player.GetPlayerName());
+            if (!IsOpen(z)) greeting = ClosedText(z);
+            else greeting = greeting.Replace("{nome}", player.GetPlayerName()).Replace("{name}", player.GetPlayerName());
             try
             {
                 Chat.instance.SetNpcText(gameObject, Vector3.up * (_npc.HeadHeight + 0.2f),
-                    25f, 6f, "", QuestText.Loc(text), false);
+                    25f, 6f, "", QuestText.Loc(greeting), false);
             }
             catch (Exception e)
             {

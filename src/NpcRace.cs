@@ -60,15 +60,15 @@ namespace ValheimNPCs
         {
             // Only the owner writes to the ZDO.
             if (!_npc.NView.IsOwner()) return;
-            string key2 = RaceMods.Canon(key);
+            string canon = RaceMods.Canon(key);
             // _shown is updated too, so the rewritten code does not trigger another reapply on the
             // next check.
-            if (key2 != key) { z.Set(HRace, key2); _shown = _applied = key2; }
-            if (!RaceMods.FixColors(key2)) return;
+            if (canon != key) { z.Set(HRace, canon); _shown = _applied = canon; }
+            if (!RaceMods.FixColors(canon)) return;
             var skin = z.GetVec3(ZDOVars.s_skinColor, Vector3.one);
             var hair = z.GetVec3(ZDOVars.s_hairColor, Vector3.one);
             var s = skin; var h = hair;
-            if (!RaceMods.Colors(gameObject, key2, ref s, ref h)) return;
+            if (!RaceMods.Colors(gameObject, canon, ref s, ref h)) return;
             // 0.0004 is a distance of 0.02, so tiny float differences are not written to the ZDO.
             if ((s - skin).sqrMagnitude > 0.0004f) z.Set(ZDOVars.s_skinColor, s);
             if ((h - hair).sqrMagnitude > 0.0004f) z.Set(ZDOVars.s_hairColor, h);

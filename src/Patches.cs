@@ -152,14 +152,14 @@ internal static class HudCrosshairPatch
             hover.text = "";
         }
 
-        if (Cross?.GetValue(__instance) is UnityEngine.UI.Image arrow)
+        if (Cross?.GetValue(__instance) is UnityEngine.UI.Image crosshair)
         {
-            arrow.color = Color.clear;
+            crosshair.color = Color.clear;
         }
 
-        if (CrossBow?.GetValue(__instance) is UnityEngine.UI.Image charge)
+        if (CrossBow?.GetValue(__instance) is UnityEngine.UI.Image bowCrosshair)
         {
-            charge.color = Color.clear;
+            bowCrosshair.color = Color.clear;
         }
     }
 }
@@ -171,16 +171,16 @@ internal static class TakeInputPatch
     private static IEnumerable<MethodBase> TargetMethods()
     {
         MethodInfo vanilla = AccessTools.Method(typeof(Player), "TakeInput");
-        MethodInfo hath = AccessTools.Method(typeof(PlayerController), "TakeInput");
+        MethodInfo controller = AccessTools.Method(typeof(PlayerController), "TakeInput");
         // Either method may be absent; only those found are patched.
         if (vanilla != null)
         {
             yield return vanilla;
         }
 
-        if (hath != null)
+        if (controller != null)
         {
-            yield return hath;
+            yield return controller;
         }
     }
 

@@ -130,10 +130,10 @@ namespace ValheimNPCs
         {
             var result = new List<QuestDef>();
             QuestDef cur = null;
-            var i = 0;
+            var lineNo = 0;
             foreach (var raw in (text ?? "").Split('\n'))
             {
-                i++;
+                lineNo++;
                 var line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal) || line.StartsWith("//", StringComparison.Ordinal))
                     continue;
@@ -149,14 +149,14 @@ namespace ValheimNPCs
                 var eq = line.IndexOf('=');
                 if (cur == null || eq <= 0)
                 {
-                    warn(string.Format("{0} linha {1}: não entendi \"{2}\" (falta [id] ou '=').", fileName, i, line));
+                    warn(string.Format("{0} linha {1}: não entendi \"{2}\" (falta [id] ou '=').", fileName, lineNo, line));
                     continue;
                 }
                 var key = Key(line.Substring(0, eq));
                 var val = line.Substring(eq + 1).Trim();
                 // The warning quotes the key as written, not its normalised form.
                 if (!Apply(cur, key, val))
-                    warn(string.Format("{0} linha {1}: \"{2}\" não existe.", fileName, i, line.Substring(0, eq).Trim()));
+                    warn(string.Format("{0} linha {1}: \"{2}\" não existe.", fileName, lineNo, line.Substring(0, eq).Trim()));
             }
             return result;
         }

@@ -195,11 +195,11 @@ namespace ValheimNPCs
 
             private bool Attach(GameObject npc, string id)
             {
-                var visIes = npc.GetComponent<VisEquipment>();
+                var vis = npc.GetComponent<VisEquipment>();
                 var method = AccessTools.Method(RacesType, "ApplyRaceAttachmentsOnly");
-                if (visIes == null || method == null) return false;
+                if (vis == null || method == null) return false;
                 // Called as a static method, with an empty string as the third argument.
-                method.Invoke(null, new object[] { visIes, id, "" });
+                method.Invoke(null, new object[] { vis, id, "" });
                 return true;
             }
 
@@ -300,12 +300,12 @@ namespace ValheimNPCs
             /// </summary>
             internal override bool Colors(GameObject npc, string id, ref Vector3 skin, ref Vector3 hair)
             {
-                var visIes = npc.GetComponent<VisEquipment>();
-                if (visIes == null || !Apply(npc, id)) return false;
-                visIes.SetSkinColor(skin);
-                visIes.SetHairColor(hair);
-                if (VisSkin?.GetValue(visIes) is Vector3 s) skin = s;
-                if (VisHair?.GetValue(visIes) is Vector3 hv) hair = hv;
+                var vis = npc.GetComponent<VisEquipment>();
+                if (vis == null || !Apply(npc, id)) return false;
+                vis.SetSkinColor(skin);
+                vis.SetHairColor(hair);
+                if (VisSkin?.GetValue(vis) is Vector3 s) skin = s;
+                if (VisHair?.GetValue(vis) is Vector3 hv) hair = hv;
                 return true;
             }
 
@@ -441,8 +441,8 @@ namespace ValheimNPCs
 
         internal static bool IsRaceCondition(string key)
         {
-            string base_ = QuestFiles.Key(key);
-            return base_ == "raca" || base_ == "race";
+            string normalized = QuestFiles.Key(key);
+            return normalized == "raca" || normalized == "race";
         }
 
         internal static string Toggle(string list, string key)

@@ -149,9 +149,9 @@ internal class SpawnCatalog : MonoBehaviour {
     private static IEnumerator Work() {
         // Spawn systems - every loaded list and the ones the zone control carries.
         var lists = new HashSet<SpawnSystemList>(Resources.FindObjectsOfTypeAll<SpawnSystemList>());
-        var spawnSystemPrefab = ZoneSystem.instance.m_zoneCtrlPrefab;
-        var zone = spawnSystemPrefab != null ? spawnSystemPrefab.GetComponent<SpawnSystem>() : null;
-        if (zone != null && zone.m_spawnLists != null) lists.UnionWith(zone.m_spawnLists);
+        var zoneCtrl = ZoneSystem.instance.m_zoneCtrlPrefab;
+        var spawnSystem = zoneCtrl != null ? zoneCtrl.GetComponent<SpawnSystem>() : null;
+        if (spawnSystem != null && spawnSystem.m_spawnLists != null) lists.UnionWith(spawnSystem.m_spawnLists);
         foreach (var list in lists) {
             if (list == null || list.m_spawners == null) continue;
             foreach (var data in list.m_spawners) {

@@ -18,9 +18,9 @@ namespace ValheimNPCs
       // Fuel is only topped up inside a client free-fuel area or, when this instance is the
       // server, inside a server free-fuel area.
       if (!Client.FreeFuelAt(pos) && !(ZNet.instance != null && ZNet.instance.IsServer() && Server.FreeFuelAt(pos))) { return; }
-      ZDO root = nview.GetZDO();
+      ZDO zdo = nview.GetZDO();
       // This only raises fuel to the maximum and never lowers a higher stored value.
-      if (root.GetFloat(ZDOVars.s_fuel, 0f) < max) { root.Set(ZDOVars.s_fuel, max); }
+      if (zdo.GetFloat(ZDOVars.s_fuel, 0f) < max) { zdo.Set(ZDOVars.s_fuel, max); }
     }
   }
 

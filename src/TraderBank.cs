@@ -96,8 +96,8 @@ namespace ValheimNPCs
             if (__state == null || TraderBank.CountBag(__state.ItemName) <= __state.Items) return;    // the purchase did not go through
             // These are the coins the bag spent. With 30 before and 0 after, the bag paid 30, so a
             // price of 100 leaves 70 owed.
-            int russ = System.Math.Max(0, __state.Coins - TraderBank.CountBag(__state.CoinName));
-            long owe = __state.Price - russ;                                               // the server pays only what the bag could not
+            int fromBag = System.Math.Max(0, __state.Coins - TraderBank.CountBag(__state.CoinName));
+            long owe = __state.Price - fromBag;                                               // the server pays only what the bag could not
             if (owe <= 0) return;
             TraderBank.Pending += owe;                                                     // held back until the server answers
             // The lambda captures the snapshot and the amount, so later purchases cannot change

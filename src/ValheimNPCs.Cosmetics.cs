@@ -28,15 +28,15 @@ namespace ValheimNPCs
 
     private static void Postfix(InventoryGrid __instance)
     {
-      var grid = GridInventory(__instance);
+      var inventory = GridInventory(__instance);
       var elements = GridElements(__instance);
-      if (grid == null || elements == null) return;
+      if (inventory == null || elements == null) return;
 
       foreach (var element in elements)
       {
         if (!element) continue;
         var pos = element.Position;
-        var item = grid.GetItemAt(pos.x, pos.y);
+        var item = inventory.GetItemAt(pos.x, pos.y);
         bool marked = item != null && Looks.LookOf(item) != null;
 
         GameObject mark;

@@ -288,15 +288,15 @@ namespace ValheimNPCs
 
         internal static void TintMark(Player p)
         {
-            ZDO zNetView = p.GetComponent<ZNetView>()?.GetZDO();
-            if (zNetView == null) return;
+            ZDO zdo = p.GetComponent<ZNetView>()?.GetZDO();
+            if (zdo == null) return;
             ItemDrop.ItemData[] items = SlotItems(p);
             for (int i = 0; i < TintSlots.Length; i++)
             {
                 string hex = TintEnabled ? (TintOf(items[i]) ?? "") : "";
                 // Writes only on change, as this runs on every scan.
-                if (zNetView.GetString(ZdoTint + TintSlots[i], "") != hex)
-                    zNetView.Set(ZdoTint + TintSlots[i], hex);
+                if (zdo.GetString(ZdoTint + TintSlots[i], "") != hex)
+                    zdo.Set(ZdoTint + TintSlots[i], hex);
             }
         }
 
@@ -353,8 +353,8 @@ namespace ValheimNPCs
 
         internal static void CapeMark(Player p)
         {
-            ZDO zNetView = p.GetComponent<ZNetView>()?.GetZDO();
-            if (zNetView == null) return;
+            ZDO zdo = p.GetComponent<ZNetView>()?.GetZDO();
+            if (zdo == null) return;
             string shown = ShownLook(ShoulderRef(p));
             // The guild id is published only while a guild cape is shown and the player is a full
             // member. Otherwise the key is empty.
@@ -362,12 +362,12 @@ namespace ValheimNPCs
                 ? Client.MyGuild.id : "";
             // The default "" makes a missing key equal to an empty one, so nothing is written for
             // players without a guild cape.
-            if (zNetView.GetString(ZdoCape, "") != guild) zNetView.Set(ZdoCape, guild);
+            if (zdo.GetString(ZdoCape, "") != guild) zdo.Set(ZdoCape, guild);
             // The mage hood rides the cape; a change makes the helmet rebuild.
             bool worn = HasMageHood(shown);
-            if (zNetView.GetBool(ZdoMageHood, false) != worn)
+            if (zdo.GetBool(ZdoMageHood, false) != worn)
             {
-                zNetView.Set(ZdoMageHood, worn);
+                zdo.Set(ZdoMageHood, worn);
                 ResetHelmet(p.GetComponent<VisEquipment>());
             }
         }

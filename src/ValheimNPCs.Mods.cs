@@ -154,8 +154,8 @@ namespace ValheimNPCs
     private static void Postfix(ItemDrop.ItemData item, ref string __result)
     {
       // The war trophy line is independent of the kit line, and both can appear.
-      if (item?.m_customData != null && item.m_customData.TryGetValue("ValheimNPCs.WarTrophy", out var light))
-        __result += "\n\n<color=#FF9F43>" + Translations.F("war_trophy_tip", light) + "</color>";
+      if (item?.m_customData != null && item.m_customData.TryGetValue("ValheimNPCs.WarTrophy", out var war))
+        __result += "\n\n<color=#FF9F43>" + Translations.F("war_trophy_tip", war) + "</color>";
       if (!VipKit.IsKit(item)) return;
       // A kit piece whose owner lost VIP, or that belongs to someone else, shows the "off" text.
       __result += "\n\n<color=#FFD54A>" + Translations.Get(

@@ -45,10 +45,10 @@ namespace ValheimNPCs
                 // one.
                 if (colon > 0 && int.TryParse(part.Substring(0, colon).Trim(), out idx) && idx >= 1 && idx <= levels.Count)
                 {
-                    string text = part.Substring(colon + 1).Trim();
-                    if (text.Length > 0)
+                    string desc = part.Substring(colon + 1).Trim();
+                    if (desc.Length > 0)
                     {
-                        levels[idx - 1].Desc = text;
+                        levels[idx - 1].Desc = desc;
                     }
                 }
             }
