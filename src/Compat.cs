@@ -780,7 +780,7 @@ namespace ValheimNPCs
                 var instance = t.GetProperty("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                 // Field lookup is case-sensitive, so both spellings are tried. The Instance
                 // property is preferred over either field.
-                var field = (FieldInfo)t.GetField("instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
+                var field = t.GetField("instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
                          ?? t.GetField("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                 if (instance != null) _epicTarget = () => instance.GetValue(null);
                 else if (field != null) _epicTarget = () => field.GetValue(null);

@@ -14,7 +14,7 @@ namespace ValheimNPCs
         internal static void Report(string type, string prefab, int count = 1)
         {
             // An empty prefab, a zero or negative count, or no local player means nothing is sent.
-            if (string.IsNullOrEmpty(prefab) || count <= 0 || Player.m_localPlayer == (UnityEngine.Object)null)
+            if (string.IsNullOrEmpty(prefab) || count <= 0 || Player.m_localPlayer == null)
                 return;
             // The harvest patch passes a comma-joined "item,pickable" string here, and MatchAny
             // receives it unchanged.
@@ -114,7 +114,7 @@ namespace ValheimNPCs
             if (__instance != Player.m_localPlayer || piece == null)
                 return;
             // A piece with a Plant component counts as planting instead of building, never both.
-            var plant = piece.GetComponent<Plant>() != (UnityEngine.Object)null;
+            var plant = piece.GetComponent<Plant>() != null;
             QuestActions.Report(plant ? "plant" : "build", piece.gameObject.name, 1);
         }
     }
@@ -185,7 +185,7 @@ namespace ValheimNPCs
         {
             // Checked before Interact runs, because Interact can change the picked and enabled
             // state this relies on.
-            __state = character == Player.m_localPlayer && !Picked(__instance) && Enabled(__instance) != 0 && View(__instance) != (UnityEngine.Object)null && View(__instance).IsValid();
+            __state = character == Player.m_localPlayer && !Picked(__instance) && Enabled(__instance) != 0 && View(__instance) != null && View(__instance).IsValid();
         }
         private static void Postfix(Pickable __instance, bool __state)
         {
@@ -203,7 +203,7 @@ namespace ValheimNPCs
             if (Recent.Count > 200) Recent.Clear();
             Recent[id] = now;
             var drop = Utils.GetPrefabName(__instance.gameObject);
-            var item = __instance.m_itemPrefab != (UnityEngine.Object)null ? __instance.m_itemPrefab.name : "";
+            var item = __instance.m_itemPrefab != null ? __instance.m_itemPrefab.name : "";
             // The target reads "ItemPrefab,PickablePrefab", or only the pickable name when there
             // is no item. The amount is at least 1.
             QuestActions.Report("harvest", item.Length > 0 ? item + "," + drop : drop, Math.Max(1, __instance.m_amount));
@@ -222,7 +222,7 @@ namespace ValheimNPCs
         }
         private static void Postfix(Fish fish, Character owner)
         {
-            if (fish == (UnityEngine.Object)null || owner != Player.m_localPlayer)
+            if (fish == null || owner != Player.m_localPlayer)
                 return;
             QuestActions.Report("fish", Utils.GetPrefabName(fish.gameObject), 1);
         }
@@ -243,7 +243,7 @@ namespace ValheimNPCs
             var p = Player.m_localPlayer;
             // Tame has no player argument, so the local player is credited when within 30 m (900 =
             // 30²) of the animal.
-            if (p == (UnityEngine.Object)null || (p.transform.position - __instance.transform.position).sqrMagnitude > 900f)
+            if (p == null || (p.transform.position - __instance.transform.position).sqrMagnitude > 900f)
                 return;
             QuestActions.Report("tame", Utils.GetPrefabName(__instance.gameObject), 1);
         }

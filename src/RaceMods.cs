@@ -129,7 +129,7 @@ namespace ValheimNPCs
                 if (type == null || npc.GetComponent<VisEquipment>() == null) return false;
                 // An existing controller is reused, so applying the race again does not stack
                 // components.
-                var ctrl = (Component)npc.GetComponent(type) ?? npc.AddComponent(type);
+                var ctrl = npc.GetComponent(type) ?? npc.AddComponent(type);
                 var m = AccessTools.Method(type, "SetCharacterCreatorPreviewRace");
                 // Succeeds only when the method exists and returns true; any other return value
                 // counts as failure.
@@ -286,7 +286,7 @@ namespace ValheimNPCs
                 var visuals = F("RaceVisuals");
                 var art = F("RaceSkinArt");
                 if (tag == null || visuals == null || npc.GetComponent<VisEquipment>() == null) return false;
-                var t = (Component)npc.GetComponent(tag) ?? npc.AddComponent(tag);
+                var t = npc.GetComponent(tag) ?? npc.AddComponent(tag);
                 AccessTools.Method(tag, "Set")?.Invoke(t, new object[] { id, "" });
                 if (npc.GetComponent(visuals) == null) npc.AddComponent(visuals);
                 if (art != null && npc.GetComponent(art) == null) npc.AddComponent(art);

@@ -48,7 +48,7 @@ namespace ValheimNPCs
         internal static int CountBag(string sharedName)
         {
             var player = Player.m_localPlayer;
-            return player != null ? ((Humanoid)player).GetInventory().CountItems(sharedName, -1, true) : 0;
+            return player != null ? player.GetInventory().CountItems(sharedName, -1, true) : 0;
         }
     }
 

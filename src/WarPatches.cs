@@ -44,7 +44,7 @@ namespace ValheimNPCs {
             if (__instance != Player.m_localPlayer) return true;
             Player attacker = hit?.GetAttacker() as Player;
             // Non-player attackers and self-damage pass through untouched.
-            if ((object)attacker == null || attacker == (UnityEngine.Object)__instance) return true;
+            if ((object)attacker == null || attacker == __instance) return true;
             // Returning false drops the whole hit. Only hits that are allowed are noted through
             // NoteHitBy.
             if (Client.PvpByWar && !Client.WarEnemies.Contains(attacker.GetPlayerID())) return false;
