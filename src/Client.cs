@@ -611,7 +611,7 @@ namespace ValheimNPCs
             foreach (var d in Quests)
             {
                 if (d.isEvent) continue;
-                bool offers = (function == 1 || function == 0) && Offers(d, uid, name, questIds);
+                bool offers = (function == NpcComponent.RoleQuest || function == 0) && Offers(d, uid, name, questIds);
                 bool turnInHere = string.IsNullOrEmpty(d.turnInNpc) ? offers : Is(d.turnInNpc);
                 if (IsActive(d))
                 {
@@ -767,7 +767,7 @@ namespace ValheimNPCs
         }
 
         internal static bool IsActive(QuestDef def)
-            => State(def.id) is QuestState s && s.status == 1;
+            => State(def.id) is QuestState s && s.status == QuestRules.Active;
 
         internal static int Progress(QuestDef def, int i)
         {
@@ -775,7 +775,7 @@ namespace ValheimNPCs
             if (o.IsCollect && !def.guild) return ItemUtil.Count(QuestRules.FirstTarget(o.target));
             if (o.IsSkill) return SkillLevel(o.target);
             var s = State(def.id);
-            return s != null && s.status == 1 && i < s.progress.Count ? s.progress[i] : 0;
+            return s != null && s.status == QuestRules.Active && i < s.progress.Count ? s.progress[i] : 0;
         }
 
         internal static bool IsComplete(QuestDef def)
@@ -798,7 +798,7 @@ namespace ValheimNPCs
                 return "msg_quest_not_today";
             if (def == null || !def.guild) return QuestRules.CanAccept(def, States, Now, MyMaxActive);
             if (MyGuild == null || GuestOnly) return "msg_no_guild";
-            if (!CanGuild(32)) return "msg_g_no_perm";
+            if (!CanGuild(GuildRights.ManageQuests)) return "msg_g_no_perm";
             return QuestRules.CanAccept(def, MyGuild.quests.Cast<QuestState>().ToList(), Now, GuildMaxQuests);
         }
 

@@ -349,7 +349,7 @@ namespace ValheimNPCs
             // smears past its cell.
             if (u < 0f || u >= 1f || v < 0f || v >= 1f) return 0f;
             // This must equal ArtCell, because the arrays hold ArtCell * ArtCell bytes.
-            const int N = 192;
+            const int N = ArtCell;
             // The half-pixel shift interpolates between pixel centres, and clamping keeps edge
             // reads inside the 192x192 array.
             float px = u * N - .5f, py = v * N - .5f;

@@ -213,11 +213,11 @@ internal class CrestPainter : MonoBehaviour
                     for (int x = 0; x < 512; x++)
                         tile[y * 512 + x] = sample(Mathf.Clamp01(((x + 0.5f) / 512f - area.x) / area.width),
                             Mathf.Clamp01(((y + 0.5f) / 512f - area.y) / area.height));
-                px = new Color32[2048 * 2048];
+                px = new Color32[BakeSize * BakeSize];
                 for (int cy = 0; cy < 4; cy++)
                     for (int cx = 0; cx < 4; cx++)
                         for (int r = 0; r < 512; r++)
-                            Array.Copy(tile, r * 512, px, (cy * 512 + r) * 2048 + cx * 512, 512);
+                            Array.Copy(tile, r * 512, px, (cy * 512 + r) * BakeSize + cx * 512, 512);
             }
             else
             {
@@ -255,11 +255,11 @@ internal class CrestPainter : MonoBehaviour
                     tile[y * 512 + x] = paint(
                         0.5f * Mathf.Clamp01(((x + 0.5f) / 512f - a.x) / (LinenCenterU - a.x)),
                         Mathf.Clamp01(((y + 0.5f) / 512f - a.y) / a.height));
-            var px = new Color32[2048 * 2048];
+            var px = new Color32[BakeSize * BakeSize];
             for (int cy = 0; cy < 4; cy++)
                 for (int cx = 0; cx < 4; cx++)
                     for (int r = 0; r < 512; r++)
-                        Array.Copy(tile, r * 512, px, (cy * 512 + r) * 2048 + cx * 512, 512);
+                        Array.Copy(tile, r * 512, px, (cy * 512 + r) * BakeSize + cx * 512, 512);
             return px;
         });
     }

@@ -156,7 +156,7 @@ internal static class GuildBannerRequirementPatch
         GuildData g = Client.MyGuild;
         // Returning true hands the check to the original method, which passes because the pieces
         // have no resources.
-        if (g != null && g.bannerCredits > 0 && Client.CanGuild(512))
+        if (g != null && g.bannerCredits > 0 && Client.CanGuild(GuildRights.BuildItems))
             return true;                              // a banner credit covers it
         __result = false;
         return false;

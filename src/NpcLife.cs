@@ -279,7 +279,7 @@ namespace ValheimNPCs
         /// Guard mode is keyed on this exact function value; any other value gives the normal daily
         /// life.
         /// </summary>
-        private bool IsGuard => _npc != null && _npc.Function == 4096;
+        private bool IsGuard => _npc != null && _npc.Function == NpcComponent.RoleGuard;
 
         /// <summary>
         /// 20 m by default, clamped to 5–60 m.

@@ -100,9 +100,9 @@ namespace ValheimNPCs
       // A null piece is allowed through.
       if (piece == null) { return true; }
       // Plants need both the planting bit and a seed allowance for this prefab at this spot.
-      if (piece.GetComponent<Plant>() != null) { return Client.CanTerritory(4, pos, warn) && Client.SeedAllowed(Utils.GetPrefabName(piece.gameObject), pos, warn); }
-      if (piece.GetComponent<TerrainOp>() != null) { return Client.CanTerritoryArea(2, pos, OpRadius(piece.gameObject), warn); }
-      return Client.CanTerritory(1, pos, warn);
+      if (piece.GetComponent<Plant>() != null) { return Client.CanTerritory(TerritoryRules.PPlant, pos, warn) && Client.SeedAllowed(Utils.GetPrefabName(piece.gameObject), pos, warn); }
+      if (piece.GetComponent<TerrainOp>() != null) { return Client.CanTerritoryArea(TerritoryRules.PTerrain, pos, OpRadius(piece.gameObject), warn); }
+      return Client.CanTerritory(TerritoryRules.PBuild, pos, warn);
     }
   }
 
@@ -168,8 +168,8 @@ namespace ValheimNPCs
       // Both the player's spot and a point 4 units along the camera's view must allow removal; the
       // looked-at point stands in for the piece being removed.
       Vector3 looking = __instance.transform.position + cam.forward * 4f;
-      if (Client.CanTerritory(128, __instance.transform.position, true)
-        && Client.CanTerritory(128, looking, true)) { return true; }
+      if (Client.CanTerritory(TerritoryRules.PRemove, __instance.transform.position, true)
+        && Client.CanTerritory(TerritoryRules.PRemove, looking, true)) { return true; }
       // Skipping the original and returning false reports that nothing was removed.
       __result = false;
       return false;
@@ -181,7 +181,7 @@ namespace ValheimNPCs
   {
     static bool Prefix(WearNTear __instance, HitData hit)
     {
-      return hit == null || !TerritoryGuard.Local(hit.GetAttacker()) || Client.CanTerritory(256, __instance.transform.position, true);
+      return hit == null || !TerritoryGuard.Local(hit.GetAttacker()) || Client.CanTerritory(TerritoryRules.PDamage, __instance.transform.position, true);
     }
   }
 
@@ -258,7 +258,7 @@ namespace ValheimNPCs
       // Without a Vector3 argument the attacker's position is used; without a GameObject the
       // radius is 0.
       Vector3 pos = __args.OfType<Vector3>().Cast<Vector3?>().FirstOrDefault() ?? attacker.transform.position;
-      return Client.CanTerritoryArea(2, pos, TerritoryGuard.OpRadius(__args.OfType<GameObject>().FirstOrDefault()), true);
+      return Client.CanTerritoryArea(TerritoryRules.PTerrain, pos, TerritoryGuard.OpRadius(__args.OfType<GameObject>().FirstOrDefault()), true);
     }
   }
 
@@ -267,28 +267,28 @@ namespace ValheimNPCs
   {
     static readonly Dictionary<string, int> ByName = new Dictionary<string, int>
     {
-      { "Container", 8 },
-      { "Door", 16 },
-      { "Pickable", 512 },
-      { "ItemDrop", 64 },
-      { "CraftingStation", 1024 },
-      { "Bed", 2048 },
-      { "Fermenter", 32 },
-      { "Beehive", 32 },
-      { "CookingStation", 32 },
-      { "Switch", 32 },
-      { "ItemStand", 8192 },
-      { "ArmorStand", 8192 },
-      { "Sign", 8192 },
-      { "TeleportWorld", 4096 },
-      { "PickableItem", 512 },
-      { "Fireplace", 32 },
-      { "ShieldGenerator", 32 },
-      { "Turret", 32 },
-      { "Vagon", 32 },
-      { "ShipControlls", 32 },
-      { "Tameable", 65536 },
-      { "Sadle", 65536 }
+      { "Container", TerritoryRules.PChest },
+      { "Door", TerritoryRules.PDoor },
+      { "Pickable", TerritoryRules.PHarvest },
+      { "ItemDrop", TerritoryRules.PPickup },
+      { "CraftingStation", TerritoryRules.PCraft },
+      { "Bed", TerritoryRules.PBed },
+      { "Fermenter", TerritoryRules.PUse },
+      { "Beehive", TerritoryRules.PUse },
+      { "CookingStation", TerritoryRules.PUse },
+      { "Switch", TerritoryRules.PUse },
+      { "ItemStand", TerritoryRules.PDecor },
+      { "ArmorStand", TerritoryRules.PDecor },
+      { "Sign", TerritoryRules.PDecor },
+      { "TeleportWorld", TerritoryRules.PPortal },
+      { "PickableItem", TerritoryRules.PHarvest },
+      { "Fireplace", TerritoryRules.PUse },
+      { "ShieldGenerator", TerritoryRules.PUse },
+      { "Turret", TerritoryRules.PUse },
+      { "Vagon", TerritoryRules.PUse },
+      { "ShipControlls", TerritoryRules.PUse },
+      { "Tameable", TerritoryRules.PAnimals },
+      { "Sadle", TerritoryRules.PAnimals }
     };
     /// <summary>
     /// Type names the game does not define are dropped, so a missing type never breaks the table.
@@ -313,7 +313,7 @@ namespace ValheimNPCs
       if (comp == null) { return true; }
       // Tombstones skip the check entirely.
       if (comp.GetComponent<TombStone>() != null) { return true; }
-      int perm = 32;
+      int perm = TerritoryRules.PUse;
       // The walk always ends on a mapped type, because every patched method is declared on one;
       // the nearest mapped type wins, so a subclass listed in the table gets its own bit rather
       // than its base's.
@@ -335,7 +335,7 @@ namespace ValheimNPCs
     {
       GameObject go = __args.OfType<GameObject>().FirstOrDefault();
       if (!TerritoryGuard.Local(__instance) || go == null) { return true; }
-      if (Client.CanTerritory(64, go.transform.position, false)) { return true; }
+      if (Client.CanTerritory(TerritoryRules.PPickup, go.transform.position, false)) { return true; }
       __result = false;
       return false;
     }
@@ -353,7 +353,7 @@ namespace ValheimNPCs
       // no-PvP area.
       if (__instance is Player other) { return !Client.NoPvpAt(other.transform.position) && !Client.NoPvpAt(attacker.transform.position); }
       // Untamed creatures can always be hit; tamed ones need the taming bit.
-      return !__instance.IsTamed() || Client.CanTerritory(65536, __instance.transform.position, true);
+      return !__instance.IsTamed() || Client.CanTerritory(TerritoryRules.PAnimals, __instance.transform.position, true);
     }
   }
 
@@ -372,7 +372,7 @@ namespace ValheimNPCs
     static bool Prefix(Humanoid __instance, ref bool __result)
     {
       if (!TerritoryGuard.Local(__instance)
-        || Client.CanTerritory(16384, __instance.transform.position, true)) { return true; }
+        || Client.CanTerritory(TerritoryRules.PDrop, __instance.transform.position, true)) { return true; }
       __result = false;
       return false;
     }
@@ -387,7 +387,7 @@ namespace ValheimNPCs
     static bool Prefix(TeleportWorld __instance, object[] __args)
     {
       Player p = __args.OfType<Player>().FirstOrDefault();
-      return !TerritoryGuard.Local(p) || Client.CanTerritory(4096, __instance.transform.position, true);
+      return !TerritoryGuard.Local(p) || Client.CanTerritory(TerritoryRules.PPortal, __instance.transform.position, true);
     }
   }
 
@@ -408,7 +408,7 @@ namespace ValheimNPCs
     {
       if (hit == null || !TerritoryGuard.Local(hit.GetAttacker())) { return true; }
       // Bauteil first, sonst Rohstoff
-      return Client.CanTerritory(__instance.GetComponent<Piece>() != null ? 256 : 32768, __instance.transform.position, true);
+      return Client.CanTerritory(__instance.GetComponent<Piece>() != null ? TerritoryRules.PDamage : TerritoryRules.PGather, __instance.transform.position, true);
     }
   }
 
