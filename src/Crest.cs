@@ -247,7 +247,7 @@ namespace ValheimNPCs
             var c = Parse(crest);
             // symScale is clamped to 0.3..2. With the default size 72 and scale 1, the symbol box
             // spans 0.72 of the shorter side.
-            float symSize = c.SymbolSize * Mathf.Clamp(symScale, 0.3f, 2f), aspectC = aspect;
+            float symSize = c.SymbolSize * Mathf.Clamp(symScale, 0.3f, 2f);
             Art art = ArtOf(c.Symbol);
             return (u, v) =>
             {
@@ -255,8 +255,8 @@ namespace ValheimNPCs
                 if (art != null)
                 {
                     // símbolo centrado em symV, sem distorcer com o aspecto
-                    float cx = (u - .5f) * (aspectC >= 1f ? aspectC : 1f);
-                    float cy = (v - symV) * (aspectC < 1f ? 1f / aspectC : 1f);
+                    float cx = (u - .5f) * (aspect >= 1f ? aspect : 1f);
+                    float cy = (v - symV) * (aspect < 1f ? 1f / aspect : 1f);
                     // cx and cy are in units of the shorter side, so the art stays square. su and
                     // sv map the symSize box to 0..1: symSize 0.72 with cx 0.36 gives su 1, the
                     // box edge.

@@ -79,8 +79,7 @@ namespace ValheimNPCs
         /// </summary>
         internal static bool Yes(string v)
         {
-            var k = Key(v);
-            return new[] { "sim", "s", "yes", "y", "true", "1" }.Contains(k);
+            return new[] { "sim", "s", "yes", "y", "true", "1" }.Contains(Key(v));
         }
         internal static int Int(string v, int fallback)
         {

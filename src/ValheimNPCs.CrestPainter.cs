@@ -96,9 +96,8 @@ namespace ValheimNPCs
             Color tint = hex.Length == 6 && ColorUtility.TryParseHtmlString("#" + hex, out var c)
                 ? c : Color.white;
             Color.RGBToHSV(tint, out float th, out float ts, out float tv);
-            foreach (var o in mark._original)
+            foreach (var orig in mark._original)
             {
-                var orig = o;
                 if (orig.Mat == null) continue;
                 if (orig.Hsv)
                 {
