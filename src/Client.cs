@@ -602,16 +602,16 @@ namespace ValheimNPCs
             var best = Mark.None;
             QuestDef bestDef = null;
             bool Is(string target) => QuestRules.Match(target, uid) || QuestRules.Match(target, name);
-            void Take(Mark m, QuestDef i)
+            void Take(Mark m, QuestDef def)
             {
-                if (m < best || (m == best && bestDef != null && KindRank(i) <= KindRank(bestDef))) return;
+                if (m < best || (m == best && bestDef != null && KindRank(def) <= KindRank(bestDef))) return;
                 best = m;
-                bestDef = i;
+                bestDef = def;
             }
             foreach (var d in Quests)
             {
                 if (d.isEvent) continue;
-                bool offers = (function == 1 || function == 0) && Offers(d, uid, name, questIds);
+                bool offers = (function == NpcComponent.RoleQuest || function == 0) && Offers(d, uid, name, questIds);
                 bool turnInHere = string.IsNullOrEmpty(d.turnInNpc) ? offers : Is(d.turnInNpc);
                 if (IsActive(d))
                 {
@@ -645,14 +645,14 @@ namespace ValheimNPCs
 
         private static readonly Dictionary<string, string> NameCache =
             new Dictionary<string, string>();
-        private static readonly Dictionary<string, string> NameCache1 = new Dictionary<string, string>();
-        private static readonly Dictionary<string, string> NameCache2 = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> DecoratedCache = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> DecoratedTwoLineCache = new Dictionary<string, string>();
 
         private static void ClearNames()
         {
             NameCache.Clear();
-            NameCache1.Clear();
-            NameCache2.Clear();
+            DecoratedCache.Clear();
+            DecoratedTwoLineCache.Clear();
         }
 
         /// <summary>O nome pronto para pôr no HoverText: VIP, tag e título nas cores
@@ -661,7 +661,7 @@ namespace ValheimNPCs
         internal static string Decorate(string name, bool twoLines = false)
         {
             if (string.IsNullOrEmpty(name) || name[0] == '<' || !Tags.ContainsKey(name)) return name;
-            var cache = twoLines ? NameCache2 : NameCache1;
+            var cache = twoLines ? DecoratedTwoLineCache : DecoratedCache;
             if (cache.TryGetValue(name, out var hit)) return hit;
             if (cache.Count > 500) cache.Clear();
             return cache[name] = BuildDecorated(name, twoLines);
@@ -767,7 +767,7 @@ namespace ValheimNPCs
         }
 
         internal static bool IsActive(QuestDef def)
-            => State(def.id) is QuestState s && s.status == 1;
+            => State(def.id) is QuestState s && s.status == QuestRules.Active;
 
         internal static int Progress(QuestDef def, int i)
         {
@@ -775,7 +775,7 @@ namespace ValheimNPCs
             if (o.IsCollect && !def.guild) return ItemUtil.Count(QuestRules.FirstTarget(o.target));
             if (o.IsSkill) return SkillLevel(o.target);
             var s = State(def.id);
-            return s != null && s.status == 1 && i < s.progress.Count ? s.progress[i] : 0;
+            return s != null && s.status == QuestRules.Active && i < s.progress.Count ? s.progress[i] : 0;
         }
 
         internal static bool IsComplete(QuestDef def)
@@ -798,7 +798,7 @@ namespace ValheimNPCs
                 return "msg_quest_not_today";
             if (def == null || !def.guild) return QuestRules.CanAccept(def, States, Now, MyMaxActive);
             if (MyGuild == null || GuestOnly) return "msg_no_guild";
-            if (!CanGuild(32)) return "msg_g_no_perm";
+            if (!CanGuild(GuildRights.ManageQuests)) return "msg_g_no_perm";
             return QuestRules.CanAccept(def, MyGuild.quests.Cast<QuestState>().ToList(), Now, GuildMaxQuests);
         }
 
@@ -1166,9 +1166,9 @@ namespace ValheimNPCs
             var prefab = pkg.ReadString();
             var war = pkg.ReadString();
             var src = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
-            var src2 = src != null ? src.GetComponent<ItemDrop>() : null;
-            if (src2 == null) return;
-            var item = src2.m_itemData.Clone();
+            var drop = src != null ? src.GetComponent<ItemDrop>() : null;
+            if (drop == null) return;
+            var item = drop.m_itemData.Clone();
             item.m_dropPrefab = src;
             item.m_stack = 1;
             item.m_customData = new Dictionary<string, string>(item.m_customData ?? new Dictionary<string, string>())
@@ -2243,8 +2243,8 @@ namespace ValheimNPCs
             if (!Trophies.TryGetValue(prefab, out var trophy))
             {
                 trophy = "";
-                var crt = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
-                var drop = crt != null ? crt.GetComponent<CharacterDrop>() : null;
+                var creature = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
+                var drop = creature != null ? creature.GetComponent<CharacterDrop>() : null;
                 if (drop != null)
                     foreach (var entry in drop.m_drops)
                         if (entry.m_prefab != null && entry.m_prefab.name.StartsWith("Trophy", StringComparison.OrdinalIgnoreCase))

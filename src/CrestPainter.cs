@@ -213,11 +213,11 @@ internal class CrestPainter : MonoBehaviour
                     for (int x = 0; x < 512; x++)
                         tile[y * 512 + x] = sample(Mathf.Clamp01(((x + 0.5f) / 512f - area.x) / area.width),
                             Mathf.Clamp01(((y + 0.5f) / 512f - area.y) / area.height));
-                px = new Color32[2048 * 2048];
+                px = new Color32[BakeSize * BakeSize];
                 for (int cy = 0; cy < 4; cy++)
                     for (int cx = 0; cx < 4; cx++)
                         for (int r = 0; r < 512; r++)
-                            Array.Copy(tile, r * 512, px, (cy * 512 + r) * 2048 + cx * 512, 512);
+                            Array.Copy(tile, r * 512, px, (cy * 512 + r) * BakeSize + cx * 512, 512);
             }
             else
             {
@@ -255,11 +255,11 @@ internal class CrestPainter : MonoBehaviour
                     tile[y * 512 + x] = paint(
                         0.5f * Mathf.Clamp01(((x + 0.5f) / 512f - a.x) / (LinenCenterU - a.x)),
                         Mathf.Clamp01(((y + 0.5f) / 512f - a.y) / a.height));
-            var px = new Color32[2048 * 2048];
+            var px = new Color32[BakeSize * BakeSize];
             for (int cy = 0; cy < 4; cy++)
                 for (int cx = 0; cx < 4; cx++)
                     for (int r = 0; r < 512; r++)
-                        Array.Copy(tile, r * 512, px, (cy * 512 + r) * 2048 + cx * 512, 512);
+                        Array.Copy(tile, r * 512, px, (cy * 512 + r) * BakeSize + cx * 512, 512);
             return px;
         });
     }
@@ -574,17 +574,17 @@ internal class CrestPainter : MonoBehaviour
         if (cloths.Length > 0)
         {
             // Peças com pano e emblemas próprios: só ficam marcadas quando tudo ficou pronto
-            bool hand = true;
-            foreach (var e in go.GetComponentsInChildren<CrestEmblem>(true)) hand &= e.Show(crest);
+            bool ready = true;
+            foreach (var e in go.GetComponentsInChildren<CrestEmblem>(true)) ready &= e.Show(crest);
             foreach (var c in cloths)
             {
-                var rr = c.GetComponent<Renderer>();
-                if (rr == null) continue;
+                var renderer = c.GetComponent<Renderer>();
+                if (renderer == null) continue;
                 var tex = Crest.TextureAsync(crest, c.TexSize, c.Aspect, 0.5f, BannerSymbolScale, c.Shape);
-                if (tex == null) { hand = false; continue; }
+                if (tex == null) { ready = false; continue; }
                 // .material gives this renderer its own copy, so other users of the shared
                 // material keep their look.
-                var mat = rr.material;
+                var mat = renderer.material;
                 mat.SetTexture("_MainTex", tex);
                 mat.mainTextureScale = Vector2.one;
                 mat.mainTextureOffset = Vector2.zero;
@@ -595,7 +595,7 @@ internal class CrestPainter : MonoBehaviour
             }
             // If any emblem or cloth texture is missing, the crest stays unrecorded, so the next
             // pass tries again.
-            mark.Crest = hand ? crest : null;
+            mark.Crest = ready ? crest : null;
             return;
         }
         mark.Crest = crest;
