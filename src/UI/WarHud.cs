@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace ValheimNPCs.UI
 {
-    // The score bar for a live war (#23). Standing inside a war's zone is enough, and it
+    // The score bar for a live war. Standing inside a war's zone is enough, and it
     // hides itself again as soon as you are no longer in one.
     internal class WarHud : MonoBehaviour
     {
@@ -40,7 +40,7 @@ namespace ValheimNPCs.UI
             _nextText = Time.time + 0.25f;
 
             int side = Client.MySide(w);
-            // Coloured by RELATION, not by attacker/defender — any side can be either (#23).
+            // Coloured by RELATION, not by attacker/defender — any side can be either.
             string la = "<color=" + Hex(SideColor(w, 1)) + ">" + w.attackerName + "</color>";
             string ld = "<color=" + Hex(SideColor(w, 2)) + ">" + w.defenderName + "</color>";
             string score = $"{la}  <b>{w.attackerScore}</b>  <size=70%>x</size>  <b>{w.defenderScore}</b>  {ld}";

@@ -113,7 +113,7 @@ namespace ValheimNPCs.UI
                 // Full 3D distance, unlike the horizontal check in RecomputeMarks' caller range.
                 float d = Vector3.Distance(me, npc.transform.position);
                 if (d > maxDist) continue;
-                // Head anchor — projecting the origin dropped the tag at the waist and left it hanging over the feet (#14).
+                // Head anchor — projecting the origin dropped the tag at the waist and left it hanging over the feet.
                 var p = cam.WorldToScreenPoint(npc.transform.position + Vector3.up * npc.HeadHeight); if (p.z <= 0) continue;
                 // A null camera treats the canvas as a screen-space overlay.
                 if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(_canvasRt, p, null, out var lp)) continue;
@@ -227,7 +227,7 @@ namespace ValheimNPCs.UI
             var sb = new StringBuilder();
             sb.Append($"<color=#ffc040><size=22>{Translations.Get("tracker_title")}</size></color>" +
                       $"  <size=14><color=#a89878>({Plugin.JournalKey.Value})</color></size>\n");
-            // The rotating daily event sits on top, with its real clock (#21).
+            // The rotating daily event sits on top, with its real clock.
             var ev = Client.EventDef;
             if (ev != null)
             {
