@@ -275,7 +275,7 @@ namespace ValheimNPCs.UI
                     else if (t < YellowTo)
                         c = DomeYellow;
                     else
-                        c = (object)original != null ? original.Evaluate(t) : new Color(0.4f, 0.75f, 1f);
+                        c = original != null ? original.Evaluate(t) : new Color(0.4f, 0.75f, 1f);
                     _gradient.SetPixel(i, 0, c);
                 }
                 _gradient.Apply();
