@@ -2215,8 +2215,7 @@ internal class NpcWindow : MonoBehaviour
             b.targetGraphic = img;
             V.ClickSound(b);
 
-            Color col = c;
-            b.onClick.AddListener(() => pick(col));
+            b.onClick.AddListener(() => pick(c));
         }
     }
 

@@ -96,9 +96,8 @@ namespace ValheimNPCs.UI
         void Drag()
         {
             if (_canvas == null) _canvas = _root.GetComponentInParent<Canvas>();
-            Canvas cv = _canvas;
             // The scale turns screen pixels into canvas units and back.
-            float scale = cv != null ? cv.scaleFactor : 1f;
+            float scale = _canvas != null ? _canvas.scaleFactor : 1f;
             Vector2 m = Input.mousePosition;
             if (_dragging)
             {

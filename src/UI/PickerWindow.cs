@@ -296,11 +296,10 @@ namespace ValheimNPCs.UI
         {
             return Client.GuildList.OrderBy(g => g.name).Select(g =>
             {
-                var disc = Client.SafeColor(g.color, "#9AE3FF");
                 return new Option
                 {
                     Key = g.name,
-                    Label = "<color=" + disc + ">[" + (string.IsNullOrEmpty(g.tag) ? g.name : g.tag) + "]</color> " + g.name
+                    Label = "<color=" + Client.SafeColor(g.color, "#9AE3FF") + ">[" + (string.IsNullOrEmpty(g.tag) ? g.name : g.tag) + "]</color> " + g.name
                 };
             }).ToList();
         }
