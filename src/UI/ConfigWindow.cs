@@ -135,26 +135,26 @@ namespace ValheimNPCs.UI
             // One function per NPC, picked from the list.
             var roles = V.Row(_body, 6, 40);
             FunctionButton(roles, 0, "role_none");
-            FunctionButton(roles, 1, "role_quest");
-            FunctionButton(roles, 2, "role_bank");
-            FunctionButton(roles, 4, "role_auction");
-            FunctionButton(roles, 8, "role_mail");
+            FunctionButton(roles, NpcComponent.RoleQuest, "role_quest");
+            FunctionButton(roles, NpcComponent.RoleBank, "role_bank");
+            FunctionButton(roles, NpcComponent.RoleAuction, "role_auction");
+            FunctionButton(roles, NpcComponent.RoleMail, "role_mail");
 
             roles = V.Row(_body, 6, 40);
-            FunctionButton(roles, 16, "role_vip");
-            FunctionButton(roles, 32, "role_guild");
-            FunctionButton(roles, 64, "role_rank");
-            FunctionButton(roles, 128, "role_territory");
-            FunctionButton(roles, 256, "role_shop");
+            FunctionButton(roles, NpcComponent.RoleVip, "role_vip");
+            FunctionButton(roles, NpcComponent.RoleGuild, "role_guild");
+            FunctionButton(roles, NpcComponent.RoleRank, "role_rank");
+            FunctionButton(roles, NpcComponent.RoleTerritory, "role_territory");
+            FunctionButton(roles, NpcComponent.RoleShop, "role_shop");
 
             roles = V.Row(_body, 6, 40);
-            FunctionButton(roles, 512, "role_board");
-            FunctionButton(roles, 1024, "role_travel");
-            FunctionButton(roles, 2048, "role_transmog");
-            FunctionButton(roles, 4096, "role_guard");
+            FunctionButton(roles, NpcComponent.RoleBoard, "role_board");
+            FunctionButton(roles, NpcComponent.RoleTravel, "role_travel");
+            FunctionButton(roles, NpcComponent.RoleTransmog, "role_transmog");
+            FunctionButton(roles, NpcComponent.RoleGuard, "role_guard");
 
             // Functions are flags, but only one is ever set, so tests compare for equality.
-            if (NpcEditor.Roles == 256)
+            if (NpcEditor.Roles == NpcComponent.RoleShop)
                 V.Label(roles, Translations.F("cfg_shop_hint", Storage.SafeName(NpcEditor.Name.Trim()) + ".txt"), 15, V.Muted, TextAlignmentOptions.Left, true);
 
             BodyRow();
@@ -200,8 +200,8 @@ namespace ValheimNPCs.UI
             V.Size(V.Label(talkRow, Translations.Get("lbl_dialog"), 18, V.Gold), LabelW);
             V.Size(V.Input(talkRow, NpcEditor.Dialog, delegate(string v) { NpcEditor.Dialog = v; }, height: 86, multiline: true, limit: 2000), -1, -1, 1);
 
-            if (NpcEditor.Roles == 1) BuildQuests();
-            else if (NpcEditor.Roles == 1024) BuildTravel();
+            if (NpcEditor.Roles == NpcComponent.RoleQuest) BuildQuests();
+            else if (NpcEditor.Roles == NpcComponent.RoleTravel) BuildTravel();
             else V.Flex(_body);
 
             var actions = V.Row(_body, 8, 40);
@@ -334,7 +334,7 @@ namespace ValheimNPCs.UI
             // Offers other travel NPCs not yet on the route list, sorted by name regardless of
             // case.
             var options = Client.Npcs
-                .Where(n => n.function == 1024 && n.uid != NpcEditor.Target.Uid && !have.Exists(d => d.npc == n.uid))
+                .Where(n => n.function == NpcComponent.RoleTravel && n.uid != NpcEditor.Target.Uid && !have.Exists(d => d.npc == n.uid))
                 .Select(n => new PickerWindow.Option { Key = n.uid, Label = n.name })
                 .OrderBy(o => o.Label, StringComparer.OrdinalIgnoreCase)
                 .ToList();
@@ -438,7 +438,7 @@ namespace ValheimNPCs.UI
 
             // A guard keeps a radius or a territory instead of going anywhere on its own.
             string idle, greet;
-            if (npc.Function == 4096)
+            if (npc.Function == NpcComponent.RoleGuard)
             {
                 V.Space(page, -1, 10);
                 V.Label(page, Translations.Get("life_guard"), 19, V.Gold);
@@ -579,7 +579,7 @@ namespace ValheimNPCs.UI
             var zdo = NpcEditor.Target.Zdo;
             var current = zdo.GetString("vnpc_body", "");
             // Clamped for display and stepping only; the stored value is not rewritten here.
-            var scale = Mathf.Clamp(zdo.GetFloat("vnpc_scale", 1f), 0.3f, 3f);
+            var scale = Mathf.Clamp(zdo.GetFloat("vnpc_scale", 1f), NpcBody.MinScale, NpcBody.MaxScale);
 
             // Without a scene no prefab can be looked up, and the label falls back to the human
             // body.
@@ -610,9 +610,9 @@ namespace ValheimNPCs.UI
             V.Label(row, Translations.Get("lbl_scale"), 17);
             // Rounding to one decimal after each step keeps float drift out: 1.0 minus 0.1 is
             // stored as 0.9. The result stays within 0.3 to 3.
-            V.Button(row, "-", delegate { SetLife(z => z.Set("vnpc_scale", Mathf.Max(0.3f, Mathf.Round((scale - 0.1f) * 10f) / 10f))); }, 40);
+            V.Button(row, "-", delegate { SetLife(z => z.Set("vnpc_scale", Mathf.Max(NpcBody.MinScale, Mathf.Round((scale - 0.1f) * 10f) / 10f))); }, 40);
             V.Size(V.Label(row, $"{scale:0.0}x", 17, V.TextColor, TextAlignmentOptions.Center), 56);
-            V.Button(row, "+", delegate { SetLife(z => z.Set("vnpc_scale", Mathf.Min(3f, Mathf.Round((scale + 0.1f) * 10f) / 10f))); }, 40);
+            V.Button(row, "+", delegate { SetLife(z => z.Set("vnpc_scale", Mathf.Min(NpcBody.MaxScale, Mathf.Round((scale + 0.1f) * 10f) / 10f))); }, 40);
             V.Flex(row);
             if (current.Length > 0) V.Label(_body, Translations.Get("body_hint"), 15, V.Muted, TextAlignmentOptions.Left, true);
         }
@@ -664,7 +664,7 @@ namespace ValheimNPCs.UI
             V.Size(V.Label(row, NpcEditor.NameSize.ToString(), 18, V.TextColor, TextAlignmentOptions.Center), 36);
             V.Button(row, "+", delegate { ChangeSize(2); }, 40);
             // Default is size 22 with no colour.
-            V.Button(row, Translations.Get("btn_default"), delegate { NpcEditor.NameSize = 22; NpcEditor.NameColor = ""; NpcEditor.ApplyNameStyle(); Rebuild(); }, 110);
+            V.Button(row, Translations.Get("btn_default"), delegate { NpcEditor.NameSize = NpcComponent.DefaultNameSize; NpcEditor.NameColor = ""; NpcEditor.ApplyNameStyle(); Rebuild(); }, 110);
 
             // The colour as an RGB field, not a palette: any shade, and the line shows it.
             var colorRow = V.Row(_body, 6, 40);
@@ -676,7 +676,7 @@ namespace ValheimNPCs.UI
         private static void ChangeSize(int delta)
         {
             // Steps by 2 within 14 to 60.
-            NpcEditor.NameSize = Mathf.Clamp(NpcEditor.NameSize + delta, 14, 60);
+            NpcEditor.NameSize = Mathf.Clamp(NpcEditor.NameSize + delta, NpcComponent.MinNameSize, NpcComponent.MaxNameSize);
             NpcEditor.ApplyNameStyle();
             Rebuild();
         }

@@ -274,7 +274,7 @@ namespace ValheimNPCs.UI
         // Your guild's wars, who is staked into them, and the standing declaration.
         static void BuildWar(GuildData g)
         {
-            var can = Client.CanGuild(256);
+            var can = Client.CanGuild(GuildRights.DeclareWar);
             var content = V.Scroll(_body, false, default, 120f);
             var coin = ItemUtil.ItemName(Client.Currency);
 
@@ -558,7 +558,7 @@ namespace ValheimNPCs.UI
         // Who your guild is allied to, who has asked to be, and the guilds you can ask.
         static void BuildAllies(GuildData g)
         {
-            var can = Client.CanGuild(256);
+            var can = Client.CanGuild(GuildRights.DeclareWar);
             var content = V.Scroll(_body, false, default, 120f);
             AlliesBox(content, g, can);
 
@@ -819,7 +819,7 @@ namespace ValheimNPCs.UI
             foreach (var m in g.members.OrderByDescending(x => x.rank).ThenByDescending(x => x.online).ThenBy(x => x.name, StringComparer.OrdinalIgnoreCase))
                 MemberRow(content, g, me, m);
 
-            if (!Client.GuestOnly && g.applications.Count > 0 && Client.CanGuild(1))
+            if (!Client.GuestOnly && g.applications.Count > 0 && Client.CanGuild(GuildRights.Invite))
             {
                 V.Label(content, Translations.F("g_applications", new object[] { g.applications.Count }), 19f, V.Gold, TextAlignmentOptions.Left);
                 foreach (var app in g.applications.OrderBy(x => x.at))
@@ -846,7 +846,7 @@ namespace ValheimNPCs.UI
                     V.Label(box, guest.name + "  <color=#999>" + Translations.F("g_guest_left", new object[] { QuestText.Time(guest.until - Client.Now), guest.by }) + "</color>",
                         18f, null, TextAlignmentOptions.Left);
                     V.Flex(box);
-                    if (Client.CanGuild(128))
+                    if (Client.CanGuild(GuildRights.InviteGuests))
                         V.Button(box, Translations.Get("btn_remove"), () => Client.Send("g_guest_remove", w => w.Write(guest.id)), 130f, 38f);
                 }
             }
@@ -862,13 +862,13 @@ namespace ValheimNPCs.UI
                     var kind = inv.guest ? Translations.Get("g_as_guest") : Translations.Get("g_as_member");
                     V.Label(box, inv.name + "  <color=#999>" + kind + " · " + Translations.F("g_invited_by", new object[] { inv.by }) + "</color>", 18f, null, TextAlignmentOptions.Left);
                     V.Flex(box);
-                    if (Client.CanGuild(1) || Client.CanGuild(128))
+                    if (Client.CanGuild(GuildRights.Invite) || Client.CanGuild(GuildRights.InviteGuests))
                         V.Button(box, Translations.Get("btn_cancel"), () => Client.Send("g_cancel_invite", w => w.Write(inv.id)), 130f, 38f);
                 }
             }
 
-            var canInvite = Client.CanGuild(1);
-            var canGuest = Client.CanGuild(128);
+            var canInvite = Client.CanGuild(GuildRights.Invite);
+            var canGuest = Client.CanGuild(GuildRights.InviteGuests);
             if (!canInvite && !canGuest) return;
             var row = V.Row(_body, 8f, 42f);
             V.Label(row, Translations.Get("g_invite_player"), 18f, null, TextAlignmentOptions.Left);
@@ -894,7 +894,7 @@ namespace ValheimNPCs.UI
             var name = V.Label(box, (m.online ? "<color=#8CF272>●</color> " : "<color=#666>●</color> ") + Client.Styled(m.name),
                 19f, m.online ? V.TextColor : V.Muted, TextAlignmentOptions.Left);
             V.Size(name, 300f);
-            V.Size(V.Label(box, Translations.Get(GuildRules.RankKey(m.rank)), 18f, m.rank == 3 ? V.Gold : V.TextColor, TextAlignmentOptions.Left), 160f);
+            V.Size(V.Label(box, Translations.Get(GuildRules.RankKey(m.rank)), 18f, m.rank == GuildRules.Leader ? V.Gold : V.TextColor, TextAlignmentOptions.Left), 160f);
             V.Label(box, Translations.F("g_contributed", new object[] { m.contributed }), 16f, V.Muted, TextAlignmentOptions.Left);
             V.Flex(box);
 
@@ -902,7 +902,7 @@ namespace ValheimNPCs.UI
             if (me == null || m.id == me.id) return;
             var memberId = m.id;
             // Moderation reaches only members of a lower rank.
-            var canMod = GuildRules.Can(g, me, 8) && m.rank < me.rank;
+            var canMod = GuildRules.Can(g, me, GuildRights.Promote) && m.rank < me.rank;
 
             // A promotion must leave the member still below the clicker, and ranks top out at 2. A
             // rank 2 clicker can raise 0 to 1 but not 1 to 2. Only rank 3 can raise a member to 2.
@@ -910,10 +910,10 @@ namespace ValheimNPCs.UI
                 V.Button(box, "▲ " + Translations.Get("btn_g_promote"), () => SetRank(memberId, m.rank + 1), 150f, 38f);
             if (canMod && m.rank > 0)
                 V.Button(box, "▼ " + Translations.Get("btn_g_demote"), () => SetRank(memberId, m.rank - 1), 150f, 38f);
-            if (GuildRules.Can(g, me, 2) && m.rank < me.rank)
+            if (GuildRules.Can(g, me, GuildRights.Kick) && m.rank < me.rank)
                 ConfirmButton(box, "kick" + memberId, Translations.Get("btn_g_kick"), () => Client.Send("g_kick", w => w.Write(memberId)), 120f);
             // Rank 3 sees the make-leader button on every other member.
-            if (me.rank == 3)
+            if (me.rank == GuildRules.Leader)
                 ConfirmButton(box, "lead" + memberId, Translations.Get("btn_g_make_leader"), () => Client.Send("g_leader", w => w.Write(memberId)), 150f);
         }
 
@@ -953,7 +953,7 @@ namespace ValheimNPCs.UI
             BuildEvent(content);
 
             // The guild's active quests.
-            var active = g.quests.Where(q => q.status == 1).ToList();
+            var active = g.quests.Where(q => q.status == QuestRules.Active).ToList();
             if (active.Count == 0) V.Label(content, Translations.Get("g_no_quests"), 18f, V.Muted, TextAlignmentOptions.Left);
             foreach (var inGuild in active)
             {
@@ -1083,7 +1083,7 @@ namespace ValheimNPCs.UI
         // What each rank below the leader may do; only the leader can change it.
         static void BuildRanks(GuildData g)
         {
-            var leader = Client.MeInGuild?.rank == 3;
+            var leader = Client.MeInGuild?.rank == GuildRules.Leader;
             V.Label(_body, Translations.Get(leader ? "g_ranks_hint" : "g_ranks_view"), 16f, V.Muted, TextAlignmentOptions.Left, wrap: true);
             var content = V.Scroll(_body, false, default, 120f);
 
@@ -1114,14 +1114,14 @@ namespace ValheimNPCs.UI
             }
 
             var top = V.Box(content, 10, 4f);
-            V.Label(top, Translations.Get(GuildRules.RankKey(3)), 20f, V.Gold, TextAlignmentOptions.Left);
+            V.Label(top, Translations.Get(GuildRules.RankKey(GuildRules.Leader)), 20f, V.Gold, TextAlignmentOptions.Left);
             V.Label(top, Translations.Get("g_leader_all"), 17f, V.Muted, TextAlignmentOptions.Left);
         }
 
         // Message of the day, tag, colour and recruiting, then leaving or disbanding.
         static void BuildSettings(GuildData g)
         {
-            var can = Client.CanGuild(64);
+            var can = Client.CanGuild(GuildRights.EditInfo);
             var box = V.Box(_body, 14, 6f);
             V.Label(box, Translations.Get("g_motd"), 19f, V.Gold, TextAlignmentOptions.Left);
             // Players without the permission still see the values, read-only.
@@ -1158,7 +1158,7 @@ namespace ValheimNPCs.UI
             var leaveRow = V.Row(_body, 8f, 44f);
             V.Flex(leaveRow);
             var me = Client.MeInGuild;
-            var isLeader = me != null && me.rank == 3;
+            var isLeader = me != null && me.rank == GuildRules.Leader;
             // A leader may leave only as the last member. Otherwise a leader gets disband alone.
             if (!isLeader || g.members.Count == 1)
                 ConfirmButton(leaveRow, "leave", Translations.Get("btn_g_leave"), () => Client.Send("g_leave"), 200f);
@@ -1325,7 +1325,7 @@ namespace ValheimNPCs.UI
                 var symbol = s;
                 // Symbol thumbnails use a fixed dark plain field at size 95, whatever the draft's
                 // field is.
-                var sample = new Crest.Data { Bg = new Color(0.16f, 0.12f, 0.09f), Pattern = "plain", PatColor = Color.black, Symbol = symbol, SymColor = _crest.SymColor, Size = 95 };
+                var sample = new Crest.Data { Bg = new Color(0.16f, 0.12f, 0.09f), Pattern = "plain", PatColor = Color.black, Symbol = symbol, SymColor = _crest.SymColor, Size = Crest.MaxSize };
                 V.ItemCell(symGrid, Thumb(Crest.Write(sample)), Translations.Get("crest_s_" + symbol),
                     _crest.Symbol == symbol, () => { _crest.Symbol = symbol; _dirty = true; }, null);
             }
@@ -1335,11 +1335,11 @@ namespace ValheimNPCs.UI
             var sizeValue = V.Label(sizeRow, Mathf.RoundToInt(_crest.SymbolSize * 100f) + "%", 16f, V.Gold, TextAlignmentOptions.Left);
             // Reads the current size back into slider space. InverseLerp clamps sizes outside
             // 40..95 to the ends.
-            V.Slider(sizeRow, Mathf.InverseLerp(40f, 95f, _crest.SymbolSize * 100f), v =>
+            V.Slider(sizeRow, Mathf.InverseLerp(Crest.MinSize, Crest.MaxSize, _crest.SymbolSize * 100f), v =>
             {
                 // The slider's 0..1 range maps to a symbol size of 40..95 percent. 0.5 gives 67.5,
                 // which rounds to 68.
-                _crest.Size = Mathf.RoundToInt(Mathf.Lerp(40f, 95f, v));
+                _crest.Size = Mathf.RoundToInt(Mathf.Lerp(Crest.MinSize, Crest.MaxSize, v));
                 sizeValue.text = _crest.Size + "%";
                 RefreshPreview();
             }, 320f);

@@ -18,7 +18,7 @@ namespace ValheimNPCs.UI
         /// <summary>
         /// 22 is the default tag size. It is stored as 0, so a stored 0 means "default".
         /// </summary>
-        internal static int NameSize = 22;
+        internal static int NameSize = NpcComponent.DefaultNameSize;
 
         internal static Vector3 Skin = Vector3.one;
         internal static Vector3 HairColor = Vector3.one;
@@ -362,7 +362,7 @@ namespace ValheimNPCs.UI
         internal static void ApplyNameStyle()
         {
             if (!Claim()) return;
-            Target.Zdo.Set("vnpc_namesize", NameSize == 22 ? 0 : NameSize);
+            Target.Zdo.Set("vnpc_namesize", NameSize == NpcComponent.DefaultNameSize ? 0 : NameSize);
             Target.Zdo.Set("vnpc_namecolor", NameColor ?? "");
         }
 
@@ -376,7 +376,7 @@ namespace ValheimNPCs.UI
             z.Set("vnpc_dialog", Dialog);
             z.Set("vnpc_quests", string.Join(",", Quests));
             z.Set("vnpc_access", Access ?? "");
-            z.Set("vnpc_namesize", NameSize == 22 ? 0 : NameSize);
+            z.Set("vnpc_namesize", NameSize == NpcComponent.DefaultNameSize ? 0 : NameSize);
             z.Set("vnpc_namecolor", NameColor ?? "");
             if (!silent) Client.Show(Translations.Get("msg_saved"));
             Client.RegisterNpc(Target);     // rename on the map without waiting

@@ -96,13 +96,13 @@ internal class NpcWindow : MonoBehaviour
         _vipColorPick = null;
 
         // These functions open the quest dialog instead; this window's state is left as it was.
-        if (npc.Function == 0 || npc.Function == 1 || npc.Function == 4096)
+        if (npc.Function == 0 || npc.Function == NpcComponent.RoleQuest || npc.Function == NpcComponent.RoleGuard)
         {
             QuestDialog.Open(npc);
             return;
         }
 
-        if (npc.Function == 64)
+        if (npc.Function == NpcComponent.RoleRank)
         {
             // A literal "\n" in the dialogue text becomes a line break.
             if (!string.IsNullOrEmpty(npc.Dialog)) Client.Show(QuestText.Loc(npc.Dialog.Replace("\\n", "\n")));
@@ -110,7 +110,7 @@ internal class NpcWindow : MonoBehaviour
             return;
         }
 
-        if (npc.Function == 32)
+        if (npc.Function == NpcComponent.RoleGuild)
         {
             if (!string.IsNullOrEmpty(npc.Dialog)) Client.Show(QuestText.Loc(npc.Dialog.Replace("\\n", "\n")));
             GuildWindow.Open(true);
@@ -160,15 +160,15 @@ internal class NpcWindow : MonoBehaviour
         // bank.
         return function switch
         {
-            2 => Tab.Bank,
-            4 => Tab.Auction,
-            8 => Tab.Mail,
-            16 => Tab.Vip,
-            128 => Tab.Territory,
-            256 => Tab.Shop,
-            512 => Tab.Board,
-            1024 => Tab.Travel,
-            2048 => Tab.Transmog,
+            NpcComponent.RoleBank => Tab.Bank,
+            NpcComponent.RoleAuction => Tab.Auction,
+            NpcComponent.RoleMail => Tab.Mail,
+            NpcComponent.RoleVip => Tab.Vip,
+            NpcComponent.RoleTerritory => Tab.Territory,
+            NpcComponent.RoleShop => Tab.Shop,
+            NpcComponent.RoleBoard => Tab.Board,
+            NpcComponent.RoleTravel => Tab.Travel,
+            NpcComponent.RoleTransmog => Tab.Transmog,
             _ => Tab.Bank,
         };
     }

@@ -418,7 +418,7 @@ namespace ValheimNPCs.UI
 
             Option(Translations.Get("btn_back"), Back);
             // Guild quests can only be abandoned when Client.CanGuild(32) allows it.
-            if (!def.guild || Client.CanGuild(32))
+            if (!def.guild || Client.CanGuild(GuildRights.ManageQuests))
                 Option("<color=#e08a7a>" + Translations.Get("btn_abandon") + "</color>", () =>
                 {
                     // The view returns at once without waiting for the server.

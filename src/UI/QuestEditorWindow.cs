@@ -575,7 +575,7 @@ namespace ValheimNPCs.UI
             {
                 if (NpcEditor.Target != _npc) NpcEditor.Load(_npc);
                 if (!NpcEditor.Quests.Any(x => string.Equals(x, q.id, StringComparison.OrdinalIgnoreCase))) NpcEditor.Quests.Add(q.id);
-                NpcEditor.Roles = 1;
+                NpcEditor.Roles = NpcComponent.RoleQuest;
                 NpcEditor.SaveInfo(true);
             }
             // The quest now exists, so the bottom bar is rebuilt to show the delete button.

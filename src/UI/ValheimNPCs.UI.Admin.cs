@@ -18,13 +18,13 @@ namespace ValheimNPCs.UI
     /// </summary>
     private static readonly Dictionary<int, string> RoleKeys = new Dictionary<int, string>
     {
-      {0, "role_none"},         {1, "role_quest"},
-      {2, "role_bank"},         {4, "role_auction"},
-      {8, "role_mail"},         {16, "role_vip"},
-      {32, "role_guild"},       {64, "role_rank"},
-      {128, "role_territory"},  {256, "role_shop"},
-      {512, "role_board"},      {1024, "role_travel"},
-      {2048, "role_transmog"},  {4096, "role_guard"}
+      {0, "role_none"},         {NpcComponent.RoleQuest, "role_quest"},
+      {NpcComponent.RoleBank, "role_bank"},         {NpcComponent.RoleAuction, "role_auction"},
+      {NpcComponent.RoleMail, "role_mail"},         {NpcComponent.RoleVip, "role_vip"},
+      {NpcComponent.RoleGuild, "role_guild"},       {NpcComponent.RoleRank, "role_rank"},
+      {NpcComponent.RoleTerritory, "role_territory"},  {NpcComponent.RoleShop, "role_shop"},
+      {NpcComponent.RoleBoard, "role_board"},      {NpcComponent.RoleTravel, "role_travel"},
+      {NpcComponent.RoleTransmog, "role_transmog"},  {NpcComponent.RoleGuard, "role_guard"}
     };
 
     // Display name of a role.
