@@ -11,7 +11,7 @@ namespace ValheimNPCs.UI {
         /// </summary>
         static string _prefab = "Troll", _reward = "300", _px = "", _pz = "";
         static string _mmoLevel = "", _xpMin = "", _xpMax = "", _count = "1";
-        static string _h = "2", _m = "0", _s = "0", _hp = "0", _dmg = "0", _def = "0", _scale = "1";
+        static string _hours = "2", _minutes = "0", _seconds = "0", _hp = "0", _dmg = "0", _def = "0", _scale = "1";
         static int _stars;
 
         internal static void Build(RectTransform panel, Action rebuild) {
@@ -70,11 +70,11 @@ namespace ValheimNPCs.UI {
             // Row 4: duration and reward.
             var row4 = V.Row(start, 8, 40);
             V.Size(V.Label(row4, Translations.Get("admin_hunt_time"), 17, null, TextAlignmentOptions.Left), w: 130);
-            Number(row4, _h, v => _h = v, 60, 3);
+            Number(row4, _hours, v => _hours = v, 60, 3);
             V.Label(row4, "h", 17, V.Muted, TextAlignmentOptions.Left);
-            Number(row4, _m, v => _m = v, 60, 2);
+            Number(row4, _minutes, v => _minutes = v, 60, 2);
             V.Label(row4, "min", 17, V.Muted, TextAlignmentOptions.Left);
-            Number(row4, _s, v => _s = v, 60, 2);
+            Number(row4, _seconds, v => _seconds = v, 60, 2);
             V.Label(row4, "s", 17, V.Muted, TextAlignmentOptions.Left);
             V.Space(row4, 16);
             V.Label(row4, Translations.F("admin_hunt_reward", ItemUtil.ItemName(Client.Currency)), 17, null, TextAlignmentOptions.Left);
@@ -140,7 +140,7 @@ namespace ValheimNPCs.UI {
             var pos = V.PosOr(_px, _pz, Player.m_localPlayer.transform.position);
             // The long literals keep the sum a long. Hours clamp to 0..9999 and minutes and
             // seconds to 0..59, so "2", "0", "0" gives 7200, and minutes "75" counts as 59.
-            long seconds = Int(_h, 0, 9999, 0) * 3600L + Int(_m, 0, 59, 0) * 60L + Int(_s, 0, 59, 0);
+            long seconds = Int(_hours, 0, 9999, 0) * 3600L + Int(_minutes, 0, 59, 0) * 60L + Int(_seconds, 0, 59, 0);
             // Copied into locals so the writer sees the values as they were when Start ran.
             string prefab = _prefab;
             int stars = _stars;

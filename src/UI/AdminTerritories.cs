@@ -66,16 +66,16 @@ namespace ValheimNPCs.UI
             var createB = V.Button(row, Translations.Get(zone ? "btn_terr_zone_here" : "btn_terr_give_here"), () =>
             {
                 var at = V.PosOr(_px, _pz, me.transform.position);
-                // A comma is turned into a dot so both decimal styles parse. If parsing fails, rr
+                // A comma is turned into a dot so both decimal styles parse. If parsing fails, radius
                 // stays 0.
                 float.TryParse((_radius ?? "").Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture,
-                               out float rr);
+                               out float radius);
                 Client.Send("terr_admin_create", w => { w.Write(_owner.Trim());
                                                         // A custom radius is sent with an empty size name.
                                                         w.Write(custom ? "" : sizes[_size].Name);
                                                         // The radius is floored at 5 m, so an empty or
                                                         // unparsable field creates a 5 m territory.
-                                                        w.Write(Mathf.Max(5f, rr));
+                                                        w.Write(Mathf.Max(5f, radius));
                                                         // This message writes x, z, y, while terr_place
                                                         // writes x, y, z. Each order must match its own
                                                         // reader.
@@ -88,13 +88,13 @@ namespace ValheimNPCs.UI
             V.Label(box, Translations.Get("admin_terr_hint"), 15, V.Muted, TextAlignmentOptions.MidlineLeft, true);
 
             // Management list.
-            var pm  = me.transform.position;
+            var myPos = me.transform.position;
             // Distance ignores height because it uses the player's own y. sqrMagnitude gives the
             // same order without a square root. Unplaced territories sort last.
-            var all = Client.Territories.OrderBy(t => !t.placed ? float.MaxValue : (new Vector3(t.x, pm.y, t.z) - pm).sqrMagnitude).ToList();
+            var all = Client.Territories.OrderBy(t => !t.placed ? float.MaxValue : (new Vector3(t.x, myPos.y, t.z) - myPos).sqrMagnitude).ToList();
             V.Label(panel, Translations.F("admin_terr_all", all.Count), 20, V.Gold);
             if (all.Count == 0) V.Label(panel, "-", 17, V.Muted);
-            foreach (var t in all) Row(panel, t, pm, rebuild);
+            foreach (var t in all) Row(panel, t, myPos, rebuild);
         }
 
         private static void Row(RectTransform panel, TerritoryData t, Vector3 pos, Action rebuild)
@@ -219,12 +219,12 @@ namespace ValheimNPCs.UI
             V.Input(locRow, _eRadius, v => _eRadius = v, 80f, 36, false, 3).contentType = TMP_InputField.ContentType.DecimalNumber;
             foreach (int d in new[] { -10, -1, 1, 10 })
             {
-                int dd = d;
+                int nudge = d;
                 // Nudges apply immediately. They start from the territory's radius, not the typed
                 // field, and clamp to 5..500; for example, 498 plus 10 gives 500. They send NaN
                 // for X and Z.
-                V.Button(locRow, dd > 0 ? "+" + dd : dd.ToString(), () =>
-                { float r = Mathf.Clamp(t.radius + dd, 5f, 500f);
+                V.Button(locRow, nudge > 0 ? "+" + nudge : nudge.ToString(), () =>
+                { float r = Mathf.Clamp(t.radius + nudge, 5f, 500f);
                   _eRadius = Mathf.RoundToInt(r).ToString(); SendSet(t, t.name, "", r, float.NaN, 0, float.NaN); }, 60f);
             }
             V.Label(locRow, "X");
@@ -241,9 +241,9 @@ namespace ValheimNPCs.UI
                 // rounded current position, or if the territory is unplaced. Otherwise X and Z go
                 // as NaN and Y as 0. A decimal entry such as "12.5" fails int parsing and leaves
                 // the position out.
-                if (int.TryParse(_eX.Trim(), out int ii) && int.TryParse(_eZ.Trim(), out int jj)
-                    && (!t.placed || ii != Mathf.RoundToInt(t.x) || jj != Mathf.RoundToInt(t.z)))
-                { x = ii; z = jj; y = V.GroundY(ii, jj); }
+                if (int.TryParse(_eX.Trim(), out int typedX) && int.TryParse(_eZ.Trim(), out int typedZ)
+                    && (!t.placed || typedX != Mathf.RoundToInt(t.x) || typedZ != Mathf.RoundToInt(t.z)))
+                { x = typedX; z = typedZ; y = V.GroundY(typedX, typedZ); }
                 SendSet(t, _eName, _eOwner, r, x, y, z);
             }, 160f), true);
         }

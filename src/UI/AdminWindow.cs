@@ -336,8 +336,8 @@ namespace ValheimNPCs.UI
                 V.Label(row, Translations.Get(NpcHammer.RoleKey(t.function)), 17, V.Muted, TextAlignmentOptions.Left);
                 // Counts comma-separated quest ids and skips empty entries: "a,,b," counts 2, and
                 // null or "" counts 0.
-                int ql = string.IsNullOrEmpty(t.quests) ? 0 : t.quests.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Length;
-                if (ql > 0) V.Label(row, Translations.F("admin_tpl_quests", ql), 17, V.Muted, TextAlignmentOptions.Left);
+                int questCount = string.IsNullOrEmpty(t.quests) ? 0 : t.quests.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Length;
+                if (questCount > 0) V.Label(row, Translations.F("admin_tpl_quests", questCount), 17, V.Muted, TextAlignmentOptions.Left);
                 V.Flex(row);
                 bool confirm = _confirmTpl == t.id;
                 V.Button(row, Translations.Get(confirm ? "btn_delete_confirm" : "btn_delete"), delegate {

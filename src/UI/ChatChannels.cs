@@ -141,9 +141,9 @@ internal static class ChatChannels
 
         // Only visible while the chat input is around (a half-second linger keeps it on
         // screen through short gaps).
-        var cur = Player.m_localPlayer != null && Time.time - _lastFocus < 0.5f;
-        if (_row.gameObject.activeSelf != cur) _row.gameObject.SetActive(cur);
-        if (!cur) { ShowTip(-1); return; }
+        var visible = Player.m_localPlayer != null && Time.time - _lastFocus < 0.5f;
+        if (_row.gameObject.activeSelf != visible) _row.gameObject.SetActive(visible);
+        if (!visible) { ShowTip(-1); return; }
         Follow(input);
 
         // The channel key cycles the channels unless a command is being typed.
@@ -188,25 +188,25 @@ internal static class ChatChannels
         for (var i = 0; i < Keys.Length; i++)
         {
             var index = i;
-            var go = V.Rect(_row, "Channel");
-            go.anchorMin = go.anchorMax = go.pivot = new Vector2(0f, 0f);
+            var slot = V.Rect(_row, "Channel");
+            slot.anchorMin = slot.anchorMax = slot.pivot = new Vector2(0f, 0f);
             // Button 0 (Say) is at the bottom, and each one is 42 higher (38 plus a 4 gap). Global
             // ends at y 168.
-            go.anchoredPosition = new Vector2(0f, i * 42f);
-            go.sizeDelta = new Vector2(38f, 38f);
-            _frames[i] = go.gameObject.AddComponent<Image>();
-            var outline = go.gameObject.AddComponent<Outline>();
+            slot.anchoredPosition = new Vector2(0f, i * 42f);
+            slot.sizeDelta = new Vector2(38f, 38f);
+            _frames[i] = slot.gameObject.AddComponent<Image>();
+            var outline = slot.gameObject.AddComponent<Outline>();
             outline.effectColor = new Color(0.78f, 0.6f, 0.3f, 0.8f);
             outline.effectDistance = new Vector2(1.5f, 1.5f);
 
-            var button = go.gameObject.AddComponent<Button>();
+            var button = slot.gameObject.AddComponent<Button>();
             button.targetGraphic = _frames[i];
             button.onClick.AddListener(() => Select(index));
             V.ClickSound(button);
-            var hover = go.gameObject.AddComponent<HoverHandler>();
+            var hover = slot.gameObject.AddComponent<HoverHandler>();
             hover.OnHover = on => ShowTip(on ? index : -1);
 
-            var icon = V.Rect(go, "Icon");
+            var icon = V.Rect(slot, "Icon");
             icon.anchorMin = Vector2.zero; icon.anchorMax = Vector2.one;
             icon.offsetMin = new Vector2(5f, 5f); icon.offsetMax = new Vector2(-5f, -5f);
             _icons[i] = icon.gameObject.AddComponent<Image>();

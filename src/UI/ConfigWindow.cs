@@ -489,9 +489,9 @@ namespace ValheimNPCs.UI
                     players + children + feast + enemies > 0 ? V.TextColor : V.Muted, TextAlignmentOptions.Left, true);
 
                 // What it found and what it does with it.
-                var component = npc.GetComponent<NpcLife>();
-                if (auto && component != null)
-                    V.Label(page, component.Explain(zdo, hasNight && !NpcLife.IsOpen(zdo) ? zdo.GetVec3("vnpc_nightpos", home) : home, autoRange), 16, V.Gold, TextAlignmentOptions.Left, true);
+                var life = npc.GetComponent<NpcLife>();
+                if (auto && life != null)
+                    V.Label(page, life.Explain(zdo, hasNight && !NpcLife.IsOpen(zdo) ? zdo.GetVec3("vnpc_nightpos", home) : home, autoRange), 16, V.Gold, TextAlignmentOptions.Left, true);
 
                 V.Label(page, Translations.Get(auto ? "life_auto_hint" : "life_auto_hint_off"), 15, V.Muted, TextAlignmentOptions.Left, true);
             }

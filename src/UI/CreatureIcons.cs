@@ -65,7 +65,7 @@ namespace ValheimNPCs.UI
 
         private void Update()
         {
-            int done = 0;
+            int rendered = 0;
             while (Pending.Count > 0)
             {
                 KeyValuePair<string, Action<Sprite>> req = Pending.Peek();
@@ -74,7 +74,7 @@ namespace ValheimNPCs.UI
                 // and don't count toward the limit.
                 if (!Cache.TryGetValue(req.Key, out Sprite icon))
                 {
-                    if (done++ >= 2) break;             // no máximo dois estúdios por frame
+                    if (rendered++ >= 2) break;             // no máximo dois estúdios por frame
                     icon = Render(req.Key);
                     Cache[req.Key] = icon;
                 }

@@ -115,10 +115,10 @@ namespace ValheimNPCs.UI
 
             var previewBox = V.Box(left, 4);
             V.Size(previewBox, -1f, -1f, -1f, 1f);
-            var previewRect = V.Rect(previewBox, "Preview").gameObject.AddComponent<RawImage>();
-            previewRect.texture = NpcPreview.Texture;
-            previewRect.gameObject.AddComponent<NpcPreviewDrag>();
-            var previewLayout = previewRect.gameObject.AddComponent<LayoutElement>();
+            var previewImage = V.Rect(previewBox, "Preview").gameObject.AddComponent<RawImage>();
+            previewImage.texture = NpcPreview.Texture;
+            previewImage.gameObject.AddComponent<NpcPreviewDrag>();
+            var previewLayout = previewImage.gameObject.AddComponent<LayoutElement>();
             previewLayout.preferredWidth = 292;
             previewLayout.preferredHeight = 438;    // proporção 2:3
             previewLayout.flexibleHeight = 1f;
@@ -170,13 +170,13 @@ namespace ValheimNPCs.UI
                 var sl = s;
                 var line = V.Row(_slots, 6f, 52f);
                 V.Icon(line, ItemUtil.Icon(sl.Value), 46f);
-                string val = String.IsNullOrEmpty(sl.Value)
+                string equipped = String.IsNullOrEmpty(sl.Value)
                     ? Translations.Get("none")
                     : ItemUtil.ItemName(sl.Value);
-                var b = V.Button(line, "<b>" + Translations.Get(sl.Key) + "</b>  <size=14>" + val + "</size>",
+                var b = V.Button(line, "<b>" + Translations.Get(sl.Key) + "</b>  <size=14>" + equipped + "</size>",
                     () => { _slot = sl; _search = ""; RebuildSlots(); RebuildGrid(); }, 240f, 46f);
-                var bt = b.GetComponentInChildren<TMPro.TMP_Text>(true);
-                if (bt != null) bt.alignment = TMPro.TextAlignmentOptions.Left;
+                var label = b.GetComponentInChildren<TMPro.TMP_Text>(true);
+                if (label != null) label.alignment = TMPro.TextAlignmentOptions.Left;
                 V.Mark(b, s == _slot);
             }
         }
@@ -219,7 +219,7 @@ namespace ValheimNPCs.UI
                 var name = ItemUtil.ItemName(p);
                 bool on = String.Equals(s.Value, p, StringComparison.OrdinalIgnoreCase);
                 V.ItemCell(_grid, ItemUtil.Icon(p), name, on, () => Equip(s, p),
-                    on2 => _hover.text = on2
+                    hovering => _hover.text = hovering
                         ? name + "  <color=#a89878><size=14>(" + p + ")</size></color>" : " ");
             }
         }
@@ -248,8 +248,8 @@ namespace ValheimNPCs.UI
             var sw = V.Rect(title, "Swatch");
             V.Size(sw, 40f, 20f);
             var img = sw.gameObject.AddComponent<UnityEngine.UI.Image>();
-            var c0 = get();
-            img.color = new Color(c0.x, c0.y, c0.z, 1f);
+            var current = get();
+            img.color = new Color(current.x, current.y, current.z, 1f);
 
             string[] axis = { "R", "G", "B" };
             for (int a = 0; a < 3; a++)

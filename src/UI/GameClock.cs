@@ -74,21 +74,21 @@ namespace ValheimNPCs.UI
             var c = Corners; mini.GetWorldCorners(c);
             // GetWorldCorners returns bottom-left, top-left, top-right, bottom-right. Corners 0
             // and 3 give the midpoint of the bottom edge.
-            var bottomRight = (c[0] + c[3]) * 0.5f;
+            var bottomMid = (c[0] + c[3]) * 0.5f;
 
             float offset = Plugin.ClockOffset.Value;
             // Movements under 0.1 world units with the same offset are ignored.
-            if (_placed && (bottomRight - _placedAt).sqrMagnitude < 0.01f
+            if (_placed && (bottomMid - _placedAt).sqrMagnitude < 0.01f
                 && Mathf.Approximately(offset, _placedOffset)) return;
 
             _placed = true;
-            _placedAt = bottomRight;
+            _placedAt = bottomMid;
             _placedOffset = offset;
             _root.anchorMin = _root.anchorMax = new Vector2(0.5f, 0.5f);
             _root.pivot = new Vector2(0.5f, 1f);
             // With a top-centre pivot the clock hangs under the edge. The offset is then applied
             // in local units.
-            _root.position = bottomRight;
+            _root.position = bottomMid;
             _root.anchoredPosition += new Vector2(0f, -offset);
         }
 

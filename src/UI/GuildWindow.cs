@@ -1290,8 +1290,8 @@ namespace ValheimNPCs.UI
             V.Label(bgBox, Translations.Get("crest_bg"), 19f, V.Gold, TextAlignmentOptions.Left);
             var bgHex = "#" + ColorUtility.ToHtmlStringRGB(_crest.Bg);
             // An unparsable hex keeps the old colour but still redraws.
-            Action<string> bgFx = hex => { Color c; if (ColorUtility.TryParseHtmlString(hex, out c)) _crest.Bg = c; RefreshPreview(); };
-            V.RgbPicker(bgBox, bgHex, bgFx, 120f);
+            Action<string> onBgColor = hex => { Color c; if (ColorUtility.TryParseHtmlString(hex, out c)) _crest.Bg = c; RefreshPreview(); };
+            V.RgbPicker(bgBox, bgHex, onBgColor, 120f);
 
             // Patterns (the field).
             var patBox = V.Box(content, 12, 6f);
@@ -1312,8 +1312,8 @@ namespace ValheimNPCs.UI
             var patHex = "#" + ColorUtility.ToHtmlStringRGB(_crest.PatColor);
             // Colour changes redraw only the big preview. Pattern thumbnails keep their old
             // colours until the next rebuild.
-            Action<string> pfx = hex => { Color c; if (ColorUtility.TryParseHtmlString(hex, out c)) _crest.PatColor = c; RefreshPreview(); };
-            V.RgbPicker(patBox, patHex, pfx, 120f);
+            Action<string> onPatternColor = hex => { Color c; if (ColorUtility.TryParseHtmlString(hex, out c)) _crest.PatColor = c; RefreshPreview(); };
+            V.RgbPicker(patBox, patHex, onPatternColor, 120f);
 
             // Symbol.
             var symBox = V.Box(content, 12, 6f);
@@ -1345,8 +1345,8 @@ namespace ValheimNPCs.UI
             }, 320f);
             V.Label(symBox, Translations.Get("crest_symbol_color"), 16f, null, TextAlignmentOptions.Left);
             var symHex = "#" + ColorUtility.ToHtmlStringRGB(_crest.SymColor);
-            Action<string> sfx = hex => { Color c; if (ColorUtility.TryParseHtmlString(hex, out c)) _crest.SymColor = c; RefreshPreview(); };
-            V.RgbPicker(symBox, symHex, sfx, 120f);
+            Action<string> onSymbolColor = hex => { Color c; if (ColorUtility.TryParseHtmlString(hex, out c)) _crest.SymColor = c; RefreshPreview(); };
+            V.RgbPicker(symBox, symHex, onSymbolColor, 120f);
 
             // Save.
             var actions = V.Row(content, 8f, 46f);

@@ -46,11 +46,11 @@ internal static class InventoryRankButton
         Transform pvp = gui.m_pvp.transform;
         // Climbs from the PvP toggle until an ancestor's parent holds at least two active icons.
         // That parent is the bar, and pvp becomes the bar's child that contains the toggle.
-        for (var canvas = pvp; canvas != null && canvas.parent != null && bar == null; canvas = canvas.parent)
-            if (canvas.parent.Cast<Transform>().Count(IsIcon) >= 2)
+        for (var ancestor = pvp; ancestor != null && ancestor.parent != null && bar == null; ancestor = ancestor.parent)
+            if (ancestor.parent.Cast<Transform>().Count(IsIcon) >= 2)
             {
-                bar = canvas.parent;
-                pvp = canvas;
+                bar = ancestor.parent;
+                pvp = ancestor;
             }
         if (bar == null) return;
 

@@ -212,8 +212,8 @@ namespace ValheimNPCs.UI
                     var bz = side == 1 ? w.aBannerZ : w.dBannerZ;
                     // A banner at exactly (0,0) is treated as not placed and gets no pin.
                     if (bx == 0f && bz == 0f) continue;
-                    var bp = AddPin(new Vector3(bx, 0f, bz), Translations.F("war_banner_pin", w.SideName(side)), TargetIcon(WarHud.SideColor(w, side)), Minimap.PinType.Icon3);
-                    if (bp != null) _hunts.Add(bp);
+                    var bannerPin = AddPin(new Vector3(bx, 0f, bz), Translations.F("war_banner_pin", w.SideName(side)), TargetIcon(WarHud.SideColor(w, side)), Minimap.PinType.Icon3);
+                    if (bannerPin != null) _hunts.Add(bannerPin);
                 }
 
                 for (var i = 0; w.points != null && i < w.points.Count; i++)
@@ -224,8 +224,8 @@ namespace ValheimNPCs.UI
                     var owner = p.owner == 0 ? Translations.Get("war_point_free") : w.SideName(p.owner);
                     var c = p.owner == 0 ? new Color(0.92f, 0.92f, 0.88f) : WarHud.SideColor(w, p.owner);
                     // Points are labelled from 1, so index 0 shows as point 1.
-                    var pp = AddPin(new Vector3(p.x, 0f, p.z), Translations.F("war_point_pin", i + 1, owner), TargetIcon(c), Minimap.PinType.Icon3);
-                    if (pp != null) _hunts.Add(pp);
+                    var pointPin = AddPin(new Vector3(p.x, 0f, p.z), Translations.F("war_point_pin", i + 1, owner), TargetIcon(c), Minimap.PinType.Icon3);
+                    if (pointPin != null) _hunts.Add(pointPin);
                 }
             }
         }
