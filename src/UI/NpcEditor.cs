@@ -132,18 +132,18 @@ namespace ValheimNPCs.UI
                 var name = NameOf(z.GetInt(s.Hash, 0));
                 // Empty slots are left out. ApplyLookString clears any slot that is absent.
                 if (name.Length == 0) continue;
-                int var = s.VariantHash != 0 ? z.GetInt(s.VariantHash, 0) : 0;
-                part.Add(s.Key.Substring(5) + "=" + name + ":" + var);
+                int variant = s.VariantHash != 0 ? z.GetInt(s.VariantHash, 0) : 0;
+                part.Add(s.Key.Substring(5) + "=" + name + ":" + variant);
             }
 
-            int ns = z.GetInt("vnpc_namesize", 0);
-            string nc = z.GetString("vnpc_namecolor", "");
+            int nameSize = z.GetInt("vnpc_namesize", 0);
+            string nameColor = z.GetString("vnpc_namecolor", "");
             // Written only when either value differs from its default.
-            if (ns > 0 || nc.Length > 0) part.Add("label=" + ns + "|" + nc);
+            if (nameSize > 0 || nameColor.Length > 0) part.Add("label=" + nameSize + "|" + nameColor);
 
-            string rc = z.GetString("vnpc_body", "");
+            string body = z.GetString("vnpc_body", "");
             float scale = z.GetFloat("vnpc_scale", 1f);
-            if (rc.Length > 0 || !Mathf.Approximately(scale, 1f)) part.Add("body=" + rc + "|" + scale.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+            if (body.Length > 0 || !Mathf.Approximately(scale, 1f)) part.Add("body=" + body + "|" + scale.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
 
             string race = z.GetString("vnpc_race", "");
             // ':' becomes '|' because ParseLook cuts each value at ':' to find a variant.
@@ -178,10 +178,10 @@ namespace ValheimNPCs.UI
             {
                 int cut = p[i].IndexOf('=');
                 if (cut <= 0) continue;
-                var vk = p[i].Substring(0, cut);
+                var key = p[i].Substring(0, cut);
                 var parts = p[i].Substring(cut + 1).Split(':');
                 int variant = parts.Length > 1 && int.TryParse(parts[1], out int v) ? v : 0;
-                items[vk] = new KeyValuePair<string, int>(parts[0], variant);
+                items[key] = new KeyValuePair<string, int>(parts[0], variant);
             }
             return true;
         }
@@ -197,8 +197,8 @@ namespace ValheimNPCs.UI
             if (p.Length != 3) return fallback;
             return float.TryParse(p[0], System.Globalization.NumberStyles.Float, inv, out float x) &&
                    float.TryParse(p[1], System.Globalization.NumberStyles.Float, inv, out float y) &&
-                   float.TryParse(p[2], System.Globalization.NumberStyles.Float, inv, out float zz)
-                ? new Vector3(x, y, zz)
+                   float.TryParse(p[2], System.Globalization.NumberStyles.Float, inv, out float z)
+                ? new Vector3(x, y, z)
                 : fallback;
         }
 
@@ -218,8 +218,8 @@ namespace ValheimNPCs.UI
 
             foreach (var s in Slots)
             {
-                var vk   = s.Key.Substring(5);
-                bool has = items.TryGetValue(vk, out var it) && ItemUtil.Prefab(it.Key) != null;
+                var key  = s.Key.Substring(5);
+                bool has = items.TryGetValue(key, out var it) && ItemUtil.Prefab(it.Key) != null;
                 z.Set(s.Hash, has ? it.Key.GetStableHashCode() : 0);
                 if (s.VariantHash != 0) z.Set(s.VariantHash, has ? it.Value : 0);
             }
@@ -231,17 +231,17 @@ namespace ValheimNPCs.UI
                 // A missing or unparsable scale becomes 1.
                 z.Set("vnpc_scale", p.Length > 1 && float.TryParse(p[1],
                     System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out float sc) ? sc : 1f);
+                    System.Globalization.CultureInfo.InvariantCulture, out float scale) ? scale : 1f);
             }
 
             if (items.TryGetValue("race", out var race))
                 z.Set("vnpc_race", race.Key.Replace('|', ':'));
 
-            if (items.TryGetValue("label", out var lb))
+            if (items.TryGetValue("label", out var label))
             {
-                var p = lb.Key.Split('|');
+                var p = label.Key.Split('|');
                 // An unparsable size becomes 0, which means the default size.
-                z.Set("vnpc_namesize", int.TryParse(p[0], out int ns) ? ns : 0);
+                z.Set("vnpc_namesize", int.TryParse(p[0], out int nameSize) ? nameSize : 0);
                 z.Set("vnpc_namecolor", p.Length > 1 ? p[1] : "");
             }
         }
@@ -523,12 +523,12 @@ namespace ValheimNPCs.UI
         /// </summary>
         internal static void CopyMyLook()
         {
-            var z = Player.m_localPlayer != null ? Player.m_localPlayer.GetComponent<ZNetView>() : null;
-            var pz = z != null && z.IsValid() ? z.GetZDO() : null;
-            if (pz == null) return;
+            var view = Player.m_localPlayer != null ? Player.m_localPlayer.GetComponent<ZNetView>() : null;
+            var zdo = view != null && view.IsValid() ? view.GetZDO() : null;
+            if (zdo == null) return;
             // Copies the local player's look into the fields, then writes it to the NPC. Nothing
             // changes if the player has no valid ZDO.
-            ReadLook(pz);
+            ReadLook(zdo);
             ApplyLook();
         }
 

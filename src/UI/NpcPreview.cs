@@ -54,23 +54,23 @@ namespace ValheimNPCs.UI
             _cam.cullingMask = 1 << _layer;
 
             // light, visible ONLY on that layer
-            var l = new GameObject("Light").AddComponent<Light>();
-            l.transform.SetParent(_go.transform, false);
-            l.type = LightType.Point;
-            l.range = 6f; l.intensity = 1.4f;
-            l.color = new Color(1.0f, 0.93f, 0.82f);
+            var light = new GameObject("Light").AddComponent<Light>();
+            light.transform.SetParent(_go.transform, false);
+            light.type = LightType.Point;
+            light.range = 6f; light.intensity = 1.4f;
+            light.color = new Color(1.0f, 0.93f, 0.82f);
             // These lights affect only objects on the preview layer, so they don't light the
             // world.
-            l.cullingMask = 1 << _layer;
+            light.cullingMask = 1 << _layer;
 
-            var d = new GameObject("KeyLight").AddComponent<Light>();
-            d.transform.SetParent(_go.transform, false);
-            d.transform.localRotation = Quaternion.Euler(25f, -20f, 0f);
-            d.type = LightType.Directional;
-            d.intensity = 0.9f;
-            d.color = new Color(1.0f, 0.95f, 0.88f);
-            d.shadows = LightShadows.None;
-            d.cullingMask = 1 << _layer;
+            var keyLight = new GameObject("KeyLight").AddComponent<Light>();
+            keyLight.transform.SetParent(_go.transform, false);
+            keyLight.transform.localRotation = Quaternion.Euler(25f, -20f, 0f);
+            keyLight.type = LightType.Directional;
+            keyLight.intensity = 0.9f;
+            keyLight.color = new Color(1.0f, 0.95f, 0.88f);
+            keyLight.shadows = LightShadows.None;
+            keyLight.cullingMask = 1 << _layer;
 
             _go.SetActive(false);
         }

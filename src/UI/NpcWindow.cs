@@ -375,10 +375,10 @@ internal class NpcWindow : MonoBehaviour
             TerritoryWindow.SizeRow(scroll, size, true);
 
         // The full map lives where you stand, not in this window.
-        RectTransform go = V.Row(_body, 8, 44);
-        V.Flex(go);
+        RectTransform actions = V.Row(_body, 8, 44);
+        V.Flex(actions);
         // This window closes before the territory window opens.
-        V.Button(go, Translations.F("btn_terr_open", Plugin.TerritoryKey.Value),
+        V.Button(actions, Translations.F("btn_terr_open", Plugin.TerritoryKey.Value),
             () => { Close(); TerritoryWindow.Open(); }, 320, 42);
     }
 
@@ -395,9 +395,9 @@ internal class NpcWindow : MonoBehaviour
             V.Label(box, Translations.F("terr_how_" + i + "_b", key), 17f, V.TextColor, TextAlignmentOptions.TopLeft, true);
         }
 
-        RectTransform go = V.Row(_body, 8, 44);
-        V.Flex(go);
-        V.Button(go, Translations.Get("terr_tab_buy"), () => { _terrHow = false; _dirty = true; }, 260, 42);
+        RectTransform actions = V.Row(_body, 8, 44);
+        V.Flex(actions);
+        V.Button(actions, Translations.Get("terr_tab_buy"), () => { _terrHow = false; _dirty = true; }, 260, 42);
     }
 
     // --------------------------------------------------------- section
@@ -1001,10 +1001,10 @@ internal class NpcWindow : MonoBehaviour
         // "#00F"; a single colour leaves the second white.
         if (_vipColorPick == null)
         {
-            string[] cur = (current ?? "").Split('>');
-            _vipColorPick = cur[0].Trim();
-            _vipColor2Pick = cur.Length > 1 ? cur[1].Trim() : "#FFFFFF";
-            _vipGradient = cur.Length > 1 && styled;
+            string[] parts = (current ?? "").Split('>');
+            _vipColorPick = parts[0].Trim();
+            _vipColor2Pick = parts.Length > 1 ? parts[1].Trim() : "#FFFFFF";
+            _vipGradient = parts.Length > 1 && styled;
         }
 
         // No NAME style, no gradient: the second colour means nothing there.
@@ -1057,7 +1057,7 @@ internal class NpcWindow : MonoBehaviour
         if (!styled) return;
 
         V.Label(box, Translations.Get("vip_font_title"), 17f, V.Gold);
-        RectTransform fr = V.Row(box, 6, 40);
+        RectTransform fontRow = V.Row(box, 6, 40);
         // "" is no font, labelled with the reset text.
         List<string> choices = new() { "" };
         choices.AddRange(NameStyle.Fonts.Select(f => f.name));
@@ -1065,11 +1065,11 @@ internal class NpcWindow : MonoBehaviour
         foreach (string font in choices)
         {
             // Four fonts per row.
-            if (shown == 4) { fr = V.Row(box, 6, 40); shown = 0; }
+            if (shown == 4) { fontRow = V.Row(box, 6, 40); shown = 0; }
             shown++;
             string f = font;
             string text = f == "" ? Translations.Get("btn_vip_color_reset") : "<font=\"" + f + "\">" + NameStyle.Label(f) + "</font>";
-            V.Mark(V.Button(fr, text, () =>
+            V.Mark(V.Button(fontRow, text, () =>
             {
                 _vipFontPick = f;
                 // A font is sent on click, unlike the colour.
@@ -1472,10 +1472,10 @@ internal class NpcWindow : MonoBehaviour
         }
         if (it.sell > 0)
         {
-            Button s = V.Button(row, Translations.F("btn_shop_sell", it.sell),
+            Button sell = V.Button(row, Translations.F("btn_shop_sell", it.sell),
                 () => SellToShop(prefab), 170, 38);
             // Selling needs at least one in the bag.
-            s.interactable = ItemUtil.Count(prefab) > 0 && !it.locked;
+            sell.interactable = ItemUtil.Count(prefab) > 0 && !it.locked;
         }
     }
 
@@ -1780,15 +1780,15 @@ internal class NpcWindow : MonoBehaviour
     private static void BuildTransmog()
     {
         Player player = Player.m_localPlayer;
-        string cur = ItemUtil.ItemName(Client.Currency);
+        string currency = ItemUtil.ItemName(Client.Currency);
 
         RectTransform head = V.Row(_body, 10, 34);
         V.Label(head, Translations.Get("tm_title"), 22f, V.Gold);
         V.Flex(head);
-        V.Label(head, Translations.F("auc_balance", Client.Balance(Client.Currency, false), cur, ItemUtil.Count(Client.Currency)), 17f, V.Gold);
+        V.Label(head, Translations.F("auc_balance", Client.Balance(Client.Currency, false), currency, ItemUtil.Count(Client.Currency)), 17f, V.Gold);
 
-        CostLine(Translations.F("cost_transmog", Client.TransmogCost, cur)
-            + (Looks.TintEnabled ? " " + Translations.F("cost_tint", Client.TintCost, cur) : ""));
+        CostLine(Translations.F("cost_transmog", Client.TransmogCost, currency)
+            + (Looks.TintEnabled ? " " + Translations.F("cost_tint", Client.TintCost, currency) : ""));
 
         if (!Client.CanTransmog)
         {
@@ -1848,8 +1848,8 @@ internal class NpcWindow : MonoBehaviour
             V.Tab(tabs, Translations.Get("tm_tab_color"), _tmTint, () => PickMode(true), 120);
         }
 
-        if (_tmTint) BuildTint(right, cur);
-        else BuildLooks(right, cur);
+        if (_tmTint) BuildTint(right, currency);
+        else BuildLooks(right, currency);
     }
 
     /// Switches between look and colour for the chosen piece.
@@ -1969,7 +1969,7 @@ internal class NpcWindow : MonoBehaviour
         V.Label(col, taken, 13f, look == null && tint == null ? V.Muted : new Color(0.55f, 0.85f, 1f), TextAlignmentOptions.Left, false);
     }
 
-    private static void BuildLooks(RectTransform right, string cur)
+    private static void BuildLooks(RectTransform right, string currency)
     {
         ItemDrop.ItemData item = _tmItem;
 
@@ -2029,8 +2029,8 @@ internal class NpcWindow : MonoBehaviour
                 Button hid = V.ItemCell(grid, item.GetIcon(), Translations.Get("tm_hidden"),
                     _tmLook == "@none" || (_tmLook == null && own == "@none"),
                     () => { _tmLook = "@none"; Looks.Preview(item, "@none", null); _dirty = true; }, null);
-                Image g = hid.transform.Find("Icon")?.GetComponent<Image>();
-                if (g != null) g.color = new Color(1, 1, 1, 0.22f);
+                Image hiddenIcon = hid.transform.Find("Icon")?.GetComponent<Image>();
+                if (hiddenIcon != null) hiddenIcon.color = new Color(1, 1, 1, 0.22f);
                 cells.Add((hid.gameObject, Translations.Get("tm_hidden").ToLowerInvariant()));
             }
         }
@@ -2061,7 +2061,7 @@ internal class NpcWindow : MonoBehaviour
 
         string label = revert ? Translations.Get("btn_tm_original")
                      : _tmLook == "@none" ? Translations.Get("btn_tm_hide")
-                     : Translations.F("btn_tm_apply", Client.TransmogCost, cur);
+                     : Translations.F("btn_tm_apply", Client.TransmogCost, currency);
 
         Button apply = V.Button(right, label, () =>
         {
@@ -2079,7 +2079,7 @@ internal class NpcWindow : MonoBehaviour
 
     // ------------------------------------------------- tint
 
-    private static void BuildTint(RectTransform right, string cur)
+    private static void BuildTint(RectTransform right, string currency)
     {
         ItemDrop.ItemData item = _tmItem;
         // Starts from the last colour, or white when that does not parse.
@@ -2171,7 +2171,7 @@ internal class NpcWindow : MonoBehaviour
                 Looks.ClearTint(item);
             }, 150, 42);
 
-        Button apply = V.Button(acts, Translations.F("btn_tm_color_apply", Client.TintCost, cur), () =>
+        Button apply = V.Button(acts, Translations.F("btn_tm_color_apply", Client.TintCost, currency), () =>
         {
             // _tmColor carries a leading '#'. It is stripped and the rest must be exactly six
             // characters.
@@ -2258,8 +2258,8 @@ internal class NpcWindow : MonoBehaviour
 
         if (noMetal) V.Label(_body, Translations.Get("msg_travel_metal"), 17f, new Color(1f, 0.55f, 0.45f), TextAlignmentOptions.Left, true);
 
-        var tvip = Client.MyVip?.Travel ?? 0;
-        CostLine(Translations.Get("cost_travel") + Client.VipOff(tvip));
+        var vip = Client.MyVip?.Travel ?? 0;
+        CostLine(Translations.Get("cost_travel") + Client.VipOff(vip));
 
         RectTransform list = V.Scroll(_body, false, default, 120f);
         if (dests.Count == 0)
@@ -2445,16 +2445,16 @@ internal class NpcWindow : MonoBehaviour
             }
 
             Sprite icon = ItemUtil.Icon(slot.prefab);
-            bool over2 = i >= vault.size;
+            bool beyondSize = i >= vault.size;
 
             Button b = V.Slot(scroll, icon, slot.stack, slot.quality, false,
                 () => Move(icon, ItemUtil.ItemName(slot.prefab), slot.stack,
                     n => Client.VaultTake(slot, n, guild)),
                 on => Hover(on ? ItemLine(ItemUtil.ItemName(slot.prefab), slot.quality, slot.stack,
-                    Translations.Get(over2 ? "vault_over" : "vault_click_take")) : null));
+                    Translations.Get(beyondSize ? "vault_over" : "vault_click_take")) : null));
 
             // Items beyond the vault size are tinted dark red.
-            if (over2) b.targetGraphic.color = new Color(0.45f, 0.08f, 0.06f, 0.85f);
+            if (beyondSize) b.targetGraphic.color = new Color(0.45f, 0.08f, 0.06f, 0.85f);
         }
 
         // Slots a VIP tier would add, shown dim.
@@ -2555,12 +2555,12 @@ internal class NpcWindow : MonoBehaviour
         if (_coin == null || !Client.BankItems.Contains(_coin)) _coin = Client.BankItems[0];
 
         // Many items scroll.
-        Transform parent2 = panel;
+        Transform rows = panel;
         // More than four rows scroll inside 232 px.
         if (Client.BankItems.Count > 4)
         {
-            parent2 = V.Scroll(panel, false, default, 232f);
-            V.Size((RectTransform)parent2.parent.parent, -1, 232, -1, 0);
+            rows = V.Scroll(panel, false, default, 232f);
+            V.Size((RectTransform)rows.parent.parent, -1, 232, -1, 0);
         }
 
         foreach (string coin in Client.BankItems)
@@ -2570,7 +2570,7 @@ internal class NpcWindow : MonoBehaviour
             // to choose from.
             bool chosen = c == _coin && Client.BankItems.Count > 1;
 
-            RectTransform row = V.BoxRow(parent2, 52, 6);
+            RectTransform row = V.BoxRow(rows, 52, 6);
             if (chosen) row.GetComponent<Image>().color = new Color(0.62f, 0.42f, 0.16f, 0.55f);
             V.Icon(row, ItemUtil.Icon(c), 40);
 

@@ -234,12 +234,12 @@ namespace ValheimNPCs.UI
             r.Root.sizeDelta = new Vector2(Width, Medal);
 
             // The plate first, so everything it carries draws above it.
-            RectTransform pl = Box(r.Root, "Plate", PlateX, (Medal - PlateH) / 2, PlateW, PlateH);
-            Sprite(pl, PartyHud.PlateSprite, Color.white);
+            RectTransform plate = Box(r.Root, "Plate", PlateX, (Medal - PlateH) / 2, PlateW, PlateH);
+            Sprite(plate, PartyHud.PlateSprite, Color.white);
 
-            RectTransform name = Box(pl, "Name", 24, 5, PlateW - 32, 17);
+            RectTransform name = Box(plate, "Name", 24, 5, PlateW - 32, 17);
             r.Name = PartyHud.Text(name, TextAlignmentOptions.Left, 16);
-            RectTransform hp = Box(pl, "Health", 24, 24, PlateW - 32, PartyHud.BarH);
+            RectTransform hp = Box(plate, "Health", 24, 24, PlateW - 32, PartyHud.BarH);
             Paint(hp, PartyHud.Back);
             Border(hp);
             r.Trail = PartyHud.Fill(hp, PartyHud.TrailColor);
@@ -252,20 +252,20 @@ namespace ValheimNPCs.UI
 
             // The stamina bar starts 2 pixels under the 13 pixel health bar and ends at 45, inside
             // the plate's 50.
-            RectTransform st = Box(pl, "Stamina", 24, 24 + PartyHud.BarH + 2, PlateW - 32, PartyHud.StH);
-            Paint(st, PartyHud.Back);
-            Border(st);
-            r.St = PartyHud.Fill(st, PartyHud.StColor);
+            RectTransform stamina = Box(plate, "Stamina", 24, 24 + PartyHud.BarH + 2, PlateW - 32, PartyHud.StH);
+            Paint(stamina, PartyHud.Back);
+            Border(stamina);
+            r.St = PartyHud.Fill(stamina, PartyHud.StColor);
             PartyHud.Shine(r.St);
 
             // The medallion last, so it draws over the plate's edge.
-            RectTransform md = Box(r.Root, "Medal", 0, 0, Medal, Medal);
-            r.MedalImg = PartyHud.Sprite(md, PartyHud.MedalSprite, Color.white);
-            r.Initial = PartyHud.Text(md, TextAlignmentOptions.Center, 26);
+            RectTransform medallion = Box(r.Root, "Medal", 0, 0, Medal, Medal);
+            r.MedalImg = PartyHud.Sprite(medallion, PartyHud.MedalSprite, Color.white);
+            r.Initial = PartyHud.Text(medallion, TextAlignmentOptions.Center, 26);
 
             // The avatar, inside the medallion's frame; hidden until there is one.
-            RectTransform pt = Box(md, "Photo", 0.12f * Medal, 0.12f * Medal, 0.76f * Medal, 0.76f * Medal);
-            r.Photo = pt.gameObject.AddComponent<RawImage>();
+            RectTransform photo = Box(medallion, "Photo", 0.12f * Medal, 0.12f * Medal, 0.76f * Medal, 0.76f * Medal);
+            r.Photo = photo.gameObject.AddComponent<RawImage>();
             r.Photo.raycastTarget = false;
             r.Photo.enabled = false;
             return r;
@@ -293,10 +293,10 @@ namespace ValheimNPCs.UI
         /// <summary>The bar's own light: a faint highlight over the top half only.</summary>
         static void Shine(Transform bar)
         {
-            RectTransform hi = V.Rect(bar, "Shine");
-            hi.anchorMin = new Vector2(0, 0.5f); hi.anchorMax = Vector2.one;
-            hi.offsetMin = hi.offsetMax = Vector2.zero;
-            Paint(hi, new Color(1f, 1f, 1f, 0.14f));
+            RectTransform shine = V.Rect(bar, "Shine");
+            shine.anchorMin = new Vector2(0, 0.5f); shine.anchorMax = Vector2.one;
+            shine.offsetMin = shine.offsetMax = Vector2.zero;
+            Paint(shine, new Color(1f, 1f, 1f, 0.14f));
         }
 
         /// <summary>A one-pixel dark edge, like the game's own panels.</summary>
