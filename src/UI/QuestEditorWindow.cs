@@ -131,8 +131,8 @@ namespace ValheimNPCs.UI
             {
                 QuestDef def = q;
                 Button b = V.Button(_list, QuestText.Loc(q.title), () => Edit(def, false), height: 40f);
-                TMP_Text bt = b.GetComponentInChildren<TMP_Text>(true);
-                if (bt != null) bt.alignment = TextAlignmentOptions.Left;
+                TMP_Text label = b.GetComponentInChildren<TMP_Text>(true);
+                if (label != null) label.alignment = TextAlignmentOptions.Left;
                 // The highlight is skipped for a new quest even when its id matches.
                 V.Mark(b, _edit != null && !_isNew && string.Equals(_edit.id, q.id, StringComparison.OrdinalIgnoreCase));
             }
@@ -213,13 +213,13 @@ namespace ValheimNPCs.UI
             if (!q.guild && !q.isEvent)
             {
                 Section("qe_kind");
-                RectTransform k = V.Row(_form, 8f, 40f);
+                RectTransform kindRow = V.Row(_form, 8f, 40f);
                 // The side tab is active for any kind other than "principal" and "diaria",
                 // including empty. Picking it stores "".
-                V.Tab(k, Translations.Get("kind_side"), q.kind != "principal" && q.kind != "diaria", () => { q.kind = ""; RebuildForm(); });
-                V.Tab(k, Translations.Get("kind_main"), q.kind == "principal", () => { q.kind = "principal"; RebuildForm(); });
+                V.Tab(kindRow, Translations.Get("kind_side"), q.kind != "principal" && q.kind != "diaria", () => { q.kind = ""; RebuildForm(); });
+                V.Tab(kindRow, Translations.Get("kind_main"), q.kind == "principal", () => { q.kind = "principal"; RebuildForm(); });
                 // Daily forces repeatable and sets a 24h cooldown unless one is already set.
-                V.Tab(k, Translations.Get("kind_daily"), q.kind == "diaria", () => { q.kind = "diaria"; q.repeatable = true; if (q.cooldownHours <= 0f) q.cooldownHours = 24f; RebuildForm(); });
+                V.Tab(kindRow, Translations.Get("kind_daily"), q.kind == "diaria", () => { q.kind = "diaria"; q.repeatable = true; if (q.cooldownHours <= 0f) q.cooldownHours = 24f; RebuildForm(); });
             }
 
             Section("qe_objectives");
@@ -243,42 +243,42 @@ namespace ValheimNPCs.UI
             Section("qe_rewards");
             foreach (QuestReward r in q.rewardItems.ToList()) RewardRow(r);
             V.Button(V.Row(_form, 8f, 40f), "+ " + Translations.Get("qe_add_reward"), () => PickerWindow.Open(Translations.Get("qe_pick_item"), PickerWindow.Items(), key => { if (string.IsNullOrEmpty(key)) return; q.rewardItems.Add(new QuestReward { prefab = key, amount = 1, quality = 1 }); RebuildForm(); }), height: 38f);
-            RectTransform cur = V.Row(_form, 8f, 40f);
-            V.Label(cur, Translations.F("qe_currency", ItemUtil.ItemName(Client.Currency)), 18f, null, TextAlignmentOptions.Left);
+            RectTransform currencyRow = V.Row(_form, 8f, 40f);
+            V.Label(currencyRow, Translations.F("qe_currency", ItemUtil.ItemName(Client.Currency)), 18f, null, TextAlignmentOptions.Left);
             // Clamped to zero or more. With charLimit 9 the largest entry is 999,999,999, which
             // still fits in an int.
-            V.Input(cur, q.rewardCurrency.ToString(), v => q.rewardCurrency = Math.Max(0, ParseInt(v, 0)), width: 140f, height: 36f, limit: 9).contentType = TMP_InputField.ContentType.IntegerNumber;
+            V.Input(currencyRow, q.rewardCurrency.ToString(), v => q.rewardCurrency = Math.Max(0, ParseInt(v, 0)), width: 140f, height: 36f, limit: 9).contentType = TMP_InputField.ContentType.IntegerNumber;
             if (LevelXp.Any)
             {
                 RectTransform xp = V.Row(_form, 8f, 40f);
                 V.Label(xp, Translations.Get("qe_xp"), 18f, null, TextAlignmentOptions.Left);
                 V.Input(xp, q.rewardXp.ToString(), v => q.rewardXp = Math.Max(0, ParseInt(v, 0)), width: 140f, height: 36f, limit: 9).contentType = TMP_InputField.ContentType.IntegerNumber;
             }
-            RectTransform sk = V.Row(_form, 8f, 40f);
-            V.Label(sk, Translations.Get("qe_skillup"), 18f, null, TextAlignmentOptions.Left);
-            SkillButton(sk, q.rewardSkill, new Action<string>(key =>
+            RectTransform skillRow = V.Row(_form, 8f, 40f);
+            V.Label(skillRow, Translations.Get("qe_skillup"), 18f, null, TextAlignmentOptions.Left);
+            SkillButton(skillRow, q.rewardSkill, new Action<string>(key =>
             {
                 q.rewardSkill = key ?? "";
                 // Choosing a skill while levels are 0 sets levels to 1, so the reward is never a
                 // skill with no gain.
                 if (!string.IsNullOrEmpty(q.rewardSkill) && q.rewardSkillLevels <= 0) q.rewardSkillLevels = 1;
             }));
-            V.Label(sk, Translations.Get("qe_levels"), 17f, null, TextAlignmentOptions.Left);
+            V.Label(skillRow, Translations.Get("qe_levels"), 17f, null, TextAlignmentOptions.Left);
             // Range 0 to 100. charLimit 3 already stops values above 999.
-            V.Input(sk, q.rewardSkillLevels.ToString(), v => q.rewardSkillLevels = Mathf.Clamp(ParseInt(v, 0), 0, 100), width: 70f, height: 36f, limit: 3).contentType = TMP_InputField.ContentType.IntegerNumber;
-            if (!string.IsNullOrEmpty(q.rewardSkill)) V.Button(sk, "✕", () => { q.rewardSkill = ""; q.rewardSkillLevels = 0; RebuildForm(); }, width: 40f, height: 38f);
+            V.Input(skillRow, q.rewardSkillLevels.ToString(), v => q.rewardSkillLevels = Mathf.Clamp(ParseInt(v, 0), 0, 100), width: 70f, height: 36f, limit: 3).contentType = TMP_InputField.ContentType.IntegerNumber;
+            if (!string.IsNullOrEmpty(q.rewardSkill)) V.Button(skillRow, "✕", () => { q.rewardSkill = ""; q.rewardSkillLevels = 0; RebuildForm(); }, width: 40f, height: 38f);
 
             Section("qe_requirements");
             // Missão anterior e chefe escolhidos na tela, exibindo o nome da missão e do chefe reais.
-            RectTransform rq = V.Row(_form, 8f, 40f);
-            V.Size(V.Label(rq, Translations.Get("qe_req_quest"), 18f, null, TextAlignmentOptions.Left), 220f);
+            RectTransform questRow = V.Row(_form, 8f, 40f);
+            V.Size(V.Label(questRow, Translations.Get("qe_req_quest"), 18f, null, TextAlignmentOptions.Left), 220f);
             // Null when the id is not in Client.Quests. The button then shows the raw id.
             QuestDef prereq = Client.Quest(q.requiredQuest);
-            V.Button(rq, string.IsNullOrEmpty(q.requiredQuest) ? Translations.Get("qe_nothing_f") : QuestText.Loc(prereq != null ? prereq.title : q.requiredQuest),
+            V.Button(questRow, string.IsNullOrEmpty(q.requiredQuest) ? Translations.Get("qe_nothing_f") : QuestText.Loc(prereq != null ? prereq.title : q.requiredQuest),
                 () => PickerWindow.Open(Translations.Get("qe_req_quest"), PickerWindow.QuestList(q.id), key => { q.requiredQuest = key ?? ""; RebuildForm(); }), width: 360f, height: 38f);
-            RectTransform rq2 = V.Row(_form, 8f, 40f);
-            V.Size(V.Label(rq2, Translations.Get("qe_req_boss"), 18f, null, TextAlignmentOptions.Left), 220f);
-            V.Button(rq2, string.IsNullOrEmpty(q.requiredGlobalKey) ? Translations.Get("qe_nothing_m") : PickerWindow.BossName(q.requiredGlobalKey),
+            RectTransform bossRow = V.Row(_form, 8f, 40f);
+            V.Size(V.Label(bossRow, Translations.Get("qe_req_boss"), 18f, null, TextAlignmentOptions.Left), 220f);
+            V.Button(bossRow, string.IsNullOrEmpty(q.requiredGlobalKey) ? Translations.Get("qe_nothing_m") : PickerWindow.BossName(q.requiredGlobalKey),
                 () => PickerWindow.Open(Translations.Get("qe_req_boss"), PickerWindow.BossList(), key => { q.requiredGlobalKey = key ?? ""; RebuildForm(); }), width: 360f, height: 38f);
 
             // Exigência de raça, escolhida entre as raças aplicáveis a NPCs sem digitar o id da condição.
@@ -289,9 +289,9 @@ namespace ValheimNPCs.UI
                 // literal key. When a race is picked, the condition is written back under "raca".
                 QuestCondition racaCond = q.conditions.FirstOrDefault(c => RaceMods.IsRaceCondition(c.key));
                 string current = (racaCond != null ? racaCond.value : null) ?? "";
-                RectTransform rr = V.Row(_form, 8f, 40f);
-                V.Size(V.Label(rr, Translations.Get("qe_req_race"), 18f, null, TextAlignmentOptions.Left), 220f);
-                V.Button(rr, RaceMods.Keys(current).Count == 0 ? Translations.Get("race_any") : RaceMods.Labels(current),
+                RectTransform raceRow = V.Row(_form, 8f, 40f);
+                V.Size(V.Label(raceRow, Translations.Get("qe_req_race"), 18f, null, TextAlignmentOptions.Left), 220f);
+                V.Button(raceRow, RaceMods.Keys(current).Count == 0 ? Translations.Get("race_any") : RaceMods.Labels(current),
                     () => PickerWindow.Open(Translations.Get("race_pick"), PickerWindow.Races(current), key =>
                     {
                         string next = string.IsNullOrEmpty(key) ? "" : RaceMods.Toggle(current, key);
@@ -344,9 +344,9 @@ namespace ValheimNPCs.UI
             if (q.isEvent) Hint("qe_event_hint");
 
             Section("qe_turnin");
-            RectTransform tin = V.Row(_form, 8f, 40f);
-            V.Input(tin, q.turnInNpc, v => q.turnInNpc = v.Trim(), width: 300f, height: 36f, limit: 40);
-            V.Button(tin, Translations.Get("qe_choose"), () => PickerWindow.Open(Translations.Get("qe_turnin"), PickerWindow.Npcs(), key => { q.turnInNpc = key ?? ""; RebuildForm(); }));
+            RectTransform turnInRow = V.Row(_form, 8f, 40f);
+            V.Input(turnInRow, q.turnInNpc, v => q.turnInNpc = v.Trim(), width: 300f, height: 36f, limit: 40);
+            V.Button(turnInRow, Translations.Get("qe_choose"), () => PickerWindow.Open(Translations.Get("qe_turnin"), PickerWindow.Npcs(), key => { q.turnInNpc = key ?? ""; RebuildForm(); }));
             Hint("qe_turnin_hint");
 
             // Dialog extras, choices and conditions are edited only for solo quests.
@@ -360,10 +360,10 @@ namespace ValheimNPCs.UI
         {
             // extras de diálogo
             Section("qe_extra");
-            RectTransform ex = V.Row(_form, 8f, 40f);
-            V.Mark(V.Button(ex, Translations.Get("qe_pool"), () => { q.pool = !q.pool; RebuildForm(); }, width: 260f), q.pool);
-            V.Mark(V.Button(ex, Translations.Get("qe_hidden"), () => { q.hidden = !q.hidden; RebuildForm(); }, width: 260f), q.hidden);
-            V.Flex(ex);
+            RectTransform extraRow = V.Row(_form, 8f, 40f);
+            V.Mark(V.Button(extraRow, Translations.Get("qe_pool"), () => { q.pool = !q.pool; RebuildForm(); }, width: 260f), q.pool);
+            V.Mark(V.Button(extraRow, Translations.Get("qe_hidden"), () => { q.hidden = !q.hidden; RebuildForm(); }, width: 260f), q.hidden);
+            V.Flex(extraRow);
             Hint("qe_extra_hint");
 
             Section("qe_choices");
@@ -458,7 +458,7 @@ namespace ValheimNPCs.UI
                     QuestText.TargetName(o, key) + (o.target.Contains(",") ? " +" : "");
                 V.Button(row, shown, () => PickerWindow.Open(Translations.Get(creature ? "qe_pick_creature" : piece ? "qe_pick_piece" : "qe_pick_item"),
                     o.IsKill ? PickerWindow.Creatures(true, true) : o.type == "tame" ? PickerWindow.Tameables() : piece ? PickerWindow.Pieces(o.type == "plant") : PickerWindow.Items(),
-                    key2 => { o.target = key2 ?? ""; RebuildForm(); }), width: 300f);
+                    picked => { o.target = picked ?? ""; RebuildForm(); }), width: 300f);
             }
 
             if (!o.IsTalk && !o.IsExplore)
@@ -473,11 +473,11 @@ namespace ValheimNPCs.UI
             // entrega: quem recebe, digitado ou escolhido da lista.
             if (o.IsDeliver)
             {
-                RectTransform r2 = V.BoxRow(_form, 46f);
-                V.Space(r2, 140f);
-                V.Label(r2, Translations.Get("qe_to"), 17f, null, TextAlignmentOptions.Left);
-                NpcField(r2, o.npc, v => o.npc = v, 300f);
-                V.Flex(r2);
+                RectTransform deliverRow = V.BoxRow(_form, 46f);
+                V.Space(deliverRow, 140f);
+                V.Label(deliverRow, Translations.Get("qe_to"), 17f, null, TextAlignmentOptions.Left);
+                NpcField(deliverRow, o.npc, v => o.npc = v, 300f);
+                V.Flex(deliverRow);
             }
         }
 

@@ -91,9 +91,9 @@ namespace ValheimNPCs.UI
             {
                 if (!Client.RankWealth && cat.EndsWith("_rich", StringComparison.Ordinal)) continue; // valuation is turned off
                 string c = cat;
-                Button last = V.Button(catScroll, Translations.Get("rank_" + c), () => Request(c), height: 38f);
-                V.Mark(last, _cat == c);
-                var cLabel = last.GetComponentInChildren<TMP_Text>();
+                Button button = V.Button(catScroll, Translations.Get("rank_" + c), () => Request(c), height: 38f);
+                V.Mark(button, _cat == c);
+                var cLabel = button.GetComponentInChildren<TMP_Text>();
                 if (cLabel != null)
                 {
                     cLabel.alignment = TextAlignmentOptions.Left;                 // text from the left
@@ -441,8 +441,8 @@ namespace ValheimNPCs.UI
         {
             try
             {
-                Type su = SteamType("Steamworks.SteamUser");
-                System.Reflection.MethodInfo m = su?.GetMethod("GetSteamID", Type.EmptyTypes);
+                Type steamUser = SteamType("Steamworks.SteamUser");
+                System.Reflection.MethodInfo m = steamUser?.GetMethod("GetSteamID", Type.EmptyTypes);
                 object id = m == null ? null : m.Invoke(null, null);
                 System.Reflection.FieldInfo field = id?.GetType().GetField("m_SteamID");
                 // Any failure along the reflection chain, an exception included, ends as null,

@@ -307,9 +307,9 @@ namespace ValheimNPCs.UI
             // Null makes Update retry on its next pass.
             if (segment == null)
                 return null;
-            var obj = new GameObject("ValheimNPCs_TerritoryBorder");
-            obj.transform.position = center;
-            CircleProjector proj = obj.AddComponent<CircleProjector>();
+            var border = new GameObject("ValheimNPCs_TerritoryBorder");
+            border.transform.position = center;
+            CircleProjector proj = border.AddComponent<CircleProjector>();
 
             Traverse src = Traverse.Create(wardProj);
             Traverse dst = Traverse.Create(proj);
@@ -323,7 +323,7 @@ namespace ValheimNPCs.UI
             // gives 360.
             dst.Field("m_nrOfSegments").SetValue(Mathf.Clamp(Mathf.RoundToInt(radius * 2f), 40, 360));
             dst.Field("m_prefab").SetValue(segment);
-            return obj;
+            return border;
         }
 
         // The segment recoloured once per colour and kept under an inactive holder.

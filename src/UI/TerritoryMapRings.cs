@@ -149,16 +149,16 @@ internal class TerritoryMapRings : MonoBehaviour
             _tried = true;
             try
             {
-                System.Reflection.MethodInfo wm =
+                System.Reflection.MethodInfo worldToMap =
                     Find("WorldToMapPoint", typeof(Vector3), typeof(float).MakeByRefType(),
                         typeof(float).MakeByRefType());
-                System.Reflection.MethodInfo g = Find("MapPointToLocalGuiPos", typeof(float), typeof(float),
+                System.Reflection.MethodInfo mapToGui = Find("MapPointToLocalGuiPos", typeof(float), typeof(float),
                     typeof(RawImage));
-                if (wm != null && g != null)
+                if (worldToMap != null && mapToGui != null)
                 {
                     // Compiled delegates avoid a reflection Invoke per ring per frame.
-                    _worldToMap = (WorldToMapFn)Delegate.CreateDelegate(typeof(WorldToMapFn), null, wm);
-                    _mapToGui = (MapToGuiFn)Delegate.CreateDelegate(typeof(MapToGuiFn), null, g);
+                    _worldToMap = (WorldToMapFn)Delegate.CreateDelegate(typeof(WorldToMapFn), null, worldToMap);
+                    _mapToGui = (MapToGuiFn)Delegate.CreateDelegate(typeof(MapToGuiFn), null, mapToGui);
                 }
             }
             catch (Exception e)

@@ -161,21 +161,21 @@ internal class TerritoryWindow : MonoBehaviour
     V.Size(side, 250f, -1f, 0f, -1f);
     V.Label(side, Translations.F("terr_count", shown.Count, Client.MyMaxTerritories),
             17f, V.Muted, TextAlignmentOptions.Left);
-    var side_list = V.Scroll(side, false, default, 120f);
+    var sideList = V.Scroll(side, false, default, 120f);
     foreach (var t in shown)
     {
       string tid = t.id;
-      var btn = V.Button(side_list, t.name, () => { _selected = tid; _confirm = ""; _dirty = true; },
+      var btn = V.Button(sideList, t.name, () => { _selected = tid; _confirm = ""; _dirty = true; },
                          -1f, 44f);
       V.Mark(btn, tid == _selected);
       // Com TextOverflow.Ellipsis o TMP usa o IncludeInvisibleCharacters
       // e o nome perde as letras do meio.
-      var label_tmp = btn.GetComponentInChildren<TMP_Text>(true);
-      if (label_tmp != null)
+      var label = btn.GetComponentInChildren<TMP_Text>(true);
+      if (label != null)
       {
-        label_tmp.textWrappingMode = TextWrappingModes.NoWrap;
-        label_tmp.overflowMode     = TextOverflowModes.Truncate;
-        label_tmp.margin           = new Vector4(10f, 0f, 10f, 0f);
+        label.textWrappingMode = TextWrappingModes.NoWrap;
+        label.overflowMode     = TextOverflowModes.Truncate;
+        label.margin           = new Vector4(10f, 0f, 10f, 0f);
       }
     }
 
@@ -188,12 +188,12 @@ internal class TerritoryWindow : MonoBehaviour
   internal static void SizeRow(Transform parent, TerritorySize s, bool buy)
   {
     var row = V.BoxRow(parent, 56f);
-    string cur = ItemUtil.ItemName(Client.Currency);
+    string currency = ItemUtil.ItemName(Client.Currency);
     V.Size(V.Label(row, s.Name, 21f, V.Gold, TextAlignmentOptions.Left), 200f, -1f, -1f, -1f);
     // With no VIP entry the discount is 0.
-    int vip_off = Client.MyVip?.Upkeep ?? 0;
-    V.Label(row, Translations.F("terr_size_info", s.Radius.ToString("0"), s.Price, cur,
-                                VipRules.Off(s.Upkeep, vip_off)) + Client.VipOff(vip_off),
+    int vipOff = Client.MyVip?.Upkeep ?? 0;
+    V.Label(row, Translations.F("terr_size_info", s.Radius.ToString("0"), s.Price, currency,
+                                VipRules.Off(s.Upkeep, vipOff)) + Client.VipOff(vipOff),
             17f, null, TextAlignmentOptions.Left);
     V.Flex(row);
     if (!buy) return;
@@ -219,17 +219,17 @@ internal class TerritoryWindow : MonoBehaviour
   private static void BuildDetail(Transform parent, TerritoryData t)
   {
     var head = V.Box(parent, pad: 12, spacing: 4f);
-    var nr = V.Row(head, 8f, 40f);
-    V.Label(nr, Translations.Get("terr_name"), 18f, null, TextAlignmentOptions.Left);
-    V.Input(nr, _name, v => _name = v, 360f, 36f, false, 32);
-    V.Flex(nr);
-    V.Label(nr, Translations.F("terr_size_short", t.size, t.radius.ToString("0")), 17f, V.Muted);
+    var nameRow = V.Row(head, 8f, 40f);
+    V.Label(nameRow, Translations.Get("terr_name"), 18f, null, TextAlignmentOptions.Left);
+    V.Input(nameRow, _name, v => _name = v, 360f, 36f, false, 32);
+    V.Flex(nameRow);
+    V.Label(nameRow, Translations.F("terr_size_short", t.size, t.radius.ToString("0")), 17f, V.Muted);
     if (!t.placed)
     {
       V.Label(head, Translations.Get("terr_not_placed"), 18f, V.Gold, TextAlignmentOptions.Left, true);
-      var pr = V.Row(head, 8f, 44f);
+      var placeRow = V.Row(head, 8f, 44f);
       // O centro fica onde o jogador está quando aperta o botão.
-      V.Mark(V.Button(pr, Translations.Get("btn_terr_place"), () =>
+      V.Mark(V.Button(placeRow, Translations.Get("btn_terr_place"), () =>
       {
         // The position is read at click time, not when the window was built.
         var me = Player.m_localPlayer.transform.position;
@@ -255,21 +255,21 @@ internal class TerritoryWindow : MonoBehaviour
     if (!t.free)
     {
       long upkeep = Client.UpkeepOf(t);
-      var up = V.Row(head, 8f, 40f);
+      var upkeepRow = V.Row(head, 8f, 40f);
       // paidUntil is in Unix seconds, shown in local time as day/month hour:minute.
       string paid = System.DateTimeOffset.FromUnixTimeSeconds(t.paidUntil).ToLocalTime()
                                           .ToString("dd/MM HH:mm");
       if (t.overdue)
-        V.Label(up, Translations.F("terr_overdue", Client.TerritoryGraceDays),
+        V.Label(upkeepRow, Translations.F("terr_overdue", Client.TerritoryGraceDays),
                 17f, new Color(1f, 0.45f, 0.4f));
       else
-        V.Label(up, Translations.F("terr_paid_until", paid, upkeep, ItemUtil.ItemName(Client.Currency))
+        V.Label(upkeepRow, Translations.F("terr_paid_until", paid, upkeep, ItemUtil.ItemName(Client.Currency))
                     + (t.ownerId == Client.MyId ? Client.VipOff(Client.MyVip?.Upkeep ?? 0) : ""),
                 17f);
-      V.Flex(up);
+      V.Flex(upkeepRow);
       // With zero upkeep there is nothing to pay, so no button is shown.
       if (upkeep > 0)
-        V.Button(up, Translations.F("btn_terr_pay", upkeep), () =>
+        V.Button(upkeepRow, Translations.F("btn_terr_pay", upkeep), () =>
         {
           if (!Client.SplitPayment(upkeep, out long bag))
           {
@@ -284,14 +284,14 @@ internal class TerritoryWindow : MonoBehaviour
       V.Label(head, Translations.Get("terr_free"), 16f, V.Green, TextAlignmentOptions.Left);
 
     // Permissões de convidados e público.
-    var g = V.Box(parent, pad: 12, spacing: 4f);
-    V.Label(g, Translations.Get("terr_perms_title"), 20f, V.Gold, TextAlignmentOptions.Left);
+    var permsBox = V.Box(parent, pad: 12, spacing: 4f);
+    V.Label(permsBox, Translations.Get("terr_perms_title"), 20f, V.Gold, TextAlignmentOptions.Left);
     // Guild and public changes stay local until Save. Per-player changes below are sent at once.
-    PermRow(g, Translations.Get("terr_guild"), _guildPerms, p => { _guildPerms = p; _dirty = true; });
-    PermRow(g, Translations.Get("terr_everyone"), _publicPerms, p => { _publicPerms = p; _dirty = true; });
-    var gp = V.Row(g, 8f, 42f);
-    V.Flex(gp);
-    V.Mark(V.Button(gp, Translations.Get("btn_save"), () =>
+    PermRow(permsBox, Translations.Get("terr_guild"), _guildPerms, p => { _guildPerms = p; _dirty = true; });
+    PermRow(permsBox, Translations.Get("terr_everyone"), _publicPerms, p => { _publicPerms = p; _dirty = true; });
+    var saveRow = V.Row(permsBox, 8f, 42f);
+    V.Flex(saveRow);
+    V.Mark(V.Button(saveRow, Translations.Get("btn_save"), () =>
       Client.Send("terr_edit", w =>
       {
         // The name is sent trimmed, together with the locally edited flags.
@@ -299,27 +299,27 @@ internal class TerritoryWindow : MonoBehaviour
       }), 180f, 40f), true);
 
     // Permissões individuais.
-    var p = V.Box(parent, pad: 12, spacing: 4f);
-    V.Label(p, Translations.Get("terr_players"), 20f, V.Gold, TextAlignmentOptions.Left);
+    var playersBox = V.Box(parent, pad: 12, spacing: 4f);
+    V.Label(playersBox, Translations.Get("terr_players"), 20f, V.Gold, TextAlignmentOptions.Left);
     // Permission changes address a player by name, while removal uses the player id.
     foreach (var perm in t.players)
     {
       var who = perm;
-      PermRow(p, who.name, who.perms, v =>
+      PermRow(playersBox, who.name, who.perms, v =>
         Client.Send("terr_player", w => { w.Write(t.id); w.Write(who.name); w.Write(v); }),
         () => Client.Send("terr_player_del", w => { w.Write(t.id); w.Write(who.id); }));
     }
-    var pr2 = V.Row(p, 8f, 40f);
-    V.Label(pr2, Translations.Get("g_invite_player"), 17f, null, TextAlignmentOptions.Left);
-    V.Input(pr2, _addPlayer, v => _addPlayer = v, 240f, 36f, false, 40);
-    V.Button(pr2, Translations.Get("btn_terr_add"), () =>
+    var addRow = V.Row(playersBox, 8f, 40f);
+    V.Label(addRow, Translations.Get("g_invite_player"), 17f, null, TextAlignmentOptions.Left);
+    V.Input(addRow, _addPlayer, v => _addPlayer = v, 240f, 36f, false, 40);
+    V.Button(addRow, Translations.Get("btn_terr_add"), () =>
     {
       string who = _addPlayer.Trim();
       // The field is cleared before sending, so a failed add still empties it.
       _addPlayer = "";
       AddPlayer(t, who);
     }, 150f, 38f);
-    V.Button(pr2, Translations.Get("btn_terr_pick_player"), () =>
+    V.Button(addRow, Translations.Get("btn_terr_pick_player"), () =>
     {
       // The picker leaves out the viewer and anyone already listed, sorted by name ignoring case.
       // The key is the display name.
@@ -341,12 +341,12 @@ internal class TerritoryWindow : MonoBehaviour
     V.Label(parent, Translations.F("terr_seeds", seeds), 16f, V.Muted, TextAlignmentOptions.Left, true);
 
     // Abandono.
-    var or = V.Row(parent, 8f, 44f);
-    V.Flex(or);
+    var abandonRow = V.Row(parent, 8f, 44f);
+    V.Flex(abandonRow);
     // Abandon takes two clicks. The first arms it for this id only, and changing selection or
     // reopening disarms it.
     bool confirm = _confirm == t.id;
-    V.Button(or, Translations.Get(confirm ? "btn_confirm" : "btn_terr_abandon"), () =>
+    V.Button(abandonRow, Translations.Get(confirm ? "btn_confirm" : "btn_terr_abandon"), () =>
     {
       if (!confirm) { _confirm = t.id; _dirty = true; return; }
       _confirm = "";

@@ -41,9 +41,9 @@ namespace ValheimNPCs.UI
 
             int side = Client.MySide(w);
             // Coloured by RELATION, not by attacker/defender — any side can be either.
-            string la = "<color=" + Hex(SideColor(w, 1)) + ">" + w.attackerName + "</color>";
-            string ld = "<color=" + Hex(SideColor(w, 2)) + ">" + w.defenderName + "</color>";
-            string score = $"{la}  <b>{w.attackerScore}</b>  <size=70%>x</size>  <b>{w.defenderScore}</b>  {ld}";
+            string attacker = "<color=" + Hex(SideColor(w, 1)) + ">" + w.attackerName + "</color>";
+            string defender = "<color=" + Hex(SideColor(w, 2)) + ">" + w.defenderName + "</color>";
+            string score = $"{attacker}  <b>{w.attackerScore}</b>  <size=70%>x</size>  <b>{w.defenderScore}</b>  {defender}";
             if (_score.text != score) _score.text = score;
 
             // The clock first, then one coloured dot per conquest point.
@@ -58,15 +58,15 @@ namespace ValheimNPCs.UI
                 foreach (var pt in w.points) dots.Append("<color=" + Hex(SideColor(w, pt.owner)) + ">●</color>");
             }
             // Capture progress on your banner, or how long it stays down; then the same for theirs.
-            float iGet = side == 1 ? w.aCapture : w.dCapture;
-            float yourGet = side == 1 ? w.dCapture : w.aCapture;
+            float mineCapture = side == 1 ? w.aCapture : w.dCapture;
+            float theirCapture = side == 1 ? w.dCapture : w.aCapture;
             long mineDown = side == 1 ? w.aBannerDown : w.dBannerDown;
             long theirDown = side == 1 ? w.dBannerDown : w.aBannerDown;
             // The capture fraction is shown as a percent, so 0.37 gives 37. A capture in progress
             // replaces the down timer for the same banner.
-            if (iGet > 0) dots.Append("\n<color=" + Hex(Enemy) + ">" + Translations.F("war_hud_banner_danger", Mathf.RoundToInt(iGet * 100)) + "</color>");
+            if (mineCapture > 0) dots.Append("\n<color=" + Hex(Enemy) + ">" + Translations.F("war_hud_banner_danger", Mathf.RoundToInt(mineCapture * 100)) + "</color>");
             else if (mineDown > Client.Now) dots.Append("\n<color=#c8bca8>" + Translations.F("war_hud_banner_down_mine", Clock(mineDown - Client.Now)) + "</color>");
-            if (yourGet > 0) dots.Append("\n<color=" + Hex(Mine) + ">" + Translations.F("war_hud_banner_taking", Mathf.RoundToInt(yourGet * 100)) + "</color>");
+            if (theirCapture > 0) dots.Append("\n<color=" + Hex(Mine) + ">" + Translations.F("war_hud_banner_taking", Mathf.RoundToInt(theirCapture * 100)) + "</color>");
             else if (theirDown > Client.Now) dots.Append("\n<color=#c8bca8>" + Translations.F("war_hud_banner_down_theirs", Clock(theirDown - Client.Now)) + "</color>");
             string info = dots.ToString();
             // Height is 44 plus 21 per line. Timer plus both banner lines is 3 lines, giving 107.

@@ -66,16 +66,16 @@ namespace ValheimNPCs.UI
             {
                 // Drops the dead entry so the replacement lands at the same index.
                 if (_pool.Count > i) _pool.RemoveAt(i);
-                var go = V.Rect(_canvasRt, "NpcTag");
-                go.anchorMin = go.anchorMax = new Vector2(0.5f, 0.5f);
-                go.pivot = new Vector2(0.5f, 0f);
-                go.sizeDelta = new Vector2(600, 80);
+                var root = V.Rect(_canvasRt, "NpcTag");
+                root.anchorMin = root.anchorMax = new Vector2(0.5f, 0.5f);
+                root.pivot = new Vector2(0.5f, 0f);
+                root.sizeDelta = new Vector2(600, 80);
                 // Both tags draw with the same scale; only the font size differs.
-                var name = V.NameLabel(go, 22, Color.white);
+                var name = V.NameLabel(root, 22, Color.white);
                 // Long names stay on one line and spill past the 600 px box instead of wrapping.
                 name.textWrappingMode = TextWrappingModes.NoWrap;
                 name.overflowMode = TextOverflowModes.Overflow;
-                var mark = V.Label(go, "", 46, V.Gold, TextAlignmentOptions.Bottom);
+                var mark = V.Label(root, "", 46, V.Gold, TextAlignmentOptions.Bottom);
                 mark.fontStyle = FontStyles.Bold; mark.outlineWidth = 0.3f;
                 mark.outlineColor = new Color32(0, 0, 0, 230);
                 // Both lines are anchored along the bottom edge of the tag; the mark is
@@ -85,7 +85,7 @@ namespace ValheimNPCs.UI
                 // 52 px tall to fit the 46 pt mark.
                 mark.rectTransform.sizeDelta = new Vector2(0, 52f);
                 // Insert, not add: the rebuilt entry keeps its own index.
-                _pool.Insert(i, new Tag { Root = go, Name = name, Mark = mark });
+                _pool.Insert(i, new Tag { Root = root, Name = name, Mark = mark });
             }
             return _pool[i];
         }
@@ -238,10 +238,10 @@ namespace ValheimNPCs.UI
                 else if (Client.Event.done)
                     sb.Append($"<size=16><color=#8cf073>   {Translations.Get("tracker_event_done")}</color></size>\n");
                 else
-                    for (int o = 0; o < ev.objectives.Count; o++)
+                    for (int i = 0; i < ev.objectives.Count; i++)
                     {
                         // Progress is capped at the amount, so 7 of 5 shows 5/5.
-                        var eo = ev.objectives[o]; int ep = Mathf.Min(Client.EventProgress(o), eo.amount);
+                        var eo = ev.objectives[i]; int ep = Mathf.Min(Client.EventProgress(i), eo.amount);
                         string ec = ep >= eo.amount ? "#8cf073" : "#d8cfbf";
                         sb.Append($"<size=16><color={ec}>   {QuestText.Objective(eo)}  {ep}/{eo.amount}</color></size>{BagHint(eo, ep)}\n");
                     }
@@ -252,22 +252,22 @@ namespace ValheimNPCs.UI
             foreach (var q in Client.Quests.Where(q => Client.IsActive(q) && Tracked(q.id)))
             {
                 bool done = Client.IsComplete(q);
-                Client.KindTag(q, out _, out var kind);
-                sb.Append($"\n<b><color={(done ? "#8cf073" : kind)}>{QuestText.Loc(q.title)}</color></b>\n");
+                Client.KindTag(q, out _, out var kindColor);
+                sb.Append($"\n<b><color={(done ? "#8cf073" : kindColor)}>{QuestText.Loc(q.title)}</color></b>\n");
                 // The objective currently in progress is marked.
                 int cur = Client.Current(q);
                 for (int i = 0; i < q.objectives.Count; i++)
                 {
                     // With cur below 0, every objective is listed.
                     if (q.ordered && cur >= 0 && i > cur) break; // later chapters stay undisclosed
-                    var o = q.objectives[i]; int cur2 = Mathf.Min(Client.Progress(q, i), o.amount);
-                    string col = cur2 >= o.amount ? "#8cf073" : "#d8cfbf";
+                    var o = q.objectives[i]; int progress = Mathf.Min(Client.Progress(q, i), o.amount);
+                    string col = progress >= o.amount ? "#8cf073" : "#d8cfbf";
                     // Listening and finding carry no count: they are a state, not a number to climb.
-                    string prog = o.IsTalk || o.IsExplore ? "" : $"  {cur2}/{o.amount}";
+                    string prog = o.IsTalk || o.IsExplore ? "" : $"  {progress}/{o.amount}";
                     string act = i == cur ? $"<color=#FFD54A>{Translations.Get("quest_now_short")}</color> " : "";
                     // Quests show the inventory hint only when guild is set; event objectives
                     // always get it.
-                    sb.Append($"<size=16><color={col}>   {act}{QuestText.Objective(o)}{prog}</color></size>{(q.guild ? BagHint(o, cur2) : "")}\n");
+                    sb.Append($"<size=16><color={col}>   {act}{QuestText.Objective(o)}{prog}</color></size>{(q.guild ? BagHint(o, progress) : "")}\n");
                 }
                 // Once done, names where to hand in: the turn-in NPC when there is one,
                 // the quest giver otherwise.
