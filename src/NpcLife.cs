@@ -575,7 +575,6 @@ namespace ValheimNPCs
 
         private void SummonTick(ZDO z, Weapon w)
         {
-            ExpireSummons(false);
             if (_summons.Count >= MaxSummons || Time.time < _nextSummon) return;
             _nextSummon = Time.time + UnityEngine.Random.Range(8f, 12f);
             var side = transform.right * UnityEngine.Random.Range(-1.5f, 1.5f);
