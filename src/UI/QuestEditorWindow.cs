@@ -166,7 +166,6 @@ namespace ValheimNPCs.UI
             // conditions without null checks.
             _edit.Normalize();
             _isNew = isNew;
-            _confirmDelete = false;
             RebuildForm();
             // A new quest is not in the list yet, so nothing there needs highlighting.
             if (!isNew) RebuildList();
@@ -535,8 +534,8 @@ namespace ValheimNPCs.UI
                 Button del = null;
                 del = V.Button(_bottom, Translations.Get("qe_delete"), delegate
                 {
-                    // The first click only arms the delete, and the second one sends it. Edit and
-                    // Save clear _confirmDelete.
+                    // The first click only arms the delete, and the second one sends it. Drawing
+                    // the bottom bar clears _confirmDelete.
                     if (!_confirmDelete) { _confirmDelete = true; V.SetLabel(del, Translations.Get("btn_delete_confirm")); V.Mark(del, true); return; }
                     // The id is read before NewQuest replaces _edit.
                     string id = _edit.id;
@@ -580,7 +579,6 @@ namespace ValheimNPCs.UI
             }
             // The quest now exists, so the bottom bar is rebuilt to show the delete button.
             _isNew = false;
-            _confirmDelete = false;
             BuildBottom();
             RebuildList();
         }
