@@ -303,8 +303,8 @@ namespace ValheimNPCs
                 if (!string.IsNullOrEmpty(q.rewardSkill) && q.rewardSkillLevels > 0)
                     Line(sb, "Treino", string.Format("{0} {1}", q.rewardSkill, q.rewardSkillLevels));
                 // A daily at exactly 24 h gets no Repetir line.
-                var poolKind = q.kind == "diaria" && Math.Abs(q.cooldownHours - 24f) < 0.01f;
-                if (q.repeatable && !poolKind)
+                var dailyDefault = q.kind == "diaria" && Math.Abs(q.cooldownHours - 24f) < 0.01f;
+                if (q.repeatable && !dailyDefault)
                     Line(sb, "Repetir", HoursText(q.cooldownHours));
                 Line(sb, "Requer", q.requiredQuest);
                 // Writes the first alias found for the key, capitalised: "anciao" is written as
