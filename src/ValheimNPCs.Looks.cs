@@ -328,9 +328,8 @@ namespace ValheimNPCs
             // Cleared next, so one matching reply settles one request whether or not it is accepted below.
             _pendingTintItem = null;
             Player p = Player.m_localPlayer;
-            // The item must still be in the inventory, and the hex must equal the one bought.
-            if (item == null || p == null || hex != _pendingTint ||
-                !p.GetInventory().ContainsItem(item)) return;
+            // The item must still be in the inventory.
+            if (item == null || p == null || !p.GetInventory().ContainsItem(item)) return;
             SetTint(item, hex);
             Client.Show(Translations.Get("msg_tint_done"));
         }
@@ -399,8 +398,7 @@ namespace ValheimNPCs
             // Cleared next, so one matching reply settles one request, accepted or not.
             _pendingItem = null;
             Player p = Player.m_localPlayer;
-            if (item == null || p == null || look != _pendingLook ||
-                !p.GetInventory().ContainsItem(item)) return;
+            if (item == null || p == null || !p.GetInventory().ContainsItem(item)) return;
             Set(item, look);
             Client.Show(Translations.Get("msg_tm_done"));
         }
